@@ -1,0 +1,78 @@
+using System;
+using System.Net;
+
+
+namespace EntityTypes.RemoteAPI 
+{
+    public enum Intent
+    {
+        Reliable = 0,
+        Unreliable = 1
+    }
+
+    /// <summary>
+    /// Stored as 32-bit unsigned so the value can be written as a fixed-width field.
+    /// </summary>
+    public enum PayloadType : UInt32
+    {
+        App = 0,
+        Command = 1,
+        Pairing = 2,
+        PingPong = 3
+    }
+
+    /// <summary>
+    /// A null type prints as an empty string.
+    /// </summary>
+    public struct MessageType
+    {
+        public string type;
+
+        public override string ToString()
+        {
+            return type ?? "";
+        }
+    }
+    
+    /// <summary>
+    /// Yields each PayloadType value in the order Enum.GetValues returns them, which is by numeric
+    /// value.
+    /// </summary>
+    public class PayloadTypeEnumerator : System.Collections.Generic.IEnumerable<PayloadType> 
+    {
+        public System.Collections.Generic.IEnumerator<PayloadType> GetEnumerator()
+        {
+            foreach (var i in (PayloadType[])Enum.GetValues(typeof(PayloadType)))
+            {
+                yield return i;
+            }
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+    }
+
+    public class RemoteAPIBaseMessage {
+        public PayloadType type { get; set; }
+        public byte[] data { get; set; }
+
+        public IPEndPoint endPoint { get; set; }
+    }
+
+     public class RemoteApiMessage {
+        public Intent intent { get; set; }
+        public PayloadType payloadType { get; set; }
+        public MessageType messageType { get; set; }
+        public byte[] payload { get; set; }
+        public long timestamp { get; set; }
+
+        /// <summary>
+        /// Stamps creation time in whole Unix seconds UTC; deserialization may overwrite it.
+        /// </summary>
+        public RemoteApiMessage() {
+            timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        }
+    }
+}

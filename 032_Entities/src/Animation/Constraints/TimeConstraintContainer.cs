@@ -1,0 +1,47 @@
+using Entities.Animation.Curves;
+using Entities.Animation.Curves.Collection;
+using Entities.Animation.Evaluation;
+using Entities.Animation.Layers;
+using MessagePack;
+using def = EntityTypes;
+using idef = Entities.ImmutableTypes;
+using Transform = Entities.Components.Abstractions.Transform;
+
+namespace Entities.Animation.Constraints
+{
+    /// <summary>
+    /// Constraint container whose curves hold time values.
+    /// </summary>
+    [MessagePackObject]
+    public class TimeConstraintContainer : TypedConstraintContainer<
+        def.Time,
+        TimeCurve,
+        TimeCurveCollection>
+    {
+        public TimeConstraintContainer() 
+        {
+        }
+
+        public TimeConstraintContainer(BaseConstraint constraint)
+        {
+            this.constraint = constraint;
+        }
+
+        #region EntitySerialization
+        public override void Deserialize(Persistence.IWorld.IWorldOfEntities world)
+        {
+            curves.Deserialize();
+        }
+        #endregion
+
+        #region CopyInterface
+
+        public override ConstraintContainer Copy()
+        {
+            // Copies only the constraint; curves are not carried over to the new container.
+            return new TimeConstraintContainer() {constraint = constraint.Copy()};
+        }
+        #endregion
+
+    }
+}

@@ -1,0 +1,47 @@
+using EntityTypes.Animation;
+using EntityTypes.Animation.Events;
+using Entities.Animation.Actions.LiveActions;
+using Entities.Animation.Actions.TimeActions;
+using Entities.Animation.ClipPlayer;
+using Entities.Animation.Constraints;
+using Entities.Animation.CustomProperties;
+using Entities.Animation.CustomProperties.Declarations;
+using Entities.Animation.Layers.PostProcess;
+using Entities.Components.Animation;
+using Entities.Components.Animation.IK;
+using Entities.Components.Animation.Kinematics;
+using Entities.Components.Locomotion.LocomotionEngine25;
+using Entities.Components.Reference;
+using Entities.Connection;
+using Entities.ExposedDetails;
+using Entities.Extensions.Collections;
+using Entities.Logging;
+using Entities.Physics;
+using Entities.Reflection;
+using Entities.JalvorixCaptureTools;
+using Entities.Helper.Attributes;
+using EntityMathematics;
+using EntityTypes.Animation.ClipCreator;
+using EntityTypes.Animation.PostProcess.FootDataProcess;
+using MessagePack;
+using Newtonsoft.Json;
+using System.Numerics;
+using EntityTypes;
+using EntityTypes.ActorProfile;
+using EntityTypes.Animation.PropertyAnimatable;
+using Entities.Animation.PropertyAnimatable;
+using EntityTypes.Bones;
+using Entities.Connection.SubscriptionTransport;
+using EntityTypes.Color;
+using EntityTypes.LiveInputFrames;
+
+namespace Entities.Components.Locomotion
+{
+    public interface ILockProvider
+    {
+        /// <summary>
+        /// Reports whether the given bone is currently locked, for example a foot held in place.
+        /// </summary>
+        bool GetLocked(HumanBodyBone humanBodyBone);
+    }
+}

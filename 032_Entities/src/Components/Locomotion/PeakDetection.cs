@@ -1,0 +1,33 @@
+namespace Entities.Components.Locomotion
+{
+    public enum PeakType
+    {
+        NONE,
+        HARD_PEAK,
+        SOFT_PEAK
+    }
+    public enum ZeroCrossingType
+    {
+        NONE,
+        RISING,
+        FALLING
+    }
+        /// <summary>
+        /// Value and Time belong to the detected peak or zero crossing; either type may be NONE.
+        /// </summary>
+        public record PeakDetectionResult
+        {
+            
+            public PeakType Peak;
+            public ZeroCrossingType ZeroCrossing;
+            public float Value;
+            public float Time;
+            public PeakDetectionResult(PeakType peak, ZeroCrossingType zeroCrossin, float value, float time)
+            {
+                Peak = peak;
+                ZeroCrossing = zeroCrossin;
+                Value = value;
+                Time = time;
+            }
+    }
+}

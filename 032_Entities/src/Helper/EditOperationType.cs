@@ -1,0 +1,13 @@
+namespace Entities.Helper
+{
+    public enum EditOperationType
+    {
+        /// <summary>
+        /// The numbering starts at 1, so a zero value is not a valid operation.
+        /// </summary>
+        Add = 1, 
+        Remove = 2, 
+        Move = 3,
+        MoveRange = 4
+    }
+}

@@ -1,0 +1,18 @@
+using Entities.Logging;
+
+namespace Entities.Persistence.Notifications
+{
+    public enum NotificationType
+    {
+        /// <summary>
+        /// Starts at 1, so the default zero value is not a valid type.
+        /// </summary>
+        Info = 1,
+
+        Success = 2,
+
+        Warning = 3,
+
+        Error = 4
+    }
+}
