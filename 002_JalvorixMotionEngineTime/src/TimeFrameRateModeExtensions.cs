@@ -52,17 +52,20 @@ namespace Jalvorix.MotionEngine.Time
 
         public static TimeFrameRateMode FindFrameRateMode(double frameRate, double tolerance = 0.02)
         {
+            var closestMode = TimeFrameRateMode.Custom;
+            var closestDistance = tolerance;
             for (var i = 0; i < s_frameRates.Length; ++i)
             {
-                // The first match within tolerance wins, so the table order decides which mode
-                // close rates map to.
-                if (Math.Abs(frameRate - s_frameRates[i]) < tolerance)
+                // The closest rate within tolerance wins, so 23.98 maps to Frames2398, not to 24.
+                var distance = Math.Abs(frameRate - s_frameRates[i]);
+                if (distance < closestDistance)
                 {
-                    return (TimeFrameRateMode)i;
+                    closestMode = (TimeFrameRateMode)i;
+                    closestDistance = distance;
                 }
             }
 
-            return TimeFrameRateMode.Custom;
+            return closestMode;
         }
     }
 }

@@ -17,7 +17,10 @@ namespace Jalvorix.MotionEngine.Lacs
         Capture = 0,
 
         // set from Text-to-Motion pipeline
-        TextToMotion = 1
+        TextToMotion = 1,
+
+        // set when a clip is baked into curves at a fixed time step
+        Bake = 2
     }
 
     /// <summary>

@@ -15,7 +15,11 @@ namespace EntitiesResources
             Mixamo,
             UE4,
             Biped,
-            Count
+            Count,
+
+            // The names the exporters (027) use: the default naming is the Newton skeleton's.
+            Default = Newton,
+            UE = UE4
         }
 
         private const string NEWTON_TEMPLATE_RESOURCE_PATH =

@@ -4,6 +4,7 @@ using Jalvorix.MotionEngine.MotionEngine;
 using Jalvorix.MotionEngine.Time;
 using Jalvorix.MotionEngine.WorldView;
 using SharpGLTF.Geometry.VertexTypes;
+using SharpGLTF.Schema2;
 using StaticMeshAttribute = Jalvorix.MotionEngine.Mesh.StaticMeshAttribute;
 
 namespace Jalvorix.MotionEngine.GLTFRepresentation

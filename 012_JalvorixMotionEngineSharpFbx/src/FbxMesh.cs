@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using static Jalvorix.MotionEngine.SharpFbx.FbxSdkWrapper.Wrapper.NativeMethods;
+using EntitiesExporters;
+using static EntitiesExporters.FbxSdkWrapper.NativeMethods;
 using Matrix4x4 = System.Numerics.Matrix4x4;
 
 namespace Jalvorix.MotionEngine.SharpFbx;
@@ -47,7 +48,7 @@ public class FbxMesh
             throw new ArgumentException(
                 $"The length of the array of normals '{normals.Length}' is not of the expected length '{NoPolygons * _polygonSize * 4}'.");
         }
-        CloneAnimator_AppendNormalsToMeshAtNode(_parent._modelInstance, _node.Id, FbxSdkWrapper.Wrapper.FbxLayerElement_EMappingMode.eByPolygonVertex, FbxSdkWrapper.Wrapper.FbxLayerElement_EReferenceMode.eDirect, NoPolygons * _polygonSize,
+        CloneAnimator_AppendNormalsToMeshAtNode(_parent._modelInstance, _node.Id, FbxSdkWrapper.FbxLayerElement_EMappingMode.eByPolygonVertex, FbxSdkWrapper.FbxLayerElement_EReferenceMode.eDirect, NoPolygons * _polygonSize,
             normals, null);
     }
     
@@ -59,7 +60,7 @@ public class FbxMesh
             throw new ArgumentException(
                 $"The length of the array of normals '{normals.Length}' is not of the expected length '{NoVertices * 4}'.");
         }
-        CloneAnimator_AppendNormalsToMeshAtNode(_parent._modelInstance, _node.Id, FbxSdkWrapper.Wrapper.FbxLayerElement_EMappingMode.eByControlPoint, FbxSdkWrapper.Wrapper.FbxLayerElement_EReferenceMode.eDirect, NoVertices,
+        CloneAnimator_AppendNormalsToMeshAtNode(_parent._modelInstance, _node.Id, FbxSdkWrapper.FbxLayerElement_EMappingMode.eByControlPoint, FbxSdkWrapper.FbxLayerElement_EReferenceMode.eDirect, NoVertices,
             normals, null);
     }
     
@@ -71,7 +72,7 @@ public class FbxMesh
             throw new ArgumentException(
                 $"The length of the array of normals '{uvs.Length}' is not of the expected length '{NoPolygons * _polygonSize * 2}'.");
         }
-        CloneAnimator_AppendUVToMeshAtNode(_parent._modelInstance, _node.Id, FbxSdkWrapper.Wrapper.FbxLayerElement_EMappingMode.eByPolygonVertex, FbxSdkWrapper.Wrapper.FbxLayerElement_EReferenceMode.eDirect, 
+        CloneAnimator_AppendUVToMeshAtNode(_parent._modelInstance, _node.Id, FbxSdkWrapper.FbxLayerElement_EMappingMode.eByPolygonVertex, FbxSdkWrapper.FbxLayerElement_EReferenceMode.eDirect, 
             NoPolygons * _polygonSize,
             uvs, null);
     }
@@ -84,7 +85,7 @@ public class FbxMesh
             throw new ArgumentException(
                 $"The length of the array of normals '{uvs.Length}' is not of the expected length '{NoVertices * 2}'.");
         }
-        CloneAnimator_AppendUVToMeshAtNode(_parent._modelInstance, _node.Id, FbxSdkWrapper.Wrapper.FbxLayerElement_EMappingMode.eByControlPoint, FbxSdkWrapper.Wrapper.FbxLayerElement_EReferenceMode.eDirect, 
+        CloneAnimator_AppendUVToMeshAtNode(_parent._modelInstance, _node.Id, FbxSdkWrapper.FbxLayerElement_EMappingMode.eByControlPoint, FbxSdkWrapper.FbxLayerElement_EReferenceMode.eDirect, 
             NoVertices,
             uvs, null);
     }

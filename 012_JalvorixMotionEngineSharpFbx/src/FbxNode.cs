@@ -1,5 +1,5 @@
 using System.Numerics;
-using static Jalvorix.MotionEngine.SharpFbx.FbxSdkWrapper.Wrapper.NativeMethods;
+using static EntitiesExporters.FbxSdkWrapper.NativeMethods;
 using Quaternion = System.Numerics.Quaternion;
 
 namespace Jalvorix.MotionEngine.SharpFbx;

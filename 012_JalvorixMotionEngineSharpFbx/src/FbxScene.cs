@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
-using static Jalvorix.MotionEngine.SharpFbx.FbxSdkWrapper.Wrapper.NativeMethods;
-using FileFormat = Jalvorix.MotionEngine.SharpFbx.FbxSdkWrapper.Wrapper.FBXFileFormat;
-using FileVersion = Jalvorix.MotionEngine.SharpFbx.FbxSdkWrapper.Wrapper.FBXFileVersion;
+using static EntitiesExporters.FbxSdkWrapper.NativeMethods;
+using FileFormat = EntitiesExporters.FbxSdkWrapper.FBXFileFormat;
+using FileVersion = EntitiesExporters.FbxSdkWrapper.FBXFileVersion;
 
 namespace Jalvorix.MotionEngine.SharpFbx;
 
@@ -58,10 +58,14 @@ public class FbxScene
         switch(skeletonBoneType)
         {
             case SkeletonBoneType.None:
+            case SkeletonBoneType.Mesh:
                 nodeAttrib = -1;
                 break;
             case SkeletonBoneType.Root:
                 nodeAttrib = 0;
+                break;
+            case SkeletonBoneType.Limb:
+                nodeAttrib = 1;
                 break;
             case SkeletonBoneType.LimbNode:
                 nodeAttrib = 2;

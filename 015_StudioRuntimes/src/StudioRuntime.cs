@@ -105,12 +105,12 @@ namespace StudioRuntimes
                     o.FbxFileFormat = FBXFileFormat.Binary;
                     return o;
                 }, $"Only the <b>{FBXFileFormat.Binary.GetDescription()}</b> FBX file format is available"),
-            new ExportOptionValidator((o, e) => e.AccessExportAdvancedOptions || o.FbxFileVersion == FBXFileVersion.FBX_2020,
+            new ExportOptionValidator((o, e) => e.AccessExportAdvancedOptions || o.FbxFileVersion == FBXFileVersion.FBX202000,
                 o =>
                 {
-                    o.FbxFileVersion = FBXFileVersion.FBX_2020;
+                    o.FbxFileVersion = FBXFileVersion.FBX202000;
                     return o;
-                }, $"Only the <b>{FBXFileVersion.FBX_2020}</b> FBX file version is available"),
+                }, $"Only the <b>{FBXFileVersion.FBX202000}</b> FBX file version is available"),
             new ExportOptionValidator((o, e) => e.AccessExportAdvancedOptions || Math.Abs(o.Framerate - 30d) < double.Epsilon,
                 o =>
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Jalvorix.MotionEngine.AnimationPath;
+using Jalvorix.MotionEngine.CurveAbstraction;
 using Jalvorix.MotionEngine.Lacs;
 using Jalvorix.MotionEngine.Nodes;
 using Jalvorix.MotionEngine.Nodes.AnimationPath;

@@ -347,6 +347,17 @@ public class AnimatableTargetPropertyBuffer
         EvaluateCurveForCurrentLayer(path, curve);
     }
 
+    /// <summary>
+    /// The buffered rotations by path; constraints change them after the layers are evaluated.
+    /// </summary>
+    public Dictionary<IAnimationPath, Quaternion> GetRotations() => _quaternions.GetProperties();
+
+    /// <summary>
+    /// The buffered positions and scales by path; constraints change them after the layers are
+    /// evaluated.
+    /// </summary>
+    public Dictionary<IAnimationPath, Vector3> GetVectors() => _vectors.GetProperties();
+
     public void SetValueForPath(IAnimationPath path, Quaternion value)
     {
         _quaternions.StackValue(path, value);

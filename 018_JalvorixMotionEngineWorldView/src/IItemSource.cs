@@ -1,6 +1,11 @@
 namespace Jalvorix.MotionEngine.WorldView;
 
 /// <summary>
+/// Any item source, whatever its item type; views hold their sources under this type.
+/// </summary>
+public interface IItemSource { }
+
+/// <summary>
 /// Represents an item source that provides items of a specific type.
 /// </summary>
 /// <typeparam name="TItemType">The type of items provided by the item source.</typeparam>

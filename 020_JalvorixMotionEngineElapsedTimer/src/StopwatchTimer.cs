@@ -12,6 +12,6 @@ public class StopwatchTimer : IElapsedTimer
 
     public TimeStruct ElapsedTime()
     {
-        return TimeStruct.FromTicks(_stopwatch.ElapsedTicks);
+        return TimeStruct.FromTicks(_stopwatch.Elapsed.Ticks);
     }
 }

@@ -33,6 +33,41 @@ namespace Jalvorix.MotionEngine.SimpleAnimXCurves
 		/// <returns> All of the curves used internally</returns>
         public T[] GetCurves() => _curves;
 
+		/// <summary>
+		/// True if every curve is missing or empty
+		/// </summary>
+		public bool IsEmpty => Array.TrueForAll(_curves, curve => curve == null || curve.IsEmpty);
+
+		/// <summary>
+		/// Earliest start between the non-empty curves, or zero when the group is empty
+		/// </summary>
+		public TimeStruct GetStartTime()
+		{
+			long time = long.MaxValue;
+			foreach (var curve in _curves)
+			{
+				if (curve != null && !curve.IsEmpty)
+					time = Math.Min(time, curve.GetStartTime().Ticks);
+			}
+
+			return time == long.MaxValue ? TimeStruct.Zero : TimeStruct.FromTicks(time);
+		}
+
+		/// <summary>
+		/// Latest end between the non-empty curves, or zero when the group is empty
+		/// </summary>
+		public TimeStruct GetEndTime()
+		{
+			long time = long.MinValue;
+			foreach (var curve in _curves)
+			{
+				if (curve != null && !curve.IsEmpty)
+					time = Math.Max(time, curve.GetEndTime().Ticks);
+			}
+
+			return time == long.MinValue ? TimeStruct.Zero : TimeStruct.FromTicks(time);
+		}
+
         /// <summary>
         /// The count fixes CurveCount for the lifetime of the group; 3 gives a vector group and 4 a
         /// quaternion group.

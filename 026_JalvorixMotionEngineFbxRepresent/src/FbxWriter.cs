@@ -1,5 +1,6 @@
 using System.IO;
-using Jalvorix.MotionEngine.SharpFbx.FbxSdkWrapper;
+using Jalvorix.MotionEngine.SharpFbx;
+using static EntitiesExporters.FbxSdkWrapper;
 
 namespace Jalvorix.MotionEngine.FbxRepresentation
 {
@@ -19,7 +20,7 @@ namespace Jalvorix.MotionEngine.FbxRepresentation
 
             // The cast relies on FileFormat listing Binary and ASCII in the same order as the
             // scene's format enum.
-            model.Scene.WriteToFile(path, (FbxScene.FileFormat) fileFormat, Wrapper.FBXFileVersion.FBX_2020);
+            model.Scene.WriteToFile(path, (FBXFileFormat) fileFormat, FBXFileVersion.FBX202000);
         }
         #endregion
     }

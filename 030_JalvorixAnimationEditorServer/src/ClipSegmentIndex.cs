@@ -1,4 +1,3 @@
-using Jalvorix.MotionEngine.AnimationPath.Paths;
 using Jalvorix.MotionEngine.MotionEngine;
 namespace Jalvorix.AnimationEditor.Server;
 /// <summary>

@@ -6,22 +6,13 @@ using Entities.Helper;
 using Entities.Components;
 using Entities.Components.Reference;
 using Entities.Connection;
-using Entities.Changes;
 using Entities.Enumerators;
-using Entities.Extensions.UnityVector3;
 using Entities.Persistence;
 using Entities.Persistence.IWorld;
-using Entities.Persistence.Util;
-using EntityTypes.Extension;
 using MessagePack;
 using EntityTypes.ExposedDetails.Attributes;
-using EntityTypes.ExposedDetails.Mutators;
-using EntityTypes.ExposedDetails.SerializedEntityTypes;
-using Entities.Exceptions.Deserialize;
-using Entities.Mutators;
 
 using Entities.Reflection;
-using Entities.Reflection.Attributes;
 using Entities.Synchronization;
 
 namespace Entities

@@ -1,5 +1,4 @@
 using System;
-using Entities.Annotations;
 using Entities.Persistence;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;

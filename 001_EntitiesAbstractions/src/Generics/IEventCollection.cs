@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using Entities.Abstractions.Events;
 namespace Entities.Abstractions.Generics
 {
@@ -20,5 +21,13 @@ namespace Entities.Abstractions.Generics
         /// </summary>
         public event EventHandler<bool> onMultipleItemSyncing;//use this to signal that many are being syncing instead of clogging up the notification with many individual notifications of removal
         public Type GetDataType();
+    }
+
+    /// <summary>
+    /// Typed collection that raises onItemAdded and onItemRemoved; EventList, EventStack and
+    /// EventDictionary (over its keys) implement it.
+    /// </summary>
+    public interface IEventCollection<T> : ICollection<T>, IReadOnlyEventCollection<T>
+    {
     }
 }

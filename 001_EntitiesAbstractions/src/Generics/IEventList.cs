@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 
 namespace Entities.Abstractions.Generics
 {
@@ -27,5 +28,13 @@ namespace Entities.Abstractions.Generics
         /// Both indices are list positions; to is counted after the item is taken out.
         /// </summary>
         void MoveObject(int from, int to);
+    }
+
+    /// <summary>
+    /// The typed list: an IList&lt;T&gt; with the events of IEventCollection&lt;T&gt;, readable as
+    /// IReadOnlyEventList&lt;T&gt; and usable untyped as IEventList.
+    /// </summary>
+    public interface IEventList<T> : IEventCollection<T>, IList<T>, IReadOnlyEventList<T>, IEventList
+    {
     }
 }

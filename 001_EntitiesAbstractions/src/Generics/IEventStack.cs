@@ -9,4 +9,11 @@ namespace Entities.Abstractions.Generics
         /// </summary>
         void AddRange(IEnumerable<T> items);
     }
+
+    /// <summary>
+    /// Untyped view of an event stack for binders that don't know the element type.
+    /// </summary>
+    public interface IEventStack : IEventCollection
+    {
+    }
 }

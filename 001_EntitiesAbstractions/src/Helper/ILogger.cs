@@ -4,7 +4,9 @@ namespace Entities.Abstractions.Helper
 {
     //use a wrapper class to provide errors and the system.diagnostics logger
     //so changing the logging system doesn't completely mess it all up..
-    public interface ILogger
+    // Internal: every ILogger outside this assembly is Serilog.ILogger, and a public one here made
+    // the name ambiguous wherever both namespaces are imported.
+    internal interface ILogger
     {
         /// <summary>
         /// The object overloads take any message; the string ones can also carry an exception.

@@ -14,6 +14,15 @@ namespace Jalvorix.MotionEngine.Lacs.BlendMethod
         /// <summary>
         /// Adds to what earlier layers wrote rather than replacing it.
         /// </summary>
-        Additive
+        Additive,
+        /// <summary>
+        /// Replaces what earlier layers wrote at full weight, whatever the layer's blend curve says.
+        /// </summary>
+        Override,
+        /// <summary>
+        /// Adds the layer's value to what earlier layers wrote, weighted by the blend value, for
+        /// example a blend of -1 subtracts it.
+        /// </summary>
+        AdditiveNoScale
     }
 }

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using static JalvorixTeams.models.inputs;
+using JalvorixTeams.models.inputs;
 
 namespace StudioRuntimes.Mixpanel
 {

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using static JalvorixTeams.models.inputs;
+using JalvorixTeams.models.inputs;
 using JalvorixTeams;
 
 namespace StudioRuntimes.Mixpanel {

@@ -1,5 +1,4 @@
 using Jalvorix.MotionEngine.MotionEngine;
-using Jalvorix.MotionEngine.MotionEngine.View;
 
 namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers;
 

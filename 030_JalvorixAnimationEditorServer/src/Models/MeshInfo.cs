@@ -1,5 +1,3 @@
-using Jalvorix.MotionEngine.MotionEngine.View;
-
 namespace Jalvorix.AnimationEditor.Server.Models;
 
 /// <summary>

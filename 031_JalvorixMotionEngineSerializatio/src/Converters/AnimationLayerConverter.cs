@@ -82,7 +82,7 @@ public class AnimationLayerConverter : JsonConverter<AnimationLayer>
           writer.WritePropertyName("blendMode");
           // Serialized without options, so custom converters and naming policies do not affect the
           // blend mode's form.
-          JsonSerializer.Serialize(writer, value.BlendMode, null);
+          JsonSerializer.Serialize(writer, value.BlendMode, (JsonSerializerOptions)null);
           writer.WritePropertyName("range");
           if (value.Range.HasValue)
                 JsonSerializer.Serialize(writer, value.Range, options);

@@ -74,7 +74,7 @@ namespace Jalvorix.MotionEngine.Serialization.Converters
 
                     // GetString can only return null for a Null token, and the check above has
                     // already required a String.
-                    result = new MotionEngine.Mesh.BlendshapeWeightSegment(reader.GetString()!);
+                    result = new Jalvorix.MotionEngine.Mesh.BlendshapeWeightSegment(reader.GetString()!);
                     break;
                 case "LocalRotationSegment":
                 {
@@ -132,7 +132,7 @@ namespace Jalvorix.MotionEngine.Serialization.Converters
             writer.WriteString("$type", typeName);
             switch (value)
             {
-                case MotionEngine.Mesh.BlendshapeWeightSegment bwSegment:
+                case Jalvorix.MotionEngine.Mesh.BlendshapeWeightSegment bwSegment:
                     writer.WriteString("blendshapeName", bwSegment.Name);
                     break;
                 case LocalRotationSegment lrSegment:

@@ -1,7 +1,6 @@
 using EntityTypes;
 using Entities.Animation.Actions;
 using Entities.Animation.Constraints;
-using Entities.Animation.Attributes;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.Layers;
 using Entities.Animation.Layers.PostProcess;
@@ -14,7 +13,6 @@ using MessagePack;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Entities.Additions;
 using Entities.Synchronization;
 using System.Linq;
 using Entities.Components;

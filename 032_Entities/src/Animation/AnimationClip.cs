@@ -8,7 +8,6 @@ using MessagePack;
 using System;
 using System.Collections.Generic;
 using Entities.Components;
-using Entities.Utils;
 
 
 namespace Entities.Animation

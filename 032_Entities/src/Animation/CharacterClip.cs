@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Numerics;
 using Entities.Animation.Actions;
 using Entities.Animation.Layers;
-using Entities.Attributes;
 using Entities.Components;
 using MessagePack;
 

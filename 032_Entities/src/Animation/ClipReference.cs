@@ -1,6 +1,5 @@
 using System;
 using Entities.Abstractions.Events;
-using Entities.Deprecated;
 using Entities.Persistence;
 using MessagePack;
 using Serilog;

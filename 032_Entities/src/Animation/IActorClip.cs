@@ -4,7 +4,6 @@ using Entities.Animation.Actions;
 using Entities.Animation.Layers;
 using Entities.Components;
 using Entities.Components.Animation;
-using Entities.Persistence.BundleObjects;
 using EntityTypes;
 
 

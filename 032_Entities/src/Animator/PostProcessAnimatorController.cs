@@ -6,8 +6,6 @@ using Entities.Animation;
 using Entities.Animation.ClipPlayer;
 using Entities.Animation.Layers;
 using Entities.Animation.Layers.PostProcess;
-using Entities.Exceptions.Animation;
-using Entities.GenericData;
 using Entities.Helper.Clock;
 using Entities.Helper.Debugging;
 using Entities.Persistence;

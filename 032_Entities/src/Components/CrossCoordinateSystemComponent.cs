@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using EntityMathematics.Animation;
 using EntityTypes.Animation;
 using EntityMathematics.Extensions;
 using EntityTypes.ExposedDetails.Attributes;

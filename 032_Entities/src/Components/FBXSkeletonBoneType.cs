@@ -1,4 +1,3 @@
-using Entities.Persistence.File;
 
 namespace Entities.Components
 {

@@ -8,7 +8,6 @@ using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes.Animation;
 using EntityTypes.ExposedDetails.Attributes;
-using EntityTypes.TargetNames;
 using MessagePack;
 using Newtonsoft.Json;
 using Serilog;

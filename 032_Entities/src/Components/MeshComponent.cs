@@ -5,13 +5,9 @@ using System.Numerics;
 using EntityTypes.BlendShapes;
 using EntityTypes.Bones;
 using EntityTypes.Color;
-using EntityTypes.Helper;
-using EntityTypes.Keyframe;
 using MessagePack;
 using EntityTypes.Animation.Attributes;
-using EntityTypes.DynamicEntity.IAction;
 using EntityTypes.ExposedDetails.Attributes;
-using EntityTypes.ExposedDetails.Attributes.AttributeProperties;
 
 namespace Entities.Components
 {

@@ -5,11 +5,9 @@ using Entities.Pipeline;
 using EntityTypes.BlendShapes;
 using EntityTypes.Bones;
 using EntityTypes.Color;
-using EntityTypes.Keyframe;
 using MessagePack;
 using Newtonsoft.Json;
 using EntityTypes.Animation.Attributes;
-using EntityTypes.DynamicEntity.IAction;
 using EntityTypes.ExposedDetails.Attributes;
 using Entities.Components.Mesh;
 

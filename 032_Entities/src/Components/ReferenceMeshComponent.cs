@@ -9,14 +9,11 @@ using EntityMathematics.Extensions;
 using EntityTypes.BlendShapes;
 using EntityTypes.Bones;
 using EntityTypes.Color;
-using EntityTypes.Keyframe;
 using MessagePack;
 using Serilog;
 using Newtonsoft.Json;
 using EntityTypes.Animation.Attributes;
-using EntityTypes.DynamicEntity.IAction;
 using EntityTypes.ExposedDetails.Attributes;
-using EntityTypes.ExposedDetails.Attributes.AttributeProperties;
 
 namespace Entities.Components
 {

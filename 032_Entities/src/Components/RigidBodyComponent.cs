@@ -133,7 +133,7 @@ namespace Entities.Components
 
                 averageContactPoint += new Vector4(rd.X, rd.Y, rd.Z, 1.0f);
 
-                if (NumericsExtension.Angle(vel, dir) > float.Epsilon)
+                if (Vector3Extensions.Angle(vel, dir) > float.Epsilon)
                 {
                     Vector3 axis = Vector3.Normalize(Vector3.Cross(vel, dir));
 

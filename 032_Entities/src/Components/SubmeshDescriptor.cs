@@ -1,4 +1,3 @@
-using Unmanaged.Collections;
 
 namespace Entities.Components
 {

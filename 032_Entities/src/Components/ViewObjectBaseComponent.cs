@@ -1,4 +1,3 @@
-using Entities.Serialization;
 using MessagePack;
 
 namespace Entities.Components

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Entities.Animation.Transforms;
 using EntityTypes.Animation;
 
 namespace Entities.Enumerators

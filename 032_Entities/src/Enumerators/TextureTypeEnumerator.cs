@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Entities.Animation.Transforms;
 using EntityTypes.Animation;
 using EntityTypes.Texture;
 

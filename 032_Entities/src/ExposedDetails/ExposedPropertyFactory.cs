@@ -5,7 +5,6 @@ using Entities.Animation.Actions;
 using Entities.Components;
 using Entities.Components.Reference;
 using Entities.ExposedDetails.DetailContainers;
-using Entities.GenericTypes;
 using Entities.Helper;
 using System;
 using System.Collections;

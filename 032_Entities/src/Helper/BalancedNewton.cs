@@ -493,7 +493,7 @@ namespace Entities.Helper
                 lUpperArm.SetWorldRotation(
                     armUp * leftDownStart * leftFromToY * lUpperArm.GetWorldRotation());
 
-                float rightDown = NumericsExtension.Angle(armRight, -Vector3.UnitY);
+                float rightDown = Vector3Extensions.Angle(armRight, -Vector3.UnitY);
                 Quaternion rightFromToY =
                     Vector3Extensions.FromToRotation(armRight,
                         NumericsExtension.MultiplyWithVector(entityRotation, Vector3.UnitX));

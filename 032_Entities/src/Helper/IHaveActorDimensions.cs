@@ -1,7 +1,6 @@
 namespace Entities.Helper
 {
     using Entities.Components;
-    using EntityTypes.ActorProfile;
     using EntityTypes.Animation;
 
     public interface IHaveActorDimensions

@@ -4,11 +4,7 @@ using System.Reflection;
 using Entities.Abstractions;
 using Entities.Reflection;
 using Entities.Components.Reference;
-using Entities.Helper.Attributes;
 using Entities.ExposedDetails;
-using Entities.Extensions.Collections;
-using Entities.Helper.Exceptions;
-using Entities.Reflection.Remote;
 using Entities.Persistence.Serializer;
 
 namespace Entities.Helper

@@ -6,7 +6,6 @@ using Serilog;
 using System.Collections.Generic;
 using System.Diagnostics;
 using MessagePack;
-using Entities.Core.Buffer;
 
 namespace Entities.Helper
 {

@@ -1,15 +1,5 @@
 using Entities.Components;
 using Entities.Components.Animation;
-using Entities.Components.AnimationIK;
-using Entities.Components.Hardwares;
-using Entities.Components.Views;
-using Entities.Components.Visibility;
-using Entities.Core;
-using Entities.Core.AnimationComponents;
-using Entities.Core.Buffer;
-using Entities.Core.Reference;
-using Entities.Hardware;
-using Entities.Hardwares;
 using Entities.Persistence;
 using EntityMathematics;
 using EntityTypes.Enums;

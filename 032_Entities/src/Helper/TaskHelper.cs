@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Entities.Abstractions.Helper.Extension;
 using ILogger = Serilog.ILogger;
 using Logger = Entities.Abstractions.Helper.Logger;
 

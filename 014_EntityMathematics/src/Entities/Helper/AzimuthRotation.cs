@@ -3,6 +3,7 @@
 using System.Numerics;
 
 using EntityMathematics;
+using EntityMathematics.Extensions;
 
 using static EntityMathematics.Extensions.NumericsExtension;
 using static EntityMathematics.Extensions.QuaternionExtensions;
@@ -75,12 +76,12 @@ namespace Entities.Helper
         /// be read in a plane perpendicular to the chosen axis.
         /// </summary>
         private static Quaternion ForwardZ = Quaternion.Identity;
-        private static Quaternion ForwardY = LookRotation(Vector3.UnitY, Vector3.UnitX);
-        private static Quaternion ForwardX = LookRotation(Vector3.UnitX, Vector3.UnitZ);
+        private static Quaternion ForwardY = QuaternionExtensions.LookRotation(Vector3.UnitY, Vector3.UnitX);
+        private static Quaternion ForwardX = QuaternionExtensions.LookRotation(Vector3.UnitX, Vector3.UnitZ);
 
-        private static Quaternion ForwardZminus = LookRotation(-Vector3.UnitZ, -Vector3.UnitY);
-        private static Quaternion ForwardYminus = LookRotation(-Vector3.UnitY, -Vector3.UnitX);
-        private static Quaternion ForwardXminus = LookRotation(-Vector3.UnitX, -Vector3.UnitZ);
+        private static Quaternion ForwardZminus = QuaternionExtensions.LookRotation(-Vector3.UnitZ, -Vector3.UnitY);
+        private static Quaternion ForwardYminus = QuaternionExtensions.LookRotation(-Vector3.UnitY, -Vector3.UnitX);
+        private static Quaternion ForwardXminus = QuaternionExtensions.LookRotation(-Vector3.UnitX, -Vector3.UnitZ);
 
         public static Quaternion GetRotation(RollAxis axis) 
         {
@@ -156,7 +157,7 @@ namespace Entities.Helper
             // The tilt is measured by where the rotation sends +Z; the twist is what is left after
             // that tilt is undone.
             var vertical = rotation.MultiplyWithVector(Vector3.UnitZ);
-            var azimuth = Angle(Vector3.UnitZ, vertical);
+            var azimuth = Vector3Extensions.Angle(Vector3.UnitZ, vertical);
             // With no tilt the XY direction is undefined, so zero is returned instead of
             // normalizing a zero vector.
             var xy = azimuth > 0 ? Vector2.Normalize(new Vector2(vertical.X, vertical.Y)) * azimuth : Vector2.Zero;
@@ -165,8 +166,8 @@ namespace Entities.Helper
             var axis = Vector3.Cross(vertical, Vector3.UnitZ);
             // Rotating back by the tilt leaves only the twist about +Z, which is then measured
             // against +Y.
-            var roll = (AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(Vector3.UnitY);
-            var z = SignedAngle(Vector3.UnitY, roll, Vector3.UnitZ);
+            var roll = (NumericsExtension.AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(Vector3.UnitY);
+            var z = NumericsExtension.SignedAngle(Vector3.UnitY, roll, Vector3.UnitZ);
 
             return new Vector3(xy.X, xy.Y, z);
         }
@@ -174,14 +175,14 @@ namespace Entities.Helper
         public static Vector3 RotationToAzimuthVector(this Quaternion rotation, Vector3 FORWARD, Vector3 UPWARD)
         {
             var vertical = rotation.MultiplyWithVector(FORWARD);
-            var azimuth = Angle(FORWARD, vertical);
+            var azimuth = Vector3Extensions.Angle(FORWARD, vertical);
             var axis = Vector3.Cross(vertical, FORWARD);
-            var roll = (AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(UPWARD);
-            var z = SignedAngle(UPWARD, roll, FORWARD);
+            var roll = (NumericsExtension.AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(UPWARD);
+            var z = NumericsExtension.SignedAngle(UPWARD, roll, FORWARD);
 
             // Expresses the tilted direction in the forward/up frame so that X and Y are relative
             // to the chosen axis rather than world axes.
-            var dot = Quaternion.Inverse(LookRotation(FORWARD, UPWARD)).MultiplyWithVector(vertical);
+            var dot = Quaternion.Inverse(QuaternionExtensions.LookRotation(FORWARD, UPWARD)).MultiplyWithVector(vertical);
             var xy = azimuth > 0 ? Vector2.Normalize(new Vector2(dot.X, dot.Y)) * azimuth : Vector2.Zero;
 
             return new Vector3(xy.X, xy.Y, z);
@@ -194,10 +195,10 @@ namespace Entities.Helper
             var rotationInverse = GetInverseRotation(fwd);
 
             var vertical = rotation.MultiplyWithVector(FORWARD);
-            var azimuth = Angle(FORWARD, vertical);
+            var azimuth = Vector3Extensions.Angle(FORWARD, vertical);
             var axis = Vector3.Cross(vertical, FORWARD);
-            var roll = (AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(UPWARD);
-            var z = SignedAngle(UPWARD, roll, FORWARD);
+            var roll = (NumericsExtension.AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(UPWARD);
+            var z = NumericsExtension.SignedAngle(UPWARD, roll, FORWARD);
 
             var dot = rotationInverse.MultiplyWithVector(vertical);
             var xy = azimuth > 0 ? Vector2.Normalize(new Vector2(dot.X, dot.Y)) * azimuth : Vector2.Zero;
@@ -208,7 +209,7 @@ namespace Entities.Helper
         public static Vector2 AzimuthalPosition(this Vector3 vector)
         {
             var unit = Vector3.Normalize(vector);
-            var azimuth = Angle(Vector3.UnitZ, unit);
+            var azimuth = Vector3Extensions.Angle(Vector3.UnitZ, unit);
 
             // The negated test also catches NaN, which comes from normalizing a zero-length
             // vector.
@@ -228,19 +229,19 @@ namespace Entities.Helper
             var upward = GetCoAxis(fwd);
 
             var vertical = rotation.MultiplyWithVector(forward);
-            var azimuth = Angle(forward, vertical);
+            var azimuth = Vector3Extensions.Angle(forward, vertical);
             var axis = Vector3.Cross(vertical, forward);
-            var roll = (AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(upward);
-            return SignedAngle(upward, roll, forward);
+            var roll = (NumericsExtension.AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(upward);
+            return NumericsExtension.SignedAngle(upward, roll, forward);
         }
 
         public static float Roll(this Quaternion rotation, Vector3 forward, Vector3 upward)
         {
             var vertical = rotation.MultiplyWithVector(forward);
-            var azimuth = Angle(forward, vertical);
+            var azimuth = Vector3Extensions.Angle(forward, vertical);
             var axis = Vector3.Cross(vertical, forward);
-            var roll = (AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(upward);
-            return SignedAngle(upward, roll, forward);
+            var roll = (NumericsExtension.AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(upward);
+            return NumericsExtension.SignedAngle(upward, roll, forward);
         }
 
         public static Quaternion AzimuthVectorToRotation(this Vector3 vector)
@@ -253,19 +254,19 @@ namespace Entities.Helper
 
             // The twist is applied first (rightmost) and the tilt second, which reverses the order
             // of the decomposition.
-            return AngleAxis(azimuth, rollAxis) * Euler(0, 0, roll);
+            return NumericsExtension.AngleAxis(azimuth, rollAxis) * Euler(0, 0, roll);
         }
 
         public static Quaternion AzimuthVectorToRotation(this Vector3 vector, Vector3 FORWARD, Vector3 UPWARD)
         {
-            var _rotation = LookRotation(FORWARD, UPWARD);
+            var _rotation = QuaternionExtensions.LookRotation(FORWARD, UPWARD);
 
             var axis = Vector3.Cross(FORWARD, _rotation.MultiplyWithVector(new Vector3(vector.X, vector.Y, 0)));
             var angle = new Vector2(vector.X, vector.Y).Magnitude();
             // Euler here takes a per-axis angle vector, so this applies a twist of vector.Z about
             // FORWARD only.
             var roll = FORWARD * vector.Z;
-            return AngleAxis(angle, axis) * Euler(roll);
+            return NumericsExtension.AngleAxis(angle, axis) * NumericsExtension.Euler(roll);
         }
 
         public static Quaternion AzimuthVectorToRotation(this Vector3 vector, RollAxis fwd)
@@ -276,13 +277,13 @@ namespace Entities.Helper
             var axis = Vector3.Cross(FORWARD, _rotation.MultiplyWithVector(new Vector3(vector.X, vector.Y, 0)));
             var angle = new Vector2(vector.X, vector.Y).Magnitude();
             var roll = FORWARD * vector.Z;
-            return AngleAxis(angle, axis) * Euler(roll);
+            return NumericsExtension.AngleAxis(angle, axis) * NumericsExtension.Euler(roll);
         }
 
         public static Vector3 DirectionOfAzimuthalPosition(this Vector3 vector)
         {
             var axis = Vector3.Cross(Vector3.UnitZ, new Vector3(vector.X, vector.Y, 0));
-            return AngleAxis(new Vector2(vector.X, vector.Y).Magnitude(), axis).MultiplyWithVector(Vector3.UnitZ);
+            return NumericsExtension.AngleAxis(new Vector2(vector.X, vector.Y).Magnitude(), axis).MultiplyWithVector(Vector3.UnitZ);
         }
 
         public static Vector3 BoxClamp(this Vector3 vector, Vector3 min, Vector3 max)
@@ -333,7 +334,7 @@ namespace Entities.Helper
             {
                 iterations--;
 
-                var azimuth_vectored_rotation = AngleAxis(_azimuth_angle, Vector3.UnitZ).MultiplyWithVector(new Vector3(azimuth_norm.X, azimuth_norm.Y, 0));
+                var azimuth_vectored_rotation = NumericsExtension.AngleAxis(_azimuth_angle, Vector3.UnitZ).MultiplyWithVector(new Vector3(azimuth_norm.X, azimuth_norm.Y, 0));
 
                 azimuth_scaled = new Vector2(azimuth_vectored_rotation.X * Mul.X, azimuth_vectored_rotation.Y * Mul.Y);
                 var error_scaled = (azimuth_clamped - azimuth_scaled).LengthSquared();

@@ -6,6 +6,11 @@ namespace EntityMathematics.Extensions
     public static class NumericsExtension
     {
         /// <summary>
+        /// Degrees to radians.
+        /// </summary>
+        public const float DEG2RAG = (float)(Math.PI / 180.0);
+
+        /// <summary>
         /// Precomputed 90 degree rotation about X used by the quaternion NED conversion.
         /// </summary>
         private static Quaternion s_euler90 = NumericsExtension.Euler(90f, 0f, 0f);
@@ -75,7 +80,7 @@ namespace EntityMathematics.Extensions
             return result;
         }
 
-        public static Quaternion Euler(Vector3 vector) => Euler(vector.X, vector.Y, vector.Z);
+        public static Quaternion Euler(this Vector3 vector) => Euler(vector.X, vector.Y, vector.Z);
 
         /// <summary>
         /// Angles are in degrees; for example Euler(90,0,0) gives X and W both about 0.7071.
@@ -101,13 +106,13 @@ namespace EntityMathematics.Extensions
             return q;
         }
 
-        public static Matrix4x4 ComposeMatrix(Vector3 position, Quaternion rotation) => ComposeMatrix(position, rotation, Vector3.One);
+        public static Matrix4x4 ComposeMatrix(this Vector3 position, Quaternion rotation) => ComposeMatrix(position, rotation, Vector3.One);
 
         /// <summary>
         /// The matrix is built in row-vector layout with the translation in M41 to M43, then
         /// transposed, so MultiplyPoint3x4 reads the translation from M14 to M34.
         /// </summary>
-        public static Matrix4x4 ComposeMatrix(Vector3 position, Quaternion rotation, Vector3 scale) => Matrix4x4.Transpose(SetPosition(
+        public static Matrix4x4 ComposeMatrix(this Vector3 position, Quaternion rotation, Vector3 scale) => Matrix4x4.Transpose(SetPosition(
             Scale(Matrix4x4.CreateFromQuaternion(rotation), scale), position));
 
         public static Matrix4x4 Scale(this Matrix4x4 matrix, Vector3 vector)
@@ -249,17 +254,9 @@ namespace EntityMathematics.Extensions
             return v;
         }
 
-        public static float Angle(Vector3 from, Vector3 to)
+        public static float SignedAngle(this Vector3 from, Vector3 to, Vector3 axis)
         {
-            float denominator = (float)Math.Sqrt((double)from.LengthSquared() * (double)to.LengthSquared());
-            if (denominator < (double)1E-15F)
-                return 0.0f;
-            return (float)Math.Acos((float)Mathf.Clamp(Vector3.Dot(from, to) / denominator, -1f, 1f)) * 57.29578f;
-        }
-
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-        {
-            float unsignedAngle = Angle(from, to);
+            float unsignedAngle = Vector3Extensions.Angle(from, to);
             float cross_x = (float)((double)from.Y * to.Z - (double)from.Z * to.Y);
             float cross_y = (float)((double)from.Z * to.X - (double)from.X * to.Z);
             float cross_z = (float)((double)from.X * to.Y - (double)from.Y * to.X);
@@ -272,7 +269,7 @@ namespace EntityMathematics.Extensions
             return unsignedAngle * sign;
         }
 
-        public static Quaternion AngleAxis(float degrees, Vector3 axis)
+        public static Quaternion AngleAxis(this float degrees, Vector3 axis)
         {
             // A zero axis has no direction, so identity is returned.
             if (axis.LengthSquared() == 0.0f)
@@ -324,7 +321,7 @@ namespace EntityMathematics.Extensions
 
         public static Quaternion CreateQuaternion(float value) => new(value, value, value, value);
 
-        public static Vector3 ProjectPointOnRay(Ray ray, Vector3 point)
+        public static Vector3 ProjectPointOnRay(this Ray ray, Vector3 point)
         {
             // Assumes ray.direction is unit length; otherwise the projected point is scaled
             // wrongly.

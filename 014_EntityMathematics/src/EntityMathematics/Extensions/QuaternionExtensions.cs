@@ -9,7 +9,7 @@ namespace EntityMathematics.Extensions
         /// Builds a rotation whose Z axis is forward and Y axis lies as close to up as possible;
         /// forward parallel to up gives NaN.
         /// </summary>
-        public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+        public static Quaternion LookRotation(this Vector3 forward, Vector3 up)
         {
             var vector = Vector3.Normalize(forward);
             var vector2 = Vector3.Normalize(Vector3.Cross(up, vector));
@@ -75,7 +75,7 @@ namespace EntityMathematics.Extensions
         /// Besides rejecting NaN and infinity, the all-zero quaternion is treated as invalid
         /// because it represents no rotation.
         /// </summary>
-        public static bool IsQuaternionValid(Quaternion quaternion) => !float.IsNaN(quaternion.X) && !float.IsNaN(quaternion.Y) && !float.IsNaN(quaternion.Z) &&
+        public static bool IsQuaternionValid(this Quaternion quaternion) => !float.IsNaN(quaternion.X) && !float.IsNaN(quaternion.Y) && !float.IsNaN(quaternion.Z) &&
                                                                        !float.IsNaN(quaternion.W) && !float.IsInfinity(quaternion.X) &&
                                                                        !float.IsInfinity(quaternion.Y) && !float.IsInfinity(quaternion.Z) && !float.IsInfinity(quaternion.W) &&
                                                                        !(quaternion.X == 0 && quaternion.Y == 0 && quaternion.Z == 0 && quaternion.W == 0);
@@ -84,7 +84,7 @@ namespace EntityMathematics.Extensions
         /// Abs of the dot treats q and -q as the same rotation; Min guards Acos against rounding
         /// above 1; the result is in degrees.
         /// </summary>
-        public static float Angle(Quaternion a, Quaternion b) => (float)(Math.Acos(Math.Min(Math.Abs(Quaternion.Dot(a, b)), 1.0f)) * 2.0 * 57.295780181884766);
+        public static float Angle(this Quaternion a, Quaternion b) => (float)(Math.Acos(Math.Min(Math.Abs(Quaternion.Dot(a, b)), 1.0f)) * 2.0 * 57.295780181884766);
 
         public static float Angle2(this Quaternion a, Quaternion b)
         {
@@ -95,7 +95,7 @@ namespace EntityMathematics.Extensions
         /// <summary>
         /// Without Abs, q and -q count as dissimilar even though they rotate identically.
         /// </summary>
-        public static bool AreQuaternionsSimilar(Quaternion a, Quaternion b) => Quaternion.Dot(a, b) > 0.99f;
+        public static bool AreQuaternionsSimilar(this Quaternion a, Quaternion b) => Quaternion.Dot(a, b) > 0.99f;
 
         /// <summary>
         /// The first matrix row is passed as forward and the second as up.

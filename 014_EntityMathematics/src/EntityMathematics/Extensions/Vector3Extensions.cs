@@ -71,7 +71,7 @@ namespace EntityMathematics.Extensions
         /// </summary>
         public static Vector3 UnScale(this Vector3 a, Vector3 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
 
-        public static bool IsVectorValid(Vector3 vector) => !float.IsNaN(vector.X) && !float.IsNaN(vector.Y) && !float.IsNaN(vector.Z) &&
+        public static bool IsVectorValid(this Vector3 vector) => !float.IsNaN(vector.X) && !float.IsNaN(vector.Y) && !float.IsNaN(vector.Z) &&
                                                             !float.IsInfinity(vector.X) && !float.IsInfinity(vector.Y) && !float.IsInfinity(vector.Z);
 
         public static Vector3 Project(Vector3 vector, Vector3 onNormal)
@@ -102,9 +102,9 @@ namespace EntityMathematics.Extensions
 
         public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.X * rhs.X + lhs.Y * rhs.Y + lhs.Z * rhs.Z;
 
-        public static float SqrMagnitude(Vector3 vector) => vector.X * vector.X + vector.Y * vector.Y + vector.Z * vector.Z;
+        public static float SqrMagnitude(this Vector3 vector) => vector.X * vector.X + vector.Y * vector.Y + vector.Z * vector.Z;
 
-        public static float Angle(Vector3 from, Vector3 to)
+        public static float Angle(this Vector3 from, Vector3 to)
         {
             var denominator = (float)Math.Sqrt(SqrMagnitude(from) * SqrMagnitude(to));
             // Either vector being near zero makes the angle undefined, so 0 is returned.
@@ -169,7 +169,7 @@ namespace EntityMathematics.Extensions
             return false;
         }
 
-        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        public static Quaternion FromToRotation(this Vector3 fromDirection, Vector3 toDirection)
         {
             // Angle is in degrees, as AngleAxis expects; opposite or parallel directions give a
             // zero axis, which AngleAxis turns into identity.
@@ -241,6 +241,6 @@ namespace EntityMathematics.Extensions
         /// EPS is compared with the squared distance, so the default allows a distance of about
         /// 0.01.
         /// </summary>
-        public static bool AreEqualWithinPrecision(Vector3 a, Vector3 b, float EPS = 1e-4f) => (a - b).LengthSquared() < EPS;
+        public static bool AreEqualWithinPrecision(this Vector3 a, Vector3 b, float EPS = 1e-4f) => (a - b).LengthSquared() < EPS;
     }
 }

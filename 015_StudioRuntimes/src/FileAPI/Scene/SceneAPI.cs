@@ -22,6 +22,7 @@ using EntityTypes.Folders;
 using EntityTypes.Texture;
 using MessagePack;
 using Jalvorix.Configuration;
+using JalvorixTeams.Async;
 using JalvorixTeams.models;
 using JalvorixTeams.models.assets;
 using JalvorixTeams.models.ValueObjects;

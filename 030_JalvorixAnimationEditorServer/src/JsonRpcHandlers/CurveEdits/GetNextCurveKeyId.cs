@@ -1,5 +1,4 @@
 using Jalvorix.AnimationEditor.Server.dto;
-using Jalvorix.MotionEngine.Abstraction.NodeAttributePropertySegment;
 using Jalvorix.MotionEngine.AnimX;
 
 namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers.CurveEdits;

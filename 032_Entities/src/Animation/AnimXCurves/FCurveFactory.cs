@@ -1,14 +1,11 @@
-using Entities.Animation.AnimXCurves.LayerBlend;
 using Entities.Animation.Curves;
 using Entities.Animation.Curves.Collection;
-using Entities.Macros;
 using EntityMathematics;
 using EntityTypes;
 using NVector3 = System.Numerics.Vector3;
 using NQuaternion = System.Numerics.Quaternion;
 using NMatrix4x4 = System.Numerics.Matrix4x4;
 using System;
-using Entities.Animation.Clip;
 
 namespace Entities.Animation.AnimXCurves
 {

@@ -5,8 +5,6 @@ using System.Numerics;
 using EntityTypes;
 
 using Entities.Animation.Layers;
-using Entities.Animation.Action;
-using Entities.Animation.StreamablePoses;
 using Entities.Components;
 using Entities.Persistence;
 

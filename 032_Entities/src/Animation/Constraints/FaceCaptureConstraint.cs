@@ -1,4 +1,3 @@
-using Entities.Animation.Constraints.ComponentDescriptions;
 using System;
 using Entities.Synchronization;
 using MessagePack;

@@ -1,13 +1,11 @@
 using System;
 using System.Numerics;
-using Entities.Animation.Constraint.Runtime;
 using Entities.Character.Humanoid;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 using EntityMathematics.Extensions;
 using EntityTypes.Animation;
-using EntityTypes.Collections;
 using MessagePack;
 using Serilog;
 

@@ -1,5 +1,4 @@
 using Entities.Abstractions.Helper;
-using Entities.Bindings;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Enumerators;

@@ -21,8 +21,6 @@ namespace Entities.Animation.Constraints
     using Physics;
     using JalvorixCaptureTools.SensorHub.SmartsuitPro;
     using EntityTypes.Color;
-    using Entities.JalvorixCaptureTools.SensorSuitIK.KinematicModel;
-    using Entities.Locomotion;
 
     [MessagePackObject]
     public class LocomotionConstraint : ComponentConstraint<NewtonComponent>, IPostProcessable

@@ -423,7 +423,7 @@ namespace Entities.Animation.Constraints
                 Vector3 handNormal = Vector3.Cross(Vector3.Normalize(indices[side] - pinkies[side]), handDir) * sides[side];
                 Vector3 elbowNormal = Vector3.Cross(upperDir, lowerDir);
 
-                float elbowAngle = NumericsExtension.Angle(upperDir, lowerDir);
+                float elbowAngle = Vector3Extensions.Angle(upperDir, lowerDir);
                 // The elbow angle here is the deviation from straight. Below 5 degrees the rest
                 // normal is used, and from 25 degrees the elbow's own normal is used in full.
                 float bend = Mathf.InverseLerp(5f, 25f, elbowAngle);

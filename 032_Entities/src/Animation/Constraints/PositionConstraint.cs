@@ -1,10 +1,6 @@
 using Entities.Abstractions;
 using Entities.Abstractions.Helper;
-using Entities.Animation.Datastructures;
-using Entities.Animation.Interpolation;
 using Entities.Animation.Keys;
-using Entities.Animation.Keys.TranslationalKeys;
-using Entities.ChannelDataStructures;
 using Entities.Components;
 using System;
 using System.Numerics;

@@ -1,6 +1,5 @@
 using Entities.Animation.Curves;
 using Entities.Animation.Curves.Collection;
-using Entities.Animation.Evaluation;
 using Entities.Animation.Layers;
 using MessagePack;
 using def = EntityTypes;

@@ -1,5 +1,4 @@
 using System;
-using Entities.Animation.Curves.BezierCurves;
 using Entities.Animation.Curves.FlatTime;
 using Entities.Animation.Curves.LinearCurves;
 using Entities.Animation.Curves.TimeCurves.BezierCurves;

@@ -1,5 +1,4 @@
 using System;
-using Entities.Animation.AnimationCurveTools;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;
 

@@ -2,7 +2,6 @@ using Entities.Animation.Actions;
 using Entities.Animation.Constraints;
 using Entities.Animation.TimeTransform;
 using Entities.Helper;
-using Entities.Abstractions.Interfaces;
 using Entities.Persistence.IWorld;
 using MessagePack;
 using System;

@@ -5,7 +5,6 @@ using System.Reflection;
 using EntityMathematics;
 using EntityTypes.ExposedDetails.Attributes;
 using Entities.Animation.AnimXCurves;
-using Entities.Animation.AnimXLogic;
 using Entities.Animation.Constraints;
 using Entities.Components;
 using Entities.Components.Locomotion;

@@ -1,7 +1,5 @@
-using Entities.Abstractions.Interfaces;
 using System.Numerics;
 using EntityTypes;
-using EntityTypes.Animation.Circuits;
 using System;
 using Entities.Animation.Layers.PostProcess;
 using Action = System.Action;

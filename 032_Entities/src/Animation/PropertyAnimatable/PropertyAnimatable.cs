@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.Curves;
 using Entities.Animation.Curves.SpatialCurves;
-using EntityMathematics.Bezier;
 using EntityTypes;
 using MessagePack;
 

@@ -5,8 +5,6 @@ using MessagePack;
 using EntityMathematics;
 using Entities.Animation.Curves.RotationalCurves;
 using Entities.Animation.Curves.TimeCurves;
-using EntityMathematics.Bezier;
-using EntityTypes.ExposedDetails;
 using System.Numerics;
 using Entities.Animation.Curves;
 

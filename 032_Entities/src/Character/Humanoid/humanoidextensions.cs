@@ -4,9 +4,9 @@ using System.Text;
 
 using Entities.Abstractions.Helper;
 using Entities.Character.Humanoid.CharacterRepresentation;
-using Entities.Character.Humanoid.CharacterRepresentation.BaseDirectCharacterRepresentation;
-using Entities.Character.Humanoid.CharacterRepresentation.HumanIKCharacterRepresentation;
-using Entities.Character.Humanoid.CharacterRepresentation.UnrealEngineCharacterRepresentation;
+using static Entities.Character.Humanoid.CharacterRepresentation.BaseDirectCharacterRepresentation;
+using static Entities.Character.Humanoid.CharacterRepresentation.HumanIKCharacterRepresentation;
+using static Entities.Character.Humanoid.CharacterRepresentation.UnrealEngineCharacterRepresentation;
 using Entities.Components;
 
 using EntityMathematics.Extensions;

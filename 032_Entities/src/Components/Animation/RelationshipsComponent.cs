@@ -1,9 +1,7 @@
 using System.Numerics;
-using EntityMathematics.Animation;
 using Entities.Abstractions.Generics;
 using Entities.Animation;
 using Entities.Animation.Constraints;
-using Entities.Animation.Drivers;
 using Entities.Animation.Relationships;
 using EntityMathematics.Extensions;
 using Entities.Pipeline;

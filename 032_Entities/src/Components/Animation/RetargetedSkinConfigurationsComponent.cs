@@ -5,7 +5,6 @@ using Entities.Synchronization;
 using Entities.Connection;
 using MessagePack;
 using EntityMathematics;
-using Entities.Serialization;
 
 namespace Entities.Components.Animation
 {

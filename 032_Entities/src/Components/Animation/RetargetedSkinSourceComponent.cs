@@ -1,7 +1,6 @@
 using Entities.Synchronization;
 using Entities.Connection;
 using MessagePack;
-using Entities.Serialization;
 using Entities.Components.Reference;
 
 namespace Entities.Components.Animation

@@ -2,7 +2,6 @@ using System.Numerics;
 using Entities.Synchronization;
 using Entities.Connection;
 using MessagePack;
-using Entities.Serialization;
 
 namespace Entities.Components.Animation
 {

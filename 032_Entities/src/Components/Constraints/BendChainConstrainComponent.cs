@@ -3,7 +3,6 @@ using Entities.Abstractions;
 using Entities.Components.Animation.IK;
 using Entities.Components.Reference;
 using EntityTypes.ExposedDetails.Attributes;
-using Entities.Serialization.CustomVitaMisc;
 using MessagePack;
 using System;
 using System.Numerics;

@@ -5,7 +5,6 @@ using Entities.Abstractions;
 using Entities.Components.LiveInput;
 using EntityTypes.ExposedDetails.Attributes;
 using EntityMath = EntityMathematics.Mathf;
-using Entities.TimeManagement;
 using MessagePack;
 using Entities.Components.Animation.IK;
 using System.Numerics;

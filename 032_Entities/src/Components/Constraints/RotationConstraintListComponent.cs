@@ -4,7 +4,6 @@ using Entities.Abstractions;
 using Entities.Abstractions.Generics;
 using Entities.Components.Animation.IK;
 using EntityTypes.ExposedDetails.Attributes;
-using Entities.Serialization.CustomVitaMisc;
 using EntityMath = EntityMathematics.Mathf;
 using MessagePack;
 using System.Numerics;

@@ -1,19 +1,15 @@
 using System;
 using System.Numerics;
 using Entities.Animation.Actions.LiveActions;
-using Entities.Attributes;
 using Entities.JalvorixCaptureTools.InputFrameBuffers;
 using MessagePack;
 using Entities.Connection;
 using Entities.Synchronization;
 using EntityTypes.LiveInputFrames;
-using EntityMath;
 using EntityTypes;
 using EntityTypes.Animation.Attributes;
 using EntityTypes.ExposedDetails.Attributes;
-using FPMath;
 using Newtonsoft.Json.Linq;
-using Jalvorix.Configuration.Models;
 using Entities.Components.Animation;
 using constraints = Entities.Components.Animation.AnimationTrackConstraints;
 

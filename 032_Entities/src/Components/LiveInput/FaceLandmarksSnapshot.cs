@@ -1,7 +1,6 @@
 using Entities.Connection.DataTransport;
 using MessagePack;
 using System.Numerics;
-using Entities.Abstractions.Attributes;
 using Entities.Connection.SubscriptionTransport;
 
 namespace Entities.Components.LiveInput

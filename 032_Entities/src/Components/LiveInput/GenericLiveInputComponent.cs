@@ -1,5 +1,4 @@
 using Entities.Animation.Actions.LiveActions;
-using Entities.Attributes;
 using Entities.Components.Animation;
 using Entities.JalvorixCaptureTools.InputFrameBuffers;
 using MessagePack;

@@ -1,4 +1,3 @@
-using Entities.Attributes;
 using MessagePack;
 
 namespace Entities.Components.LiveInput

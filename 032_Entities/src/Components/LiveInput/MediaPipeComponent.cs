@@ -11,13 +11,11 @@ using Entities.Animation;
 using Entities.Animation.Actions;
 using Entities.Animation.AnimatablePaths;
 using Entities.Animation.AnimXCurves;
-using Entities.AssetManagement;
 using Entities.Components.Animation;
 using Entities.Connection;
 using Entities.Extensions;
 using Entities.Persistence;
 using Entities.Physics;
-using Entities.Serialization;
 using MessagePack;
 
 namespace Entities.Components.LiveInput

@@ -14,9 +14,7 @@ using System.Diagnostics;
 using Entities.JalvorixCaptureTools.InputFrameBuffers;
 using System.Buffers;
 using EntityMathematics.Extensions;
-using EntityTypes.Logging;
 using Entities.Persistence.Notifications;
-using Entities.JalvorixCaptureTools.SensorHub.Local;
 namespace Entities.Components.LiveInput
 {
     /// <summary>

@@ -16,7 +16,6 @@ using Entities.Synchronization;
 using EntityTypes;
 using EntityTypes.Animation.Attributes;
 using EntityTypes.ExposedDetails.Attributes;
-using EntityTypes.Logging;
 using EntityTypes.Tools;
 using MessagePack;
 

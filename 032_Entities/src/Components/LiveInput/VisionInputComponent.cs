@@ -7,7 +7,6 @@ using Entities.Connection;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;
 using Serilog;
-using Jalvorix.Components.LiveInput.Streaming.Packet.Data;
 
 
 namespace Entities.Components.LiveInput;

@@ -112,11 +112,11 @@ namespace Entities.Components.Locomotion
             var accelMagPeakResult = _accelMagPeakDetector.Update(accelMag, timestamp);
             // A detected peak only counts when the magnitude is also above 1.15, which filters out
             // small peaks.
-            if (accelMagPeakResult.Peak != PeakDetectionType.None && accelMag > 1.15f)
+            if (accelMagPeakResult.Peak != PeakType.None && accelMag > 1.15f)
             {
                 lastSeenAccelPeak = timestamp;
             }
-            if(gyroZPeakResult.Peak != PeakDetectionType.None && gyroMag > 1.5f)
+            if(gyroZPeakResult.Peak != PeakType.None && gyroMag > 1.5f)
             {
                 lastSeenGyroPeak = timestamp;
             }

@@ -1,7 +1,6 @@
 using Entities.Components.Locomotion;
 using EntityMathematics;
 using EntityMathematics.Extensions;
-using MathNet.Numerics.LinearAlgebra;
 using System;
 using System.Linq;
 using System.Numerics;

@@ -2,11 +2,8 @@ using Entities.Physics;
 using EntityMathematics;
 using EntityTypes;
 using EntityTypes.Animation;
-using EntityTypes.Animation.ClipCreator;
-using Entities.Helper.Attributes;
 using MessagePack;
 using System.Numerics;
-using EntityTypes.Helper;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
 
 namespace Entities.Components.Locomotion

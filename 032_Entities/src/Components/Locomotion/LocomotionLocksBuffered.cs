@@ -8,12 +8,9 @@ using Entities.Components.LiveInput;
 using Entities.Extensions;
 using EntityMathematics;
 using EntityMathematics.Extensions;
-using Entities.Utilities;
 using EntityTypes;
 using Rec = Entities.Resources.EntitiesResources.Recordables;
 using System.Numerics;
-using Entities.Animation.OptimizedActions;
-using Entities.Animation.AnimXCurves.FilterGraphs;
 
 namespace Entities.Components.Locomotion
 {

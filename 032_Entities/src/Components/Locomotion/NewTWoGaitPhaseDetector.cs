@@ -4,7 +4,6 @@ using System.Linq;
 using System.Numerics;
 using EntityMathematics;
 using EntityMathematics.Extensions;
-using MathNet.Numerics;
 
 namespace Entities.Components.Locomotion;
 

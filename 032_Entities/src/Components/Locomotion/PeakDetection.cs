@@ -1,19 +1,7 @@
 namespace Entities.Components.Locomotion
 {
-    public enum PeakType
-    {
-        NONE,
-        HARD_PEAK,
-        SOFT_PEAK
-    }
-    public enum ZeroCrossingType
-    {
-        NONE,
-        RISING,
-        FALLING
-    }
         /// <summary>
-        /// Value and Time belong to the detected peak or zero crossing; either type may be NONE.
+        /// Value and Time belong to the detected peak or zero crossing; either type may be None.
         /// </summary>
         public record PeakDetectionResult
         {

@@ -1,18 +1,13 @@
 using Entities.Abstractions;
-using Entities.Animation.CustomProperties.Declarations;
 using Entities.Animation.PropertyAnimatable;
 using Entities.Components.Animation;
 using Entities.ExposedDetails;
-using Entities.Extensions.Collections;
 using Entities.Reflection;
-using Entities.Helper.Attributes;
 using EntityTypes.Color;
 using EntityTypes.Texture;
-using EntityTypes.Texture.Rendering;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using EntityTypes.Helper;
 
 namespace Entities.Components.Material
 {

@@ -4,7 +4,6 @@ using EntityMathematics.Extensions;
 using EntityTypes.ExposedDetails.Attributes;
 using EntityTypes.Color;
 using EntityMathematics.Utils;
-using EntityMathematics.FloatRefraction;
 using MessagePack;
 using Entities.Physics;
 

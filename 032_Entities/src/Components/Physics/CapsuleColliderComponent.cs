@@ -2,7 +2,6 @@ using System;
 using System.Numerics;
 using EntityMathematics;
 using EntityMathematics.Extensions;
-using EntityMathematics.FloatRefraction;
 using EntityMathematics.Utils;
 using EntityTypes.ExposedDetails.Attributes;
 using EntityTypes.Color;

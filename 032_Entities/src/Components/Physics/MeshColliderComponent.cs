@@ -5,7 +5,6 @@ using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes.ExposedDetails.Attributes;
 using EntityTypes.Color;
-using EntityMathematics.FloatRefraction;
 using MessagePack;
 using Entities.Physics;
 

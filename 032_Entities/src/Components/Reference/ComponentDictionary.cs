@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Entities.Cryptography;
 using MessagePack;
 
 namespace Entities.Components.Reference

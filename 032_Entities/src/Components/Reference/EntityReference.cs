@@ -1,6 +1,5 @@
 using MessagePack;
 using System;
-using Entities.Checking;
 using Entities.Persistence.IWorld;
 
 namespace Entities.Components.Reference

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using Entities.Connection.Network;
 using Entities.Persistence.Serializer;
 
 namespace Entities.Connection.DataTransport

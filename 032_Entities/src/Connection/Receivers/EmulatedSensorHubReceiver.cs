@@ -1,5 +1,4 @@
 using Entities.Connection.DataTransport;
-using Entities.Persistence.Network;
 using Entities.Persistence.Serializer;
 using Entities.JalvorixCaptureTools.SensorHub.Serialization;
 using EntityTypes.LiveInputFrames;

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using Entities.Abstractions.Remote;
 using Entities.Animation.AnimXCurves.Filtering;
 using Entities.Connection.DataTransport;
-using Entities.Connection.RemoteAPI;
 using Entities.Persistence;
 using Entities.Persistence.Serializer;
 using EntityTypes;

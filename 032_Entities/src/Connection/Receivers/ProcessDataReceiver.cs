@@ -1,5 +1,4 @@
 using System;
-using Entities.Abstractions.Translators;
 using Entities.Connection.DataTransport;
 using Entities.Persistence;
 using Entities.Persistence.Serializer;
@@ -8,13 +7,10 @@ using System.Net;
 using System.Buffers.Text;
 using System.Linq;
 using Entities.Connection.SubscriptionTransport;
-using Entities.Connection.Network;
 using System.Net.Mime;
 using System.Threading;
 using System.Threading.Tasks;
 using EntityTypes;
-using EntityTypes.Models.Performance.Events;
-using EntityTypes.Models.LiveInputFrames;
 
 namespace Entities.Connection.Receivers
 {

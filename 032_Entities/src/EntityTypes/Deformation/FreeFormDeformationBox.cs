@@ -1,6 +1,5 @@
 using Entities.Persistence;
 using EntityMathematics;
-using EntityMathematics.Intersect;
 using EntityMathematics.Extensions;
 using System;
 

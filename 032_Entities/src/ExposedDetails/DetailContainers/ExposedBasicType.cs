@@ -6,7 +6,6 @@ using Entities.Helper;
 using EntityTypes;
 using EntityTypes.ExposedDetails.Attributes;
 using Package = EntityTypes.Component.Package;
-using EntityTypes.Component;
 using System;
 using System.Reflection;
 using System.Numerics;

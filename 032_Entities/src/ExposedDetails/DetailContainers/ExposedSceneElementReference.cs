@@ -9,7 +9,6 @@ using EntityTypes.ExposedDetails.Attributes;
 using System;
 using System.Reflection;
 using Package = EntityTypes.Component.Package;
-using EntityTypes.Component;
 
 namespace Entities.ExposedDetails.DetailContainers
 {

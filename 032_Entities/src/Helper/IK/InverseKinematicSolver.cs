@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 
 using EntityTypes;
-using EntityTypes.IK;
 using EntityMathematics.Extensions;
 using Entities.Components.Animation.IK;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;

@@ -11,7 +11,6 @@ namespace Entities.Persistence.IWorld
     using Components.Reference;
     using Connection.DataTransport;
     using Events;
-    using Persistence.Serialization.Progress;
     using EntityTypes;
 
     /// <summary>

@@ -1,5 +1,4 @@
 using Entities.Abstractions.Generics;
-using Entities.Extensions.Collections;
 using System;
 
 namespace Entities.Persistence.Notifications

@@ -1,4 +1,3 @@
-using Entities.Logging;
 
 namespace Entities.Persistence.Notifications
 {

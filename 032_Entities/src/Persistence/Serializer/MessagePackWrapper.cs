@@ -2,7 +2,6 @@ using System;
 using MessagePack;
 using MessagePack.Resolvers;
 using Entities.Exceptions;
-using Entities.MessagePackFormatters;
 
 namespace Entities.Persistence.Serializer
 {

@@ -1,5 +1,4 @@
 using Entities.Helper.Debugging;
-using Entities.Messaging.MQTT;
 using EntityTypes;
 using Serilog;
 using System.Collections.Concurrent;

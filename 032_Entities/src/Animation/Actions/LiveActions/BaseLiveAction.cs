@@ -19,7 +19,6 @@ using Entities.Helper.Debugging;
 using Serilog;
 using EntityMathematics;
 using Entities.Animation.AnimatablePaths;
-using Entities.Abstractions.Constraints;
 using Entities.Abstractions;
 using Entities.Abstractions.Helper;
 using Entities.Components.Reference;

@@ -11,7 +11,6 @@ using Entities.Components.Reference;
 using Entities.Exceptions;
 using Entities.Persistence;
 using Entities.ExposedDetails;
-using Entities.Abstractions.Constraints;
 
 namespace Entities.Animation.Actions.LiveActions
 {

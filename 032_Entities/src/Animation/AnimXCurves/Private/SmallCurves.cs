@@ -1,4 +1,3 @@
-using Entities.Animation.AnimXCurves.Serialization;
 using EntityTypes;
 using MessagePack;
 using System;

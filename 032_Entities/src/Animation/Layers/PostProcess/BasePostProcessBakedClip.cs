@@ -1,4 +1,3 @@
-using Entities.Animation.PostProcessDomain;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Helper;

@@ -1,5 +1,4 @@
 using Entities.Animation.Actions;
-using Entities.Animation.PostProcessDomain;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Helper;

@@ -1,6 +1,5 @@
 using Entities.Animation.Actions;
 using Entities.Animation.AnimXCurves;
-using Entities.Animation.PostProcessDomain;
 using Entities.Components.Animation;
 using Entities.Helper;
 using EntityMathematics;

@@ -1,6 +1,5 @@
 using System.Numerics;
 using EntityTypes;
-using EntityTypes.ActorProfile;
 using Entities.Animation.Curves;
 using Entities.Animation.Actions.LiveActions;
 

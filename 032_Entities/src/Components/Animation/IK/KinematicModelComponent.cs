@@ -4,7 +4,6 @@ using System.Numerics;
 using EntityMathematics.Extensions;
 using Entities.Helper;
 using Entities.Helper.IK;
-using EntityTypes.EntityData;
 using MessagePack;
 using EntityTypes.Animation.Attributes;
 using EntityTypes.ExposedDetails.Attributes;

@@ -7,7 +7,6 @@ using System.Numerics;
 using MessagePack;
 using Entities.Animation.Layers.PostProcess;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
-using Entities.JalvorixCaptureTools.Api.Data;
 using EntityMathematics.Extensions;
 using Entities.Components.LiveInput;
 using Serilog;
@@ -18,7 +17,6 @@ using EntityTypes.Animation;
 using Entities.Abstractions.Helper;
 using Entities.Physics;
 using Entities.Helper;
-using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro.Actions;
 
 
 namespace Entities.Components.Locomotion.LocomotionEngine2Five

@@ -1,8 +1,6 @@
 using Entities.JalvorixCaptureTools.InputFrameBuffers;
-using Entities.JalvorixCaptureTools.WebSocketLayer.LowAPI;
 using EntityTypes;
 using EntityTypes.LiveInputFrames;
-using EntityTypes.WebSocketLayer;
 using Jalvorix.Configuration;
 
 namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove

@@ -1639,6 +1639,21 @@ public class FbxSdkWrapper
         );
 
         /// <summary>
+        /// The same export with the file name as a pointer to zero-terminated UTF-8 bytes, so
+        /// non-ASCII paths reach the native side intact.
+        /// </summary>
+        [DllImport(LIBRARY_NAME, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
+        internal static extern bool CloneAnimator_Export(IntPtr cl, int fileFormat, IntPtr filename,
+            string fileVersion,
+            [MarshalAs(UnmanagedType.I1)] bool useUnroll,
+            [MarshalAs(UnmanagedType.I1)] bool useKeyReducer,
+            [MarshalAs(UnmanagedType.I1)] bool useResampler,
+            int fps,
+            [MarshalAs(UnmanagedType.I1)] bool embedMedia
+        );
+
+        /// <summary>
         /// Times are in the units the native side expects for frameTime, startTime and endTime. The
         /// int result is the native status.
         /// </summary>

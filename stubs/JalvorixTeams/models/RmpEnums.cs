@@ -1,0 +1,69 @@
+// Stand-in for the cloud client library's enums (the library is not in this repository).
+// Where callers name one value in two ways, the later name is the same value as the first.
+namespace JalvorixTeams.models
+{
+    public enum RmpPlanType
+    {
+        FREE,
+        SOLO,
+        CREATOR,
+        INSTITUTIONAL,
+        ENTERPRISE,
+        RESELLER,
+        RESELLER_CHILD,
+
+        FREE_PLAN = FREE,
+        Creator = CREATOR,
+    }
+
+    public enum RmpPresetType
+    {
+        ACTOR_PROFILE,
+        EXPORT_OPTIONS,
+        FACE_FILTER,
+    }
+
+    public enum RmpUserRole
+    {
+        ADMIN,
+    }
+
+    public enum RmpUserPlatform
+    {
+        Win,
+        Mac,
+    }
+
+    /// <summary>What a change notification reports was done to an asset.</summary>
+    public enum RmpOperation
+    {
+        CREATE,
+        Delete,
+    }
+
+    /// <summary>The kinds of link a promo tile can hold; each value's Description is the link's prefix.</summary>
+    public enum RmpPromoTileLinkTypes
+    {
+    }
+
+    /// <summary>The export file formats a plan may allow besides the default ones.</summary>
+    public enum AccessExportFileFormat
+    {
+        None,
+        Bvh,
+        Csv,
+        C3d,
+    }
+
+    /// <summary>
+    /// Price tier of a motion library asset, after the library's price categories; only Free assets
+    /// can be downloaded without a purchase, and an unset tier is a paid one.
+    /// </summary>
+    public enum PriceTier
+    {
+        Standard,
+        Plus,
+        Pro,
+        Free,
+    }
+}
