@@ -20,8 +20,6 @@ using JalvorixTeams.models.assets;
 using JalvorixTeams.models.auth;
 using JalvorixTeams.models.inputs;
 using JalvorixTeams.models.ValueObjects;
-using JalvorixTeams.Properties;
-using JalvorixTeams.util;
 using JalvorixTeamsUtil;
 using Serilog;
 

@@ -36,7 +36,7 @@ public class FbxSdkWrapper
             // j is the first of the four doubles for colour i. Colour 2 reads indices 8, 9, 10 and
             // 11.
             var j = i * 4;
-            result[i] = new Color(colors[j], colors[j + 1], colors[j + 2], colors[j + 3]);
+            result[i] = new Color((float)colors[j], (float)colors[j + 1], (float)colors[j + 2], (float)colors[j + 3]);
         }
 
         return result;

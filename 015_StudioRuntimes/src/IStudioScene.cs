@@ -79,7 +79,7 @@ namespace StudioRuntimes {
         /// </summary>
         Task<Entity> CreateDefaultAsset(RmpAssetType assetType, StudioFolder folder = null, IProgress<float> progress = null, bool awaitFullUpload = false);
         SceneElementMetadata GetSceneElementMetadata(ISceneElement sceneElement);
-        Task<FolderId> CreateFolder(string folderName, string folderPath, FolderCategory folderCategory = FolderCategory.FBX);
+        Task<FolderId> CreateFolder(string folderName, string folderPath, FolderCategory folderCategory = FolderCategory.CLIP_FOLDER);
         /// <summary>
         /// Without deleteContents, the shown signature does not say what happens to the folder's
         /// contents.
@@ -93,8 +93,8 @@ namespace StudioRuntimes {
         /// Lookups default to the Animation category, while CreateFolder defaults to FBX, so pass
         /// the category explicitly when they must match.
         /// </summary>
-        StudioFolder FindFolderById(FolderId folderId, FolderCategory category = FolderCategory.Animation);
-        StudioFolder FindFolderByName(string folderName, FolderCategory category = FolderCategory.Animation);
+        StudioFolder FindFolderById(FolderId folderId, FolderCategory category = FolderCategory.FOLDER);
+        StudioFolder FindFolderByName(string folderName, FolderCategory category = FolderCategory.FOLDER);
         /// <summary>
         /// Reports the folder through folderId; check the return value before using it.
         /// </summary>

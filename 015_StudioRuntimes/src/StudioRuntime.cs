@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using DeviceLibrary.Interfaces;
 using EntitiesExporters.Export;
-using EntitiesExporters.FbxSdkWrapper;
+using static EntitiesExporters.FbxSdkWrapper;
 using EntitiesRemote;
 using EntityMathematics.Types;
 using EntityTypes.CommandApiTypes;
@@ -81,22 +81,22 @@ namespace StudioRuntimes
         /// </summary>
         private readonly List<ExportOptionValidator> _exportOptionsValidators = new List<ExportOptionValidator>
         {
-            new ExportOptionValidator((o, e) => o.Format == ExportFormats.Fbx || o.Format switch
+            new ExportOptionValidator((o, e) => o.Format == ExportFormats.FBX || o.Format switch
                 {
-                    ExportFormats.Bvh => e.AccessExportFileFormats.Contains(AccessExportFileFormat.Bvh),
-                    ExportFormats.Csv => e.AccessExportFileFormats.Contains(AccessExportFileFormat.Csv),
-                    ExportFormats.C3d => e.AccessExportFileFormats.Contains(AccessExportFileFormat.C3d),
+                    ExportFormats.BVH => e.AccessExportFileFormats.Contains(AccessExportFileFormat.Bvh),
+                    ExportFormats.CSV => e.AccessExportFileFormats.Contains(AccessExportFileFormat.Csv),
+                    ExportFormats.C3D => e.AccessExportFileFormats.Contains(AccessExportFileFormat.C3d),
                     _ => false
                 },
                 options =>
                 {
-                    options.Format = ExportFormats.Fbx;
+                    options.Format = ExportFormats.FBX;
                     return options;
-                }, $"Only the <b>{ExportFormats.Fbx.GetDescription()}</b> file format is available"),
+                }, $"Only the <b>{ExportFormats.FBX.GetDescription()}</b> file format is available"),
             new ExportOptionValidator((o, e) => e.AccessExportSkeletonPresetOverrides || o.SkeletonPreset != ExportSkeletonPreset.Custom,
                 o =>
                 {
-                    o.SkeletonPreset = ExportSkeletonPreset.Auto;
+                    o.SkeletonPreset = ExportSkeletonPreset.Default;
                     return o;
                 }, "Skeleton preset overrides are not available"),
             new ExportOptionValidator((o, e) => e.AccessExportAdvancedOptions || o.FbxFileFormat == FBXFileFormat.Binary,

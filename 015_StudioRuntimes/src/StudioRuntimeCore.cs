@@ -776,7 +776,7 @@ namespace StudioRuntimes
                 // the scene root.
                 if (recordingAssets.RecordingContext is RecordingContext context)
                 {
-                    parentStudioFolder = activeScene.FindFolderById(context.FolderId, EntityTypes.Folders.FolderCategory.ActorClip);
+                    parentStudioFolder = activeScene.FindFolderById(context.FolderId, EntityTypes.Folders.FolderCategory.CLIP_FOLDER);
                 }
                 
                 Console.WriteLine("recordingAssets.newClips: " + recordedClip);

@@ -899,7 +899,7 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
         
         EntityStopwatch applyingModificationsTimer = new EntityStopwatch("Applying modifications", true);
 
-        SceneAssetModifications applicableModifications = await sceneAPI.LoadAllApplicablePropertyChanges();
+        SceneAssetModifications applicableModifications = await sceneAPI.LoadAllApplicablePropertyChanges(-1);
 
         //Migrate scene to workaround some property changes that can not be recovered from right now.
         if (applicableModifications is not null && applicableModifications.assetChanges.Count != 0)

@@ -111,7 +111,7 @@ public class LegacyModelReader
         
         // Connect and create a database on a pristine file
         await using SceneDatabase database =
-            new SceneDatabase(sqliteFilePath: databasePath,
+            new SceneDatabase(databaseFilePath: databasePath,
                 teamId: scene.TeamId,
                 projectId: scene.ProjectId,
                 sceneId: scene.SceneId);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
+using EntityTypes.Animation;
 using Jalvorix.MotionEngine.AnimationPath;
 using Jalvorix.MotionEngine.CurveAbstraction;
 using Jalvorix.MotionEngine.HumanoidBones;
@@ -156,7 +157,7 @@ namespace Jalvorix.AnimationEditor.StudioToMotionEngine
             }
 
 
-            return new WorldView.WorldView([
+            return new MotionEngine.WorldView.WorldView([
                 animationModelSource,
                 clipSource,
                 meshAssetSource,
@@ -214,7 +215,7 @@ namespace Jalvorix.AnimationEditor.StudioToMotionEngine
             ]);
 
 
-            return new WorldView.WorldView([
+            return new MotionEngine.WorldView.WorldView([
                 animationModelSource,
                 meshAssetSource,
                 humanoidDefinitionSource

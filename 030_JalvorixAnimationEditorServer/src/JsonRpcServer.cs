@@ -13,6 +13,7 @@ using Jalvorix.AnimationEditor.Server.RpcModels;
 using Jalvorix.AnimationEditor.Server.dto;
 using Serilog;
 using StreamJsonRpc;
+using Protocol = StreamJsonRpc.Protocol;
 using CurveEdits_BatchDeleteCurveKey = Jalvorix.AnimationEditor.Server.JsonRpcHandlers.CurveEdits.BatchDeleteCurveKey;
 using CurveEdits_BatchInsertCurveKey = Jalvorix.AnimationEditor.Server.JsonRpcHandlers.CurveEdits.BatchInsertCurveKey;
 using CurveEdits_BatchUpdateCurveKey = Jalvorix.AnimationEditor.Server.JsonRpcHandlers.CurveEdits.BatchUpdateCurveKey;

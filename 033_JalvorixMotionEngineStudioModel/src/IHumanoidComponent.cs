@@ -1,3 +1,5 @@
+using EntityTypes.Animation;
+
 namespace Jalvorix.MotionEngine.StudioModel;
 
 public interface IHumanoidComponent

@@ -1,4 +1,5 @@
 using System.Numerics;
+using EntityTypes.Animation;
 
 namespace Jalvorix.MotionEngine.StudioModel;
 

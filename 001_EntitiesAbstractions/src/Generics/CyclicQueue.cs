@@ -21,7 +21,7 @@ namespace Entities.Abstractions.Generics
         /// <summary>
         /// A queueSize of zero or less fails, through the array size or the modulo by zero.
         /// </summary>
-        public CyclicQueue(int queueSize = DEFAULT_QUEUE_SIZE, bool initializeArrayElements = true)
+        public CyclicQueue(int queueSize = DEFAULT_QUEUE_SIZE, bool supportsPool = true)
         {
             this.queueSize  = queueSize;
             writeIndex      = 0;
@@ -29,7 +29,7 @@ namespace Entities.Abstractions.Generics
             data            = new T[queueSize];
             // Pass false only when AddCopy is never used, because AddCopy calls CopyFrom on the
             // stored slot.
-            if ( initializeArrayElements )
+            if ( supportsPool )
             {
                 for ( int i = 0; i < queueSize; ++i )
                 {

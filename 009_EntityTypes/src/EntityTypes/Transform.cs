@@ -103,7 +103,7 @@ namespace EntityTypes
 
         int ITransform.childCount => 0;
         /// <summary>
-        /// One bit per TransformDirtyState value, indexed by the enum's integer value.
+        /// One bit per TransformDirtyState value; each value is its own bit mask.
         /// </summary>
         private BitVector32 _dirtyState;
 
@@ -165,12 +165,12 @@ namespace EntityTypes
         {
             if (worldSpace)
             {
-                Flag(TransformDirtyState.WorldSpaceRotation);
+                Flag(TransformDirtyState.Rotation);
                 this.rotation = rotation;
             }       
             else
             {
-                Flag(TransformDirtyState.LocalSpaceRotation);
+                Flag(TransformDirtyState.LocalRotation);
                 this.localRotation = rotation;
             }
 
@@ -191,12 +191,12 @@ namespace EntityTypes
         {
             if (worldSpace)
             {
-                Flag(TransformDirtyState.WorldSpacePosition);
+                Flag(TransformDirtyState.Position);
                 this.position = position;
             }
             else
             {
-                Flag(TransformDirtyState.LocalSpacePosition);
+                Flag(TransformDirtyState.LocalPosition);
                 localPosition = position;
             }
 
@@ -210,16 +210,16 @@ namespace EntityTypes
         {
             if (worldSpace)
             {
-                Flag(TransformDirtyState.WorldSpaceRotation);
+                Flag(TransformDirtyState.Rotation);
                 this.rotation = rotation;
-                Flag(TransformDirtyState.WorldSpacePosition);
+                Flag(TransformDirtyState.Position);
                 this.position = position;
             }
             else
             {
-                Flag(TransformDirtyState.LocalSpaceRotation);
+                Flag(TransformDirtyState.LocalRotation);
                 localRotation = rotation;
-                Flag(TransformDirtyState.LocalSpacePosition);
+                Flag(TransformDirtyState.LocalPosition);
                 this.localPosition = position;
             }
         }
@@ -230,9 +230,9 @@ namespace EntityTypes
         /// </summary>
         private void UpdateInternalPosition()
         {
-            if (IsDirty(TransformDirtyState.WorldSpacePosition))
+            if (IsDirty(TransformDirtyState.Position))
             {
-                RemoveFlag(TransformDirtyState.WorldSpacePosition);
+                RemoveFlag(TransformDirtyState.Position);
                 if (parent != null)
                 {
                     // Inverse of the forward step below: remove parent offset, undo parent scale,
@@ -246,7 +246,7 @@ namespace EntityTypes
             }
             else
             {
-                RemoveFlag(TransformDirtyState.LocalSpacePosition);
+                RemoveFlag(TransformDirtyState.LocalPosition);
                 if (parent != null)
                 {
                     position = parent.position + NumericsExtension.MultiplyWithVector(parent.rotation, localPosition).Scale(parent.lossyScale);
@@ -280,9 +280,9 @@ namespace EntityTypes
         /// </summary>
         private void UpdateInternalRotation()
         {
-            if (IsDirty(TransformDirtyState.WorldSpaceRotation))
+            if (IsDirty(TransformDirtyState.Rotation))
             {
-                RemoveFlag(TransformDirtyState.WorldSpaceRotation);
+                RemoveFlag(TransformDirtyState.Rotation);
                 
                 if (parent != null)
                 {
@@ -300,7 +300,7 @@ namespace EntityTypes
             }
             else
             {
-                RemoveFlag(TransformDirtyState.LocalSpaceRotation);
+                RemoveFlag(TransformDirtyState.LocalRotation);
                 if (parent != null)
                 {
                     var scaleSign = parentScaleSign;

@@ -31,6 +31,7 @@ namespace EntityMathematics
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 
         public static float Clamp01(this float value) => Clamp(value, 0f, 1f);
+        public static double Clamp01(this double value) => Clamp(value, 0.0, 1.0);
 
         /// <summary>
         /// Limits value from above: the result is never greater than max.

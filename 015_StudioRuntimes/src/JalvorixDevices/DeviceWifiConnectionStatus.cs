@@ -18,13 +18,13 @@ namespace StudioRuntimes.JalvorixDevices
         [Description("Connecting to Wi-Fi network")]
         DEVICE_NETWORK_CONNECTING = 3,
         [Description("Device could not connect to Wi-Fi network")]
-        DEVICE_NETWORK_CONNECTION_FAILED = 4,
+        DEVICE_NETWORK_CONNECTING_FAILURE = 4,
         [Description("Device connected to Wi-Fi network")]
         DEVICE_NETWORK_CONNECTED = 5,
         [Description("Connecting to computer")]
         DEVICE_COMPUTER_CONNECTING = 6,
         [Description("Device could not connect to your computer via Wi-Fi")]
-        DEVICE_COMPUTER_CONNECTION_FAILED = 7,
+        DEVICE_COMPUTER_CONNECTING_FAILURE = 7,
         [Description("Device connected via Wi-Fi")]
         DEVICE_COMPUTER_CONNECTED = 8
     }

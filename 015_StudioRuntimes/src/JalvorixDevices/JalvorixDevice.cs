@@ -543,7 +543,7 @@ internal class JalvorixDevice : IJalvorixDevice
             {
                 // If DHCP mode is set, we need to set the device to a new IP address on the same subnet as the receiver, 
                 // and also regenerate a new gateway, as the old one was calculated using the receiver's IP.
-                if (config.DhcpMode == DhcpModes.Dhcp)
+                if (config.DhcpMode == DhcpMode.DHCP_CLIENT_ENABLED)
                 {
                     // The device IP is picked fresh on every DHCP attempt. The gateway is derived
                     // from the receiver IP, so both must be regenerated together.

@@ -42,7 +42,7 @@ namespace StudioRuntimes.Managers
                     new DefinedExportOptionsPreset(DefinedExportOptionsPresets.DEFAULT, new ExportOptions()),
                     new DefinedExportOptionsPreset(DefinedExportOptionsPresets.UNREAL_ENGINE_5_MANNY, new ExportOptions()
                     {
-                        SkeletonPreset = ExportSkeletonPreset.Manny,
+                        SkeletonPreset = ExportSkeletonPreset.UE5,
                         AlwaysExportMeshAsSceneRoot = true,
                         ExportAsSeparateFiles = true,
                     }),

@@ -154,7 +154,7 @@ public sealed class SceneDatabase : IAsyncDisposable
             p[":fbx_size"].Value = asset.FbxSize;
             p[":asset_type"].Value = asset.AssetType ?? (object)DBNull.Value;
             p[":asset_subtype"].Value = asset.AssetSubtype ?? (object)DBNull.Value;
-            p[":take_metadata"].Value = asset.TakeMetadata ?? (object)DBNull.Value;
+            p[":take_metadata"].Value = asset.TakeMetadata?.ToString() ?? (object)DBNull.Value;
             p[":clip_subtype"].Value = asset.ClipSubtype ?? (object)DBNull.Value;
             // A missing folder id is stored as Guid.Empty rather than NULL, unlike the other
             // optional text fields.

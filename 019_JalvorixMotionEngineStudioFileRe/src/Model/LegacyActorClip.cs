@@ -4,6 +4,7 @@ using Entities.Animation.Layers;
 using EntityTypes;
 using Jalvorix.MotionEngine.Time;
 using Jalvorix.MotionEngine.StudioModel;
+using ITime = Jalvorix.MotionEngine.StudioModel.ITime;
 using Serilog;
 
 namespace Jalvorix.MotionEngine.StudioFileReader.Model;

@@ -1,4 +1,5 @@
 using Jalvorix.MotionEngine.StudioModel;
+using EntityTypes.Animation;
 using System.Numerics;
 using Entities.Components;
 

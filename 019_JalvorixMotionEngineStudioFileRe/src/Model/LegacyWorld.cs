@@ -165,5 +165,13 @@ namespace Jalvorix.MotionEngine.StudioFileReader.Model
             // is not a top-level entity in _entityMap.
             return _entityMap[new Entities.Enumerators.AllEntitiesInWorldEnumerable(_world).First(e => e.guid == guid)];
         }
+
+        /// <summary>
+        /// Disposes the wrapped Studio world.
+        /// </summary>
+        public void Dispose()
+        {
+            _world.Dispose();
+        }
     }
 }

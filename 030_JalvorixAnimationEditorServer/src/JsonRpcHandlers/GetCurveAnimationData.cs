@@ -48,7 +48,7 @@ public static class GetCurveAnimationData
 
     private static void ProcessClip(ItemIndexer itemIndexer, ClipIndexer clipIndexer, IEnumerable<ClipTarget> targets, ClipAnimationDto curves, AnimatablePath workingPath)
     {
-        // This is filled by TryResolveAnyNodeSegments through ref, and it is only read after a
+        // This is filled by TryResolveAnyNodeSegments through out, and it is only read after a
         // successful resolve.
         Node node = default!;
         List<ClipTarget> clipTargets = targets.ToList();
@@ -83,7 +83,7 @@ public static class GetCurveAnimationData
                                 continue;
                             }
 
-                            if (!target.Target.TryResolveAnyNodeSegments(nodeAnimationPath.Segments, ref node))
+                            if (!target.Target.TryResolveAnyNodeSegments(nodeAnimationPath.Segments, out node))
                             {
                                 continue;
                             }
@@ -140,10 +140,10 @@ public static class GetCurveAnimationData
                     }
                     
                     // A target is added only if at least one curve was processed. The add throws
-                    // if the same id appears again on another layer or for another target.
+                    // if the same id appears again for another target of this layer.
                     if(change)
                     {
-                        curves.Targets.Add(animationModelIndex.Id, curveActorAnimationDto);    
+                        layerAnimationDto.Targets.Add(animationModelIndex.Id, curveActorAnimationDto);    
                     }
                 }
             }

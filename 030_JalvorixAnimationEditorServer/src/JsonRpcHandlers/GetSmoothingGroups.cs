@@ -21,9 +21,16 @@ public static class GetSmoothingGroups
     }
 
     /// <summary>
-    /// Null until something assigns it; Handle then returns null.
+    /// The group ids SetSmoothingSegment accepts, in the order it checks them.
     /// </summary>
-    public static List<SmoothingGroupInfo> Groups { get; set; }
+    public static List<SmoothingGroupInfo> Groups { get; set; } =
+    [
+        new SmoothingGroupInfo("Full body", "_fullbody", "Smooths every animated bone"),
+        new SmoothingGroupInfo("Hands", "_hands", "Smooths the arms, hands and fingers"),
+        new SmoothingGroupInfo("Body", "_body", "Smooths the body, spine, legs and arms"),
+        new SmoothingGroupInfo("Upper body", "_upperbody", "Smooths the upper body"),
+        new SmoothingGroupInfo("Lower body", "_lowerbody", "Smooths the lower body"),
+    ];
 
     public static List<SmoothingGroupInfo> Handle()
     {

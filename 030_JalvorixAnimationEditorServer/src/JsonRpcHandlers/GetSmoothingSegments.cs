@@ -35,9 +35,9 @@ public static class GetSmoothingSegments
             {
                 var bwParams = SetSmoothingSegment.GetButterWorthParameters(smootherTag);
                 // The Butterworth cutoff is what the client receives as the strength.
-                var strength = bwParams.cutoff;
+                var strength = bwParams.strength;
                 var range = bwParams.range;
-                var group = bwParams.group;
+                var group = bwParams.smoothingGroup;
                 var smoothingId = bwParams.smoothingId;
 
                 result.Add(new SmoothingSegment

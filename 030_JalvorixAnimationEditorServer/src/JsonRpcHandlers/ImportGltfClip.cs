@@ -63,7 +63,7 @@ public static class ImportGltfClip
             var model = motionEngineWorld.WorldView.GetItems<AnimationModel>().FirstOrDefault()
                         ?? CreateNewAnimationModel(itemIndexer, motionEngineWorld);
             var clipTarget = new ClipTarget(clip, model,
-                AnimatableCollection.AnimatablePathFactory.PathFor().Layer("BakedLayer").Key(referenceKey.Key));
+                MotionEngine.Lacs.AnimatableCollection.AnimatablePathFactory.PathFor().Layer("BakedLayer").Key(referenceKey.Key));
 
             motionEngineWorld.WorldView.AddItemToSource(clip);
             motionEngineWorld.WorldView.AddItemToSource(clipTarget);

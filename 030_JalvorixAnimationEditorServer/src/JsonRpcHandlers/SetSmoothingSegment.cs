@@ -289,6 +289,14 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.RightLittleProximal:
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.RightLittleIntermediate:
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.RightLittleDistal:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.LeftHandIndexProximal:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.LeftHandMiddleProximal:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.LeftHandRingProximal:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.LeftHandLittleProximal:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.RightHandIndexProximal:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.RightHandMiddleProximal:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.RightHandRingProximal:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.RightHandLittleProximal:
                         targetFloatCurves = targetFloatCurvesArms;
                         break;
                     // Hips float components live in their own list so that groups can include or
@@ -296,8 +304,10 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.Hips:
                         targetFloatCurves = targetFloatCurvesLegs;
                         break;
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.Spine:
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.Chest:
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.UpperChest:
+                    case Jalvorix.MotionEngine.HumanoidBones.HumanBone.UpperSpine:
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.LeftUpperLeg:
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.RightUpperLeg:
                     case Jalvorix.MotionEngine.HumanoidBones.HumanBone.LeftLowerLeg:

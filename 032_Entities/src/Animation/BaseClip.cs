@@ -20,7 +20,6 @@ using Entities.Pipeline;
 using Entities.Synchronization;
 using MessagePack;
 using Serilog;
-using Entity = Entities.Behaviours.Entity;
 using TimeRange = Entities.Helper.TimeRange;
 
 namespace Entities.Animation

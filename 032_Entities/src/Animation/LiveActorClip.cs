@@ -8,6 +8,7 @@ using Entities.Animation.Layers;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
+using Entities.Components.Locomotion;
 using Entities.Components.Reference;
 using Entities.ExposedDetails;
 using Entities.Persistence;
@@ -109,7 +110,7 @@ namespace Entities.Animation
         [SerializationConstructor]
         public LiveActorClip()
         {
-            _logger = Logger.GetLogger<LiveActorClip>();
+            _logger = Entities.Abstractions.Helper.Logger.GetLogger<LiveActorClip>();
         }
 
         /// <summary>
@@ -217,7 +218,7 @@ namespace Entities.Animation
             return layers.Count > 1;
         }
 
-        public BaseLayer AddRootLayerIfNotExist(List<object> bundledCommands, List<object> undoBundledCommands)
+        public BaseLayer AddRootLayerIfNotExist(List<object> bundledCommands = null, List<object> undoBundledCommands = null)
         {
             // A root layer is also added when the first layer's action matches the body action.
             // That includes a null body action on a layer with no action, so the first layer there

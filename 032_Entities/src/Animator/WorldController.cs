@@ -534,7 +534,7 @@ namespace Entities.Animator
                 throw new InvalidOperationException("Please use StopPlayback when stopping a playback");
             }
             // Stop recording
-            var clip = await world.StopRecording(stopTimestamp, progress, recomputeRecordingPerformance:true, canceled:canceled, setActiveClip:setActiveClip);
+            var clip = await world.StopRecording(stopTimestamp, progress, autoSubmit:true, canceled:canceled, setActiveClip:setActiveClip);
             isRecording = false;
             GoToFirstFrame();
             return clip;

@@ -53,10 +53,10 @@ namespace Entities.Components
 
         public float GetDimensionValue(ActorProfileHelper.Dimension dimension)
         {
-            // A missing key falls back to the helper's default, with auto-set dimensions reported
-            // as NaN instead of a number.
+            // A missing key falls back to the helper's default, reported as an auto-set (negated)
+            // value.
             if (!Measurements.TryGetValue(dimension, out float value))
-                return ActorProfileHelper.GetDefaultValue(dimension, returnNanForAutoSetValues: true);
+                return ActorProfileHelper.GetDefaultValue(dimension, asAutosetValue: true);
             return value;
         }
 

@@ -14,10 +14,10 @@ namespace Entities.Components
 		/// The string keys are part of the saved format. Renaming a key stops values that were
 		/// saved under the old key from loading.
 		/// </summary>
-		[Key(key: "sourcePath")]
+		[Key("sourcePath")]
 		public string SourceFilePath { get; private set; }
 
-		[Key(key: "importDate")]
+		[Key("importDate")]
 		public DateTime ImportDate { get; private set; }
 
 		[IgnoreMember]

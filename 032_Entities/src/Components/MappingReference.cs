@@ -27,6 +27,12 @@ namespace Entities.Components
 		/// </summary>
 		[IgnoreMember] Dictionary<Guid, EntityComponent> componentMap = new Dictionary<Guid, EntityComponent>();
 
+		/// <summary>
+		/// A mapping holds many components, so it has no single id (as ComponentList).
+		/// </summary>
+		[IgnoreMember]
+		public Guid ComponentID => throw new NotSupportedException();
+
 		[SerializationConstructor]
 		public MappingReference()
 		{

@@ -1567,7 +1567,7 @@ public class NewtonComponent : DependableEntityComponent,
                 }
 
                 EntitiesGizmo.DrawText("arm", cToLmatrix.MultiplyPoint(Vector3.Zero) + new Vector3(0, 0.05f, 0), smartglove.IsRight ? "R" : "L", 0.5f, 0);
-                SmartGlovesNewtonRelations.DrawSensors(smartglove, coil, new(0.2, 0.8, 1, 1), false);
+                SmartGlovesNewtonRelations.DrawSensors(smartglove, coil, new(0.2f, 0.8f, 1, 1), false);
             }
 
             var actionTransform = smartglove.IsRight ? humanoidComponent.righthand.entity.transform : humanoidComponent.lefthand.entity.transform;
@@ -1686,7 +1686,7 @@ public class NewtonComponent : DependableEntityComponent,
             return false;
         }
 
-        var paths = new AnimatablePath[] { animatableComponent.GetPathForPropertyInComponent(footGaitAnalyzerComponent.LeftFootAnalyzer, nameof(FootAnalyzerComponent.isLocked)), animatableComponent.GetPathForPropertyInComponent(footGaitAnalyzerComponent.RightFootAnalyzer, nameof(FootAnalyzerComponent.isLocked)) };
+        var paths = new AnimatablePath[] { animatableComponent.GetPathForPropertyInComponent(footGaitAnalyzerComponent.LeftFootAnalyzer, nameof(BipedGaitFootAnalyzerComponent.isLocked)), animatableComponent.GetPathForPropertyInComponent(footGaitAnalyzerComponent.RightFootAnalyzer, nameof(BipedGaitFootAnalyzerComponent.isLocked)) };
         int curvesReceived = 0;
         for (int i = 0; i < paths.Length; i++)
         {

@@ -22,7 +22,7 @@ namespace Entities.Enumerators
             bool areThereAnyKeys = false;
             // Each tuple holds the curve, its key count and the index of the last consumed key,
             // starting at -1 so that key 0 is read first.
-            List<(Animation.Curves.TimeCurve, int, int)> curves = action.curves.GetAllCurves().ConvertAll(x =>
+            List<(Entities.Animation.Curves.TimeCurve, int, int)> curves = action.curves.GetAllCurves().ConvertAll(x =>
             {
                 areThereAnyKeys |= x.keyCount > 0;
                 return (x, x.keyCount, -1);
@@ -53,7 +53,7 @@ namespace Entities.Enumerators
         /// key equals it. With next keys at 1.0, 1.0 and 2.0, this returns 1.0 and advances the
         /// first two curves.
         /// </summary>
-        private bool FindNextTimeStamp(List<(Animation.Curves.TimeCurve, int, int)> curves, out float timestamp)
+        private bool FindNextTimeStamp(List<(Entities.Animation.Curves.TimeCurve, int, int)> curves, out float timestamp)
         {
             float minTimestamp = float.MaxValue;
             bool wasNextKeyFound = false;

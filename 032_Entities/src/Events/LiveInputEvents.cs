@@ -90,9 +90,9 @@ namespace Entities.Events
             public LiveActorClip LiveClip { get; }
             public BaseLiveAction LiveAction { get; }
 
-            public PairStatusEventArgs(bool wasPaired, LiveActorClip liveClip, BaseLiveAction liveAction)
+            public PairStatusEventArgs(bool pairStatus, LiveActorClip liveClip, BaseLiveAction liveAction)
             {
-                WasPaired = wasPaired;
+                WasPaired = pairStatus;
                 LiveClip = liveClip;
                 LiveAction = liveAction;
             }

@@ -476,7 +476,7 @@ namespace Entities.ExposedDetails
             {
                 return new ExposedClassContainer(member, rootDetail, parentDetail, member.GetCustomAttribute<ExposedPropertyAttribute>());
             }
-            else if (ExposedBasicType.CalculatePropertyType(ReflectionHelper.GetObjectType(member)) != ExposedPropertyType.None)
+            else if (ExposedBasicType.CalculatePropertyType(ReflectionHelper.GetObjectType(member)) != ExposedPropertyType.NONE)
             {
                 return new ExposedBasicType(member, rootDetail, parentDetail, member.GetCustomAttribute<ExposedPropertyAttribute>());
             }
@@ -565,7 +565,7 @@ namespace Entities.ExposedDetails
                         exposedClassContainer.nestedDetails.AddRange(GetExposedDetails(ReflectionHelper.GetValue(member, instance), rootDetail, exposedClassContainer));
                         exposedDetails.Add(exposedClassContainer);
                     }
-                    else if (ExposedBasicType.CalculatePropertyType(ReflectionHelper.GetObjectType(member)) != ExposedPropertyType.None)
+                    else if (ExposedBasicType.CalculatePropertyType(ReflectionHelper.GetObjectType(member)) != ExposedPropertyType.NONE)
                     {
                         ExposedBasicType basicType = new ExposedBasicType(member, rootDetail, parentDetail, member.GetCustomAttribute<ExposedPropertyAttribute>());
                         exposedDetails.Add(basicType);
@@ -638,7 +638,7 @@ namespace Entities.ExposedDetails
             {
                 return new ExposedClassContainer(index, itemType, rootDetail, parentDetail, parentDetail.listItemFriendlyNameMethod);
             }
-            else if (ExposedBasicType.CalculatePropertyType(itemType) != ExposedPropertyType.None)
+            else if (ExposedBasicType.CalculatePropertyType(itemType) != ExposedPropertyType.NONE)
             {
                 return new ExposedBasicType(index, itemType, rootDetail, parentDetail, parentDetail.listItemFriendlyNameMethod);
             }
@@ -712,7 +712,7 @@ namespace Entities.ExposedDetails
                 exposedClassContainer.nestedDetails.AddRange(GetExposedDetails(item, rootDetail, exposedClassContainer));
                 return exposedClassContainer;
             }
-            else if (ExposedBasicType.CalculatePropertyType(itemType) != ExposedPropertyType.None)
+            else if (ExposedBasicType.CalculatePropertyType(itemType) != ExposedPropertyType.NONE)
             {
                 return new ExposedBasicType(index, itemType, rootDetail, parentDetail, parentDetail.listItemFriendlyNameMethod);
             }

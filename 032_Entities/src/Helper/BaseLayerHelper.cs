@@ -3,7 +3,6 @@ using Entities.Animation.AnimXCurves;
 using Entities.Animation.Actions;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers;
-using Transform = EntityMathematics.Transform;
 using Entities.Animation;
 
 namespace Entities.Helper

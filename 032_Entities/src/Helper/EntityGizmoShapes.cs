@@ -130,7 +130,7 @@ namespace Entities.Helper
         /// Bounds are already in world space, so the identity matrix leaves their corners as they
         /// are.
         /// </summary>
-        public static void DrawBounds(string prefix, Physics.Bounds bounds, Color color)
+        public static void DrawBounds(string prefix, Entities.Physics.Bounds bounds, Color color)
         {
             DrawWireBox(prefix + "bounds", Matrix4x4.Identity, bounds.Center, bounds.Size, color);
         }

@@ -1,6 +1,7 @@
 using Entities.Animation;
 using Entities.Animation.ClipPlayer;
 using Entities.Animation.Layers;
+using Entities.Components.Animation;
 using JetBrains.Annotations;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,7 +30,7 @@ namespace Entities.Helper
         /// The hash set removes duplicates that arise when several layers or clips point at the
         /// same target.
         /// </summary>
-        internal static IEnumerable<Entity> GetClipExposedEntities(this IClipPlayer clip, ExposedEntityOptions exposedEntityOptions)
+        public static IEnumerable<Entity> GetClipExposedEntities(this IClipPlayer clip, ExposedEntityOptions exposedEntityOptions)
         {
             HashSet<Entity> hashSet = new HashSet<Entity>();
 

@@ -561,14 +561,14 @@ namespace Entities.Helper
         }
     }
 
-    public class SearchUtils
+    public static class SearchUtils
     {
         /// <summary>
         /// The data must be sorted ascending by searchable value. The result is an exact match or
         /// the last index whose value is below the target with a larger next value. Otherwise it is
         /// -1, including when the value is below the first or above the last element.
         /// </summary>
-        public static int FindClosestIndexBinarySearch<T>(IList<T> data, float value) where T : IFloatSearchable
+        public static int FindClosestIndexBinarySearch<T>(this IList<T> data, float value) where T : IFloatSearchable
         {
             int lower = 0;
             int upper = data.Count - 1;

@@ -5,7 +5,6 @@ using EntityMathematics;
 using EntityTypes.Enums;
 using MessagePack;
 using System.Runtime.InteropServices;
-using static Entities.Persistence.WorldHelper;
 using EntityType = EntityTypes.Enums.EntityType;
 
 namespace Entities.Helper
@@ -77,7 +76,7 @@ namespace Entities.Helper
             newtonComponent = null;
             // This is true only when a matching actor exists and it carries a NewtonComponent
             // directly.
-            return IsRetargetedToActor(characterEntity, out var actorEntity) && actorEntity.TryGetComponent(out newtonComponent);
+            return IsRetargetedToActor(characterEntity, out Entities.Entity actorEntity) && actorEntity.TryGetComponent(out newtonComponent);
         }
 
         public static bool IsRetargetedToActor(this Entities.Entity character, Entities.Entity actor)

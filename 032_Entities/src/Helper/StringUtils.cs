@@ -24,7 +24,7 @@ namespace Entities.Helper
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static bool IsPathForReference(string path, string referenceKey, char separator = '|')
+        public static bool IsPathForReference(this string path, string referenceKey, char separator = '|')
         {
             return path.StartsWith($"{referenceKey}{separator}");
         }

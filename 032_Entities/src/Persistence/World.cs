@@ -1579,7 +1579,7 @@ namespace Entities.Persistence
 			if (buffer is TypedLiveInputFrameBuffer<SensorHubFrame> sensorHubFrameBuffer)
 			{
 				// Only sensor hub buffers carry a target rate for the action's processing rate.
-				liveAction.inputProcessRate.SetTargetValueRate(sensorHubFrameBuffer.GetLatestHistoryFrame().TargetRate);
+				liveAction.inputProcessRate.SetTargetValueRate(((SensorHubFrame)sensorHubFrameBuffer.GetLatestHistoryFrame()).TargetRate);
 			}
 			UpdateCoilProFromLiveInput(liveInputComponent, liveAction, true);
 

@@ -599,7 +599,7 @@ namespace Entities.Pipeline
 
         public static MeshComponent GetNewtonMeshComponent()
         {
-            return GetCachedResourceMeshComponent(NewtonResource.Newton.Body);
+            return GetCachedResourceMeshComponent(NewtonResource.Newton.ClassicMesh);
         }
 
         /// <summary>
@@ -640,7 +640,7 @@ namespace Entities.Pipeline
         /// </summary>
         public static MeshComponent GetNewtonHeadMeshComponent()
         {
-            var mesh = GetCachedResourceMeshComponent(NewtonResource.Newton.Head);
+            var mesh = GetCachedResourceMeshComponent(NewtonResource.Newton.HeadMesh);
             if (!s_newtonHeadMeshCacheEditedOnce)
             {
                 var vertex = mesh.vertices;
@@ -675,22 +675,22 @@ namespace Entities.Pipeline
 
         public static MeshComponent GetNewtonLeftHandMeshComponent()
         {
-            return GetCachedResourceMeshComponent(NewtonResource.Newton.LeftHand);
+            return GetCachedResourceMeshComponent(NewtonResource.Newton.LeftHandMesh);
         }
 
         public static MeshComponent GetNewtonRightHandMeshComponent()
         {
-            return GetCachedResourceMeshComponent(NewtonResource.Newton.RightHand);
+            return GetCachedResourceMeshComponent(NewtonResource.Newton.RightHandMesh);
         }
 
         public static MeshComponent GetNewtonHeadlessMeshComponent()
         {
-            return GetCachedResourceMeshComponent(NewtonResource.Newton.Headless);
+            return GetCachedResourceMeshComponent(NewtonResource.Newton.HeadlessMesh);
         }
 
         public static MeshComponent GetNewtonFacelessMeshComponent()
         {
-            return GetCachedResourceMeshComponent(NewtonResource.Newton.Faceless);
+            return GetCachedResourceMeshComponent(NewtonResource.Newton.HeadFacelessMesh);
         }
 
         /// <summary>

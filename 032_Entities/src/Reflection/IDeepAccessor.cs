@@ -13,9 +13,9 @@ namespace Entities.Reflection
     {
         IEnumerable<AttributeType> GetCustomAttributes<AttributeType>(bool inherit) where AttributeType : Attribute;
 
-        AttributeType GetCustomAttribute<AttributeType>(bool inherit) where AttributeType : Attribute;
+        AttributeType GetCustomAttribute<AttributeType>(bool inherit = true) where AttributeType : Attribute;
 
-        bool IsAttributeDefined<AttributeType>(bool inherit) where AttributeType : Attribute;
+        bool IsAttributeDefined<AttributeType>(bool inherit = true) where AttributeType : Attribute;
 
         IDeepAccessor Parent { get; }
 

@@ -43,7 +43,7 @@ namespace Entities.Synchronization
         public static bool FindProperty(ISynchronizedMemberPathSegment memberContainer, string memberName, out SynchronizationProperty synchronizationProperty)
         {
             // Searches members recursively, so a nested member can answer a syncable name.
-            var allMethodsOfAttribute = memberContainer.GetAllMembersRecursively(typeof(SyncableAttribute));
+            var allMethodsOfAttribute = ReflectionHelper.GetAllMembersRecursively(memberContainer, typeof(SyncableAttribute));
             HierarchyMemberInfo foundMember = null;
             foreach (var member in allMethodsOfAttribute)
             {

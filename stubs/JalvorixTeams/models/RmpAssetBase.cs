@@ -1,6 +1,7 @@
 // Stand-in for the cloud client library's base records of the team's synced items (the library is
 // not in this repository): plain data with the fields the Studio reads and writes.
 using JalvorixTeams.models.ValueObjects;
+using Newtonsoft.Json;
 
 namespace JalvorixTeams.models
 {
@@ -8,6 +9,7 @@ namespace JalvorixTeams.models
     public abstract class RmpAssetBase
     {
         /// <summary>The item's own id, as the key syncing matches local and online items on.</summary>
+        [JsonIgnore]
         public abstract string ID { get; }
 
         public string name { get; set; }

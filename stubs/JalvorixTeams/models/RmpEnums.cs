@@ -1,19 +1,19 @@
 // Stand-in for the cloud client library's enums (the library is not in this repository).
-// Where callers name one value in two ways, the later name is the same value as the first.
+// Where callers name one value in two ways, the second name follows the first and is the same value;
+// members stay in ascending order of value, which keeps ToString() on the first name.
 namespace JalvorixTeams.models
 {
     public enum RmpPlanType
     {
         FREE,
+        FREE_PLAN = FREE,
         SOLO,
         CREATOR,
+        Creator = CREATOR,
         INSTITUTIONAL,
         ENTERPRISE,
         RESELLER,
         RESELLER_CHILD,
-
-        FREE_PLAN = FREE,
-        Creator = CREATOR,
     }
 
     public enum RmpPresetType

@@ -2,6 +2,7 @@
 // repository).
 using System.Collections.Generic;
 using JalvorixTeams.models.ValueObjects;
+using Newtonsoft.Json;
 
 namespace JalvorixTeams.models
 {
@@ -43,7 +44,10 @@ namespace JalvorixTeams.models
     /// <summary>A project as listed together with its scenes.</summary>
     public class RmpProjectWithScenesDTO : RmpProject
     {
+        [JsonIgnore]
         public TeamId TeamId => team_id;
+
+        [JsonIgnore]
         public ProjectId ProjectId => project_id;
         public List<RmpScene> Scenes { get; set; } = new List<RmpScene>();
     }

@@ -234,16 +234,16 @@ namespace Entities.Abstractions.Helper.IO
             }
         }
 
-        public static void DeleteFolder(string path, bool recursive = true)
+        public static void DeleteFolder(string path, bool deleteContents = true)
         {
             var sanitizedPath = SanitizePath(path);
             // A trailing separator is removed before the existence check and the delete.
             if ( sanitizedPath.EndsWith("\\") || sanitizedPath.EndsWith("/") )
                 sanitizedPath = sanitizedPath.Substring(0, sanitizedPath.Length - 1);
             
-            // A missing directory is skipped without an error; recursive defaults to true.
+            // A missing directory is skipped without an error; deleteContents defaults to true.
             if ( DirectoryExists( sanitizedPath ) )
-                Directory.Delete( sanitizedPath, recursive );
+                Directory.Delete( sanitizedPath, deleteContents );
         }
 
         /// <summary>

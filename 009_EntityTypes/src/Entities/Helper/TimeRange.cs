@@ -29,9 +29,17 @@ namespace Entities.Helper
 
         public void SetStart(float time)
         {
-            // This calls SetSeconds on the value the property returns. If Time is a struct, that
-            // is a copy and start is left unchanged.
-            start.SetSeconds(time);
+            start = new Time(time);
+        }
+
+        public void SetStart(ITime time)
+        {
+            start = new Time(time.GetSeconds());
+        }
+
+        public void SetEnd(ITime time)
+        {
+            end = new Time(time.GetSeconds());
         }
 
         public void SetEnd(Time  time)
@@ -41,7 +49,7 @@ namespace Entities.Helper
 
         public void SetEnd(float time)
         {
-            end.SetSeconds(time);
+            end = new Time(time);
         }
 
         public void Set(TimeRange otherRange)
@@ -77,10 +85,8 @@ namespace Entities.Helper
         /// </summary>
         public TimeRange(ITimeRange otherRange)
         {
-            // start and end are default here, so the result depends on SetSeconds taking effect on
-            // the property value.
-            start.SetSeconds(otherRange.GetStart().GetSeconds());
-            end.SetSeconds(otherRange.GetEnd().GetSeconds());
+            start = new Time(otherRange.GetStart().GetSeconds());
+            end = new Time(otherRange.GetEnd().GetSeconds());
         }
 
         /// <summary>
@@ -88,9 +94,8 @@ namespace Entities.Helper
         /// </summary>
         public TimeRange(float start, float end)
         {
-            // Relies on an implicit conversion from float to Time.
-            this.start = start;
-            this.end = end;
+            this.start = new Time(start);
+            this.end = new Time(end);
         }
 
         /// <summary> Basic empty constructor. 

@@ -54,8 +54,8 @@ namespace EntityTypes.CommandApiTypes
 
         public bool UpdateBoneAttached()
         {
-            // Reset first, so a null or empty bone name yields HIPS and returns true.
-            boneAttachedIndex = HumanBodyBone.HIPS;
+            // Reset first, so a null or empty bone name yields Hips and returns true.
+            boneAttachedIndex = HumanBodyBone.Hips;
 
             if (!string.IsNullOrEmpty(boneAttached))
             {
@@ -63,11 +63,15 @@ namespace EntityTypes.CommandApiTypes
                 if (s_boneAttachedMap == null)
                 {
                     s_boneAttachedMap = new Dictionary<string, HumanBodyBone>();
-                    string[] fieldNames = Enum.GetNames(typeof(HumanBodyBone));
-                    // Assumes the first 69 enum names map in order to the values 0 to 68.
-                    for (int i = 0, cnt = 69; i < cnt; ++i)
+                    // Every name of the bones 0 to 68 is accepted, other names of the same bone
+                    // included; NONE, LastBone and the bones after it are not.
+                    foreach (string fieldName in Enum.GetNames(typeof(HumanBodyBone)))
                     {
-                        s_boneAttachedMap.Add(fieldNames[i], (HumanBodyBone) i);
+                        HumanBodyBone bone = Enum.Parse<HumanBodyBone>(fieldName);
+                        if (bone >= HumanBodyBone.Hips && bone < HumanBodyBone.LastBone)
+                        {
+                            s_boneAttachedMap.Add(fieldName, bone);
+                        }
                     }
                 }
 

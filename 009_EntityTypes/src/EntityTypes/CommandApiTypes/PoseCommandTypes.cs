@@ -18,7 +18,7 @@ namespace EntityTypes.CommandApiTypes {
 	   Motion,
 
 	   [EnumMember(Value = "reference")]
-	   Reference
+	   WithReferenceUpdate
 	}
 
 	[JsonConverter(typeof(StringEnumConverter))]
@@ -31,9 +31,9 @@ namespace EntityTypes.CommandApiTypes {
 		Local,
 
 		/// <summary>
-		/// The wire name "localref" differs from the member name LocalReference.
+		/// The wire name "localref" differs from the member name Relative.
 		/// </summary>
 		[EnumMember(Value = "localref")]
-		LocalReference  
+		Relative  
 	}
 }

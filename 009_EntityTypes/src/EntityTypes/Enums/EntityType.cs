@@ -6,31 +6,46 @@ namespace EntityTypes.Enums
     /// An enum that distinguishes various entity types in the Animate system<br/>
     /// This enum mirrors the final classification in the C# Engine (which is more verbose)
     /// </summary>
-    [DefaultValue(NONE)]
+    [DefaultValue(None)]
     public enum EntityType
     {
         /// <summary>
-        /// NONE is 0 so a default-initialized value reads as no entity type.
+        /// None is 0 so a default-initialized value reads as no entity type.
         /// </summary>
-        NONE = 0,
+        None = 0,
 
         [Description("Generic")]
-        GENERIC_ENTITY = 1,
+        Generic = 1,
 
         [Description("Actor")]
-        ACTOR = 2,
+        Actor = 2,
 
         [Description("Character")]
-        CHARACTER = 3,
+        Character = 3,
 
         /// <summary>
         /// Description gives the display text; the gap is deliberate, since it reads "Live input"
         /// rather than the member name.
         /// </summary>
         [Description("Live input")]
-        UNPAIRED_LIVE_INPUT = 4,
+        UnpairedLiveInput = 4,
 
         [Description("Coil Pro")]
-        COIL_PRO = 5,
+        CoilPro = 5,
+
+        // Other names callers use for the values above. A non-root entity, and a root that is
+        // none of the others, is a generic entity.
+        undefined = None,
+        generic = Generic,
+        ProperNonRoot = Generic,
+        ACTOR = Actor,
+        actor = Actor,
+        Newton = Actor,
+        CHARACTER = Character,
+        character = Character,
+        CustomCharacter = Character,
+        object_ = UnpairedLiveInput,
+        coil_pro_dig = CoilPro,
+        CoilProWS = CoilPro,
     }
 }

@@ -6,7 +6,7 @@ namespace EntityTypes.Enums
     [Flags]
     public enum TransformAxis
     {
-        NONE = 0,
+        None = 0,
 
         X = 1 << 0,
 
@@ -24,6 +24,6 @@ namespace EntityTypes.Enums
 
         YZ = Y | Z,
 
-        ALL = X | Y | Z,
+        All = X | Y | Z,
     }
 }

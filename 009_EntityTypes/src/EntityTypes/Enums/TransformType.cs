@@ -7,17 +7,17 @@ namespace EntityTypes.Enums
     [Flags]
     public enum TransformType
     {
-        NONE = 0,
+        None = 0,
 
-        POSITION = 1 << 0,
+        Position = 1 << 0,
 
-        ROTATION = 1 << 1,
+        Rotation = 1 << 1,
 
-        SCALE = 1 << 2,
+        Scale = 1 << 2,
 
         /// <summary>
-        /// ALL equals 7, covering position, rotation and scale together.
+        /// All equals 7, covering position, rotation and scale together.
         /// </summary>
-        ALL = POSITION | ROTATION | SCALE
+        All = Position | Rotation | Scale
     }
 }

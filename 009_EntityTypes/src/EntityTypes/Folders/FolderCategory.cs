@@ -3,8 +3,9 @@ namespace EntityTypes.Folders
     public enum FolderCategory
     {
         /// <summary>
-        /// ClipFolder is 0 and therefore the default, not Undefined.
+        /// CLIP_FOLDER is 0 and therefore the default. FOLDER stands for any category rather than
+        /// a list of its own. The names are written at the start of folder paths and parsed back.
         /// </summary>
-        ClipFolder, Undefined
+        CLIP_FOLDER, FOLDER
     }
 }

@@ -9,9 +9,18 @@ namespace EntityTypes.LiveInputFrames
         GENERIC = 0,
 
         /// <summary>Source device is face capture data from iOS devices.</summary>
-        FACE_CAPTURE_IOS = 1,
+        iPhone = 1,
 
         /// <summary>Source device is face capture data from Android devices.</summary>
-        FACE_CAPTURE_ANDROID = 2,
+        Android = 2,
+
+        /// <summary>Face capture from a webcam.</summary>
+        WEBCAM = 3,
+
+        /// <summary>Face capture data from a file the user added.</summary>
+        USER_ADDED_FILE = 4,
+
+        /// <summary>Face capture data recorded on the device after a start-recording request.</summary>
+        START_RECORDING = 5,
     }
 }

@@ -4,12 +4,18 @@ namespace EntityTypes.MotionLibrary
     public enum AssetState
     {
         /// <summary> The motion clip is in the store, but hasn't been selected (default state). </summary>
-        InStore,
+        Available,
 
         /// <summary> The motion clip is in the cart, the user has selected it. </summary>
         InCart,
 
         /// <summary> The motion clip has been purchashed, hasn't been downloaded or applied. </summary>
         Purchased,
+
+        /// <summary> The state cannot be told, as when there is no purchase controller. </summary>
+        Unknown,
+
+        /// <summary> The name callers use for InCart. </summary>
+        Added = InCart,
     }
 }

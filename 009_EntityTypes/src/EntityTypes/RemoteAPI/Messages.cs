@@ -4,22 +4,8 @@ using System.Net;
 
 namespace EntityTypes.RemoteAPI 
 {
-    public enum Intent
-    {
-        Reliable = 0,
-        Unreliable = 1
-    }
-
-    /// <summary>
-    /// Stored as 32-bit unsigned so the value can be written as a fixed-width field.
-    /// </summary>
-    public enum PayloadType : UInt32
-    {
-        App = 0,
-        Command = 1,
-        Pairing = 2,
-        PingPong = 3
-    }
+    // Intent and PayloadType are declared in Intent.cs and PayloadType.cs, which carry the pairing
+    // and face-data values the messages below are sent with.
 
     /// <summary>
     /// A null type prints as an empty string.

@@ -14,5 +14,14 @@ namespace EntityTypes.Texture
         Specular,
         Emissive,
         Unknown,
+
+        // Other names callers use for the values above.
+        Diffuse = Albedo,
+        DIFFUSE = Albedo,
+        NORMAL = Normal,
+        NormalCamera = Normal,
+        SPECULAR = Specular,
+        Metallic = Specular,
+        EMISSIVE = Emissive,
     }
 }

@@ -29,7 +29,8 @@ namespace Entities.Helper
             X_FORWARD,
             Z_REVERSE,
             Y_REVERSE,
-            X_REVERSE
+            X_REVERSE,
+            x = X_FORWARD
         }
 
         /// <summary>

@@ -106,6 +106,7 @@ namespace EntityMathematics.Extensions
             return q;
         }
 
+        public static Matrix4x4 ComposeMatrix(this Vector3 position) => ComposeMatrix(position, Quaternion.Identity, Vector3.One);
         public static Matrix4x4 ComposeMatrix(this Vector3 position, Quaternion rotation) => ComposeMatrix(position, rotation, Vector3.One);
 
         /// <summary>

@@ -74,7 +74,7 @@ namespace EntityMathematics.Extensions
         public static bool IsVectorValid(this Vector3 vector) => !float.IsNaN(vector.X) && !float.IsNaN(vector.Y) && !float.IsNaN(vector.Z) &&
                                                             !float.IsInfinity(vector.X) && !float.IsInfinity(vector.Y) && !float.IsInfinity(vector.Z);
 
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
+        public static Vector3 Project(this Vector3 vector, Vector3 onNormal)
         {
             var sqrMagnitude = Dot(onNormal, onNormal);
             // A near-zero direction has no defined projection, so the zero vector is returned.
@@ -204,7 +204,7 @@ namespace EntityMathematics.Extensions
             };
         }
 
-        public static Vector3 NearestEuler(Vector3 from, Vector3 to)
+        public static Vector3 NearestEuler(this Vector3 from, Vector3 to)
         {
             return new Vector3(Mathf.NearestAngle(from.X, to.X), Mathf.NearestAngle(from.Y, to.Y), Mathf.NearestAngle(from.Z, to.Z));
         }

@@ -535,7 +535,7 @@ namespace Entities.Exporters
                 // Rename root EntityNode
                 switch (ExportTask.Options.RootNodeNaming)
                 {
-                    case ExportRootNodeNaming.Name:
+                    case ExportRootNodeNaming.ACTOR_NAME:
                         break;
                     case ExportRootNodeNaming.ROOT:
                         rootEntity.name = "Root";

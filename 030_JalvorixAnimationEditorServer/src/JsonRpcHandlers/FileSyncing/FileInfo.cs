@@ -19,11 +19,11 @@ public record FileInfo
     public string Thumbnail { get; init; }
 
     // Import Data
-    public Guid ImportTeamId { get; init; }
+    public Guid? ImportTeamId { get; init; }
 
-    public Guid ImportProjectId { get; init; }
+    public Guid? ImportProjectId { get; init; }
 
-    public Guid ImportSceneId { get; set; }
+    public Guid? ImportSceneId { get; set; }
 
     public DateTimeOffset ImportTimeUtc { get; init; }
 

@@ -185,7 +185,7 @@ public class FileSyncProcessor
                         }
 
                         var itemToSync = items[0];
-                        if (itemToSync.Status is SyncItemStatus.Uploaded or SyncItemStatus.Failed)
+                        if (itemToSync.Status is SyncItemStatus.Pending or SyncItemStatus.Failed)
                         {
                             // Process
                             await ProcessSyncItemAsync(itemToSync);

@@ -9,14 +9,19 @@ public sealed class SyncItemsStorage : IDisposable
 
     /// <summary>
     /// Async factory, because the constructor cannot await schema creation. Callers always get a
-    /// storage whose tables exist.
+    /// storage whose tables exist. With clearItems, sync items left queued by an earlier run are
+    /// deleted; the file infos stay.
     /// </summary>
-    public static async Task<SyncItemsStorage> CreateAsync(string dbFilePath, bool useConnectionPooling = true)
+    public static async Task<SyncItemsStorage> CreateAsync(string dbFilePath, bool useConnectionPooling = true, bool clearItems = false)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(dbFilePath);
 
         var storage = new SyncItemsStorage(dbFilePath, useConnectionPooling);
         await storage.InitializeAsync();
+        if (clearItems)
+        {
+            await storage.ClearSyncItemsAsync();
+        }
 
         return storage;
     }
@@ -434,6 +439,22 @@ public sealed class SyncItemsStorage : IDisposable
         dbCommand.ExecuteNonQuery();
 
         await tx.CommitAsync();
+    }
+
+    /// <summary>
+    /// Deletes every row in SyncItems, whatever its Status.
+    /// </summary>
+    private async Task ClearSyncItemsAsync()
+    {
+        await using var dbConnection = new SqliteConnection(_connectionString);
+        await dbConnection.OpenAsync();
+
+        await using var dbCommand = dbConnection.CreateCommand();
+
+        dbCommand.CommandType = CommandType.Text;
+        dbCommand.CommandText = "DELETE FROM [SyncItems];";
+
+        await dbCommand.ExecuteNonQueryAsync();
     }
 
     /// <summary>

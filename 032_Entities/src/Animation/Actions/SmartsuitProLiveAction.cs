@@ -187,8 +187,8 @@ namespace Entities.Animation.Actions
 			var solverSSP = solverSSPRootEntity.GetComponentInChildren<SmartsuitProComponent>();
 			foreach (var mcuComponent in solverSSP.GetAllMCUComponents())
 			{
-				targetAction.ClearAndKeyProperty(mcuComponent.calibrationOffset, mcuComponent, liveTargetReferenceKey, nameof(mcuComponent.calibrationOffset), bundledCommands, multiCall:true);
-				targetAction.ClearAndKeyProperty(mcuComponent.GetRawForwardDirection(), mcuComponent, liveTargetReferenceKey, nameof(mcuComponent.forwardDirection), bundledCommands, multiCall: true);
+				targetAction.ClearAndKeyProperty(mcuComponent.calibrationOffset, mcuComponent, liveTargetReferenceKey, nameof(mcuComponent.calibrationOffset), bundledCommands);
+				targetAction.ClearAndKeyProperty(mcuComponent.GetRawForwardDirection(), mcuComponent, liveTargetReferenceKey, nameof(mcuComponent.forwardDirection), bundledCommands);
 			}
 			WaitForPreparingFrameCache();
 		}
@@ -777,7 +777,7 @@ namespace Entities.Animation.Actions
 			_solverSSPWorld = new World();
 			_solverSSPWorld.AddEntityAsRoot(solverSSPRootEntity);
 			//Merge input frame
-			new SmartsuitProFrameToWorldUpdater().UpdateFrameToWorld(solverSSPRootEntity, firsSensorHubFrame);
+			new SmartsuitProFrameToWorldUpdater().UpdateFrameToWorld(solverSSPRootEntity, firsSensorHubFrame, null);
 			solverSSPAnimatable = solverSSPRootEntity.GetComponentInChildren<AnimatableComponent>();
 			_solverSSPComponent = solverSSPRootEntity.GetComponentInChildren<SmartsuitProComponent>();
 

@@ -83,6 +83,26 @@ namespace Entities.Animation.Actions {
         }
 
         /// <summary>
+        /// Same type mapping as the default factory, but every curve uses the given key type (for
+        /// example FULL, so baked keys keep their tangents).
+        /// </summary>
+        public IAnimationCurve CreateDefaultFCurveForType(Type type, int preAllocKeys, bool allocateOnlyCapacity, CurveKeyType keyType, int resizeAlignment = 1) {
+            if ( type == typeof(Vector3) )
+                return new Vector3Curve(preAllocKeys, keyType, allocateOnlyCapacity, resizeAlignment);
+
+            if ( type == typeof(Quaternion) )
+                return new QuaternionCurve(preAllocKeys, keyType, allocateOnlyCapacity, resizeAlignment);
+
+            if ( type == typeof(Matrix4x4) )
+                return new MatrixCurve(preAllocKeys, keyType, allocateOnlyCapacity, resizeAlignment);
+
+            if ( type == typeof(bool) || type.IsEnum || type == typeof(float) || type == typeof(TimeLong) || type == typeof(Time) || type == typeof(ITime) || type == typeof(int) )
+                return new FloatCurve(preAllocKeys, keyType, allocateOnlyCapacity, resizeAlignment);
+
+            throw new ArgumentOutOfRangeException($"Unable to create default animx curve for type '{type.FullName}'");
+        }
+
+        /// <summary>
         /// Same type mapping as the default factory, but the curve is sampled from startTime at
         /// samplingRate. bool and enums use SAMPLED_BYTE.
         /// </summary>

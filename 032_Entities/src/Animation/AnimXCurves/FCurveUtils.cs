@@ -268,7 +268,7 @@ namespace Entities.Animation.AnimXCurves {
             }
         }
 
-        public static FloatCurve ResampleCurve(FloatCurve a, int fps = 10, int? totalFrames = null) {
+        public static FloatCurve ResampleCurve(this FloatCurve a, int fps = 10, int? totalFrames = null) {
             var startTime = a.startTime;
             var endTime = a.endTime;
 
@@ -291,7 +291,7 @@ namespace Entities.Animation.AnimXCurves {
             return resampledCurve;
         }
 
-        public static Vector3Curve ResampleCurve(Vector3Curve a, int fps = 10, int? totalFrames = null) {
+        public static Vector3Curve ResampleCurve(this Vector3Curve a, int fps = 10, int? totalFrames = null) {
             // Each axis is resampled separately with the same fps and totalFrames. Without
             // totalFrames the axes can differ in length, while the result is sized from x alone.
             var curvex = ResampleCurve(a.x, fps, totalFrames);
@@ -304,7 +304,7 @@ namespace Entities.Animation.AnimXCurves {
             return resampledCurve;
         }
 
-        public static QuaternionCurve ResampleCurve(QuaternionCurve a, int fps = 10, int? totalFrames = null) {
+        public static QuaternionCurve ResampleCurve(this QuaternionCurve a, int fps = 10, int? totalFrames = null) {
             var startTime = a.startTime;
             var endTime = a.endTime;
 

@@ -842,7 +842,7 @@ namespace Entities.Animation.AnimXCurves
             {
                 //the value hasn't been corrected by the cycling loop. Correct it here
                 double valueDelta = GetKeyValue(keyCount - 1) - GetKeyValue(0);
-                result += ((ratio - 2) * valueDelta);
+                result -= (ratio * valueDelta);
             }
             else if (infinity == Infinity.Post && undefTypeEnd == InfinityType.CycleRelative)
             {

@@ -79,6 +79,10 @@ namespace Entities.Animation.Constraints
 		[IgnoreMember]
 		public abstract string FriendlyName { get; }
 
+		public virtual string GetFriendlyName() {
+			return FriendlyName;
+		}
+
 		public BaseConstraint()
 		{
 			// Every new instance gets a fresh guid. Deserialized and copied constraints depend on

@@ -33,6 +33,15 @@ namespace Entities.Animation.Constraints
         [ExposedProperty("Use Twist'N'Pop Smoothing", false)]
         public bool useTwistNPopSmoothing = true;
 
+        /// <summary>
+        /// Values of EngineVersion: 1 is the legacy engine, which needs playback; 2 applies live.
+        /// </summary>
+        public static class LocomotionEngineVersion
+        {
+            public const int Version1 = 1;
+            public const int Version2 = 2;
+        }
+
         [Key("engine_version")]
         [ExposedProperty("Locomotion Engine Version", false)]
         public int EngineVersion;

@@ -30,6 +30,16 @@ namespace Entities.Animation.Constraints
 		private const int NUMBER_OF_FINGERS = 5;
 
 		/// <summary>
+		/// Glove sensor addresses read by Run: the lower-arm sensor and the hand hub, whose world
+		/// rotation is the glove's reference (SmartglovesComponent.ARM_SENSOR_ID and HAND_SENSOR_ID).
+		/// </summary>
+		public enum SensorType : byte
+		{
+			arm = SmartglovesComponent.ARM_SENSOR_ID,
+			world = SmartglovesComponent.HAND_SENSOR_ID
+		}
+
+		/// <summary>
 		/// Passed as the amount to SetForwardHorizontallyAlign, which is below 1 and so blends the
 		/// glove forward direction in gradually each frame instead of snapping.
 		/// </summary>

@@ -3,8 +3,6 @@ using Entities.Animation.Curves.Collection;
 using Entities.Animation.Layers;
 using MessagePack;
 using def = EntityTypes;
-using idef = Entities.ImmutableTypes;
-using Transform = Entities.Components.Abstractions.Transform;
 
 namespace Entities.Animation.Constraints
 {

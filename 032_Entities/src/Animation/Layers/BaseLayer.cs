@@ -333,7 +333,7 @@ namespace Entities.Animation.Layers {
             return constraintsForEntityInAnimtable.ToArray();
         }
 
-        public T AddConstraintIfNotExist<T>(Entity entity, List<object> bundledCommands) where T : BaseConstraint, new() {
+        public T AddConstraintIfNotExist<T>(Entity entity, List<object> bundledCommands = null) where T : BaseConstraint, new() {
             // GetConstraints returns null when there is no action or the entity is null, and then
             // Length throws.
             T[] constraint = GetConstraints<T>(entity);

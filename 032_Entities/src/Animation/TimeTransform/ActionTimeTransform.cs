@@ -59,6 +59,10 @@ namespace Entities.Animation.TimeTransform {
         [ExposedProperty("Range", customSetter = nameof(CopyRangeFrom))]
         public Helper.TimeRangeLong rangeLong = new Helper.TimeRangeLong();
 
+        public void CopyRangeFrom(Helper.TimeRangeLong newRange) {
+            rangeLong.CopyFrom(newRange);
+        }
+
         /// <summary>
         ///   <para>The action's duration (readonly)</para>
         /// </summary>

@@ -141,7 +141,7 @@ namespace Entities.Character.Humanoid
         /// </summary>
         /// <exception cref="ArgumentNullException"></exception>
         /// <exception cref="NotSupportedException"></exception>
-        public static bool AreRequiredBonesMapped(ICharacterView characterView)
+        public static bool AreRequiredBonesMapped(this ICharacterView characterView)
         {
             if(characterView is null)
                 throw new ArgumentNullException(nameof(characterView));

@@ -163,7 +163,7 @@ namespace Entities.Components.Animation
         /// </summary>
         /// <param name="component"></param>
         /// <returns>Returns the path to a value or null if it cant be resolved.</returns>
-        public AnimatablePath[] GetPathForAnimationAttributeInComponentByPropertyNames(EntityComponent component, string[] propertyNames)
+        public AnimatablePath[] GetPathForAnimationAttributeInComponentByPropertyNames(EntityComponent component, params string[] propertyNames)
         {
             AnimatablePath[] paths = new AnimatablePath[propertyNames.Length];
 

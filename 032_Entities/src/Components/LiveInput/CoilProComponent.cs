@@ -590,9 +590,9 @@ namespace Entities.Components.LiveInput
 
             VolumeHelper.DrawVolume(
                 volume: this._activeResidualVolume,
-                transform: this.entity.transform.localToWorldMatrix,
-                lowColor: Color.green,
-                highColor: Color.red,
+                matrix: this.entity.transform.localToWorldMatrix,
+                colorMin: Color.green,
+                colorMax: Color.red,
                 threshold: this.ResidualVolumeThreshold,
                 drawType: this.ResidualVolumeDrawType
             );

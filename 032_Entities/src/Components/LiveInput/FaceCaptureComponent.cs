@@ -11,7 +11,6 @@ using EntityTypes.Animation.Attributes;
 using EntityTypes.ExposedDetails.Attributes;
 using Newtonsoft.Json.Linq;
 using Entities.Components.Animation;
-using constraints = Entities.Components.Animation.AnimationTrackConstraints;
 
 namespace Entities.Components.LiveInput
 {

@@ -87,7 +87,7 @@ namespace Entities.Components.LiveInput
         [IgnoreMember]
         public SmartGlovesNewtonRelations.SmartglovesCalibration smartglovesCalibration = null;
         [IgnoreMember]
-        internal Trail[] trails = null;
+        internal Helper.Trail[] trails = null;
 
         /// <summary>
         /// Mirrors positions by side: +1 for a right glove and -1 for a left one.
@@ -378,9 +378,9 @@ namespace Entities.Components.LiveInput
                 TryGetMCUComponentForSensorType(ARM_SENSOR_ID, out MCUSensorComponent armComponent) &&  
                 TryGetMCUComponentForSensorType(HAND_SENSOR_ID, out MCUSensorComponent handSensorComponent))
             {
-                EntityTypes.TransformComponent currentEMFTransform = armInWorldComponent.entity.transform;
-                EntityTypes.TransformComponent backpackTransform = armComponent.entity.transform;
-                EntityTypes.TransformComponent handTransform = handSensorComponent.entity.transform;
+                TransformComponent currentEMFTransform = armInWorldComponent.entity.transform;
+                TransformComponent backpackTransform = armComponent.entity.transform;
+                TransformComponent handTransform = handSensorComponent.entity.transform;
                 
                 // The arm-to-EMF rotation delta and position offset are applied to the hand. This
                 // must happen after the sync loop, otherwise the sync would overwrite the
@@ -442,7 +442,7 @@ namespace Entities.Components.LiveInput
             armInWorldComponent.isOffline = true;
             var armInWorld = EntityFactory.CreateEntityWithTransform(armInWorldComponent.GetHex());
             armInWorld.AddComponent(armInWorldComponent);
-            armInWorld.SetParent(entity, keepWorldPos: false);
+            armInWorld.SetParent(entity, persistLocalValues: true);
             armInWorld.transform.SetLocalPosition(
                 new Vector3(armInWorldComponent.byteAddr / 10f * sign, 1f, 0f));
             

@@ -42,10 +42,10 @@ namespace Entities.Components.Locomotion
             _maxStrikeWindow = maxStrikeWindow;
             _maxToeOffWindow = maxToeOffWindow;
 
-            // These peak detectors come from the imported namespace and take a threshold, a
-            // smoothing time and a refractory count, unlike the nested PeakDetector above.
-            _gyroXPeakDetector = new PeakDetector(gyroPeakThreshold, smoothingWindowSeconds: 0.03f, refractorySamples: 2);
-            _accelMagPeakDetector = new PeakDetector(accelStrikeThreshold, smoothingWindowSeconds: 0.03f, refractorySamples: 3);
+            // These peak detectors take a threshold, a minimum time between peaks in seconds and a
+            // smoothing window in samples.
+            _gyroXPeakDetector = new PeakDetector(gyroPeakThreshold, minInterval: 0.03f, smoothingWindow: 2);
+            _accelMagPeakDetector = new PeakDetector(accelStrikeThreshold, minInterval: 0.03f, smoothingWindow: 3);
         }
 
         public void Reset()

@@ -202,7 +202,7 @@ namespace Entities.Components.Locomotion
             KinematicStatic.Pose(_filteredActorKinematic.RightLeg, rightFootTarget);
         }
 
-        public void ApplyKinematicOnFoot(bool right, Vector3 target, float angle, float blend)
+        public void ApplyKinematicOnFoot(bool right, Vector3 target, float angle, float blend = 1f)
         {
             if (_filteredActorKinematic == null)
                 _filteredActorKinematic = new IKbody(newtonComponent.humanoidComponent);
@@ -378,7 +378,7 @@ namespace Entities.Components.Locomotion
             }
             else
             {
-                FloatCurve curveOut = new FloatCurve();
+                FloatCurve curveOut = new FloatCurve(0, CurveKeyType.SMALL);
                 curveOut.AddKey(TimeLong.zero, newValue);
                 action.AddFCurve("*MainTarget*", SNAPSPACING_PATH, curveOut);
             }

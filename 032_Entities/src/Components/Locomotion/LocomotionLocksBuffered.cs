@@ -9,7 +9,6 @@ using Entities.Extensions;
 using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes;
-using Rec = Entities.Resources.EntitiesResources.Recordables;
 using System.Numerics;
 
 namespace Entities.Components.Locomotion
@@ -39,7 +38,7 @@ namespace Entities.Components.Locomotion
         private static FloatCurve BinaryCurve(FloatCurve valueCurve, FloatCurve threshOldCurve)
         {
             
-            var newCurve = new FloatCurve(0);
+            var newCurve = new FloatCurve(0, CurveKeyType.SMALL_BYTE, false, 4);
             // The first sample sets the starting state, so the output always has a key at time
             // zero even if the state never changes.
             bool curveValue = valueCurve.GetKeyValue(0) > threshOldCurve.GetKeyValue(0);

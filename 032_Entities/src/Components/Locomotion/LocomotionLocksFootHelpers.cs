@@ -68,7 +68,7 @@ static class LocomotionLocksFootHelpers
            
                 new ContactInput(rightFootPosition.GetKeyValue(i), rightFootrotation.GetKeyValue(i),rightAcceleration.GetKeyValue(i))
             };
-            bipedal.Update(intraFrameInput, i, lastTime);
+            bipedal.Update(intraFrameInput, lastTime);
         
             leftFootLockProbability = bipedal.Locks[0];
             rightFootLockProbability = bipedal.Locks[1];

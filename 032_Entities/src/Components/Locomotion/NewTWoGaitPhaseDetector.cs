@@ -96,7 +96,7 @@ public class NewTWoGaitPhaseDetector
                     // roll hold in the same frame, HeelOff wins.
                     if (_phaseTimer > 0.04f && gyroMag > 3f && verticalAccel > 10) nextPhase = GaitPhase.HeelOff;
                     else if (_phaseTimer > 0.04f && gyroMag > 3f && isStill) nextPhase = GaitPhase.ToeOff;
-                    else if (_phaseTimer > 0.5f && accelMag.Magnitude() > 2f)
+                    else if (_phaseTimer > 0.5f && accelMag > 2f)
                         nextPhase = GaitPhase.Slide;
                         
 

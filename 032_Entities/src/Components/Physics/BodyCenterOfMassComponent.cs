@@ -41,7 +41,7 @@ namespace Entities.Components.Physics
         /// Only entries whose entity name is in mask count; a name listed twice in mask adds that
         /// entry twice. Entries are not checked with IsValid here.
         /// </summary>
-        public Vector3 GetCenterOfMass(string[] mask)
+        public Vector3 GetCenterOfMass(params string[] mask)
         {
             Vector3 combinedCenterOfMass = Vector3.Zero;
             float totalWeight = 0;

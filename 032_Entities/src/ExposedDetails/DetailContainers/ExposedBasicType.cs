@@ -5,7 +5,6 @@ using Entities.Persistence;
 using Entities.Helper;
 using EntityTypes;
 using EntityTypes.ExposedDetails.Attributes;
-using Package = EntityTypes.Component.Package;
 using System;
 using System.Reflection;
 using System.Numerics;

@@ -8,7 +8,6 @@ using Entities.Components.Reference;
 using EntityTypes.ExposedDetails.Attributes;
 using System;
 using System.Reflection;
-using Package = EntityTypes.Component.Package;
 
 namespace Entities.ExposedDetails.DetailContainers
 {

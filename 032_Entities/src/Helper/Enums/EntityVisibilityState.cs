@@ -13,6 +13,18 @@ namespace Entities.Helper.Enums
         [Description("Hidden")]
         HIDE,
         [Description("Ghosted")]
-        GHOST
+        GHOST,
+
+        // Other names callers use for the states above.
+        [Description("Visible")]
+        Visible = SHOW,
+        [Description("Visible")]
+        Shown = SHOW,
+        [Description("Hidden")]
+        Hidden = HIDE,
+        [Description("Hidden")]
+        EntirelyHidden = HIDE,
+        [Description("Hidden")]
+        Off = HIDE
     }
 }

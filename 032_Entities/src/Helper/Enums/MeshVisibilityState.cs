@@ -20,6 +20,18 @@ namespace Entities.Helper.Enums
         [Description("Full body")]
         FULLBODY = BODY | HANDS | FACE,
         [Description("Hands and face")]
-        HANDS_AND_FACE = HANDS | FACE
+        HANDS_AND_FACE = HANDS | FACE,
+
+        // Other names callers use for the states above.
+        [Description("Body only")]
+        Body = BODY,
+        [Description("Hands only")]
+        Hands = HANDS,
+        [Description("Face only")]
+        Face = FACE,
+        [Description("Full body")]
+        Both = FULLBODY,
+        [Description("Hands and face")]
+        HandsAndFace = HANDS_AND_FACE
     }
 }

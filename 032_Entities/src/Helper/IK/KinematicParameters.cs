@@ -1,7 +1,6 @@
 using System.Numerics;
 using EntityTypes.ExposedDetails.Attributes;
 using MessagePack;
-using EulerAngles = EntityTypes.EulerAngles;
 using Quaternion = System.Numerics.Quaternion;
 using Vector3 = System.Numerics.Vector3;
 

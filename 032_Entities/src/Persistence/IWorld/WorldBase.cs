@@ -142,12 +142,12 @@ namespace Entities.Persistence.IWorld
 			Entity coilProEntity = EntityFactory.CreateCoilPro();
 				
 			_cachedCoilProComponent = coilProEntity.GetComponent<CoilProComponent>();
-			var coilProAction = (CoilProLiveAction)_cachedCoilProComponent.CreateNewLiveAction();
+			var coilProAction = (CoilProLiveAction)_cachedCoilProComponent.CreateNewLiveAction(null);
 				
 			coilProAction.LastSystemTimestamp = systemTimestamp;
 			coilProAction.LastHardwareTimestamp = hardwareTimestamp;
 				
-			coilProAction.InitializeConstraints("*CoilPro*", _cachedCoilProComponent);
+			coilProAction.InitializeConstraints("*CoilPro*", _cachedCoilProComponent, null);
 
 			// assume that live action is created recently, and CoilPro packets will come for sure
 			coilProAction.NotifyPacketReceived();
@@ -433,6 +433,14 @@ namespace Entities.Persistence.IWorld
 
 		[IgnoreMember]
 		public int RunningPipeline { get; protected set; }
+
+		/// <summary>
+		/// Values of RunningPipeline, which counts the pipeline passes in progress.
+		/// </summary>
+		public static class Pipeline
+		{
+			public const int Inactive = 0;
+		}
 
 
 		/// <summary>
@@ -2563,7 +2571,7 @@ namespace Entities.Persistence.IWorld
 			{
 				// Actions that are not manually paired get a hidden ghost. Manually paired ones
 				// get no visibility state.
-				AddGhostOnInputConnected(action.GetSyncedLiveEntity(), action, !IsLiveActionManuallyPaired(action) ? EntityVisibilityState.HIDE : EntityVisibilityState.NONE);
+				AddGhostOnInputConnected(action.GetSyncedLiveEntity(), action, !IsLiveActionManuallyPaired(action) ? EntityVisibilityState.HIDE : EntityVisibilityState.GHOST);
 			}
 			
 			CheckGhostedDeviceConnectionStatus();

@@ -2,6 +2,7 @@ using System;
 using MessagePack;
 using MessagePack.Resolvers;
 using Entities.Exceptions;
+using Entities.MessagePackFormatters;
 
 namespace Entities.Persistence.Serializer
 {

@@ -18,6 +18,15 @@ namespace EntityTypes.Animation.Attributes
 
         public bool IsExposed { get; set; }
         public bool AllowOverride { get; set; }
+        /// <summary>
+        /// When recording a live input, take the value of the live source's own member rather
+        /// than the value of the driven member.
+        /// </summary>
+        public bool syncOnLiveInput { get; set; }
+        /// <summary>
+        /// Record every sample of this target, without removing redundant keys.
+        /// </summary>
+        public bool skipKeyReducer { get; set; }
 
         public bool hasSubTargets => subTargets != null && subTargets.Length > 0;
 

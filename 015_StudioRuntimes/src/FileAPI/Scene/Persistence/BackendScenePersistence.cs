@@ -20,7 +20,6 @@ using BeldaRel;
 using JalvorixTeams.models;
 using JalvorixTeams.models.assets;
 using JalvorixTeams.models.inputs;
-using JalvorixTeams.models.responses;
 using JalvorixTeams.models.ValueObjects;
 using JalvorixTeamsUtil;
 using StudioLib;

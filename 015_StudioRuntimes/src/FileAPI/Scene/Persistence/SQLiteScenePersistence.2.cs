@@ -15,7 +15,7 @@ using StudioRuntimes.Syncing;
 
 namespace StudioRuntimes.FileAPI.Scene.Persistence
 {
-    public partial class SQLiteScenePersistence : IScenePersistence, IDisposable
+    public partial class SQLiteScenePersistence : IScenePersistence, IDisposable, IAsyncDisposable
     {
         private const string VERSION_KEY = "VERSION";
         private const string CREATED_TIMESTAMP_KEY = "CREATED_TIMESTAMP";
@@ -50,7 +50,8 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             ProjectId projectId,
             SceneId sceneId,
             bool useConnectionPooling,
-            IDataSerializer dataSerializer)
+            IDataSerializer dataSerializer,
+            bool readOnly = false)
         {
             if (dataSerializer == null)
             {
@@ -72,6 +73,10 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             {
                 _connectionString += ";Pooling=false";
             }
+            if (readOnly)
+            {
+                _connectionString += ";Mode=ReadOnly";
+            }
             _dataSerializer = dataSerializer;
         }
 
@@ -81,7 +86,8 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             ProjectId projectId,
             SceneId sceneId,
             bool useConnectionPooling = true,
-            IDataSerializer dataSerializer = null)
+            IDataSerializer dataSerializer = null,
+            bool readOnly = false)
         {
             var scenePath = Path.Combine(persistencePath, teamId.Value, projectId.Value, sceneId.Value);
             if (!Directory.Exists(scenePath))
@@ -96,7 +102,14 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                 projectId,
                 sceneId,
                 Jalvorix.Configuration.SettingsManager.Current.GetValue("Debug.useConnectionPooling", true) && useConnectionPooling,
-                dataSerializer ?? new MessagePackDataSerializer());
+                dataSerializer ?? new MessagePackDataSerializer(),
+                readOnly);
+            // A read-only persistence neither creates nor migrates: the database must already be
+            // there at the current version.
+            if (readOnly)
+            {
+                return newPersistence;
+            }
             // The database must exist before migrating, since migration reads the version from the
             // _Info table.
             await newPersistence.CreateDatabaseIfNotExists();
@@ -522,6 +535,12 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
 
         public void Dispose()
         {
+        }
+
+        public ValueTask DisposeAsync()
+        {
+            Dispose();
+            return ValueTask.CompletedTask;
         }
 
         /// <summary>

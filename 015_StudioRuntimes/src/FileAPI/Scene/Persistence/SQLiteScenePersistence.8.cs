@@ -16,6 +16,7 @@ using JalvorixTeams.models;
 using JalvorixTeams.models.assets;
 using JalvorixTeams.models.ValueObjects;
 using System.IO;
+using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 
 namespace StudioRuntimes.FileAPI.Scene.Persistence
 {
@@ -348,7 +349,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             public virtual Task AfterMigration(SQLiteScenePersistence persistence) => Task.CompletedTask;
         }
 
-        private class FlatFilesToDbMigration : Migration
+        private partial class FlatFilesToDbMigration : Migration
         {
             public override string Info => "Upgrade from flat files.";
 

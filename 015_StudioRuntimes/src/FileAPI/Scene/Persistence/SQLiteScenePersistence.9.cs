@@ -11,7 +11,6 @@ using Entities.Animation.ClipPlayer;
 using Entities.Persistence.Serializer;
 using Entities.Tracks;
 using Entities.Validation;
-using Google.FlatBuffers;
 using Microsoft.Data.Sqlite;
 using JalvorixTeams.models;
 using JalvorixTeams.models.assets;

@@ -11,7 +11,7 @@ using Entities.Components.Material;
 using Entities.Enumerators;
 using EntitiesExporters.Export;
 using EntitiesExporters.Helper;
-using EntitiesExporters.FbxSdkWrapper;
+using static EntitiesExporters.FbxSdkWrapper;
 using Entities.Persistence;
 using EntityMathematics;
 using EntityMathematics.Extensions;
@@ -76,7 +76,7 @@ namespace Entities.Exporters.FBX
 		/// option says.
 		/// </summary>
 		private bool isInbetweenShapesSupported => this.ExportTask.Options.ExportInbetweenShapes &&
-			this.ExportTask.Options.FbxFileVersion != FbxFileVersion.FBX2012;
+			this.ExportTask.Options.FbxFileVersion != FBXFileVersion.FBX201200;
 
 		/// <summary>
 		/// Dashes and spaces in node names are replaced with underscores.

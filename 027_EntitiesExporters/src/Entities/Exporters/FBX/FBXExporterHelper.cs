@@ -1,5 +1,5 @@
 using EntitiesExporters.Export;
-using EntitiesExporters.FbxSdkWrapper;
+using static EntitiesExporters.FbxSdkWrapper;
 using EntityMathematics.Extensions;
 using System;
 using System.Numerics;

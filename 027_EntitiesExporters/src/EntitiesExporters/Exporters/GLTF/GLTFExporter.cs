@@ -189,9 +189,9 @@ namespace EntitiesExporters.Exporters.GLTF
             for (var i = 0; i < channel.Shapes[0].numberOfDiffPoints; ++i)
             {
               var diffIndex = channel.Shapes[0].GetDiffIndexToVertexIndex(i);
-              // Sets the delta for the vertex that this diff point refers to, using the unmirrored
-              // base position.
-              morpher.SetVertexDelta(meshComponent.vertices[diffIndex], channel.Shapes[0].vertices[i]);
+              // Sets the delta for the vertex that this diff point refers to. The vertex is found by
+              // its position, so key and delta are mirrored like the mesh vertices above.
+              morpher.SetVertexDelta(meshComponent.vertices[diffIndex] * new Vector3(-1, 1, 1), channel.Shapes[0].vertices[i] * new Vector3(-1, 1, 1));
             }
           }
         }

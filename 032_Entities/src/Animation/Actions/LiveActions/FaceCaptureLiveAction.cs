@@ -95,17 +95,17 @@ namespace Entities.Animation.Actions.LiveActions
             // and also applied to the layer.
             BundleCommandsHelper.TrySetAndBundleConstraintValue(
                     clip, layer, this, constraint, nameof(FaceCaptureConstraint.constrainedComponent),
-                    nameof(AnimatableReference.animatableKey), MAIN_TARGET_REFERENCE_KEY, bundledCommands);
+                    nameof(IConstraintComponentReference.animatableKey), MAIN_TARGET_REFERENCE_KEY, bundledCommands);
             BundleCommandsHelper.TrySetAndBundleConstraintValue(
                     clip, layer, this, constraint, nameof(FaceCaptureConstraint.constrainedComponent),
-                    nameof(ComponentReferenceBase.componentPath), newtonComponent.animatableComponent.GetPathForComponent(newtonComponent), bundledCommands);
+                    nameof(IConstraintComponentReference.componentPath), newtonComponent.animatableComponent.GetPathForComponent(newtonComponent), bundledCommands);
 
             BundleCommandsHelper.TrySetAndBundleConstraintValue(
                     clip, layer, this, constraint, nameof(FaceCaptureConstraint.faceCaptureSource),
-                    nameof(AnimatableReference.animatableKey), animatableKey, bundledCommands);
+                    nameof(IConstraintComponentReference.animatableKey), animatableKey, bundledCommands);
             BundleCommandsHelper.TrySetAndBundleConstraintValue(
                     clip, layer, this, constraint, nameof(FaceCaptureConstraint.faceCaptureSource),
-                    nameof(ComponentReferenceBase.componentPath), animatableComponent.GetPathForComponent(liveInputComponent), bundledCommands);
+                    nameof(IConstraintComponentReference.componentPath), animatableComponent.GetPathForComponent(liveInputComponent), bundledCommands);
 
             // Also set directly here, so the constraint holds the paths even if the helper bundled
             // nothing.

@@ -159,6 +159,19 @@ namespace Entities.Animation.Actions.LiveActions
         public override void Dispose()
         {
         }
+
+        /// <summary>
+        /// Generic input is recorded straight into curves (MergeInputWorld, RecordInputWorld), so
+        /// this action has no constraints to set up or repoint.
+        /// </summary>
+        public override void InitializeConstraints(string animatableKey, BaseLiveInputComponent liveInputComponent, List<object> bundledCommands)
+        {
+        }
+
+        public override void CheckConstraintsOnPair(string animatableKey, string animatableKey2, BaseClip clip,
+            BaseLiveInputComponent liveInputComponent, Entities.Components.NewtonComponent newtonComponent, List<object> bundledCommands)
+        {
+        }
     }
 
     

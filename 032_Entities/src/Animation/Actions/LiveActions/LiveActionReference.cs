@@ -15,7 +15,7 @@ namespace Entities.Animation.Actions.LiveActions
     [MessagePackObject(false)]
     public class LiveActionReference<T> : IActionReference where T : BaseLiveAction
     {
-        [IgnoreMember] public event EventHandler<EventArgsMultiple<T>> onValueChange;
+        [field: IgnoreMember] public event EventHandler<EventArgsMultiple<T>> onValueChange;
         [Key("actionId")] public Guid actionId { get; private set; }
         [IgnoreMember] public T action { get; protected set; }
 

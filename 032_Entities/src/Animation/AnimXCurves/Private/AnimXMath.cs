@@ -26,13 +26,13 @@ namespace Entities.Animation.AnimXCurves.Private
 		}
 
 		/// <summary>
-		/// Uses Floor, so for negatives the fraction stays in [0, 1); e.g. -1.25 gives intpart -2
-		/// and returns 0.75.
+		/// Like C modf: truncates toward zero, so the fraction keeps the sign of x; e.g. -1.25 gives
+		/// intpart -1 and returns -0.25.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		public static double Modf(double x, out double intpart)
 		{
-			intpart = Math.Floor(x);
+			intpart = Math.Truncate(x);
 			return x - intpart;
 		}
 	}

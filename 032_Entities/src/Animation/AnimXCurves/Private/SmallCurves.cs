@@ -43,7 +43,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		public TimeLong GetKeyTime(int index) {
 			// Reads through a typed view instead of a byte offset. Both reach the same key only
 			// while the struct size matches GetKeySize.
-			Time timestamp = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys)[index].timestamp;
+			Time timestamp = MemoryMarshal.Cast<byte, SmallByteKey>((Span<byte>)_curveModel.keys)[index].timestamp;
 			return new TimeLong(timestamp.GetSeconds());
 		}
 		#region Value
@@ -108,7 +108,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		/// entries are written from 0.
 		/// </summary>
 		public void GetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallByteKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallByteKey bKey = ref keys[i + startIndex];
@@ -121,7 +121,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			}
 		}
 		public void GetKeyInfos(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallByteKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < indices.Length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallByteKey bKey = ref keys[indices[i]];
@@ -138,7 +138,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		/// was.
 		/// </summary>
 		public void GetKeyInfosTime(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallByteKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < indices.Length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallByteKey bKey = ref keys[indices[i]];
@@ -146,7 +146,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			}
 		}
 		public void SetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallByteKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallByteKey bKey = ref keys[i + startIndex];
@@ -176,7 +176,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		/// sort runs on a copy that is then written back over the buffer.
 		/// </summary>
 		public void Sort() {
-			var keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallByteKey>((Span<byte>)_curveModel.keys);
 			SmallByteKey[] sortKeys = keys.Slice(0, _curveModel.keyCount).ToArray();
 			Array.Sort(sortKeys, new SmallByteKeyComparer());
 			var span = new Span<SmallByteKey>(sortKeys);
@@ -190,7 +190,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		/// </summary>
 		public int FindClosestIndexBinarySearchEndOfSegment(TimeLong searchTimeLong, int L, int R) {
 			Time searchTime = new Time(searchTimeLong.GetSeconds());
-			Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+			Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>((Span<byte>)_curveModel.keys);
 			int count = _curveModel.keyCount;
 			if (count == 0)
 				return -1;
@@ -227,7 +227,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		/// than two keys.
 		/// </summary>
 		public double CalculateSamplingRate() {
-			Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>(_curveModel.keys);
+			Span<SmallByteKey> keys = MemoryMarshal.Cast<byte, SmallByteKey>((Span<byte>)_curveModel.keys);
 			int count = _curveModel.keyCount;
 			if (count < 2)
 				return 0;
@@ -339,7 +339,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		}
 		#region Batch
 		public void GetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallKey sKey = ref keys[i + startIndex];
@@ -350,7 +350,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			}
 		}
 		public void GetKeyInfos(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < indices.Length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallKey sKey = ref keys[indices[i]];
@@ -361,7 +361,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			}
 		}
 		public void GetKeyInfosTime(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < indices.Length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallKey sKey = ref keys[indices[i]];
@@ -375,7 +375,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			sKey.value = info.value;
 		}
 		public void SetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallKey sKey = ref keys[i + startIndex];
@@ -397,7 +397,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			Unsafe.As<byte, SmallKey>(ref _curveModel.keys[startIndex]).timestamp += offsetTime;
 		}
 		public void Sort() {
-			var keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallKey>((Span<byte>)_curveModel.keys);
 			SmallKey[] sortKeys = keys.Slice(0, _curveModel.keyCount).ToArray();
 			Array.Sort(sortKeys, new SmallKeyComparer());
 			var span = new Span<SmallKey>(sortKeys);
@@ -406,7 +406,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		}
 		// Binary search to nearest
 		public int FindClosestIndexBinarySearchEndOfSegment(TimeLong searchTime, int L, int R) {
-			Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+			Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>((Span<byte>)_curveModel.keys);
 			int count = _curveModel.keyCount;
 			if (count == 0)
 				return -1;
@@ -434,7 +434,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			return -1;
 		}
 		public double CalculateSamplingRate() {
-			Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>(_curveModel.keys);
+			Span<SmallKey> keys = MemoryMarshal.Cast<byte, SmallKey>((Span<byte>)_curveModel.keys);
 			int count = _curveModel.keyCount;
 			if (count < 2)
 				return 0;
@@ -489,7 +489,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			_curveModel = curveModel;
 		}
 		public TimeLong GetKeyTime(int index) {
-			Time timestamp = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys)[index].timestamp;
+			Time timestamp = MemoryMarshal.Cast<byte, SmallHalfKey>((Span<byte>)_curveModel.keys)[index].timestamp;
 			// Converts using double seconds, while GetKeyInfo uses float seconds. The two results
 			// can differ in the last bits.
 			return new TimeLong(timestamp.GetSecondsDouble());
@@ -542,7 +542,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		}
 		#region Batch
 		public void GetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallHalfKey b = ref keys[i + startIndex];
@@ -553,7 +553,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			}
 		}
 		public void GetKeyInfos(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < indices.Length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallHalfKey bKey = ref keys[indices[i]];
@@ -564,7 +564,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			}
 		}
 		public void GetKeyInfosTime(ReadOnlySpan<int> indices, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < indices.Length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallHalfKey bKey = ref keys[indices[i]];
@@ -578,7 +578,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			bKey.value.Set(info.value);
 		}
 		public void SetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos) {
-			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>((Span<byte>)_curveModel.keys);
 			for (int i = 0; i < length; ++i) {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallHalfKey bKey = ref keys[i + startIndex];
@@ -600,7 +600,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			Unsafe.As<byte, SmallHalfKey>(ref _curveModel.keys[startIndex]).timestamp.SetSeconds(time.GetSeconds());
 		}
 		public void Sort() {
-			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+			var keys = MemoryMarshal.Cast<byte, SmallHalfKey>((Span<byte>)_curveModel.keys);
 			SmallHalfKey[] sortKeys = keys.Slice(0, _curveModel.keyCount).ToArray();
 			Array.Sort(sortKeys, new SmallHalfKeyComparer());
 			var span = new Span<SmallHalfKey>(sortKeys);
@@ -609,7 +609,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		}
 		public int FindClosestIndexBinarySearchEndOfSegment(TimeLong searchTimeLong, int L, int R) {
 			Time searchTime = new Time(searchTimeLong.GetSeconds());
-			Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+			Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>((Span<byte>)_curveModel.keys);
 			int count = _curveModel.keyCount;
 			if (count == 0)
 				return -1;
@@ -637,7 +637,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 		}
 
 		public double CalculateSamplingRate() {
-			Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>(_curveModel.keys);
+			Span<SmallHalfKey> keys = MemoryMarshal.Cast<byte, SmallHalfKey>((Span<byte>)_curveModel.keys);
 			int count = _curveModel.keyCount;
 			if (count < 2)
 				return 0;

@@ -37,7 +37,12 @@ namespace Entities.Animation.Layers.PostProcess
             Idling,
             PendingStart,
             Started,
-            NotReady
+            NotReady,
+
+            // Other names callers use: a layer that has finished processing is idle (ready), and
+            // one that could not be set up stays NotReady (failed).
+            Ready = Idling,
+            Failed = NotReady
         }
 
         protected ProcessStatus status { get; private set; }

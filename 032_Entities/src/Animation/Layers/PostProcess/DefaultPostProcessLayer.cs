@@ -6,7 +6,7 @@ using Entities.Components;
 using Entities.Helper;
 using Serilog;
 
-using Animatables = System.Collections.Generic.List<Entities.AnimatableReference>;
+using Animatables = System.Collections.Generic.List<Entities.Animation.AnimatableReference>;
 
 namespace Entities.Animation.Layers.PostProcess
 {
@@ -23,7 +23,7 @@ namespace Entities.Animation.Layers.PostProcess
 
         protected int framesPerStep;
 
-        public DefaultPostProcessLayer(ILogger logger, IPostProcessable postprocessable, AnimationClip parentClip, BaseLayer sourcelayer) : base(logger, postprocessable, parentClip, sourcelayer, alwaysPlayback: true)
+        public DefaultPostProcessLayer(ILogger logger, IPostProcessable postprocessable, AnimationClip parentClip, BaseLayer sourcelayer) : base(logger, postprocessable, parentClip, sourcelayer)
         {
             // Takes the NewtonComponent from the first animatable, so at least one animatable must
             // exist or this throws.

@@ -13,7 +13,7 @@ using Serilog;
 using Quaternion = System.Numerics.Quaternion;
 using Vector3 = System.Numerics.Vector3;
 
-using Animatables = System.Collections.Generic.List<Entities.AnimatableReference>;
+using Animatables = System.Collections.Generic.List<Entities.Animation.AnimatableReference>;
 
 namespace Entities.Animation.Layers.PostProcess
 {

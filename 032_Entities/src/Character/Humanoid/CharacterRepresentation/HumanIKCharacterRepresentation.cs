@@ -437,7 +437,7 @@ namespace Entities.Character.Humanoid.CharacterRepresentation
                         case HumanIKBone.RightInHandThumb:
                             break;
                         case HumanIKBone.RightHandThumb1:
-                            humanoidComponent.SetBoneEntityReference(HumanBodyBone.RIghtThumbFirst, bonePair.Value);
+                            humanoidComponent.SetBoneEntityReference(HumanBodyBone.RightThumbFirst, bonePair.Value);
                             break;
                         case HumanIKBone.RightHandThumb2:
                             humanoidComponent.SetBoneEntityReference(HumanBodyBone.RightThumbSecond, bonePair.Value);

@@ -53,7 +53,7 @@ namespace Entities.Components.Animation.IK{
             // limits.
             if(System.Math.Abs(delta) > 0){
                 //apply rotation
-                return Quaternion.CreateFromAxisAngle(Axis, delta) * newRotation;
+                return Quaternion.CreateFromAxisAngle(Axis, delta * Mathf.Deg2Rad) * newRotation;
             }else{
                 return newRotation;
             }
@@ -61,6 +61,12 @@ namespace Entities.Components.Animation.IK{
 
         public void ApplyLimitToTransfrom(){
             entity.transform.localRotation = ApplyLimitLocal(entity.transform.localRotation);
+        }
+
+        /// <summary>
+        /// The hinge limit keeps no per-solve state.
+        /// </summary>
+        public void Reset(){
         }
     }
 }

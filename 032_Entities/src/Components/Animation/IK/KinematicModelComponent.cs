@@ -264,13 +264,13 @@ namespace Entities.Components.Animation.IK
                 EntityMathematics.Extensions.NumericsExtension.Euler(0f, 15f, 90f),
                 new Vector3(-armMinZ, -5f, 0f),
                 new Vector3(armMaxY, armMaxX, 0f),
-                AzimuthRotation.RollAxis.X
+                AzimuthRotation.RollAxis.X_FORWARD
             );
             _joints[idxrightclavicle].RotationLimit = new CharacterJointLimit(
                 EntityMathematics.Extensions.NumericsExtension.Euler(0f, -15f, -90f),
                 new Vector3(-armMinZ, -armMaxX, 0f),
                 new Vector3(armMaxY, 5f, 0f),
-                AzimuthRotation.RollAxis.X
+                AzimuthRotation.RollAxis.X_FORWARD
             );
 
             // Hips, Spine and Chest
@@ -278,28 +278,28 @@ namespace Entities.Components.Animation.IK
                 System.Numerics.Quaternion.Identity,
                 new Vector3(-5f, -5f, 0f),
                 new Vector3(5f, 5f, 0f),
-                AzimuthRotation.RollAxis.X
+                AzimuthRotation.RollAxis.X_FORWARD
             );
 
             _joints[idxspine3].RotationLimit = new CharacterJointLimit(
                 System.Numerics.Quaternion.Identity,
                 spineMin,
                 spineMax,
-                AzimuthRotation.RollAxis.X
+                AzimuthRotation.RollAxis.X_FORWARD
             );
 
             _joints[idxspine2].RotationLimit = new CharacterJointLimit(
                 System.Numerics.Quaternion.Identity,
                 spineMin,
                 spineMax,
-                AzimuthRotation.RollAxis.X
+                AzimuthRotation.RollAxis.X_FORWARD
             );
 
             _joints[idxspine].RotationLimit = new CharacterJointLimit(
                 EntityMathematics.Extensions.NumericsExtension.Euler(0f, 0f, 180f),
                 spineMin,
                 spineMax,
-                AzimuthRotation.RollAxis.X
+                AzimuthRotation.RollAxis.X_FORWARD
             );
 
             // Extremities Lower arms and legs

@@ -806,8 +806,8 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Five
             LegSegmentLengths(out float upperLegLength, out float lowerLegLength);
 
             
-            _cacheLeftKneeAngles = FloatCurve.Sampled(_totalFrames);
-            _cacheRightKneeAngles = FloatCurve.Sampled(_totalFrames);
+            _cacheLeftKneeAngles = FloatCurve.Sampled(_totalFrames, TimeLong.zero, SAMPLE_RATE);
+            _cacheRightKneeAngles = FloatCurve.Sampled(_totalFrames, TimeLong.zero, SAMPLE_RATE);
 
             for(int i = 0; i < 2; i++){
                 var kneeAngleCurve = i == 0 ? _cacheLeftKneeAngles : _cacheRightKneeAngles;

@@ -431,8 +431,8 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
                 // Without runtime data the feet start with zero snap spacing.
                 _foot[LEFT_FOOT_IK].Init(leftLegTransform, totalFrames, runtimeData?.param.snapSpacing ?? 0f);
                 _foot[RIGHT_FOOT_IK].Init(rightLegTransform, totalFrames, runtimeData?.param.snapSpacing ?? 0f);
-                _foot[LEFT_FOOT_IK].Update(initialize: true);
-                _foot[RIGHT_FOOT_IK].Update(initialize: true);
+                _foot[LEFT_FOOT_IK].Update(init: true);
+                _foot[RIGHT_FOOT_IK].Update(init: true);
             }
             else
             {
@@ -780,7 +780,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
                 }
             }
 
-            FloatCurve leftlerp = new FloatCurve(rightlocks.Count, CurveKeyType.SMALL, isSequence: true, stride: 4);
+            FloatCurve leftlerp = new FloatCurve(rightlocks.Count, CurveKeyType.SMALL, allocateOnlyCapacity: true, resizeAlignment: 4);
             for (int x = 1; x < leftlocks.Count - 1; x += 2)
             {
                 long frameA = leftlocks[x - 1];
@@ -793,7 +793,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
                 leftlerp.AddKey(new TimeLong(frameB), lerpvalue);
             }
             leftlerp.AddKey(new TimeLong(endIteration), 1);
-            FloatCurve rightlerp = new FloatCurve(rightlocks.Count, CurveKeyType.SMALL, isSequence: true, stride: 4);
+            FloatCurve rightlerp = new FloatCurve(rightlocks.Count, CurveKeyType.SMALL, allocateOnlyCapacity: true, resizeAlignment: 4);
             for (int x = 1; x < rightlocks.Count - 1; x += 2)
             {
                 long frameA = rightlocks[x - 1];

@@ -11,6 +11,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
     using Entities.Components.LiveInput;
     using Entities.Components.Reference;
     using Entities.Helper;
+    using EntityMathematics;
     using EntityMathematics.Extensions;
     using EntityTypes;
     using EntityTypes.Animation;
@@ -737,8 +738,8 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
             float rightTargetDistance = TargetDistance(this.filteredActorKinematic.RightLeg, rightBendAngle);
             Vector3 rightLegTarget = rightLegPivot + (Vector3.Normalize(rightTarget - rightLegPivot) * rightTargetDistance);
 
-            RePose(this.filteredActorKinematic.LeftLeg, leftLegTarget, leftLegPoleTarget, autoTwistAdjust: false);
-            RePose(this.filteredActorKinematic.RightLeg, rightLegTarget, rightLegPoleTarget, autoTwistAdjust: false);
+            RePose(this.filteredActorKinematic.LeftLeg, leftLegTarget, leftLegPoleTarget, autoKnee: false);
+            RePose(this.filteredActorKinematic.RightLeg, rightLegTarget, rightLegPoleTarget, autoKnee: false);
         }
 
         private void ApplyKinematic()

@@ -58,7 +58,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                 var sensorEntity = EntityFactory.CreateEntityWithTransform(ConvertMCUSensorToEntitiesName(mcu));
                 if (addToWorld)
                     rootComponent.entity.world.AddEntityAsRoot(sensorEntity);
-                sensorEntity.SetParent(rootComponent.entity, keepGlobalTransformation: false);
+                sensorEntity.SetParent(rootComponent.entity, persistLocalValues: true);
 
                 // Spreads new sensors along x by address, mirrored by the glove's sign, so address
                 // 6 sits at 0.6 times sign.

@@ -14,6 +14,7 @@ using EntityMathematics;
 using EntityMathematics.Extensions;
 using EntityTypes.Animation;
 using EntityTypes.Color;
+using EntityTypes.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -1772,13 +1773,13 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
         #region Animation Data and calibrating poses
         public static void SetSmartglovesHorizontalAlignment(this NewtonComponent newtonComponent, BaseClip clip, List<object> bundledCommands)
         {
-            if (newtonComponent.TryGetPairedSmartgloveLeft<SmartglovesComponent>(out var pairedglove, false))
+            if (newtonComponent.TryGetPairedSmartgloveLeft(out var pairedglove, false))
             {
                 // Both hands get the value from whether the avatar is paired to body capture.
                 SetSmartgloveConstraintHorizontalAlignment(pairedglove, newtonComponent.IsPairedToBodyCapture(false), clip, bundledCommands);
             }
 
-            if (newtonComponent.TryGetPairedSmartgloveRight<SmartglovesComponent>(out var otherpairedglove, false))
+            if (newtonComponent.TryGetPairedSmartgloveRight(out var otherpairedglove, false))
             {
                 SetSmartgloveConstraintHorizontalAlignment(otherpairedglove, newtonComponent.IsPairedToBodyCapture(false), clip, bundledCommands);
             }
@@ -1805,7 +1806,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
             }
         }
 
-        public static bool UseBodyPose(NewtonComponent newton)
+        public static bool UseBodyPose(this NewtonComponent newton)
         {
             // A recorded avatar follows the body layer state. A live avatar follows the show-body
             // setting.
@@ -1816,7 +1817,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                      newton.GetShowNewtonBody();
         }
 
-        public static bool IsRecordedNewton(NewtonComponent newton)
+        public static bool IsRecordedNewton(this NewtonComponent newton)
         {
             // An active clip player in the world marks the avatar as recorded.
             return newton.entity.world.TryGetActiveClip(out IClipPlayer player);

@@ -64,7 +64,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
             return axis;
         }
         
-        public Limp(TransformComponent _upper, TransformComponent _lower, TransformComponent _end, Vector3 _hingeaxis, bool _flipped)
+        public Limp(TransformComponent _upper, TransformComponent _lower, TransformComponent _end, Vector3 _hingeaxis, bool _flipped = false)
         {
             Upper = new ComponentReference<TransformComponent> { BaseComponent = _upper};
             Lower = new ComponentReference<TransformComponent> { BaseComponent = _lower};

@@ -37,7 +37,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
             }
         }
 
-        public static byte ConvertToByte(SmartsuitMCUSensorType type)
+        public static byte ConvertToByte(this SmartsuitMCUSensorType type)
         {
             switch (type)
             {
@@ -66,7 +66,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
             }
         }
 
-        public static SmartsuitMCUSensorType ConvertToSmartsuitMCUSensorType(byte addr)
+        public static SmartsuitMCUSensorType ConvertToSmartsuitMCUSensorType(this byte addr)
         {
             switch (addr)
             {

@@ -1,5 +1,6 @@
 using Entities.Abstractions.Helper;
 using Entities.Helper;
+using EntityTypes;
 using EntityTypes.LiveInputFrames;
 using Entities.JalvorixCaptureTools.SensorHub.Serialization;
 using Serilog;

@@ -1,4 +1,4 @@
-using EntitiesExporters.FbxSdkWrapper;
+using static EntitiesExporters.FbxSdkWrapper;
 using System;
 using System.Collections;
 using System.Collections.Generic;

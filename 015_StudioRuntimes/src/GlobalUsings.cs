@@ -1,0 +1,3 @@
+// Code of this part names the namespace Entities.Persistence.IWorld as "IWorld.X"
+// (IWorld.LiveActionStatePoller, ...) from outside Entities.Persistence.
+global using IWorld = Entities.Persistence.IWorld;
