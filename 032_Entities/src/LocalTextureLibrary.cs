@@ -57,4 +57,6 @@ var md5s=new string[files.Length];for(var i=0;i<files.Length;i++){md5s[i]=GetMd5
 for(var i=0;i<md5s.Length;i++){_textureLibraryCache[md5s[i]]=files[i];}}
 private void AddFileToLibrary(string md5,string fileName){if(!_textureLibraryCache.ContainsKey(md5))_textureLibraryCache.Add(md5,fileName);}
 private string[]ListAllFilesInDirectory(){
-return Directory.GetFiles(LibraryDirectory);}}}
+return Directory.GetFiles(LibraryDirectory);}
+// Holds no open files: disposing only drops the cached md5 map.
+public void Dispose(){_textureLibraryCache.Clear();}}}

@@ -15,7 +15,7 @@ namespace Entities.Enumerators
         protected readonly Entity child;
         private List<Entity> entities = new List<Entity>();
 
-        public EntityFromParentToChildEnumerable(Entity parent, Entity child, bool includeParent = true)
+        public EntityFromParentToChildEnumerable(Entity parent, Entity child, bool includeParent = false)
         {
             if (child == null)
                 throw new Exception("Child cannot be null in enumerator");

@@ -8,6 +8,11 @@ namespace Entities.Helper
         Add = 1, 
         Remove = 2, 
         Move = 3,
-        MoveRange = 4
+        MoveRange = 4,
+
+        // Other names callers use for the operations above.
+        AddKey = Add,
+        RemoveKey = Remove,
+        MoveKey = Move
     }
 }

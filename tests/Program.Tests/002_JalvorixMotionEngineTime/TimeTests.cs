@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Jalvorix.MotionEngine.Time;
 
-namespace Program.Tests.Time;
+namespace Program.Tests.MotionTime;
 
 public class TimeStructTests
 {

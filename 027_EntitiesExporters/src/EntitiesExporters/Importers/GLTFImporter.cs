@@ -2,23 +2,21 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SharpGLTF.Schema2;
+using SharpGLTF.Memory;
 using System.Threading.Tasks;
 using System.Threading;
 using Entities;
-using Entities.Mesh;
 using EntityTypes.BlendShapes;
 using System.Numerics;
 using SharpGLTF.Transforms;
 
 using Entities.Components;
 using Entities.Components.Animation;
-using Material = Entities.Materials.Material;
 
 using EntityTypes.Bones;
 using Matrix4x4 = System.Numerics.Matrix4x4;
 using Quaternion = System.Numerics.Quaternion;
 using Entities.Animation;
-using Entities.Interfaces;
 
 using System.IO;
 using Entities.Animation.AnimXCurves;
@@ -180,7 +178,7 @@ namespace EntitiesExporters.Importers
 
                     if (translationChannel != null)
                     {
-                        Vector3Curve translationCurve = new Vector3Curve(0, CurveKeyType.Linear);
+                        Vector3Curve translationCurve = new Vector3Curve(0, CurveKeyType.SMALL);
 
                         System.Collections.Generic.IEnumerable<(float Time, Vector3 Translation)> translationKeyframes = translationChannel.GetTranslationSampler().GetLinearKeys();
 
@@ -200,7 +198,7 @@ namespace EntitiesExporters.Importers
 
                     if (rotationChannel != null)
                     {
-                        QuaternionCurve rotationCurve = new QuaternionCurve(0, CurveKeyType.Linear);
+                        QuaternionCurve rotationCurve = new QuaternionCurve(0, CurveKeyType.SMALL);
 
                         System.Collections.Generic.IEnumerable<(float Time, Quaternion Rotation)> rotationKeyframes = rotationChannel.GetRotationSampler().GetLinearKeys();
 
@@ -243,7 +241,7 @@ namespace EntitiesExporters.Importers
 
                     if (scaleChannel != null)
                     {
-                        Vector3Curve scaleCurve = new Vector3Curve(0, CurveKeyType.Linear);
+                        Vector3Curve scaleCurve = new Vector3Curve(0, CurveKeyType.SMALL);
 
                         System.Collections.Generic.IEnumerable<(float Time, Vector3 Scale)> scaleKeyframes = scaleChannel.GetScaleSampler().GetLinearKeys();
 

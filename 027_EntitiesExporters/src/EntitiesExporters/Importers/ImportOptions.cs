@@ -1,5 +1,4 @@
 using Entities.Helper;
-using Entities.Mesh;
 
 namespace EntitiesExporters.Importers
 {

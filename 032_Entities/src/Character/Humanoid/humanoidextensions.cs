@@ -81,7 +81,7 @@ namespace Entities.Character.Humanoid
             target.SetAsReferencePose();
         }
 
-        public static void MapSkeletonTemplate(HumanoidComponent humanoid, EntityResources.SkeletonTemplateResource.SkeletonTemplateType templateTarget, Dictionary<Guid, string> map)
+        public static void MapSkeletonTemplate(this HumanoidComponent humanoid, EntityResources.SkeletonTemplateResource.SkeletonTemplateType templateTarget, Dictionary<Guid, string> map)
         {
             var giFile = EntityResources.SkeletonTemplateResource.GetSkeletonTemplate(templateTarget);
             var giFileResource = Encoding.ASCII.GetString(giFile);

@@ -93,6 +93,12 @@ namespace Entities.ExposedDetails.DetailContainers
 			((IEventList)GetValue()).RemoveAt(index);
 		}
 
+		// The synced list edits are named after these ("#Add", "#InsertAt", "#RemoveAt" in
+		// SerializedPropertyChange), and commands build their paths with nameof.
+		public void Add(object instance) => AddInstance(instance);
+		public void InsertAt(int index, object instance) => InsertInstanceAt(index, instance);
+		public void RemoveAt(int index) => RemoveInstanceAt(index);
+
 		/// <summary>
 		/// The addListeners argument is not stored here, so this constructor subscribes only if
 		/// isListening is already true.

@@ -12,6 +12,12 @@ namespace Entities.Persistence.Notifications
 
         Warning = 3,
 
-        Error = 4
+        Error = 4,
+
+        // Other names callers use: a plain event and a progress note (saving, downloading) are
+        // informational, a failure is an error.
+        Event = Info,
+        Saving = Info,
+        Failed = Error
     }
 }

@@ -16,6 +16,10 @@ namespace Entities.Exporters.FBX
 {
 	public class BVHExporter : ExporterBase
 	{
+		public BVHExporter(Serilog.ILogger logger) : base(logger)
+		{
+		}
+
 		public const float SPACE_SCALE = 1f;
 		private const float UNITS_SCALE = 100f;
 
@@ -75,9 +79,10 @@ namespace Entities.Exporters.FBX
 		{
 			if (ExportTask.EntityGuidsToExport == null) throw new NullReferenceException("EntityGuidsToExport");
 
+			var charIndex = 0;
 			foreach (Entity item in new AllEntitiesWithIdsInWorldEnumerable(worldToExport, ExportTask.EntityGuidsToExport))
 			{
-				GetExportRootEntity(out Entity entity, item);
+				if (GetExportRootEntity(out Entity entity, item, charIndex)) charIndex++;
 				// An export root with no children has no skeleton to write.
 				if (entity == null || entity.childCount == 0) throw new ArgumentException("Entity for BVH export is not found");
 				WriteBVH(filePath, entity);

@@ -29,6 +29,10 @@ namespace Entities.Exporters.FBX
 {
 	public class FBXExporter : ExporterBase
 	{
+		public FBXExporter(ILogger logger) : base(logger)
+		{
+		}
+
 		/// <summary>
 		/// Four doubles for each control point and normal (X, Y, Z and a trailing 0), which is the
 		/// buffer layout the shape calls read.
@@ -295,7 +299,7 @@ namespace Entities.Exporters.FBX
 					{
 						// Direct children of the imported root become scene roots unless they
 						// carry a mesh, in which case they keep their parent and local transform.
-						var isRoot = entity.parent == importedRootComponent.entity && !entity.TryGetComponentWithInterface<IMeshComponent>(ref meshComponent);
+						var isRoot = entity.parent == importedRootComponent.entity && !entity.TryGetComponentWithInterface<IMeshComponent>(out meshComponent);
 						this.CreateNode(entity, humanoid, namespaceName, isRoot);
 					}
 				}
@@ -420,7 +424,7 @@ namespace Entities.Exporters.FBX
 				{
 					foreach (var entity in new AllEntitiesInHierarchyEnumerable(child))
 					{
-						if (entity.TryGetComponentWithInterface<IMeshComponent>(ref meshComponent))
+						if (entity.TryGetComponentWithInterface<IMeshComponent>(out meshComponent))
 							continue;
 
 						this.AddNodeTransformReferencePose(rootEntity, zeroTime, entity, entity.parent == importedRootComponent.entity);
@@ -431,7 +435,7 @@ namespace Entities.Exporters.FBX
 			{
 				foreach (var entity in new AllEntitiesInHierarchyEnumerable(rootEntity))
 				{
-					if (entity.TryGetComponentWithInterface<IMeshComponent>(ref meshComponent))
+					if (entity.TryGetComponentWithInterface<IMeshComponent>(out meshComponent))
 						continue;
 
 					this.AddNodeTransformReferencePose(rootEntity, zeroTime, entity, entity.IsRoot());
@@ -776,12 +780,12 @@ namespace Entities.Exporters.FBX
 					{
 						FBXSkeletonBoneType.None => skeletonType,
 						FBXSkeletonBoneType.Root => FbxSkeleton_EType.eRoot,
-						FBXSkeletonBoneType.Limb => FbxSkeleton_EType.eLimb,
-						FBXSkeletonBoneType.LimbNode => FbxSkeleton_EType.eLimbNode,
-						FBXSkeletonBoneType.Effector => FbxSkeleton_EType.eEffector,
+						FBXSkeletonBoneType.LimbWithLength => FbxSkeleton_EType.eLimb,
+						FBXSkeletonBoneType.LimbWithSize => FbxSkeleton_EType.eLimbNode,
+						FBXSkeletonBoneType.End => FbxSkeleton_EType.eEffector,
 						_ => skeletonType
 					};
-					if (skeletonBoneComponent.SkeletonBoneType is FBXSkeletonBoneType.Limb or FBXSkeletonBoneType.LimbNode)
+					if (skeletonBoneComponent.SkeletonBoneType is FBXSkeletonBoneType.LimbWithLength or FBXSkeletonBoneType.LimbWithSize)
 						skeletonSize = skeletonBoneComponent.Size;
 				}
 				NativeMethods.CloneAnimator_SetSkeletonAtNode(instance, this.GetMappedEntityId(node), skeletonType, skeletonSize);
@@ -945,7 +949,7 @@ namespace Entities.Exporters.FBX
 					// current world-to-local matrix is used.
 					foreach (Entity e in new AllEntitiesInHierarchyEnumerable(meshNode.root))
 					{
-						if (e.TryGetComponentWithInterface<IMeshComponent>(ref comp) && comp != skinnedMesh && comp.IsSkinnedMesh)
+						if (e.TryGetComponentWithInterface<IMeshComponent>(out comp) && comp != skinnedMesh && comp.IsSkinnedMesh)
 						{
 							for (int boneId = 0; boneId < comp.bones.Length; boneId++)
 							{

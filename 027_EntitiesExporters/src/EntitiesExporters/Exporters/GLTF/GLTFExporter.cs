@@ -3,7 +3,6 @@ using Entities.Abstractions.Helper;
 using Entities.Components;
 using Entities.Exporters;
 using EntityTypes.Animation;
-using EntityTypes.Resources;
 using SharpGLTF.Geometry;
 using SharpGLTF.Geometry.VertexTypes;
 using SharpGLTF.Materials;

@@ -295,7 +295,7 @@ namespace EntitiesExporters.Importers.FBX
             
             double[] normalBuffer = new double[meshNormalCount*4];
             int[] refferenceBuffer = new int[noMeshNormalReferencePositions];
-            bool hasDirectValues = ExposeLayerElementNormal_CopyToBuffer(shapeNormalLayerElementPtr, normalBuffer, refferenceBuffer);
+            bool hasDirectValues = ExposeLayerElementNormal_CopyToBuffer(shapeNormalLayerElementPtr, normalBuffer, refferenceBuffer) != 0;
             var mappingMode = ExposeLayerElementNormal_GetMappingMode(shapeNormalLayerElementPtr);
             var referenceMode = ExposeLayerElementNormal_GetReferenceMode(shapeNormalLayerElementPtr);
 
@@ -789,17 +789,17 @@ namespace EntitiesExporters.Importers.FBX
                         bone.SkeletonBoneType = FBXSkeletonBoneType.Root;
                         break;
                     case FbxSkeleton_EType.eLimb:
-                        bone.SkeletonBoneType = FBXSkeletonBoneType.LimbNodeA;
+                        bone.SkeletonBoneType = FBXSkeletonBoneType.LimbWithLength;
                         // Limb bones store the skeleton length as Size, limb nodes store the
                         // skeleton size; root and effector keep the default.
                         bone.Size = (float) ExposeNode_GetSkeletonLength(nodePtr);
                         break;
                     case FbxSkeleton_EType.eLimbNode:
-                        bone.SkeletonBoneType = FBXSkeletonBoneType.LimbNodeB;
+                        bone.SkeletonBoneType = FBXSkeletonBoneType.LimbWithSize;
                         bone.Size = (float) ExposeNode_GetSkeletonSize(nodePtr);
                         break;
                     case FbxSkeleton_EType.eEffector:
-                        bone.SkeletonBoneType = FBXSkeletonBoneType.Effector;
+                        bone.SkeletonBoneType = FBXSkeletonBoneType.End;
                         break;
                     default:
                         // An unknown skeleton type aborts the whole import.
@@ -988,7 +988,7 @@ namespace EntitiesExporters.Importers.FBX
                 {
                     int xCurveIndex = -1, yCurveIndex = -1, zCurveIndex = -1;
 
-                    QuaternionCurve curveX = new QuaternionCurve(0, CurveKeyType.Continuous);
+                    QuaternionCurve curveX = new QuaternionCurve(0, CurveKeyType.FULL);
                     var propertyPath = options.animatableComponent.GetPathForAnimationAttributeInComponent(transformComponent, "localRotation").ToString();
                     action.AddFCurve(action.targetReferenceKey, propertyPath, curveX);
                     double[] transformBuffer = new double[16];
@@ -1209,7 +1209,7 @@ namespace EntitiesExporters.Importers.FBX
             if (keyCountX != keyCountY || keyCountX != keyCountZ)
                 return;
 
-            Vector3Curve curve = new Vector3Curve(keyCountX, CurveKeyType.Continuous);
+            Vector3Curve curve = new Vector3Curve(keyCountX, CurveKeyType.FULL);
             string propertyPath = options.animatableComponent.GetPathForPropertyInComponent(component, property, subProperty).ToString();
             action.AddFCurve(action.targetReferenceKey, propertyPath, curve);
             
@@ -1264,7 +1264,7 @@ namespace EntitiesExporters.Importers.FBX
             var keyCount = ExposeAnimationCurve_GetNumberOfKeys(curvePtr);
             // The curve is created with keyCount slots. Keys outside the custom range leave slots
             // unused, and an empty curve is removed at the end.
-            var curve = new FloatCurve(keyCount, CurveKeyType.Continuous, TimeLong.zero, 100, false, 4);
+            var curve = new FloatCurve(keyCount, CurveKeyType.FULL, TimeLong.zero, 100, false, 4);
             string propertyPath = isPropertyPath ? 
                 options.animatableComponent.GetPathForPropertyInComponent(component, property, subProperty).ToString() : 
                 options.animatableComponent.GetPathForAnimationAttributeInComponent(component, property, subProperty).ToString();

@@ -1,0 +1,111 @@
+using System.Numerics;
+using Entities;
+using Entities.Animation;
+using Entities.Animation.AnimXCurves;
+using Entities.Animation.Constraints;
+using Entities.Animation.Layers;
+using Entities.Components;
+using Entities.Components.Animation;
+using Entities.Pipeline;
+using EntityTypes;
+using EntityTypes.Animation;
+
+namespace Program.Tests.EntitiesAnimation;
+
+public class AnimationTests
+{
+    private static TimeLong S(double seconds) => TimeLong.Seconds(seconds);
+
+    /// <summary>Small (linear) keys (0s, 0), (1s, 2), (2s, 1).</summary>
+    private static FloatCurve ThreeKeys()
+    {
+        var curve = FloatCurve.Small();
+        curve.AddKey(S(0), 0f);
+        curve.AddKey(S(1), 2f);
+        curve.AddKey(S(2), 1f);
+        return curve;
+    }
+
+    [Fact]
+    public void FloatCurve_EvaluatesThroughItsKeys()
+    {
+        var curve = ThreeKeys();
+
+        Assert.Equal(0f, curve.Evaluate(S(0)), 4);
+        Assert.Equal(1f, curve.Evaluate(S(0.5)), 4);
+        Assert.Equal(2f, curve.Evaluate(S(1)), 4);
+        Assert.Equal(1.5f, curve.Evaluate(S(1.5)), 4);
+        Assert.Equal(1f, curve.Evaluate(S(2)), 4);
+    }
+
+    [Theory]
+    // Before the first key: the range (2 s, value change +1) repeats backwards.
+    [InlineData(true, InfinityType.Cycle, -0.5, 1.5f)]
+    [InlineData(true, InfinityType.CycleRelative, -0.5, 0.5f)]   // one range back: 1.5 - 1
+    [InlineData(true, InfinityType.CycleRelative, -2.5, -0.5f)]  // two ranges back: 1.5 - 2
+    [InlineData(true, InfinityType.Oscillate, -1.5, 1.5f)]       // mirrored about the first key
+    [InlineData(false, InfinityType.Cycle, 2.5, 1f)]
+    [InlineData(false, InfinityType.CycleRelative, 2.5, 2f)]     // one range on: 1 + 1
+    public void FloatCurve_RepeatsOutsideItsKeys(bool pre, InfinityType type, double seconds, float expected)
+    {
+        var curve = ThreeKeys();
+        typeof(FloatCurve).GetProperty(pre ? "_preInfinityType" : "_postInfinityType")!.SetValue(curve, type);
+
+        Assert.Equal(expected, curve.Evaluate(S(seconds)), 4);
+    }
+
+    [Theory]
+    [InlineData(BlendMode.Replace, 0.25f, 0f, 2f)]
+    [InlineData(BlendMode.Blend, 0.25f, 0.75f, 0.5f)]     // lerp from the lower layer by the weight
+    [InlineData(BlendMode.Additive, 0.5f, 1f, 1f)]        // lower layer plus weight x upper layer
+    public void Clip_BlendsUpperLayerOntoLowerLayer(BlendMode mode, float weight, float x, float y)
+    {
+        Entity actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        var animatable = actor.GetComponent<AnimatableComponent>();
+        var clip = new MotionClip();
+
+        var lower = clip.AddTimeActionLayerWithTarget("lower", animatable);
+        lower.timeAction.KeyProperty(S(0), new Vector3(1, 0, 0), actor.transform, "*MainTarget*", nameof(TransformComponent.localPosition));
+        var upper = clip.AddTimeActionLayerWithTarget("upper", animatable);
+        upper.timeAction.KeyProperty(S(0), new Vector3(0, 2, 0), actor.transform, "*MainTarget*", nameof(TransformComponent.localPosition));
+        upper.blendMode = mode;
+        ((FloatCurve)upper.blend).AddKey(S(0), weight);
+
+        clip.PlaybackAnimationPass(S(0));
+
+        Vector3 position = actor.transform.localPosition;
+        Assert.Equal(x, position.X, 4);
+        Assert.Equal(y, position.Y, 4);
+        Assert.Equal(0f, position.Z, 4);
+    }
+
+    [Fact]
+    public void FootKinematic_PutsFootOnTargetAndKeepsBoneLengths()
+    {
+        Entity root = EntityFactory.CreateEntityWithTransform("root");
+        var humanoid = root.AddComponent<HumanoidComponent>();
+        Entity Bone(string name, Entity parent, Vector3 localPosition)
+        {
+            Entity bone = EntityFactory.CreateEntityWithTransform(name);
+            bone.SetParent(parent);
+            bone.transform.SetLocalPosition(localPosition);
+            return bone;
+        }
+        Entity upperLeg = Bone("upperLeg", root, new Vector3(0, 1, 0));
+        Entity lowerLeg = Bone("lowerLeg", upperLeg, new Vector3(0, -0.5f, 0.1f));   // knee bent forward
+        Entity foot = Bone("foot", lowerLeg, new Vector3(0, -0.5f, -0.1f));
+        humanoid.SetBoneEntityReference(HumanBodyBone.LeftFoot, foot);
+        float thigh = Vector3.Distance(upperLeg.transform.position, lowerLeg.transform.position);
+        float shin = Vector3.Distance(lowerLeg.transform.position, foot.transform.position);
+        Quaternion footRotation = foot.transform.rotation;
+        var target = new Vector3(0.2f, 0.2f, 0.1f);
+
+        FootKinematicConstraint.Kinematic(humanoid, HumanBodyBone.LeftFoot, HumanBodyBone.LeftUpperLeg, target, Vector3.Zero, 1f);
+
+        Assert.True(Vector3.Distance(target, foot.transform.position) < 1e-3f, $"foot at {foot.transform.position}");
+        Assert.Equal(new Vector3(0, 1, 0), upperLeg.transform.position);
+        Assert.Equal(thigh, Vector3.Distance(upperLeg.transform.position, lowerLeg.transform.position), 4);
+        Assert.Equal(shin, Vector3.Distance(lowerLeg.transform.position, foot.transform.position), 4);
+        Assert.True(Quaternion.Dot(footRotation, foot.transform.rotation) > 0.9999f);
+    }
+}

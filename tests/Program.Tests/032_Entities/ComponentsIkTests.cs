@@ -1,0 +1,68 @@
+using System;
+using System.Numerics;
+using Entities;
+using Entities.Components.Animation.IK;
+using Entities.Components.Constraints;
+using Entities.Pipeline;
+
+namespace Program.Tests.EntitiesComponents;
+
+public class ComponentsIkTests
+{
+    private static Quaternion AboutDegrees(Vector3 axis, float degrees) =>
+        Quaternion.CreateFromAxisAngle(axis, degrees * MathF.PI / 180f);
+
+    private static void SameRotation(Quaternion expected, Quaternion actual) =>
+        Assert.True(MathF.Abs(Quaternion.Dot(expected, actual)) > 0.9999f, $"expected {expected}, got {actual}");
+
+    [Theory]
+    [InlineData(90f, 45f)]  // past the limit: turned back to the limit (the limit works in degrees)
+    [InlineData(30f, 30f)]  // inside the limits: kept
+    public void HingeLimit_drops_the_swing_and_clamps_the_twist(float twist, float expected)
+    {
+        var joint = EntityFactory.CreateEntityWithTransform("joint");
+        var limit = joint.AddComponent<HingeLimitComponent>();
+        limit.Axis = Vector3.UnitX;
+        limit.SecondAxis = Vector3.UnitY;
+        limit.Min = -45f;
+        limit.Max = 45f;
+        // A small swing about Z on top of the twist about the hinge axis.
+        joint.transform.SetLocalRotation(AboutDegrees(Vector3.UnitZ, 10f) * AboutDegrees(Vector3.UnitX, twist));
+
+        limit.ApplyLimitToTransfrom();
+
+        SameRotation(AboutDegrees(Vector3.UnitX, expected), joint.transform.localRotation);
+    }
+
+    [Fact]
+    public void BendChain_blends_the_links_towards_the_source_and_applies_their_limits()
+    {
+        var root = EntityFactory.CreateEntityWithTransform("base");
+        var mid = EntityFactory.CreateEntityWithTransform("mid");
+        var tip = EntityFactory.CreateEntityWithTransform("tip");
+        var source = EntityFactory.CreateEntityWithTransform("source");
+        mid.SetParent(root);
+        tip.SetParent(mid);
+        mid.transform.SetLocalPosition(new Vector3(0, 1, 0));
+        tip.transform.SetLocalPosition(new Vector3(0, 1, 0));
+        source.transform.SetWorldRotation(AboutDegrees(Vector3.UnitY, 90f));
+
+        var hinge = mid.AddComponent<HingeLimitComponent>();
+        hinge.Axis = Vector3.UnitY;
+        hinge.SecondAxis = Vector3.UnitX;
+        hinge.Min = -30f;
+        hinge.Max = 30f;
+
+        var bend = tip.AddComponent<BendChainConstrainComponent>();
+        bend.BaseTransform.component = root.transform;
+        bend.RotationSource.component = source.transform;
+        bend.Initialize();
+        bend.HandleSecondPass(0f);
+
+        // Weights run 0, 0.5, 1 from the base: the base stays, the middle link would turn half way
+        // (45 degrees) but its hinge allows 30, and the tip takes the source's rotation.
+        SameRotation(Quaternion.Identity, root.transform.rotation);
+        SameRotation(AboutDegrees(Vector3.UnitY, 30f), mid.transform.rotation);
+        SameRotation(AboutDegrees(Vector3.UnitY, 90f), tip.transform.rotation);
+    }
+}

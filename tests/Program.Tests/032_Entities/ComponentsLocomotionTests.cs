@@ -1,0 +1,46 @@
+using System.Numerics;
+using Entities.Components.Locomotion;
+using EntityTypes;
+using EntityTypes.Animation;
+
+namespace Program.Tests.EntitiesComponents;
+
+public class ComponentsLocomotionTests
+{
+    // One gravity (accelerations are in g) on a foot at rest.
+    private static readonly Vector3 AtRest = new(0, 1, 0);
+
+    private static BipedalLocomotionLockMaster StandStill(Vector3 left, Vector3 right, int frames)
+    {
+        var input = new[]
+        {
+            new ContactInput(left, Quaternion.Identity, AtRest),
+            new ContactInput(right, Quaternion.Identity, AtRest),
+        };
+        var master = new BipedalLocomotionLockMaster(input);
+        for (int i = 1; i <= frames; i++)
+            master.Update(input, new TimeLong(i, 100));
+        return master;
+    }
+
+    [Theory]
+    [InlineData(0f, true)]     // still feet on the floor are locked
+    [InlineData(0.1f, false)]  // a foot more than 5 cm up is never locked, however still
+    public void LockMaster_locks_still_feet_only_on_the_floor(float height, bool locked)
+    {
+        var master = StandStill(new Vector3(-0.1f, height, 0), new Vector3(0.1f, height, 0), 100);
+
+        Assert.Equal(locked, master.GetLocked(HumanBodyBone.LeftFoot));
+        Assert.Equal(locked, master.GetLocked(HumanBodyBone.RightFoot));
+        Assert.False(master.GetLocked(HumanBodyBone.Hips));
+    }
+
+    [Fact]
+    public void LockMaster_locks_only_the_lower_foot_when_the_feet_are_at_different_heights()
+    {
+        var master = StandStill(new Vector3(-0.1f, 0, 0), new Vector3(0.1f, 0.04f, 0), 100);
+
+        Assert.True(master.GetLocked(HumanBodyBone.LeftFoot));
+        Assert.False(master.GetLocked(HumanBodyBone.RightFoot));
+    }
+}
