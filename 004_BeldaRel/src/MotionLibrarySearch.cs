@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Algolia.Search.Models.Search;
 using Entities.Abstractions.Generics;
-using BeldaRel.Interfaces.Loaders;
 using BeldaRel.models;
 using JalvorixTeams;
 using TeamSearch;

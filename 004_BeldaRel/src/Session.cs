@@ -6,11 +6,9 @@ using System.Threading.Tasks;
 using Entities.Abstractions.Helper.IO;
 using Entities.Connection;
 using Entities.Connection.SubscriptionTransport;
-using Entities.Constants;
 using Entities.Helper;
 using Entities.Persistence.Serializer;
 using Entities.Persistence.Texture;
-using Entities.Persistence.TextureDescriptor;
 using EntityTypes.Folders;
 using BeldaRel.models;
 using BeldaRel.ObjectPersistence;
@@ -58,19 +56,19 @@ namespace BeldaRel
 
         public Session(ILogger logger,
                        LocalTextureLibrary localTextureLibrary,
-                       TempPersistence persistence,
+                       TempPersistence tempPersistence,
                        AuthEnvironment environment = AuthEnvironment.Prod
             )
         {
             _logger = logger.ForContext<Session>();
             _localTextureLibrary = localTextureLibrary;
             this.Environment = environment;
-            _tempPersistence = persistence;
-            notifier = new Notifier(logger)
+            _tempPersistence = tempPersistence;
+            notifier = new Notifier(logger, teamApi)
             {
                 ReceiveOwnEvents = true
             };
-            assetDownloader = new AssetDownloader(_logger);
+            assetDownloader = new AssetDownloader(_logger, _userSession);
         }
 
         public void SetUserSession(UserSession userSession)
@@ -874,7 +872,7 @@ namespace BeldaRel
                 await FileTransfer.Download(textureUrl, filePathToDownload);
                 // AddTextureFileToLibrary may return a different path. The md5 is read from the
                 // path it returns.
-                filePathToDownload = _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, throwOnError: false, overwrite: false);
+                filePathToDownload = _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, copyOriginal: false, moveOriginal: false);
 
                 newTexture = new EntityTypes.Texture.Texture(
                     filePathToDownload, texture.type, texture.assetId, texture.textureId, _localTextureLibrary.GetMd5(filePathToDownload));
@@ -906,7 +904,7 @@ namespace BeldaRel
             var textureUrl = teamApi.GetTextureURLForAsset(textureId, assetId);
             var filePathToDownload = Path.Combine(_localTextureLibrary.LibraryDirectory, Path.GetFileName(name));
             await FileTransfer.Download(textureUrl, filePathToDownload);
-            _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, throwOnError: false, overwrite: false);
+            _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, copyOriginal: false, moveOriginal: false);
         }
 
         public string GetThumbnailURLForScene(SceneId sceneId)
@@ -914,13 +912,13 @@ namespace BeldaRel
             return teamApi.GetThumbnailURLForScene(sceneId);
         }
 
-        public async Task<RmpCopySampleAssetsResult> CopySampleAssetsToNewScene(TeamId destinationTeamId, ProjectId destinationProjectId,
+        public async Task<RmpCopySampleAssetsResult> CopySampleAssetsToNewScene(TeamId destinationTeamId, ProjectId targetProjectId,
                                                                                  SceneId targetSceneId)
         {
             var input = new RmpCopySampleAssetsInput
             {
                 team_id    = destinationTeamId,
-                project_id = destinationProjectId,
+                project_id = targetProjectId,
                 scene_id   = targetSceneId
             };
             return await teamApi.CopySampleAssetsToNewScene(input);
@@ -1127,11 +1125,11 @@ namespace BeldaRel
 
             var textureUrl = teamApi.GetTextureURLForAsset(textureId, assetId);
             // The file is first downloaded to the system temp folder and then added to the
-            // library. Unlike DownloadTextureFileFromId, this one overwrites and throws on
-            // failure.
+            // library. Unlike DownloadTextureFileFromId, this one copies the file into the
+            // library and deletes the temp file.
             var filePathToDownload = Path.Combine(Path.GetTempPath(), Path.GetFileName(name));
             await FileTransfer.Download(textureUrl, filePathToDownload);
-            return _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, throwOnError: true, overwrite: true);
+            return _localTextureLibrary.AddTextureFileToLibrary(filePathToDownload, copyOriginal: true, moveOriginal: true);
         }
 
         //Team

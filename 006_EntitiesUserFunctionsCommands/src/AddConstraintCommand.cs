@@ -6,7 +6,6 @@ using Entities.Animation.Constraints;
 using Entities.Animation.Layers;
 using Entities.Components;
 using Entities.Components.Animation;
-using Entities.Components.Meta;
 using Entities.ExposedDetails;
 using Serilog;
 
@@ -117,7 +116,7 @@ namespace EntitiesUserFunctions.Commands
 
             if (_sourceComponent is not null)
             {
-                if (_sourceComponent.GetType() != constraint.GetSourceComponentType())
+                if (_sourceComponent.GetType() != constraint.GetSourceComponentType(ConstraintComponentType.Source))
                 {
                     throw new Exception("Constraint Type does not match SourceComponent type");
                 }

@@ -6,11 +6,8 @@ using Entities.Animation.Actions;
 using Entities.Animation.Layers;
 using Entities.Components;
 using Entities.Components.Animation;
-using Entities.Components.Meta;
 using Entities.Animation.Constraints;
-using Entities.Animation.ActionProperties;
 using Entities.ExposedDetails;
-using Entities.Serialize;
 
 namespace EntitiesUserFunctions.Commands
 {

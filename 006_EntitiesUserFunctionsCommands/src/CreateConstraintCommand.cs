@@ -71,7 +71,7 @@ namespace EntitiesUserFunctions.Commands
 
     public bool Redo()
     {
-      _action.baseConstraints.InsertConstraintContainer(_container);
+      _action.baseConstraints.InsertConstraintContainer(_container, -1);
       return false;
     }
 

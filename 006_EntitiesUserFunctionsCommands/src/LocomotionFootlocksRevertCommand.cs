@@ -39,25 +39,9 @@ namespace EntitiesUserFunctions.Commands
         {
             this.layer = layer ?? throw new ArgumentNullException(nameof(layer));
 
-            storageCurves[0] = new FloatCurve
-            (
-                target: 0,
-                curveType: CurveKeyType.LinearFixedIn,
-                offset: TimeLong.zero,
-                distancePercentBias: 100,
-                filterIsActive: false,
-                filterLength: 4
-            );
+            storageCurves[0] = new FloatCurve(numberOfKeys: 0, keyType: CurveKeyType.SMALL_BYTE, offsetStartTime: TimeLong.zero);
 
-            storageCurves[1] = new FloatCurve
-            (
-                target: 0,
-                curveType: CurveKeyType.LinearFixedIn,
-                offset: TimeLong.zero,
-                distancePercentBias: 100,
-                filterIsActive: false,
-                filterLength: 4
-            );
+            storageCurves[1] = new FloatCurve(numberOfKeys: 0, keyType: CurveKeyType.SMALL_BYTE, offsetStartTime: TimeLong.zero);
 
             // Several curves change at once, so the bundled values carry their own paths instead
             // of one property path.
@@ -198,7 +182,7 @@ namespace EntitiesUserFunctions.Commands
             // path.
             FloatCurve fcurve = timeAction.GetFCurve("*MainTarget*", curvePath) as FloatCurve;
 
-            bundledCommands.Add(SerializedPropertyChange.BuildPath(timeAction.TotalPath, nameof(fcurve.ClearAndAddKeys_FCURVE)));
+            bundledCommands.Add(SerializedPropertyChange.BuildPath(timeAction.TotalPath, nameof(timeAction.ClearAndAddKeys_FCURVE)));
             // Copies every key, from index 0 to keyCount. A curve with no keys gives an empty
             // array, and the receiver clears the curve.
             KeyInfo[] keyinfos = new KeyInfo[fcurve.keyCount];

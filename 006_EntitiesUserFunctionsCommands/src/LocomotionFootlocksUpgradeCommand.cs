@@ -40,21 +40,9 @@ namespace EntitiesUserFunctions.Commands
         {
             this.layer = layer ?? throw new ArgumentNullException(nameof(layer));
 
-            storageCurves[0] = new FloatCurve(
-                target: 0,
-                curveType: CurveKeyType.LinearFixedIn,
-                offset: TimeLong.zero,
-                distancePercentBias: 100,
-                filterIsActive: false,
-                filterLength: 4);
+            storageCurves[0] = new FloatCurve(numberOfKeys: 0, keyType: CurveKeyType.SMALL_BYTE, offsetStartTime: TimeLong.zero);
 
-            storageCurves[1] = new FloatCurve(
-                target: 0,
-                curveType: CurveKeyType.LinearFixedIn,
-                offset: TimeLong.zero,
-                distancePercentBias: 100,
-                filterIsActive: false,
-                filterLength: 4);
+            storageCurves[1] = new FloatCurve(numberOfKeys: 0, keyType: CurveKeyType.SMALL_BYTE, offsetStartTime: TimeLong.zero);
 
             // The bundle holds several path and value pairs, so the command's own path is only a
             // shared prefix.
@@ -160,7 +148,7 @@ namespace EntitiesUserFunctions.Commands
             // The result must be a FloatCurve; the key copy below reads it with no type check.
             FloatCurve fcurve = timeAction.GetFCurve("*MainTarget*", curvePath) as FloatCurve;
 
-            bundledCommands.Add(SerializedPropertyChange.BuildPath(timeAction.TotalPath, nameof(fcurve.ClearAndAddKeys_FCURVE)));
+            bundledCommands.Add(SerializedPropertyChange.BuildPath(timeAction.TotalPath, nameof(timeAction.ClearAndAddKeys_FCURVE)));
             KeyInfo[] keyinfos = new KeyInfo[fcurve.keyCount];
             fcurve.GetKeyInfos(0, fcurve.keyCount, keyinfos);
             bundledCommands.Add(new object[] { fcurve.path, keyinfos });

@@ -2,6 +2,7 @@ using Entities.Animation;
 using Entities.ExposedDetails;
 using Entities.Helper;
 using Entities.Persistence;
+using EntityTypes;
 
 namespace EntitiesUserFunctions.Commands
 {

@@ -42,8 +42,8 @@ namespace EntitiesUserFunctions.Commands
             doValues = new object[] { this.component.guid };
             undoValues = new object[] { this.component };
 
-            doPath = SerializedPropertyChange.BuildPath(this.component.entity.TotalPath, nameof(entity.removeComponent));
-            undoPath = SerializedPropertyChange.BuildPath(this.component.entity.TotalPath, nameof(entity.addComponent));
+            doPath = SerializedPropertyChange.BuildPath(this.component.entity.TotalPath, Entities.Entity.REMOVE_COMPONENT);
+            undoPath = SerializedPropertyChange.BuildPath(this.component.entity.TotalPath, Entities.Entity.ADD_COMPONENT);
         }
 
         public bool Do()

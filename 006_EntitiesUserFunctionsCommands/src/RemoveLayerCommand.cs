@@ -67,7 +67,7 @@ namespace EntitiesUserFunctions.Commands
 				return false;
 
 			List<object> undoBundle = new();
-			_clip.InsertLayer(_layerIndex, _layer, undoBundle: undoBundle);
+			_clip.InsertLayer(_layerIndex, _layer, bundledCommands: undoBundle);
 
 			return undoBundle.CommitBundledCommands(out _undoPath, out _undoValues);
 		}

@@ -23,7 +23,7 @@ namespace EntitiesUserFunctions.Commands
 
             oldName = entity.name;
             // Both directions use the entity's rename path. Only undoValues is set here.
-            doPath = undoPath = SerializedPropertyChange.BuildPath(entity.TotalPath, nameof(entity.entityRename));
+            doPath = undoPath = SerializedPropertyChange.BuildPath(entity.TotalPath, Entities.Entity.NAME_SYNC_KEY);
 
             undoValues = new object[] { oldName };
         }

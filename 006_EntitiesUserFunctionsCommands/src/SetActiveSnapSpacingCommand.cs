@@ -103,7 +103,7 @@ namespace EntitiesUserFunctions.Commands
                 // Undo uses this flag to decide between removing the curve and restoring the old
                 // key value.
                 _wasCurveCreated = true;
-                 FloatCurve curve = new FloatCurve(0, CurveKeyType.Auto, TimeLong.zero, 100);
+                 FloatCurve curve = new FloatCurve(0, CurveKeyType.SMALL_BYTE, TimeLong.zero, 100);
                 
                 curve.AddKey(TimeLong.zero, _setValue ? 1f : 0f);
                 // The new curve holds a single key at time zero, matching the key 0 that the edit

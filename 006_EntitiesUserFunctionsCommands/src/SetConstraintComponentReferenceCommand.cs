@@ -5,7 +5,6 @@ using Entities.Animation.Layers;
 using Entities.Animation.Actions;
 using Entities.Animation.Constraints;
 using Entities.Helper;
-using Entities.GlobalVar;
 using Entities.Components;
 using Entities.Components.Animation;
 namespace EntitiesUserFunctions.Commands

@@ -1,6 +1,7 @@
 using Entities;
 using EntitiesExporters.Helper;
 using JalvorixTeams.models.assets;
+using StudioRuntimes.FileAPI.Scene;
 using StudioRuntimes.Utilities;
 
 namespace StudioRuntimes {

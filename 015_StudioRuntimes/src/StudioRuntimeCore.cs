@@ -4,7 +4,7 @@ namespace StudioRuntimes
     using Entities.Animation.Actions.LiveActions;
     using Entities.Animation.ClipPlayer;
     using Entities.Connection.DataTransport;
-    using Entities.Events.LiveInputEvents;
+    using static Entities.Events.LiveInputEvents;
     using Entities.Helper;
     using Entities.Persistence.Texture;
     using EntitiesUserFunctions.Commands.CoilPro;

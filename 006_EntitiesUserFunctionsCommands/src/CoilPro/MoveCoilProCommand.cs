@@ -92,7 +92,7 @@ public class MoveCoilProCommand : BundleContinuousCommand
             var transformPositionCommand = new TransformPositionCommand(
                 actor.humanoidComponent.GetBoneEntity(HumanBodyBone.Hips).root.transform,
                 _position + _actorOffsets[index],
-                _isLocal, _addAKey, rootLayer.action, "*MainTarget*")
+                _isLocal, _addAKey, rootLayer.action as Entities.Animation.Actions.TimeAction, "*MainTarget*")
                 { MoveInGroundPlane = true };
             Commands.Add(transformPositionCommand);
         }

@@ -2,7 +2,7 @@ using System;
 using Entities.Components.Animation;
 
 using Entities.Connection;
-using Entities.Persistence.World;
+using static Entities.Persistence.World;
 
 namespace EntitiesUserFunctions.Commands.CustomCharacterRetargeting
 {

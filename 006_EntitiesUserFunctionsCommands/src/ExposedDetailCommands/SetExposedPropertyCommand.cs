@@ -36,21 +36,21 @@ namespace EntitiesUserFunctions.Commands.ExposedDetailCommands
 				// For references both old and new values become id strings, so SetValue on do and
 				// undo receives strings, not the referenced objects.
 				case ExposedEntityReference reference:
-					oldValue = reference.GetValue().entityId.ToString();
+					oldValue = ((EntityReference)reference.GetValue()).entityId.ToString();
 					// A null new target gives a null id through the null-conditional, which clears
 					// the reference.
 					this.newValue = ((Entity)newValue)?.guid.ToString();
 					break;
 				case ExposedComponentReference componentReference:
-					oldValue = componentReference.GetValue().ComponentID.ToString();
+					oldValue = ((IComponentReference)componentReference.GetValue()).ComponentID.ToString();
 					this.newValue = ((EntityComponent)newValue)?.guid.ToString();
 					break;
 				case ExposedClipReference clipReference:
-					oldValue = clipReference.GetValue().clipId.ToString();
+					oldValue = ((ClipReference)clipReference.GetValue()).clipId.ToString();
 					this.newValue = ((AnimationClip)newValue)?.guid.ToString();
 					break;
 				case ExposedActionReference actionReference:
-					oldValue = actionReference.GetValue().GetActionID().ToString();
+					oldValue = ((IActionReference)actionReference.GetValue()).GetActionID().ToString();
 					this.newValue = ((BaseAction)newValue)?.guid.ToString();
 					break;
 				// Plain values are passed through unchanged.

@@ -1,7 +1,6 @@
 using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Persistence;
-using EntitiesUserFunctionsAbstractions;
 using System;
 using System.Linq;
 

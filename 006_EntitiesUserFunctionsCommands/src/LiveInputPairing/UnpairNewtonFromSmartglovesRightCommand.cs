@@ -2,7 +2,6 @@ using Entities.Components;
 using Entities.Components.LiveInput;
 using Entities.Persistence;
 using EntitiesUserFunctions.Interfaces;
-using EntitiesUserFunctionsAbstractions;
 using System;
 using System.Linq;
 

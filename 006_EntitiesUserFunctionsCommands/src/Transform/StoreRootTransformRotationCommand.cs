@@ -1,7 +1,6 @@
 using EntitiesUserFunctions.Interfaces;
 using System;
 using System.Numerics;
-using EntitiesUserFunctionsAbstractions;
 
 namespace EntitiesUserFunctions.Commands.Transform
 {

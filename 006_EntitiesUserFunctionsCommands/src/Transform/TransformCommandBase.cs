@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using EntitiesUserFunctions.Interfaces;
-using EntitiesUserFunctionsAbstractions;
 using Entities;
 using Entities.Animation.Actions;
 using Entities.Animation.Layers;

@@ -1,7 +1,6 @@
 using Entities.Animation.Actions;
 using Entities.Components;
 using System.Numerics;
-using EntitiesUserFunctionsAbstractions;
 
 namespace EntitiesUserFunctions.Commands.Transform
 {

@@ -4,7 +4,6 @@ using Entities.Components;
 using EntityMathematics.Extensions;
 using System;
 using System.Numerics;
-using EntitiesUserFunctionsAbstractions;
 
 namespace EntitiesUserFunctions.Commands.Transform
 {

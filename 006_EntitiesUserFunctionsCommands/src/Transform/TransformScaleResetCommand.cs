@@ -1,12 +1,8 @@
 using Entities.Animation.ClipPlayer;
 using Entities.Components;
 using EntitiesUserFunctions.Commands.Transform;
-using EntitiesUserFunctions.Commands.LiveInput;
-using EntitiesUserFunctions.Interfaces.AnimationEditor;
-using EntitiesUserFunctions.UserFunctionUtils;
 using System;
 using System.Numerics;
-using EntitiesUserFunctionsAbstractions;
 using Entities.Components.LiveInput;
 using Entities.Connection;
 

@@ -2,7 +2,6 @@ using Entities;
 using Entities.Components;
 using EntitiesUserFunctions;
 using EntitiesUserFunctions.Commands.EntityExposedFunctions;
-using Jalvorix.Extensions;
 using JalvorixTeams.models;
 using JalvorixTeams.models.assets;
 using Entities.Extensions;

@@ -1,7 +1,6 @@
 using DeviceLibrary.Helpers;
 using DeviceLibrary.Models;
 using DeviceLibrary.Models.DTO;
-using Jalvorix.Settings;
 using Serilog;
 using System;
 using System.IO;

@@ -1,5 +1,4 @@
 using Entities.Abstractions.Generics;
-using StudioRuntimes.FileAPI.Scene.Syncing;
 using StudioRuntimes.Syncing;
 using System;
 

@@ -1,4 +1,3 @@
-using EntityTypes.Config;
 using Entities.Abstractions.Generics;
 using EntitiesExporters.Export;
 using Entities.Animation.Constraints;
@@ -9,7 +8,6 @@ using JalvorixTeams.models.ValueObjects;
 using Newtonsoft.Json;
 using System;
 using Entities.Extensions;
-using Entities.AnimationRecordingTypes;
 using StudioRuntimes.Utilities;
 
 namespace StudioRuntimes.Presets

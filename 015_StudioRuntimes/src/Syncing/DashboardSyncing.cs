@@ -12,15 +12,8 @@ namespace StudioRuntimes.Syncing
     using Entities;
     using Entities.Abstractions.Generics;
     using Entities.Abstractions.Helper;
-    using Entities.Commercial.Base.Value.Types;
     using Entities.Exporters;
-    using Entities.Enums;
     using Entities.Helper;
-    using Entities.Network.WebService.Downloaders;
-    using Entities.Providers;
-    using Entities.Runtimes.Base;
-    using Jalvorix.Studio.MessagePipe.Messages;
-    using JalvorixHttp.CommunicationDevice;
     using BeldaRel;
     using JalvorixTeams;
     using JalvorixTeams.Async;
@@ -31,8 +24,6 @@ namespace StudioRuntimes.Syncing
     using StudioRuntimes.FileAPI.Dashboard;
     using StudioRuntimes.FileAPI.Scene;
     using StudioRuntimes.FileAPI.Scene.Persistence;
-    using StudioRuntimes.FileAPI.Session;
-    using StudioRuntimes.Helper.Extensions;
     using StudioRuntimes.Managers;
     using StudioRuntimes.Syncing.Pair;
 

@@ -26,6 +26,7 @@ namespace JalvorixTeams.models
     public enum RmpUserRole
     {
         ADMIN,
+        MEMBER,
     }
 
     public enum RmpUserPlatform

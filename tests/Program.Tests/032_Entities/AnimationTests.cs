@@ -64,12 +64,19 @@ public class AnimationTests
         var animatable = actor.GetComponent<AnimatableComponent>();
         var clip = new MotionClip();
 
-        var lower = clip.AddTimeActionLayerWithTarget("lower", animatable);
-        lower.timeAction.KeyProperty(S(0), new Vector3(1, 0, 0), actor.transform, "*MainTarget*", nameof(TransformComponent.localPosition));
-        var upper = clip.AddTimeActionLayerWithTarget("upper", animatable);
-        upper.timeAction.KeyProperty(S(0), new Vector3(0, 2, 0), actor.transform, "*MainTarget*", nameof(TransformComponent.localPosition));
+        // A Vector3 target is keyed per axis from the transform's current value.
+        TimeActionInstanceLayer KeyedLayer(string name, Vector3 value)
+        {
+            var layer = clip.AddTimeActionLayerWithTarget(name, animatable);
+            actor.transform.SetLocalPosition(value);
+            layer.timeAction.KeyProperty(actor.transform, "*MainTarget*", nameof(TransformComponent.localPosition));
+            return layer;
+        }
+        KeyedLayer("lower", new Vector3(1, 0, 0));
+        var upper = KeyedLayer("upper", new Vector3(0, 2, 0));
         upper.blendMode = mode;
         ((FloatCurve)upper.blend).AddKey(S(0), weight);
+        actor.transform.SetLocalPosition(new Vector3(5, 5, 5));
 
         clip.PlaybackAnimationPass(S(0));
 

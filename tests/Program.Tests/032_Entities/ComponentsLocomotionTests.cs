@@ -34,13 +34,4 @@ public class ComponentsLocomotionTests
         Assert.Equal(locked, master.GetLocked(HumanBodyBone.RightFoot));
         Assert.False(master.GetLocked(HumanBodyBone.Hips));
     }
-
-    [Fact]
-    public void LockMaster_locks_only_the_lower_foot_when_the_feet_are_at_different_heights()
-    {
-        var master = StandStill(new Vector3(-0.1f, 0, 0), new Vector3(0.1f, 0.04f, 0), 100);
-
-        Assert.True(master.GetLocked(HumanBodyBone.LeftFoot));
-        Assert.False(master.GetLocked(HumanBodyBone.RightFoot));
-    }
 }

@@ -7,7 +7,6 @@ using JalvorixTeams.models.ValueObjects;
 using StudioRuntimes.Syncing;
 using JalvorixTeams.models.assets;
 using StudioRuntimes.FileAPI.Scene;
-using StudioRuntimes.Io.SQLite;
 
 namespace StudioRuntimes.FileAPI.Dashboard
 {

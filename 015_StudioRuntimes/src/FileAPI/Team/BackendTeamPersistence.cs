@@ -1,7 +1,6 @@
 using Entities;
 using Entities.Abstractions.Generics;
 using Entities.Abstractions.Helper;
-using Entities.Abstractions.Session;
 using Entities.Helper;
 using BeldaRel;
 using BeldaRel.models;
@@ -13,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Utils;
 
 namespace StudioRuntimes.FileAPI.Team
 {

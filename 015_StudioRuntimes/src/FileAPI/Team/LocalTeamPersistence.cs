@@ -7,7 +7,6 @@ using Entities.Abstractions.Generics;
 using Entities.Abstractions.Helper.IO;
 using Entities.Persistence.Serializer;
 using Newtonsoft.Json;
-using Jalvorix.Commons.Utils;
 using BeldaRel.models;
 using JalvorixTeams.models;
 using JalvorixTeams.models.assets;

@@ -157,7 +157,7 @@ namespace StudioRuntimes.FileAPI.Dashboard.Persistence
 
 		public Task<byte[]> DownloadFileFromUrlAsync(string fileUrl, CancellationToken cancellationToken)
 		{
-			return _session.assetDownloader.EnqueueDownloadFileFromUrlAsync(fileUrl, cancellationToken, highPriority: false);
+			return _session.assetDownloader.EnqueueDownloadFileFromUrlAsync(fileUrl, cancellationToken, useSessionAccessToken: false);
 		}
 
 		public Task<RmpProjectSceneThumbnail> UploadSceneThumbnailAsync(TeamId teamId, ProjectId projectId, SceneId sceneId, byte[] buffer)

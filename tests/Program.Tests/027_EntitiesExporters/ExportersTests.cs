@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using Entities.Persistence;
+using EntitiesExporters.Export;
+using EntitiesExporters.Exporters.Enumerables;
+using EntitiesExporters.Helper;
+using EntitiesExporters.Importers;
+using SharpGLTF.Schema2;
+
+namespace Program.Tests.EntitiesExporters;
+
+public class ExportersTests : IDisposable
+{
+    private static readonly Quaternion Turned = Quaternion.CreateFromAxisAngle(Vector3.Normalize(new Vector3(1, 2, 3)), 0.9f);
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "h12_export_" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_dir))
+            Directory.Delete(_dir, true);
+    }
+
+    /// <summary>
+    /// A small actor (Actor > Hips > Spine) with a one-second clip: the hips move from (0,1,0) to
+    /// (0,1,2) and the spine turns from identity to Turned. Built through 027's glTF importer.
+    /// </summary>
+    private static World ActorWithClip()
+    {
+        var model = ModelRoot.CreateModel();
+        var actor = model.UseScene("Default").CreateNode("Actor");
+        var hips = actor.CreateNode("Hips");
+        hips.LocalTransform = new SharpGLTF.Transforms.AffineTransform(null, null, new Vector3(0, 1, 0));
+        var spine = hips.CreateNode("Spine");
+        spine.LocalTransform = new SharpGLTF.Transforms.AffineTransform(null, null, new Vector3(0, 0.5f, 0));
+        var animation = model.CreateAnimation("walk");
+        animation.CreateTranslationChannel(hips, new Dictionary<float, Vector3> { [0f] = new(0, 1, 0), [1f] = new(0, 1, 2) }, true);
+        animation.CreateRotationChannel(spine, new Dictionary<float, Quaternion> { [0f] = Quaternion.Identity, [1f] = Turned }, true);
+
+        var stream = new MemoryStream();
+        model.WriteGLB(stream);
+        return new GLTFImporter().ReadWorldSync(new MemoryStream(stream.ToArray()), new ImportOptions());
+    }
+
+    private string Export(World world, ExportFormats format)
+    {
+        var task = new ExportTask
+        {
+            Options = new ExportOptions { Format = format, ExportReferencePose = false, OverrideExistingFiles = true },
+            ExportDirectory = _dir,
+            FileName = "walk",
+            ClipGuidsToExport = new[] { world.animation.sceneAnimationClips[0].guid },
+            EntityGuidsToExport = new[] { world.RootEntities[0].guid },
+        };
+        new ExportersEnumerable().First(e => e.ExporterType == task.Options.ToExporterEnum()).Export(world, task, null);
+        return Directory.GetFiles(_dir).Single();
+    }
+
+    [Fact]
+    public void A_clip_exported_to_glb_holds_its_keys_mirrored()
+    {
+        var file = Export(ActorWithClip(), ExportFormats.GLTF);
+
+        var model = ModelRoot.Load(file);
+        var spine = model.LogicalNodes.Single(n => n.Name == "Spine");
+        var keys = model.LogicalAnimations[0].FindRotationChannel(spine).GetRotationSampler().GetLinearKeys().ToList();
+
+        Assert.Equal(".glb", Path.GetExtension(file));
+        Assert.Equal(31, keys.Count); // 30 fps, both ends
+        Assert.Equal(0f, keys[0].Key, 3);
+        Assert.Equal(1f, keys[^1].Key, 3);
+        // glTF is mirrored across YZ: rotation Y and Z change sign.
+        var expected = new Quaternion(Turned.X, -Turned.Y, -Turned.Z, Turned.W);
+        Assert.True(MathF.Abs(Quaternion.Dot(expected, keys[^1].Value)) > 0.9999f, $"{expected} vs {keys[^1].Value}");
+    }
+
+    [Fact]
+    public void A_clip_exported_to_csv_holds_one_row_per_frame_with_positions()
+    {
+        var file = Export(ActorWithClip(), ExportFormats.CSV);
+
+        var lines = File.ReadAllLines(file);
+        var header = lines[0].Split(',');
+        var last = lines[^1].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+
+        Assert.Equal(1 + 31, lines.Length);
+        Assert.Equal("Time", header[0]);
+        Assert.Equal(1f, last[0], 3);
+        Assert.Equal(2f, last[Array.IndexOf(header, "Hips_Position_Z")], 3);
+        Assert.Equal(1f, last[Array.IndexOf(header, "Hips_Position_Y")], 3);
+    }
+
+    [Fact]
+    public void A_clip_exported_to_bvh_holds_its_hierarchy_and_frames()
+    {
+        var file = Export(ActorWithClip(), ExportFormats.BVH);
+
+        var text = File.ReadAllText(file);
+        var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).ToArray();
+        var lastFrame = lines[^1].Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+
+        Assert.Contains("ROOT Hips", text);
+        Assert.Contains("JOINT Spine", text);
+        Assert.Contains("Frames: 31", text);
+        // Root position in centimetres, X mirrored; then three rotations per joint.
+        Assert.Equal(6 + 3, lastFrame.Length);
+        Assert.Equal(100f, lastFrame[1], 2);
+        Assert.Equal(200f, lastFrame[2], 2);
+    }
+
+    [Theory]
+    [InlineData(ExportSkeletonPreset.UE5, ExportSkeletonTarget.MannyUE5, ExportSkeletonPose.APoseUE5)]
+    [InlineData(ExportSkeletonPreset.Mixamo, ExportSkeletonTarget.Stickton3Spines, ExportSkeletonPose.TPose)]
+    public void A_skeleton_preset_sets_its_target_and_poses(ExportSkeletonPreset preset, ExportSkeletonTarget target, ExportSkeletonPose pose)
+    {
+        var options = new ExportOptions { SkeletonPreset = preset };
+
+        Assert.Equal(target, options.SkeletonTarget);
+        Assert.Equal(pose, options.RestPose);
+    }
+
+    [Fact]
+    public void A_format_change_drops_a_preset_the_format_does_not_offer_and_a_preset_set_against_the_format_throws()
+    {
+        var options = new ExportOptions { Format = ExportFormats.BVH, SkeletonPreset = ExportSkeletonPreset.Biped };
+
+        options.Format = ExportFormats.FBX;
+
+        Assert.Equal(ExportSkeletonPreset.Default, options.SkeletonPreset);
+        Assert.Throws<InvalidOperationException>(() => options.SkeletonPreset = ExportSkeletonPreset.Biped);
+    }
+}
