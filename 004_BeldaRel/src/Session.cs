@@ -446,7 +446,7 @@ namespace BeldaRel
             return teamApi.CreateAssetGroup(assetGroup);
         }
 
-        internal Task<RmpAssetGroup> CreateSceneRmpAssetGroupV2(TeamId teamId, ProjectId projectId, SceneId sceneId,
+        public Task<RmpAssetGroup> CreateSceneRmpAssetGroupV2(TeamId teamId, ProjectId projectId, SceneId sceneId,
                                                                 string groupId, string clipGroupName, RmpCreateAsset[] assets)
         {
             var assetGroup = new RmpAssetGroupInputV2

@@ -6,7 +6,6 @@ using Entities;
 using Entities.Animation;
 using Entities.Animation.ClipPlayer;
 using Entities.Animation.Actions;
-using Entities.Animation.Recorder;
 using Entities.Components.Material;
 using Entities.Enumerators;
 using Entities.Persistence;
@@ -310,7 +309,7 @@ namespace StudioRuntimes
         private async System.Threading.Tasks.Task ApplyModifications<T>(IScenePersistence scenePersistence, World world, TeamId teamid, ProjectId projectId, SceneId sceneId,
             AssetId assetId, long timestamp, List<string> errors = null) where T : SceneElement
         {
-            var modifications = await scenePersistence.LoadSceneAssetModifications(teamid, projectId, sceneId, assetId);
+            var modifications = await scenePersistence.LoadSceneAssetModifications(teamid, projectId, sceneId, assetId, -1);
             // Only changes recorded at or before the chosen timestamp are kept. Those are then
             // replayed in time order, and Index orders changes that share a timestamp.
             modifications.assetChanges = modifications.assetChanges.FindAll(x => x.timestamp <= timestamp);

@@ -32,7 +32,6 @@ using StudioRuntimes.TransformHandles;
 using StudioRuntimes.Utilities;
 using TaskManagement;
 using Entities.Animation.AnimXCurves;
-using EntitiesExporters.Export.OvrLipSync;
 using Studio.LiveStreamFrames;
 
 namespace StudioRuntimes {

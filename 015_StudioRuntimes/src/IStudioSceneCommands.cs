@@ -6,7 +6,6 @@ using Entities.Animation.AnimXCurves;
 using Entities.Animation.ClipPlayer;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers;
-using Entities.Animation.PoseInterpolation;
 using Entities.Animation.TimeTransform;
 using Entities.Components;
 using Entities.Components.Animation;

@@ -9,6 +9,7 @@ using EntitiesExporters.Export;
 using static EntitiesExporters.FbxSdkWrapper;
 using EntitiesRemote;
 using EntityTypes.CommandApiTypes;
+using InputDeviceSonyGolem.Receivers;
 using InputDeviceSonyGolem.World;
 using BeldaRel;
 using BeldaRel.Interfaces;

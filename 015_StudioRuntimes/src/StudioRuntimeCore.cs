@@ -166,7 +166,7 @@ namespace StudioRuntimes
                 return;
             }
 
-            await dashboardAPI.LoadData(teamId, reload: true);
+            await dashboardAPI.LoadData(teamId, progress: null);
         }
 
         /// <summary>

@@ -48,17 +48,15 @@ using Entities.Persistence.Notifications;
 using Entities.Persistence.Statistics;
 using Entities.Components;
 using Entities.Components.Animation;
-using Entities.Components.Animation.Retargeting;
 using Entities.Components.LiveInput;
 using Entities.Components.Material;
-using Entities.Events.LiveInputEvents;
+using static Entities.Events.LiveInputEvents;
 using Entities.ExposedDetails.DetailContainers;
 using Entities.Helper;
 using Entities.Helper.Enums;
 using Entities.Persistence.IWorld;
 using Entities.Persistence.Notifications;
 using Entities.Persistence.Texture;
-using EntityMathematics.LinearAlgebra;
 using EntityTypes;
 using EntityTypes.CommandApiTypes;
 using EntityTypes.Enums;
@@ -1132,7 +1130,7 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
         }
 
         world.DoNewtonTrackerAttachment(args.actorGuid, args.boneAttachedIndex, args.position, args.rotation,
-            args.timeout);
+            args.timeout, 1f, 1f);
     }
     #endregion
 
@@ -1691,13 +1689,13 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
 
         RmpAsset clipGroupAsset = await sceneAPI.CreateSceneAsset(sceneElement,
             folderId,
-            assetType, synced: true);
+            assetType, raiseSync: true);
         assetIds.Add(clipGroupAsset.asset_id);
 
         progress?.Report(0.9f);
 
         RmpAssetGroup rmpAssetGroup = await sceneAPI.CreateSceneAssetGroup(GuidFactory.GenerateUniqueGuidAsString(),
-            sceneElement.name, assetIds.ToArray(), SyncingHelper.GetUnixNow(), saveToLocal: true)
+            sceneElement.name, assetIds.ToArray(), SyncingHelper.GetUnixNow(), raiseSync: true)
             ?? throw new Exception($"[CreateClipGroup]: failed to upload scene AssetGroup");
 
 

@@ -101,7 +101,7 @@ namespace StudioRuntimes
         
         internal static bool IsGroupAsset<T>(this T sceneElement) where T: ISceneElement
         {
-            return sceneElement is IClipPlayer clipPlayer && clipPlayer.clipType == ClipType.group;
+            return sceneElement is IClipPlayer clipPlayer && clipPlayer.clipType == ClipType.CLIP_GROUP;
         }
     }
 }

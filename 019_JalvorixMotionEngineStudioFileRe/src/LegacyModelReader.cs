@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
+using JsonSerializer = System.Text.Json.JsonSerializer;
 using Entities.Persistence.Serializer;
 using Entities.Persistence.Texture;
 using EntitiesResources;
@@ -11,8 +12,6 @@ using Serilog;
 using StudioRuntimes;
 using StudioRuntimes.FileAPI.Scene;
 using StudioRuntimes.FileAPI.Scene.Persistence;
-using Entities.Persistence.Object;
-using Entities.Persistence.AssetGroup;
 
 namespace Jalvorix.MotionEngine.StudioFileReader;
 

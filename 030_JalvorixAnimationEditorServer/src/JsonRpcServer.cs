@@ -54,9 +54,9 @@ public class JsonRpcServer
     /// <summary>
     /// Property and dictionary keys are written in camelCase on the wire, and incoming names are
     /// matched with the same policy. A client sending PascalCase names would need a different
-    /// policy.
+    /// policy. Each read makes a new formatter, as a formatter serves only one connection.
     /// </summary>
-    public static readonly SystemTextJsonFormatter DefaultFormatter = new ()
+    public static SystemTextJsonFormatter DefaultFormatter => new ()
     {
         JsonSerializerOptions = new JsonSerializerOptions()
         {

@@ -13,6 +13,7 @@ namespace Entities.Abstractions.Generics
     /// "dictionary", so events and the logger are never part of the payload.
     /// </summary>
     [MessagePackObject]
+    [MessagePackFormatter(typeof(EventDictionaryFormatter<,>))]
     public class EventDictionary<K, T> : IEventDictionary<K, T>
     {
         public event EventHandler<K> onItemAdded;//can't make these base-interface definitions (must print pair) :( 
@@ -135,8 +136,10 @@ namespace Entities.Abstractions.Generics
             }
         }
         
+        [IgnoreMember]
         public IReadOnlyList<T> Values => _dictionary.Values.ToListSlow();
 
+        [IgnoreMember]
         public IReadOnlyList<K> Keys => _dictionary.Keys.ToListSlow();
 
         /// <summary>
@@ -204,8 +207,26 @@ namespace Entities.Abstractions.Generics
             return false;
         }
 
+        [IgnoreMember]
         public bool IsReadOnly => false;
 
         #endregion
+    }
+
+    /// <summary>
+    /// MessagePack's standard resolvers write any ICollection&lt;K&gt; as a plain list of its items, which
+    /// here are the keys alone (and can't be read back); this keeps the object layout declared on
+    /// EventDictionary, the "dictionary" map.
+    /// </summary>
+    public sealed class EventDictionaryFormatter<K, T> : MessagePack.Formatters.IMessagePackFormatter<EventDictionary<K, T>>
+    {
+        private static readonly MessagePack.Formatters.IMessagePackFormatter<EventDictionary<K, T>> s_objectFormatter =
+            MessagePack.Resolvers.DynamicObjectResolverAllowPrivate.Instance.GetFormatter<EventDictionary<K, T>>();
+
+        public void Serialize(ref MessagePackWriter writer, EventDictionary<K, T> value, MessagePackSerializerOptions options) =>
+            s_objectFormatter.Serialize(ref writer, value, options);
+
+        public EventDictionary<K, T> Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options) =>
+            s_objectFormatter.Deserialize(ref reader, options);
     }
 }

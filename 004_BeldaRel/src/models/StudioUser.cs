@@ -21,6 +21,10 @@ namespace BeldaRel.models
 
         public bool isAdmin => role == RmpUserRole.ADMIN;
 
+        /// <summary>The name shown for the user: the first name, or the e-mail when there is none.</summary>
+        [JsonIgnore]
+        public string displayName => HasName() ? firstName : email;
+
         [JsonConstructor]
         private StudioUser()
         {

@@ -83,13 +83,13 @@ namespace EntitiesUserFunctions.Commands.EntityExposedFunctions
 			// An unknown convention throws before anything is changed.
 			switch (convention)
 			{
-				case Convention.Jalvorix:
+				case Convention.FromJalvorixConvention:
 					humanoidComponent.AutoMapFromJalvorixConvention();
 					break;
-				case Convention.MotionLibrary:
+				case Convention.FromMotionLibraryConvention:
 					humanoidComponent.AutoMapFromMotionLibraryConvention();
 					break;
-				case Convention.HumanIK:
+				case Convention.FromHumanIkConvention:
 					humanoidComponent.AutoMapFromHumanIKConvention();
 					break;
 				default:
@@ -141,9 +141,9 @@ namespace EntitiesUserFunctions.Commands.EntityExposedFunctions
 		
 		public enum Convention
 		{
-			Jalvorix,
-			MotionLibrary,
-			HumanIK
+			FromJalvorixConvention,
+			FromMotionLibraryConvention,
+			FromHumanIkConvention
 		}
 	}
 }

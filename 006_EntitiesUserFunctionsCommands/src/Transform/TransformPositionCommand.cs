@@ -14,7 +14,7 @@ namespace EntitiesUserFunctions.Commands.Transform
         /// </summary>
         public bool MoveInGroundPlane { get; set; }
 
-        public TransformPositionCommand(TransformComponent transform, Vector3 newPosition, bool isLocal, bool AddAKey = false) : base(transform, newPosition, isLocal, AddAKey)
+        public TransformPositionCommand(TransformComponent transform, Vector3 newPosition, bool isLocal = false, bool AddAKey = false) : base(transform, newPosition, isLocal, AddAKey)
         {
         }
         public TransformPositionCommand(TransformComponent transform, bool isLocal, bool AddAKey = false) : base(transform, transform.localPosition, isLocal, AddAKey)

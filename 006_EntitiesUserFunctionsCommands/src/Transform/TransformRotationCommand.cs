@@ -12,7 +12,7 @@ namespace EntitiesUserFunctions.Commands.Transform
         public TransformRotationCommand(TransformComponent transform, Vector3 euler, bool isLocal, bool AddAKey = false) : base(transform, euler, isLocal, AddAKey)
         {
         }
-        public TransformRotationCommand(TransformComponent transform, Quaternion newRotation, bool isLocal, bool AddAKey = false) : base(transform, newRotation, isLocal, AddAKey)
+        public TransformRotationCommand(TransformComponent transform, Quaternion newRotation, bool isLocal = false, bool AddAKey = false) : base(transform, newRotation, isLocal, AddAKey)
         {
         }
         public TransformRotationCommand(TransformComponent transform, bool isLocal, bool AddAKey = false) : base(transform, transform.localRotation, isLocal, AddAKey)

@@ -56,7 +56,7 @@ namespace StudioRuntimes.Managers
                 StudioPresetType.FACE_FILTERS, new List<IStudioPreset>()
                 {
                     new DefinedFaceFiltersPreset(DefinedFaceFiltersPresets.DEFAULT, new FaceCorrectionConfiguration()),
-                    new DefinedFaceFiltersPreset(DefinedFaceFiltersPresets.CARSON_REED_IPHONE14, new FaceCorrectionConfiguration()
+                    new DefinedFaceFiltersPreset(DefinedFaceFiltersPresets.MELBELIX_REED_IPHONE14, new FaceCorrectionConfiguration()
                     {
                         IsApplyEyesSync = true,
                         SyncEyesThreshold = 21f,
@@ -175,7 +175,7 @@ namespace StudioRuntimes.Managers
 
             var rmpPreset = await CreateRmpPreset(PresetsHelper.ToRmpPresetType(presetType), presetName, presetData);
 
-            var preset = presetType switch
+            IStudioPreset preset = presetType switch
             {
                 StudioPresetType.ACTOR_PROFILE => new CustomActorProfilePreset(rmpPreset),
                 StudioPresetType.EXPORT_OPTIONS => new CustomExportOptionsPreset(rmpPreset),

@@ -8,7 +8,6 @@ using EntitiesUserFunctions.Commands.CustomCharacterRetargeting;
 using EntitiesUserFunctions.Interfaces;
 using System.Collections.Generic;
 using Entities.Persistence;
-using Entities.Persistence.Helper;
 
 namespace StudioRuntimes.StudioUserFunctions
 {

@@ -924,7 +924,7 @@ namespace StudioRuntimes.Syncing
         /// Requests are queued and grouped by the debounce timer, so rapid edits lead to one
         /// delayed sync. When syncing is disabled the request is dropped and not queued.
         /// </summary>
-        public void RequestSync(TeamId teamId, ProjectId projectId, SceneId sceneId, bool triggerSceneSync,
+        public void RequestSync(TeamId teamId, ProjectId projectId, SceneId sceneId = null, bool triggerSceneSync = false,
             DashboardAPI dashboardAPI = null)
         {
             // We need to make sure that the entitlements are loaded, which should be happening on app start.

@@ -42,7 +42,7 @@ namespace StudioRuntimes.Syncing
         Task<byte[]> GetThumbnailForScene(RmpScene scene, Action<byte[]> onLoadRemoteSuccess);
         Task<RmpProjectSceneThumbnail> UploadSceneThumbnailAsync(SceneId sceneId, ProjectId projectId, TeamId teamId, byte[] buffer);
         Task SyncTeam(TeamId teamId, SceneSyncing sceneSyncing, Func<TeamId, ProjectId, SceneId, Task<SceneAPI>> localSceneAPIFactory, Func<TeamId, Task> refreshLocalDashboard, IProgress<float> progress);
-        void RequestSync(TeamId teamId, ProjectId projectId, SceneId sceneId, bool triggerSceneSync, DashboardAPI dashboardAPI = null);
+        void RequestSync(TeamId teamId, ProjectId projectId, SceneId sceneId = null, bool triggerSceneSync = false, DashboardAPI dashboardAPI = null);
     }
 
     /// <summary>

@@ -490,12 +490,12 @@ namespace StudioRuntimes.Syncing
                         // * DELETE asset.
                         if (pair.onlineAsset is RmpAsset onlineAsset)
                         {
-                            await localSceneAPI.DeleteSceneAsset((RmpAsset)pair.localAsset, onlineAsset.last_modified, save: false);
+                            await localSceneAPI.DeleteSceneAsset((RmpAsset)pair.localAsset, onlineAsset.last_modified, raiseSync: false);
                         }
                         else if (pair.onlineAsset is RmpAssetGroup)
                         {
                             var localGroup = (RmpAssetGroup)pair.localAsset;
-                            await localSceneAPI.DeleteSceneAssetGroup(localGroup, localGroup.asset_ids[localGroup.assets.Count - 1], save: false);
+                            await localSceneAPI.DeleteSceneAssetGroup(localGroup, localGroup.asset_ids[localGroup.assets.Count - 1], raiseSync: false);
                         }
                         else if (pair.onlineAsset is RmpTexture onlineTexture)
                         {
@@ -515,14 +515,14 @@ namespace StudioRuntimes.Syncing
                         // * Update local asset's sync time stamp.
                         if (pair.localAsset is RmpAsset localAsset)
                         {
-                            _ = await remoteSceneAPI.DeleteSceneAsset((RmpAsset)pair.onlineAsset, localAsset.last_modified, save: false);
+                            _ = await remoteSceneAPI.DeleteSceneAsset((RmpAsset)pair.onlineAsset, localAsset.last_modified, raiseSync: false);
                             localAsset.localSyncTimestamp = TimestampHelper.GetUnixNow();
                             await UpdateLocalModifiedPair(localAsset.team_id, localAsset.project_id, localAsset.scene_id, localAsset.asset_id, localSceneData, remoteSceneData, localSceneAPI, remoteSceneAPI);
                         }
                         else if (pair.localAsset is RmpAssetGroup)
                         {
                             var remoteGroup = (RmpAssetGroup)pair.onlineAsset;
-                            _ = await remoteSceneAPI.DeleteSceneAssetGroup(remoteGroup, save: false);
+                            await remoteSceneAPI.DeleteSceneAssetGroup(remoteGroup, null, raiseSync: false);
                             remoteGroup.localSyncTimestamp = TimestampHelper.GetUnixNow();
                         }
                         else if (pair.localAsset is RmpTexture localTexture)
@@ -614,10 +614,10 @@ namespace StudioRuntimes.Syncing
                             case RmpAsset localAsset when pair.onlineAsset is RmpAsset onlineAsset:
                                 {
                                     _ = onlineAsset.UpdateFrom(localAsset);
-                                    await remoteSceneAPI.UpdateRmpAsset(onlineAsset, save: false);
+                                    await remoteSceneAPI.UpdateRmpAsset(onlineAsset, raiseSync: false);
 
                                     localAsset.localSyncTimestamp = TimestampHelper.GetUnixNow();
-                                    await localSceneAPI.UpdateRmpAsset(localAsset, save: false);
+                                    await localSceneAPI.UpdateRmpAsset(localAsset, raiseSync: false);
 
                                     await UpdateLocalModifiedPair(localAsset.team_id, localAsset.project_id, localAsset.scene_id, localAsset.asset_id, localSceneData, remoteSceneData, localSceneAPI, remoteSceneAPI);
                                     break;
@@ -670,7 +670,7 @@ namespace StudioRuntimes.Syncing
                             case RmpAsset localAsset when pair.onlineAsset is RmpAsset onlineAsset:
                                 {
                                     _ = localAsset.UpdateFrom(onlineAsset);
-                                    await localSceneAPI.UpdateRmpAsset(localAsset, save: false);
+                                    await localSceneAPI.UpdateRmpAsset(localAsset, raiseSync: false);
 
                                     await UpdateLocalModifiedPair(onlineAsset.team_id, onlineAsset.project_id, onlineAsset.scene_id, onlineAsset.asset_id, localSceneData, remoteSceneData, localSceneAPI, remoteSceneAPI);
                                     break;
@@ -789,10 +789,76 @@ namespace StudioRuntimes.Syncing
             {
                 return SyncQueuedJob.s_completedJob;
             }
-            var syncSceneQueueData = new SyncSceneQueueData(sceneAPI, teamId, projectId, sceneId, syncAll: true, stopOnRemoteChanges, progress);
+            var syncSceneQueueData = new SyncSceneQueueData(sceneAPI, teamId, projectId, sceneId, triggerSceneSync: true, stopOnRemoteChanges, progress);
             _syncQueue.Enqueue(syncSceneQueueData);
             ResetSyncTimer(syncNow ? 0 : _syncDelayInMilliseconds);
             return syncSceneQueueData.Job;
+        }
+
+        internal bool HasQueuedSyncs => !_syncQueue.IsEmpty;
+
+        /// <summary>
+        /// Runs the queued scene syncs, once per scene (with the last request's settings); called by
+        /// the dashboard's sync timer. Offline, the requests are dropped (their jobs cancelled). A
+        /// concurrency conflict syncs the scene again, up to MAX_TRIES_COUNT times.
+        /// </summary>
+        internal async Task ProcessSyncQueue()
+        {
+            var queued = new List<SyncSceneQueueData>();
+            while (_syncQueue.TryDequeue(out var syncData))
+            {
+                queued.Add(syncData);
+            }
+
+            if (queued.Count == 0)
+                return;
+
+            if (_connectivityManager?.hasInternetConnectivity == false)
+            {
+                _logger.Debug("No internet connectivity skipping scene sync for now.");
+                queued.ForEach(x => x.Job.SetCanceled());
+                return;
+            }
+
+            foreach (var scene in queued.GroupBy(x => (x.teamId, x.projectId, x.sceneId)))
+            {
+                var request = scene.Last();
+                var progresses = scene.Select(x => x.Progress).Where(x => x != null).ToList();
+                var progress = new Progress<SyncProgressEventArgs>(e => progresses.ForEach(x => x.Report(e)));
+                var tries = MAX_TRIES_COUNT;
+                var retry = false;
+                do
+                {
+                    retry = false;
+                    try
+                    {
+                        await SyncSceneData(scene.Key.teamId, scene.Key.projectId, scene.Key.sceneId, request.SceneAPI, request.StopOnRemoteChanges, progress);
+                        foreach (var syncData in scene)
+                        {
+                            syncData.Job.SetResult();
+                        }
+                    }
+                    catch (SQLiteOptimisticConcurrencyException exception)
+                    {
+                        retry = tries-- > 0;
+                        if (!retry)
+                        {
+                            foreach (var syncData in scene)
+                            {
+                                syncData.Job.SetException(exception);
+                            }
+                        }
+                    }
+                    catch (Exception exception)
+                    {
+                        foreach (var syncData in scene)
+                        {
+                            syncData.Job.SetException(exception);
+                        }
+                    }
+                }
+                while (retry);
+            }
         }
 
         private void SceneAPI_onSyncRequested(object sender, RaiseSyncEventArgs e)

@@ -14,8 +14,8 @@ namespace StudioRuntimes.Syncing
         public bool TriggerSceneSync { get; }
 
         public RaiseSyncEventArgs(JalvorixTeams.models.ValueObjects.TeamId teamId,
-            JalvorixTeams.models.ValueObjects.ProjectId projectId,
-            JalvorixTeams.models.ValueObjects.SceneId sceneId,
+            JalvorixTeams.models.ValueObjects.ProjectId projectId = null,
+            JalvorixTeams.models.ValueObjects.SceneId sceneId = null,
             bool triggerSceneSync = false,
             JalvorixTeams.models.ValueObjects.AssetId assetId = null)
         {
@@ -250,7 +250,7 @@ namespace StudioRuntimes.Syncing
         public IProgress<SyncProgressEventArgs> /* nullable */ Progress { get; }
         public SyncQueuedJob Job { get; }
 
-        public SyncSceneQueueData(SceneAPI sceneAPI, JalvorixTeams.models.ValueObjects.TeamId teamId, JalvorixTeams.models.ValueObjects.ProjectId projectId, JalvorixTeams.models.ValueObjects.SceneId sceneId, bool triggerSceneSync, bool stopOnRemoteChanges, IProgress<SyncProgressEventArgs> /* nullable */ progress = null)
+        public SyncSceneQueueData(SceneAPI sceneAPI, JalvorixTeams.models.ValueObjects.TeamId teamId, JalvorixTeams.models.ValueObjects.ProjectId projectId, JalvorixTeams.models.ValueObjects.SceneId sceneId, bool triggerSceneSync, bool stopOnRemoteChanges = false, IProgress<SyncProgressEventArgs> /* nullable */ progress = null)
         {
             SceneAPI = sceneAPI;
             this.teamId = teamId;

@@ -160,7 +160,7 @@ namespace StudioRuntimes.TransformHandles
                     handle = new TransformScaleHandle<TransformScaleCommand>(commandStack, entity.transform, true, false);
                     break;
                 case EntityType.CustomCharacter:
-                    if (RetargetingHelper.IsRetargetedToActor(entity, out _))
+                    if (RetargetingHelper.IsRetargetedToActor(entity, out Entity _))
                     {
                         handle = new CustomCharacterScaleHandle(commandStack, entity.transform, entity.GetComponent<RetargetedSkinConfigurationsComponent>());
                     }

@@ -1,4 +1,5 @@
 using System;
+using JalvorixTeams.models;
 using JalvorixTeams.models.auth;
 using StudioRuntimes.FileAPI.Team;
 using StudioRuntimes.Managers;

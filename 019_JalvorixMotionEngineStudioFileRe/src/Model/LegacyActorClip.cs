@@ -5,6 +5,8 @@ using EntityTypes;
 using Jalvorix.MotionEngine.Time;
 using Jalvorix.MotionEngine.StudioModel;
 using ITime = Jalvorix.MotionEngine.StudioModel.ITime;
+using IActorClip = Jalvorix.MotionEngine.StudioModel.IActorClip;
+using PostProcess = Entities.Animation.Layers.PostProcess;
 using Serilog;
 
 namespace Jalvorix.MotionEngine.StudioFileReader.Model;

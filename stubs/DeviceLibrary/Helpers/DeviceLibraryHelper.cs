@@ -16,13 +16,14 @@ namespace DeviceLibrary.Helpers
         private static readonly int[] s_faceCaptureProductIds = { -462091950, -1256824321 };
 
         /// <summary>
-        /// The model of a device. This stand-in knows one model per kind, so the specific and the
-        /// generic answer are the same.
+        /// The model of a device. This stand-in knows one model per kind; the specific answer tells a
+        /// glove's side, the generic one does not.
         /// </summary>
         public static InputDevices GetInputDevice(this IInputDevice device, bool specific)
         {
             return device switch
             {
+                ISmartgloveInputDevice when !specific => InputDevices.Smartgloves,
                 ISmartgloveInputDevice glove => glove.IsRight ? InputDevices.SMARTGLOVE_RIGHT : InputDevices.SMARTGLOVE_LEFT,
                 ISmartsuitProInputDevice => InputDevices.JalvorixSmartsuitProII,
                 _ => throw new NotSupportedException($"Unknown input device {device?.GetType().Name} (product {device?.ProductID})."),
@@ -60,6 +61,7 @@ namespace DeviceLibrary.Helpers
             {
                 InputDevices.SMARTGLOVE_LEFT => specific ? "Smartglove (left)" : "Smartglove",
                 InputDevices.SMARTGLOVE_RIGHT => specific ? "Smartglove (right)" : "Smartglove",
+                InputDevices.Smartgloves => "Smartglove",
                 _ => "Smartsuit Pro",
             };
         }

@@ -7,24 +7,6 @@ using EntityTypes.LiveInputFrames;
 
 namespace DeviceLibrary.Models
 {
-    /// <summary>
-    /// Device models. Callers written against several versions of the SDK name a glove in three
-    /// ways; the other names follow the first one of the same value, in ascending order of value,
-    /// which keeps ToString() on the first name.
-    /// </summary>
-    public enum InputDevices
-    {
-        SMARTGLOVE_LEFT,
-        JalvorixSmartgloveLeft = SMARTGLOVE_LEFT,
-        SmartglovesLeft = SMARTGLOVE_LEFT,
-        SMARTGLOVE_RIGHT,
-        JalvorixSmartgloveRight = SMARTGLOVE_RIGHT,
-        SmartglovesRight = SMARTGLOVE_RIGHT,
-        SMARTGLOVE_SANE,
-        JalvorixSmartsuitProII,
-        JalvorixGloveReadySuit,
-    }
-
     public enum DeviceStatus
     {
         UNKNOWN,

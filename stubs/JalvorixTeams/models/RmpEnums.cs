@@ -1,6 +1,8 @@
 // Stand-in for the cloud client library's enums (the library is not in this repository).
 // Where callers name one value in two ways, the second name follows the first and is the same value;
 // members stay in ascending order of value, which keeps ToString() on the first name.
+using System;
+
 namespace JalvorixTeams.models
 {
     public enum RmpPlanType
@@ -40,6 +42,17 @@ namespace JalvorixTeams.models
     {
         CREATE,
         Delete,
+    }
+
+    public static class RmpOperationExtensions
+    {
+        /// <summary>The operation an asset notification names in its 'operation' text (any case).</summary>
+        public static RmpOperation ToOperation(this string operation)
+        {
+            return Enum.TryParse(operation, true, out RmpOperation result)
+                ? result
+                : throw new ArgumentException($"Unknown operation '{operation}'", nameof(operation));
+        }
     }
 
     /// <summary>The kinds of link a promo tile can hold; each value's Description is the link's prefix.</summary>

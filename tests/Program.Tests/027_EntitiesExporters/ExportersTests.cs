@@ -4,7 +4,11 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Numerics;
+using Entities;
+using Entities.Components;
 using Entities.Persistence;
+using EntityTypes.BlendShapes;
+using EntityTypes.Bones;
 using EntitiesExporters.Export;
 using EntitiesExporters.Exporters.Enumerables;
 using EntitiesExporters.Helper;
@@ -53,8 +57,11 @@ public class ExportersTests : IDisposable
             ExportDirectory = _dir,
             FileName = "walk",
             ClipGuidsToExport = new[] { world.animation.sceneAnimationClips[0].guid },
-            EntityGuidsToExport = new[] { world.RootEntities[0].guid },
         };
+        // The entities the clip animates, as the Studio picks them before it exports.
+        task.SetExposedEntitiesToExport(world);
+        Assert.Equal(new[] { world.RootEntities[0].guid }, task.EntityGuidsToExport);
+
         new ExportersEnumerable().First(e => e.ExporterType == task.Options.ToExporterEnum()).Export(world, task, null);
         return Directory.GetFiles(_dir).Single();
     }
@@ -109,6 +116,35 @@ public class ExportersTests : IDisposable
         Assert.Equal(6 + 3, lastFrame.Length);
         Assert.Equal(100f, lastFrame[1], 2);
         Assert.Equal(200f, lastFrame[2], 2);
+    }
+
+    [Fact]
+    public void A_blendshape_exported_to_glb_keeps_its_deltas_on_the_mirrored_vertices()
+    {
+        var world = ActorWithClip();
+        var hips = world.RootEntities[0].GetChild(0);
+        var body = new Entity("Body");
+        body.AddComponent<TransformComponent>();
+        body.SetParent(hips, false);
+        var mesh = body.AddComponent<MeshComponent>();
+        mesh.vertices = new[] { new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1) };
+        mesh.triangles = new[] { 0, 1, 2 };
+        mesh.boneWeights1 = Enumerable.Range(0, 3).Select(_ => new BoneWeight1 { indices = new[] { 0 }, weights = new[] { 1f } }).ToArray();
+        mesh.bones = new[] { hips.transform };
+        mesh.bindPoses = new[] { Matrix4x4.Identity };
+        var channel = new BlendshapeChannel("smile", 1, 0f);
+        channel.AddShape(new BlendshapeShape("smile", 100, new[] { 0 }, null, new[] { new Vector3(0.5f, 0.25f, 0) }, null), false);
+        var blendshape = new Blendshape("face", 1);
+        blendshape.PlaceChannel(channel);
+        mesh.blendshapes = new[] { blendshape };
+
+        var model = ModelRoot.Load(Export(world, ExportFormats.GLTF));
+
+        var primitive = model.LogicalMeshes.Single().Primitives.Single();
+        var positions = primitive.GetVertexAccessor("POSITION").AsVector3Array();
+        var deltas = primitive.GetMorphTargetAccessors(0)["POSITION"].AsVector3Array();
+        var moved = Enumerable.Range(0, positions.Count).Single(i => positions[i] == new Vector3(-1, 0, 0));
+        Assert.Equal(new Vector3(-0.5f, 0.25f, 0), deltas[moved]);
     }
 
     [Theory]

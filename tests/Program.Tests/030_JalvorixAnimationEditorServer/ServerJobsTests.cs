@@ -73,7 +73,7 @@ public sealed class ServerJobsTests : IDisposable
         }
 
         public Task<JsonElement> Call(string method, params object[] args) =>
-            _rpc.InvokeWithCancellationAsync<JsonElement>(method, args, CancellationToken.None);
+            _rpc.InvokeWithCancellationAsync<JsonElement>(method, args, new CancellationTokenSource(TimeSpan.FromSeconds(90)).Token);
 
         public async ValueTask DisposeAsync()
         {
@@ -448,8 +448,9 @@ public sealed class ServerJobsTests : IDisposable
         var fitted = await session.Call("applyCurveFitting", Curve(actorId, "Hips", "position", "x", new { curveFittingMaxError = 0.01f }));
 
         Assert.InRange(fitted.GetProperty("curveState").GetProperty("keys").EnumerateObject().Count(), 2, 10);
+        // The fitted curve comes back as the whole position curve, x y z per frame.
         var values = fitted.GetProperty("fittedCurve").GetProperty("values");
-        Assert.Equal(2f, values[values.GetArrayLength() - 1].GetSingle(), 2);
+        Assert.Equal(2f, values[values.GetArrayLength() - 3].GetSingle(), 2);
         Assert.Equal(1f, await HipsXAt(session, actorId, Second / 2), 2);
     }
 

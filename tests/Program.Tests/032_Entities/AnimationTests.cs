@@ -46,6 +46,7 @@ public class AnimationTests
     [InlineData(true, InfinityType.Oscillate, -1.5, 1.5f)]       // mirrored about the first key
     [InlineData(false, InfinityType.Cycle, 2.5, 1f)]
     [InlineData(false, InfinityType.CycleRelative, 2.5, 2f)]     // one range on: 1 + 1
+    [InlineData(false, InfinityType.Constant, 2.5, 1f)]          // held at the last key
     public void FloatCurve_RepeatsOutsideItsKeys(bool pre, InfinityType type, double seconds, float expected)
     {
         var curve = ThreeKeys();

@@ -10,7 +10,7 @@ namespace Entities.Abstractions.Helper.IO
     /// Static file helpers; most of them send paths through SanitizePath and create the parent
     /// directories before writing.
     /// </summary>
-    public class IOHelper
+    public static class IOHelper
     {
         private static readonly bool s_isWindows            = RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
         private static readonly Serilog.ILogger s_logger    = Logger.GetLogger().ForContext(typeof(IOHelper));
@@ -30,7 +30,7 @@ namespace Entities.Abstractions.Helper.IO
         /// path.StartsWith check:
         /// https://stackoverflow.com/a/26870640
         /// </summary>
-        public static string SanitizePath(string path)
+        public static string SanitizePath(this string path)
         {
             // Invalid characters are removed silently, so two different inputs can map to the same
             // path.
@@ -125,7 +125,7 @@ namespace Entities.Abstractions.Helper.IO
             return File.ReadAllBytes( SanitizePath( path ) );
         }
 
-        public static async Task<byte[]> ReadFileBytesAsync( string path )
+        public static async Task<byte[]> ReadFileBytesAsync( this string path )
         {
             if(!FileExists(path))
                 return null;

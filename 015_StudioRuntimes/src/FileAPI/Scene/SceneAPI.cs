@@ -411,7 +411,7 @@ namespace StudioRuntimes.FileAPI.Scene
             return true;
         }
 
-        internal async Task DeleteSceneAssetGroup(RmpAssetGroup sceneAssetGroup, AssetId assetId, bool raiseSync)
+        internal async Task DeleteSceneAssetGroup(RmpAssetGroup sceneAssetGroup, AssetId assetId, bool raiseSync = true)
         {
             if (sceneAssetGroup == null) throw new ArgumentNullException(nameof(sceneAssetGroup));
             
@@ -535,7 +535,7 @@ namespace StudioRuntimes.FileAPI.Scene
         public async Task AddSceneAssetModifications(List<Tuple<RmpAsset, SerializedPropertyChange>> changes, long timestampInMilliseconds, bool raiseSync = true)
         {
             List<AssetModifications> assetsModifications = changes
-                .Select((t, idx) => new AssetModifications(asset: t.Item1, sceneAssetModification: new SceneAssetModification(timestampInMilliseconds, idx, t.Item2))).ToList();
+                .Select((t, idx) => new AssetModifications(asset: t.Item1, modification: new SceneAssetModification(timestampInMilliseconds, idx, t.Item2))).ToList();
 
             await _scenePersistence.AddSceneAssetModifications(assetsModifications, timestampInMilliseconds);
 

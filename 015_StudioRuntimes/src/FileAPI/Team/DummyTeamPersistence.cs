@@ -40,7 +40,7 @@ namespace StudioRuntimes.FileAPI.Team
                 new RmpTeam {team_id=TeamId.FromString("de3b1e54-1faf-4f8a-869b-6bf78675c879"),name="DummyTestTeam1"}
             });
 
-            return Task.FromResult(rootData.teams);
+            return Task.FromResult<List<RmpTeam>>(rootData.teams);
         }
 
         public Task<RmpTeamUsersLastSeen> ReportLastSeen(TeamId teamId)

@@ -49,9 +49,9 @@ namespace StudioRuntimes.FileAPI.Team
         /// raiseSync controls whether a sync is requested after this preset change; pass false when
         /// batching several changes.
         /// </summary>
-        Task<RmpPreset> CreateTeamPreset(TeamId teamId, RmpPreset rmpPreset, bool raiseSync);
-        Task UpdateTeamPreset(TeamId teamId, RmpPreset rmpPreset, bool raiseSync);
-        Task DeleteTeamPreset(TeamId teamId, string presetId, bool raiseSync);
+        Task<RmpPreset> CreateTeamPreset(TeamId teamId, RmpPreset rmpPreset, bool raiseSync = true);
+        Task UpdateTeamPreset(TeamId teamId, RmpPreset rmpPreset, bool raiseSync = true);
+        Task DeleteTeamPreset(TeamId teamId, string presetId, bool raiseSync = true);
 
         StudioUser GetTeamUserById(UserId userId);
         string GetTeamUsernameById(UserId userId);

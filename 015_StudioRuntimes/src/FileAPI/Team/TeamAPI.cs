@@ -67,7 +67,7 @@ namespace StudioRuntimes.FileAPI.Team
         {
             if (teamId == null) throw new ArgumentNullException(nameof(teamId));
 
-            var selectTeamProgressor = CreateAutoProgressingTask("Loading selected team", StudioRuntimeTaskId.SelectingTeam, autoProgressionSpeed: 20f);
+            var selectTeamProgressor = CreateAutoProgressingTask("Loading selected team", StudioRuntimeTaskId.SelectingTeam, duration: 20f);
             selectTeamProgressor.Report(0.1f);
             
             _logger.Information($"[{_teamPersistence.GetType().Name}]: Selecting as active team: {teamId}");

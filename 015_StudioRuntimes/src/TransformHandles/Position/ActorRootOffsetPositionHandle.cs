@@ -5,7 +5,6 @@ using Entities.Components;
 using EntitiesUserFunctions;
 using EntitiesUserFunctions.Commands.Transform;
 using EntitiesUserFunctions.Interfaces;
-using StudioRuntimes.TransformHandles.TransformComponent;
 
 namespace StudioRuntimes.TransformHandles.Position
 {

@@ -5,7 +5,6 @@ using EntitiesUserFunctions;
 using EntitiesUserFunctions.Commands.CoilPro;
 using EntitiesUserFunctions.Interfaces;
 using EntityTypes.Enums;
-using StudioRuntimes.TransformHandles.TransformComponent;
 
 namespace StudioRuntimes.TransformHandles.Position
 {

@@ -6,7 +6,6 @@ using Entities.Components.Animation;
 using EntitiesUserFunctions;
 using EntitiesUserFunctions.Commands.CustomCharacterRetargeting;
 using EntitiesUserFunctions.Interfaces;
-using StudioRuntimes.TransformHandles.TransformComponent;
 
 namespace StudioRuntimes.TransformHandles.Position
 {

@@ -6,6 +6,6 @@ INSERT INTO [RmpAssetGroups] (
   [Name], [CreatedBy], [LastModified], [IsDeleted], [CreatedAt], [Operation],
   [LocalSyncTimestamp], [GroupId], [asset_ids], [localLastModified])
 VALUES (
-  :Timestamp, lower(:TeamId), lower(:ProjectId), lower(:SceneId),
+  :Timestamp, :TeamId, lower(:ProjectId), lower(:SceneId),
   :Name, :CreatedBy, :LastModified, :IsDeleted, :CreatedAt, :Operation,
   :LocalSyncTimestamp, :GroupId, :asset_ids, :localLastModified);

@@ -38,5 +38,19 @@ namespace EntitiesExporters.Helper
 
             return clips.SelectMany(clip => clip.GetClipExposedEntities(options)).Distinct();
         }
+
+        /// <summary>
+        /// The entities an export with these options writes for one clip (chosen as
+        /// FilterExposedEntities chooses them).
+        /// </summary>
+        public static IEnumerable<Entity> GetClipExportedEntities(this IClipPlayer clip, ExportOptions exportOptions)
+        {
+            return clip.GetClipExposedEntities(new ExposedEntityOptions
+            {
+                IncludeLiveInputOnly = false,
+                IncludeVisibleOnly = true,
+                IsNewtonSkeleton = exportOptions.SkeletonTarget == ExportSkeletonTarget.Newton,
+            });
+        }
     }
 }

@@ -771,6 +771,10 @@ namespace Entities.Animation.AnimXCurves
 
             double result = 0.0;
 
+            // Constant holds the end key's value, as the LocomotionLocks threshold curve expects.
+            if ((infinity == Infinity.Pre ? undefTypeStart : undefTypeEnd) == InfinityType.Constant)
+                return GetKeyValue(infinity == Infinity.Pre ? 0 : keyCount - 1);
+
             //this curve is just a keyframe don't anything to evaluate
             double delta = et.GetSecondsDouble() - st.GetSecondsDouble();
             if (delta == 0.0f) return result;

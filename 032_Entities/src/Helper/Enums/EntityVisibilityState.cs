@@ -25,6 +25,10 @@ namespace Entities.Helper.Enums
         [Description("Hidden")]
         EntirelyHidden = HIDE,
         [Description("Hidden")]
-        Off = HIDE
+        Off = HIDE,
+        // An actor that wears a retargeted custom character: the actor stays shown (it drives the
+        // character); the character it wears is hidden by the same command.
+        [Description("Visible")]
+        ShownWithoutSkin = SHOW
     }
 }

@@ -32,6 +32,9 @@ namespace Entities.Helper.Enums
         [Description("Full body")]
         Both = FULLBODY,
         [Description("Hands and face")]
-        HandsAndFace = HANDS_AND_FACE
+        HandsAndFace = HANDS_AND_FACE,
+        // A character that is no longer worn as an actor's skin shows its own full mesh again.
+        [Description("Full body")]
+        Local = FULLBODY
     }
 }

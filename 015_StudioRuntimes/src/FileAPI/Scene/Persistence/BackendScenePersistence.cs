@@ -12,8 +12,6 @@ using Entities.Animation.ClipPlayer;
 using Entities.Connection;
 using Entities.Persistence.Serializer;
 using Entities.Persistence.Texture;
-using Entities.Persistence.Texture.Cache;
-using Entities.Texture;
 using EntityTypes.Folders;
 using Newtonsoft.Json;
 using BeldaRel;
@@ -22,9 +20,8 @@ using JalvorixTeams.models.assets;
 using JalvorixTeams.models.inputs;
 using JalvorixTeams.models.ValueObjects;
 using JalvorixTeamsUtil;
-using StudioLib;
 using StudioRuntimes.Syncing;
-using StudioRuntimes.Syncing.Persistence;
+using StudioRuntimes.Utilities;
 
 namespace StudioRuntimes.FileAPI.Scene.Persistence
 {

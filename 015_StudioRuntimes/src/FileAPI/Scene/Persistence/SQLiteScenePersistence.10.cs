@@ -12,7 +12,6 @@ using Entities.Abstractions.Helper.IO;
 using Microsoft.Data.Sqlite;
 using Entities;
 using Entities.Animation;
-using StudioRuntimes.FileAPI.Scene.Serialization;
 using Entities.Animation.ClipPlayer;
 using StudioRuntimes.Syncing;
 
@@ -33,6 +32,13 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             Task Migrate(SQLiteScenePersistence persistence);
 
             Task AfterMigration(SQLiteScenePersistence persistence);
+        }
+
+        public Task<RmpAssetGroup> CreateSceneAssetGroupAssets(ClipGroup sceneElement, TeamId teamId, ProjectId projectId, SceneId sceneId, string groupId, FolderId folderId,
+            RmpAsset rmpAsset, List<RmpAsset> rmpDependencies, IProgress<float> progressCallback = null)
+        {
+            // The group asset already carries its folder id, so folderId is not needed here.
+            return WriteClipGroupAsync(teamId, rmpAsset, projectId, sceneId, rmpDependencies, sceneElement, groupId);
         }
 
         /// <summary>

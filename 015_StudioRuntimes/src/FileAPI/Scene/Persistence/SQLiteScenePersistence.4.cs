@@ -72,10 +72,10 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                     newEntity.SetDeleted(rmpTexture.is_deleted);
                     return newEntity;            
                 }
-                private async Task<DbRmpTexture> ExecuteInsertRmpTextureAsync(SqliteCommand dbCommand, Texture? texture, RmpAsset parentEntityRmp, long concurrencyTimestamp)
+                private async Task<DbRmpTexture> ExecuteInsertRmpTextureAsync(SqliteCommand dbCommand, Texture texture, RmpAsset parentEntityRmp, long concurrencyTimestamp)
                 {
-                    // A null texture throws here, before any parameter is set. FileInfo.Length
-                    // throws if the file does not exist, so the file must be present on disk.
+                    // FileInfo.Length throws if the file does not exist, so the file must be present
+                    // on disk.
                     string assetName = Path.GetFileName(texture!.pathToFile);
                     // The file size is read from disk at insert time, not taken from the asset.
                     var filesize = new FileInfo(texture.pathToFile).Length;

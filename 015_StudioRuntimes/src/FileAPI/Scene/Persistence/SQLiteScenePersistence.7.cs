@@ -60,7 +60,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             if (await dbReader.ReadAsync())
             {
                 // The first part of the reader returns the last sync timestamp
-                result.lastSyncTimestamp = (long?)dbReader.GetInt64(0);
+                result.lastSyncTimestamp = dbReader.GetInt64(0);
             }
 
             // The changes result is reached only through NextResultAsync. If it is skipped, the
@@ -316,7 +316,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                     rmpAsset, 
                     SyncItemStatus.Pending,
                     rmpAsset.localSyncTimestamp == 0 ? 
-                        Pair.SyncPairStatus.PendingFirstPush : Pair.SyncPairStatus.PendingPush
+                        Syncing.Pair.SyncPairStatus.PendingFirstPush : Syncing.Pair.SyncPairStatus.PendingPush
                 ));
             }
 

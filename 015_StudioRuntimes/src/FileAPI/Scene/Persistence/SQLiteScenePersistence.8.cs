@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Entities.Abstractions.Helper.IO;
 using Entities.Connection;
-using Entities.Exporters.DTO;
 using Entities.Persistence.Serializer;
 using EntityTypes;
 using JalvorixTeams.models;
@@ -399,7 +398,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                     return;
                 }
 
-                JsonDataSerializer jsonDataSerializer = new JsonDataSerializer(Formatting.Indented, ignoreProtected: false);
+                JsonDataSerializer jsonDataSerializer = new JsonDataSerializer(Formatting.Indented, usePrivateResolver: true);
                 byte[] sceneBytes = await IOHelper.ReadFileBytesAsync(sceneFile);
                 SceneData data = jsonDataSerializer.Deserialize<SceneData>(sceneBytes);
 

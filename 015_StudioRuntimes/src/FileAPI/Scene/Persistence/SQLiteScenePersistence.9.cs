@@ -9,8 +9,6 @@ using System.Data;
 using System.Threading.Tasks;
 using Entities.Animation.ClipPlayer;
 using Entities.Persistence.Serializer;
-using Entities.Tracks;
-using Entities.Validation;
 using Microsoft.Data.Sqlite;
 using JalvorixTeams.models;
 using JalvorixTeams.models.assets;

@@ -1,0 +1,215 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Numerics;
+using Entities;
+using Entities.Animation;
+using Entities.Animation.Actions;
+using Entities.Animation.AnimXCurves;
+using Entities.Animation.Layers;
+using Entities.Components;
+using Entities.Components.Animation;
+using Entities.Connection;
+using Entities.Persistence;
+using Entities.Pipeline;
+using EntitiesUserFunctions;
+using EntitiesUserFunctions.Commands;
+using EntitiesUserFunctions.Commands.Helper;
+using EntitiesUserFunctions.Commands.Transform;
+using EntityTypes;
+using EntityTypes.Animation;
+
+namespace Program.Tests.EntitiesUserFunctionsCommands;
+
+public class CommandsTests
+{
+    private static TimeLong S(double seconds) => TimeLong.Seconds(seconds);
+
+    /// <summary>A world holding Actor > Hips, each with a transform; the actor carries a humanoid.</summary>
+    private static (World world, Entity actor, Entity hips) WorldWithActor()
+    {
+        var world = new World();
+        var actor = new Entity("Actor");
+        actor.AddComponent<TransformComponent>();
+        var hips = new Entity("Hips");
+        hips.AddComponent<TransformComponent>();
+        hips.SetParent(actor, false);
+        world.AddEntityAsRoot(actor);
+        return (world, actor, hips);
+    }
+
+    /// <summary>A command whose Do/Undo/Redo only count; its paths and values are given.</summary>
+    private sealed class Probe(string path, params object[] values) : ICommand
+    {
+        public int done, undone, redone;
+        public bool Do() { done++; return true; }
+        public bool Undo() { undone++; return true; }
+        public bool Redo() { redone++; return true; }
+        public string doPath => path;
+        public string undoPath => path;
+        public object[] doValues => values;
+        public object[] undoValues => values;
+    }
+
+    [Fact]
+    public void Manager_undoes_and_redoes_in_order_and_a_new_command_drops_the_redo_history()
+    {
+        var manager = new EntitiesCommandManager();
+        var first = new Probe("a");
+        var second = new Probe("b");
+        manager.Do(first);
+        manager.Do(second);
+
+        manager.Undo();
+        Assert.Equal((1, 0), (second.undone, first.undone));
+        manager.Redo();
+        Assert.Equal(1, second.redone);
+        manager.Undo();
+        manager.Do(new Probe("c"));
+
+        Assert.False(manager.CanRedo);
+        Assert.Equal(2, manager.undoStack.Count);
+    }
+
+    [Fact]
+    public void Manager_keeps_the_initial_command_when_it_may_not_be_undone()
+    {
+        var manager = new EntitiesCommandManager(allowUndoInitialCommand: false);
+        var initial = new Probe("a");
+        manager.Do(initial);
+
+        Assert.False(manager.CanUndo);
+        manager.Undo();
+        Assert.Equal(0, initial.undone);
+    }
+
+    [Fact]
+    public void Manager_flattens_nested_bundles_into_one_change_per_path()
+    {
+        var manager = new EntitiesCommandManager();
+        IReadOnlyList<SerializedPropertyChange> changes = null;
+        manager.onCommandApplied += (_, e) => changes = e.Changes;
+        var inner = new object[] { "p2", new object[] { 2 }, "p3", new object[] { 3 } };
+
+        manager.Do(new Probe("MultiplePropertiesPrefix", "p1", new object[] { 1 }, "MultiplePropertiesPrefix", inner));
+
+        Assert.Equal(new[] { "p1", "p2", "p3" }, changes.Select(c => c.path).ToArray());
+    }
+
+    [Theory]
+    [InlineData(0, false, "")]
+    [InlineData(2, true, "path0")]
+    [InlineData(4, true, "MultiplePropertiesPrefix")]
+    public void Bundled_commands_commit_as_one_change_or_a_bundle(int count, bool committed, string expectedPath)
+    {
+        var bundle = new List<object>();
+        for (int i = 0; i < count; i += 2)
+            bundle.AddRange(new object[] { "path" + i, new object[] { i } });
+
+        Assert.Equal(committed, bundle.CommitBundledCommands(out var path, out var values));
+        Assert.Equal(expectedPath, path);
+        Assert.Equal(count == 2 ? 1 : count, values?.Length ?? 0);
+    }
+
+    [Fact]
+    public void Renaming_an_entity_is_undone_and_redone()
+    {
+        var (_, actor, _) = WorldWithActor();
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new RenameEntityCommand(actor, "Hero"));
+        Assert.Equal("Hero", actor.name);
+        manager.Undo();
+        Assert.Equal("Actor", actor.name);
+        manager.Redo();
+        Assert.Equal("Hero", actor.name);
+    }
+
+    [Fact]
+    public void Moving_a_child_in_world_space_is_undone_to_its_old_local_position()
+    {
+        var (_, actor, hips) = WorldWithActor();
+        actor.transform.SetLocalPosition(new Vector3(1, 0, 0));
+        hips.transform.SetLocalPosition(new Vector3(0, 1, 0));
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new TransformPositionCommand(hips.transform, new Vector3(3, 3, 3)));
+
+        Assert.True(Vector3.Distance(new Vector3(2, 3, 3), hips.transform.localPosition) < 1e-5f);
+        manager.Undo();
+        Assert.True(Vector3.Distance(new Vector3(0, 1, 0), hips.transform.localPosition) < 1e-5f);
+    }
+
+    [Fact]
+    public void Removing_a_referenced_component_is_undone_with_the_reference_restored()
+    {
+        var (world, actor, _) = WorldWithActor();
+        var humanoid = actor.AddComponent<HumanoidComponent>();
+        var newton = actor.AddComponent<NewtonComponent>();
+        newton.humanoidComponentReference.component = humanoid;
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new RemoveComponentCommand(humanoid));
+        Assert.Null(actor.GetComponent<HumanoidComponent>());
+        manager.Undo();
+
+        Assert.Same(humanoid, actor.GetComponent<HumanoidComponent>());
+        Assert.Same(humanoid, newton.humanoidComponentReference.component);
+    }
+
+    [Fact]
+    public void Adding_a_component_is_undone_and_redone_with_the_same_guid()
+    {
+        var (_, actor, _) = WorldWithActor();
+        var manager = new EntitiesCommandManager();
+        var command = new AddComponentCommand(actor, typeof(HumanoidComponent));
+
+        manager.Do(command);
+        var guid = actor.GetComponent<HumanoidComponent>().guid;
+        manager.Undo();
+        Assert.Null(actor.GetComponent<HumanoidComponent>());
+        manager.Redo();
+
+        Assert.Equal(guid, actor.GetComponent<HumanoidComponent>().guid);
+    }
+
+    [Theory]
+    [InlineData(0.5, 3)]   // between keys: a key is added and undo removes it
+    [InlineData(1.0, 2)]   // on a key: its value changes and undo restores it
+    public void Keying_a_curve_is_undone_to_its_old_keys(double seconds, int keysAfterDo)
+    {
+        var action = new TimeAction { name = "body" };
+        var curve = FloatCurve.Small();
+        curve.AddKey(S(0), 0f);
+        curve.AddKey(S(1), 2f);
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new AddAnimationKeyCommand(action, curve, S(seconds), 5f));
+        Assert.Equal(keysAfterDo, curve.keyCount);
+        Assert.Equal((S(seconds), 5f), (curve.GetKeyTime(1), curve.GetKeyValue(1)));
+        manager.Undo();
+
+        Assert.Equal(2, curve.keyCount);
+        Assert.Equal((S(1), 2f), (curve.GetKeyTime(1), curve.GetKeyValue(1)));
+    }
+
+    [Fact]
+    public void Creating_and_removing_layers_is_undone_to_the_old_layer_order()
+    {
+        var actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        var animatable = actor.GetComponent<AnimatableComponent>();
+        var clip = new MotionClip();
+        var lower = clip.AddTimeActionLayerWithTarget("lower", animatable);
+        var upper = clip.AddTimeActionLayerWithTarget("upper", animatable);
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new CreateLayerCommand(clip, typeof(TimeActionInstanceLayer), "top", animatable));
+        Assert.Equal(3, clip.GetLayers().Count);
+        manager.Undo();
+        Assert.Equal(new BaseLayer[] { lower, upper }, clip.GetLayers().ToArray());
+
+        manager.Do(new RemoveLayerCommand(clip, lower));
+        Assert.Equal(new BaseLayer[] { upper }, clip.GetLayers().ToArray());
+        manager.Undo();
+        Assert.Equal(new BaseLayer[] { lower, upper }, clip.GetLayers().ToArray());
+    }
+}

@@ -1,0 +1,114 @@
+using System;
+using System.Numerics;
+using Entities;
+using Entities.Animation;
+using Entities.Character.Humanoid;
+using Entities.Components;
+using Entities.Components.Animation;
+using Entities.Enumerators;
+using Entities.Persistence;
+using Entities.Persistence.Serializer;
+using Entities.Pipeline;
+using EntityTypes;
+using EntityTypes.Animation;
+
+namespace Program.Tests.EntitiesPersistence;
+
+public class PersistenceTests
+{
+    private static TimeLong S(double seconds) => TimeLong.Seconds(seconds);
+
+    private static readonly Quaternion Turn = Quaternion.CreateFromAxisAngle(Vector3.UnitY, 1f);
+
+    /// <summary>A humanoid actor and a clip keying its hips: position (0,1,0) at 0 s and (0,1,2) at 1 s, one rotation key.</summary>
+    private static (World world, Entity actor, CharacterClip clip) ActorWithClip()
+    {
+        World world = EntityFactory.CreateVisionSkeletonWorld("actor");
+        Entity actor = world.RootEntities[0];
+        var animatable = actor.GetComponent<AnimatableComponent>();
+        TransformComponent hips = actor.GetComponent<HumanoidComponent>().GetBoneEntity(HumanBodyBone.Hips).transform;
+
+        var clip = new CharacterClip { name = "walk" };
+        world.AddClipPlayer(clip);
+        clip.mainTarget.component = animatable;
+        var action = clip.AddTimeActionLayerWithTarget("", animatable).timeAction;
+        foreach (var (seconds, position) in new[] { (0.0, new Vector3(0, 1, 0)), (1.0, new Vector3(0, 1, 2)) })
+        {
+            hips.SetLocalPosition(position);
+            action.KeyProperty(S(seconds), null, hips, "*MainTarget*", nameof(TransformComponent.localPosition));
+        }
+        action.ClearAndKeyProperty(Turn, hips, "*MainTarget*", nameof(TransformComponent.localRotation));
+        return (world, actor, clip);
+    }
+
+    /// <summary>Plays the clip at 0.5 s on the actor and checks the hips land between the keys.</summary>
+    private static void PlaysOnActor(AnimationClip clip, Entity actor)
+    {
+        Entity hips = actor.GetComponent<HumanoidComponent>().GetBoneEntity(HumanBodyBone.Hips);
+        Assert.Equal("hip", hips.name);
+        Assert.Same(actor, clip.mainTarget.component.entity);
+        hips.transform.SetLocalPosition(Vector3.Zero);
+        hips.transform.SetLocalRotation(Quaternion.Identity);
+
+        clip.PlaybackAnimationPass(S(0.5));
+
+        Assert.True(Vector3.Distance(new Vector3(0, 1, 1), hips.transform.localPosition) < 1e-4f, $"hips at {hips.transform.localPosition}");
+        Assert.True(Quaternion.Dot(Turn, hips.transform.localRotation) > 0.9999f, $"hips turned {hips.transform.localRotation}");
+    }
+
+    [Fact]
+    public void World_with_actor_and_clip_reads_back_the_same()
+    {
+        var (world, _, _) = ActorWithClip();
+
+        byte[] bytes = WorldSerializer.Serialize(world);
+        World loaded = WorldSerializer.Deserialize(bytes);
+
+        Assert.Equal(bytes, WorldSerializer.Serialize(loaded));
+        var clip = Assert.IsType<CharacterClip>(Assert.Single(loaded.animation.sceneAnimationClips));
+        Assert.Equal("walk", clip.name);
+        PlaysOnActor(clip, Assert.Single(loaded.RootEntities));
+    }
+
+    [Fact]
+    public void Scene_assets_actor_and_clip_load_back_into_a_world_as_the_Studio_loads_them()
+    {
+        var (_, actor, clip) = ActorWithClip();
+        // The Studio stores each root entity and each take as its own file (SQLiteScenePersistence).
+        var serializer = new HeaderLZ4MessagePackDataSerializer();
+        byte[] actorFile = serializer.Serialize<Entity>(actor);
+        byte[] clipFile = serializer.Serialize<BaseClip>(clip);
+
+        // SceneAPI.LoadWorldHierarchy / LoadWorldTakes, then World.OnDeserialize.
+        var scene = new World();
+        var loadedActor = (Entity)serializer.Deserialize(typeof(Entity), actorFile);
+        foreach (Entity entity in new AllEntitiesInHierarchyEnumerable(loadedActor))
+            entity.OnDeserialize();
+        loadedActor.transform.OnDeserialize();
+        scene.AddEntityAsRoot(loadedActor);
+        foreach (Entity entity in new AllEntitiesInHierarchyEnumerable(loadedActor))
+            entity.ResolveDependencies();
+        var loadedClip = Assert.IsType<CharacterClip>(serializer.Deserialize(typeof(BaseClip), clipFile));
+        scene.AddClipPlayer(loadedClip);
+        scene.OnDeserialize();
+
+        Assert.Equal(actor.guid, loadedActor.guid);
+        Assert.Equal(clip.guid, loadedClip.guid);
+        PlaysOnActor(loadedClip, loadedActor);
+    }
+
+    [Theory]
+    [InlineData(0u, false)] // older than the current layout: refused
+    [InlineData(2u, true)]  // newer: read with the current layout
+    public void Header_version_older_than_the_current_one_is_refused(uint version, bool reads)
+    {
+        var serializer = new HeaderLZ4MessagePackDataSerializer();
+        byte[] bytes = serializer.Serialize<BaseClip>(new CharacterClip { name = "walk" });
+        BitConverter.GetBytes(version).CopyTo(bytes, 0);
+
+        if (reads)
+            Assert.Equal("walk", serializer.Deserialize<BaseClip>(bytes).name);
+        else
+            Assert.Throws<Exception>(() => serializer.Deserialize<BaseClip>(bytes));
+    }
+}
