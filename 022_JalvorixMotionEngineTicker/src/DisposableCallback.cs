@@ -16,12 +16,18 @@ namespace Jalvorix.MotionEngine.Ticker
         {
             _userCallbacks = userCallbacks;
             _callback = callback;
-            _userCallbacks.Add(this);
+            lock (_userCallbacks)
+            {
+                _userCallbacks.Add(this);
+            }
         }
 
         public void Dispose()
         {
-            _userCallbacks.Remove(this);
+            lock (_userCallbacks)
+            {
+                _userCallbacks.Remove(this);
+            }
         }
 
         public void Invoke()

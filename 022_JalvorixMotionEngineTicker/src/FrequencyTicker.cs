@@ -53,7 +53,14 @@ namespace Jalvorix.MotionEngine.Ticker
                     return;
                 }
 
-                foreach (var cb in _userCallbacks)
+                // a copy: a callback may be unsubscribed (from its own tick or another thread) meanwhile
+                DisposableCallback[] callbacks;
+                lock (_userCallbacks)
+                {
+                    callbacks = _userCallbacks.ToArray();
+                }
+
+                foreach (var cb in callbacks)
                 {
                     cb.Invoke();
                 }

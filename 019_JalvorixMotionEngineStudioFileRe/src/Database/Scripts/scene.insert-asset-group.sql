@@ -6,6 +6,6 @@ INSERT INTO [RmpAssetGroups] (
   [Name], [CreatedBy], [LastModified], [IsDeleted], [CreatedAt], [Operation],
   [LocalSyncTimestamp], [GroupId], [asset_ids], [localLastModified])
 VALUES (
-  :Timestamp, :TeamId, lower(:ProjectId), lower(:SceneId),
+  :Timestamp, lower(:TeamId), lower(:ProjectId), lower(:SceneId),
   :Name, :CreatedBy, :LastModified, :IsDeleted, :CreatedAt, :Operation,
   :LocalSyncTimestamp, :GroupId, :asset_ids, :localLastModified);
