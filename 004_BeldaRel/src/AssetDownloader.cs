@@ -24,6 +24,8 @@ namespace BeldaRel
         /// to it.
         /// </summary>
         private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
+        // Taken before the worker starts: Dispose may dispose the source before the worker reads it.
+        private readonly CancellationToken _cancellationToken;
         /// <summary>
         /// Signalled on each enqueue so the worker wakes; it is reset before draining, so an item
         /// added mid-drain sets it again and is picked up on the next pass.
@@ -38,6 +40,7 @@ namespace BeldaRel
         {
             _logger = logger.ForContext<AssetDownloader>();
             _userSession = userSession;
+            _cancellationToken = _cancellationTokenSource.Token;
 
             // The worker is started here and lives until Dispose cancels the token; it keeps a
             // reference to this instance through the state argument.
@@ -186,7 +189,7 @@ namespace BeldaRel
                 return;
             }
 
-            var mainCancellationToken = queueInstance._cancellationTokenSource.Token;
+            var mainCancellationToken = queueInstance._cancellationToken;
 
             while (!mainCancellationToken.IsCancellationRequested)
             {

@@ -24,11 +24,12 @@ namespace StudioRuntimes.Managers
 
 		public ReceiversManager(IWiFiManager wifiManager, IUSBManager usbManager)
 		{
-			WifiManager = wifiManager ?? throw new ArgumentNullException(nameof(wifiManager));
-			USBManager = usbManager ?? throw new ArgumentNullException(nameof(usbManager));
+			// Either manager may be null (the factories pass null where no device is used).
+			WifiManager = wifiManager;
+			USBManager = usbManager;
 
-			_receivers.Add(WifiManager);
-			_receivers.Add(USBManager);
+			if (WifiManager != null) _receivers.Add(WifiManager);
+			if (USBManager != null) _receivers.Add(USBManager);
 			FaceCaptureReceiver = new FaceCaptureReceiver(new UdpTransport());
 			EntityWorldReceiver = new EntityWorldReceiver(new HeaderLZ4MessagePackDataSerializer(), new UdpTransport());
 			_receivers.Add(FaceCaptureReceiver);

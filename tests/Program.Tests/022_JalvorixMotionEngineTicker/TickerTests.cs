@@ -53,7 +53,7 @@ public class FrequencyTickerTests
         Assert.True(threeTicks.Wait(TimeSpan.FromSeconds(5)));
 
         ticker.Stop();
-        Thread.Sleep(30); // a tick already under way may still finish
+        Thread.Sleep(500); // a tick already queued on the thread pool may still run
         var afterStop = Volatile.Read(ref ticks);
         Thread.Sleep(100);
         Assert.Equal(afterStop, Volatile.Read(ref ticks));

@@ -367,6 +367,51 @@ public sealed class ServerJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task An_empty_studio_scene_folder_imports_and_is_saved_for_sync()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(_dir, "studio-export")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(folder, "scene.json"),
+            $$"""{"teamId":"{{Guid.NewGuid()}}","projectId":"{{Guid.NewGuid()}}","sceneId":"{{Guid.NewGuid()}}","exported":"2024-01-01T00:00:00Z"}""");
+        foreach (var (file, json) in new[] { ("assets.json", "[]"), ("asset-changes.json", "{}"), ("asset-groups.json", "[]"), ("textures.json", "[]") })
+        {
+            await File.WriteAllTextAsync(Path.Combine(folder, file), json);
+        }
+
+        await using var session = await StartAsync();
+        var userId = Guid.NewGuid();
+        var manifest = await session.Call("importLocalStudioSceneFromJsonFolder", new
+        {
+            userId, sceneName = "from studio", folderPath = folder, fps = 30.0,
+            source = new { teamId = Guid.NewGuid(), projectId = Guid.NewGuid(), sceneId = Guid.NewGuid(), importTime = DateTimeOffset.UtcNow },
+        });
+
+        Assert.Equal("from studio", manifest.GetProperty("sceneOverview").GetProperty("sceneName").GetString());
+        Assert.Equal(0, manifest.GetProperty("clips").GetArrayLength());
+        var fileInfo = Assert.Single((await session.Call("getFileInfos", userId.ToString())).EnumerateArray());
+        Assert.Equal("from studio", fileInfo.GetProperty("sceneName").GetString());
+    }
+
+    [Fact]
+    public async Task An_empty_studio_scene_database_imports()
+    {
+        var (teamId, projectId, sceneId) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var persistence = Path.Combine(_dir, "studio");
+        await using (var database = new Jalvorix.MotionEngine.StudioFileReader.Database.SceneDatabase(
+                         Path.Combine(persistence, teamId.ToString(), projectId.ToString(), sceneId.ToString(), sceneId + ".db3"), teamId, projectId, sceneId))
+        {
+            await database.OpenAsync(CancellationToken.None);
+            await database.CreateTables(CancellationToken.None);
+            await database.WriteInfoKeys(CancellationToken.None);
+        }
+
+        await using var session = await StartAsync();
+        var manifest = await session.Call("importLocalStudioSceneFilesAsync", persistence, teamId.ToString(), projectId.ToString(), sceneId.ToString(), 30.0);
+
+        Assert.Equal(sceneId, manifest.GetProperty("sceneOverview").GetProperty("importSource").GetProperty("sceneId").GetGuid());
+        Assert.Equal(0, manifest.GetProperty("clips").GetArrayLength());
+    }
+
+    [Fact]
     public async Task Clips_are_activated_renamed_reset_and_deleted()
     {
         await using var session = await StartAsync();
