@@ -74,23 +74,30 @@ namespace Jalvorix.MotionEngine.HumanoidBones
 
         LastBone = 61,
 
+        // Bones the numbered skeleton lacks; they come after LastBone so the numbers below it stay.
+        LeftEye = 62,
+        RightEye = 63,
+        Jaw = 64,
+
         // Other names callers use for the same values: the first name of a value above is the one
-        // written as a key of the humanoid maps in scene files; these are read too.
-        Invalid = Unknown,
+        // written as a key of the humanoid maps in scene files; these are read too. System.Text.Json
+        // writes a value under its first name in Enum.GetNames order, which .NET sorts by value
+        // with an unstable sort, so the order of these lines decides it: keep it (HumanBoneTests).
         Last = LastBone,
         LeftThumbProximal = LeftHandThumbProximal,
         LeftThumbIntermediate = LeftHandThumbMiddle,
+        RightRingIntermediate = RightHandRingIntermediate,
         LeftThumbDistal = LeftHandThumbDistal,
+        RightRingProximal = RightHandRingMiddle,
         LeftIndexProximal = LeftHandIndexMiddle,
-        LeftIndexIntermediate = LeftHandIndexIntermediate,
-        LeftIndexDistal = LeftHandIndexDistal,
         LeftMiddleProximal = LeftHandMiddleMiddle,
+        LeftLittleProximal = LeftHandLittleMiddle,
         LeftMiddleIntermediate = LeftHandMiddleIntermediate,
         LeftMiddleDistal = LeftHandMiddleDistal,
+        RightMiddleDistal = RightHandMiddleDistal,
         LeftRingProximal = LeftHandRingMiddle,
         LeftRingIntermediate = LeftHandRingIntermediate,
         LeftRingDistal = LeftHandRingDistal,
-        LeftLittleProximal = LeftHandLittleMiddle,
         LeftLittleIntermediate = LeftHandLittleIntermediate,
         LeftLittleDistal = LeftHandLittleDistal,
         RightThumbProximal = RightHandThumbProximal,
@@ -98,20 +105,15 @@ namespace Jalvorix.MotionEngine.HumanoidBones
         RightThumbDistal = RightHandThumbDistal,
         RightIndexProximal = RightHandIndexMiddle,
         RightIndexIntermediate = RightHandIndexIntermediate,
-        RightIndexDistal = RightHandIndexDistal,
         RightMiddleProximal = RightHandMiddleMiddle,
+        LeftIndexDistal = LeftHandIndexDistal,
         RightMiddleIntermediate = RightHandMiddleIntermediate,
-        RightMiddleDistal = RightHandMiddleDistal,
-        RightRingProximal = RightHandRingMiddle,
-        RightRingIntermediate = RightHandRingIntermediate,
         RightRingDistal = RightHandRingDistal,
         RightLittleProximal = RightHandLittleMiddle,
         RightLittleIntermediate = RightHandLittleIntermediate,
+        LeftIndexIntermediate = LeftHandIndexIntermediate,
+        RightIndexDistal = RightHandIndexDistal,
         RightLittleDistal = RightHandLittleDistal,
-
-        // Bones the numbered skeleton lacks; they come after LastBone so the numbers below it stay.
-        LeftEye = 62,
-        RightEye = 63,
-        Jaw = 64,
+        Invalid = Unknown,
     }
 }

@@ -43,10 +43,11 @@ namespace EntityTypes.CommandApiTypes
 		NotHumanoid,
 
 		// Other names callers use for the values above. An empty command input is accepted by
-		// the commands that need none.
+		// the commands that need none. Their order makes Newtonsoft's StringEnumConverter (a binary
+		// search over the value-sorted names) write response_code under the name above.
 		Success = OK,
-		InvalidInputParams = InputNotFound,
 		NoPairedLiveAction = NoPairedLiveActor,
+		InvalidInputParams = InputNotFound,
 	}
 
 	/// <summary>
