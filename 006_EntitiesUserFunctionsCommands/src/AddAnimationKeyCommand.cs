@@ -58,9 +58,9 @@ namespace EntitiesUserFunctions.Commands
         timeCurve.SetKeyValue(closestKeyIndex, value);
 
         doPath = SerializedPropertyChange.BuildPath(parentAction.TotalPath, "MoveKey_FCURVE");
-        doValues = new object[] { timeCurve.path, closestKeyIndex, value };
+        doValues = new object[] { timeCurve.path, closestKeyIndex, time, value };
         undoPath = SerializedPropertyChange.BuildPath(parentAction.TotalPath, "MoveKey_FCURVE");
-        undoValues = new object[] { timeCurve.path, closestKeyIndex, originalValue};
+        undoValues = new object[] { timeCurve.path, closestKeyIndex, time, originalValue};
       }
       else // Add Key
       {

@@ -619,7 +619,7 @@ namespace StudioRuntimes
             // Only scenes of the currently selected team can be opened.
             if (teamAPI.selectedTeamId != teamId)
             {
-                throw new TeamMismatchException(teamId, teamAPI.selectedTeamId);
+                throw new TeamMismatchException(teamAPI.selectedTeamId, teamId);
             }
             // Reopening the active scene returns the loaded instance and skips the project lookup,
             // persistence creation and sync.
