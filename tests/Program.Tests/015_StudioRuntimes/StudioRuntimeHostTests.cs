@@ -2,7 +2,11 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using Entities.Animation;
+using Entities.Animation.Actions;
+using Entities.Animation.AnimXCurves;
+using EntityTypes;
 using EntityTypes.CommandApiTypes;
+using JalvorixTeams.models.assets;
 using JalvorixTeams.models.auth;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
@@ -30,7 +34,7 @@ public class StudioRuntimeHostTests : IDisposable
     }
 
     [Fact]
-    public async Task LocalRuntime_CreatesAScene_AndARenamedClipIsThereWhenTheSceneIsReopened()
+    public async Task LocalRuntime_CreatesAScene_AndARenamedRekeyedClipIsThereWhenTheSceneIsReopened()
     {
         using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
 
@@ -44,13 +48,23 @@ public class StudioRuntimeHostTests : IDisposable
         var rmpScene = await runtime.dashboardAPI.CreateScene(team.team_id, project.project_id, "Host scene");
 
         var scene = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
-        var clip = await scene.CreateAnimationClip<MotionClip>("Take 1");
+        // The clip is stored with a layer whose action has a float curve keyed 2 at 1 s.
+        var clip = new MotionClip { name = "Take 1" };
+        var action = clip.AddTimeActionLayerWithTarget("body", null).timeAction;
+        var curve = FloatCurve.Small();
+        curve.AddKey(TimeLong.Seconds(1), 2f);
+        action.AddFCurve("weight", curve);
+        Assert.True(await scene.CreateSceneElement(clip, RmpAssetType.CLIP_ANIMXC));
         scene.RenameClip(clip, "Take 1 renamed");
+        // Keying over the existing key records a change of its value (MoveKey_FCURVE).
+        scene.AddKey(action, curve, TimeLong.Seconds(1), 9f);
         Assert.True(runtime.UnloadScene(rmpScene.scene_id));
 
         var reopened = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
-        var stored = Assert.Single(reopened.world.animation.sceneAnimationClips, c => c.guid == clip.guid);
+        var stored = Assert.IsType<MotionClip>(Assert.Single(reopened.world.animation.sceneAnimationClips, c => c.guid == clip.guid));
         Assert.Equal("Take 1 renamed", stored.name);
+        var storedCurve = (FloatCurve)((TimeAction)Assert.Single(stored.GetLayers()).action).fCurves.GetCurve("weight");
+        Assert.Equal((1, TimeLong.Seconds(1), 9f), (storedCurve.keyCount, storedCurve.GetKeyTime(0), storedCurve.GetKeyValue(0)));
     }
 
     /// <summary>
