@@ -1,8 +1,12 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using Entities;
 using Entities.Animation;
+using Entities.Components;
+using EntityTypes.Animation;
 using EntityTypes.CommandApiTypes;
+using JalvorixTeams.models.assets;
 using JalvorixTeams.models.auth;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
@@ -30,7 +34,7 @@ public class StudioRuntimeHostTests : IDisposable
     }
 
     [Fact]
-    public async Task LocalRuntime_CreatesAScene_AndARenamedClipIsThereWhenTheSceneIsReopened()
+    public async Task LocalRuntime_CreatesAScene_AndARenamedClipAndAnAddedActorAreThereWhenTheSceneIsReopened()
     {
         using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
 
@@ -46,11 +50,17 @@ public class StudioRuntimeHostTests : IDisposable
         var scene = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
         var clip = await scene.CreateAnimationClip<MotionClip>("Take 1");
         scene.RenameClip(clip, "Take 1 renamed");
+        // The actor comes from 007's Newton world (a placeholder skeleton with blank meshes).
+        var actor = await scene.CreateDefaultAsset(RmpAssetType.ENTITY_ACTOR);
         Assert.True(runtime.UnloadScene(rmpScene.scene_id));
 
         var reopened = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
         var stored = Assert.Single(reopened.world.animation.sceneAnimationClips, c => c.guid == clip.guid);
         Assert.Equal("Take 1 renamed", stored.name);
+        var storedActor = Assert.IsType<Entity>(reopened.world.GetSceneElementByID(actor.guid));
+        var humanoid = storedActor.GetComponent<NewtonComponent>().humanoidComponent;
+        Assert.Equal("LeftHand", humanoid.GetBoneEntity(HumanBodyBone.LeftHand).name);
+        Assert.Same(storedActor, humanoid.GetBoneEntity(HumanBodyBone.LeftHand).root);
     }
 
     /// <summary>
