@@ -1,10 +1,13 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using Entities;
 using Entities.Animation;
 using Entities.Animation.Actions;
 using Entities.Animation.AnimXCurves;
+using Entities.Components;
 using EntityTypes;
+using EntityTypes.Animation;
 using EntityTypes.CommandApiTypes;
 using JalvorixTeams.models.assets;
 using JalvorixTeams.models.auth;
@@ -34,7 +37,7 @@ public class StudioRuntimeHostTests : IDisposable
     }
 
     [Fact]
-    public async Task LocalRuntime_CreatesAScene_AndARenamedRekeyedClipIsThereWhenTheSceneIsReopened()
+    public async Task LocalRuntime_CreatesAScene_AndARenamedRekeyedClipAndAnAddedActorAreThereWhenTheSceneIsReopened()
     {
         using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
 
@@ -58,6 +61,8 @@ public class StudioRuntimeHostTests : IDisposable
         scene.RenameClip(clip, "Take 1 renamed");
         // Keying over the existing key records a change of its value (MoveKey_FCURVE).
         scene.AddKey(action, curve, TimeLong.Seconds(1), 9f);
+        // The actor comes from 007's Newton world (a placeholder skeleton with blank meshes).
+        var actor = await scene.CreateDefaultAsset(RmpAssetType.ENTITY_ACTOR);
         Assert.True(runtime.UnloadScene(rmpScene.scene_id));
 
         var reopened = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
@@ -65,6 +70,10 @@ public class StudioRuntimeHostTests : IDisposable
         Assert.Equal("Take 1 renamed", stored.name);
         var storedCurve = (FloatCurve)((TimeAction)Assert.Single(stored.GetLayers()).action).fCurves.GetCurve("weight");
         Assert.Equal((1, TimeLong.Seconds(1), 9f), (storedCurve.keyCount, storedCurve.GetKeyTime(0), storedCurve.GetKeyValue(0)));
+        var storedActor = Assert.IsType<Entity>(reopened.world.GetSceneElementByID(actor.guid));
+        var humanoid = storedActor.GetComponent<NewtonComponent>().humanoidComponent;
+        Assert.Equal("LeftHand", humanoid.GetBoneEntity(HumanBodyBone.LeftHand).name);
+        Assert.Same(storedActor, humanoid.GetBoneEntity(HumanBodyBone.LeftHand).root);
     }
 
     /// <summary>
