@@ -1,13 +1,22 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Numerics;
 using Entities.Animation;
+using Entities.Persistence.Texture;
+using EntitiesExporters.Export;
+using EntitiesExporters.Importers;
+using EntitiesUserFunctions.Commands;
 using EntityTypes.CommandApiTypes;
+using JalvorixTeams.models.assets;
 using JalvorixTeams.models.auth;
+using JalvorixTeams.models.ValueObjects;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Serilog;
+using SharpGLTF.Schema2;
 using StudioRuntimes;
+using StudioRuntimes.FileAPI.Scene.Persistence;
 using StudioRuntimes.TriggerMessages;
 
 namespace Program.Tests.StudioRuntimesHost;
@@ -33,7 +42,56 @@ public class StudioRuntimeHostTests : IDisposable
     public async Task LocalRuntime_CreatesAScene_AndARenamedClipIsThereWhenTheSceneIsReopened()
     {
         using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await SignInAndCreateScene(runtime);
 
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var clip = await scene.CreateAnimationClip<MotionClip>("Take 1");
+        scene.RenameClip(clip, "Take 1 renamed");
+        Assert.True(runtime.UnloadScene(sceneId));
+
+        var reopened = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var stored = Assert.Single(reopened.world.animation.sceneAnimationClips, c => c.guid == clip.guid);
+        Assert.Equal("Take 1 renamed", stored.name);
+    }
+
+    /// <summary>
+    /// A character imported from glTF and characterized (its names are the motion-library map's, which
+    /// characterization falls back to) goes into a scene with its clip; the scene's BVH export with the
+    /// UE4 preset writes its bones under the UE4 template's names (the preset also loads the Mannequin
+    /// world and, for the reference pose, its A-pose).
+    /// </summary>
+    [Fact]
+    public async Task LocalRuntime_ExportsACharacterWithTheUE4Preset_UnderUENames()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await SignInAndCreateScene(runtime);
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var character = ImportedCharacter();
+        new CharacterizeCommand(character.RootEntities[0]).Do();
+        var clip = (AnimationClip)character.animation.sceneAnimationClips[0];
+        Assert.True(await scene.CreateSceneElement(character.RootEntities[0], RmpAssetType.ENTITY));
+        Assert.True(await scene.CreateSceneElement(clip, RmpAssetType.CLIP_ANIMXC));
+
+        var exportDirectory = Path.Combine(_persistentPath, "export");
+        var task = new ExportTask
+        {
+            Options = new ExportOptions { Format = ExportFormats.BVH, SkeletonPreset = ExportSkeletonPreset.UE4, ExportReferencePose = true },
+            ExportDirectory = exportDirectory, FileName = "walk", ClipGuidsToExport = new[] { clip.guid },
+        };
+        await using (var persistence = await SQLiteScenePersistence.Create(_persistentPath, team, project, sceneId))
+        using (var textures = new LocalTextureLibrary(_persistentPath, _logger))
+            scene.ScheduleExportTask(persistence, textures, task).ExecuteTask(null, CancellationToken.None);
+
+        var bvh = File.ReadAllText(Directory.GetFiles(exportDirectory).Single());
+        Assert.Contains("ROOT pelvis", bvh);
+        Assert.Contains("JOINT spine_01", bvh);
+        Assert.Contains("JOINT thigh_l", bvh);
+        Assert.DoesNotContain("LeftUpLeg", bvh);
+    }
+
+    /// <summary>Signs in offline, loads the dummy team's dashboard and creates a project with one scene.</summary>
+    private static async Task<(TeamId, ProjectId, SceneId)> SignInAndCreateScene(StudioRuntimeCore runtime)
+    {
         Assert.True(await runtime.loginAPI.SignIn("host", "offline"));
         var team = Assert.Single(await runtime.teamAPI.LoadTeams());
         await runtime.teamAPI.SelectTeam(team.team_id);
@@ -42,15 +100,29 @@ public class StudioRuntimeHostTests : IDisposable
         await runtime.dashboardAPI.LoadData(team.team_id);
         var project = await runtime.dashboardAPI.CreateProject(team.team_id, "Host project");
         var rmpScene = await runtime.dashboardAPI.CreateScene(team.team_id, project.project_id, "Host scene");
+        return (team.team_id, project.project_id, rmpScene.scene_id);
+    }
 
-        var scene = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
-        var clip = await scene.CreateAnimationClip<MotionClip>("Take 1");
-        scene.RenameClip(clip, "Take 1 renamed");
-        Assert.True(runtime.UnloadScene(rmpScene.scene_id));
+    /// <summary>Character > Hips > (Spine > Spine1, LeftUpLeg > LeftLeg, RightUpLeg > RightLeg), the spine turning over a second.</summary>
+    private static Entities.Persistence.World ImportedCharacter()
+    {
+        static Node Bone(Node parent, string name, float x, float y)
+        {
+            var node = parent.CreateNode(name);
+            node.LocalTransform = new SharpGLTF.Transforms.AffineTransform(null, null, new Vector3(x, y, 0));
+            return node;
+        }
 
-        var reopened = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
-        var stored = Assert.Single(reopened.world.animation.sceneAnimationClips, c => c.guid == clip.guid);
-        Assert.Equal("Take 1 renamed", stored.name);
+        var model = ModelRoot.CreateModel();
+        var hips = Bone(model.UseScene("Default").CreateNode("Character"), "Hips", 0, 1);
+        var spine = Bone(hips, "Spine", 0, 0.1f);
+        Bone(spine, "Spine1", 0, 0.2f);
+        foreach (var (side, x) in new[] { ("Left", -0.1f), ("Right", 0.1f) })
+            Bone(Bone(hips, side + "UpLeg", x, 0), side + "Leg", 0, -0.45f);
+        model.CreateAnimation("walk").CreateRotationChannel(spine, new Dictionary<float, Quaternion> { [0f] = Quaternion.Identity, [1f] = Quaternion.CreateFromAxisAngle(Vector3.UnitX, 0.5f) }, true);
+        var glb = new MemoryStream();
+        model.WriteGLB(glb);
+        return new GLTFImporter().ReadWorldSync(new MemoryStream(glb.ToArray()), new ImportOptions());
     }
 
     /// <summary>

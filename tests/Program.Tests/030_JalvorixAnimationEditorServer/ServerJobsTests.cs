@@ -564,6 +564,24 @@ public sealed class ServerJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_clip_exports_to_glb_on_the_mixamo_skeleton()
+    {
+        await using var session = await StartAsync();
+        var (_, clipId) = await LoadPackageAsync(session);
+        var file = Path.Combine(_dir, "mixamo.glb");
+
+        await session.Call("exportAnimation", new { clipId, filePath = file, fileFormat = "glb", skeleton = "Mixamo" });
+
+        var model = SharpGLTF.Schema2.ModelRoot.Load(file);
+        Assert.All(model.LogicalNodes, node => Assert.StartsWith("mixamorig:", node.Name));
+        var spine = model.LogicalNodes.Single(node => node.Name == "mixamorig:Spine");
+        var keys = model.LogicalAnimations.Single().FindRotationChannel(spine).GetRotationSampler().GetLinearKeys().ToList();
+        // The source's Spine1 (the humanoid Spine) turns 0.2 rad about x on every other frame.
+        Assert.True(Quaternion.Dot(Quaternion.Identity, keys[0].Value) > 0.9999f, keys[0].Value.ToString());
+        Assert.True(Quaternion.Dot(Quaternion.CreateFromAxisAngle(Vector3.UnitX, 0.2f), keys[1].Value) > 0.9999f, keys[1].Value.ToString());
+    }
+
+    [Fact]
     public async Task Character_data_gives_the_bone_tree_and_a_glb_of_the_actor()
     {
         await using var session = await StartAsync();
