@@ -412,6 +412,35 @@ public sealed class ServerJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_studio_scene_saved_by_the_015_runtime_with_an_actor_and_its_clip_imports_the_actor_as_a_model()
+    {
+        // The scene database as a host of the 015 runtime leaves it: an actor and a clip on it.
+        var persistence = Path.Combine(_dir, "studio");
+        using var runtime = StudioRuntimes.StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(Serilog.Core.Logger.None, JalvorixTeams.models.auth.AuthEnvironment.Development, persistence, null, null);
+        Assert.True(await runtime.loginAPI.SignIn("host", "offline"));
+        var team = Assert.Single(await runtime.teamAPI.LoadTeams()).team_id;
+        await runtime.teamAPI.SelectTeam(team);
+        await runtime.dashboardAPI.LoadData(team);
+        var project = await runtime.dashboardAPI.CreateProject(team, "project");
+        var rmpScene = await runtime.dashboardAPI.CreateScene(team, project.project_id, "scene");
+        var scene = await runtime.OpenScene(team, project.project_id, rmpScene.scene_id, sync: false);
+        var actor = await scene.CreateDefaultAsset(JalvorixTeams.models.assets.RmpAssetType.ENTITY_ACTOR);
+        var take = new Entities.Animation.ActorClip(actor.GetComponent<Entities.Components.NewtonComponent>()) { name = "Take on actor" };
+        Assert.True(await scene.CreateSceneElement(take, JalvorixTeams.models.assets.RmpAssetType.CLIP_ANIMXC));
+        Assert.True(runtime.UnloadScene(rmpScene.scene_id));
+
+        await using var session = await StartAsync();
+        var manifest = await session.Call("importLocalStudioSceneFilesAsync", persistence, team.ToString(), project.project_id.ToString(), rmpScene.scene_id.ToString(), 30.0);
+
+        // 030 makes a model only of an actor that a clip targets; its root is named after the actor.
+        var model = Assert.Single(manifest.GetProperty("actors").EnumerateArray());
+        Assert.Equal((actor.guid, actor.name), (model.GetProperty("id").GetGuid(), model.GetProperty("name").GetString()));
+        var clip = Assert.Single(manifest.GetProperty("clips").EnumerateArray());
+        Assert.Equal((take.guid, "Take on actor"), (clip.GetProperty("id").GetGuid(), clip.GetProperty("name").GetString()));
+        Assert.Equal(actor.guid, Assert.Single(clip.GetProperty("targetIds").EnumerateArray()).GetGuid());
+    }
+
+    [Fact]
     public async Task Clips_are_activated_renamed_reset_and_deleted()
     {
         await using var session = await StartAsync();
