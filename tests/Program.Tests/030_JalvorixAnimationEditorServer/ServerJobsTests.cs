@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
 using System.Text.Json;
+using EntitiesExporters.Importers.FBX;
 using Jalvorix.AnimationEditor.Server;
 using Jalvorix.MotionEngine.GLTFRepresentation;
 using Jalvorix.MotionEngine.Lacs;
@@ -561,6 +562,30 @@ public sealed class ServerJobsTests : IDisposable
 
         Assert.Equal("walk", SharpGLTF.Schema2.ModelRoot.Load(clipFile).LogicalAnimations.Single().Name);
         Assert.Single(SharpGLTF.Schema2.ModelRoot.Load(loopFile).LogicalAnimations);
+    }
+
+    [Fact]
+    public async Task A_clip_and_a_loop_segment_export_to_fbx_with_their_bones_and_keys()
+    {
+        await using var session = await StartAsync();
+        var (_, clipId) = await LoadPackageAsync(session);
+
+        var clipFile = Path.Combine(_dir, "clip.fbx");
+        var loopFile = Path.Combine(_dir, "loop.fbx");
+        await session.Call("exportAnimation", new { clipId, filePath = clipFile, fileFormat = "fbx", skeleton = "Newton" });
+        await session.Call("exportLoopSegment", new { clipId, filePath = loopFile, fileFormat = "fbx", skeleton = "Newton", segment = new[] { Second / 4, Second * 3 / 4 }, applyLoopMagic = true });
+
+        // Read back as the Studio reads FBX: RootNode > Root > Hips > Spine1, and the clip's keys.
+        var world = new FbxImporter().ReadWorldSync(clipFile, new FbxImporterOptions());
+        var hips = world.RootEntities.Single().GetChild(0).GetChild(0);
+        Assert.Equal(("Root", "Hips", "Spine1"), (hips.parent.name, hips.name, hips.GetChild(0).name));
+        var clip = Assert.Single(world.animation.sceneAnimationClips);
+        clip.PlaybackAnimationPass(new EntityTypes.TimeLong(0.5));
+        Assert.True(Vector3.Distance(new Vector3(1, 1, 0), hips.transform.localPosition) < 1e-3f, $"{hips.transform.localPosition}");
+        clip.PlaybackAnimationPass(new EntityTypes.TimeLong(1.0));
+        Assert.True(Vector3.Distance(new Vector3(2, 1, 0), hips.transform.localPosition) < 1e-3f, $"{hips.transform.localPosition}");
+        var loop = new FbxImporter().ReadWorldSync(loopFile, new FbxImporterOptions()).animation.sceneAnimationClips.Single();
+        Assert.Equal(0.5, loop.GetEndTime().GetSecondsDouble() - loop.GetStartTime().GetSecondsDouble(), 2);
     }
 
     [Fact]
