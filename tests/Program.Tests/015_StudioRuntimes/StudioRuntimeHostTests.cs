@@ -1,13 +1,22 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Numerics;
+using Entities;
 using Entities.Animation;
+using EntitiesExporters.Export;
+using EntitiesExporters.Importers.FBX;
+using Entities.Persistence.Texture;
+using EntityTypes;
 using EntityTypes.CommandApiTypes;
+using JalvorixTeams.models.assets;
 using JalvorixTeams.models.auth;
+using JalvorixTeams.models.ValueObjects;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using StudioRuntimes;
+using StudioRuntimes.FileAPI.Scene.Persistence;
 using StudioRuntimes.TriggerMessages;
 
 namespace Program.Tests.StudioRuntimesHost;
@@ -29,11 +38,9 @@ public class StudioRuntimeHostTests : IDisposable
             Directory.Delete(_persistentPath, true);
     }
 
-    [Fact]
-    public async Task LocalRuntime_CreatesAScene_AndARenamedClipIsThereWhenTheSceneIsReopened()
+    /// <summary>Signs in to the local runtime and creates a scene in a new project of the one team.</summary>
+    private static async Task<(TeamId team, ProjectId project, SceneId scene)> CreateScene(StudioRuntimeCore runtime)
     {
-        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
-
         Assert.True(await runtime.loginAPI.SignIn("host", "offline"));
         var team = Assert.Single(await runtime.teamAPI.LoadTeams());
         await runtime.teamAPI.SelectTeam(team.team_id);
@@ -42,15 +49,79 @@ public class StudioRuntimeHostTests : IDisposable
         await runtime.dashboardAPI.LoadData(team.team_id);
         var project = await runtime.dashboardAPI.CreateProject(team.team_id, "Host project");
         var rmpScene = await runtime.dashboardAPI.CreateScene(team.team_id, project.project_id, "Host scene");
+        return (team.team_id, project.project_id, rmpScene.scene_id);
+    }
 
-        var scene = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
+    [Fact]
+    public async Task LocalRuntime_CreatesAScene_AndARenamedClipIsThereWhenTheSceneIsReopened()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await CreateScene(runtime);
+
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
         var clip = await scene.CreateAnimationClip<MotionClip>("Take 1");
         scene.RenameClip(clip, "Take 1 renamed");
-        Assert.True(runtime.UnloadScene(rmpScene.scene_id));
+        Assert.True(runtime.UnloadScene(sceneId));
 
-        var reopened = await runtime.OpenScene(team.team_id, project.project_id, rmpScene.scene_id, sync: false);
+        var reopened = await runtime.OpenScene(team, project, sceneId, sync: false);
         var stored = Assert.Single(reopened.world.animation.sceneAnimationClips, c => c.guid == clip.guid);
         Assert.Equal("Take 1 renamed", stored.name);
+    }
+
+    /// <summary>
+    /// The Studio's FBX export of a scene clip (the task the scene hands the runtime's scheduler) and
+    /// its FBX import: the imported actor has the same bones, and its clip the same keys.
+    /// </summary>
+    [Fact]
+    public async Task LocalRuntime_ExportsASceneClipToFbx_AndImportsItBackWithItsBonesAndKeys()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await CreateScene(runtime);
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var source = Program.Tests.EntitiesExporters.ExportersTests.ActorWithClip();
+        var sourceClip = source.animation.sceneAnimationClips[0];
+        Assert.True(await scene.CreateSceneElement(source.RootEntities[0], RmpAssetType.ENTITY));
+        Assert.True(await scene.CreateSceneElement((SceneElement)sourceClip, RmpAssetType.CLIP_ANIMXC));
+
+        // The task reads the scene's assets from its store; it runs on a worker, as the scheduler runs it.
+        var folder = Path.Combine(_persistentPath, "export");
+        var task = new ExportTask
+        {
+            Options = new ExportOptions { Format = ExportFormats.FBX }, ExportDirectory = folder, FileName = "walk",
+            ClipGuidsToExport = new[] { sourceClip.guid },
+        };
+        using (var textures = new LocalTextureLibrary(_persistentPath, _logger))
+        {
+            var store = await SQLiteScenePersistence.Create(_persistentPath, team, project, sceneId);
+            var export = scene.ScheduleExportTask(store, textures, task);
+            await Task.Run(() => export.ExecuteTask(null, CancellationToken.None));
+        }
+
+        var file = Assert.Single(Directory.GetFiles(folder, "*.fbx"));
+        Assert.True(await scene.ImportFBXFile(file, new FbxImporterOptions(), RmpAssetType.ENTITY));
+        var imported = Assert.Single(scene.world.RootEntities, e => e.name == "RootNode");
+        var hips = imported.GetChild(0).GetChild(0);
+        Assert.Equal(("Actor", "Hips", "Spine"), (hips.parent.name, hips.name, hips.GetChild(0).name));
+        var clip = Assert.Single(scene.world.animation.sceneAnimationClips, c => c != sourceClip);
+        clip.PlaybackAnimationPass(new TimeLong(1.0));
+        Assert.True(Vector3.Distance(new Vector3(0, 1, 2), hips.transform.localPosition) < 1e-3f, $"{hips.transform.localPosition}");
+        Assert.True(Math.Abs(Quaternion.Dot(Program.Tests.EntitiesExporters.ExportersTests.Turned, hips.GetChild(0).transform.localRotation)) > 0.9999f);
+    }
+
+    /// <summary>A file the FBX library cannot read leaves an error in its log; the import then reads an empty model.</summary>
+    [Fact]
+    public async Task LocalRuntime_ImportingACustomCharacterFromAFileThatIsNoFbxScene_AnswersThatTheModelIsEmpty()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await CreateScene(runtime);
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var file = Path.Combine(_persistentPath, "notes.fbx");
+        await File.WriteAllTextAsync(file, "not a scene");
+
+        var result = await scene.ImportCustomCharacter(file, CancellationToken.None);
+
+        Assert.False(result.Success);
+        Assert.Equal("Model is empty", result.Message);
     }
 
     /// <summary>

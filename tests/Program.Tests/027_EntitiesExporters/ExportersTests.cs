@@ -13,13 +13,14 @@ using EntitiesExporters.Export;
 using EntitiesExporters.Exporters.Enumerables;
 using EntitiesExporters.Helper;
 using EntitiesExporters.Importers;
+using EntitiesExporters.Importers.FBX;
 using SharpGLTF.Schema2;
 
 namespace Program.Tests.EntitiesExporters;
 
 public class ExportersTests : IDisposable
 {
-    private static readonly Quaternion Turned = Quaternion.CreateFromAxisAngle(Vector3.Normalize(new Vector3(1, 2, 3)), 0.9f);
+    internal static readonly Quaternion Turned = Quaternion.CreateFromAxisAngle(Vector3.Normalize(new Vector3(1, 2, 3)), 0.9f);
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "h12_export_" + Guid.NewGuid().ToString("N"));
 
     public void Dispose()
@@ -32,7 +33,7 @@ public class ExportersTests : IDisposable
     /// A small actor (Actor > Hips > Spine) with a one-second clip: the hips move from (0,1,0) to
     /// (0,1,2) and the spine turns from identity to Turned. Built through 027's glTF importer.
     /// </summary>
-    private static World ActorWithClip()
+    internal static World ActorWithClip()
     {
         var model = ModelRoot.CreateModel();
         var actor = model.UseScene("Default").CreateNode("Actor");
@@ -118,8 +119,8 @@ public class ExportersTests : IDisposable
         Assert.Equal(200f, lastFrame[2], 2);
     }
 
-    [Fact]
-    public void A_blendshape_exported_to_glb_keeps_its_deltas_on_the_mirrored_vertices()
+    /// <summary>A triangle skinned to the hips, with a "smile" blend shape that moves its first vertex.</summary>
+    private static World ActorWithSkinnedBody()
     {
         var world = ActorWithClip();
         var hips = world.RootEntities[0].GetChild(0);
@@ -129,16 +130,37 @@ public class ExportersTests : IDisposable
         var mesh = body.AddComponent<MeshComponent>();
         mesh.vertices = new[] { new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1) };
         mesh.triangles = new[] { 0, 1, 2 };
+        mesh.normals = new[] { Vector3.UnitZ, Vector3.UnitZ, Vector3.UnitZ };
         mesh.boneWeights1 = Enumerable.Range(0, 3).Select(_ => new BoneWeight1 { indices = new[] { 0 }, weights = new[] { 1f } }).ToArray();
         mesh.bones = new[] { hips.transform };
+        mesh.rootBone = hips.transform;
         mesh.bindPoses = new[] { Matrix4x4.Identity };
         var channel = new BlendshapeChannel("smile", 1, 0f);
         channel.AddShape(new BlendshapeShape("smile", 100, new[] { 0 }, null, new[] { new Vector3(0.5f, 0.25f, 0) }, null), false);
         var blendshape = new Blendshape("face", 1);
         blendshape.PlaceChannel(channel);
         mesh.blendshapes = new[] { blendshape };
+        return world;
+    }
 
-        var model = ModelRoot.Load(Export(world, ExportFormats.GLTF));
+    [Fact]
+    public void A_skinned_mesh_exported_to_fbx_reads_back_with_its_vertices_weights_and_blendshape()
+    {
+        var read = new FbxImporter().ReadWorldSync(Export(ActorWithSkinnedBody(), ExportFormats.FBX), new FbxImporterOptions());
+
+        var mesh = read.RootEntities.Single().GetComponentInChildren<MeshComponent>();
+        Assert.Equal(new[] { new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1) }, mesh.vertices);
+        Assert.Equal(new[] { 0, 1, 2 }, mesh.triangles);
+        Assert.Equal("Hips", Assert.Single(mesh.bones).entity.name);
+        Assert.All(mesh.boneWeights1, w => Assert.Equal((0, 1f), (Assert.Single(w.indices), Assert.Single(w.weights))));
+        var shape = mesh.blendshapes.Single().GetChannel(0).Shapes.Single();
+        Assert.Equal(("smile", new Vector3(0.5f, 0.25f, 0)), (mesh.blendshapes[0].GetChannel(0).name, shape.vertices.Single()));
+    }
+
+    [Fact]
+    public void A_blendshape_exported_to_glb_keeps_its_deltas_on_the_mirrored_vertices()
+    {
+        var model = ModelRoot.Load(Export(ActorWithSkinnedBody(), ExportFormats.GLTF));
 
         var primitive = model.LogicalMeshes.Single().Primitives.Single();
         var positions = primitive.GetVertexAccessor("POSITION").AsVector3Array();
