@@ -10,6 +10,7 @@ using Entities.Components;
 using Entities.Persistence.Texture;
 using EntitiesExporters.Export;
 using EntitiesExporters.Importers;
+using EntitiesExporters.Importers.FBX;
 using EntitiesUserFunctions.Commands;
 using EntityTypes;
 using EntityTypes.Animation;
@@ -145,6 +146,62 @@ public class StudioRuntimeHostTests : IDisposable
         var glb = new MemoryStream();
         model.WriteGLB(glb);
         return new GLTFImporter().ReadWorldSync(new MemoryStream(glb.ToArray()), new ImportOptions());
+    }
+
+    /// <summary>
+    /// The Studio's FBX export of a scene clip (the task the scene hands the runtime's scheduler) and
+    /// its FBX import: the imported actor has the same bones, and its clip the same keys.
+    /// </summary>
+    [Fact]
+    public async Task LocalRuntime_ExportsASceneClipToFbx_AndImportsItBackWithItsBonesAndKeys()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await SignInAndCreateScene(runtime);
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var source = Program.Tests.EntitiesExporters.ExportersTests.ActorWithClip();
+        var sourceClip = source.animation.sceneAnimationClips[0];
+        Assert.True(await scene.CreateSceneElement(source.RootEntities[0], RmpAssetType.ENTITY));
+        Assert.True(await scene.CreateSceneElement((SceneElement)sourceClip, RmpAssetType.CLIP_ANIMXC));
+
+        // The task reads the scene's assets from its store; it runs on a worker, as the scheduler runs it.
+        var folder = Path.Combine(_persistentPath, "export");
+        var task = new ExportTask
+        {
+            Options = new ExportOptions { Format = ExportFormats.FBX }, ExportDirectory = folder, FileName = "walk",
+            ClipGuidsToExport = new[] { sourceClip.guid },
+        };
+        using (var textures = new LocalTextureLibrary(_persistentPath, _logger))
+        {
+            var store = await SQLiteScenePersistence.Create(_persistentPath, team, project, sceneId);
+            var export = scene.ScheduleExportTask(store, textures, task);
+            await Task.Run(() => export.ExecuteTask(null, CancellationToken.None));
+        }
+
+        var file = Assert.Single(Directory.GetFiles(folder, "*.fbx"));
+        Assert.True(await scene.ImportFBXFile(file, new FbxImporterOptions(), RmpAssetType.ENTITY));
+        var imported = Assert.Single(scene.world.RootEntities, e => e.name == "RootNode");
+        var hips = imported.GetChild(0).GetChild(0);
+        Assert.Equal(("Actor", "Hips", "Spine"), (hips.parent.name, hips.name, hips.GetChild(0).name));
+        var clip = Assert.Single(scene.world.animation.sceneAnimationClips, c => c != sourceClip);
+        clip.PlaybackAnimationPass(new TimeLong(1.0));
+        Assert.True(Vector3.Distance(new Vector3(0, 1, 2), hips.transform.localPosition) < 1e-3f, $"{hips.transform.localPosition}");
+        Assert.True(Math.Abs(Quaternion.Dot(Program.Tests.EntitiesExporters.ExportersTests.Turned, hips.GetChild(0).transform.localRotation)) > 0.9999f);
+    }
+
+    /// <summary>A file the FBX library cannot read leaves an error in its log; the import then reads an empty model.</summary>
+    [Fact]
+    public async Task LocalRuntime_ImportingACustomCharacterFromAFileThatIsNoFbxScene_AnswersThatTheModelIsEmpty()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await SignInAndCreateScene(runtime);
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var file = Path.Combine(_persistentPath, "notes.fbx");
+        await File.WriteAllTextAsync(file, "not a scene");
+
+        var result = await scene.ImportCustomCharacter(file, CancellationToken.None);
+
+        Assert.False(result.Success);
+        Assert.Equal("Model is empty", result.Message);
     }
 
     /// <summary>
