@@ -107,7 +107,7 @@ public class FbxMesh
         foreach (var keyValuePair in bindPose)
         {
             // Decompose all joint's transform at Bind Pose time to avoid (0,0,0) locations/rotations
-            if (!Matrix4x4.Decompose(keyValuePair.Value, out var position, out var rotation, out Vector3 scale))
+            if (!Matrix4x4.Decompose(keyValuePair.Value, out Vector3 scale, out var rotation, out var position))
             {
                 throw new Exception("Cannot decompose local bone matrix");
             }
