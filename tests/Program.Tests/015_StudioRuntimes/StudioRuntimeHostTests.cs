@@ -188,6 +188,44 @@ public class StudioRuntimeHostTests : IDisposable
         Assert.True(Math.Abs(Quaternion.Dot(Program.Tests.EntitiesExporters.ExportersTests.Turned, hips.GetChild(0).transform.localRotation)) > 0.9999f);
     }
 
+    /// <summary>
+    /// A skinned actor whose bones carry HumanIK names (Hips, Spine, Spine1, Neck, Head, and arms
+    /// held out level: a T-pose, which needs no A-pose conversion), exported to FBX through 027,
+    /// imports as a custom character: the file's root, taken out of the file's world, with a
+    /// HumanoidComponent mapping its bones, and the skinned body.
+    /// </summary>
+    [Fact]
+    public async Task LocalRuntime_ImportsACustomCharacterFromAnFbxExportOfASkinnedActor()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await SignInAndCreateScene(runtime);
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        static Entity Bone(Entity parent, string name, float x, float y)
+        {
+            var bone = new Entity(name);
+            bone.AddComponent<TransformComponent>().SetLocalPosition(new Vector3(x, y, 0));
+            bone.SetParent(parent, false);
+            return bone;
+        }
+        var source = Program.Tests.EntitiesExporters.ExportersTests.ActorWithSkinnedBody();
+        var chest = Bone(source.RootEntities[0].GetChild(0).GetChild(0), "Spine1", 0, 0.2f);
+        Bone(Bone(chest, "Neck", 0, 0.2f), "Head", 0, 0.1f);
+        foreach (var (side, x) in new[] { ("Left", 0.1f), ("Right", -0.1f) })
+            Bone(Bone(Bone(Bone(chest, side + "Shoulder", x, 0.1f), side + "Arm", x, 0), side + "ForeArm", 3 * x, 0), side + "Hand", 3 * x, 0);
+        var file = Program.Tests.EntitiesExporters.ExportersTests.Export(source, ExportFormats.FBX, Path.Combine(_persistentPath, "export"));
+
+        var result = await scene.ImportCustomCharacter(file, CancellationToken.None);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(("walk", "HumanIKCharacter"), (result.Entity.name, result.BoneMapName));
+        var humanoid = result.Entity.GetComponent<HumanoidComponent>();
+        Assert.Equal(("Hips", "Spine1", "Head", "LeftHand"), (humanoid.GetBoneEntity(HumanBodyBone.Hips).name,
+            humanoid.GetBoneEntity(HumanBodyBone.Chest).name, humanoid.GetBoneEntity(HumanBodyBone.Head).name, humanoid.GetBoneEntity(HumanBodyBone.LeftHand).name));
+        Assert.Same(result.Entity, humanoid.GetBoneEntity(HumanBodyBone.Hips).root);
+        Assert.True(result.Entity.GetComponentInChildren<MeshComponent>().IsSkinnedMesh);
+        Assert.Null(result.Entity.world);
+    }
+
     /// <summary>A file the FBX library cannot read leaves an error in its log; the import then reads an empty model.</summary>
     [Fact]
     public async Task LocalRuntime_ImportingACustomCharacterFromAFileThatIsNoFbxScene_AnswersThatTheModelIsEmpty()

@@ -50,12 +50,14 @@ public class ExportersTests : IDisposable
         return new GLTFImporter().ReadWorldSync(new MemoryStream(stream.ToArray()), new ImportOptions());
     }
 
-    private string Export(World world, ExportFormats format)
+    private string Export(World world, ExportFormats format) => Export(world, format, _dir);
+
+    internal static string Export(World world, ExportFormats format, string dir)
     {
         var task = new ExportTask
         {
             Options = new ExportOptions { Format = format, ExportReferencePose = false, OverrideExistingFiles = true },
-            ExportDirectory = _dir,
+            ExportDirectory = dir,
             FileName = "walk",
             ClipGuidsToExport = new[] { world.animation.sceneAnimationClips[0].guid },
         };
@@ -64,7 +66,7 @@ public class ExportersTests : IDisposable
         Assert.Equal(new[] { world.RootEntities[0].guid }, task.EntityGuidsToExport);
 
         new ExportersEnumerable().First(e => e.ExporterType == task.Options.ToExporterEnum()).Export(world, task, null);
-        return Directory.GetFiles(_dir).Single();
+        return Directory.GetFiles(dir).Single();
     }
 
     [Fact]
@@ -120,7 +122,7 @@ public class ExportersTests : IDisposable
     }
 
     /// <summary>A triangle skinned to the hips, with a "smile" blend shape that moves its first vertex.</summary>
-    private static World ActorWithSkinnedBody()
+    internal static World ActorWithSkinnedBody()
     {
         var world = ActorWithClip();
         var hips = world.RootEntities[0].GetChild(0);
