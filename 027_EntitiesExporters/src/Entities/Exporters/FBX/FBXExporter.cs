@@ -93,9 +93,7 @@ namespace Entities.Exporters.FBX
 		/// </summary>
 		private void ExportBlendShapes(IntPtr meshPtr, IMeshComponent meshComponent)
 		{
-			// The method only returns when both arrays are null. A mesh with triangles but no
-			// blendshapes reaches the foreach over a null collection.
-			if (meshComponent.blendshapes == null &&
+			if (meshComponent.blendshapes == null ||
 				meshComponent.triangles == null)
 				return;
 
@@ -631,7 +629,7 @@ namespace Entities.Exporters.FBX
 			}
 
 			MeshBaseComponent? mesh = entity.GetComponentWithInterface<MeshBaseComponent>();
-			if (mesh != null && mesh.Visible)
+			if (mesh != null && mesh.Visible && mesh.blendshapes != null)
 			{
 				for (int i = 0; i < mesh.blendshapes.Length; i++)
 				{
