@@ -77,6 +77,23 @@ public class StudioRuntimeHostTests : IDisposable
         Assert.Same(storedActor, humanoid.GetBoneEntity(HumanBodyBone.LeftHand).root);
     }
 
+    /// <summary>The inspector's "Make An A Pose" on an added actor, run as the scene runs exposed methods.</summary>
+    [Fact]
+    public async Task LocalRuntime_MakesAnAPoseOnAnAddedActor_ThroughItsExposedMethod()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await SignInAndCreateScene(runtime);
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var actor = (Entity)await scene.CreateDefaultAsset(RmpAssetType.ENTITY_ACTOR);
+        var humanoid = actor.GetComponent<NewtonComponent>().humanoidComponent;
+        var arm = humanoid.GetBoneEntity(HumanBodyBone.LeftUpperArm).transform;
+        var before = arm.rotation;
+
+        scene.ExecuteExposedMethod(Entities.ExposedDetails.Methods.ExposedMethodFactory.GetMethods(humanoid).Single(m => m.name == "MakeAnAPose"));
+
+        Assert.True(MathF.Abs(Quaternion.Dot(before, arm.rotation)) < 0.999f, $"{before} vs {arm.rotation}");
+    }
+
     /// <summary>
     /// A character imported from glTF and characterized (its names are the motion-library map's, which
     /// characterization falls back to) goes into a scene with its clip; the scene's BVH export with the

@@ -102,9 +102,7 @@ namespace Entities.ExposedDetails.Methods
         /// </summary>
         public override void Execute()
         {
-            // Exposed methods are invoked with no arguments; a marked method that takes parameters
-            // throws a TargetParameterCountException here.
-            methodInfo.Invoke(instance, new object[] { });
+            methodInfo.Invoke(instance, methodInfo.GetParameters().Select(p => p.DefaultValue).ToArray());
         }
 
         /// <summary>
