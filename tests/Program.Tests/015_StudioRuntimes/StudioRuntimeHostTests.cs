@@ -6,7 +6,10 @@ using Entities;
 using Entities.Animation;
 using Entities.Animation.Actions;
 using Entities.Animation.AnimXCurves;
+using Entities.Animation.Layers;
 using Entities.Components;
+using Entities.Components.Animation;
+using Entities.Helper;
 using Entities.Persistence.Texture;
 using EntitiesExporters.Export;
 using EntitiesExporters.Importers;
@@ -62,7 +65,7 @@ public class StudioRuntimeHostTests : IDisposable
         scene.RenameClip(clip, "Take 1 renamed");
         // Keying over the existing key records a change of its value (MoveKey_FCURVE).
         scene.AddKey(action, curve, TimeLong.Seconds(1), 9f);
-        // The actor comes from 007's Newton world (a placeholder skeleton with blank meshes).
+        // The actor comes from 007's Newton world (a placeholder skeleton whose meshes are one triangle skinned to Hips).
         var actor = await scene.CreateDefaultAsset(RmpAssetType.ENTITY_ACTOR);
         Assert.True(runtime.UnloadScene(sceneId));
 
@@ -75,6 +78,24 @@ public class StudioRuntimeHostTests : IDisposable
         var humanoid = storedActor.GetComponent<NewtonComponent>().humanoidComponent;
         Assert.Equal("LeftHand", humanoid.GetBoneEntity(HumanBodyBone.LeftHand).name);
         Assert.Same(storedActor, humanoid.GetBoneEntity(HumanBodyBone.LeftHand).root);
+
+        // A take keying the actor's position over 0–1 s exports to FBX and glb with the actor's meshes.
+        var take = await reopened.CreateAnimationClip<MotionClip>("Take 2");
+        var animatable = storedActor.GetComponent<AnimatableComponent>();
+        reopened.SetClipMainTarget(take, animatable);
+        reopened.CreateLayer(take, typeof(TimeActionInstanceLayer), "keys", animatable);
+        foreach (var seconds in new[] { 0, 1 })
+            ((TimeAction)take.GetLayers()[0].action).KeyProperty(TimeLong.Seconds(seconds), new Vector3(0, 0, seconds), storedActor.transform, "*MainTarget*", nameof(TransformComponent.localPosition));
+        reopened.PlayRangeChangeCommand(take, new TimeRangeLong(TimeLong.zero, TimeLong.Seconds(1)));
+        var folder = Path.Combine(_persistentPath, "export");
+        using (var textures = new LocalTextureLibrary(_persistentPath, _logger))
+        await using (var store = await SQLiteScenePersistence.Create(_persistentPath, team, project, sceneId))
+            foreach (var format in new[] { ExportFormats.FBX, ExportFormats.GLTF })
+                reopened.ScheduleExportTask(store, textures, new ExportTask { Options = new ExportOptions { Format = format }, ExportDirectory = folder, FileName = "take", ClipGuidsToExport = new[] { take.guid } }).ExecuteTask(null, CancellationToken.None);
+        Assert.Single(Directory.GetFiles(folder, "*.fbx"));
+        var skins = ModelRoot.Load(Assert.Single(Directory.GetFiles(folder, "*.glb"))).LogicalSkins;
+        Assert.NotEmpty(skins);
+        Assert.All(skins, skin => Assert.Equal((1, "Hips"), (skin.JointsCount, skin.GetJoint(0).Joint.Name)));
     }
 
     /// <summary>
