@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Serilog;
 
@@ -192,7 +193,7 @@ namespace Entities.Abstractions.Helper.IO
 
             // Removes the text after the first "bin\", leaving the path up to and including bin\;
             // Replace removes every copy of that text.
-            var projectPathStr = currentDirectory.Split(new string[] { "bin\\" }, StringSplitOptions.None)[1];
+            var projectPathStr = Regex.Split(currentDirectory, @"bin\\", RegexOptions.IgnoreCase)[1];
             return currentDirectory.Replace(projectPathStr, "");
         }
 
@@ -209,7 +210,7 @@ namespace Entities.Abstractions.Helper.IO
             if (!currentDirectory.ToLower().Contains("files\\"))
                 return currentDirectory;
 
-            var projectPathStr = currentDirectory.Split(new string[] { "files\\" }, StringSplitOptions.None)[1];
+            var projectPathStr = Regex.Split(currentDirectory, @"files\\", RegexOptions.IgnoreCase)[1];
             return currentDirectory.Replace(projectPathStr, "");
         }
 
