@@ -163,14 +163,14 @@ namespace Jalvorix.MotionEngine.Time
             var span = TimeSpan.FromTicks(Ticks);
             var frame = GetFramePrecise<float>(customRate);
 
-            // Fractional rates are truncated, so 29.97 wraps frames at 29 and 23.98 wraps at 23.
-            var frameRateInt = (int)(customRate?.Rate ?? s_defaultRate.Rate);
+            // Frames are counted within the current second, so fractional rates such as 29.97 stay in step with the seconds field.
+            var frameRate = (double)(customRate?.Rate ?? s_defaultRate.Rate);
             
             // TotalHours is used so that times past 24 hours are not folded into days.
             var h = (int)span.TotalHours;
             var m = span.Minutes;
             var s = span.Seconds;
-            var f = (int)(frame % frameRateInt);
+            var f = (int)(span.Ticks % TimeSpan.TicksPerSecond * frameRate / TimeSpan.TicksPerSecond);
 
             return $"{h:D2}:{m:D2}:{s:D2}:{f:D2}";
         }
