@@ -139,7 +139,7 @@ namespace BeldaRel
 			// if we left the library on a specific page and then entered again and re-searched while on some page then this case will take care of this
 			// case: the requested page is greater than the number of pages returned from the search
 			// solution: get the last available page for the search input and re-search the library internally with this page
-			if (requestedPage > searchResult.NbPages)
+			if (requestedPage >= searchResult.NbPages && searchResult.NbPages > 0)
 			{
 				searchInput.SetPage(searchResult.NbPages - 1);
 				// re-search library (internally) for a valid page result for this specific search
