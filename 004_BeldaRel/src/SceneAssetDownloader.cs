@@ -45,11 +45,14 @@ namespace BeldaRel {
             // first task, and later callers join that one.
             _currentSceneThumbnailDownloadingTasks.TryAdd(scene.scene_id, loadScenePreviewResultTask);
 
-            var result = await loadScenePreviewResultTask;
-
-            // If the download throws, this line is skipped and the faulted task stays in the map.
-            // Later calls for that scene rethrow its error.
-            _currentSceneThumbnailDownloadingTasks.TryRemove(scene.scene_id, out _);
+            byte[] result;
+            try {
+                result = await loadScenePreviewResultTask;
+            } finally {
+                // The entry is removed whether the download succeeds or throws, so a later call
+                // for that scene starts a new download.
+                _currentSceneThumbnailDownloadingTasks.TryRemove(scene.scene_id, out _);
+            }
 
             return result;
         }
