@@ -384,7 +384,7 @@ namespace BeldaRel
                 project_id           = scene.project_id,
                 scene_id             = scene.scene_id,
                 target_team_id       = targetTeamId,
-                target_project_id    = targetProject.project_id,
+                target_project_id    = targetProject?.project_id,
                 target_scene_name    = scene.name,
                 target_scene_created_by = teamMember.user_id
             };
