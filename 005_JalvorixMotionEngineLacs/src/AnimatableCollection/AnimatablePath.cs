@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace Jalvorix.MotionEngine.Lacs.AnimatableCollection
@@ -65,10 +66,11 @@ namespace Jalvorix.MotionEngine.Lacs.AnimatableCollection
                 return false;
             }
             
-            // Segments are compared only by a combined hash, so different segment lists that
-            // happen to hash the same count as equal.
+            // The combined hash rejects most mismatches quickly; segments are then compared
+            // one by one.
             var segmentsHash = SegmentsHash();
-            return segmentsHash == otherPath.SegmentsHash() && Key == otherPath.Key;
+            return segmentsHash == otherPath.SegmentsHash() && Key == otherPath.Key
+                && Segments.SequenceEqual(otherPath.Segments);
         }
 
         /// <summary>
