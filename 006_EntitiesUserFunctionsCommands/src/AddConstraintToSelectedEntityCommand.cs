@@ -60,8 +60,8 @@ namespace EntitiesUserFunctions.Commands
             }
             else
             {
-                // Other animatables are keyed by entity name, so two with the same name resolve to
-                // the same key.
+                // Other animatables are keyed by entity name; a source whose name matches a
+                // different target animatable gets a distinct key.
                 targetAnimatableKey = targetAnimatable.entity.name;
                 action.AddReference(targetAnimatableKey);
                 layer.animatables.Find(x => x.key == targetAnimatableKey).target.component = targetAnimatable;
@@ -74,6 +74,10 @@ namespace EntitiesUserFunctions.Commands
             else
             {
                 sourceAnimatableKey = sourceAnimatable.entity.name;
+                if (sourceAnimatable != targetAnimatable && sourceAnimatableKey == targetAnimatableKey)
+                {
+                    sourceAnimatableKey += " (Source)";
+                }
                 action.AddReference(sourceAnimatableKey);
                 layer.animatables.Find(x => x.key == sourceAnimatableKey).target.component = sourceAnimatable;
             }
