@@ -160,26 +160,31 @@ namespace EntitiesUserFunctions.Commands
                     if (curve != null)
                     {
                         var value = exposedProperties[curve].GetValue();
-                        // This branch writes every sample at time zero; only the reducer branch
-                        // keys at the sample time, and it also handles bool and enum values.
+                        // This branch writes every sample at its sample time without the reducer.
                         if(!useConstKeyReducer || path.attribute.skipKeyReducer)
                         {
                             switch (value)
                             {
                                 case float floatValue:
-                                    curve.AddKey(TimeLong.zero, floatValue);
+                                    curve.AddKey(start, floatValue);
                                     break;
                                 case int intValue:
-                                    curve.AddKey(TimeLong.zero, intValue);
+                                    curve.AddKey(start, intValue);
                                     break;
                                 case Vector3 eulerValue:
-                                    curve.AddKey(TimeLong.zero, eulerValue);
+                                    curve.AddKey(start, eulerValue);
                                     break;
                                 case Quaternion quaternionValue:
-                                    curve.AddKey(TimeLong.zero, quaternionValue);
+                                    curve.AddKey(start, quaternionValue);
+                                    break;
+                                case bool boolValue:
+                                    curve.AddKey(start, boolValue ? 1f : 0f);
+                                    break;
+                                case Enum typedEnum:
+                                    curve.AddKey(start, Convert.ToSingle(typedEnum));
                                     break;
                                 default:
-                                    // Value types other than these four stop the bake with an
+                                    // Value types other than these stop the bake with an
                                     // exception.
                                     throw new InvalidOperationException();
                             }
