@@ -78,8 +78,16 @@ namespace EntitiesUserFunctions.Commands
 
 		public bool Redo()
 		{
-			// Redo builds a new layer instance, so the one removed by Undo is not reused.
-			return Do();
+			// Redo re-adds the layer instance removed by Undo, so later commands still act on it.
+			if (_layer == null)
+			{
+				return Do();
+			}
+
+			List<object> doBundle = new();
+			_clip.AddLayer(_layer, doBundle);
+
+			return doBundle.CommitBundledCommands(out _doPath, out _doValues);
 		}
 
 		public bool Undo()
