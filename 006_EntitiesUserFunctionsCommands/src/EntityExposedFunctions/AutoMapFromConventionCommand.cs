@@ -64,6 +64,19 @@ namespace EntitiesUserFunctions.Commands.EntityExposedFunctions
 						entityReferenceGUID = keyValuePair.Value.entityId
 					});
 				}
+
+				// Base bones without a mapping are listed with a default id, so undo clears them too.
+				foreach (HumanBodyBone humanBodyBone in new HumanBodyBoneBaseEnumerator())
+				{
+					if (boneToEntities.Exists(b => b.bone == humanBodyBone))
+						continue;
+
+					boneToEntities.Add(new HumanoidComponent.BoneToEntityReference()
+					{
+						bone = humanBodyBone,
+						entityReferenceGUID = default
+					});
+				}
 			}
 
 			oldBoneToEntityReferences = boneToEntities.ToArray();
