@@ -52,7 +52,7 @@ namespace EntitiesUserFunctions.Commands
             {
                 entity.RemoveComponent(component);
                 // World dependencies are resolved again after every removal and re-add.
-                entity.world.ResolveWorldDependencies();
+                entity.world?.ResolveWorldDependencies();
                 return true;
             }
             return false;
@@ -68,7 +68,7 @@ namespace EntitiesUserFunctions.Commands
                 if (component != null)
                 {
                     entity.RemoveComponent(component);
-                    entity.world.ResolveWorldDependencies();
+                    entity.world?.ResolveWorldDependencies();
                     return true;
                 }
             }
@@ -101,7 +101,7 @@ namespace EntitiesUserFunctions.Commands
                 }
             #endregion
 
-            entity.world.ResolveWorldDependencies();
+            entity.world?.ResolveWorldDependencies();
         }
     }
 }
