@@ -43,11 +43,11 @@ namespace EntitiesUserFunctions.Commands
         public bool Do()
         {
             // Every layer is scanned, and each match overwrites the last. The constraint, path and
-            // values all come from the last layer that has this constraint type.
+            // values all come from the last supported layer that has this constraint type.
             foreach (var layer in _clip.GetLayers())
             {
                 var constraint = layer.action.baseConstraints.GetConstraintByType(_type);
-                if (constraint != null)
+                if (constraint != null && (layer is LiveTimeActionReferenceLayer || layer is TimeActionInstanceLayer))
                 {
                     _constraint = constraint;
                     // Read before the change; Undo restores this value.
