@@ -47,10 +47,9 @@ namespace EntitiesUserFunctions.Commands.Transform
         protected override void OnUpdate(object newValue)
         {
             Vector3 newVec3 = (Vector3)newValue;
-            // Keeps the current local Y even in world-space mode, where it is then written as the
-            // world Y.
+            // Keeps the current Y in the same space the command writes to.
             if (MoveInGroundPlane)
-                newVec3.Y = TargetTransform.localPosition.Y;
+                newVec3.Y = IsLocalSpace ? TargetTransform.localPosition.Y : TargetTransform.position.Y;
 
             if (IsLocalSpace)
                 TargetTransform.SetLocalPosition(newVec3);
