@@ -76,7 +76,7 @@ namespace Entities.Helper
         /// Return this duration but if it's negative, return zero.
         /// </summary>
         [IgnoreMember]
-        public TimeLong nonNegativeDuration => new TimeLong(Math.Abs(duration.GetTicks()));
+        public TimeLong nonNegativeDuration => new TimeLong(Math.Max(0L, duration.GetTicks()));
 
         [IgnoreMember]
         ITime ITimeRange.duration => duration;
