@@ -88,7 +88,7 @@ namespace EntityTypes.CommandApiTypes
                         // Other tokens are re-parsed from their text. An object comes back as a
                         // JObject and is checked below for a vector shape.
                         default:
-                            obj = JsonConvert.DeserializeObject(jArray[i].ToString());
+                            obj = JsonConvert.DeserializeObject(jArray[i].ToString(Formatting.None));
                             break;
                     }
 
