@@ -358,9 +358,9 @@ namespace EntityTypes
             var hour = (totalFrames / (60 * 60 * intFps));
             var minute = (totalFrames / ( 60 * intFps)) % 60;
             var second = (totalFrames / intFps) % 60;
-            // The frame field uses the unrounded frame count while the other fields use the
-            // rounded one, so they can disagree near a frame boundary.
-            var frame = ((int)framesPrecise % intFps);
+            // The frame field uses the same rounded frame count as the other fields, so they
+            // stay consistent near a frame boundary.
+            var frame = (totalFrames % intFps);
 
             return string.Format("{0:D2}:{1:D2}:{2:D2}:{3:D2}", hour, minute, second, frame);
         }
