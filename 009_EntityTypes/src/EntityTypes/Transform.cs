@@ -235,9 +235,9 @@ namespace EntityTypes
                 RemoveFlag(TransformDirtyState.Position);
                 if (parent != null)
                 {
-                    // Inverse of the forward step below: remove parent offset, undo parent scale,
-                    // then undo parent rotation.
-                    localPosition = NumericsExtension.MultiplyWithVector(parent.rotation.Invert(), (position - parent.position).UnScale(parent.lossyScale));
+                    // Inverse of the forward step below: remove parent offset, undo parent rotation,
+                    // then undo parent scale.
+                    localPosition = NumericsExtension.MultiplyWithVector(parent.rotation.Invert(), position - parent.position).UnScale(parent.lossyScale);
                 }
                 else
                 {
@@ -249,7 +249,7 @@ namespace EntityTypes
                 RemoveFlag(TransformDirtyState.LocalPosition);
                 if (parent != null)
                 {
-                    position = parent.position + NumericsExtension.MultiplyWithVector(parent.rotation, localPosition).Scale(parent.lossyScale);
+                    position = parent.position + NumericsExtension.MultiplyWithVector(parent.rotation, localPosition.Scale(parent.lossyScale));
                 }
                 else
                 {
