@@ -29,16 +29,16 @@ namespace EntityMathematics.Extensions
 
         public static float Distance(this Plane plane, Vector3 p)
         {
-            // Normalizing the normal without scaling D gives the true distance only when the
-            // stored normal is already unit length.
+            // Normalizing the normal and scaling D by the same length gives the true distance
+            // whatever the length of the stored normal.
             Vector3 normalized = Vector3.Normalize(plane.Normal);
-            return p.X * normalized.X + p.Y * normalized.Y + p.Z * normalized.Z + plane.D;
+            return p.X * normalized.X + p.Y * normalized.Y + p.Z * normalized.Z + plane.D / plane.Normal.Length();
         }
 
         public static Vector3 Project(this Plane plane, Vector3 p)
         {
             Vector3 normalized = Vector3.Normalize(plane.Normal);
-            var distance = p.X * normalized.X + p.Y * normalized.Y + p.Z * normalized.Z + plane.D;
+            var distance = p.X * normalized.X + p.Y * normalized.Y + p.Z * normalized.Z + plane.D / plane.Normal.Length();
             return p - normalized * distance;
         }
     }
