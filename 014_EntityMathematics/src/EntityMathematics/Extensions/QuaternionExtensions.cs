@@ -98,9 +98,10 @@ namespace EntityMathematics.Extensions
         public static bool AreQuaternionsSimilar(this Quaternion a, Quaternion b) => Quaternion.Dot(a, b) > 0.99f;
 
         /// <summary>
-        /// The first matrix row is passed as forward and the second as up.
+        /// The matrix is in the column layout ComposeMatrix builds, so the third column is passed as
+        /// forward and the second as up.
         /// </summary>
         public static Quaternion GetQuaternion(this Matrix4x4 matrix) => LookRotation(
-            new Vector3(matrix.M11, matrix.M12, matrix.M13), new Vector3(matrix.M21, matrix.M22, matrix.M23));
+            new Vector3(matrix.M13, matrix.M23, matrix.M33), new Vector3(matrix.M12, matrix.M22, matrix.M32));
     }
 }
