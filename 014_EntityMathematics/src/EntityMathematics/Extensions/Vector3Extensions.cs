@@ -137,7 +137,7 @@ namespace EntityMathematics.Extensions
             // The sign comes from which side of the plane spanned by from and axis the target lies
             // on.
             var unsignedAngle = Angle(from, to);
-            return (Vector3.Dot(Vector3.Cross(from, axis), to) < 0) ? -unsignedAngle : unsignedAngle;
+            return (Vector3.Dot(Vector3.Cross(from, to), axis) < 0) ? -unsignedAngle : unsignedAngle;
         }
 
         /// <summary>
@@ -171,10 +171,19 @@ namespace EntityMathematics.Extensions
 
         public static Quaternion FromToRotation(this Vector3 fromDirection, Vector3 toDirection)
         {
-            // Angle is in degrees, as AngleAxis expects; opposite or parallel directions give a
-            // zero axis, which AngleAxis turns into identity.
+            // Angle is in degrees, as AngleAxis expects; opposite directions turn about any axis
+            // perpendicular to fromDirection, and parallel directions give a zero axis, which
+            // AngleAxis turns into identity.
             var angle = Angle(fromDirection, toDirection);
             var axis = Vector3.Cross(fromDirection, toDirection);
+            if (axis.LengthSquared() < kEpsilonNormalSqrt && Dot(fromDirection, toDirection) < 0f)
+            {
+                axis = Vector3.Cross(fromDirection, Right);
+                if (axis.LengthSquared() < kEpsilonNormalSqrt)
+                {
+                    axis = Vector3.Cross(fromDirection, Up);
+                }
+            }
             return NumericsExtension.AngleAxis(angle, axis);
         }
 
