@@ -233,6 +233,7 @@ namespace StudioRuntimes.CommandAPI.Commands
             // Swaps the latest pose into the buffer before the loop reads it; reading first would
             // give the previous pose.
             poseManager.SwapPose(ref storagePose);
+            _poseSubscriptions[humanoid.guid] = (poseManager, storagePose);
 
             int idx = 2;
             for (int i = 1, iMax = (int)HumanBodyBone.EndBone; i < iMax; ++i)
