@@ -52,6 +52,10 @@ namespace StudioRuntimes.CommandAPI.Commands
             }
 
             World world = _scene?.world ?? testWorld;
+            if (world == null)
+            {
+                return Task.FromResult(ResponseMessage.Create(CommandApiResponseCodes.NoLocalWorldReference));
+            }
 
             // With no device ID, the first clip that has both a valid body capture and a valid
             // actor is used.
