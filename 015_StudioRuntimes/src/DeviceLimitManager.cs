@@ -221,8 +221,8 @@ namespace StudioRuntimes
             var userId = _session.userId;
 
             // This lookup matches on team only, while selectedTeamDevices below also matches on
-            // user. If the lookup finds a list for another user, the later disconnect receives
-            // null.
+            // user. If the lookup finds a list for another user, the later disconnect is
+            // skipped.
             var devices = userDevicesList.Find(d => d.team_id == teamId);
             if (devices != null && devices.devices.Count > 0)
             {
@@ -247,7 +247,8 @@ namespace StudioRuntimes
                 var selectedTeamDevices = userDevicesList.Find(d => d.team_id == teamId && d.user_id == userId);
                 // Revokes every device of this user in the team. After the removal above, this
                 // computer is no longer in that list, so it is not revoked here.
-                await DisconnectAllUserDevices(selectedTeamDevices);
+                if (selectedTeamDevices != null)
+                    await DisconnectAllUserDevices(selectedTeamDevices);
             }
 
             //update team list and invoke device access
@@ -385,7 +386,6 @@ namespace StudioRuntimes
         /// <param name="userDevices">user teams with device</param>
         private async Task DisconnectAllUserDevices(RmpUserDevices userDevices)
         {
-            // A null userDevices throws NullReferenceException here.
             foreach (RmpDevice rmpDevice in userDevices.devices)
             {
                 try
