@@ -67,7 +67,7 @@ namespace StudioRuntimes.FileAPI.Dashboard
         {
             // Created without sync; the scene record is stored before its content is imported, so
             // a failed import leaves an empty "Imported Scene" behind.
-            var scene = await CreateScene(teamId, projectId, "Imported Scene", raiseSync: false);
+            var scene = await CreateScene(teamId, projectId, "Imported Scene", raiseSync: false, createdByUserId: createdByUserId);
             await SQLiteScenePersistence.ImportScene(persistencePath, sceneSourcePath, teamId, projectId, scene.scene_id, createdByUserId);
         }
 
