@@ -65,15 +65,14 @@ namespace StudioRuntimes.FileAPI
         public T data { get; protected set; } = new T();
 
         /// <summary>
-        /// A null teamId throws here because .Value is read without a check, while SaveData accepts
-        /// null.
+        /// A null teamId selects the root file, matching SaveData.
         /// </summary>
         public virtual async Task<T> LoadData(TeamId teamId, IProgress<float> progress = null)
         {
-            if (!IOHelper.FileExists(GetFullDataPath(teamId.Value)))
+            if (!IOHelper.FileExists(GetFullDataPath(teamId?.Value)))
                 return default;
 
-            var fileData = await IOHelper.ReadFileBytesAsync(GetFullDataPath(teamId.Value));
+            var fileData = await IOHelper.ReadFileBytesAsync(GetFullDataPath(teamId?.Value));
             var d = dataSerializer.Deserialize<T>(fileData);
             UpdateFromLocalFile(d);
             return d;
