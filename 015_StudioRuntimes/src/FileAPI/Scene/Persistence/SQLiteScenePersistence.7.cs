@@ -302,8 +302,12 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                 "[thumb_size_jpg], [thumb_size_png], [thumb_size_entities], [fbx_size], [asset_type], [asset_subtype], " +
                 "[team_tags], [take_metadata], [clip_subtype], [folder_id], [folder_path], [temp_id], [server_sync_ts], [localLastModified] " +
                 "FROM [RmpAssets] " +
-                "WHERE [localSyncTimestamp] = @localSyncTimestamp OR [LastModified] > [localSyncTimestamp]";
+                "WHERE [TeamId] = @teamId AND [ProjectId] = @projectId AND [SceneId] = @sceneId " +
+                "AND ([localSyncTimestamp] = @localSyncTimestamp OR [LastModified] > [localSyncTimestamp])";
 
+            dbCommand.Parameters.AddWithValue("@teamId", teamId.Value);
+            dbCommand.Parameters.AddWithValue("@projectId", projectId.Value);
+            dbCommand.Parameters.AddWithValue("@sceneId", sceneId.Value);
             dbCommand.Parameters.AddWithValue("@localSyncTimestamp", 0);
 
             await using var dbReader = await dbCommand.ExecuteReaderAsync();
