@@ -586,8 +586,8 @@ namespace StudioRuntimes.FileAPI.Scene
         }
 
         /// <summary>
-        /// Results come back in the same order as sceneAssets, but null results are skipped. So
-        /// after a failure, index i of the result no longer lines up with sceneAssets[i].
+        /// Results come back in the same order as sceneAssets, and a failed load is kept as a null
+        /// entry, so index i of the result lines up with sceneAssets[i].
         /// </summary>
         private async Task<List<T>> LoadAssets<T>(List<RmpAsset> sceneAssets, IProgress<float> progress = null)
             where T : class
@@ -609,16 +609,14 @@ namespace StudioRuntimes.FileAPI.Scene
                 T result = downloadAssetTasks[i].Result;
                 if (result == null)
                     _logger.Error("{typeof(T)} is null for asset:{sceneAssetName} and type:{sceneAssetsType}", typeof(T), sceneAssets[i].name, sceneAssets[i].asset_type);
-                else
-                    assets.Add(result);
+                assets.Add(result);
             }
 
             return assets;
         }
 
         /// <summary>
-        /// Entities are matched to rootAssets by index. This is only right while no load returned
-        /// null, because LoadAssets drops nulls.
+        /// Entities are matched to rootAssets by index. A root that failed to load is skipped.
         /// </summary>
         private async Task LoadWorldHierarchy(World sceneWorld, List<RmpAsset> rootAssets, IDictionary<RmpAsset, ISceneElement> assetToSceneElement, IProgress<float>? progress = null)
         {
@@ -630,6 +628,7 @@ namespace StudioRuntimes.FileAPI.Scene
             for (int i = 0; i < entities.Count; i++)
             {
                 Entity? entity = entities[i];
+                if (entity == null) continue;
                 assetToSceneElement.Add(rootAssets[i], entity);
                 // Every entity in the hierarchy is deserialized before the root's transform is
                 // deserialized and the root is added to the world. Dependencies are resolved only
@@ -653,8 +652,8 @@ namespace StudioRuntimes.FileAPI.Scene
         }
 
         /// <summary>
-        /// Takes are matched to takeAssets by index, so they carry the same null-skip shift as
-        /// LoadAssets. Any clip that is not a LiveActorClip is added as an AnimationClip.
+        /// Takes are matched to takeAssets by index, and a take that failed to load is skipped.
+        /// Any clip that is not a LiveActorClip is added as an AnimationClip.
         /// </summary>
         private async Task LoadWorldTakes(World sceneWorld, List<RmpAsset> takeAssets, IDictionary<RmpAsset, ISceneElement> assetIdToGuid, IProgress<float>? progress = null)
         {
@@ -663,6 +662,7 @@ namespace StudioRuntimes.FileAPI.Scene
             for (int i = 0; i < takes.Count; i++)
             {
                 BaseClip? take = takes[i];
+                if (take == null) continue;
                 assetIdToGuid.Add(takeAssets[i], take);
                 if (take is LiveActorClip actorClip)
                 {
@@ -805,6 +805,7 @@ namespace StudioRuntimes.FileAPI.Scene
             for (int i = 0; i < actions.Count; i++)
             {
                 BaseLiveAction action = actions[i];
+                if (action == null) continue;
                 assetIdToGuid.Add(actionAssets[i], action);
                 sceneWorld.AddLiveAction(action);
                 progress?.Report(overallProgress += 20f / 100f / actionAssets.Count);
@@ -832,8 +833,8 @@ namespace StudioRuntimes.FileAPI.Scene
             {
                 BaseClip? clipGroupTake = clipGroupTakes[i];
 
-                // The null check here never skips a take, because LoadAssets already drops nulls.
-                // Dropped entries instead shift the index pairing with takeRmpAssets.
+                // LoadAssets keeps a null entry for a failed load, so the index pairing with
+                // takeRmpAssets holds and the take is skipped here.
                 if (clipGroupTake == null!)
                 {
                     _logger.Error("BaseClip is null for asset:{takeRmpAssets.name} type:{takeRmpAssets.asset_type} and asset_id: {takeRmpAssets.asset_id}", takeRmpAssets[i].name, takeRmpAssets[i].asset_type, takeRmpAssets[i].asset_id);
@@ -855,6 +856,7 @@ namespace StudioRuntimes.FileAPI.Scene
                 if (clipGroupGroup == null!)
                 {
                     _logger.Error("ClipGroup is null for asset:{groupRmpAssets}, type:{groupRmpAssets.asset_type} and asset_id: {groupRmpAssets.asset_id}", groupRmpAssets[i].ToString(), groupRmpAssets[i].asset_type, groupRmpAssets[i].asset_id);
+                    continue;
                 }
 
                 sceneWorld.animation.AddClipGroupStandalone(clipGroupGroup);
