@@ -97,7 +97,7 @@ namespace StudioRuntimes.Login.Persistence
         public override async Task<LoginPersistenceData> LoadData(TeamId teamId, IProgress<float> progress = null)
         {
             // Unlike the base, a missing file returns the current data rather than default.
-            return await LoadDataImpl(GetFullDataPath(teamId.Value), progress);
+            return await LoadDataImpl(GetFullDataPath(teamId?.Value), progress);
         }
 
         public override async Task SaveData(TeamId teamId)
