@@ -34,9 +34,7 @@ namespace StudioRuntimes.Managers
 					.Select(x => x.OrderByDescending(f => f.Version).First())
 					.ToList();
 
-				await Task.Run(() =>
-				{
-					Parallel.ForEach(firmwareInfos, async (firmwareInfo) =>
+				await Task.WhenAll(firmwareInfos.Select(async (firmwareInfo) =>
 					{
 						var firmware = firmwareInfo.Firmware;
 						// File name is the firmware's DeviceId in "D" format, then "-", then the
@@ -104,8 +102,7 @@ namespace StudioRuntimes.Managers
 						{
 							logger.Error(e, "Failed to download firmware file {Filename}", firmwareFilename);
 						}
-					});
-				});
+					}));
 				
 			}
 			catch (Exception e)
