@@ -93,12 +93,17 @@ namespace StudioRuntimes.Managers
             // only the first entry.
             _currentPromoTileImageDownloadingTasks.TryAdd(tile.Id, newTask);
             
-            var byteArray = await newTask;
-            
-            // The entry is removed once the download completes, so a later call downloads again;
-            // if the download throws, this line is skipped and the failed task stays cached for
-            // that Id.
-            _currentPromoTileImageDownloadingTasks.TryRemove(tile.Id, out var existingTaskRef);
+            byte[] byteArray;
+            try
+            {
+                byteArray = await newTask;
+            }
+            finally
+            {
+                // The entry is removed once the download completes or throws, so a later call
+                // downloads again.
+                _currentPromoTileImageDownloadingTasks.TryRemove(tile.Id, out var existingTaskRef);
+            }
             
             return byteArray;
         }
@@ -114,9 +119,15 @@ namespace StudioRuntimes.Managers
             var newTask = DownloadImageByteArray(versionInfo.ImageUrl);
             _currentReleaseInfoImageDownloadingTasks.TryAdd(versionInfo.Version, newTask);
             
-            var byteArray = await newTask;
-            
-            _currentReleaseInfoImageDownloadingTasks.TryRemove(versionInfo.Version, out var existingTaskRef);
+            byte[] byteArray;
+            try
+            {
+                byteArray = await newTask;
+            }
+            finally
+            {
+                _currentReleaseInfoImageDownloadingTasks.TryRemove(versionInfo.Version, out var existingTaskRef);
+            }
             
             return byteArray;
         }
