@@ -24,6 +24,7 @@ namespace StudioRuntimes.Managers
         const int REQUEST_TIMEOUT_MS = 40 * 1000;
 
         bool _isCheckingForInternetConnectivity;
+        volatile int _loopGeneration;
         readonly ILogger _logger;
         readonly HttpClient _httpClient;
         readonly Configuration _configuration;
@@ -59,8 +60,8 @@ namespace StudioRuntimes.Managers
 
         public void StartCheckingForInternetConnectivityChange()
         {
-            // Stopping only clears the flag. An earlier loop that is still sleeping can see the
-            // flag set again and keep running beside the new one.
+            // Stopping only clears the flag. An earlier loop that is still sleeping ends once it
+            // sees that a newer loop has been started.
             StopCheckingForInternetConnectivityChange();
             StartCheckingForInternetConnectivityChangeTask();
         }
@@ -73,10 +74,11 @@ namespace StudioRuntimes.Managers
         void StartCheckingForInternetConnectivityChangeTask()
         {
             _isCheckingForInternetConnectivity = true;
+            int generation = ++_loopGeneration;
             Task.Run(async () =>
             {
                 hasInternetConnectivity = await CheckForInternetConnectivityAsync();
-                while (_isCheckingForInternetConnectivity)
+                while (_isCheckingForInternetConnectivity && generation == _loopGeneration)
                 {
                     
                     bool internetConnectivity = await CheckForInternetConnectivityAsync();
