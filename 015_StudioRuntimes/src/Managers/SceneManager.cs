@@ -109,12 +109,20 @@ namespace StudioRuntimes.Managers
 
                 // The world load runs on a thread-pool thread, so LoadWorld and PlaybackAtTime run
                 // off the caller's thread.
-                await Task.Run(async () =>
+                try
                 {
-                    await studioScene.LoadWorld(progress);
+                    await Task.Run(async () =>
+                    {
+                        await studioScene.LoadWorld(progress);
 
-                    studioScene.world.PlaybackAtTime(EntityTypes.TimeLong.zero);
-                });
+                        studioScene.world.PlaybackAtTime(EntityTypes.TimeLong.zero);
+                    });
+                }
+                catch
+                {
+                    _sceneIdToStudioSceneDictionary.Remove(sceneAPI.SceneId);
+                    throw;
+                }
             }
 
             activeSceneId = sceneAPI.SceneId;
@@ -135,12 +143,19 @@ namespace StudioRuntimes.Managers
             }
             // The unload event is raised while the scene is still undisposed, so listeners can
             // still read it.
-            _session.notifier.UnsubscribeToSceneAssetEvents();
+            bool isActive = Equals(sceneId, activeSceneId);
+            if (isActive)
+            {
+                _session.notifier.UnsubscribeToSceneAssetEvents();
+            }
             onSceneUnloaded?.Invoke(this, sceneId.Value);
             studioScene.Dispose();
             _sceneIdToStudioSceneDictionary.Remove(sceneId);
-            // Clears the active scene even if the scene unloaded was not the active one.
-            activeSceneId = null;
+            // Clears the active scene only when the scene unloaded was the active one.
+            if (isActive)
+            {
+                activeSceneId = null;
+            }
         }
     }
 }
