@@ -46,6 +46,11 @@ namespace StudioRuntimes.Managers
         /// </summary>
         private int _refCounter = 0;
 
+        /// <summary>
+        /// Set when any syncer of the current job completes with an error; cleared when the job settles.
+        /// </summary>
+        private bool _jobHadError;
+
         public SyncFrameworkManager(Serilog.ILogger logger,
                                     ITeamSyncing teamSyncing,
                                     IDashboardSyncing dashboardSyncing,
@@ -232,17 +237,27 @@ namespace StudioRuntimes.Managers
         {
             //Only finalize process, when the last ref becomes 0
             Interlocked.Decrement(ref _refCounter);
+            if (syncingCompletedArgs.error != null)
+            {
+                _jobHadError = true;
+            }
             // With team and scene running, the first completion leaves the counter at 1 and
-            // returns; only the second one publishes status and the completed event.
+            // returns; only the second one publishes status.
             if (_refCounter > 0)
             {
+                if (syncingCompletedArgs.error != null)
+                {
+                    NotifySyncingCompleted(syncingCompletedArgs);
+                }
                 return;
             }
 
-            // Only the error of the last syncer to finish decides between Online and Error;
-            // earlier failures are still reported through their own completion args.
+            // An error from any syncer of the job decides Error; earlier failures are still
+            // reported through their own completion args.
+            bool jobHadError = _jobHadError;
+            _jobHadError = false;
             syncStatus = !_connectivityManager.hasInternetConnectivity ? SyncStatus.Offline :
-                syncingCompletedArgs.error == null ? SyncStatus.Online : SyncStatus.Error;
+                !jobHadError ? SyncStatus.Online : SyncStatus.Error;
             if (syncStatus == SyncStatus.Online)
             {
                 // The last-synced time is recorded only for an error-free finish while online.
