@@ -575,10 +575,13 @@ namespace StudioRuntimes
                 Logger.Information("Loading teams");
                 progressTask.Report(0.6f);
                 // Team sync progress f in 0–1 maps to 0.6–0.8; for example, f = 0.5 reports 0.7.
-                await this.teamSyncing.SyncTeams((float f) =>
+                if (this.teamSyncing != null)
                 {
-                    progressTask.Report(0.6f + 0.2f * f);
-                });
+                    await this.teamSyncing.SyncTeams((float f) =>
+                    {
+                        progressTask.Report(0.6f + 0.2f * f);
+                    });
+                }
 
                 List<RmpTeam> teams = await this.teamAPI.LoadTeams();
                 Logger.Information("Loaded {teams} teams", teams.Count);
