@@ -245,9 +245,9 @@ namespace StudioRuntimes
                 localScenePersistenceFactory
             );
 
-            // Both the remote delegate and the persistence factory point at serverPersistencePath,
-            // so this setup syncs the studio databases against a second local directory that acts
-            // as a server.
+            // The remote delegate points at serverPersistencePath and the persistence factory at
+            // studioPersistencePath, so this setup syncs the studio databases against a second local
+            // directory that acts as a server.
             var sceneSyncing = new SceneSyncing(
                 logger,
                 async (teamId, projectId, sceneId) => new SceneAPI(
@@ -259,7 +259,7 @@ namespace StudioRuntimes
                     core.localTextureLibrary),
                 core.sceneManager,
                 new DelegateScenePersistenceFactory<SQLiteScenePersistence>((teamId, projectId, sceneId) =>
-                    SQLiteScenePersistence.Create(serverPersistencePath, teamId, projectId, sceneId)
+                    SQLiteScenePersistence.Create(studioPersistencePath, teamId, projectId, sceneId)
                 ),
                 null,
                 core.localTextureLibrary,
