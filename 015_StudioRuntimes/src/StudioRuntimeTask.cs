@@ -73,6 +73,8 @@ namespace StudioRuntimes
                 {
                     await Task.Delay(AUTO_PROGRESS_UPDATE_INTERVAL);
                     duration += AUTO_PROGRESS_UPDATE_INTERVAL;
+                    if (Math.Round(CurrentProgress + AUTO_PROGRESS_RELATIVE_PROGRESS, 2) >= 1)
+                        break;
                     Report(CurrentProgress + AUTO_PROGRESS_RELATIVE_PROGRESS);
                 }
             });
