@@ -1004,6 +1004,8 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
             _logger.Error(e, "Error while trying to start liveinput check after loading world");
         }
 
+        _entitiesCommandManager.onCommandApplied -= EntitiesCommandManager_onCommandApplied;
+        _entitiesCommandManager.onUndoRedoStackUpdated -= _entitiesCommandManager_onUndoRedoStackUpdated;
         _entitiesCommandManager.onCommandApplied += EntitiesCommandManager_onCommandApplied;
         _entitiesCommandManager.onUndoRedoStackUpdated += _entitiesCommandManager_onUndoRedoStackUpdated;
         // OpenSceneCommand must be the first entry on the stack. The world events below may call
@@ -1036,6 +1038,7 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
         // loads.
         await CreateMissingLiveActorClips();
 
+        _liveStreamer?.ShutdownLiveStreamingService();
         _liveStreamer = new(world, _logger);
 
         progress?.Report(1f);
@@ -1566,17 +1569,17 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
                 taskList.Add(DeleteSceneElement(element));
             }
         }
-        // All clip deletions run at the same time. The result is true as soon as any one of them
-        // succeeds, so a group deletion goes ahead even when some clips failed.
+        // All clip deletions run at the same time. The result is true only when every one of them
+        // succeeds, so a group deletion stops when any clip failed.
         await Task.WhenAll(taskList);
         foreach (Task<bool> task in taskList)
         {
-            if (task.Result)
+            if (!task.Result)
             {
-                return true;
+                return false;
             }
         }
-        return false;
+        return true;
     }
 
     private async Task DeleteTexturesInEntityHierarchy(Entity targetEntity , RmpAsset rmpAsset)
@@ -2264,8 +2267,8 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
         //Handle changes in folderId after updating of RmpAsset
         if (StudioFolder.IsEmptyFolderId(asset.folder_id) && IsInFolder(clip, out JalvorixTeams.models.ValueObjects.FolderId _))
         {
-            // The lookup uses the new, empty folder id, for which FindFolderById returns null.
-            StudioFolder previousFolder = FindFolderById(asset.folder_id, category);
+            // The lookup uses the previous folder id, taken from the old asset.
+            StudioFolder previousFolder = FindFolderById(oldAsset.folder_id, category);
             if (!previousFolder.Contains(clip))
             {
                 _logger.Error("[UpdateNotificationTake]: clip " + clip.name + " should be in " + previousFolder.name + " and is not");
@@ -2642,7 +2645,7 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
             var rmpAsset = GetRmpAsset(sceneElements[i]);
             assetIds[i] = rmpAsset.asset_id;
             //Keep track of which folder we are removing the elements from
-            StudioFolder folderCurrentAssetIsIn = FindFolderById(folderId, folder?.GetFolderCategory() ?? FolderCategory.FOLDER);
+            StudioFolder folderCurrentAssetIsIn = FindFolderById(rmpAsset.folder_id, folder?.GetFolderCategory() ?? FolderCategory.FOLDER);
             arrayOfFoldersCurrentAssetsBelongIn.Add(sceneElements[i], folderCurrentAssetIsIn);
             //Update the last modified value aswell. This is what is saved into memory    
             taskList.Add(UpdateRmpAssetFolder(rmpAsset , folderId));
@@ -2769,8 +2772,8 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
             return;
         }
 
-        // This is the folder's live list, which UpdateAssetsToFolder changes while it runs.
-        List<ISceneElement> sceneElements = folder.folderContents;
+        // A copy of the folder's live list, which UpdateAssetsToFolder changes while it runs.
+        List<ISceneElement> sceneElements = folder.folderContents.ToList();
         AssetId[] assetIds = new AssetId[sceneElements.Count];
         var category = folder.GetFolderCategory();
 
@@ -2854,14 +2857,14 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
     {
         if (category == FolderCategory.FOLDER)
         {
-            // FOLDER is not a real list; unless a category match returns first, the final lookup
-            // below throws KeyNotFoundException for it.
+            // FOLDER is not a real list; when no category match returns first, null is returned.
             var allOtherEnumeratorValues = new FolderCategoryValueEnumerator().Where(x => x != FolderCategory.FOLDER);
             foreach (FolderCategory currentCategory in allOtherEnumeratorValues)
             {
                 StudioFolder foundFolder = FindFolderInListWithName(_folderCategoryToList[currentCategory], folderName);
                 if (foundFolder != null) return foundFolder;
             }
+            return null;
         }
         return FindFolderInListWithName(_folderCategoryToList[category], folderName);
     }
