@@ -70,11 +70,17 @@ namespace StudioRuntimes {
         }
 
         public static bool operator ==(StudioSceneCommand a, StudioSceneCommand b) {
+            if (ReferenceEquals(a, b)) {
+                return true;
+            }
+            if (a is null || b is null) {
+                return false;
+            }
             return a.CompareTo(b) == 0;
         }
 
         public static bool operator !=(StudioSceneCommand a, StudioSceneCommand b) {
-            return a.CompareTo(b) != 0;
+            return !(a == b);
         }
     }
 }
