@@ -111,8 +111,12 @@ namespace StudioRuntimes {
         }
 
         private async Task DownloadFileAsync(string url, string destinationPath, IProgress<DownloadProgress> progress, CancellationToken token = default) {
-            await using var destination = File.Create(destinationPath);
-            await DownloadDataAsync(url, destination, progress, token);
+            var partialPath = destinationPath + ".part";
+            await using (var destination = File.Create(partialPath)) {
+                await DownloadDataAsync(url, destination, progress, token);
+            }
+            File.Delete(destinationPath);
+            File.Move(partialPath, destinationPath);
         }
 
         private static bool HasValidChecksum([NotNull]string path, [NotNull]string checksum) {
