@@ -13,6 +13,7 @@ namespace StudioRuntimes.Syncing.Pair
             status == SyncPairStatus.NewOnline || 
             status == SyncPairStatus.ModifiedOnline || 
             status == SyncPairStatus.DeletedOnline ||
+            status == SyncPairStatus.ModifiedOnlineDiff ||
             status == SyncPairStatus.PermanentlyDeletedOnline;
 
         public TAsset localAsset { get; }
