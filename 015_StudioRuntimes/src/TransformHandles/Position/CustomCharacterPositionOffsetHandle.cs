@@ -50,7 +50,7 @@ namespace StudioRuntimes.TransformHandles.Position
         {
             // The original value passed in is the world value from GetCurrentValue, not the bare
             // offset.
-            return new ChangeRetargetedSkinPositionOffsetCommand(_retargetedSkinConfigurationsComponent, originalValue);
+            return new ChangeRetargetedSkinPositionOffsetCommand(_retargetedSkinConfigurationsComponent, originalValue - _actor.transform.position);
         }
     }
 }
