@@ -40,6 +40,7 @@ namespace StudioRuntimes.TriggerMessages
 
         private bool _lastReceiverState = false;
         private bool _isProcessingChanges = false;
+        private readonly object _stateLock = new object();
 
         public TriggerMessagesServer(ILogger logger)
         {
@@ -105,11 +106,31 @@ namespace StudioRuntimes.TriggerMessages
             // a stop never overlap on the receiver.
             _stateChangeRequests.Enqueue(state);
 
-            // The flag is set inside the loop itself, not here. Two calls made close together may
-            // each start a loop.
-            if (!_isProcessingChanges)
+            // The flag is checked and set under a lock, so only one loop runs at a time.
+            bool startLoop;
+            lock (_stateLock)
+            {
+                startLoop = !_isProcessingChanges;
+                _isProcessingChanges = true;
+            }
+
+            if (startLoop)
             {
                 TaskHelper.FireAndForgetExecute(StartRunningReceiverStateQueue(), null, null);
+            }
+        }
+
+        private bool TryDequeueStateRequest(out bool requestedState)
+        {
+            lock (_stateLock)
+            {
+                if (_stateChangeRequests.TryDequeue(out requestedState))
+                {
+                    return true;
+                }
+
+                _isProcessingChanges = false;
+                return false;
             }
         }
 
@@ -117,7 +138,7 @@ namespace StudioRuntimes.TriggerMessages
         {
             _isProcessingChanges = true;
 
-            while (_stateChangeRequests.TryDequeue(out bool requestedState))
+            while (TryDequeueStateRequest(out bool requestedState))
             {
                 // Only the newest queued request matters. Older ones are dropped. For example,
                 // queued true, false, true gives one call with true.
@@ -140,14 +161,18 @@ namespace StudioRuntimes.TriggerMessages
 
                 await SetBroadcasting(requestedState);
             }
-
-            _isProcessingChanges = false;
         }
 
         private async Task SetBroadcasting(bool isEnabled)
         {
             if (isEnabled)
             {
+                if (_lastReceiverState)
+                {
+                    receiver.onDataProcessed -= OnDataProcessed;
+                    await receiver.Abort();
+                }
+
                 await receiver.StartBroadcastListening(triggerPort);
                 // The handler is attached only after listening has started. Abort is preceded by
                 // detaching it, so no packet arrives after a stop.
@@ -206,9 +231,8 @@ namespace StudioRuntimes.TriggerMessages
             {
                 input.packetId = _triggerPacketId;
 
-                // Sends on the default port plus one, whatever triggerPort is configured for
-                // receiving.
-                await receiver.Send(input, new IPEndPoint(IPAddress.Broadcast, DEFAULT_TRIGGER_PORT + 1));
+                // Sends on the configured triggerPort, the same port receivers listen on.
+                await receiver.Send(input, new IPEndPoint(IPAddress.Broadcast, triggerPort));
 
                 // The packet ID advances only after a send succeeds, so a failed send reuses the
                 // same ID.
