@@ -64,7 +64,7 @@ namespace StudioRuntimes.Utilities
             {
                 FbxImporter.SceneNodesTextureIterator(scenePtr, (nodePtr, textureFilePath) =>
                 {
-                    var textureFileInfo = new FileInfo(Path.IsPathRooted(textureFilePath) ? textureFilePath : Path.Combine(fbxPath, textureFilePath));
+                    var textureFileInfo = new FileInfo(Path.IsPathRooted(textureFilePath) ? textureFilePath : Path.Combine(fbxFileInfo.DirectoryName ?? string.Empty, textureFilePath));
 
                     var isEmbedded = textureFileInfo.FullName.StartsWith(fbxFileInfo.FullName);
 
