@@ -61,7 +61,7 @@ namespace StudioRuntimes.Utilities
         }
 
         /// <summary>
-        /// Scores are zero or negative and the list is sorted ascending, so a more negative score
+        /// Scores are zero or negative and the list is sorted descending, so a less negative score
         /// sorts earlier.
         /// </summary>
         internal static int GetNetworkInterfaceScore(this System.Net.NetworkInformation.NetworkInterface networkInterface)
@@ -103,7 +103,7 @@ namespace StudioRuntimes.Utilities
             // Virtual adapters and adapters without a local IPv4 address are dropped, since the
             // receiver IP is taken from that address.
             var list1 = Entities.Connection.NetworkHelper.GetAllValidNetworkInterfaces().Where(x => !Entities.Connection.NetworkHelper.IsVirtualNetworkInterface(x))
-                .Where(x => Entities.Connection.NetworkHelper.GetFirstLocalIPv4(x) != null).OrderBy(x => x.GetNetworkInterfaceScore()).ToList();
+                .Where(x => Entities.Connection.NetworkHelper.GetFirstLocalIPv4(x) != null).OrderByDescending(x => x.GetNetworkInterfaceScore()).ToList();
             if (list1.Count == 0)
             {
                 throw new InvalidOperationException("No valid network interfaces found");
