@@ -162,9 +162,10 @@ public class WorldView : IWorldView {
     /// <exception cref="InvalidOperationException">Thrown when the item source is not a writable item source.</exception>
     public void AddItemToSource<T>(T item) {
         // First throws InvalidOperationException when no source provides T, so there is no quiet
-        // no-op. Because sources live in a HashSet, which matching source counts as "first"
-        // follows set enumeration order, not the order sources were added.
-        var source = _itemSources.First(s => s is IItemSource<T>) as IItemSource<T> ??
+        // no-op. A writable matching source is preferred; because sources live in a HashSet, which
+        // one counts as "first" follows set enumeration order, not the order sources were added.
+        var source = (_itemSources.FirstOrDefault(s => s is IItemSource<T> and IWritableItemsSource<T>) ??
+                      _itemSources.First(s => s is IItemSource<T>)) as IItemSource<T> ??
                      throw new
                          // ReSharper disable once NotResolvedInText
                          NullReferenceException("Item source of type " + typeof(T).Name + " is null");
