@@ -161,9 +161,15 @@ namespace Jalvorix.MotionEngine.StudioFileReader.Model
 
         public IEntity GetEntity(Guid guid)
         {
-            // First throws if no entity in the world has the guid; the indexer throws if the match
-            // is not a top-level entity in _entityMap.
-            return _entityMap[new Entities.Enumerators.AllEntitiesInWorldEnumerable(_world).First(e => e.guid == guid)];
+            // First throws if no entity in the world has the guid; the match is then searched for
+            // in each converted top-level hierarchy.
+            var target = new Entities.Enumerators.AllEntitiesInWorldEnumerable(_world).First(e => e.guid == guid);
+            foreach (var legacyEntity in Entities)
+            {
+                if (TryFindLegacyEntity(legacyEntity, target, out var result))
+                    return result;
+            }
+            throw new Exception("Cannot find target in given hierarchy");
         }
 
         /// <summary>
