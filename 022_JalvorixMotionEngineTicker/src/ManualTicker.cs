@@ -13,7 +13,7 @@ namespace Jalvorix.MotionEngine.Ticker
 
         public void ManualTick()
         {
-            foreach (var callback in _userCallbacks)
+            foreach (var callback in _userCallbacks.ToArray())
             {
                 callback.Invoke();
             }
