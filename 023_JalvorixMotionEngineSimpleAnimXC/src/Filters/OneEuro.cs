@@ -80,17 +80,19 @@ public static class OneEuro
         // Elapsed seconds since the previous filtered sample.
         var te = (float)(t - state.Prev.Item1).GetSeconds<float>();
 
+        if (state.IsFirstTime)
+        {
+            state.Prev = (t, x, 0.0f);
+
+            state.IsFirstTime = false;
+
+            return state.Prev.Item2;
+        }
+
         // Steps under 1e-5 s would make the derivative divide by almost zero, so the previous
         // output is returned instead.
         if (te < 0.00001f)
         {
-            if (state.IsFirstTime)
-            {
-                state.Prev = (t, x, 0.0f);
-
-                state.IsFirstTime = false;
-            }
-
             return state.Prev.Item2;
         }
 
