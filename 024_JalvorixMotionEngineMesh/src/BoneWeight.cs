@@ -24,9 +24,9 @@ public struct BoneWeight : IEquatable<BoneWeight>
 
     public override int GetHashCode()
     {
-        // Hashes the array references, not their contents, so equal values need not give equal
-        // hashes.
-        return HashCode.Combine(Weights, Indices);
+        // Hashes the array contents, so equal values give equal hashes.
+        return HashCode.Combine(StructuralComparisons.StructuralEqualityComparer.GetHashCode(Weights),
+                                StructuralComparisons.StructuralEqualityComparer.GetHashCode(Indices));
     }
 
     public static bool operator ==(BoneWeight left, BoneWeight right)
