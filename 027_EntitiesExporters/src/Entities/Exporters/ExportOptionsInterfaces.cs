@@ -91,7 +91,7 @@ namespace Entities.Exporters {
             { ExportSkeletonPreset.UE4, new ExportOptionPresetInfo("Mannequin (UE4)", new[] { ExportFormats.FBX, ExportFormats.BVH, ExportFormats.GLTF }, "3 spine bones, UE4 Mannequin naming and reference pose") },
             { ExportSkeletonPreset.UE5, new ExportOptionPresetInfo("Manny (UE5)", new[] { ExportFormats.FBX, ExportFormats.BVH, ExportFormats.GLTF }, "5 spine bones, UE5 Manny naming and reference pose") },
             { ExportSkeletonPreset.Biped, new ExportOptionPresetInfo("3ds Max Biped", new[] { ExportFormats.BVH }, "3 spine bones, 3ds Max biped naming", isStretchable: true) },
-            { ExportSkeletonPreset.IClone, new ExportOptionPresetInfo("iClone", new ExportFormats[1], "3 spine bones, HumanIK naming and without scaling", isStretchable: true) },
+            { ExportSkeletonPreset.IClone, new ExportOptionPresetInfo("iClone", new[] { ExportFormats.FBX, ExportFormats.BVH, ExportFormats.GLTF }, "3 spine bones, HumanIK naming and without scaling", isStretchable: true) },
             { ExportSkeletonPreset.Custom, new ExportOptionPresetInfo("Custom", new[] { ExportFormats.FBX, ExportFormats.BVH, ExportFormats.GLTF }, "Custom skeleton preset settings", isStretchable: true, isAdvanced: true)},
         };
 
