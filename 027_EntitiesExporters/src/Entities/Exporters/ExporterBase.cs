@@ -89,8 +89,9 @@ namespace Entities.Exporters
                     : null;
 
             ExportTask = task;
-            // Without a clip, the range falls back to an empty TimeRangeLong.
-            ExportTask.Range = currentExportClip?.GetPlayRange() ?? new TimeRangeLong();
+            // A range given by the task is kept. Otherwise the clip's play range is used, and
+            // without a clip the range falls back to an empty TimeRangeLong.
+            ExportTask.Range = task.Range ?? currentExportClip?.GetPlayRange() ?? new TimeRangeLong();
 
             // Hold the newton world
             SetupNewtonReplace();
@@ -327,7 +328,7 @@ namespace Entities.Exporters
                     // The base path is taken without its extension, so the counter goes before the
                     // extension. The first free name of the form "name (1).ext", "name (2).ext"
                     // and so on is used.
-                    string tryFileName = GetFullFilePath(false);
+                    string tryFileName = Path.ChangeExtension(GetFullFilePath(false), null);
                     int postfix = 0;
 
                     do
