@@ -386,8 +386,8 @@ namespace Entities.Exporters.FBX
 				// First, it is used to handle translation and main transforms of actor. Pre-rotated data is not as easy to use in this case.
 				// Second, there is no one IK/FK to preserve information about how this node should be pre-rotated. Bones do not have this behaviour.
 				double[] localPosition = FBXExporterHelper.PositionToDouble(entity.transform.localPosition);
-				// The root position in each frame uses factor 1, not UNITS_SCALE. Only the
-				// hierarchy offsets are scaled.
+				// PositionToDouble already scales by 100, the same factor as the hierarchy offsets,
+				// so the root position in each frame takes factor 1, not UNITS_SCALE again.
 				Make3Values(builder, "", (float)(1.0 * -localPosition[0]), (float)(1.0 * localPosition[1]), (float)(1.0 * localPosition[2]));
 				builder.Append(" ");
 			}
@@ -448,9 +448,9 @@ namespace Entities.Exporters.FBX
 		private static int GetWrittenChannels(string data)
 		{
 			string[] lines = Regex.Split(data, "\n");
-			// Counts tab characters on the third line from the end as the number of written
-			// channels. This only matches output that separates values with tabs.
-			int sideLayer3Count = lines[lines.Length - 3].Count(x => x == '\t');
+			// Counts space characters on the third line from the end as the number of written
+			// channels. This only matches output that separates values with spaces.
+			int sideLayer3Count = lines[lines.Length - 3].Count(x => x == ' ');
 
 			return sideLayer3Count;
 		}
@@ -458,14 +458,14 @@ namespace Entities.Exporters.FBX
 		private static int GetDeclaredChannels(string data)
 		{
 			// Each match runs from CHANNEL to the first digit. The parse expects the text
-			// "CHANNELS" followed by a tab; any other separator makes int.Parse throw.
+			// "CHANNELS" followed by a space; any other separator makes int.Parse throw.
 			var matches = Regex.Matches(data, "(CHANNEL.*?[0-9])");
 			int declaredChannel = 0;
 
 			for (int i = 0; i < matches.Count; i++)
 			{
 				var single = matches[i].Value;
-				declaredChannel += int.Parse(single.Replace("CHANNELS\t", ""));
+				declaredChannel += int.Parse(single.Replace("CHANNELS ", ""));
 			}
 
 			return declaredChannel;
