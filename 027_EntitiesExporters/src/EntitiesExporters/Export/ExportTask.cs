@@ -42,7 +42,7 @@ namespace EntitiesExporters.Export
             set
             {
                 ExportDirectory = Path.GetDirectoryName(value);
-                FileName = Path.GetFileNameWithoutExtension(value);
+                FileName = Path.GetFileName(value);
             }
         }
         
