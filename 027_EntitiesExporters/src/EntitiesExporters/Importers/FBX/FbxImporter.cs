@@ -466,11 +466,10 @@ namespace EntitiesExporters.Importers.FBX
             var unmanagedPointer = IntPtr.Zero;
             try
             {
-                // The stream's backing buffer is copied to unmanaged memory. stream.GetBuffer
-                // requires a publicly visible buffer, and only the first Length bytes are copied,
-                // so any trailing capacity is ignored.
+                // The stream's contents are copied to unmanaged memory. stream.ToArray returns
+                // only the first Length bytes, so any trailing capacity is ignored.
                 unmanagedPointer = Marshal.AllocHGlobal((int) stream.Length);
-                Marshal.Copy(stream.GetBuffer(),
+                Marshal.Copy(stream.ToArray(),
                     0,
                     unmanagedPointer,
                     (int) stream.Length);
@@ -1516,7 +1515,7 @@ namespace EntitiesExporters.Importers.FBX
             {
                 var id = direct ? m : referenceBuffer[m];
                 // Four doubles are stored per normal; only the first three are read.
-                normals[id] = ReadFloatVectorFromBuffer(normalsBuffer, id * 4);
+                normals[m] = ReadFloatVectorFromBuffer(normalsBuffer, id * 4);
             }
             
             token.ThrowIfCancellationRequested();
@@ -2598,7 +2597,7 @@ namespace EntitiesExporters.Importers.FBX
                 ExposeSurfMat_GetReflection(materialPtr, floatValues);
                 materialComponent.reflection = floatValues;
                 
-                floatValues = ResetValuesToOne(floatValues);
+                floatValues = ResetValuesToOne(new float[3]);
                 materialComponent.transparencyFactor = ExposeSurfMat_GetTransparencyFactor(materialPtr);
                 materialComponent.shininess = ExposeSurfMat_GetShininess(materialPtr);
                 materialComponent.specularFactor = ExposeSurfMat_GetSpecularFactor(materialPtr);
@@ -2652,6 +2651,13 @@ namespace EntitiesExporters.Importers.FBX
         private static MaterialComponent ProcessMaterialTextures(FbxImporterInternalOptions options, MaterialComponent materialComponent, IntPtr materialPtr,
             CancellationToken token)
         {
+
+            // Textures are searched under the FBX file's folder, so without a file name there is
+            // no folder to search.
+            if (string.IsNullOrEmpty(options.userOptions.Filename))
+            {
+                return materialComponent;
+            }
 
             int textureCount = ExposeSurfMat_GetTextureCount(materialPtr);
             for (int i = 0; i < textureCount && !token.IsCancellationRequested; i++)
