@@ -334,10 +334,10 @@ namespace EntitiesExporters.Importers
             meshComponent.bones = meshBones;
 
             var mesh = node.Mesh;
-            // Weights and joints come only from the first primitive, so they line up with the
-            // vertices only when that primitive produced them.
-            var weightsAccessor = mesh.Primitives[0].GetVertices("WEIGHTS_0");
-            var jointsAccessor = mesh.Primitives[0].GetVertices("JOINTS_0");
+            // Weights and joints come from the last primitive, the one whose vertices
+            // ConvertMesh keeps, so they line up with those vertices.
+            var weightsAccessor = mesh.Primitives[mesh.Primitives.Count - 1].GetVertices("WEIGHTS_0");
+            var jointsAccessor = mesh.Primitives[mesh.Primitives.Count - 1].GetVertices("JOINTS_0");
 
             var weightsArray = weightsAccessor.AsVector4Array();
             var jointsArray = jointsAccessor.AsVector4Array();
