@@ -147,12 +147,14 @@ namespace Jalvorix.AnimationEditor.StudioToMotionEngine
                     continue;
                 }
 
-                component.GetReferencePose();
+                var studioPose = component.GetReferencePose();
+                var pose = new MotionEngine.Pose(studioPose.HipPosition,
+                    studioPose.BoneMap.ToDictionary(x => (HumanBone)x.Key, x => x.Value));
 
                 var definition = HumanoidDefinition.BuildFromMap(
                     entityMaps[component.Root.Guid].RootNode,
                     humanoidMap,
-                    null);
+                    pose);
                 humanoidDefinitionSource.Append(definition);
             }
 
