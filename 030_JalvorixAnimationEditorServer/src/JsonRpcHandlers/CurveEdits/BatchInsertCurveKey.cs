@@ -82,6 +82,20 @@ public static class BatchInsertCurveKey
         // Keys are inserted in the given order, each placed before the first later key so the list
         // stays sorted by time.
         var simpleFloatCurve = (SimpleFloatCurve)indexCurve.IndexedCurve;
+        var usedTimes = new List<TimeStruct>();
+        for (var k = 0; k < simpleFloatCurve.KeyCount; k++)
+        {
+            usedTimes.Add(simpleFloatCurve.GetKeyTimeAt(k));
+        }
+        foreach (var key in parameters.Keys)
+        {
+            var newTime = TimeStruct.FromTicks(key.Time);
+            if (usedTimes.Exists(t => t.Equals(newTime)))
+            {
+                throw new InvalidOperationException("Key with given time already exists");
+            }
+            usedTimes.Add(newTime);
+        }
         for (var i = 0; i < parameters.Keys.Length; i++)
         {
             var key = parameters.Keys[i];
@@ -91,8 +105,7 @@ public static class BatchInsertCurveKey
             {
                 var keyTime = simpleFloatCurve.GetKeyTimeAt(index);
 
-                // A time clash throws midway through the loop, so keys inserted earlier in the
-                // batch stay on the curve and keep their consumed ids.
+                // Time clashes are checked for the whole batch before any key is inserted.
                 if (keyTime.Equals(time))
                 {
                     throw new InvalidOperationException("Key with given time already exists");
