@@ -241,6 +241,7 @@ public class JsonRpcServer
 
         MotionEngineWorld = result.Item1;
         ItemIndexer = result.Item2;
+        ResetActiveClip();
         var noOfClips = result.Item3;
 
         _sceneOverview = new SceneOverview
@@ -275,6 +276,7 @@ public class JsonRpcServer
 
         MotionEngineWorld = result.Item1;
         this.ItemIndexer = result.Item2;
+        ResetActiveClip();
         var noOfClips = result.Item3;
 
         _sceneOverview = new SceneOverview
