@@ -59,8 +59,7 @@ namespace Jalvorix.MotionEngine.Serialization.Converters
             }
 
             reader.Read(); // Read start object token
-            // An unknown "$type" gives a null attribute, but the reader is then positioned on the
-            // payload's start token, not past the payload.
+            // An unknown "$type" gives a null attribute, and its payload is skipped to its last token.
             var nodeAttribute = value switch
             {
                 nameof(SkinnedMeshAttribute) => JsonSerializer.Deserialize<SkinnedMeshAttribute>(ref reader,
@@ -68,6 +67,10 @@ namespace Jalvorix.MotionEngine.Serialization.Converters
                 nameof(StaticMeshAttribute) => JsonSerializer.Deserialize<StaticMeshAttribute>(ref reader, options),
                 _ => default(NodeAttribute)
             };
+            if (nodeAttribute is null)
+            {
+                reader.Skip();
+            }
             // Moves off the payload's last token onto the wrapper's EndObject, which the
             // serializer expects as the final token of this converter.
             reader.Read(); // Read end object token
