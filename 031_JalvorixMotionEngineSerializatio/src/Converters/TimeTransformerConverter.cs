@@ -51,8 +51,11 @@ namespace Jalvorix.MotionEngine.Serialization.Converters
                     throw new JsonException("Unknown type " + type);
             }
 
-            // Assumes ReadNumber leaves the reader on the number, so this step lands on EndObject.
-            reader.Read(); // Read object end token
+            // ReadNumber leaves the reader on EndObject, so only step forward when it has not.
+            if (reader.TokenType != JsonTokenType.EndObject)
+            {
+                reader.Read(); // Read object end token
+            }
             return result;
         }
 
