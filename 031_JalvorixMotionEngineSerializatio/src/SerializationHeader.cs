@@ -40,7 +40,7 @@ public sealed class SerializationHeader
         { throw new InvalidOperationException("Missing or invalid 'clips' property."); }
 
         // clipSegments is optional, unlike models and clips, which must be arrays.
-        if (rootObject.TryGetPropertyValue("clipSegments", out var clipSegmentsNode) && clipSegmentsNode.GetValueKind() != System.Text.Json.JsonValueKind.Array)
+        if (rootObject.TryGetPropertyValue("clipSegments", out var clipSegmentsNode) && clipSegmentsNode != null && clipSegmentsNode.GetValueKind() != System.Text.Json.JsonValueKind.Array)
         { throw new InvalidOperationException("Invalid 'clipSegments' property."); }
 
         var result = new SerializationHeader
