@@ -313,6 +313,7 @@ namespace Entities.Animation.Actions
             }
 
             List<TimeCurveKey> keys = new List<TimeCurveKey>();
+            List<keyInfo> validInfos = new List<keyInfo>();
             foreach (keyInfo info in keyInfos)
             {
                 if (info.index < 0 || info.index >= curve.keyCount)
@@ -322,16 +323,18 @@ namespace Entities.Animation.Actions
                 else
                 {
                     keys.Add(curve.GetKeyAt(info.index));
+                    validInfos.Add(info);
                 }
             }
+
+            keyInfos = validInfos.ToArray();
 
             // Each value is set before the collision check, so a key whose move is refused still
             // ends up with its new value.
             for (int i = 0; i < keys.Count; i++)
             {
-                // Keys are paired with keyInfos by position in keys, not by info.index. If an
-                // earlier entry was skipped as out of range, later keys take the value and time of
-                // the wrong keyInfos entry.
+                // Keys are paired with keyInfos by position in keys. Entries skipped as out of
+                // range were dropped from keyInfos above, so each key takes its own entry.
                 keys[i].SetValue(keyInfos[i].value);
 
                 TimeCurveKey closestKey = curve.FindClosestKey(keyInfos[i].time, out int closestIndex);
