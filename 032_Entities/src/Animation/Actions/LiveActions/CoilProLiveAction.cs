@@ -185,9 +185,9 @@ namespace Entities.Animation.Actions.LiveActions
                 return;
             
             var path = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyName(kinematicModelComponent, nameof(KinematicModelComponent.InputControlWeight));
-            if (TryGetFCurve(MAIN_TARGET_REFERENCE_KEY, path.ToString(), out var fcurveToRemove))
+            if (newLayerAction.TryGetFCurve(MAIN_TARGET_REFERENCE_KEY, path.ToString(), out var fcurveToRemove))
             {
-                RemoveFCurve(MAIN_TARGET_REFERENCE_KEY, path.ToString());
+                newLayerAction.RemoveFCurve(MAIN_TARGET_REFERENCE_KEY, path.ToString());
             }
         }
 
