@@ -140,6 +140,11 @@ namespace Entities.Animation.Actions.LiveActions
                     }
 
 
+                    if (valueObject is TimeLong)
+                    {
+                        valueObject = (float) ((TimeLong) valueObject).GetSeconds();
+                    }
+
                     // The reducer is bypassed when it is disabled or when the path opts out; the
                     // reducer path assumes a FloatCurve.
                     if (!useConstKeyReducer || path.attribute.skipKeyReducer)
