@@ -35,6 +35,7 @@ namespace Entities.Animation.Actions.LiveActions
         {
             action = value;
             actionId = action == null ? Guid.Empty : action.guid;
+            if (action != null) action.onGuidChange += Action_OnGuidUpdated;
         }
 
         /// <summary>
