@@ -60,11 +60,11 @@ namespace Entities.Animation.Actions.LiveFrameCache {
             }
 
             if (component.definitionFrame.component == null) {
-                component.definitionFrame.component = component.entity.FindImmediateChild("definitionFrame").GetComponent<SkeletalFrameComponent>();    
+                component.definitionFrame.component = component.entity.FindImmediateChild("definitionFrame")?.GetComponent<SkeletalFrameComponent>();    
             }
             
             if (component.dynamicFrame.component == null) {
-                component.dynamicFrame.component = component.entity.FindImmediateChild("dynamicFrame").GetComponent<SkeletalFrameComponent>();    
+                component.dynamicFrame.component = component.entity.FindImmediateChild("dynamicFrame")?.GetComponent<SkeletalFrameComponent>();    
             }
             
             var defFrame = component.definitionFrame.component;
