@@ -231,9 +231,9 @@ namespace Entities.Animation.Actions.LiveFrameCache
 			int numberOfKeys = sampleTrackerCurves | hasTracker ? options.numberOfAllocKeys : 1;
 			int alignment = sampleTrackerCurves ? options.resizeAlignment : 1;
 
-			// The flag is cleared before the curves are rebuilt so it is never left describing
-			// curves that no longer exist.
-			AreTrackerCurvesSampled = false;
+			// The flag is set before the curves are rebuilt so it always describes the curves
+			// built below.
+			AreTrackerCurvesSampled = sampleTrackerCurves;
 			AnimatablePath[] paths = animatableComponent.GetPathForAnimationAttributeInComponentByPropertyNames(
 					L,
 					nameof(L.trackerBindingBone),
