@@ -745,7 +745,7 @@ namespace Entities.Animation.Actions
 				// We can only then later initialize the Component for SmartsuitProActor. Else created from scratch.
 				// To compare device SN.
 								
-				if(HasNewtons())
+				if(HasNewtons() && solverSSPRootEntity != null)
 				{
 					inputBuffer = sensorHubFrameBuffer;
 					_isProcessing = true;
@@ -889,9 +889,9 @@ namespace Entities.Animation.Actions
 						DoSolverSteps(frameQueueInterpolator, isRecording);
 					}
 
-					// Idle path for a stop: no new packets arrive, so the stop has to be completed
-					// here or StopRecording would wait on _recordingEvent until its timeout.
-					if(_forceRecordingStop || recordingPhase == RecordingPhase.PendingStop)
+					// Idle path for a forced stop: no new packets arrive, so the forced stop has to be
+					// completed here or StopRecording would wait on _recordingEvent until its timeout.
+					if(_forceRecordingStop)
 					{
 						_forceRecordingStop = false;
 						//just stop touching recordingFrameCache
