@@ -78,7 +78,7 @@ namespace Entities.Animation
             base.OnClipEnter();
             NewtonComponent newtonComponent = GetMainTargetNewton();
             // Input control weight is set to 0 on the kinematic model while the clip plays.
-            KinematicModelComponent kinematicModelComponent = newtonComponent.GetOrAddIfNotExistKinematicModel();
+            KinematicModelComponent kinematicModelComponent = newtonComponent?.GetOrAddIfNotExistKinematicModel();
 
             if (kinematicModelComponent != null)
                 kinematicModelComponent.SetInputControlWeight(0f);
