@@ -139,6 +139,7 @@ namespace Entities.Animation.AnimXCurves.Collections
 
                 pathedCurves.Add(path, curve);
                 curve.SetPath(path);
+                RequestTimeRangeUpdate();
 
                 return path;
             }
@@ -276,6 +277,7 @@ namespace Entities.Animation.AnimXCurves.Collections
             lock (curveThreadLock)
             {
                 pathedCurves.Clear();
+                RequestTimeRangeUpdate();
             }
         }
 
