@@ -66,10 +66,10 @@ namespace Entities.Animation.AnimXCurves
             if (duration.IsZero())
                 return src;
 
-            // Rounds up so the keys cover the whole duration: 1.01 s at 30 fps gives ceil(30.3) =
-            // 31 keys. No key is placed exactly at the end unless the duration times the rate is a
-            // whole number.
-            var count = (int)Math.Ceiling(duration.GetSecondsDouble() * samplingRate);
+            // Rounds up and adds the key at time zero so the keys cover the whole duration: 1.01 s
+            // at 30 fps gives ceil(30.3) + 1 = 32 keys. No key is placed exactly at the end unless
+            // the duration times the rate is a whole number.
+            var count = (int)Math.Ceiling(duration.GetSecondsDouble() * samplingRate) + 1;
             // Only capacity is allocated here, with a resize alignment of 1; the keys are added
             // below.
             var curve = CreateDefaultCurveForType(src.GetValueType(), keyType, count, startTime, samplingRate, true, 1);
