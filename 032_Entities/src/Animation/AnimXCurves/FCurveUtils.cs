@@ -325,7 +325,7 @@ namespace Entities.Animation.AnimXCurves {
 
         public static Vector3Curve MergeCurves(Vector3Curve a, Vector3Curve b, FloatCurve blend = null) {
             // Keys of b are read by a's index, so b must have at least as many keys as a.
-            if (a.IsSampled && b.IsSampled) {
+            if (a.IsSampled && b.IsSampled && b.keyCount >= a.keyCount) {
                 var result = a.Copy() as Vector3Curve;
                 if (blend == null) {
                     for (var i = 0; i < a.keyCount; i++) {
@@ -342,7 +342,7 @@ namespace Entities.Animation.AnimXCurves {
                 return result!;
             }
 
-            if (a.IsSampled && !b.IsSampled) {
+            if (a.IsSampled) {
                 var result = a.Copy() as Vector3Curve;
                 for (var i = 0; i < a.keyCount; i++) {
                     var time = a.GetKeyTime(i);
