@@ -135,7 +135,7 @@ namespace Entities.Animation.AnimXCurves.Filtering
         private List<Complex> PrototypeAnalogLowPass(int filterOrder)
         {
             var p = new List<Complex>(12);
-            for (int k = 0; k < filterOrder; k++)
+            for (int k = 0; k < filterOrder / 2; k++)
             {
                 // Poles are spaced on the left half of the unit circle. For order 2 they are
                 // -0.707 + 0.707i and -0.707 - 0.707i.
@@ -144,7 +144,11 @@ namespace Entities.Animation.AnimXCurves.Filtering
                 double imag = Math.Cos(theta);
 
                 p.Add(new Complex(real, imag));
+                p.Add(new Complex(real, -imag));
             }
+
+            if (filterOrder % 2 == 1)
+                p.Add(new Complex(-1.0, 0.0));
 
             return p;
         }
@@ -258,7 +262,7 @@ namespace Entities.Animation.AnimXCurves.Filtering
             overallGain = _ba[0];
 
             // Step 3. Prepare results for user (coefficients of the cascaded biquads + overall Gain)
-            int numBiquads = filterOrder / 2;
+            int numBiquads = (filterOrder + 1) / 2;
             if (filter == FILTER_TYPE.kBandPass | filter == FILTER_TYPE.kBandStop)
             {
                 numBiquads = filterOrder;
@@ -462,7 +466,7 @@ namespace Entities.Animation.AnimXCurves.Filtering
                 }
             }
 
-            p.Sort();
+            p.Sort((a, b) => a.Real != b.Real ? a.Real.CompareTo(b.Real) : a.Imaginary.CompareTo(b.Imaginary));
 
             // Set zeros & poles
             _numZeros = _numPoles;
