@@ -108,13 +108,13 @@ namespace Entities.Animation.AnimXCurves.Filtering
                     // to the front and the next block is loaded.
                     if (pos != 1024 - c) continue;
                     //copy to start using feather
-                    var copyCount = feather * keySize;
+                    var copyCount = feather * 2 * keySize;
                     Array.Copy(section, sectionSize - copyCount, section, 0, copyCount);
 
                     //when we will reach last section we need to clamp not to read/write more items than we have
-                    var count = Math.Min(1024 - feather, keyCount - k - 1);
+                    var count = Math.Min(1024 - feather * 2, keyCount - k - feather - 1);
 
-                    Array.Copy(curve.keys, (k + 1) * keySize, section, copyCount, count * keySize);
+                    Array.Copy(curve.keys, (k + feather + 1) * keySize, section, copyCount, count * keySize);
 
                     offset = k - feather + 1;
                 }
@@ -298,13 +298,13 @@ namespace Entities.Animation.AnimXCurves.Filtering
 
                     if (pos != 1024 - c) continue;
                     //copy to start using feather
-                    var copyCount = feather * keySize;
+                    var copyCount = feather * 2 * keySize;
                     section.Slice(sectionSize - copyCount, copyCount).CopyTo(section);
 
                     //when we will reach last section we need to clamp not to read/write more items than we have
-                    var count = Math.Min(1024 - feather, keyCount - k - 1);
+                    var count = Math.Min(1024 - feather * 2, keyCount - k - feather - 1);
 
-                    keys.Slice((k + 1) * keySize, count * keySize).CopyTo(section.Slice(copyCount));
+                    keys.Slice((k + feather + 1) * keySize, count * keySize).CopyTo(section.Slice(copyCount));
 
                     offset = k - feather + 1;
                 }
