@@ -163,7 +163,7 @@ namespace Entities.Animation.AnimXCurves.Private {
 			
 			// Array.Copy handles overlapping ranges in the same array. Slot 0 is not cleared and
 			// keeps its old bytes.
-			Array.Copy (keys, 0, keys, _keySize, (keyCount - 1) * _keySize );
+			Array.Copy (keys, 0, keys, _keySize, keyCount * _keySize );
 			keyCount++;
 		}
 
