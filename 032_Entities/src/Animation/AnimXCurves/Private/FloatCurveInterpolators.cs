@@ -34,7 +34,7 @@ namespace Entities.Animation.AnimXCurves.Private {
             // Reasonable defaults
             double xdiff = rx - lx;
             double dx1 = x1 - startX;
-            double dx2 = x2 - endX;
+            double dx2 = endX - x2;
 
             // Clamp X range
             if (dx1 < 0f) {
@@ -87,7 +87,7 @@ namespace Entities.Animation.AnimXCurves.Private {
             // Reasonable defaults
             double xdiff = rx - lx;
             double dx1 = x1 - startX;
-            double dx2 = x2 - endX;
+            double dx2 = endX - x2;
 
             // Clamp X range
             if (dx1 < 0) {
@@ -142,7 +142,7 @@ namespace Entities.Animation.AnimXCurves.Private {
             // Reasonable defaults
             double dx1 = x1 - startX;
             double dy1 = y1 - startY;
-            double dx2 = x2 - endX;
+            double dx2 = endX - x2;
             double dy2 = y2 - endY;
 
             // Clamp X range
