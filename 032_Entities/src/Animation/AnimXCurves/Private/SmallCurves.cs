@@ -98,9 +98,8 @@ namespace Entities.Animation.AnimXCurves.Private {
 			int startIndex = index * GetKeySize();
 			ref SmallByteKey bKey = ref Unsafe.As<byte, SmallByteKey>(ref _curveModel.keys[startIndex]);
 			bKey.timestamp.SetSeconds(info.time.GetSeconds());
-			// Unlike SetKey, this collapses the value to a flag: any positive value becomes 1, and
-			// zero or negative becomes 0.
-			bKey.value = info.value > 0 ? (byte)1 : (byte)0;
+			// Like SetKey, the cast truncates toward zero.
+			bKey.value = (byte)info.value;
 		}
 		#region Batch
 		/// <summary>
@@ -151,8 +150,8 @@ namespace Entities.Animation.AnimXCurves.Private {
 				ref KeyInfo info = ref keyInfos[i];
 				ref SmallByteKey bKey = ref keys[i + startIndex];
 				bKey.timestamp.SetSeconds(info.time.GetSeconds());
-				// Stores the same 0/1 flag that SetKeyInfo stores.
-				bKey.value = info.value > 0 ? (byte)1 : (byte)0;
+				// Stores the same byte that SetKeyInfo stores.
+				bKey.value = (byte)info.value;
 			}
 		}
 		#endregion
