@@ -128,12 +128,12 @@ namespace Entities.Animation.AnimXCurves
 		}
 
 		/// <summary>
-		/// Copy allocates with the source key count first because CopyFrom below refuses curves
-		/// whose key count or sampling rate differ.
+		/// Copy allocates with the source key count and sampling rate first because CopyFrom below
+		/// refuses curves whose key count or sampling rate differ.
 		/// </summary>
 		public IAnimationCurve Copy()
 		{
-			var newCurve = new QuaternionCurve(keyCount, keyType);
+			var newCurve = new QuaternionCurve(keyCount, keyType, startTime, samplingRate);
 			newCurve.CopyFrom(this);
 			return newCurve;
 		}
