@@ -37,7 +37,7 @@ namespace Entities.Animation.AnimatablePaths
         /// </summary>
         public abstract bool IsPreExtrapolateAsDefault();
 
-        public abstract string ToString();
+        public abstract override string ToString();
 
         /// <summary>
         /// Each entity adds "@.&lt;name&gt;." so a list of entities nests in order. An empty list
