@@ -403,7 +403,7 @@ namespace Entities.Animation
             int layersCount = layers.Count;
                 
             // Reset layer Actions
-            int j = 1;  // index 0 is ignored
+            int j = 0;  // starts at the first layer
             int startIndex = 0; 
             for (; j < layersCount; j++)
             {
