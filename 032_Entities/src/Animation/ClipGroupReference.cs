@@ -38,9 +38,9 @@ namespace Entities.Animation
             ClipGroup oldValue = this.clipGroup;
             
             // remove and add to avoid duplicate callbacks
-            if (clipGroup != null)
+            if (oldValue != null)
             {
-                clipGroup.onGuidChange -= ClipGroup_OnGuidUpdated;
+                oldValue.onGuidChange -= ClipGroup_OnGuidUpdated;
             }
             
             this.clipGroup = clipGroup;            
