@@ -31,6 +31,7 @@ namespace Entities.Animation
         public ClipReference(AnimationClip value) : this()
         {
             clip = value;
+            if (clip != null) clip.onGuidChange += Take_OnGuidUpdated;
             clipId = clip?.guid ?? Guid.Empty;
         }
 
