@@ -70,7 +70,7 @@ namespace Entities.Animation.Constraints
         {
             // Only runs on normal evaluation. During the post-process pass the curves it reads are
             // still being built.
-            if(options.isPostProcess)
+            if(options is null || options.isPostProcess)
                 return;
             if (!(constrainedComponent.GetReferencedEntityComponent(animatables) is NewtonComponent newton)) 
                 return;       
