@@ -100,8 +100,8 @@ namespace Entities.Animation.Constraints.Collection
         }
 
         /// <summary>
-        /// The result of DoesConstraintReferenceComponent is ignored, so every container is
-        /// returned whatever it references.
+        /// Only containers whose constraint references the component, as reported by
+        /// DoesConstraintReferenceComponent, are returned.
         /// </summary>
         internal override List<ConstraintContainer> GetConstraintContainersByConstrainedComponent(
             ReadOnlySpan<BaseAnimatableReference> animatables,
@@ -111,8 +111,8 @@ namespace Entities.Animation.Constraints.Collection
 
             foreach (var constraintContainer in containers)
             {
-                constraintContainer.constraint.DoesConstraintReferenceComponent(animatables, entityComponent);
-                outputContainers.Add(constraintContainer);
+                if (constraintContainer.constraint.DoesConstraintReferenceComponent(animatables, entityComponent))
+                    outputContainers.Add(constraintContainer);
             }
 
             return outputContainers;
