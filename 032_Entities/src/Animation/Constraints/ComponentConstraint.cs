@@ -55,12 +55,11 @@ namespace Entities.Animation.Constraints
 
         public override bool DoesConstraintReferenceComponent(ReadOnlySpan<BaseAnimatableReference> animatables, EntityComponent entityComponent)
         {
-            // Uses reflection to scan every instance member declared exactly as
-            // IConstraintComponentReference. Members typed as ConstraintComponentReference<T> fail
-            // the type equality check and are skipped.
+            // Uses reflection to scan every instance member whose type implements
+            // IConstraintComponentReference, including members typed as ConstraintComponentReference<T>.
             foreach (var member in ReflectionHelper.GetAllMembers(this.GetType(),BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
             {
-                if (ReflectionHelper.GetObjectType(member).Equals(typeof(IConstraintComponentReference)))
+                if (typeof(IConstraintComponentReference).IsAssignableFrom(ReflectionHelper.GetObjectType(member)))
                 {
                     if (((IConstraintComponentReference) ReflectionHelper.GetValue(member, this))
                         .GetReferencedEntityComponent(animatables) == entityComponent)
