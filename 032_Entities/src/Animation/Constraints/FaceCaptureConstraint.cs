@@ -353,7 +353,13 @@ namespace Entities.Animation.Constraints
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void SetCorrection(FaceShapesDefinitions.Blendshapes shape, float value)
         {
-            _correctedWeights[(int)shape] = value;
+            int index = (int)shape;
+            if (index < 0 || index >= _correctedWeights.Length)
+            {
+                return;
+            }
+
+            _correctedWeights[index] = value;
         }
 
         /// <summary>
@@ -494,10 +500,10 @@ namespace Entities.Animation.Constraints
                     SetCorrection(FaceShapesDefinitions.Blendshapes.spLdLower_l, GetCorrectedValue(FaceShapesDefinitions.Blendshapes.mouthDimpleLeft) * mouthLower);
                     SetCorrection(FaceShapesDefinitions.Blendshapes.spLdLower_r, GetCorrectedValue(FaceShapesDefinitions.Blendshapes.mouthDimpleRight) * mouthLower);
 
-                    float cheekBlow = GetCorrectedValue(FaceShapesDefinitions.Blendshapes.cheekSquintLeft) + GetCorrectedValue(FaceShapesDefinitions.Blendshapes.cheekSquintLeft);
+                    float cheekBlow = GetCorrectedValue(FaceShapesDefinitions.Blendshapes.cheekSquintLeft) + GetCorrectedValue(FaceShapesDefinitions.Blendshapes.cheekSquintRight);
                     // The larger of puff and squint is reduced by 1% per unit of cheekBlow. Both
                     // shapes are then set to that same value.
-                    float newCheekValue = Mathf.Max(GetCorrectedValue(FaceShapesDefinitions.Blendshapes.cheekPuff), GetCorrectedValue(FaceShapesDefinitions.Blendshapes.cheekSquint)) * (1.0f - cheekBlow * 0.01f);
+                    float newCheekValue = Mathf.Max(GetCorrectedValue(FaceShapesDefinitions.Blendshapes.cheekPuff), GetCorrectedValue(FaceShapesDefinitions.Blendshapes.cheekSquint)) * Mathf.Max(0f, 1.0f - cheekBlow * 0.01f);
 
                     SetCorrection(FaceShapesDefinitions.Blendshapes.cheekSquint, newCheekValue);
                     SetCorrection(FaceShapesDefinitions.Blendshapes.cheekPuff, newCheekValue);
