@@ -282,6 +282,8 @@ namespace Entities.Animation.Constraints
             base.DeExecute(animatables);
 
             HumanoidComponent humanoidComponent = constrainedComponent.GetReferencedComponent(animatables);
+            if (humanoidComponent == null)
+                return;
 
             HumanBodyBone[] bones = new[]
             {
