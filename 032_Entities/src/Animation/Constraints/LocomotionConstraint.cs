@@ -169,16 +169,16 @@ namespace Entities.Animation.Constraints
                     }
                     else if (ik > (int)LocomotionFootKinematicStyle.ONLY_FOOT)
                     {
-                        var ls_shoulderTransform = newtonComponent.humanoidComponent.GetBoneEntity(HumanBodyBone.LEFT_SHOULDER).transform;
-                        var rs_shoulderTransform = newtonComponent.humanoidComponent.GetBoneEntity(HumanBodyBone.RIGHT_SHOULDER).transform;
+                        var leftFootTransform = newtonComponent.humanoidComponent.GetBoneEntity(HumanBodyBone.LeftFoot).transform;
+                        var rightFootTransform = newtonComponent.humanoidComponent.GetBoneEntity(HumanBodyBone.RightFoot).transform;
 
                         var kinematicModelComponent = newtonComponent.GetOrAddIfNotExistKinematicModel();
 
                         // To ensure we start from the correct pose.
                         kinematicModelComponent.SnapRigToSkeleton();
 
-                        kinematicModelComponent.SetTargetPositionAndRotation(ls_shoulderTransform, leftFoot, ls_shoulderTransform.GetWorldRotation(), true, true);
-                        kinematicModelComponent.SetTargetPositionAndRotation(rs_shoulderTransform, rightFoot, rs_shoulderTransform.GetWorldRotation(), true, true);
+                        kinematicModelComponent.SetTargetPositionAndRotation(leftFootTransform, leftFoot, leftFootTransform.GetWorldRotation(), true, true);
+                        kinematicModelComponent.SetTargetPositionAndRotation(rightFootTransform, rightFoot, rightFootTransform.GetWorldRotation(), true, true);
                         // Solve must follow both target assignments, and ApplyTransformations must
                         // follow Solve, or the rig keeps the snapped pose.
                         kinematicModelComponent.Solve();
