@@ -71,8 +71,8 @@ namespace Entities.Animation.Constraints
             if (DEBUG)
                 return;
 
-            Kinematic(humanoidComponent, HumanBodyBone.LEFT_SHOULDER, HumanBodyBone.LEFT_UPPER_ARM, leftWorld, LeftFootOrientation, enforcement);
-            Kinematic(humanoidComponent, HumanBodyBone.RIGHT_SHOULDER, HumanBodyBone.RIGHT_UPPER_ARM, rightWorld, RightFootOrientation, enforcement);
+            Kinematic(humanoidComponent, HumanBodyBone.LeftFoot, HumanBodyBone.LeftUpperLeg, leftWorld, LeftFootOrientation, enforcement);
+            Kinematic(humanoidComponent, HumanBodyBone.RightFoot, HumanBodyBone.RightUpperLeg, rightWorld, RightFootOrientation, enforcement);
         }
 
         public static void HipPose(HumanoidComponent humanoidComponent, Vector3 hipposition, float level, float blend)
