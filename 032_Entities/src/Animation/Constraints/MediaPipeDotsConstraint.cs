@@ -916,6 +916,22 @@ namespace Entities.Animation.Constraints
         {
             Vector3 axis = Vector3.Cross(aFrom, aTo);
             float angle = Vector3Extensions.Angle(aFrom, aTo);
+            if (axis.LengthSquared() == 0f)
+            {
+                // Parallel vectors: no rotation when aligned, otherwise a half turn about any
+                // perpendicular axis.
+                if (angle < 90f)
+                {
+                    return Quaternion.Identity;
+                }
+
+                axis = Vector3.Cross(aFrom, Vector3.UnitX);
+                if (axis.LengthSquared() == 0f)
+                {
+                    axis = Vector3.Cross(aFrom, Vector3.UnitY);
+                }
+            }
+
             return AngleAxis(angle, Vector3.Normalize(axis));
         }
 
