@@ -417,7 +417,7 @@ namespace Entities.Animation.Constraints
                 Vector3 upperDir = Vector3.Normalize(elbows[side] - shoulders[side]);
                 Vector3 lowerDir = Vector3.Normalize(wrists[side] - elbows[side]);
                 Vector3 armDir = Vector3.Normalize(wrists[side] - shoulders[side]);
-                Vector3 handDir = Vector3.Normalize(indices[side] - elbows[side]);
+                Vector3 handDir = Vector3.Normalize(indices[side] - wrists[side]);
                 // The hand normal is flipped for the left side so both palms come out with the
                 // same handedness.
                 Vector3 handNormal = Vector3.Cross(Vector3.Normalize(indices[side] - pinkies[side]), handDir) * sides[side];
@@ -686,7 +686,7 @@ namespace Entities.Animation.Constraints
             var eulers3 = fromTo2.ToEuler();
             if(weight < 1) fromTo2 = Quaternion.Lerp(Quaternion.Identity, fromTo2, weight);
             var eulers4 = fromTo2.ToEuler();
-            transform2.SetLocalRotation(fromTo2 * transform2.modelRotation);
+            transform2.SetModelRotation(fromTo2 * transform2.modelRotation);
         }
         
         // Get direction from the start point towards the bend point
