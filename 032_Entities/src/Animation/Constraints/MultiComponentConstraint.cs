@@ -154,9 +154,10 @@ namespace Entities.Animation.Constraints
 
         public override BaseConstraint Copy()
         {
-            // MemberwiseClone shares the readonly list with the original, so Clear here empties
-            // the shared list before the copies are added.
+            // MemberwiseClone shares the readonly list with the original, so the clone is given
+            // a list of its own before the copies are added.
             var con = (MultiComponentConstraint<T>)this.MemberwiseClone();
+            typeof(MultiComponentConstraint<T>).GetField(nameof(constrainedComponents)).SetValue(con, new EventList<ConstraintComponentReference<T>>());
 
             con.constrainedComponents.Clear();
             for (int i = 0; i < constrainedComponents.Count; i++)
