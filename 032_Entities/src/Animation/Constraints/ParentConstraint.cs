@@ -157,9 +157,9 @@ namespace Entities.Animation.Constraints
         {
             if(doPosition)
             {
-                // The position offset is scaled by scaleoffset before being moved into source
+                // The position offset is moved from the source's space back into world
                 // space.
-                var targetPos = source.TransformPoint(positionoffset * scaleoffset);
+                var targetPos = source.TransformPoint(positionoffset);
                 target.position = Vector3.Lerp(target.position, targetPos, blend);
             }
 
@@ -178,9 +178,9 @@ namespace Entities.Animation.Constraints
                 var parentLossyScale = target.lossyScale;
 
                 var source_lossyScale = source.lossyScale;
-                // Example: target lossy scale 2, source 3, offset 0.5 gives 3. The local scale is
-                // then multiplied by 3/2, giving 1.5 times the old local scale.
-                var lossScale = parentLossyScale * source_lossyScale*scaleoffset;
+                // Example: target lossy scale 2, source 3, offset 0.5 gives 1.5. The local scale is
+                // then multiplied by 1.5/2, giving 0.75 times the old local scale.
+                var lossScale = source_lossyScale*scaleoffset;
                 var lScale = target.localScale*divVector(lossScale, parentLossyScale);
 
                 target.localScale = Vector3.Lerp(target.localScale, lScale, blend);
