@@ -48,8 +48,7 @@ namespace Entities.Animation.Constraints
                 {
                     DrawKeys(target);
                 }
-                // The blend from enforcement is passed in, but Run does not use it, so the
-                // correction is always applied in full.
+                // The blend from enforcement is passed in, and Run scales the correction by it.
                 Run(target, offsetCurve, DoNotAffectChildren, enforcement);
             }
         }
@@ -78,7 +77,7 @@ namespace Entities.Animation.Constraints
 
                 // The correction is applied on the right, so it acts in the joint's own local
                 // frame.
-                transform.localRotation = transform.localRotation * poseCurve.Evaluate(transform.localRotation);
+                transform.localRotation = transform.localRotation * Quaternion.Slerp(Quaternion.Identity, poseCurve.Evaluate(transform.localRotation), blend);
 
                 for (int i = 0; i < childRotations.Length; i++)
                 {
@@ -87,7 +86,7 @@ namespace Entities.Animation.Constraints
             }
             else
             {
-                transform.localRotation = transform.localRotation * poseCurve.Evaluate(transform.localRotation);
+                transform.localRotation = transform.localRotation * Quaternion.Slerp(Quaternion.Identity, poseCurve.Evaluate(transform.localRotation), blend);
             }
         }
 
