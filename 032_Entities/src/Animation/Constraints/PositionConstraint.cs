@@ -56,9 +56,10 @@ namespace Entities.Animation.Constraints
                 return;
             }
 
-            // The offset is captured in world space, so with keepRelative on, a source that is
-            // already rotated makes the result differ from the snapped pose.
-            positionOffset = target.position - source.position;
+            // The offset is captured in world space; with keepRelative on it is stored in the
+            // source's rotated frame so the snapped pose is kept.
+            var worldOffset = target.position - source.position;
+            positionOffset = keepRelative ? Vector3.Transform(worldOffset, Quaternion.Inverse(source.rotation)) : worldOffset;
         }
 
         public override void Execute(ReadOnlySpan<BaseAnimatableReference> actionObjects, ExecutionOptions? options = null)
