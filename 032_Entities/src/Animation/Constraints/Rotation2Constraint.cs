@@ -60,12 +60,13 @@ namespace Entities.Animation.Constraints
                 return;
             }
 
-            var combined = Quaternion.Slerp(source.rotation, source2.rotation, lerpAmount);
-            // Snap stores the offset for source 1 only, and as target⁻¹·combined rather than
-            // source⁻¹·target; rotationOffset2 is left unchanged.
-            var rotationZero = target.rotation.Invert() * combined;
+            // Snap stores each source's offset as source⁻¹·target, so Execute reproduces the
+            // current target rotation.
+            var rotationZero = source.rotation.Invert() * target.rotation;
+            var rotationZero2 = source2.rotation.Invert() * target.rotation;
 
             rotationOffset = rotationZero.ToEuler();
+            rotationOffset2 = rotationZero2.ToEuler();
         }
 
         public override void Execute(ReadOnlySpan<BaseAnimatableReference> actionObjects, ExecutionOptions? options = null)
