@@ -69,9 +69,9 @@ namespace Entities.Animation.Constraints
 
             if (target is not null && source is not null)
             {
-                // Order matters: with quaternions, inverse(target) * source gives a different
+                // Order matters: with quaternions, inverse(source) * target gives a different
                 // result from the reverse product.
-                Quaternion offset = target.rotation.Invert() * source.rotation;
+                Quaternion offset = source.rotation.Invert() * target.rotation;
                 // This is stored even when an offset sensor is bound, and then Execute ignores it
                 // in favour of the sensor's calibration.
                 rotationOffset = offset.ToEuler();
