@@ -292,9 +292,9 @@ namespace Entities.Animation.Constraints
 				 */
 				var armDir = -armUp.MultiplyWithVector(Vector3.UnitY);
 				var rf = smartgloves.sign;
-				// With rf the side sign, amountF runs from -0.5 to 0.5 as the arm swings across
-				// the body.
-				var amountF = (rf * armDir.X + 0) / 2f;
+				// With rf the side sign, amountF runs from 0 to 0.5 as the arm swings out to its
+				// own side; an arm swung toward the opposite side stays at 0.
+				var amountF = Mathf.Clamp01((rf * armDir.X + 0) / 2f);
 				// Arm pointing straight down (Y = -1) gives 0, so the shoulder uses the plain
 				// 90-degree side pose; straight up gives 1, the full frontWide blend.
 				var shoulderUp = Mathf.Clamp01((armDir.Y + 1f) / 2f);
