@@ -73,38 +73,41 @@ namespace Entities.Animation.Constraints
                         bottomColliders.Add(new ColliderAndBounds{collider = collider, bounds = collider.GetAABB()});
                 }
 
-                // Needs at least one bone mesh collider with a component, or indexing the list
-                // throws.
-                var lowest = bottomColliders[0].bounds;
-                foreach (var col in bottomColliders)
+                // Without a bone mesh collider with a component, the target height stays at
+                // Position.Y.
+                if (bottomColliders.Count > 0)
                 {
-                    var b = col.bounds;
-                    if (b.Min.Y < lowest.Min.Y)
-                        lowest = col.bounds;
-                }
-
-                // Only colliders that start below the top of the lowest one count, so foot contact
-                // is judged from the lowest group.
-                var filter = lowest.Max.Y;
-
-                foreach (var col in bottomColliders)
-                {
-                    var b = col.bounds;
-                    if (b.Min.Y < filter)
+                    var lowest = bottomColliders[0].bounds;
+                    foreach (var col in bottomColliders)
                     {
-                        Vector3 point = col.collider.LowestPoint();
-
-                        if (point.Y < lowestFromBottom)
-                            lowestFromBottom = point.Y;
+                        var b = col.bounds;
+                        if (b.Min.Y < lowest.Min.Y)
+                            lowest = col.bounds;
                     }
+
+                    // Only colliders that start below the top of the lowest one count, so foot contact
+                    // is judged from the lowest group.
+                    var filter = lowest.Max.Y;
+
+                    foreach (var col in bottomColliders)
+                    {
+                        var b = col.bounds;
+                        if (b.Min.Y < filter)
+                        {
+                            Vector3 point = col.collider.LowestPoint();
+
+                            if (point.Y < lowestFromBottom)
+                                lowestFromBottom = point.Y;
+                        }
+                    }
+
+                    Vector3 lowestPoint = rootTransform.position - new Vector3(0, lowestFromBottom, 0);
+                    Vector3 modelSpaceLowestPoint = newtonTransform.InverseTransformPoint(lowestPoint);
+
+                    // With vertical unlocked, the target height follows the lowest contact point in
+                    // place of Position.Y.
+                    modelSpaceTarget.Y = modelSpaceLowestPoint.Y;
                 }
-
-                Vector3 lowestPoint = rootTransform.position - new Vector3(0, lowestFromBottom, 0);
-                Vector3 modelSpaceLowestPoint = newtonTransform.InverseTransformPoint(lowestPoint);
-
-                // With vertical unlocked, the target height follows the lowest contact point in
-                // place of Position.Y.
-                modelSpaceTarget.Y = modelSpaceLowestPoint.Y;
             }
 
             // Weight 0 keeps the hips where they are and 1 moves them fully to the target; the
