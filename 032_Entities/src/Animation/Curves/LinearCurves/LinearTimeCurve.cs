@@ -220,8 +220,16 @@ namespace Entities.Animation.Curves.LinearCurves
                 int keyIndex = sortedKeys.IndexOfValue(typedKey);
             
                 // Remove and add to update sorted viewIndices
+                var oldTime = key.time;
                 sortedKeys.RemoveAt(keyIndex);
                 key.SetTime(newTime);
+                if (sortedKeys.ContainsKey(key.time))
+                {
+                    _logger.Error("Error: another key already exists at the given time.");
+                    key.SetTime(oldTime);
+                    sortedKeys.Add(key.time, typedKey);
+                    return;
+                }
                 sortedKeys.Add(key.time, typedKey);
                 InvokeOnKeyMoved(key);
             }
