@@ -343,7 +343,7 @@ namespace Entities.Animation.Layers {
 
         private T AddConstraint<T>(Entity entity, List<object> bundledCommands) where T : BaseConstraint, new() {
             // Check to see if the animatable component is supported by this layer
-            AnimatableComponent animatableComponent = entity.root.GetComponent<AnimatableComponent>();
+            AnimatableComponent animatableComponent = entity.GetComponentInParent<AnimatableComponent>();
             // When animatableComponent is null, TryGetKeyForAnimatable dereferences it on a miss
             // before this throw is reached.
             if (!TryGetKeyForAnimatable(animatableComponent, out String key)) {
