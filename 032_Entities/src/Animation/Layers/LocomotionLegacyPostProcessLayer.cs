@@ -269,6 +269,8 @@ namespace Entities.Animation.Layers
 			this._hipModelPrevPosition = this._hip.transform.position;
 
 			this._lastlockframe = 0;
+			this._lastcontactindex = 0;
+			this._lockstate = LockState.NONE;
 			this._snapMove = Vector3.Zero;
 			this._shortestfootposition = float.MaxValue;
 			this._shortestfootindex = 0;
