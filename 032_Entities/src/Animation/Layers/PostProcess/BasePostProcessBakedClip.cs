@@ -108,8 +108,8 @@ namespace Entities.Animation.Layers.PostProcess
         }
 
         /// <summary>
-        /// Start is the earliest start among layers that report a range; duration is the longest
-        /// single layer span, not the union. A layer ending at 8 s after starting at 2 s gives 6 s.
+        /// Start is the earliest start among layers that report a range; duration runs from that
+        /// start to the latest end among them. A layer ending at 8 s after starting at 2 s gives 6 s.
         /// </summary>
         protected override TimeLong CalculateDuration(out TimeLong start, out TimeLong end)
         {
@@ -117,6 +117,7 @@ namespace Entities.Animation.Layers.PostProcess
             end = TimeLong.zero;
             TimeLong earliestStart = TimeLong.zero;
             TimeLong duration = TimeLong.zero;
+            TimeLong latestEnd = TimeLong.zero;
             foreach (BaseLayer layer in _sourceLayers)
             {
                 if (!(layer as TimeActionInstanceLayer).GetTimeTransformStartEnd(ref start, ref end))
@@ -125,8 +126,9 @@ namespace Entities.Animation.Layers.PostProcess
                 }
                 // While duration is still zero no layer has counted yet, so the first start is
                 // taken as is instead of being compared with zero.
+                latestEnd = duration == TimeLong.zero ? end : TimeLong.Max(latestEnd, end);
                 earliestStart = duration == TimeLong.zero ? start : TimeLong.Min(earliestStart, start);
-                duration = TimeLong.Max(duration, end - start);
+                duration = latestEnd - earliestStart;
             }
             start = earliestStart;
             return duration;
