@@ -74,6 +74,7 @@ namespace Entities.Animation.Layers.PostProcess
             start = TimeLong.zero;
             end = TimeLong.zero;
             TimeLong result = TimeLong.zero;
+            TimeLong maxEnd = TimeLong.zero;
             foreach (BaseLayer item in _sourceLayers)
             {
                 if (!(item as TimeActionInstanceLayer).GetTimeTransformStartEnd(ref start, ref end))
@@ -81,7 +82,9 @@ namespace Entities.Animation.Layers.PostProcess
                     continue;
                 }
                 result = TimeLong.Max(result, end - start);
+                maxEnd = TimeLong.Max(maxEnd, end);
             }
+            end = maxEnd;
             return result;
         }
 
@@ -259,7 +262,7 @@ namespace Entities.Animation.Layers.PostProcess
                     // fewer calls.
                     for (int remainingFrames = 100; currentFrame < totalFrames && remainingFrames > 0; remainingFrames--)
                     {
-                        OnPostProcessFrame(currentFrame, timelinePostProcessTime, postProcessRate);
+                        OnPostProcessFrame(currentFrame, new TimeLong(currentFrame, postProcessRate.rate), postProcessRate);
                         currentFrame++;
                     }
                 }
