@@ -116,8 +116,8 @@ namespace Entities.Animation.Layers.PostProcess
         protected override void OnPostProcessFrame(int currentFrame, TimeLong time, TimeFrameRate postProcessRate)
         {
             // bakedCurves stays null if the start step returned early on a missing target layer,
-            // and the loop then throws.
-            if (postHumanoid == null || postAnimatable == null) return;
+            // so the frame is skipped.
+            if (postHumanoid == null || postAnimatable == null || bakedCurves == null) return;
 
             foreach (var (path, curve) in bakedCurves)
             {
