@@ -677,7 +677,7 @@ namespace Entities.Animation
             {
                 // Only the first matching layer is removed. The loop returns right away, so
                 // changing the collection does not break the enumeration.
-                if (layer.action.GetFirstConstraintByType<SmartglovesCoilProConstraint>() != null)
+                if (layer.action?.GetFirstConstraintByType<SmartglovesCoilProConstraint>() != null)
                 {
                     _logger?.Information("Contains Coil Pro Layer, Removing..");
                     this.Remove(layer, bundledCommands, null);
