@@ -289,10 +289,10 @@ namespace Entities.Animation.PropertyAnimatable {
             // Keys are reused only when start and count match; otherwise a new curve is allocated.
             if (newLayerIndex < 0 || layers[newLayerIndex].startTime != totalStart || layers[newLayerIndex].keyCount != totalLength) {
                 curves = (IAnimationCurve)AllocTypedCurve(totalLength, CurveKeyType.SAMPLED, totalStart, options.sampleRate);
-                // The new curve is stored under BAKED, not bakeIntoLayerId; with a different id
-                // the index is looked up again for BAKED.
-                AddLayerIfNotExist(AnimatableLayerID.BAKED, true, true, curves);
-                newLayerIndex = FindLayerById(AnimatableLayerID.BAKED);
+                // The new curve is stored under bakeIntoLayerId, and the index is looked up
+                // again for it.
+                AddLayerIfNotExist(bakeIntoLayerId, true, true, curves);
+                newLayerIndex = FindLayerById(bakeIntoLayerId);
             }
             else
                 curves = layers[newLayerIndex].curves;
