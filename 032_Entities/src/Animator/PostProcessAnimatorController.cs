@@ -246,7 +246,7 @@ namespace Entities.Animator
             }
 
             isRunning = false;
-            await WaitForFinishAsync();
+            await WaitForExitAsync();
         }
 
         public void CurrentTimeChanged(TimeLong currentTime, bool isPlaying)
@@ -469,8 +469,12 @@ namespace Entities.Animator
         public void Dispose()
         {
             StopRunning();
-            _postProcessLayers.Clear();
-            sceneLayers.Clear();
+            _postProcessLayers = new List<BasePostProcessLayer>();
+            lock (_sceneLayersLock)
+            {
+                sceneLayers.Clear();
+                _areSceneLayersModified = true;
+            }
         }
 
         #endregion
