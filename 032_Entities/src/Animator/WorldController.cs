@@ -336,7 +336,7 @@ namespace Entities.Animator
                 // The world decides whether this tick is due for an update; _lastTime only
                 // advances when an update fires, so a skipped change is reported on the next
                 // update.
-                if (world.IsTimeToUpdateWorld(clockInfo.deltaTime))
+                if (world != null && world.IsTimeToUpdateWorld(clockInfo.deltaTime))
                 {
                     world.PlaybackAtTime(currentTime);
                     onWorldUpdated?.Invoke(world, null);
@@ -351,7 +351,7 @@ namespace Entities.Animator
             }
 
             // update time from playback range
-            if (currentTime > maxTime && isPlaying)
+            if (!isLooping && currentTime >= maxTime && isPlaying)
             {
                 StopPlayback();
             }
