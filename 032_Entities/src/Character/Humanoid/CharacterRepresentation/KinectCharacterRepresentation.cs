@@ -15,7 +15,7 @@ namespace Entities.Character.Humanoid.CharacterRepresentation
         }
 
         /// <summary>
-        /// Exact matching means every name must equal the joint name as written here, including
+        /// Exact matching means every name must equal the joint name as written here, ignoring
         /// case. This table has no SpineNaval or UpperChest entry, so only Spine and Chest are set
         /// for the torso.
         /// </summary>
@@ -23,15 +23,15 @@ namespace Entities.Character.Humanoid.CharacterRepresentation
         {
             { HumanBodyBone.Pelvis, "Pelvis" },
 
-            { HumanBodyBone.Spine, "spineNaval" },
-            { HumanBodyBone.Chest, "spineChest" },
+            { HumanBodyBone.Spine, "SpineNaval" },
+            { HumanBodyBone.Chest, "SpineChest" },
 
-            { HumanBodyBone.Neck, "neck" },
+            { HumanBodyBone.Neck, "Neck" },
             { HumanBodyBone.Head, "Head" },
 
-            { HumanBodyBone.LeftClavicle, "leftClavicle" },
-            { HumanBodyBone.LeftUpperArm, "leftShoulder" },
-            { HumanBodyBone.LeftLowerArm, "lefttElbow" },
+            { HumanBodyBone.LeftClavicle, "LeftClavicle" },
+            { HumanBodyBone.LeftUpperArm, "LeftShoulder" },
+            { HumanBodyBone.LeftLowerArm, "LeftElbow" },
             { HumanBodyBone.LeftHand, "LeftWrist" },
 
             { HumanBodyBone.RightClavicle, "RightClavicle" },
