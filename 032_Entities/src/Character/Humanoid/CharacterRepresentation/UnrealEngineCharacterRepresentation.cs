@@ -351,11 +351,13 @@ namespace Entities.Character.Humanoid.CharacterRepresentation
                     // spine_04 and spine_05. For example, with spine_01 to spine_05 mapped, Chest
                     // = spine_05, Spine02 = spine_02 and Spine03 = spine_03. With only spine_01
                     // and spine_02, Chest = spine_02 and neither Spine02 nor Spine03 is set.
-                    // GetEntity throws if spine_02 or spine_03 is not in the map.
+                    // Spine02 and Spine03 are each set only if spine_02 or spine_03 is in the map.
                     if ((int)bone >= (int)Bones.spine_03)
                     {
-                        humanoidComponent.SetBoneEntityReference(EntityTypes.Animation.HumanBodyBone.Spine02, GetEntity(Bones.spine_02));
-                        humanoidComponent.SetBoneEntityReference(EntityTypes.Animation.HumanBodyBone.Spine03, GetEntity(Bones.spine_03));
+                        if (IsBoneMapped(Bones.spine_02))
+                            humanoidComponent.SetBoneEntityReference(EntityTypes.Animation.HumanBodyBone.Spine02, GetEntity(Bones.spine_02));
+                        if (IsBoneMapped(Bones.spine_03))
+                            humanoidComponent.SetBoneEntityReference(EntityTypes.Animation.HumanBodyBone.Spine03, GetEntity(Bones.spine_03));
                     }
                 }
             }
