@@ -228,6 +228,7 @@ public class ActorProfileComponent : EntityComponent, IDeserializerHandler, IHav
             if (transform == null)
             {
                 s_logger.Error($"{(HumanBodyBone)i}-custom entity is undefined.");
+                continue;
             }
 
             // The custom skeleton must use the same HumanBodyBone indexing as _bones.
@@ -241,7 +242,7 @@ public class ActorProfileComponent : EntityComponent, IDeserializerHandler, IHav
         int ind = 0;
         foreach(TransformComponent handbone in handbones)
         {
-            for (int i = 0; i < handbone.childCount; i++)
+            for (int i = 0; handbone != null && i < handbone.childCount; i++)
             {
                 TransformComponent finger = handbone.GetChild(i);
                 string name = finger.entity.name;
