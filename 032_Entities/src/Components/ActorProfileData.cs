@@ -80,7 +80,7 @@ namespace Entities.Components
         }
 
         /// <summary>
-        /// Iterates only this instance's keys, so keys present only in other are not compared.
+        /// Compares every Dimension value, with a missing key read as the helper's default.
         /// </summary>
         public bool Equals(ActorProfileData other)
         {
@@ -89,15 +89,15 @@ namespace Entities.Components
 
             if (Name != other.Name) return false;
             if (Color != other.Color) return false;
-            foreach (KeyValuePair<ActorProfileHelper.Dimension, float> pair in Measurements)
+            foreach (ActorProfileHelper.Dimension dimension in Enum.GetValues(typeof(ActorProfileHelper.Dimension)))
             {
-                // Indexer throws KeyNotFoundException if other lacks a key that this profile has.
-                float otherValue = other.Measurements[pair.Key];
+                float value = GetDimensionValue(dimension);
+                float otherValue = other.GetDimensionValue(dimension);
                 // Two auto-set values count as equal whatever they hold; this also keeps NaN,
                 // which never equals itself, from failing the match.
-                if (ActorProfileHelper.IsDimensionValueAutoset(pair.Value) && ActorProfileHelper.IsDimensionValueAutoset(otherValue))
+                if (ActorProfileHelper.IsDimensionValueAutoset(value) && ActorProfileHelper.IsDimensionValueAutoset(otherValue))
                     continue;
-                if (pair.Value != otherValue)
+                if (value != otherValue)
                     return false;
             }
             return true;
@@ -119,9 +119,8 @@ namespace Entities.Components
         }
 
         /// <summary>
-        /// Hashes the dictionary reference, not its contents, so two profiles that are Equal can
-        /// still hash differently.
+        /// Hashes only the name and color, so two profiles that are Equal always hash alike.
         /// </summary>
-        public override int GetHashCode() => (Name, Color, Measurements).GetHashCode();
+        public override int GetHashCode() => (Name, Color).GetHashCode();
     }
 }
