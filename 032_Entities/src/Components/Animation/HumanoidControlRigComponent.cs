@@ -123,9 +123,10 @@ namespace Entities.Components.Animation
         /// </summary>
         public void OnGizmoDraw(bool selected)
         {
-            // Unlike InitEntity, this does not check for a missing humanoid, so it expects a
-            // humanoid component on the entity.
+            // Like InitEntity, nothing is drawn without a humanoid component on the entity.
             HumanoidComponent humanoid = entity.GetComponent<HumanoidComponent>();
+            if (humanoid == null)
+                return;
             TransformComponent modelRoot = humanoid.hip.entity.transform.parent;
 
             EntitiesGizmo.DrawSphere("abc 1", modelRoot.TransformPoint(leftFootIKTarget), 0.05f, new Vector4(1, 0, 0, 1));
