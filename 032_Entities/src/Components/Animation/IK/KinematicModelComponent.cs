@@ -392,7 +392,7 @@ namespace Entities.Components.Animation.IK
 
         public void UpdateBlend(float dt)
         {
-            if (IsTransition())
+            if (IsTransition() && !_isTransitionIKRequested)
             {
                 _blendTime += dt;
 
