@@ -179,19 +179,18 @@ namespace Entities.Components.Constraints
             quaternion = Quaternion.Identity;
             if (RotationSourceList != null && RotationSourceList.Count > 0)
             {
-                // t starts at 1, so the first positive source replaces the identity entirely; each
-                // later source is blended in with the weight that remains, minus all earlier
-                // weights.
-                float t = 1.0f;
+                // t accumulates the positive weights seen so far, so the first positive source
+                // replaces the identity entirely; each later source is blended in with its weight
+                // over that running sum.
+                float t = 0.0f;
 
                 foreach (var s in RotationSourceList)
                 {
                     if (s.Weight > 0)
                     {
-                        // Once t reaches 0 or below, later sources are blended with a zero or
-                        // negative factor.
-                        quaternion = Quaternion.Lerp(quaternion, s.GetRotation(local), t);
-                        t -= s.Weight;
+                        // The blend factor stays between 0 and 1 for every positive source.
+                        t += s.Weight;
+                        quaternion = Quaternion.Lerp(quaternion, s.GetRotation(local), s.Weight / t);
                     }
                 }
 
