@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
 using System.Text;
+using System.Globalization;
 using Entities.Enumerators;
 using MessagePack;
 using System;
@@ -182,9 +183,9 @@ namespace Entities.Components
                 var rightFootForce = RecordedRightFootForces[i];
                 var leftFootForce = RecordedLeftFootForces[i];
                 var combinedFootForce = RecordedFootForces[i];
-                stringBuilder.Append(rightFootForce.X).Append(",").Append(rightFootForce.Y).Append(",").Append(rightFootForce.Z).Append(",");
-                stringBuilder.Append(leftFootForce.X).Append(",").Append(leftFootForce.Y).Append(",").Append(leftFootForce.Z).Append(",");
-                stringBuilder.Append(combinedFootForce.X).Append(",").Append(combinedFootForce.Y).Append(",").Append(combinedFootForce.Z).Append(",");
+                stringBuilder.Append(rightFootForce.X.ToString(CultureInfo.InvariantCulture)).Append(",").Append(rightFootForce.Y.ToString(CultureInfo.InvariantCulture)).Append(",").Append(rightFootForce.Z.ToString(CultureInfo.InvariantCulture)).Append(",");
+                stringBuilder.Append(leftFootForce.X.ToString(CultureInfo.InvariantCulture)).Append(",").Append(leftFootForce.Y.ToString(CultureInfo.InvariantCulture)).Append(",").Append(leftFootForce.Z.ToString(CultureInfo.InvariantCulture)).Append(",");
+                stringBuilder.Append(combinedFootForce.X.ToString(CultureInfo.InvariantCulture)).Append(",").Append(combinedFootForce.Y.ToString(CultureInfo.InvariantCulture)).Append(",").Append(combinedFootForce.Z.ToString(CultureInfo.InvariantCulture)).Append(",");
                 stringBuilder.Append("\n");
             }
             try
@@ -264,7 +265,7 @@ namespace Entities.Components
                 //Nothing on the first run
                 if (numberRuns == 0)
                 {
-                    kineticInfo[com.entity.name] = new KineticInfo { lastPosition = com.position, lastVelocity = Vector3.Zero };
+                    kineticInfo[com.entity.name] = new KineticInfo { lastPosition = com.position, lastVelocity = Vector3.Zero, lastTime = time };
                 }
                 else if (numberRuns == 1)
                 {
