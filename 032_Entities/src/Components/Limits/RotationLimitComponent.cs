@@ -94,10 +94,10 @@ namespace Entities.Components.Limits
                     }
                     else
                     {
-                        // The limits are shifted by +180 but the angle is not, so the clamp uses
-                        // the range [min+180, max+180] and then 180 is taken off. With min -30 and
-                        // max 30 and an input of 10, the clamp gives 150 and the result is -30.
-                        currentY = Mathf.Clamp(currentY, rotationLimitDataContainer.minRotation.Y + 180,
+                        // The angle and the limits are both shifted by +180 for the clamp, and then
+                        // 180 is taken off. With min -30 and max 30 and an input of 10, the clamp
+                        // gives 190 and the result is 10.
+                        currentY = Mathf.Clamp(currentY + 180, rotationLimitDataContainer.minRotation.Y + 180,
                             rotationLimitDataContainer.maxRotation.Y + 180);
              
                         currentY -= 180;
@@ -123,7 +123,7 @@ namespace Entities.Components.Limits
                     else
                     {
                         // Z uses the same +180 clamp and -180 shift as Y.
-                        currentZ = Mathf.Clamp(currentZ, rotationLimitDataContainer.minRotation.Z + 180,
+                        currentZ = Mathf.Clamp(currentZ + 180, rotationLimitDataContainer.minRotation.Z + 180,
                             rotationLimitDataContainer.maxRotation.Z + 180);
                         currentZ -= 180;
                         
