@@ -91,7 +91,7 @@ namespace Entities.Components.LiveInput
         {
             int noSensors = 0;
             var total = System.Numerics.Vector3.Zero;
-            foreach (var component in _cachedSensorComponents)
+            foreach (var component in GetAllMCUComponents())
             {
                 if (component.isOffline) continue;
                 total += component.entityWorldMagnetometer;
