@@ -47,8 +47,8 @@ namespace Entities.Components.LiveInput
         public const byte ARM_SENSOR_ID = 5;
         /// <summary>
         /// The finger loop in RebuildHierarchyForEMF uses HAND_SENSOR_ID as its exclusive bound, so
-        /// the IDs below it, fingers 0 to 4 and the arm sensor 5, are all reparented under the
-        /// hand.
+        /// the IDs below it, fingers 0 to 4, are reparented under the hand; the arm sensor 5 is
+        /// skipped.
         /// </summary>
         public const byte HAND_SENSOR_ID = 6;
         public const byte ARM_IN_WORLD_SENSOR_ID = 7;
@@ -321,7 +321,7 @@ namespace Entities.Components.LiveInput
                 hand.SetRawForwardDirection(fowardDirection);
                 for (byte i = 0; i < HAND_SENSOR_ID; i++)
                 {
-                    if (TryGetMCUComponentForSensorType(i, out MCUSensorComponent finger))
+                    if (i != ARM_SENSOR_ID && TryGetMCUComponentForSensorType(i, out MCUSensorComponent finger))
                     {
                         // The true argument appears to keep each finger's world position while it
                         // is reparented under the hand.
