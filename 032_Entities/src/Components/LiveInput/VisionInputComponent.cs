@@ -401,10 +401,11 @@ public class VisionInputComponent : SkeletalLiveInputComponent, IMessagePackSeri
     {
         if (faceLandmarks != null)
         {
-            faceLandmarks = new MsgVector3[468];
-            for (int i = 0; i < 468; i++)
+            // index is not stored, so it is set again from the position; the loaded values are
+            // kept.
+            for (int i = 0; i < faceLandmarks.Length; i++)
             {
-                faceLandmarks[i] = new MsgVector3 { index = i };
+                faceLandmarks[i] = new MsgVector3 { index = i, value = faceLandmarks[i]?.value ?? default };
             }
         }
     }
