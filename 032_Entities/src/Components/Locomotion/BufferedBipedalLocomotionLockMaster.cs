@@ -89,7 +89,7 @@ namespace Entities.Components.Locomotion
             bool accelerationMotionFilterLeft = AccelerationMotion(accL, thresh);
             bool accelerationMotionFilterRight = AccelerationMotion(accR, thresh);
 
-            bool velocityMotionFilterLeft = AccelerationMotion(_leftPositions[previous], thresh);
+            bool velocityMotionFilterLeft = AccelerationMotion(_leftAccelerations[previous], thresh);
             bool velocityMotionFilterRight = AccelerationMotion(_rightAccelerations[previous], thresh);
 
             LeftLocked = accelerationMotionFilterLeft && velocityMotionFilterLeft;
