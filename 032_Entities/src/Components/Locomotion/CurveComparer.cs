@@ -15,9 +15,10 @@ namespace Entities.Components.Locomotion
         public static float[] Normalize(float[] curve)
         {
             float mean = curve.Average();
-            // A constant curve gives stdDev 0 and therefore NaN values, such as for the all-zero
+            // A constant curve gives stdDev 0 and is mapped to all zeros, such as for the all-zero
             // "flat" entry.
             float stdDev = (float)Math.Sqrt(curve.Sum(x => (x - mean) * (x - mean)) / curve.Length);
+            if (stdDev == 0) return new float[curve.Length];
             return curve.Select(x => (x - mean) / stdDev).ToArray();
         }
 
