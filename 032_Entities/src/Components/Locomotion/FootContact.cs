@@ -153,7 +153,7 @@ namespace Entities.Components.Locomotion
             cogDot = Vector3.Dot(Vector3.Normalize(cogVelocity), Vector3.Normalize(velocity));
 
             // Only how well the motion keeps its direction counts; reversals are floored at 0.
-            if (cogDot < 0)
+            if (cogDot < 0 || float.IsNaN(cogDot))
                 cogDot = 0;
 
             cogVelocity = Vector3.Lerp(cogVelocity, velocity, 0.05f);
