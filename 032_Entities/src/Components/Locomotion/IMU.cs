@@ -104,8 +104,8 @@ namespace Entities.Components.Locomotion
             if (magnitude < 1e-6f) return current;
 
             Quaternion delta = Quaternion.CreateFromAxisAngle(Vector3.Normalize(gyro), magnitude);
-            // Multiplying delta on the left applies the rotation after the current orientation.
-            return Quaternion.Normalize(delta * current);
+            // Multiplying delta on the right applies the body-frame rotation before the current orientation.
+            return Quaternion.Normalize(current * delta);
         }
 
         private static Quaternion AlignVectors(Vector3 from, Vector3 to)
@@ -146,7 +146,7 @@ namespace Entities.Components.Locomotion
             }
             // From v = ω × r, the offset to the pivot is (ω × v)/|ω|².
             Vector3 radiusVector = Vector3.Cross(omega, v) / omegaSquared;
-            Vector3 pivotWorld = _position - radiusVector;
+            Vector3 pivotWorld = _position + radiusVector;
             return pivotWorld;
         }
         public enum FootRegion
