@@ -468,7 +468,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Five
             var nRichSensor = GetRichSensor(SmartsuitMCUSensorType.RightFoot);
             // The foot locked for less time since its last unlock is preferred; equal times pick
             // the right foot.
-            var richSensor = pRichSensor.TimeAfterLock > nRichSensor.TimeAfterLock ? pRichSensor : nRichSensor;
+            var richSensor = pRichSensor.TimeAfterLock < nRichSensor.TimeAfterLock ? pRichSensor : nRichSensor;
             SmartsuitMCUSensorType sensorType = richSensor.sensorType;
             
             // When the anchored foot lifts, a new anchor is recorded under the other foot and the
