@@ -781,7 +781,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
             }
 
             FloatCurve leftlerp = new FloatCurve(rightlocks.Count, CurveKeyType.SMALL, allocateOnlyCapacity: true, resizeAlignment: 4);
-            for (int x = 1; x < leftlocks.Count - 1; x += 2)
+            for (int x = 1; x < leftlocks.Count; x += 2)
             {
                 long frameA = leftlocks[x - 1];
                 long frameB = leftlocks[x];
@@ -794,7 +794,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
             }
             leftlerp.AddKey(new TimeLong(endIteration), 1);
             FloatCurve rightlerp = new FloatCurve(rightlocks.Count, CurveKeyType.SMALL, allocateOnlyCapacity: true, resizeAlignment: 4);
-            for (int x = 1; x < rightlocks.Count - 1; x += 2)
+            for (int x = 1; x < rightlocks.Count; x += 2)
             {
                 long frameA = rightlocks[x - 1];
                 long frameB = rightlocks[x];
