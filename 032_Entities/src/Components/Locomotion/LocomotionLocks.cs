@@ -63,7 +63,7 @@ namespace Entities.Components.Locomotion
         {
             // Starting at keyCount and skipping whenever i+2 is past the last key keeps every
             // index read below in range; with fewer than four keys nothing changes.
-            for (int i = binaryCurve.keyCount; i > 1; i--)
+            for (int i = binaryCurve.keyCount; i > 0; i--)
             {
                 int previousP = i - 1;
                 int nextP = i + 1;
