@@ -218,6 +218,8 @@ namespace Entities.Components.Locomotion
             var (locktrackl_normal, locktrackr_normal) = (action.GetFCurve("*MainTarget*", "@.Root.@.Hips.@.LeftThigh.@.LeftShin.@.LeftFoot.!.BipedGaitFootAnalyzerComponent.isLocked"),
                                                               action.GetFCurve("*MainTarget*",
                                                               "@.Root.@.Hips.@.RightThigh.@.RightShin.@.RightFoot.!.BipedGaitFootAnalyzerComponent.isLocked"));
+            if (locktrackl_normal == null || locktrackr_normal == null)
+                return;
 
 
 
