@@ -33,8 +33,8 @@ namespace Entities.Components
         } = new MappingReference();
 
         /// <summary>
-        /// Cached buffers for CalculateDeformedVerticesOnCPU. They are rebuilt only when vertex,
-        /// involved or channel counts change.
+        /// Cached buffers for CalculateDeformedVerticesOnCPU. The deformed vertex buffer is
+        /// reallocated only when the vertex count changes; offsets are rebuilt on each call.
         /// </summary>
         [IgnoreMember]
         private Vector3[] _deformedVertices;
@@ -299,12 +299,9 @@ namespace Entities.Components
 
             int channelCount = blendshape.numberOfChannels;
 
-            // The cache is checked by counts only. Changing which indices are involved while
-            // keeping the same count reuses stale offsets.
-            if (!IsVertexShapeOffsetCacheReady(vertexCount, involvedVertexCount, channelCount))
-            {
-                PrepareVertexShapeOffsetCache(vertexCount, involvedVertexCount, involvedIndices, channelCount, blendshape);
-            }
+            // Offsets are rebuilt on every call, since the involved indices or blend shape data
+            // may change while all counts stay the same.
+            PrepareVertexShapeOffsetCache(vertexCount, involvedVertexCount, involvedIndices, channelCount, blendshape);
 
             Array.Copy(vertices, _deformedVertices, vertices.Length);
 
@@ -349,7 +346,10 @@ namespace Entities.Components
 
         private void PrepareVertexShapeOffsetCache(int vertexCount, int involvedVertexCount, int[] involvedIndices, int channelCount, Blendshape blendshape)
         {
-            _deformedVertices = new Vector3[vertexCount];
+            if (_deformedVertices == null || _deformedVertices.Length != vertexCount)
+            {
+                _deformedVertices = new Vector3[vertexCount];
+            }
             _shapeVertexOffsets = new Vector3[involvedVertexCount][];
             for (int i = 0; i < involvedVertexCount; ++i)
             {
