@@ -745,8 +745,8 @@ public class NewtonComponent : DependableEntityComponent,
     private Vector3 GetCalibrationPosition()
     {
         GetLiveNewtonIndex(out int index, out int count);
-        // Visible live actors are centred on X... wait
-        return new Vector3(0, index - ((count - 1) * 0.5f), -2);
+        // Visible live actors stand side by side along X, 1 m apart and centred on 0, at Z -2.
+        return new Vector3(index - ((count - 1) * 0.5f), 0, -2);
     }
 
     private BalancedNewtonPose GetCalibrationPose(CommandAPICalibrationInput calibrationInput)
