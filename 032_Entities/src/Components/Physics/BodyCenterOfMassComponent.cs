@@ -39,7 +39,7 @@ namespace Entities.Components.Physics
 
         /// <summary>
         /// Only entries whose entity name is in mask count; a name listed twice in mask adds that
-        /// entry twice. Entries are not checked with IsValid here.
+        /// entry twice. Entries that fail IsValid are skipped.
         /// </summary>
         public Vector3 GetCenterOfMass(params string[] mask)
         {
@@ -47,6 +47,8 @@ namespace Entities.Components.Physics
             float totalWeight = 0;
             foreach (var compRef in centersofmass)
             {
+                if (!compRef.IsValid)
+                    continue;
                 string tname = compRef.component.entity.name;
                 {
                     for (int i = 0; i < mask.Length; i++)
