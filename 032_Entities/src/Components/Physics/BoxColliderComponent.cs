@@ -60,9 +60,8 @@ namespace Entities.Components.Physics
             var dir = transform.InverseTransformDirection(ray.direction);
             Ray localray = new Ray(pos, dir);
 
-            // The box is built from scaled extents although the ray is already in local space, so
-            // scale is applied on both sides.
-            bool intersects = IntersectRayBox.HitBoundingBox(new Bounds(Center, (Size / 2).Scale(entity.transform.lossyScale)), localray, out System.Numerics.Vector3 ipoint, out System.Numerics.Vector3 inormal, out float idist);
+            // The box is built from unscaled extents because the ray is already in local space.
+            bool intersects = IntersectRayBox.HitBoundingBox(new Bounds(Center, Size / 2), localray, out System.Numerics.Vector3 ipoint, out System.Numerics.Vector3 inormal, out float idist);
 
             intersectPoint = intersects ? transform.TransformPoint(ipoint) : System.Numerics.Vector3.Zero;
             intersectNormal = intersects ? transform.TransformDirection(inormal) : System.Numerics.Vector3.Zero;
