@@ -308,11 +308,9 @@ namespace Entities.Animation.AnimXCurves
         /// </summary>
         public IAnimationCurve Copy()
         {
-            // Allocates with this curve's key count and type so CopyFrom's count check passes,
-            // then fills the keys from this curve.
-            MatrixCurve curve = new MatrixCurve(keyCount, keyType);
-            // The result of CopyFrom is ignored; if the sampling rates differ, the copy keeps its
-            // freshly allocated keys instead of this curve's values.
+            // Allocates with this curve's key count, type and sampling rate so CopyFrom's count
+            // and rate check passes, then fills the keys from this curve.
+            MatrixCurve curve = new MatrixCurve(keyCount, keyType, startTime, samplingRate);
             curve.CopyFrom(this);
 
             return curve;
