@@ -219,10 +219,10 @@ namespace Entities.Animation.AnimXCurves.Private {
 			info.tanOut.type = TangentType.Step;
 		}
 		/// <summary>
-		/// Stores the value as a flag, as SmallByteCurve.SetKeyInfo does: positive is 1, else 0.
+		/// The cast truncates toward zero, as in SmallByteCurve.SetKeyInfo.
 		/// </summary>
 		public void SetKeyInfo(int index, ref KeyInfo info) {
-			_curveModel.keys[index * SampledByteKey.SIZE] = info.value > 0 ? (byte)1 : (byte)0;
+			_curveModel.keys[index * SampledByteKey.SIZE] = (byte)info.value;
 		}
 		public void GetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos) {
 			for (int i = 0; i < length; ++i) GetKeyInfo(i + startIndex, ref keyInfos[i]);
