@@ -30,6 +30,7 @@ namespace Entities.Animation
         public ClipGroupReference(ClipGroup value) : this()
         {
             clipGroup = value;
+            if (clipGroup != null) clipGroup.onGuidChange += ClipGroup_OnGuidUpdated;
             clipId = clipGroup?.guid ?? Guid.Empty;
         }
         
