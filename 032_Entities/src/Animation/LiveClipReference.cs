@@ -33,11 +33,12 @@ namespace Entities.Animation {
             _logger = Entities.Abstractions.Helper.Logger.GetLogger<LiveClipReference>();
         }
         /// <summary>
-        /// Assigns the take directly, so no guid subscription is made and takeId stays empty until
-        /// SetTake is called.
+        /// Assigns the take, subscribes to its guid changes and stores its id, as SetTake does.
         /// </summary>
         public LiveClipReference(LiveActorClip value) : this() {
             take = value;
+            if (take != null) take.onGuidChange += Take_OnGuidUpdated;
+            takeId = take == null ? Guid.Empty : take.guid;
         }
         ~LiveClipReference() {
             if (take != null)
