@@ -712,14 +712,14 @@ namespace Entities.Animation.Constraints
         }
         
        
-        /// <summary>
-        /// If aFrom and aTo are parallel, the cross product is zero and normalizing it gives NaN
-        /// components in the result.
-        /// </summary>
         public static Quaternion FromToRotation(Vector3 aFrom, Vector3 aTo)
         { 
             Vector3 axis = Vector3.Cross(aFrom, aTo);
             float angle = Vector3Extensions.Angle(aFrom, aTo);
+            // Parallel vectors have no cross product to turn about; MediaPipeDotsConstraint's
+            // version handles them.
+            if (axis.LengthSquared() == 0f)
+                return MediaPipeDotsConstraint.FromToRotation(aFrom, aTo);
             return AngleAxis(angle, Vector3.Normalize(axis));
         }
         
