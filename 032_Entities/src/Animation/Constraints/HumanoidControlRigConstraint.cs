@@ -38,7 +38,7 @@ namespace Entities.Animation.Constraints
         public override void Execute(ReadOnlySpan<BaseAnimatableReference> actionObjects, ExecutionOptions options)
         {
             // forceExecute runs the rig even when the constraint is inactive.
-            if (!options.forceExecute && !this.isConstraintActive)
+            if (options?.forceExecute != true && !this.isConstraintActive)
                 return;
 
             HumanoidComponent humanoid = this.constrainedComponent.GetReferencedComponent(actionObjects);
