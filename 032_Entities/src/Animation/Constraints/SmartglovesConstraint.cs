@@ -87,7 +87,7 @@ namespace Entities.Animation.Constraints
 
 		public override void Execute(ReadOnlySpan<BaseAnimatableReference> animatables, ExecutionOptions options)
 		{
-			if (!options.forceExecute && !isConstraintActive)
+			if (options?.forceExecute != true && !isConstraintActive)
 			{
 				return;
 			}
