@@ -66,7 +66,7 @@ namespace Entities.Animation.Constraints
 
 		public override void Execute(ReadOnlySpan<BaseAnimatableReference> animatables, ExecutionOptions options)
 		{
-			if (!options.forceExecute && !isConstraintActive)
+			if (options?.forceExecute != true && !isConstraintActive)
 			{
 				return; // Don't need to call the base constrain as it calls the execute which we don't want
 			}
@@ -84,14 +84,14 @@ namespace Entities.Animation.Constraints
 
 			// Skipped in post-process passes and raw-pose debug, and only plays while the time is
 			// inside the layer's range.
-			if(!options.isPostProcess && !ShowRawPose && _smartsuitProPoseProcessLayer != null && _smartsuitProPoseProcessLayer.range.IsInside(options.time))
+			if(options != null && !options.isPostProcess && !ShowRawPose && _smartsuitProPoseProcessLayer != null && _smartsuitProPoseProcessLayer.range.IsInside(options.time))
 				_smartsuitProPoseProcessLayer.PlayAnimationPass(options.time, animatables, true, false); // Play animation of input first, since we will animate the IK animation later and the plugins would error otherwise (setting animations in the wrong order)
 
 			SmartsuitProNewtonRelations.PoseNewtonWithSmartsuitProSensors(sourceComponent, constrainedComponent, false, false);
 
 			// Correction runs only outside post-process passes and only if the target has arm
 			// distortion enabled.
-			if (standardPoseCorrection && constrainedComponent.smartsuitProArmDistortion && !options.isPostProcess)
+			if (standardPoseCorrection && constrainedComponent.smartsuitProArmDistortion && options?.isPostProcess != true)
 			{
 				SmartsuitProNewtonRelations.PoseCorrectionOnNewtonWithSmartsuit(sourceComponent, constrainedComponent, DebugDraw);
 			}
