@@ -73,6 +73,9 @@ namespace Entities.Animation.Constraints
 
         public override void Execute(ReadOnlySpan<BaseAnimatableReference> animatables, BaseConstraint.ExecutionOptions options)
         {
+            // Without options there is no time to evaluate the post data at.
+            if (options is null)
+                return;
             // forceExecute bypasses the inactive check; the post data is evaluated at options.time
             // even then.
             if (!options.forceExecute)
