@@ -242,6 +242,8 @@ namespace Entities.Components.Locomotion
                 @$"@.Root.@.Hips.@.LeftThigh.@.LeftShin.@.LeftFoot.!.BipedGaitFootAnalyzerComponent.{nameof(BipedGaitFootAnalyzerComponent.isLocked)}");
             var rightFootAna = action.GetFCurve("*MainTarget*",
                 @$"@.Root.@.Hips.@.RightThigh.@.RightShin.@.RightFoot.!.BipedGaitFootAnalyzerComponent.{nameof(BipedGaitFootAnalyzerComponent.isLocked)}");
+            if (leftFootAna == null || rightFootAna == null)
+                return;
 
             // The backup is taken only once, the first time this runs, so later runs never
             // overwrite the isLocked values that existed before any of them.
