@@ -108,20 +108,19 @@ namespace EntityTypes {
         /// <summary>
         /// customRate must be non-null; unlike GetFrame there is no fallback to the default. The
         /// rate is truncated to int, so 29.97 splits as 29, and a rate below 1 throws
-        /// DivideByZeroException. Hours, minutes and seconds come from the rounded frame count,
-        /// frames from the unrounded count. Example at 100 fps: 3725.5 s gives 372550 frames, shown
+        /// DivideByZeroException. All fields come from the same rounded frame count, so they stay
+        /// consistent near a frame boundary. Example at 100 fps: 3725.5 s gives 372550 frames, shown
         /// as "01:02:05:50". Under a minute the output shortens to "SS:FF", and under a second to
         /// "FFf".
         /// </summary>
         public string ToString(TimeFrameRate customRate) {
             int framesWhole = GetFrame(customRate);
-            float framesPrecise = GetFramePrecise(customRate);
 
             int rate = (int)customRate.rate;
             int hours = framesWhole / (3600 * rate);
             int minutes = (framesWhole / (60 * rate)) % 60;
             int seconds = (framesWhole / rate) % 60;
-            int frames = (int)(framesPrecise % rate);
+            int frames = framesWhole % rate;
 
             if (hours == 0 && minutes == 0 && seconds == 0)
                 return $"{frames:D2}f";
@@ -135,23 +134,21 @@ namespace EntityTypes {
         /// </summary>
         public string ToTimeCodeString(TimeFrameRate customRate) {
             int framesWhole = GetFrame(customRate);
-            float framesPrecise = GetFramePrecise(customRate);
             int rate = (int)customRate.rate;
             int hours = framesWhole / (3600 * rate);
             int minutes = (framesWhole / (60 * rate)) % 60;
             int seconds = (framesWhole / rate) % 60;
-            int frames = (int)(framesPrecise % rate);
+            int frames = framesWhole % rate;
             return $"{hours:D2}:{minutes:D2}:{seconds:D2}:{frames:D2}";
         }
         public void ToTimeCode(out int hours, out int minutes, out int seconds, out int frames, TimeFrameRate customRate) {
             int framesWhole = GetFrame(customRate);
-            float framesPrecise = GetFramePrecise(customRate);
 
             int rate = (int)customRate.rate;
             hours = framesWhole / (3600 * rate);
             minutes = (framesWhole / (60 * rate)) % 60;
             seconds = (framesWhole / rate) % 60;
-            frames = (int)(framesPrecise % rate);
+            frames = framesWhole % rate;
         }
 
         #region Helper Methods
