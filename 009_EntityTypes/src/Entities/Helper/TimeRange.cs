@@ -114,7 +114,7 @@ namespace Entities.Helper
         public ITime duration => end - start;
 
         [IgnoreMember]
-        public ITime nonNegativeDuration => new Time(Mathf.Abs(duration.GetSeconds()));
+        public ITime nonNegativeDuration => new Time(Mathf.Max(0f, duration.GetSeconds()));
         
         public  ITime GetStart() => start;
         public  ITime GetEnd() => end;
