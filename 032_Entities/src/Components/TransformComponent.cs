@@ -500,11 +500,11 @@ namespace Entities.Components
             }
             else
             {
-                // World position is parent position plus the local offset rotated by the parent
-                // rotation and then scaled per axis by parent lossy scale. With parent at (1,0,0),
+                // World position is parent position plus the local offset scaled per axis by parent
+                // lossy scale and then rotated by the parent rotation. With parent at (1,0,0),
                 // identity rotation, lossy scale (2,2,2) and local (1,0,0), the result is (3,0,0).
                 _position = parent.position
-                + parent.rotation.MultiplyWithVector(_localPosition).Scale(parent.lossyScale);
+                + parent.rotation.MultiplyWithVector(_localPosition.Scale(parent.lossyScale));
             }
         }
 
