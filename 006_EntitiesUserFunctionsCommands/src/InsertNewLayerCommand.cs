@@ -96,8 +96,16 @@ namespace EntitiesUserFunctions.Commands
 
 		public bool Redo()
 		{
-			// Redo creates a fresh layer each time.
-			return Do();
+			// Redo re-inserts the layer instance removed by Undo, so later commands still act on it.
+			if (_layer == null)
+			{
+				return Do();
+			}
+
+			List<object> doBundle = new();
+			_clip.InsertLayer(_index, _layer, doBundle);
+
+			return doBundle.CommitBundledCommands(out _doPath, out _doValues);
 		}
 
 		public bool Undo()
