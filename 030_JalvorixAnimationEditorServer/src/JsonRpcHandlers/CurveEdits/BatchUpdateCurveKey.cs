@@ -66,6 +66,26 @@ public static class BatchUpdateCurveKey
         }
 
         var simpleFloatCurve = (Jalvorix.MotionEngine.SimpleAnimXCurves.SimpleFloatCurve)curveIndex.IndexedCurve;
+        // Time clashes are checked for the whole batch, key by key in the given order, before any
+        // key changes, so a failed call leaves the curve as it was.
+        var usedTicks = simpleFloatCurve.Keys.Select(k => k.Time.Ticks).ToList();
+        var movedTicks = new Dictionary<string, long>();
+        for (var i = 0; i < parameters.Keys.Length; i++)
+        {
+            var keyDto = parameters.Keys[i];
+            var currentTicks = movedTicks.TryGetValue(keyDto.Id, out var moved) ? moved : keyIndices[i].IndexedKey.Time.Ticks;
+            if (keyDto.Time == currentTicks)
+            {
+                continue;
+            }
+            usedTicks.Remove(currentTicks);
+            if (usedTicks.Contains(keyDto.Time))
+            {
+                throw new InvalidOperationException("Key with given time already exists");
+            }
+            usedTicks.Add(keyDto.Time);
+            movedTicks[keyDto.Id] = keyDto.Time;
+        }
         for (var i = 0; i < parameters.Keys.Length; i++)
         {
             var keyDto = parameters.Keys[i];
@@ -86,8 +106,8 @@ public static class BatchUpdateCurveKey
                 {
                     var keyTime = simpleFloatCurve.GetKeyTimeAt(index);
 
-                    // Puts the key back where it was before throwing, so this key is not lost,
-                    // though keys updated earlier in the batch keep their changes.
+                    // Clashes are refused above, before any key changes; this check puts the key
+                    // back where it was before throwing.
                     if (keyTime.Equals(newTime))
                     {
                         // key is already there, add it back and throw exception
