@@ -275,7 +275,7 @@ namespace Entities.Character.Humanoid
                     { EntityTypes.Animation.HumanBodyBone.Head, "Head" },
                     { EntityTypes.Animation.HumanBodyBone.LeftShoulder, "leftClavicle" },
                     { EntityTypes.Animation.HumanBodyBone.LeftUpperArm, "leftShoulder" },
-                    { EntityTypes.Animation.HumanBodyBone.LeftLowerArm, "lefttElbow" },
+                    { EntityTypes.Animation.HumanBodyBone.LeftLowerArm, "LeftElbow" },
                     { EntityTypes.Animation.HumanBodyBone.LeftHand, "LeftWrist" },
                     { EntityTypes.Animation.HumanBodyBone.RightShoulder, "RightClavicle" },
                     { EntityTypes.Animation.HumanBodyBone.RightUpperArm, "RightShoulder" },
