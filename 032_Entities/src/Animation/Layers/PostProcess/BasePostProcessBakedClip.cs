@@ -162,7 +162,10 @@ namespace Entities.Animation.Layers.PostProcess
                 TimeLong startTime = processingStartTime + new TimeLong(currentFrame, postProcessRate.rate);
                 // The target layer is kept inactive while it is rebuilt, so the replay reads only
                 // the source layers; it is turned back on once the last frame is done.
-                bakedTargetLayer.isLayerActive = false;
+                if (bakedTargetLayer != null)
+                {
+                    bakedTargetLayer.isLayerActive = false;
+                }
                 // The first frame is posed before OnStartPostProcess so the subclass sees the
                 // starting pose.
                 BaseClip.PlaybackAnimationPassFlow(startTime, animatables.ToArray(), animatablesCount, _sourceLayers, null);
@@ -187,7 +190,10 @@ namespace Entities.Animation.Layers.PostProcess
                 {
                     OnEndPostProcess(isCompleted);
                     prevTimelineTime = timelineTime;
-                    bakedTargetLayer.isLayerActive = true;
+                    if (bakedTargetLayer != null)
+                    {
+                        bakedTargetLayer.isLayerActive = true;
+                    }
                     SetStatus(ProcessStatus.Idling);
                 }
             }
