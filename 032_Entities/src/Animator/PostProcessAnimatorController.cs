@@ -118,6 +118,7 @@ namespace Entities.Animator
                     // Look for post process layers
                     foreach (var layer in animClip.layers)
                     {
+                        if (layer.action == null) continue;
                         foreach (var constraint in layer.action.GetFirstConstraintsWithInterface<IPostProcessable>())
                         {
                             var postProcessLayer = constraint.GetNewPostProcessLayer(animClip, layer, _logger);
