@@ -574,8 +574,7 @@ namespace Entities.Animation
         {
             foreach (var layer in layers)
             {
-                // This assumes every layer has an action; a layer with a null action throws here.
-                if (layer.action.GetFirstConstraintByType<T>() != null)
+                if (layer.action?.GetFirstConstraintByType<T>() != null)
                 {
                     return layer;
                 }
