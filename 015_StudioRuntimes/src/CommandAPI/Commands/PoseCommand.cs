@@ -55,6 +55,11 @@ namespace StudioRuntimes.CommandAPI.Commands
 
             // Find actor
             World world = _scene?.world ?? testWorld;
+            if (world == null)
+            {
+                response = ResponseMessage.Create(CommandApiResponseCodes.NoLocalWorldReference);
+                return Task.FromResult(response);
+            }
 
             Entity entity = string.IsNullOrWhiteSpace(input?.Name)
                 ? world.GetVisibleActorsAndCharacters().FirstOrDefault()
