@@ -55,6 +55,15 @@ public class AnimationTests
         Assert.Equal(expected, curve.Evaluate(S(seconds)), 4);
     }
 
+    [Fact]
+    public void ReSampledCopy_ReachesTheLastKey()
+    {
+        var copy = (FloatCurve)FCurveFactory.CreateReSampledCopy(ThreeKeys(), CurveKeyType.SAMPLED, 10f);
+
+        Assert.Equal(S(2), copy.endTime);
+        Assert.Equal(1f, copy.GetKeyValue(copy.keyCount - 1), 4);
+    }
+
     [Theory]
     [InlineData(BlendMode.Replace, 0.25f, 0f, 2f)]
     [InlineData(BlendMode.Blend, 0.25f, 0.75f, 0.5f)]     // lerp from the lower layer by the weight
