@@ -65,6 +65,22 @@ public class AnimationTests
     }
 
     [Theory]
+    [InlineData(true)]
+    [InlineData(false)]   // a keyed curve's rate comes from its key spacing (10 per second here)
+    public void QuaternionCurve_CopyKeepsTheKeys(bool sampled)
+    {
+        var turn = Quaternion.CreateFromYawPitchRoll(1f, 0f, 0f);
+        var curve = sampled ? QuaternionCurve.Sampled(0, S(0), 10, true) : QuaternionCurve.Small();
+        curve.AddKey(S(0), Quaternion.Identity);
+        curve.AddKey(S(0.1), turn);
+
+        var copy = (QuaternionCurve)curve.Copy();
+
+        Assert.Equal(2, copy.keyCount);
+        Assert.Equal(turn, copy.GetKeyValue(1));
+    }
+
+    [Theory]
     [InlineData(BlendMode.Replace, 0.25f, 0f, 2f)]
     [InlineData(BlendMode.Blend, 0.25f, 0.75f, 0.5f)]     // lerp from the lower layer by the weight
     [InlineData(BlendMode.Additive, 0.5f, 1f, 1f)]        // lower layer plus weight x upper layer
