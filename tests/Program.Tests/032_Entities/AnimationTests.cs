@@ -2,6 +2,7 @@ using System.Numerics;
 using Entities;
 using Entities.Animation;
 using Entities.Animation.AnimXCurves;
+using Entities.Animation.AnimXCurves.Collections;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers;
 using Entities.Components;
@@ -78,6 +79,21 @@ public class AnimationTests
 
         Assert.Equal(2, copy.keyCount);
         Assert.Equal(turn, copy.GetKeyValue(1));
+    }
+
+    [Fact]
+    public void CurveCollection_RangeTakesInAnAddedCurve()
+    {
+        var curves = new AnimXCurveCollection();
+        curves.AddCurve("first", ThreeKeys());
+        Assert.Equal(S(2), curves.range.end);
+
+        var later = FloatCurve.Small();
+        later.AddKey(S(1), 0f);
+        later.AddKey(S(5), 0f);
+        curves.AddCurve("later", later);
+
+        Assert.Equal(S(5), curves.range.end);
     }
 
     [Theory]
