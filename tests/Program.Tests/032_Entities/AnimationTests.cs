@@ -129,6 +129,24 @@ public class AnimationTests
     }
 
     [Fact]
+    public void Clip_ResetsItsFirstLayerBeforeAddingOntoIt()
+    {
+        Entity actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        var clip = new MotionClip();
+        var layer = clip.AddTimeActionLayerWithTarget("only", actor.GetComponent<AnimatableComponent>());
+        actor.transform.SetLocalPosition(new Vector3(1, 2, 3));
+        layer.timeAction.KeyProperty(actor.transform, "*MainTarget*", nameof(TransformComponent.localPosition));
+        layer.blendMode = BlendMode.Additive;
+        ((FloatCurve)layer.blend).AddKey(S(0), 1f);
+        actor.transform.SetLocalPosition(new Vector3(5, 5, 5));
+
+        clip.PlaybackAnimationPass(S(0));
+
+        // The keyed position is reset before the layer adds its keys, not added onto (5, 5, 5).
+        Assert.Equal(new Vector3(1, 2, 3), actor.transform.localPosition);
+    }
+
+    [Fact]
     public void FootKinematic_PutsFootOnTargetAndKeepsBoneLengths()
     {
         Entity root = EntityFactory.CreateEntityWithTransform("root");
