@@ -147,6 +147,19 @@ public class AnimationTests
     }
 
     [Fact]
+    public void MultiComponentConstraint_CopyKeepsTheReferencesOfBoth()
+    {
+        var constraint = new KinematicConstraint();
+        constraint.SetComponentReference("!.TransformComponent", "a");
+        constraint.SetComponentReference("!.TransformComponent", "b");
+
+        var copy = (KinematicConstraint)constraint.Copy();
+
+        Assert.Equal(new[] { "a", "b" }, constraint.constrainedComponents.Select(c => c.animatableKey));
+        Assert.Equal(new[] { "a", "b" }, copy.constrainedComponents.Select(c => c.animatableKey));
+    }
+
+    [Fact]
     public void FootKinematic_PutsFootOnTargetAndKeepsBoneLengths()
     {
         Entity root = EntityFactory.CreateEntityWithTransform("root");
