@@ -159,6 +159,52 @@ public class AnimationTests
         Assert.Equal(new[] { "a", "b" }, copy.constrainedComponents.Select(c => c.animatableKey));
     }
 
+    [Theory]
+    [InlineData(nameof(PositionConstraint))]
+    [InlineData(nameof(RotationConstraint))]
+    [InlineData(nameof(Rotation2Constraint))]
+    [InlineData(nameof(ParentConstraint))]
+    public void Constraint_HoldsTheTargetWhereSnapLeftIt(string type)
+    {
+        AnimatableReferenceKey Actor(string key, Vector3 position, Quaternion rotation, float scale)
+        {
+            Entity entity = EntityFactory.CreateAnimatableEntityWithTransform(key);
+            entity.transform.SetLocalPosition(position);
+            entity.transform.SetLocalRotation(rotation);
+            entity.transform.SetLocalScale(new Vector3(scale));
+            return new AnimatableReferenceKey(key, entity.GetComponent<AnimatableComponent>());
+        }
+        BaseAnimatableReference[] animatables =
+        {
+            Actor("target", new Vector3(1, 2, 3), Quaternion.CreateFromAxisAngle(Vector3.UnitX, 0.5f), 1.5f),
+            Actor("source", new Vector3(-1, 0, 2), Quaternion.CreateFromAxisAngle(Vector3.UnitY, 1f), 2f),
+            Actor("source2", Vector3.Zero, Quaternion.CreateFromAxisAngle(Vector3.UnitZ, -0.7f), 1f),
+        };
+        TransformComponent target = animatables[0].target.component.entity.transform;
+        BaseConstraint constraint = type switch
+        {
+            nameof(PositionConstraint) => new PositionConstraint { keepRelative = true },
+            nameof(RotationConstraint) => new RotationConstraint(),
+            nameof(Rotation2Constraint) => new Rotation2Constraint(),
+            _ => new ParentConstraint(),
+        };
+        constraint.enforcement = 1f;
+        constraint.SetComponentReference(0, "!.TransformComponent", "target");
+        constraint.SetComponentReference(1, "!.TransformComponent", "source");
+        if (constraint is Rotation2Constraint)
+            constraint.SetComponentReference(3, "!.TransformComponent", "source2");
+        Vector3 position = target.position;
+        Quaternion rotation = target.rotation;
+        Vector3 scale = target.lossyScale;
+
+        constraint.Snap(animatables);
+        constraint.Execute(animatables);
+
+        Assert.True(Vector3.Distance(position, target.position) < 1e-4f, $"position {target.position}");
+        Assert.True(MathF.Abs(Quaternion.Dot(rotation, target.rotation)) > 0.9999f, $"rotation {target.rotation}");
+        Assert.True(Vector3.Distance(scale, target.lossyScale) < 1e-4f, $"scale {target.lossyScale}");
+    }
+
     [Fact]
     public void FootKinematic_PutsFootOnTargetAndKeepsBoneLengths()
     {
