@@ -1,5 +1,9 @@
 using System.Numerics;
+using Entities;
+using Entities.Components;
 using Entities.Components.Locomotion;
+using Entities.Components.Physics;
+using EntityMathematics;
 using EntityTypes;
 using EntityTypes.Animation;
 
@@ -21,6 +25,19 @@ public class ComponentsLocomotionTests
         for (int i = 1; i <= frames; i++)
             master.Update(input, new TimeLong(i, 100));
         return master;
+    }
+
+    [Fact]
+    public void Box_collider_on_a_scaled_entity_is_hit_on_its_scaled_surface()
+    {
+        var entity = new Entity("Box");
+        entity.AddComponent<TransformComponent>().SetLocalScale(new Vector3(2));
+        var box = entity.AddComponent<BoxColliderComponent>();
+        box.Size = Vector3.One; // 2 m wide in the world
+
+        Assert.True(box.IntersectRay(out Vector3 point, out _, out float distance, new Ray(new Vector3(-5, 0.5f, 0), Vector3.UnitX)));
+        Assert.Equal(-1f, point.X, 3);
+        Assert.Equal(4f, distance, 3);
     }
 
     [Theory]
