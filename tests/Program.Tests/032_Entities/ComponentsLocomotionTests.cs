@@ -40,6 +40,19 @@ public class ComponentsLocomotionTests
         Assert.Equal(4f, distance, 3);
     }
 
+    [Fact]
+    public void Capsule_collider_lowest_point_is_its_bottom_end()
+    {
+        var entity = new Entity("Capsule");
+        entity.AddComponent<TransformComponent>();
+        var capsule = entity.AddComponent<CapsuleColliderComponent>();
+        capsule.Height = 2f;
+        capsule.Radius = 0.5f;
+        capsule.Direction = 1;
+
+        Assert.Equal(-1f, capsule.LowestPoint().Y, 3);
+    }
+
     [Theory]
     [InlineData(0f, true)]     // still feet on the floor are locked
     [InlineData(0.1f, false)]  // a foot more than 5 cm up is never locked, however still

@@ -54,13 +54,13 @@ namespace Entities.Components.Physics
         }
 
         /// <summary>
-        /// Sphere centres sit (Height - Radius)/2 either side of the centre; e.g. Height 1, Radius
-        /// 0.5 gives 0.25 each way.
+        /// Sphere centres sit Height/2 - Radius either side of the centre; e.g. Height 2, Radius
+        /// 0.5 gives 0.5 each way.
         /// </summary>
         internal void Spheres(out Vector3 sphereA, out Vector3 sphereB)
         {
             System.Numerics.Vector3 axis = Axis;
-            float extent = (Height - Radius) / 2f;
+            float extent = Height / 2f - Radius;
             System.Numerics.Vector3 wcenter = entity.transform.TransformPoint(Center);
             sphereA = wcenter + entity.transform.TransformVector(axis * extent);
             sphereB = wcenter + entity.transform.TransformVector(-axis * extent);
