@@ -212,4 +212,19 @@ public class CommandsTests
         manager.Undo();
         Assert.Equal(new BaseLayer[] { lower, upper }, clip.GetLayers().ToArray());
     }
+
+    [Fact]
+    public void Redoing_a_created_layer_brings_back_the_same_layer()
+    {
+        var actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        var clip = new MotionClip();
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new CreateLayerCommand(clip, typeof(TimeActionInstanceLayer), "top", actor.GetComponent<AnimatableComponent>()));
+        var created = clip.GetLayers().Single();
+        manager.Undo();
+        manager.Redo();
+
+        Assert.Same(created, clip.GetLayers().Single());
+    }
 }
