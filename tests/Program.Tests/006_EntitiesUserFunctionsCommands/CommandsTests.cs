@@ -157,6 +157,20 @@ public class CommandsTests
     }
 
     [Fact]
+    public void Removing_a_component_from_an_entity_without_a_world_is_undone()
+    {
+        var entity = new Entity("Loose");
+        var humanoid = entity.AddComponent<HumanoidComponent>();
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new RemoveComponentCommand(humanoid));
+        Assert.Null(entity.GetComponent<HumanoidComponent>());
+        manager.Undo();
+
+        Assert.Same(humanoid, entity.GetComponent<HumanoidComponent>());
+    }
+
+    [Fact]
     public void Adding_a_component_is_undone_and_redone_with_the_same_guid()
     {
         var (_, actor, _) = WorldWithActor();
