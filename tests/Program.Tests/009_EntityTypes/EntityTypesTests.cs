@@ -161,6 +161,17 @@ public class CommandApiTests
     }
 
     [Fact]
+    public void Response_parameters_come_back_with_a_boolean()
+    {
+        var message = ResponseMessage.Create(CommandApiResponseCodes.OK);
+        message.parameters = new object[] { true, 1 };
+
+        var read = JsonConvert.DeserializeObject<ResponseMessage>(JsonConvert.SerializeObject(message));
+
+        Assert.Equal(new object[] { true, 1 }, read.parameters);
+    }
+
+    [Fact]
     public void Recording_time_code_parses_at_the_frame_rate()
     {
         var input = new CommandAPIRecordingInput { time = "01:02:03:15", frameRate = 30 };
