@@ -153,4 +153,12 @@ public class EntityMathematicsTests
         Assert.False(plane.Raycast(new Ray(Vector3.Zero, -Vector3.UnitY), out _));
         Assert.False(plane.Raycast(new Ray(Vector3.Zero, Vector3.UnitX), out _));
     }
+
+    [Fact]
+    public void PlaneDistanceAndProject_HoldForANonUnitNormal()
+    {
+        var plane = PlaneExtensions.MakeAPlane(new Vector3(0, 2, 0), new Vector3(0, 3, 0));
+        Assert.Equal(1f, plane.Distance(new Vector3(5, 3, 0)), 4);
+        Near(new Vector3(5, 2, 0), plane.Project(new Vector3(5, 3, 0)));
+    }
 }
