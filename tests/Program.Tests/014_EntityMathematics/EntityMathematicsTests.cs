@@ -29,6 +29,13 @@ public class EntityMathematicsTests
         Near(new Vector3(0, 2, 0), m.MultiplyPointVector(Vector3.UnitX));
     }
 
+    [Fact]
+    public void GetQuaternion_ReadsTheRotationOfAComposedMatrix()
+    {
+        var q = NumericsExtension.Euler(0, 90, 0);
+        SameRotation(q, new Vector3(1, 2, 3).ComposeMatrix(q).GetQuaternion());
+    }
+
     [Theory]
     [InlineData(40f)]
     [InlineData(-120f)]
