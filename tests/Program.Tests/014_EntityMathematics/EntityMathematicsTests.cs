@@ -51,6 +51,13 @@ public class EntityMathematicsTests
         Assert.Equal(Quaternion.Identity, NumericsExtension.AngleAxis(30, Vector3.Zero));
     }
 
+    [Fact]
+    public void Vector3Extensions_SignedAngle_FollowsTheAxis_AndFromToRotationTurnsOppositeDirections()
+    {
+        Assert.Equal(90f, Vector3Extensions.SignedAngle(Vector3.UnitX, -Vector3.UnitZ, Vector3.UnitY), 2);
+        Near(-Vector3.UnitZ, Vector3.UnitZ.FromToRotation(-Vector3.UnitZ).MultiplyWithVector(Vector3.UnitZ));
+    }
+
     [Theory]
     [InlineData(AzimuthRotation.RollAxis.Z_FORWARD)]
     [InlineData(AzimuthRotation.RollAxis.X_REVERSE)]
