@@ -121,6 +121,14 @@ public class ExportersTests : IDisposable
         Assert.Equal(200f, lastFrame[2], 2);
     }
 
+    [Fact]
+    public void A_clip_exported_to_bvh_passes_the_exporters_own_file_check()
+    {
+        var file = Export(ActorWithClip(), ExportFormats.BVH);
+
+        Assert.True(Entities.Exporters.FBX.BVHExporter.IsValidFile(file));
+    }
+
     /// <summary>A triangle skinned to the hips, with a "smile" blend shape that moves its first vertex.</summary>
     internal static World ActorWithSkinnedBody()
     {
