@@ -104,6 +104,25 @@ public class ExportersTests : IDisposable
     }
 
     [Fact]
+    public void A_clip_exported_with_a_range_holds_only_the_frames_of_that_range()
+    {
+        var world = ActorWithClip();
+        var task = new ExportTask
+        {
+            Options = new ExportOptions { Format = ExportFormats.CSV, ExportReferencePose = false, OverrideExistingFiles = true },
+            ExportDirectory = _dir,
+            FileName = "walk",
+            ClipGuidsToExport = new[] { world.animation.sceneAnimationClips[0].guid },
+            Range = new Entities.Helper.TimeRangeLong(0.0, 0.5),
+        };
+        task.SetExposedEntitiesToExport(world);
+
+        new ExportersEnumerable().First(e => e.ExporterType == task.Options.ToExporterEnum()).Export(world, task, null);
+
+        Assert.Equal(1 + 16, File.ReadAllLines(Directory.GetFiles(_dir).Single()).Length);
+    }
+
+    [Fact]
     public void A_clip_exported_to_bvh_holds_its_hierarchy_and_frames()
     {
         var file = Export(ActorWithClip(), ExportFormats.BVH);
