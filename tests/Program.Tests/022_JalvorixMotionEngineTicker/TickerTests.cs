@@ -21,6 +21,20 @@ public class ManualTickerTests
         Assert.Equal(1, a);
         Assert.Equal(2, b);
     }
+
+    [Fact]
+    public void ManualTick_CallsEverySubscriberWhenOneUnsubscribesItself()
+    {
+        var ticker = new ManualTicker();
+        int b = 0;
+        IDisposable subA = null;
+        subA = ticker.Subscribe(() => subA.Dispose());
+        ticker.Subscribe(() => b++);
+
+        ticker.ManualTick();
+
+        Assert.Equal(1, b);
+    }
 }
 
 public class FrequencyTickerTests
