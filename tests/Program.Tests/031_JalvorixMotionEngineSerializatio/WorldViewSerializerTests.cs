@@ -109,6 +109,17 @@ public class WorldViewSerializerTests
         }
     }
 
+    [Fact]
+    public void A_stored_time_offset_reads_back()
+    {
+        var options = OptionsFactory.Instance;
+        var json = System.Text.Json.JsonSerializer.Serialize(new ITimeTransformer[] { new TimeOffset { StartTime = TimeStruct.FromSeconds(2) } }, options);
+
+        var read = System.Text.Json.JsonSerializer.Deserialize<ITimeTransformer[]>(json, options);
+
+        Assert.Equal(TimeStruct.FromSeconds(2), Assert.IsType<TimeOffset>(Assert.Single(read)).StartTime);
+    }
+
     [Theory]
     [InlineData("{\"models\":[],\"clips\":[]}", "formatVersion")]
     [InlineData("{\"formatVersion\":\"0.1.3\",\"clips\":[]}", "models")]
