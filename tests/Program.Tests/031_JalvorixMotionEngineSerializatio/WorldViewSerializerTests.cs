@@ -120,6 +120,16 @@ public class WorldViewSerializerTests
         Assert.Equal(TimeStruct.FromSeconds(2), Assert.IsType<TimeOffset>(Assert.Single(read)).StartTime);
     }
 
+    [Fact]
+    public void A_node_attribute_of_an_unknown_type_reads_back_as_null()
+    {
+        var json = "[{\"$type\":\"RenamedAttribute\",\"value\":{\"name\":\"mesh\"}}]";
+
+        var read = System.Text.Json.JsonSerializer.Deserialize<Jalvorix.MotionEngine.Abstraction.NodeAttribute.NodeAttribute[]>(json, OptionsFactory.Instance);
+
+        Assert.Null(Assert.Single(read));
+    }
+
     [Theory]
     [InlineData("{\"models\":[],\"clips\":[]}", "formatVersion")]
     [InlineData("{\"formatVersion\":\"0.1.3\",\"clips\":[]}", "models")]
