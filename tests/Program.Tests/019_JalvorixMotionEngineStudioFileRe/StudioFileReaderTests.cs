@@ -109,6 +109,16 @@ public class StudioFileReaderTests : IDisposable
     }
 
     [Fact]
+    public void An_entity_below_the_top_level_is_found_by_its_guid()
+    {
+        using var world = LegacyModelReader.LoadStickton3(_logger);
+
+        var child = world.Entities[0].Children[0];
+
+        Assert.Same(child, world.GetEntity(child.Guid));
+    }
+
+    [Fact]
     public async Task JsonExportFolder_IsReadIntoTheStudioModel_WithItsChangesApplied()
     {
         var (actor, clip) = ActorWithClip();
