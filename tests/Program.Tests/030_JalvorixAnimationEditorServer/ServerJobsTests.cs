@@ -229,6 +229,20 @@ public sealed class ServerJobsTests : IDisposable
         return (actorId, clipId);
     }
 
+    private async Task<(Guid TeamId, Guid ProjectId, Guid SceneId, string Persistence)> EmptyStudioSceneAsync()
+    {
+        var (teamId, projectId, sceneId) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var persistence = Path.Combine(_dir, "studio");
+        await using (var database = new Jalvorix.MotionEngine.StudioFileReader.Database.SceneDatabase(
+                         Path.Combine(persistence, teamId.ToString(), projectId.ToString(), sceneId.ToString(), sceneId + ".db3"), teamId, projectId, sceneId))
+        {
+            await database.OpenAsync(CancellationToken.None);
+            await database.CreateTables(CancellationToken.None);
+            await database.WriteInfoKeys(CancellationToken.None);
+        }
+        return (teamId, projectId, sceneId, persistence);
+    }
+
     private static object Curve(string actorId, string node, string property, string channel, object more = null)
     {
         var fields = new Dictionary<string, object>
@@ -395,21 +409,27 @@ public sealed class ServerJobsTests : IDisposable
     [Fact]
     public async Task An_empty_studio_scene_database_imports()
     {
-        var (teamId, projectId, sceneId) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
-        var persistence = Path.Combine(_dir, "studio");
-        await using (var database = new Jalvorix.MotionEngine.StudioFileReader.Database.SceneDatabase(
-                         Path.Combine(persistence, teamId.ToString(), projectId.ToString(), sceneId.ToString(), sceneId + ".db3"), teamId, projectId, sceneId))
-        {
-            await database.OpenAsync(CancellationToken.None);
-            await database.CreateTables(CancellationToken.None);
-            await database.WriteInfoKeys(CancellationToken.None);
-        }
+        var (teamId, projectId, sceneId, persistence) = await EmptyStudioSceneAsync();
 
         await using var session = await StartAsync();
         var manifest = await session.Call("importLocalStudioSceneFilesAsync", persistence, teamId.ToString(), projectId.ToString(), sceneId.ToString(), 30.0);
 
         Assert.Equal(sceneId, manifest.GetProperty("sceneOverview").GetProperty("importSource").GetProperty("sceneId").GetGuid());
         Assert.Equal(0, manifest.GetProperty("clips").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task A_studio_scene_import_clears_the_active_clip_of_the_scene_before()
+    {
+        var (teamId, projectId, sceneId, persistence) = await EmptyStudioSceneAsync();
+
+        await using var session = await StartAsync();
+        var (_, clipId) = await LoadPackageAsync(session);
+        await session.Call("setActiveClip", new { clipId });
+        await session.Call("importLocalStudioSceneFilesAsync", persistence, teamId.ToString(), projectId.ToString(), sceneId.ToString(), 30.0);
+
+        var error = await Assert.ThrowsAsync<RemoteInvocationException>(() => session.Call("getCurveAnimationData"));
+        Assert.Contains("No active clip", error.Message);
     }
 
     [Fact]
