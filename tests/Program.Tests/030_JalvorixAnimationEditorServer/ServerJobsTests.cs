@@ -533,6 +533,26 @@ public sealed class ServerJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_batch_insert_with_a_clashing_time_leaves_the_curve_and_its_ids_as_they_were()
+    {
+        await using var session = await StartAsync();
+        var (actorId, clipId) = await LoadPackageAsync(session);
+        await session.Call("setActiveClip", new { clipId });
+        await session.Call("getCurveAnimationData");
+        var between = Second / 2 + Second / 60;
+        var reserved = (await session.Call("getNextCurveKeyId", Curve(actorId, "Hips", "position", "x", new { count = 2 }))).GetProperty("keyIds");
+        var (first, second) = (reserved[0].GetString(), reserved[1].GetString());
+        object Keys(params object[] keys) => Curve(actorId, "Hips", "position", "x", new { keys });
+
+        // The second key lands on the key at time zero.
+        await Assert.ThrowsAsync<RemoteInvocationException>(() => session.Call("batchInsertCurveKey", Keys(new { id = first, time = between, value = 9f }, new { id = second, time = 0L, value = 9f })));
+
+        Assert.NotEqual(9f, await HipsXAt(session, actorId, between), 3);
+        await session.Call("batchInsertCurveKey", Keys(new { id = first, time = between, value = 9f }));
+        Assert.Equal(9f, await HipsXAt(session, actorId, between), 3);
+    }
+
+    [Fact]
     public async Task Curve_fitting_brings_a_straight_curve_down_to_few_keys()
     {
         await using var session = await StartAsync();
