@@ -40,6 +40,18 @@ public class WorldViewTests
     }
 
     [Fact]
+    public void An_item_goes_to_the_writable_source_of_its_type_when_a_derived_type_source_comes_first()
+    {
+        var animals = new ItemSource<Animal>();
+        var view = new WorldView(new ItemSource<Cat>(), animals);
+        var animal = new Animal();
+
+        view.AddItemToSource(animal);
+
+        Assert.Equal([animal], animals.GetItems());
+    }
+
+    [Fact]
     public void A_merged_view_holds_shared_sources_once_and_no_filters()
     {
         var shared = new ItemSource<int>(1, 2);
