@@ -5,8 +5,10 @@ using Entities.Animation.AnimXCurves;
 using Entities.Animation.AnimXCurves.Collections;
 using Entities.Animation.Constraints;
 using Entities.Animation.Layers;
+using Entities.Animator;
 using Entities.Components;
 using Entities.Components.Animation;
+using Entities.Helper.Clock;
 using Entities.Pipeline;
 using EntityTypes;
 using EntityTypes.Animation;
@@ -126,6 +128,30 @@ public class AnimationTests
         Assert.Equal(x, position.X, 4);
         Assert.Equal(y, position.Y, 4);
         Assert.Equal(0f, position.Z, 4);
+    }
+
+    /// <summary>A clock that ticks only when told to.</summary>
+    private sealed class StepClock : ClockBase
+    {
+        public override void Start() { }
+        public override void Pause() { }
+        public override void Stop() { }
+        public override void Dispose() { }
+        public void Tick(float seconds) => RaiseOnTick(0f, seconds);
+    }
+
+    [Fact]
+    public void Playback_without_loop_stops_at_the_end_of_the_play_range()
+    {
+        var clock = new StepClock();
+        var controller = new WorldAnimatorController();
+        controller.SetClock(clock);
+        controller.SetLoop(false);
+        controller.Play();
+
+        clock.Tick(20f);   // past the 15 s range of a controller without a world
+
+        Assert.False(controller.isPlaying);
     }
 
     [Fact]
