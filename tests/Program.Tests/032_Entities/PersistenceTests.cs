@@ -3,6 +3,7 @@ using System.Numerics;
 using Entities;
 using Entities.Animation;
 using Entities.Character.Humanoid;
+using Entities.Character.Humanoid.CharacterRepresentation;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Enumerators;
@@ -95,6 +96,24 @@ public class PersistenceTests
         Assert.Equal(actor.guid, loadedActor.guid);
         Assert.Equal(clip.guid, loadedClip.guid);
         PlaysOnActor(loadedClip, loadedActor);
+    }
+
+    [Fact]
+    public void Kinect_skeleton_maps_its_left_elbow()
+    {
+        Entity Joint(string name, Entity parent)
+        {
+            Entity joint = EntityFactory.CreateEntityWithTransform(name);
+            joint.SetParent(parent);
+            return joint;
+        }
+        Entity body = EntityFactory.CreateEntityWithTransform("body");
+        Joint("LeftElbow", Joint("LeftShoulder", Joint("Pelvis", body)));
+
+        ICharacterView view = new KinectCharacterRepresentation().GetNewView(body);
+
+        Assert.True(view.IsValid());
+        Assert.Equal(3, view.GetNumberOfBonesMapped());
     }
 
     [Theory]
