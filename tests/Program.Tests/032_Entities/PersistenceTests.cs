@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Numerics;
 using Entities;
 using Entities.Animation;
@@ -7,6 +8,7 @@ using Entities.Character.Humanoid.CharacterRepresentation;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Enumerators;
+using Entities.Helper;
 using Entities.Persistence;
 using Entities.Persistence.Serializer;
 using Entities.Pipeline;
@@ -114,6 +116,19 @@ public class PersistenceTests
 
         Assert.True(view.IsValid());
         Assert.Equal(3, view.GetNumberOfBonesMapped());
+    }
+
+    [Fact]
+    public void Actor_profiles_compare_by_their_values()
+    {
+        var height = new Dictionary<ActorProfileHelper.Dimension, float> { [ActorProfileHelper.Dimension.TotalHeight] = 1.8f };
+        var profile = new ActorProfileData("actor", default, height);
+        var same = new ActorProfileData("actor", default, height);  // copied into a dictionary of its own
+        var stored = new ActorProfileData("actor", default, null);  // a stored profile without that dimension
+
+        Assert.True(profile.Equals(same));
+        Assert.Equal(profile.GetHashCode(), same.GetHashCode());
+        Assert.False(profile.Equals(stored));
     }
 
     [Theory]
