@@ -35,6 +35,25 @@ public class ComponentsIkTests
     }
 
     [Fact]
+    public void RotationConstraintList_blends_equally_weighted_sources_evenly()
+    {
+        var target = EntityFactory.CreateEntityWithTransform("target");
+        var list = target.AddComponent<RotationConstraintListComponent>();
+        list.NormalizeWeights = false;
+        foreach (float degrees in new[] { 0f, 90f, 0f })
+        {
+            var source = EntityFactory.CreateEntityWithTransform("source");
+            source.transform.SetWorldRotation(AboutDegrees(Vector3.UnitY, degrees));
+            list.AddSource(source.transform, Quaternion.Identity, 1f);
+        }
+
+        list.HandleSecondPass(0f);
+
+        // One third of the way from 0 to 90 degrees (the blend is a normalized lerp).
+        SameRotation(AboutDegrees(Vector3.UnitY, 30f), target.transform.rotation);
+    }
+
+    [Fact]
     public void BendChain_blends_the_links_towards_the_source_and_applies_their_limits()
     {
         var root = EntityFactory.CreateEntityWithTransform("base");
