@@ -3,6 +3,7 @@ using System.Numerics;
 using Entities;
 using Entities.Components.Animation.IK;
 using Entities.Components.Constraints;
+using Entities.Components.Limits;
 using Entities.Pipeline;
 
 namespace Program.Tests.EntitiesComponents;
@@ -32,6 +33,21 @@ public class ComponentsIkTests
         limit.ApplyLimitToTransfrom();
 
         SameRotation(AboutDegrees(Vector3.UnitX, expected), joint.transform.localRotation);
+    }
+
+    [Theory]
+    [InlineData(10f, 10f)]  // inside the limits: kept
+    [InlineData(50f, 30f)]  // past the limit: clamped to it
+    public void RotationLimit_clamps_the_Y_angle_to_its_limits(float degrees, float expected)
+    {
+        var limit = new RotationLimitComponent();
+        var data = limit.RotationLimitDataContainer;
+        data.isRotationLimitEnabled = true;
+        data.isYRotationLimitEnabled = true;
+        data.minRotation = new Vector3(0, -30f, 0);
+        data.maxRotation = new Vector3(0, 30f, 0);
+
+        SameRotation(AboutDegrees(Vector3.UnitY, expected), limit.RotationLimit(AboutDegrees(Vector3.UnitY, degrees)));
     }
 
     [Fact]
