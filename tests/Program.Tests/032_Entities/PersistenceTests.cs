@@ -7,6 +7,7 @@ using Entities.Character.Humanoid;
 using Entities.Character.Humanoid.CharacterRepresentation;
 using Entities.Components;
 using Entities.Components.Animation;
+using Entities.Components.LiveInput;
 using Entities.Enumerators;
 using Entities.Helper;
 using Entities.Persistence;
@@ -98,6 +99,25 @@ public class PersistenceTests
         Assert.Equal(actor.guid, loadedActor.guid);
         Assert.Equal(clip.guid, loadedClip.guid);
         PlaysOnActor(loadedClip, loadedActor);
+    }
+
+    [Fact]
+    public void Vision_input_face_landmarks_load_back_with_their_values_and_indices()
+    {
+        Entity entity = EntityFactory.CreateEntityWithTransform("vision");
+        var vision = entity.AddComponent<VisionInputComponent>();
+        vision.faceLandmarks = new MsgVector3[468];
+        for (int i = 0; i < 468; i++)
+            vision.faceLandmarks[i] = new MsgVector3 { index = i, value = new Vector3(i, 0, 0) };
+        var serializer = new HeaderLZ4MessagePackDataSerializer();
+
+        var loaded = (Entity)serializer.Deserialize(typeof(Entity), serializer.Serialize<Entity>(entity));
+        loaded.OnDeserialize();
+        loaded.ResolveDependencies();
+
+        MsgVector3 point = loaded.GetComponent<VisionInputComponent>().faceLandmarks[5];
+        Assert.Equal(new Vector3(5, 0, 0), point.value);
+        Assert.Equal(5, point.index);
     }
 
     [Fact]
