@@ -84,6 +84,18 @@ public class CommandApiServerTests
         Assert.Equal(CommandApiResponseCodes.ConvertingToJsonFailed, code);
     }
 
+    /// <summary>A tracker request while no scene world is set is answered as the recording commands answer it.</summary>
+    [Fact]
+    public async Task TrackerCommand_WithNoWorld_AnswersNoLocalWorldReference()
+    {
+        var port = FreePort();
+        using var server = StartServer(port, TrackerCommand.COMMAND_NAME, new TrackerCommand((World)null, null));
+
+        var (_, code) = await Post(port, "/v2/" + ApiKey + "/tracker", "{}");
+
+        Assert.Equal(CommandApiResponseCodes.NoLocalWorldReference, code);
+    }
+
     /// <summary>
     /// An advanced command behind the entitlement check: with no team's plan loaded the default
     /// entitlements hold, which do not allow advanced commands, so the command never runs.
