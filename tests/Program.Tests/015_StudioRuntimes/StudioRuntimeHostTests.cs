@@ -98,6 +98,21 @@ public class StudioRuntimeHostTests : IDisposable
         Assert.All(skins, skin => Assert.Equal((1, "Hips"), (skin.JointsCount, skin.GetJoint(0).Joint.Name)));
     }
 
+    /// <summary>A scene imported on behalf of another user is recorded as created by that user.</summary>
+    [Fact]
+    public async Task LocalRuntime_ImportsASceneForAnotherUser_AsCreatedByThatUser()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await SignInAndCreateScene(runtime);
+        (await SQLiteScenePersistence.Create(_persistentPath, team, project, sceneId)).Dispose();
+        var creator = UserId.New();
+
+        await runtime.dashboardAPI.ImportScene(_persistentPath, Path.Combine(_persistentPath, team.Value, project.Value, sceneId.Value), team, project, creator);
+
+        var imported = Assert.Single(runtime.dashboardAPI.dashboardData.projectScenes[project], s => s.name == "Imported Scene");
+        Assert.Equal(creator, imported.created_by);
+    }
+
     /// <summary>The inspector's "Make An A Pose" on an added actor, run as the scene runs exposed methods.</summary>
     [Fact]
     public async Task LocalRuntime_MakesAnAPoseOnAnAddedActor_ThroughItsExposedMethod()
