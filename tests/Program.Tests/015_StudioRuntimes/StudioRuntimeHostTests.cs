@@ -113,6 +113,22 @@ public class StudioRuntimeHostTests : IDisposable
         Assert.Equal(creator, imported.created_by);
     }
 
+    /// <summary>A clip moved from one clip folder to another leaves the first folder.</summary>
+    [Fact]
+    public async Task LocalRuntime_MovesAClipFromOneFolderToAnother()
+    {
+        using var runtime = StudioRuntimeFactory.CreateDummyLoginDummyTeamNoSync(_logger, AuthEnvironment.Development, _persistentPath, null, null);
+        var (team, project, sceneId) = await SignInAndCreateScene(runtime);
+        var scene = await runtime.OpenScene(team, project, sceneId, sync: false);
+        var from = scene.FindFolderById(await scene.CreateFolder("From", "From"));
+        var to = scene.FindFolderById(await scene.CreateFolder("To", "To"));
+        var clip = await scene.CreateAnimationClip<MotionClip>("Take 1", from);
+
+        await scene.UpdateAssetsToFolder(new List<ISceneElement> { clip }, to);
+
+        Assert.Equal((false, true), (from.Contains(clip), to.Contains(clip)));
+    }
+
     /// <summary>The inspector's "Make An A Pose" on an added actor, run as the scene runs exposed methods.</summary>
     [Fact]
     public async Task LocalRuntime_MakesAnAPoseOnAnAddedActor_ThroughItsExposedMethod()
