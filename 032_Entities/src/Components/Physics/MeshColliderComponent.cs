@@ -47,6 +47,7 @@ namespace Entities.Components.Physics
                 // Arrays are cloned so later edits to the source mesh do not move the collider.
                 _vertices = (System.Numerics.Vector3[])meshcomponent.vertices.Clone();
                 _triangles = (int[])meshcomponent.triangles.Clone();
+                lines = null;
                 if (recalculatebounds) { RecalculateBounds(); }
             }
         }
@@ -254,7 +255,7 @@ namespace Entities.Components.Physics
 
         public void DrawWireMesh(System.Numerics.Matrix4x4 matrix, Color color)
         {
-            // Lines are built once and cached; later vertex or triangle changes are not reflected.
+            // Lines are cached and rebuilt after a mesh is copied in; other vertex or triangle changes are not reflected.
             if (lines == null) { RecalculateLines(); }
             for (int i = 0; i < lines.Length; i+= 2)
             {
