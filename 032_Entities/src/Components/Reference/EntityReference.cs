@@ -31,7 +31,7 @@ namespace Entities.Components.Reference
             internal set
             {
                 //there has been a change
-                if (_entity != null)
+                if (_entity != null && _entity.world != null)
                 {
                     //deindex the old one
                     _entity.world.Indexer.DeIndexEntityReference(new EntityReferenceContainer(_entity.guid, this));
