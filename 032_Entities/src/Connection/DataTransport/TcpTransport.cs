@@ -17,7 +17,7 @@ namespace Entities.Connection.DataTransport
 
         public override bool StartListening(int port, CancellationToken token, IPAddress ipAddress = null)
         {
-            _listener = new TcpListener(IPAddress.Any, port);
+            _listener = new TcpListener(ipAddress ?? IPAddress.Any, port);
             _listener.Start();
             StartListeningThread(token);
             return true;
