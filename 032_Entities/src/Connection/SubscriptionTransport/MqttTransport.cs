@@ -69,13 +69,16 @@ namespace Entities.Connection.SubscriptionTransport
             // Messages on topics with no registered handler are dropped without a log entry.
             client.ApplicationMessageReceivedHandler = new MqttApplicationMessageReceivedHandlerDelegate(e =>
             {
-                if (subscriptionHandlers.ContainsKey(e.ApplicationMessage.Topic))
+                Action<SubscriptionData> handler;
+                lock (subscriptionHandlers)
+                    subscriptionHandlers.TryGetValue(e.ApplicationMessage.Topic, out handler);
+                if (handler != null)
                 {
                     var metadata = new Dictionary<string, string>();
                     // If two user properties share a name, the later one overwrites the earlier in
                     // metadata.
                     e.ApplicationMessage.UserProperties?.ForEach(prop => { metadata[prop.Name] = prop.Value; });
-                    subscriptionHandlers[e.ApplicationMessage.Topic].Invoke(
+                    handler.Invoke(
                         new SubscriptionData(e.ApplicationMessage.Payload, metadata)
                     );
                 }
@@ -104,7 +107,8 @@ namespace Entities.Connection.SubscriptionTransport
 
                 // Registered before SubscribeAsync so messages that arrive right after the grant
                 // already find their handler.
-                subscriptionHandlers[options.Topic] = handler;
+                lock (subscriptionHandlers)
+                    subscriptionHandlers[options.Topic] = handler;
                 var res = await client.SubscribeAsync(options.Topic, QosLevel(options.Reliable));
                 foreach (var item in res.Items)
                 {
@@ -134,6 +138,8 @@ namespace Entities.Connection.SubscriptionTransport
             if (client.IsConnected)
             {
                 var t = topicFilter;
+                lock (subscriptionHandlers)
+                {
                 if (topicFilter == null)
                 {
                     subscriptionHandlers.Clear();
@@ -142,6 +148,7 @@ namespace Entities.Connection.SubscriptionTransport
                 else if (subscriptionHandlers.ContainsKey(topicFilter))
                 {
                     subscriptionHandlers.Remove(topicFilter);
+                }
                 }
 
                 try
@@ -249,7 +256,7 @@ namespace Entities.Connection.SubscriptionTransport
         }
 
         //This will break for ESP32 Embedded stacks
-        if (string.IsNullOrEmpty(clientId))
+        if (!string.IsNullOrEmpty(clientId))
         {
             optionsBuilder = optionsBuilder.WithClientId(clientId);
         }
