@@ -143,12 +143,12 @@ namespace Entities.ExposedDetails
         }
 
         /// <summary>
-        /// Without a parent the owner is the root instance; a parent whose value is null also falls
-        /// back to the root.
+        /// Without a parent the owner is the root instance; otherwise it is the parent's value,
+        /// which may be null.
         /// </summary>
         public object GetOwner()
         {
-            return parentDetail?.GetValue() ?? rootDetail.instance;
+            return parentDetail != null ? parentDetail.GetValue() : rootDetail.instance;
         }
 
         public Type GetValueType() => isListItem ? listItemType
