@@ -100,11 +100,12 @@ namespace Entities.ExposedDetails.DetailContainers
 		public void RemoveAt(int index) => RemoveInstanceAt(index);
 
 		/// <summary>
-		/// The addListeners argument is not stored here, so this constructor subscribes only if
-		/// isListening is already true.
+		/// The addListeners argument is stored here, so this constructor subscribes only if
+		/// addListeners is true.
 		/// </summary>
 		public ExposedEventListContainer(int index, Type valueType, BaseExposedRootDetail rootDetail, ExposedContainer parentDetail, Func<object, string> listItemFriendlyNameMethod, bool addListeners = true) : base(index, valueType, rootDetail, parentDetail, listItemFriendlyNameMethod)
 		{
+			isListening = addListeners;
 			AddListeners();
 		}
 
@@ -169,9 +170,13 @@ namespace Entities.ExposedDetails.DetailContainers
 
 		private void EventListOnObjectAddedAt(object sender, Abstractions.Events.EventArgsObjectIndex<object> e)
 		{
-			// The new detail gets nestedDetails.Count as its index, which only matches its slot
-			// when the item is appended at the end; later details are not reindexed here.
-			nestedDetails.Insert(e.index, ExposedPropertyFactory.GetListItem(e.value, nestedDetails.Count, rootDetail, this, listItemFriendlyNameMethod));
+			// The new detail gets its inserted position as its index; later details shift up one
+			// slot and are reindexed here.
+			nestedDetails.Insert(e.index, ExposedPropertyFactory.GetListItem(e.value, e.index, rootDetail, this, listItemFriendlyNameMethod));
+			for (int i = e.index + 1; i < nestedDetails.Count; i++)
+			{
+				nestedDetails[i].index++;
+			}
 		}
 
 		/// <summary>
