@@ -472,7 +472,7 @@ namespace Entities.ExposedDetails
                     throw new ArgumentException($"Unsupported collection type: {member}:{ReflectionHelper.GetObjectType(member)} ");
                 }
             }
-            else if (ReflectionHelper.IsCustomClass(member))
+            else if (ReflectionHelper.IsCustomClass(member) && ReflectionHelper.GetObjectType(member) != typeof(EntityTypes.TimeFrameRate))
             {
                 return new ExposedClassContainer(member, rootDetail, parentDetail, member.GetCustomAttribute<ExposedPropertyAttribute>());
             }
