@@ -155,7 +155,7 @@ namespace Entities.Helper
                         curveOperations.Add(new EditCurveOperation(EditOperationType.Move, segStart + actOffset, true, ref seg.startKey));
                         break;
                     case ResizeHandlerSide.Right:
-                        curveOperations.Add(new EditCurveOperation(EditOperationType.Move, segEnd + actOffset, true, ref seg.endKey));
+                        curveOperations.Add(new EditCurveOperation(EditOperationType.Move, segEnd + actOffset, false, ref seg.endKey));
                         break;
                     // When the whole segment moves, the key on the leading side goes first. The
                     // moved key then never passes its partner while the edits are applied one by
@@ -253,7 +253,8 @@ namespace Entities.Helper
             TimeLong curveOffTime = TimeLong.zero;
             if (curve.GetKeyBoolValue(keyCount - 1))
             {
-                indicesToRemove.Add(keyCount - 1);
+                if (indicesToRemove.Count == 0 || indicesToRemove[indicesToRemove.Count - 1] != keyCount - 1)
+                    indicesToRemove.Add(keyCount - 1);
                 curveOff = true;
                 curveOffTime = curve.GetKeyTime(keyCount - 1);
             }
