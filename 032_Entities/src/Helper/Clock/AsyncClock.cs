@@ -9,6 +9,8 @@ namespace Entities.Helper.Clock
     /// </summary>
     public class AsyncClock : ClockBase
     {
+        private int loopVersion;
+
         /// <summary>
         /// Starts the clock.
         /// </summary>
@@ -18,9 +20,10 @@ namespace Entities.Helper.Clock
             lastTimeTicks = startTimeTicks;
             
             isRunning = true;
+            int version = ++loopVersion;
 
             // The loop ends once isRunning goes false, which Dispose, Pause and Stop all do.
-            while (isRunning)
+            while (isRunning && version == loopVersion)
             {
                 long ticks = Stopwatch.GetTimestamp();
 
