@@ -32,7 +32,7 @@ namespace Entities.Helper.Clock
             startTimeTicks = Stopwatch.GetTimestamp();
             lastTimeTicks = startTimeTicks;
 
-            while (isRunning)
+            while (isRunning && Volatile.Read(ref thread) == Thread.CurrentThread)
             {
                 long ticks = Stopwatch.GetTimestamp();
 
