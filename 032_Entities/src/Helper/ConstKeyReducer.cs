@@ -91,7 +91,11 @@ namespace Entities.Helper
                 }
             }
             else if (curve.keyCount == 1)
+            {
                 add = !CompareValues(curve.GetKeyValue(0), value);
+                if(!add)
+                    curve.SetKeyTime(0, testTime);
+            }
 
             if (add)
                 curve.AddKey(testTime, value);
@@ -121,7 +125,11 @@ namespace Entities.Helper
                 }
             }
             else if (curve.keyCount == 1)
+            {
                 add = !CompareValues(curve.GetKeyValue(0), value);
+                if(!add)
+                    curve.SetKeyTime(0, testTime);
+            }
 
             if (add)
                 curve.AddKey(testTime, value);
@@ -151,7 +159,11 @@ namespace Entities.Helper
                 }
             }
             else if (curve.keyCount == 1)
+            {
                 add = !CompareValues(curve.GetKeyValue(0), value);
+                if(!add)
+                    curve.SetKeyTime(0, testTime);
+            }
 
             if (add)
                 curve.AddKey(testTime, value);
