@@ -84,11 +84,11 @@ namespace Entities.Helper.Debugging
                 ratePerSecond[rateNdx] = sample;
                 rateNdx = (rateNdx + 1) % BUFFER_SIZE;
 
-                counterPerMinute += sample;
+                counterPerMinute += newCounterPerSecond;
 
                 var minutes = (ticks - lastTicksPerMinute) / (60.0 * Stopwatch.Frequency);
-                // The minute figure is refreshed about every 30 s. It is the mean of the
-                // per-second samples summed since then, divided by the elapsed seconds.
+                // The minute figure is refreshed about every 30 s. It is the number of
+                // events counted since then, divided by the elapsed seconds.
                 if (minutes > 0.5)
                 {
                     Interlocked.Exchange(ref ratePerMinute, counterPerMinute / (minutes * 60.0));
