@@ -223,11 +223,11 @@ namespace Entities.Helper
 
             float segmentSize = 1f / segments;
 
-            // t only reaches (segments - 1) / segments, so the last part of the curve up to d is
-            // not drawn. A segments value of 0 draws nothing.
+            // t runs from 1 / segments up to 1, so the last point lands on d. A segments value
+            // of 0 draws nothing.
             for (int i = 0; i < segments; i++)
             {
-                float t = segmentSize * i;
+                float t = segmentSize * (i + 1);
                 Vector3 newPoint = global::Entities.Helper.Bezier.GetPoint(a, b, c, d, t);
 
                 EntitiesGizmo.DrawLine("Bezier", previousPoint, newPoint, color);
