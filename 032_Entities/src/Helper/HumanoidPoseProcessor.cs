@@ -59,6 +59,9 @@ namespace Entities.Helper
             target.entity.root.transform.FreezeInternalUpdate();
             foreach (var ebone in target.entitybones)
             {
+                if (ebone.Value.entity == null)
+                    continue;
+
                 //We update the local rotation since it'll propagate to the world space on his own if he deems it necessary.
                 var tfm = ebone.Value.entity.transform;
                 var fulltfm = source.GetBoneTransform(ebone.Key);
@@ -82,6 +85,7 @@ namespace Entities.Helper
                     tfm.SetLocalRotation(fulltfm.localRotation);
                 }
             }
+            _areDirtyTransformsHi = true;
         }
 
         public void CopyTransformComponentsToHiPose(HumanoidComponent sourceHumanoid, bool skipFingers = true)
