@@ -163,9 +163,7 @@ namespace Entities.Helper.IK
         {
             relativePosition = transform.GetWorldPosition() - position;
 
-            var relativeParentRotation = parentRotation.Invert() * rotation;
-
-            relativeRotation = transform.GetWorldRotation().Invert() * relativeParentRotation;
+            relativeRotation = transform.GetWorldRotation().Invert() * rotation;
         }
 
         public void CalculateRelativeLocalTransform(Vector3 parentPosition, Quaternion parentRotation)
