@@ -63,7 +63,7 @@ namespace Entities.Helper
                 return false;
             }
 
-            intersection = new Vector3(p1.X + a * l, p1.Y + b * l, p1.Z + e * z);
+            intersection = new Vector3(p1.X + a * l, p1.Y + b * l, e == 0 ? p1.Z : p1.Z + e * z);
 
             return true;
         }
