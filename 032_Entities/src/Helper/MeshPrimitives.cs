@@ -76,15 +76,15 @@ namespace Entities.Helper
 
             //add top cap
             vertices[currVert] = new Vector3(0, 0, height);
-            // Cap normals point along ±Y although the caps face ±Z, and cap vertices share
-            // positions with no ring of their own.
-            normals[currVert] = Vector3.UnitY;
+            // Cap normals point along ±Z, and cap vertices share positions with no ring of their
+            // own.
+            normals[currVert] = Vector3.UnitZ;
             tangents[currVert] = tangents[currVert - 1];
             uvs[currVert] = new Vector2(0.5f, 1f / (Hsegments - 1) * ratio);
 
             //add bottom cap
             vertices[currVert + 1] = new Vector3(0, 0, 0);
-            normals[currVert + 1] = -Vector3.UnitY;
+            normals[currVert + 1] = -Vector3.UnitZ;
             tangents[currVert + 1] = tangents[0];
             uvs[currVert + 1] = new Vector2(0.5f, -ratio - 1f / (Hsegments - 1) * ratio);
 
@@ -118,33 +118,49 @@ namespace Entities.Helper
             var height2 = height / 2;
             var depth2 = depth / 2;
 
-            // Only eight shared corners, so each corner has one UV and normal, and the 24-entry UV
-            // and normal arrays do not line up with these vertices.
+            // Four corners per face, so each face has its own UVs and normals, lining up with the
+            // 24-entry UV and normal arrays.
             mesh.vertices = new[]
             {
+                new Vector3(width2, -height2, depth2),
+                new Vector3(-width2, -height2, depth2),
                 new Vector3(-width2, -height2, -depth2),
+                new Vector3(width2, -height2, -depth2),
+                new Vector3(-width2, height2, depth2),
+                new Vector3(-width2, height2, -depth2),
+                new Vector3(-width2, -height2, -depth2),
+                new Vector3(-width2, -height2, depth2),
+                new Vector3(width2, height2, depth2),
+                new Vector3(-width2, height2, depth2),
+                new Vector3(-width2, -height2, depth2),
+                new Vector3(width2, -height2, depth2),
+                new Vector3(-width2, height2, -depth2),
+                new Vector3(width2, height2, -depth2),
+                new Vector3(width2, -height2, -depth2),
+                new Vector3(-width2, -height2, -depth2),
+                new Vector3(width2, height2, -depth2),
+                new Vector3(width2, height2, depth2),
+                new Vector3(width2, -height2, depth2),
                 new Vector3(width2, -height2, -depth2),
                 new Vector3(width2, height2, -depth2),
                 new Vector3(-width2, height2, -depth2),
                 new Vector3(-width2, height2, depth2),
                 new Vector3(width2, height2, depth2),
-                new Vector3(width2, -height2, depth2),
-                new Vector3(-width2, -height2, depth2),
             };
             mesh.triangles = new[]
             {
-                0, 2, 1, //face front
-                0, 3, 2,
-                2, 3, 4, //face top
-                2, 4, 5,
-                1, 2, 5, //face right
-                1, 5, 6,
-                0, 7, 4, //face left
-                0, 4, 3,
-                5, 4, 7, //face back
-                5, 7, 6,
-                0, 6, 7, //face bottom
-                0, 1, 6
+                0, 1, 2, //face bottom
+                0, 2, 3,
+                4, 5, 6, //face right
+                4, 6, 7,
+                8, 9, 10, //face front
+                8, 10, 11,
+                12, 13, 14, //face back
+                12, 14, 15,
+                16, 17, 18, //face left
+                16, 18, 19,
+                20, 21, 22, //face top
+                20, 22, 23
             };
 
             var up = new Vector3(0, 1f, 0);
