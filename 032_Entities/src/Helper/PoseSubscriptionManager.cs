@@ -70,13 +70,16 @@ namespace Entities.Helper
         }
 
         /// <summary>
-        /// Not locked, so a world update may be writing the next slot while the caller swaps.
+        /// Locked, so a world update cannot be writing the next slot while the caller swaps.
         /// </summary>
         public void SwapPose(ref HumanBodyPose pose)
         {
-            _poseSnapshotIndex = (_poseSnapshotIndex + 1) % 2;
-            (pose, _poseSnapshot[_poseSnapshotIndex]) = (_poseSnapshot[_poseSnapshotIndex], pose);
-            _lastUpdateTime = Stopwatch.GetTimestamp();
+            lock (_syncObject)
+            {
+                _poseSnapshotIndex = (_poseSnapshotIndex + 1) % 2;
+                (pose, _poseSnapshot[_poseSnapshotIndex]) = (_poseSnapshot[_poseSnapshotIndex], pose);
+                _lastUpdateTime = Stopwatch.GetTimestamp();
+            }
         }
 
         public void Dispose()
@@ -109,10 +112,13 @@ namespace Entities.Helper
                 return;
             }
 
-            var index = (_poseSnapshotIndex + 1) % 2;
+            lock (_syncObject)
+            {
+                var index = (_poseSnapshotIndex + 1) % 2;
 
-            _poseSnapshot[index].InitializeFromHumanoid(humanoid);
-            _hasAnyUpdate = true;
+                _poseSnapshot[index].InitializeFromHumanoid(humanoid);
+                _hasAnyUpdate = true;
+            }
         }
     }
 }
