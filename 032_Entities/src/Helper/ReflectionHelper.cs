@@ -245,10 +245,9 @@ namespace Entities.Helper
                     if (((PropertyInfo)memberInfo).CanWrite)
                     {
                         var objectType = memberInfo.GetObjectType();
-                        // The value's runtime type must equal the property type exactly. A
-                        // subclass or a boxed different type throws, even where plain assignment
-                        // would be allowed. Null passes this check.
-                        if (value != null && objectType != value.GetType())
+                        // The value's runtime type must be assignable to the property type.
+                        // Null passes this check.
+                        if (value != null && !objectType.IsAssignableFrom(value.GetType()))
                         {
                             throw new ArgumentException(string.Format("Object type {0} differs from {1}, cannot SetValue", value.GetType(), objectType));
                         }
@@ -311,10 +310,10 @@ namespace Entities.Helper
                     object value = li.GetValue();
                     if (value != null)
                     {
-                        // Every collection member here must implement IList. Other IEnumerable
-                        // values give null here.
+                        // Only collections implementing IList get children. Other IEnumerable
+                        // values give null here and stay as leaves.
                         IList list = value as IList;
-                        for (int i = 0; i < list.Count; ++i)
+                        for (int i = 0; list != null && i < list.Count; ++i)
                         {
                             // Each list child points at its element by index, so it reflects the
                             // list's contents at the time it is read, not when the tree was built.
@@ -530,8 +529,8 @@ namespace Entities.Helper
             }
 
             var instanceType = instance.GetType();
-            getMethod = instanceType.GetMethod("get_Item");
-            setMethod = instanceType.GetMethod("set_Item");
+            getMethod = instanceType.GetMethod("get_Item") ?? typeof(IList).GetMethod("get_Item");
+            setMethod = instanceType.GetMethod("set_Item") ?? typeof(IList).GetMethod("set_Item");
         }
 
         public override object GetValue()
