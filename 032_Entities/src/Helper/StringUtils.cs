@@ -249,7 +249,7 @@ namespace Entities.Helper
             }
 
             // Finds the first character that is neither a digit nor '-'. A string made only of
-            // digits has no match and returns false.
+            // digits has no match and is parsed whole.
             Match match = Regex.Match(text, @"[^\d-]");
 
             if (match != null && match.Success)
@@ -260,6 +260,10 @@ namespace Entities.Helper
                 {
                     return true;
                 }
+            }
+            else if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
+            {
+                return true;
             }
 
             return false;
