@@ -50,7 +50,7 @@ namespace Entities.Helper
             this.value.size = this.sizeHandle.AddrOfPinnedObject();
 
             this.value.allocatedSize = data.Length;
-            this.value.numDimensions = 1;
+            this.value.numDimensions = 2;
             this.value.canFreeData = false;
         }
 
