@@ -3,6 +3,7 @@ using Entities.Connection.Receivers;
 using EntityTypes.LiveInputFrames;
 using Serilog;
 using System;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -227,13 +228,13 @@ namespace InputDeviceSonyGolem.Receivers
                 // That matches the 0 to 26 ids of the bone-name table.
                 jointIds[i] = i;
 
-                positionsX[i] = Convert.ToSingle(allElements[elementIndex + 0]);
-                positionsY[i] = Convert.ToSingle(allElements[elementIndex + 1]);
-                positionsZ[i] = Convert.ToSingle(allElements[elementIndex + 2]);
-                rotationsX[i] = Convert.ToSingle(allElements[elementIndex + 3]);
-                rotationsY[i] = Convert.ToSingle(allElements[elementIndex + 4]);
-                rotationsZ[i] = Convert.ToSingle(allElements[elementIndex + 5]);
-                rotationsW[i] = Convert.ToSingle(allElements[elementIndex + 6]);
+                positionsX[i] = Convert.ToSingle(allElements[elementIndex + 0], CultureInfo.InvariantCulture);
+                positionsY[i] = Convert.ToSingle(allElements[elementIndex + 1], CultureInfo.InvariantCulture);
+                positionsZ[i] = Convert.ToSingle(allElements[elementIndex + 2], CultureInfo.InvariantCulture);
+                rotationsX[i] = Convert.ToSingle(allElements[elementIndex + 3], CultureInfo.InvariantCulture);
+                rotationsY[i] = Convert.ToSingle(allElements[elementIndex + 4], CultureInfo.InvariantCulture);
+                rotationsZ[i] = Convert.ToSingle(allElements[elementIndex + 5], CultureInfo.InvariantCulture);
+                rotationsW[i] = Convert.ToSingle(allElements[elementIndex + 6], CultureInfo.InvariantCulture);
                 elementIndex += 7;
             }
 
