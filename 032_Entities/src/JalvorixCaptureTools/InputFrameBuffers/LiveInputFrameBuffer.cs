@@ -145,11 +145,10 @@ namespace Entities.JalvorixCaptureTools.InputFrameBuffers
                 EnsureTimestampContinuity(deserializedFrame);
             }
 
-            // History is written outside the lock. GetHistoryFrames reads it under the lock, so
-            // these two can overlap.
-            history.AddCopy(deserializedFrame);
+            // History is written under the same lock that GetHistoryFrames reads it with.
             lock (writeQueueLock)
             {
+                history.AddCopy(deserializedFrame);
                 queues[(readQueueIndex + 1) % 2].AddExchange(ref deserializedFrame);
             }
         }
@@ -259,7 +258,10 @@ namespace Entities.JalvorixCaptureTools.InputFrameBuffers
 
         public override BaseLiveInputFrame GetLatestHistoryFrame()
         {
-            return (BaseLiveInputFrame)history.GetLast();
+            lock (writeQueueLock)
+            {
+                return (BaseLiveInputFrame)history.GetLast();
+            }
         }
 
         public override List<BaseLiveInputFrame> GetHistoryFrames(TimeLong hwTime)
