@@ -992,7 +992,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
             // The hand frame from sensors uses the palm normal as forward, with up at right angles
             // to both the palm normal and the width axis.
             Quaternion sensorHandRotation = QuaternionExtensions.LookRotation(palmAxis, Vector3.Cross(palmAxis, widthAxis));
-            Quaternion delta = hand.rotation * Quaternion.Inverse(sensorHandRotation);
+            Quaternion delta = sensorHandRotation * Quaternion.Inverse(hand.rotation);
             hand.rotation = delta * hand.rotation;
             for (int i = 1; i < 5; i++)
             {
