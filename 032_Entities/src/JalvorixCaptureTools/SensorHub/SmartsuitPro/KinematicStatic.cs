@@ -186,7 +186,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
                 }
             }
 
-            Vector3 kneeOffset = NumericsExtension.MultiplyWithVector(QuaternionExtensions.LookRotation(toTarget, up) * NumericsExtension.Euler(angles.Z * flip, 0f, 0f), new Vector3(0f, 0f, lowerLength));
+            Vector3 kneeOffset = NumericsExtension.MultiplyWithVector(QuaternionExtensions.LookRotation(toTarget, up) * NumericsExtension.Euler(angles.Z * flip, 0f, 0f), new Vector3(0f, 0f, upperLength));
             Vector3 kneePosition = limp.upper.position + kneeOffset;
             // Corrects from look-rotation space, with Z forward, to the bones' own rest
             // orientation.
@@ -292,7 +292,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
         public static void ContinuousAngleValue(ref float currentAngle, ref float angle)
         {
             float difference = angle - currentAngle;
-            while (Mathf.Abs(difference) >= 180f)
+            while (Mathf.Abs(difference) > 180f)
             {
                 if (difference > 0f)
                 {
