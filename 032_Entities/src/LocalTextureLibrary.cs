@@ -28,7 +28,7 @@ if(copyOriginal&&!IOHelper.FileExists(textureFilePath)){//copyOriginal - copyFil
 // An existing file at the target name is not overwritten. A mismatched one is caught by the hash
 // check below.
 IOHelper.Copy(pathToFile,textureFilePath,false);}
-else{textureFilePath=pathToFile;}
+else if(!copyOriginal){textureFilePath=pathToFile;}
 if(md5!=GetMd5(textureFilePath)){throw new InvalidOperationException("Failed to correctly copy file: "+pathToFile);}
 AddFileToLibrary(md5,textureFilePath);}
 // The non-short-circuit & still needs both flags true. The original is deleted even when the hash
