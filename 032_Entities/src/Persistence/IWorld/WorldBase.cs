@@ -138,6 +138,11 @@ namespace Entities.Persistence.IWorld
 				_coilProAddRequest = 0;
 			}
 			
+			// With no subscriber nobody would ever set the reset event below, so no CoilPro is
+			// created, as in CallSyncInit.
+			if (onLiveInput == null)
+				return;
+			
 			// live asset is not added automatically for users, and we create it for them
 			Entity coilProEntity = EntityFactory.CreateCoilPro();
 				
@@ -804,7 +809,7 @@ namespace Entities.Persistence.IWorld
 		[return: MaybeNull]
 		public T GetLiveActionByID<T>(Guid guid) where T : BaseLiveAction
 		{
-			return (T)GetLiveActionByID(guid);
+			return GetLiveActionByID(guid) as T;
 		}
 		
 		/// <returns>Could be an Action for Previewing Clip or Live Clip. Returns null, if there is no such action.</returns>
@@ -1490,9 +1495,13 @@ namespace Entities.Persistence.IWorld
 
 		internal void RemoveLayer(BaseClip clip, BaseLayer layer, List<object> bundledCommands)
 		{
-			int index = clip.IndexOf(layer);
-			if (index < 0) return;
-			clip.RemoveAt(index);
+			int index;
+			lock (playbacklock)
+			{
+				index = clip.IndexOf(layer);
+				if (index < 0) return;
+				clip.RemoveAt(index);
+			}
 			bundledCommands.AddRange(new object[] { $"{ExposedPropertyFactory.BuildUniquePropertyTargetPath(clip, "layers")}#RemoveAt", new object[] { index } });
 		}
 
@@ -2060,10 +2069,14 @@ namespace Entities.Persistence.IWorld
 			// Despite its name, this variable holds the face capture component, which is handed
 			// back to its ghost below.
 			var pairedBodyCaptureComponent = liveActorClip.pairedFaceCapture.component;
-			liveActorClip.RemoveAt(layerIndex);
-			liveActorClip.pairedFaceCapture.component = null;
-			FaceCaptureLiveAction faceCaptureOutput = liveActorClip.liveFaceCaptureAction.action;
-			liveActorClip.liveFaceCaptureAction.SetAction(null);
+			FaceCaptureLiveAction faceCaptureOutput;
+			lock (playbacklock)
+			{
+				liveActorClip.RemoveAt(layerIndex);
+				liveActorClip.pairedFaceCapture.component = null;
+				faceCaptureOutput = liveActorClip.liveFaceCaptureAction.action;
+				liveActorClip.liveFaceCaptureAction.SetAction(null);
+			}
 			
 			bundledCommands.AddRange(new object[]
 			{
