@@ -38,7 +38,12 @@ namespace Entities.Persistence.Serializer
 
 		public override byte[] Serialize<T> (T obj)
 		{
-			var serializedObject = base.Serialize (obj);
+			return Serialize (typeof(T), obj);
+		}
+
+		public override byte[] Serialize (Type type, object obj)
+		{
+			var serializedObject = base.Serialize (type, obj);
 			var header = CreateHeader ();
 
 			var newArray = new byte[header.Length + serializedObject.Length];
