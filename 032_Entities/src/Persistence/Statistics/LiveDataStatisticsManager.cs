@@ -108,8 +108,6 @@ namespace Entities.Persistence.Statistics
 
         private LiveProductDataStatistics GetProduct(int productID)
         {
-            productID = 1;
-
             if (!productData.ContainsKey(productID))
             {
                 productData.TryAdd(productID, new LiveProductDataStatistics(productID));
