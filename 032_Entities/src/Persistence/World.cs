@@ -364,7 +364,7 @@ namespace Entities.Persistence
 				}
 
 				// Clips are flagged as recording even if none of their actions started; the result
-				// below decides whether the recording goes on.
+				// below decides whether the recording goes on, and a failed start clears the flags.
 				foreach (LiveActorClip liveActorClip in _clipsToRecordList)
 				{
 					// sets clip to recording mode to ignore scene recording
@@ -386,6 +386,10 @@ namespace Entities.Persistence
 			if (!result)
 			{
 				recorder = null;
+				foreach (LiveActorClip liveActorClip in _clipsToRecordList)
+				{
+					liveActorClip.isRecording = false;
+				}
 				_logger.Warning("World.StartRecording: no live clips has been started");
 				return false;
 			}
@@ -492,11 +496,16 @@ namespace Entities.Persistence
 				return;
 
 			});
-			// A canceled stop returns null and builds no clips. The recording values stay in place
-			// until the next start or clear.
+			// A canceled stop returns null and builds no clips. The live actions still leave the
+			// recording state and the recording values are cleared.
 			if (canceled)
 			{
+				foreach (var action in liveActionRecordSet)
+				{
+					action.PostStopRecording();
+				}
 				recorder = null;
+				ClearRecordingValues();
 				return clipPlayer;
 			}
 
@@ -1955,9 +1964,9 @@ namespace Entities.Persistence
 			for (int i = 2; i < items.Length - 1; i++)
 			{
 				// Look for the next segment among the path containers of the current one.
+				ISynchronizedMemberPathSegment foundSegment = null;
 				foreach (MemberInfo memberInfo in currentSynchronizedMemberPathSegment.GetType().GetAllMembersOfAttribute(typeof(PathContainerAttribute), BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
 				{
-					ISynchronizedMemberPathSegment foundSegment = null;
 					var memberValue = memberInfo.GetValue(currentSynchronizedMemberPathSegment);
 					if (memberValue.GetType().IsCollection())
 					{
@@ -1975,15 +1984,20 @@ namespace Entities.Persistence
 						foundSegment = (ISynchronizedMemberPathSegment) memberValue;
 					}
 
-					if (foundSegment == null)
+					if (foundSegment != null)
 					{
-						// A segment that cannot be resolved throws. ApplySyncableChange is not in
-						// the call for this step, so the exception reaches the caller of
-						// ApplyChange.
-						throw new NullReferenceException("Segment failed to resolve into anything '" + items[i] + "'");
+						break;
 					}
-					currentSynchronizedMemberPathSegment = foundSegment;
 				}
+
+				if (foundSegment == null)
+				{
+					// A segment that cannot be resolved throws. ApplySyncableChange is not in
+					// the call for this step, so the exception reaches the caller of
+					// ApplyChange.
+					throw new NullReferenceException("Segment failed to resolve into anything '" + items[i] + "'");
+				}
+				currentSynchronizedMemberPathSegment = foundSegment;
 			}
 
 			// The last segment is always the member name, even when there were no path containers
