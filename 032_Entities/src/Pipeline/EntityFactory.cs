@@ -608,6 +608,7 @@ namespace Entities.Pipeline
         /// </summary>
         public static T GetCachedResourceObject<T>(NewtonResource.Newton resource) where T : class, new()
         {
+            object cachedObject;
             lock (s_cacheObjectsLock)
             {
                 if (!s_cachedObjects.ContainsKey(resource))
@@ -618,12 +619,13 @@ namespace Entities.Pipeline
                         throw new Exception("Resource was empty " + resource);
                     s_cachedObjects.Add(resource, WorldSerializer.LoadResource<T>(resourceBytes));
                 }
+                cachedObject = s_cachedObjects[resource];
             }
 
             var result = new T();
             // Only MessagePack-keyed members are copied into the new instance. The cached object
             // stays the source.
-            return ReflectionHelper.CopyMessagePackKeyValues((T)s_cachedObjects[resource], result);
+            return ReflectionHelper.CopyMessagePackKeyValues((T)cachedObject, result);
         }
         public static MeshComponent GetCachedResourceMeshComponent(NewtonResource.Newton meshresource)
         {
