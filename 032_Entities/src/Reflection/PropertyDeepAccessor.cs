@@ -40,10 +40,10 @@ namespace Entities.Reflection
             }
             else
             {
-                // Only the public getter is looked up, while the setter below also accepts
-                // non-public ones; a property without a public getter leaves getter null and
+                // The getter, like the setter below, also accepts non-public ones; a property
+                // without any getter leaves getter null and
                 // GetValue then throws.
-                var getterMethodInfo = info.GetGetMethod();
+                var getterMethodInfo = info.GetGetMethod(true);
                 if (getterMethodInfo != null)
                 {
                     getter = TypedCallback.MagicGetMethod(objectType, getterMethodInfo);
