@@ -70,6 +70,7 @@ entityDictionary[entityToIndex.guid]=entityToIndex;if(!guidToEntityReference.Con
 // reference components
 foreach(var component in entityToIndex.components){IndexNewComponent(component);}
 //subscribe not only of root entities but normal childs are getting added and removed
+entityToIndex.children.onItemAdded-=OnIndexNewEntity;entityToIndex.children.onItemRemoved-=OnDeIndexEntity;entityToIndex.components.onItemAdded-=OnIndexNewComponent;entityToIndex.components.onItemRemoved-=OnDeIndexComponent;
 entityToIndex.children.onItemAdded+=OnIndexNewEntity;entityToIndex.children.onItemRemoved+=OnDeIndexEntity;entityToIndex.components.onItemAdded+=OnIndexNewComponent;entityToIndex.components.onItemRemoved+=OnDeIndexComponent;}
 /// <summary>
 /// Removes each entity in the hierarchy and its components, and unsubscribes from it. Its reference
