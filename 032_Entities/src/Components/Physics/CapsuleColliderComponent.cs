@@ -116,8 +116,9 @@ namespace Entities.Components.Physics
             // distance to ray start (squared) 
             float g = System.Numerics.Vector3.Dot(diff, diff); 
 
-            // Quadratic terms are scaled by a, the squared axis length, to avoid dividing; a
-            // zero-length axis gives a zero denominator.
+            // Quadratic terms are scaled by a, the squared axis length, to avoid dividing. A ray
+            // along the axis, or a zero-length axis, gives a zero denominator; then only the cap
+            // the ray meets first is tested.
             float am_e = a - e * e;
             float b_dot_m_e = a * f - d * e;
             float c_r2 = a * g - d * d - capsuleRadius * capsuleRadius * a;
@@ -128,8 +129,8 @@ namespace Entities.Components.Physics
             if (check >= 0.0) 
             {
                 // check if intersects the cylinder part
-                float t = (-b_dot_m_e - (float)Math.Sqrt(check)) / am_e;
-                float y = d + t * e;
+                float t = am_e > 0 ? (-b_dot_m_e - (float)Math.Sqrt(check)) / am_e : 0;
+                float y = am_e > 0 ? d + t * e : (e > 0 ? 0 : a);
 
                 // y is the hit's projection along the axis times a; 0 to a means it lies between
                 // the two sphere centres.
