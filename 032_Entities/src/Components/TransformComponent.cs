@@ -593,11 +593,15 @@ namespace Entities.Components
                     UpdateInternalValues();
                 }
             }
-            else
+            else if (persistLocalValues == false)
             {
                 localPosition = worldPosition;
                 localRotation = worldRotation;
                 localScale = worldLossyScale;
+            }
+            else
+            {
+                UpdateInternalValues();
             }
 
             // Children are walked again so each re-derives its state against the updated ancestor
