@@ -133,9 +133,9 @@ internal void UpdateEntityReferenceIds(Guid oldGui,Guid newGuid){var foundRefere
 /// </summary>
 /// <param name="reference"></param>
 private void DeRegisterEntityFromReference(EntityReference reference){var referencedEntity=reference?.entity;// Clear old reference to active entity
-// A reference with no entity, or a null reference, has nothing to de-register, so it returns
-// early.
-if(referencedEntity==null)return;DeIndexEntityReference(new EntityReferenceContainer(referencedEntity.guid,reference));}
+// A reference with no entity, a null reference, or one whose entity has no world has nothing
+// to de-register, so it returns early.
+if(referencedEntity==null||referencedEntity.world==null)return;DeIndexEntityReference(new EntityReferenceContainer(referencedEntity.guid,reference));}
 /// <summary>
 /// A newly added child may bring its own subtree, so the whole hierarchy is indexed, not just the
 /// added entity.
