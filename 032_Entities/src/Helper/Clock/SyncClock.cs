@@ -9,6 +9,7 @@ namespace Entities.Helper.Clock
     /// </summary>
     internal class SyncClock : ClockBase
     {
+        private int loopVersion;
 
         /// <summary>
         /// Starts the clock.
@@ -18,8 +19,9 @@ namespace Entities.Helper.Clock
             startTimeTicks = Stopwatch.GetTimestamp();
             lastTimeTicks = startTimeTicks;
             isRunning = true;
+            int version = ++loopVersion;
 
-            while (isRunning)
+            while (isRunning && version == loopVersion)
             {
                 long ticks = Stopwatch.GetTimestamp();
 
