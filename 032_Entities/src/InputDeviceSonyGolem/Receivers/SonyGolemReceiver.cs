@@ -165,14 +165,14 @@ namespace InputDeviceSonyGolem.Receivers
                 jointIds[i] = Convert.ToInt32(jointData[0]);   // ID
                 parentJointIds[i] = Convert.ToInt32(jointData[1]);   // PID
 
-                positionsX[i] = Convert.ToSingle(jointData[3]);
-                positionsY[i] = Convert.ToSingle(jointData[4]);
-                positionsZ[i] = Convert.ToSingle(jointData[5]);
+                positionsX[i] = Convert.ToSingle(jointData[3], CultureInfo.InvariantCulture);
+                positionsY[i] = Convert.ToSingle(jointData[4], CultureInfo.InvariantCulture);
+                positionsZ[i] = Convert.ToSingle(jointData[5], CultureInfo.InvariantCulture);
 
-                rotationsX[i] = Convert.ToSingle(jointData[6]);
-                rotationsY[i] = Convert.ToSingle(jointData[7]);
-                rotationsZ[i] = Convert.ToSingle(jointData[8]);
-                rotationsW[i] = Convert.ToSingle(jointData[9]);
+                rotationsX[i] = Convert.ToSingle(jointData[6], CultureInfo.InvariantCulture);
+                rotationsY[i] = Convert.ToSingle(jointData[7], CultureInfo.InvariantCulture);
+                rotationsZ[i] = Convert.ToSingle(jointData[8], CultureInfo.InvariantCulture);
+                rotationsW[i] = Convert.ToSingle(jointData[9], CultureInfo.InvariantCulture);
             }
 
             frame.SetDefinitionFlag(true);
