@@ -97,6 +97,9 @@ namespace Entities.Helper
                 if (skipFingers && ebone.Key == HumanBodyBone.BODY)
                     break;
 
+                if (ebone.Value.entity == null)
+                    continue;
+
                 var tfm = ebone.Value.entity.transform;
 
                 if (_boneTransformsHi.TryGetValue(ebone.Key, out var t))
