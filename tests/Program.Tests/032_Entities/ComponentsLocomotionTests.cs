@@ -41,7 +41,7 @@ public class ComponentsLocomotionTests
     }
 
     [Fact]
-    public void Capsule_collider_lowest_point_is_its_bottom_end()
+    public void Capsule_collider_lowest_point_and_a_ray_along_its_axis_meet_its_ends()
     {
         var entity = new Entity("Capsule");
         entity.AddComponent<TransformComponent>();
@@ -51,6 +51,9 @@ public class ComponentsLocomotionTests
         capsule.Direction = 1;
 
         Assert.Equal(-1f, capsule.LowestPoint().Y, 3);
+        Assert.True(capsule.IntersectRay(out Vector3 point, out _, out float distance, new Ray(new Vector3(0, 5, 0), -Vector3.UnitY)));
+        Assert.Equal(1f, point.Y, 3);
+        Assert.Equal(4f, distance, 3);
     }
 
     [Theory]
