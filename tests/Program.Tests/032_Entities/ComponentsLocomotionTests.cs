@@ -6,6 +6,7 @@ using Entities.Components.Physics;
 using EntityMathematics;
 using EntityTypes;
 using EntityTypes.Animation;
+using EntityTypes.Color;
 
 namespace Program.Tests.EntitiesComponents;
 
@@ -54,6 +55,25 @@ public class ComponentsLocomotionTests
         Assert.True(capsule.IntersectRay(out Vector3 point, out _, out float distance, new Ray(new Vector3(0, 5, 0), -Vector3.UnitY)));
         Assert.Equal(1f, point.Y, 3);
         Assert.Equal(4f, distance, 3);
+    }
+
+    [Fact]
+    public void Mesh_collider_draws_a_smaller_mesh_copied_in_after_a_draw()
+    {
+        var entity = new Entity("Mesh");
+        entity.AddComponent<TransformComponent>();
+        var mesh = entity.AddComponent<MeshComponent>();
+        var collider = entity.AddComponent<MeshColliderComponent>();
+        mesh.vertices = new[] { Vector3.Zero, Vector3.UnitX, Vector3.UnitY, Vector3.One };
+        mesh.triangles = new[] { 0, 1, 2, 1, 3, 2 };
+        collider.FromMeshComponent(mesh, false);
+        collider.DrawWireMesh(Matrix4x4.Identity, Color.white);
+
+        mesh.vertices = new[] { Vector3.Zero, Vector3.UnitX, Vector3.UnitY };
+        mesh.triangles = new[] { 0, 1, 2 };
+        collider.FromMeshComponent(mesh, false);
+
+        collider.DrawWireMesh(Matrix4x4.Identity, Color.white);
     }
 
     [Theory]
