@@ -100,4 +100,19 @@ public class ComponentsIkTests
         SameRotation(AboutDegrees(Vector3.UnitY, 30f), mid.transform.rotation);
         SameRotation(AboutDegrees(Vector3.UnitY, 90f), tip.transform.rotation);
     }
+
+    [Fact]
+    public void Unparenting_with_persisted_local_values_keeps_the_locals()
+    {
+        var parent = EntityFactory.CreateEntityWithTransform("parent");
+        var child = EntityFactory.CreateEntityWithTransform("child");
+        child.SetParent(parent);
+        parent.transform.SetLocalPosition(new Vector3(0, 2, 0));
+        child.transform.SetLocalPosition(new Vector3(1, 0, 0));
+
+        child.SetParent(null, persistLocalValues: true);
+
+        Assert.Equal(new Vector3(1, 0, 0), child.transform.localPosition);
+        Assert.Equal(new Vector3(1, 0, 0), child.transform.position);
+    }
 }
