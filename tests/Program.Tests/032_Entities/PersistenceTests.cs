@@ -165,4 +165,20 @@ public class PersistenceTests
         else
             Assert.Throws<Exception>(() => serializer.Deserialize<BaseClip>(bytes));
     }
+
+    [Fact]
+    public void Bone_reference_to_an_entity_outside_a_world_can_be_moved_and_cleared()
+    {
+        World world = EntityFactory.CreateVisionSkeletonWorld("actor");
+        var humanoid = world.RootEntities[0].GetComponent<HumanoidComponent>();
+        Entity hips = humanoid.GetBoneEntity(HumanBodyBone.Hips);
+
+        humanoid.SetBoneEntityReference(HumanBodyBone.Hips, EntityFactory.CreateEntityWithTransform("loose"));
+        humanoid.SetBoneEntityReference(HumanBodyBone.Hips, hips);
+        Assert.Same(hips, humanoid.GetBoneEntity(HumanBodyBone.Hips));
+
+        humanoid.SetBoneEntityReference(HumanBodyBone.Hips, EntityFactory.CreateEntityWithTransform("loose"));
+        humanoid.SetBoneEntityReference(HumanBodyBone.Hips, null);
+        Assert.Null(humanoid.GetBoneEntity(HumanBodyBone.Hips));
+    }
 }
