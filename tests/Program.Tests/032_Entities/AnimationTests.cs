@@ -260,4 +260,29 @@ public class AnimationTests
         Assert.Equal(shin, Vector3.Distance(lowerLeg.transform.position, foot.transform.position), 4);
         Assert.True(Quaternion.Dot(footRotation, foot.transform.rotation) > 0.9999f);
     }
+
+    [Theory]
+    [InlineData(typeof(ThreadClock))]
+    public void Clock_paused_and_started_again_within_a_tick_keeps_its_tick_rate(Type type)
+    {
+        var clock = (ClockBase)Activator.CreateInstance(type);
+        var ticks = new List<long>();
+        clock.onClockTick += _ => { lock (ticks) ticks.Add(System.Diagnostics.Stopwatch.GetTimestamp()); };
+        clock.Initialize(10);   // a tick every 100 ms
+        clock.Start();
+        Assert.True(SpinWait.SpinUntil(() => { lock (ticks) return ticks.Count > 0; }, 2000));
+
+        clock.Pause();
+        lock (ticks) ticks.Clear();
+        clock.Start();
+        Thread.Sleep(650);
+        clock.Stop();
+
+        lock (ticks)
+        {
+            Assert.True(ticks.Count > 1);
+            for (int i = 1; i < ticks.Count; i++)
+                Assert.True(ticks[i] - ticks[i - 1] > System.Diagnostics.Stopwatch.Frequency / 20, $"tick {i} came {(ticks[i] - ticks[i - 1]) * 1000.0 / System.Diagnostics.Stopwatch.Frequency:F1} ms after the one before");
+        }
+    }
 }
