@@ -263,6 +263,7 @@ public class AnimationTests
 
     [Theory]
     [InlineData(typeof(ThreadClock))]
+    [InlineData(typeof(AsyncClock))]
     public void Clock_paused_and_started_again_within_a_tick_keeps_its_tick_rate(Type type)
     {
         var clock = (ClockBase)Activator.CreateInstance(type);
