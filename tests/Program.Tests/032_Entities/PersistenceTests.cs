@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Net;
+using System.Text;
 using System.Numerics;
 using Entities;
 using Entities.Animation;
@@ -8,6 +11,7 @@ using Entities.Character.Humanoid.CharacterRepresentation;
 using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
+using Entities.Connection.DataTransport;
 using Entities.Enumerators;
 using Entities.Helper;
 using Entities.Persistence;
@@ -15,6 +19,8 @@ using Entities.Persistence.Serializer;
 using Entities.Pipeline;
 using EntityTypes;
 using EntityTypes.Animation;
+using EntityTypes.LiveInputFrames;
+using InputDeviceSonyGolem.Receivers;
 
 namespace Program.Tests.EntitiesPersistence;
 
@@ -180,5 +186,48 @@ public class PersistenceTests
         humanoid.SetBoneEntityReference(HumanBodyBone.Hips, EntityFactory.CreateEntityWithTransform("loose"));
         humanoid.SetBoneEntityReference(HumanBodyBone.Hips, null);
         Assert.Null(humanoid.GetBoneEntity(HumanBodyBone.Hips));
+    }
+
+    private sealed class PacketTransport : IDataTransport
+    {
+        public event EventHandler<DataTransportResult> onDataReceived;
+        public bool StartListening(int port, CancellationToken token, IPAddress ipAddress = null) => true;
+        public Task<bool> Send(byte[] payload, IPEndPoint endPoint) => Task.FromResult(true);
+        public Task<bool> StopListening() => Task.FromResult(true);
+        public void Receive(string packet) => onDataReceived?.Invoke(this, new DataTransportResult(Encoding.ASCII.GetBytes(packet), null));
+    }
+
+    [Fact]
+    public void Golem_ascii_packets_read_dot_decimals_on_a_comma_decimal_machine()
+    {
+        var transport = new PacketTransport();
+        var receiver = new SonyGolemReceiver(transport, Serilog.Core.Logger.None, SonyGolemReceiver.DEFAULT_PORT);
+        var frames = new List<SkeletalInputFrame>();
+        receiver.onDataProcessed += (_, result) => frames.Add(result.data);
+        receiver.StartListening(SonyGolemReceiver.DEFAULT_PORT);
+        var joints = Enumerable.Range(0, 27).Select(i => $"{i}|{i - 1}|0|0.5|1.25|0|0|0|0|1");
+        var values = Enumerable.Repeat("0", 37).Concat(Enumerable.Range(0, 27).SelectMany(_ => new[] { "0.5", "1.25", "0", "0", "0", "0", "1" })).Concat(Enumerable.Repeat("0", 6));   // 232 fields
+
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        var commaDecimals = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        commaDecimals.NumberFormat.NumberDecimalSeparator = ",";
+        commaDecimals.NumberFormat.NumberGroupSeparator = ".";
+        CultureInfo.CurrentCulture = commaDecimals;
+        try
+        {
+            transport.Receive("/Golem/SkeletonData<p>" + string.Join("|", values));
+            transport.Receive("/Golem/SkeletonDefinition<p>" + string.Join("<p>", joints));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+
+        Assert.Equal(2, frames.Count);
+        foreach (SkeletalInputFrame frame in frames)
+        {
+            Assert.Equal(0.5f, frame.positionsX[26]);
+            Assert.Equal(1.25f, frame.positionsY[26]);
+        }
     }
 }
