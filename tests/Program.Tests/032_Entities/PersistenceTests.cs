@@ -16,6 +16,7 @@ using Entities.Enumerators;
 using Entities.Helper;
 using Entities.Persistence;
 using Entities.Persistence.Serializer;
+using Entities.Persistence.Statistics;
 using Entities.Pipeline;
 using EntityTypes;
 using EntityTypes.Animation;
@@ -229,5 +230,18 @@ public class PersistenceTests
             Assert.Equal(0.5f, frame.positionsX[26]);
             Assert.Equal(1.25f, frame.positionsY[26]);
         }
+    }
+
+    [Fact]
+    public void Live_statistics_count_each_product_apart()
+    {
+        var statistics = new LiveDataStatisticsManager(Serilog.Core.Logger.None);
+
+        statistics.ReportEmpty(7, TimeLong.zero);
+        statistics.ReportEmpty(7, TimeLong.zero);
+        statistics.ReportEmpty(9, TimeLong.zero);
+
+        Assert.Equal(2, statistics.productData[7].numberOfEmptyPackets);
+        Assert.Equal(1, statistics.productData[9].numberOfEmptyPackets);
     }
 }
