@@ -8,6 +8,8 @@ using Entities.Animation.Layers;
 using Entities.Animator;
 using Entities.Components;
 using Entities.Components.Animation;
+using Entities.ExposedDetails;
+using Entities.ExposedDetails.DetailContainers;
 using Entities.Helper.Clock;
 using Entities.Pipeline;
 using EntityTypes;
@@ -128,6 +130,19 @@ public class AnimationTests
         Assert.Equal(x, position.X, 4);
         Assert.Equal(y, position.Y, 4);
         Assert.Equal(0f, position.Z, 4);
+    }
+
+    [Fact]
+    public void Clip_layer_details_follow_a_layer_inserted_in_front()
+    {
+        Entity actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        var clip = new MotionClip();
+        var back = clip.AddTimeActionLayerWithTarget("back", actor.GetComponent<AnimatableComponent>());
+        var layers = ExposedPropertyFactory.GetProperties(clip, null).FindDetail<ExposedEventListContainer>("layers");
+
+        var front = clip.InsertLayer(0, new TimeActionInstanceLayer("front"));
+
+        Assert.Equal(new object[] { front, back }, layers.nestedDetails.Select(detail => detail.GetValue()));
     }
 
     /// <summary>A clock that ticks only when told to.</summary>
