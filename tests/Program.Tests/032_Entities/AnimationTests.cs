@@ -86,6 +86,23 @@ public class AnimationTests
     }
 
     [Fact]
+    public void RemoveDublicateKeys_KeepsTheLastSegmentWhenTheCurveEndsOnTwice()
+    {
+        var curve = FloatCurve.Small();
+        curve.AddKey(S(0), 1f);
+        curve.AddKey(S(1), 0f);
+        curve.AddKey(S(2), 1f);
+        curve.AddKey(S(3), 1f);
+
+        Entities.Helper.BooleanCurveSegmentManager.RemoveDublicateKeys(curve);
+
+        // The repeated on key gives way to an off key at its time; the segment from 2 s stays.
+        Assert.Equal(new[] { 1f, 0f, 1f, 0f }, Enumerable.Range(0, curve.keyCount).Select(i => curve.GetKeyValue(i)));
+        Assert.Equal(S(2), curve.GetKeyTime(2));
+        Assert.Equal(S(3), curve.GetKeyTime(3));
+    }
+
+    [Fact]
     public void CurveCollection_RangeTakesInAnAddedCurve()
     {
         var curves = new AnimXCurveCollection();
