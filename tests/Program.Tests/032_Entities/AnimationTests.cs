@@ -103,6 +103,25 @@ public class AnimationTests
     }
 
     [Fact]
+    public void ConstKeyReducer_HoldsARepeatedFirstValueUntilTheChange()
+    {
+        var position = Vector3Curve.Small();
+        var rotation = QuaternionCurve.Small();
+        var turn = Quaternion.CreateFromYawPitchRoll(1f, 0f, 0f);
+        foreach (double seconds in new[] { 0, 1, 2 })
+        {
+            Entities.Helper.ConstKeyReducer.AddKeyWithTest(position, Vector3.Zero, S(seconds));
+            Entities.Helper.ConstKeyReducer.AddKeyWithTest(rotation, Quaternion.Identity, S(seconds));
+        }
+        Entities.Helper.ConstKeyReducer.AddKeyWithTest(position, Vector3.UnitX, S(3));
+        Entities.Helper.ConstKeyReducer.AddKeyWithTest(rotation, turn, S(3));
+
+        // The value recorded at 0 s to 2 s is still there at 1.5 s, not half way to the change.
+        Assert.Equal(Vector3.Zero, position.Evaluate(S(1.5)));
+        Assert.True(MathF.Abs(Quaternion.Dot(Quaternion.Identity, rotation.Evaluate(S(1.5)))) > 0.9999f);
+    }
+
+    [Fact]
     public void CurveCollection_RangeTakesInAnAddedCurve()
     {
         var curves = new AnimXCurveCollection();
