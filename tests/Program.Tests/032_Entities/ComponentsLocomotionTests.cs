@@ -3,6 +3,8 @@ using Entities;
 using Entities.Components;
 using Entities.Components.Locomotion;
 using Entities.Components.Physics;
+using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
+using Entities.Pipeline;
 using EntityMathematics;
 using EntityTypes;
 using EntityTypes.Animation;
@@ -26,6 +28,43 @@ public class ComponentsLocomotionTests
         for (int i = 1; i <= frames; i++)
             master.Update(input, new TimeLong(i, 100));
         return master;
+    }
+
+    [Fact]
+    public void ContinuousAngleValue_leaves_an_angle_exactly_half_a_turn_away()
+    {
+        float current = 0f;
+        float angle = 180f;
+
+        // Run aside so that a loop that never ends fails the test instead of hanging the run.
+        bool done = System.Threading.Tasks.Task.Run(() => KinematicStatic.ContinuousAngleValue(ref current, ref angle)).Wait(5000);
+
+        Assert.True(done);
+        Assert.Equal(180f, angle);
+    }
+
+    [Fact]
+    public void RePose_puts_the_end_on_the_target_when_the_bones_differ_in_length()
+    {
+        Entity Bone(string name, Entity parent, Vector3 localPosition)
+        {
+            Entity bone = EntityFactory.CreateEntityWithTransform(name);
+            if (parent != null)
+                bone.SetParent(parent);
+            bone.transform.SetLocalPosition(localPosition);
+            return bone;
+        }
+        // Bones run along their local -Y; the shin (0.3) is shorter than the thigh (0.5).
+        Entity upper = Bone("upperLeg", null, new Vector3(0, 1, 0));
+        Entity lower = Bone("lowerLeg", upper, new Vector3(0, -0.5f, 0));
+        Entity end = Bone("foot", lower, new Vector3(0, -0.3f, 0));
+        lower.transform.SetLocalRotation(Quaternion.CreateFromAxisAngle(Vector3.UnitX, -0.5f));   // knee bent
+        var limb = new Limp(upper.transform, lower.transform, end.transform, new Vector3(0, 0, -1));
+        var target = new Vector3(0.1f, 0.4f, 0.1f);
+
+        KinematicStatic.RePose(limb, target, Vector3.Zero, true, true);
+
+        Assert.True(Vector3.Distance(target, end.transform.position) < 1e-3f, $"end at {end.transform.position}");
     }
 
     [Fact]
