@@ -244,4 +244,13 @@ public class PersistenceTests
         Assert.Equal(2, statistics.productData[7].numberOfEmptyPackets);
         Assert.Equal(1, statistics.productData[9].numberOfEmptyPackets);
     }
+
+    [Fact]
+    public void Clip_written_through_the_type_overload_reads_back()
+    {
+        var serializer = new HeaderLZ4MessagePackDataSerializer();
+        byte[] bytes = serializer.Serialize(typeof(BaseClip), new CharacterClip { name = "walk" });
+
+        Assert.Equal("walk", ((BaseClip)serializer.Deserialize(typeof(BaseClip), bytes)).name);
+    }
 }
