@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using System.Text;
+using System.IO;
 using System.Numerics;
 using Entities;
 using Entities.Animation;
@@ -22,6 +23,8 @@ using EntityTypes;
 using EntityTypes.Animation;
 using EntityTypes.LiveInputFrames;
 using InputDeviceSonyGolem.Receivers;
+using Entities.Persistence.Texture;
+using Serilog.Core;
 
 namespace Program.Tests.EntitiesPersistence;
 
@@ -252,5 +255,30 @@ public class PersistenceTests
         byte[] bytes = serializer.Serialize(typeof(BaseClip), new CharacterClip { name = "walk" });
 
         Assert.Equal("walk", ((BaseClip)serializer.Deserialize(typeof(BaseClip), bytes)).name);
+    }
+
+    [Fact]
+    public void Texture_moved_into_a_library_that_already_holds_its_file_points_into_the_library()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "texlib-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var library = new LocalTextureLibrary(dir, Logger.None);
+            string download = Path.Combine(dir, "wood.png");
+            File.WriteAllBytes(download, new byte[] { 1, 2, 3 });
+            // Another library over the same folder stores the file after this one has read the folder.
+            using (var other = new LocalTextureLibrary(dir, Logger.None))
+                other.AddTextureFileToLibrary(download);
+
+            string stored = library.AddTextureFileToLibrary(download, copyOriginal: true, moveOriginal: true);
+
+            Assert.False(File.Exists(download));
+            Assert.True(File.Exists(stored), stored);
+            Assert.Equal(stored, library.GetLocalTexturePath(library.GetMd5(stored)));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
     }
 }
