@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using System.IO;
 using System.Numerics;
 using Entities;
 using Entities.Animation;
+using Entities.Animation.Actions.LiveActions;
 using Entities.Character.Humanoid;
 using Entities.Character.Humanoid.CharacterRepresentation;
 using Entities.Components;
@@ -280,5 +282,42 @@ public class PersistenceTests
         {
             Directory.Delete(dir, true);
         }
+    }
+
+    [Fact]
+    public void Entity_moved_to_another_world_leaves_the_index_of_the_first()
+    {
+        var (first, second) = (new World(), new World());
+        Entity firstRoot = EntityFactory.CreateEntityWithTransform("first");
+        Entity secondRoot = EntityFactory.CreateEntityWithTransform("second");
+        first.AddEntityAsRoot(firstRoot);
+        second.AddEntityAsRoot(secondRoot);
+        Entity child = EntityFactory.CreateEntityWithTransform("child");
+        child.SetParent(firstRoot);
+
+        child.SetParent(secondRoot);
+        var added = child.AddComponent<AnimatableComponent>();
+
+        Assert.Null(first.GetComponentByID(added.guid));
+        Assert.Same(added, second.GetComponentByID(added.guid));
+    }
+
+    [Fact]
+    public async Task Failed_recording_start_leaves_no_live_clip_flagged_as_recording()
+    {
+        var world = new World();
+        Entity actor = EntityFactory.CreateNewtonEntityWithHandsAndActorProfile();
+        world.AddEntityAsRoot(actor);
+        var liveClip = new LiveActorClip(actor.GetComponent<NewtonComponent>());
+        world.AddLiveClip(liveClip);
+        // A face device that is live but has no layer in the clip, so no action starts recording.
+        var face = new FaceCaptureLiveAction("face", "face-1", 0);
+        face.OnUpdateFromLatestLiveFrame();
+        liveClip.liveFaceCaptureAction.SetAction(face);
+        Assert.Same(liveClip, Assert.Single(world.GetRecordableClips()));
+
+        Assert.False(await world.StartRecording(TimeLong.zero));
+
+        Assert.False(liveClip.isRecording);
     }
 }
