@@ -31,15 +31,14 @@ public class ComponentsLocomotionTests
     }
 
     [Fact]
-    public void ContinuousAngleValue_leaves_an_angle_exactly_half_a_turn_away()
+    public async System.Threading.Tasks.Task ContinuousAngleValue_leaves_an_angle_exactly_half_a_turn_away()
     {
         float current = 0f;
         float angle = 180f;
 
         // Run aside so that a loop that never ends fails the test instead of hanging the run.
-        bool done = System.Threading.Tasks.Task.Run(() => KinematicStatic.ContinuousAngleValue(ref current, ref angle)).Wait(5000);
+        await System.Threading.Tasks.Task.Run(() => KinematicStatic.ContinuousAngleValue(ref current, ref angle)).WaitAsync(System.TimeSpan.FromSeconds(5));
 
-        Assert.True(done);
         Assert.Equal(180f, angle);
     }
 
