@@ -1441,7 +1441,7 @@ namespace Entities.Persistence.IWorld
 		[return: MaybeNull]
 		public T GetComponentByID<T>(Guid id) where T : EntityComponent
 		{
-			return (T)GetComponentByID(id);
+			return GetComponentByID(id) as T;
 		}
 
 		public void ResolveWorldDependencies()
