@@ -1,6 +1,6 @@
-/* Stand-in for the native FBX SDK wrapper: the entry points the exporters call (026's SharpFbx scene and
- * 027's FBXExporter) to build a scene and save it. The animator handle is the scene itself. Names and
- * signatures follow 012's FbxSdkWrapper.cs; BOOL parameters without [MarshalAs(I1)] are 4 bytes. */
+/* Stand-in for the native FBX SDK wrapper: the entry points the exporters call (FbxRepresentation's SharpFbx scene and
+ * EntitiesExporters' FBXExporter) to build a scene and save it. The animator handle is the scene itself. Names and
+ * signatures follow SharpFbx's FbxSdkWrapper.cs; BOOL parameters without [MarshalAs(I1)] are 4 bytes. */
 #include "fbx.h"
 
 static Node *node_of(void *cl, uint64_t id)

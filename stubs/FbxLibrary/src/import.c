@@ -1,5 +1,5 @@
-/* Stand-in for the native FBX SDK wrapper: the entry points 027's FbxImporter and 015's FbxValidator
- * call to load a scene and read it back. Names and signatures follow 012's FbxSdkWrapper.cs; BOOL
+/* Stand-in for the native FBX SDK wrapper: the entry points EntitiesExporters' FbxImporter and StudioRuntimes' FbxValidator
+ * call to load a scene and read it back. Names and signatures follow SharpFbx's FbxSdkWrapper.cs; BOOL
  * returns without [MarshalAs(I1)] are 4 bytes. The scene is kept in the units and the left-handed,
  * Y-up axes the exporters wrote it in, so the unit and axis conversions have nothing to do. */
 #include "fbx.h"

@@ -5,7 +5,7 @@ using Jalvorix.MotionEngine.Time;
 
 namespace Jalvorix.LiveStreamService
 {
-    /// <summary>Sends one serialized frame; 016 implements it over UDP.</summary>
+    /// <summary>Sends one serialized frame; Studio.LiveStreamFrames implements it over UDP.</summary>
     public interface ILiveStreamEndpoint : IDisposable
     {
         void Send(byte[] bytes);
