@@ -183,8 +183,8 @@ namespace Entities.Helper
 
             // Expresses the tilted direction in the forward/up frame so that X and Y are relative
             // to the chosen axis rather than world axes.
-            var dot = Quaternion.Inverse(QuaternionExtensions.LookRotation(FORWARD, UPWARD)).MultiplyWithVector(vertical);
-            var xy = azimuth > 0 ? Vector2.Normalize(new Vector2(dot.X, dot.Y)) * azimuth : Vector2.Zero;
+            var localVertical = Quaternion.Inverse(QuaternionExtensions.LookRotation(FORWARD, UPWARD)).MultiplyWithVector(vertical);
+            var xy = azimuth > 0 ? Vector2.Normalize(new Vector2(localVertical.X, localVertical.Y)) * azimuth : Vector2.Zero;
 
             return new Vector3(xy.X, xy.Y, z);
         }
@@ -201,8 +201,8 @@ namespace Entities.Helper
             var roll = (NumericsExtension.AngleAxis(azimuth, axis) * rotation).MultiplyWithVector(UPWARD);
             var z = NumericsExtension.SignedAngle(UPWARD, roll, FORWARD);
 
-            var dot = rotationInverse.MultiplyWithVector(vertical);
-            var xy = azimuth > 0 ? Vector2.Normalize(new Vector2(dot.X, dot.Y)) * azimuth : Vector2.Zero;
+            var localVertical = rotationInverse.MultiplyWithVector(vertical);
+            var xy = azimuth > 0 ? Vector2.Normalize(new Vector2(localVertical.X, localVertical.Y)) * azimuth : Vector2.Zero;
 
             return new Vector3(xy.X, xy.Y, z);
         }

@@ -61,22 +61,22 @@ namespace EntityMathematics.Extensions
         /// </summary>
         public static Vector3 MultiplyWithVector(this Quaternion quaternion, Vector3 vector3)
         {
-            var num  = quaternion.X * 2f;
-            var num2 = quaternion.Y * 2f;
-            var num3 = quaternion.Z * 2f;
-            var num4 = quaternion.X * num;
-            var num5 = quaternion.Y * num2;
-            var num6 = quaternion.Z * num3;
-            var num7 = quaternion.X * num2;
-            var num8 = quaternion.X * num3;
-            var num9 = quaternion.Y * num3;
-            var num10 = quaternion.W * num;
-            var num11 = quaternion.W * num2;
-            var num12 = quaternion.W * num3;
+            var x2 = quaternion.X * 2f;
+            var y2 = quaternion.Y * 2f;
+            var z2 = quaternion.Z * 2f;
+            var xx = quaternion.X * x2;
+            var yy = quaternion.Y * y2;
+            var zz = quaternion.Z * z2;
+            var xy = quaternion.X * y2;
+            var xz = quaternion.X * z2;
+            var yz = quaternion.Y * z2;
+            var wx = quaternion.W * x2;
+            var wy = quaternion.W * y2;
+            var wz = quaternion.W * z2;
             Vector3 result;
-            result.X = ((1f - (num5 + num6)) * vector3.X) + ((num7 - num12) * vector3.Y) + ((num8 + num11) * vector3.Z);
-            result.Y = ((num7 + num12) * vector3.X) + ((1f - (num4 + num6)) * vector3.Y) + ((num9 - num10) * vector3.Z);
-            result.Z = ((num8 - num11) * vector3.X) + ((num9 + num10) * vector3.Y) + ((1f - (num4 + num5)) * vector3.Z);
+            result.X = ((1f - (yy + zz)) * vector3.X) + ((xy - wz) * vector3.Y) + ((xz + wy) * vector3.Z);
+            result.Y = ((xy + wz) * vector3.X) + ((1f - (xx + zz)) * vector3.Y) + ((yz - wx) * vector3.Z);
+            result.Z = ((xz - wy) * vector3.X) + ((yz + wx) * vector3.Y) + ((1f - (xx + yy)) * vector3.Z);
             return result;
         }
 

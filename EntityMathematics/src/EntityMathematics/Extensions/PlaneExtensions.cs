@@ -13,16 +13,16 @@ namespace EntityMathematics.Extensions
 
         public static bool Raycast(this Plane plane, Ray ray, out float enter)
         {
-            float num = Vector3.Dot(ray.direction, plane.Normal);
-            float num2 = (-Vector3.Dot(ray.position, plane.Normal)) - plane.D;
+            float denominator = Vector3.Dot(ray.direction, plane.Normal);
+            float numerator = (-Vector3.Dot(ray.position, plane.Normal)) - plane.D;
             // A ray parallel to the plane never hits it.
-            if (Math.Abs(num) <= float.Epsilon)
+            if (Math.Abs(denominator) <= float.Epsilon)
             {
                 enter = 0.0f;
                 return false;
             }
 
-            enter = num2 / num;
+            enter = numerator / denominator;
             // Only hits in front of the origin count; a hit exactly at the origin returns false.
             return enter > 0.0f;
         }

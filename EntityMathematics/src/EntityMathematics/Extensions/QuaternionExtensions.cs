@@ -11,62 +11,62 @@ namespace EntityMathematics.Extensions
         /// </summary>
         public static Quaternion LookRotation(this Vector3 forward, Vector3 up)
         {
-            var vector = Vector3.Normalize(forward);
-            var vector2 = Vector3.Normalize(Vector3.Cross(up, vector));
-            var vector3 = Vector3.Cross(vector, vector2);
-            var m00 = vector2.X;
-            var m01 = vector2.Y;
-            var m02 = vector2.Z;
-            var m10 = vector3.X;
-            var m11 = vector3.Y;
-            var m12 = vector3.Z;
-            var m20 = vector.X;
-            var m21 = vector.Y;
-            var m22 = vector.Z;
+            var zAxis = Vector3.Normalize(forward);
+            var xAxis = Vector3.Normalize(Vector3.Cross(up, zAxis));
+            var yAxis = Vector3.Cross(zAxis, xAxis);
+            var m00 = xAxis.X;
+            var m01 = xAxis.Y;
+            var m02 = xAxis.Z;
+            var m10 = yAxis.X;
+            var m11 = yAxis.Y;
+            var m12 = yAxis.Z;
+            var m20 = zAxis.X;
+            var m21 = zAxis.Y;
+            var m22 = zAxis.Z;
 
             // The matrix trace picks the numerically stable branch: positive trace uses W,
             // otherwise the largest diagonal element decides which component is derived first.
-            var num8 = (m00 + m11) + m22;
+            var trace = (m00 + m11) + m22;
             var quaternion = new Quaternion();
-            if (num8 > 0f)
+            if (trace > 0f)
             {
-                var num = (float)Math.Sqrt(num8 + 1f);
-                quaternion.W = num * 0.5f;
-                num = 0.5f / num;
-                quaternion.X = (m12 - m21) * num;
-                quaternion.Y = (m20 - m02) * num;
-                quaternion.Z = (m01 - m10) * num;
+                var root = (float)Math.Sqrt(trace + 1f);
+                quaternion.W = root * 0.5f;
+                root = 0.5f / root;
+                quaternion.X = (m12 - m21) * root;
+                quaternion.Y = (m20 - m02) * root;
+                quaternion.Z = (m01 - m10) * root;
                 return quaternion;
             }
 
             if ((m00 >= m11) && (m00 >= m22))
             {
-                var num7 = (float)Math.Sqrt(((1f + m00) - m11) - m22);
-                var num4 = 0.5f / num7;
-                quaternion.X = 0.5f * num7;
-                quaternion.Y = (m01 + m10) * num4;
-                quaternion.Z = (m02 + m20) * num4;
-                quaternion.W = (m12 - m21) * num4;
+                var rootX = (float)Math.Sqrt(((1f + m00) - m11) - m22);
+                var scaleX = 0.5f / rootX;
+                quaternion.X = 0.5f * rootX;
+                quaternion.Y = (m01 + m10) * scaleX;
+                quaternion.Z = (m02 + m20) * scaleX;
+                quaternion.W = (m12 - m21) * scaleX;
                 return quaternion;
             }
 
             if (m11 > m22)
             {
-                var num6 = (float)Math.Sqrt(((1f + m11) - m00) - m22);
-                var num3 = 0.5f / num6;
-                quaternion.X = (m10 + m01) * num3;
-                quaternion.Y = 0.5f * num6;
-                quaternion.Z = (m21 + m12) * num3;
-                quaternion.W = (m20 - m02) * num3;
+                var rootY = (float)Math.Sqrt(((1f + m11) - m00) - m22);
+                var scaleY = 0.5f / rootY;
+                quaternion.X = (m10 + m01) * scaleY;
+                quaternion.Y = 0.5f * rootY;
+                quaternion.Z = (m21 + m12) * scaleY;
+                quaternion.W = (m20 - m02) * scaleY;
                 return quaternion;
             }
 
-            var num5 = (float)Math.Sqrt(((1f + m22) - m00) - m11);
-            var num2 = 0.5f / num5;
-            quaternion.X = (m20 + m02) * num2;
-            quaternion.Y = (m21 + m12) * num2;
-            quaternion.Z = 0.5f * num5;
-            quaternion.W = (m01 - m10) * num2;
+            var rootZ = (float)Math.Sqrt(((1f + m22) - m00) - m11);
+            var scaleZ = 0.5f / rootZ;
+            quaternion.X = (m20 + m02) * scaleZ;
+            quaternion.Y = (m21 + m12) * scaleZ;
+            quaternion.Z = 0.5f * rootZ;
+            quaternion.W = (m01 - m10) * scaleZ;
             return quaternion;
         }
 
