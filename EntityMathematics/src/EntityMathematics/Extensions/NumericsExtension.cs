@@ -282,7 +282,7 @@ namespace EntityMathematics.Extensions
 
             // Half the angle in radians, since a quaternion stores sin and cos of half the
             // rotation.
-            float d = (float)(degrees * 0.017453292f);
+            float d = degrees * 0.017453292f;
             d *= 0.5f;
             axis.NormalizeSafe();
             axis *= (float)Math.Sin(d);

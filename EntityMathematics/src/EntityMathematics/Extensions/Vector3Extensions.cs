@@ -235,12 +235,12 @@ namespace EntityMathematics.Extensions
             for (var i = 0; i < samples; i++)
             {
                 // With samples equal to 1 this divides zero by zero and y becomes NaN.
-                var y = 1 - (float)(i / (samples - 1f)) * 2f;
+                var y = 1 - i / (samples - 1f) * 2f;
                 var radius = Math.Sqrt(1 - (double)y * y);
-                var theta = (float)(offset * i);
+                var theta = offset * i;
                 var x = (float)(Math.Cos(theta) * radius);
                 var z = (float)(Math.Sin(theta) * radius);
-                points[i] = new Vector3((float)x, y, (float)z);
+                points[i] = new Vector3(x, y, z);
             }
 
             return points;
