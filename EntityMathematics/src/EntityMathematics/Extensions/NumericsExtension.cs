@@ -215,7 +215,7 @@ namespace EntityMathematics.Extensions
                 v.Z = (float)Math.Atan2(2 * q.W * q.Z + 2 * q.X * q.Y, 1 - 2 * (q.Z * q.Z + q.X * q.X));
             }
 
-            v *= 57.29578f;
+            v *= Mathf.Rad2Deg;
             // The remainder keeps the sign, so angles can stay negative, in (-360, 360).
             v.X %= 360;
             v.Y %= 360;
@@ -282,7 +282,7 @@ namespace EntityMathematics.Extensions
 
             // Half the angle in radians, since a quaternion stores sin and cos of half the
             // rotation.
-            float d = degrees * 0.017453292f;
+            float d = degrees * DEG2RAG;
             d *= 0.5f;
             axis.NormalizeSafe();
             axis *= (float)Math.Sin(d);

@@ -114,8 +114,8 @@ namespace EntityMathematics.Extensions
             }
 
             // The cosine is clamped because rounding can push it just outside [-1, 1], where Acos
-            // returns NaN; 57.29578 converts radians to degrees.
-            return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f)) * 57.29578f;
+            // returns NaN; Rad2Deg converts radians to degrees.
+            return (float)Math.Acos(Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f)) * Mathf.Rad2Deg;
         }
 
         /// <summary>
