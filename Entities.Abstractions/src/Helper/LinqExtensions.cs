@@ -37,13 +37,13 @@ namespace Entities.Abstractions.Helper
         /// Runs eagerly into a new list, so the selector runs exactly once per item at call time
         /// and not during later enumeration.
         /// </summary>
-        public static IEnumerable<H> Select<T,H> ( this IEnumerable<T> enumerable, Func<T, H> condition )
+        public static IEnumerable<H> Select<T,H> ( this IEnumerable<T> enumerable, Func<T, H> selector )
         {
             var list = new List<H>();
 
             foreach( var item in enumerable )
             {
-                list.Add( condition.Invoke( item ) );
+                list.Add( selector.Invoke( item ) );
             }
 
             return list;
@@ -72,41 +72,41 @@ namespace Entities.Abstractions.Helper
         /// <summary>
         /// Use this if it's a small dataset, otherwise use linq method
         /// </summary>
-        public static H MaxSlow<T,H>   ( this IEnumerable<T> enumerable, Func<T, H> condition ) { return enumerable.Max( condition ); }
+        public static H MaxSlow<T,H>   ( this IEnumerable<T> enumerable, Func<T, H> selector ) { return enumerable.Max( selector ); }
 
         public static void ForeachAct<T>  ( this IEnumerable<T> enumerable, Action<T> action ) { foreach ( var item in enumerable ) { action.Invoke( item ); } }
 
         /// <summary>
         /// Sums as long with no overflow check; an unchecked context wraps silently on overflow.
         /// </summary>
-        public static long Sum<T> (this IEnumerable<T> enumerable, Func<T, long> condition ) { var total = 0L; foreach ( var item in enumerable ) { total += condition.Invoke( item ); } return total; }
-        public static float Sum<T> (this IEnumerable<T> enumerable, Func<T, float> condition ) { var total = 0f; foreach ( var item in enumerable ) { total += condition.Invoke( item ); } return total; }
+        public static long Sum<T> (this IEnumerable<T> enumerable, Func<T, long> selector ) { var total = 0L; foreach ( var item in enumerable ) { total += selector.Invoke( item ); } return total; }
+        public static float Sum<T> (this IEnumerable<T> enumerable, Func<T, float> selector ) { var total = 0f; foreach ( var item in enumerable ) { total += selector.Invoke( item ); } return total; }
         /// <summary>
         /// Starts from 0, so an empty source or all-negative values return 0 and not the true
         /// maximum; for example {-5,-2} gives 0.
         /// </summary>
-        public static long Max<T> (this IEnumerable<T> enumerable, Func<T, long> condition )
+        public static long Max<T> (this IEnumerable<T> enumerable, Func<T, long> selector )
         {
             var newMax = 0L;
             foreach ( var item in enumerable )
             {
-                var count = condition.Invoke(item);
-                if (count > newMax)
-                    newMax = count;
+                var value = selector.Invoke(item);
+                if (value > newMax)
+                    newMax = value;
             }
             return newMax;
         }
         /// <summary>
         /// Same 0 floor as the long version: all-negative inputs give 0f.
         /// </summary>
-        public static float Max<T> (this IEnumerable<T> enumerable, Func<T, float> condition )
+        public static float Max<T> (this IEnumerable<T> enumerable, Func<T, float> selector )
         {
             var newMax = 0f;
             foreach ( var item in enumerable )
             {
-                var count = condition.Invoke( item );
-                if ( count > newMax )
-                    newMax = count;
+                var value = selector.Invoke( item );
+                if ( value > newMax )
+                    newMax = value;
             }
             return newMax;
         }
@@ -114,38 +114,38 @@ namespace Entities.Abstractions.Helper
         /// Integer division truncates, so {1,2} gives 1; an empty source divides by zero and throws
         /// DivideByZeroException.
         /// </summary>
-        public static long     Average<T>(this IEnumerable<T> enumerable, Func<T, long> condition )
+        public static long     Average<T>(this IEnumerable<T> enumerable, Func<T, long> selector )
         {
-            var newMax = 0L;
+            var total = 0L;
             var count = 0;
             foreach ( var item in enumerable )
             {
-                newMax += condition.Invoke( item );
+                total += selector.Invoke( item );
                 count++;
             }
-            return newMax / count;
+            return total / count;
         }
-        public static long Min<T> ( this IEnumerable<T> enumerable, Func<T, long> condition )
+        public static long Min<T> ( this IEnumerable<T> enumerable, Func<T, long> selector )
         {
             // An empty source returns long.MaxValue as a sentinel and does not throw.
             var newMin = long.MaxValue;
             foreach ( var item in enumerable )
             {
-                var count = condition.Invoke(item);
-                if (count < newMin)
-                    newMin = count;
+                var value = selector.Invoke(item);
+                if (value < newMin)
+                    newMin = value;
             }
             return newMin;
         }
-        public static float Min<T> ( this IEnumerable<T> enumerable, Func<T, float> condition )
+        public static float Min<T> ( this IEnumerable<T> enumerable, Func<T, float> selector )
         {
             // An empty source returns float.MaxValue.
             var newMin = float.MaxValue;
             foreach ( var item in enumerable )
             {
-                var count = condition.Invoke( item );
-                if ( count < newMin )
-                    newMin = count;
+                var value = selector.Invoke( item );
+                if ( value < newMin )
+                    newMin = value;
             }
             return newMin;
         }
@@ -201,7 +201,7 @@ namespace Entities.Abstractions.Helper
         /// <summary>
         /// Use this if it's a small dataset, otherwise use linq method
         /// </summary>
-        public static IEnumerable<T> OrderBySlow<T, H>(this IEnumerable<T> enumerable, Func<T, H> condition) { return enumerable.OrderBy(condition); }
+        public static IEnumerable<T> OrderBySlow<T, H>(this IEnumerable<T> enumerable, Func<T, H> selector) { return enumerable.OrderBy(selector); }
         /// <summary>
         /// Copies the source into a new list, so later changes to the source do not show in the
         /// result.
