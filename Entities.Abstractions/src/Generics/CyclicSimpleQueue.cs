@@ -47,9 +47,9 @@ namespace Entities.Abstractions.Generics
             // like a fixed ring.
             if (_isDynamicRange && _writeCounter + 1 >= _queueSize && _queueSize < DEFAULT_MAX_SIZE)
             {
-                var maxSize = Math.Min(_queueSize + DEFAULT_START_SIZE, DEFAULT_MAX_SIZE);
+                var newSize = Math.Min(_queueSize + DEFAULT_START_SIZE, DEFAULT_MAX_SIZE);
                 
-                var newQueueData = new T[maxSize];
+                var newQueueData = new T[newSize];
 
                 // Reads through the old layout before _data is replaced, so the items are placed
                 // in order from index 0.
@@ -59,7 +59,7 @@ namespace Entities.Abstractions.Generics
                 }
                 
                 _data           = newQueueData;
-                _queueSize      = maxSize;
+                _queueSize      = newSize;
                 // After the copy, the newest item sits at count - 1, and the next Add writes at
                 // count.
                 _writeIndex     = _writeCounter - 1;
