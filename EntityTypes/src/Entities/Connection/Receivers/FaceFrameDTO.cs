@@ -170,7 +170,7 @@ namespace Entities.Connection.Receivers {
         public static FaceFrame CreateFaceFrame(FaceFrameDTO faceFrame, FaceCaptureSourceDevice sourceDeviceType = FaceCaptureSourceDevice.GENERIC) {
             FaceFrame fr = new FaceFrame();
             fr.UserProductID = faceFrame.UserProductID;
-            fr.TimeStamp = new TimeLong((double)faceFrame.TimeStamp);
+            fr.TimeStamp = new TimeLong(faceFrame.TimeStamp);
             fr.deviceType = sourceDeviceType;
 
             // Order must mirror the indices used in CreateDTO. The explicit size 52 makes the
