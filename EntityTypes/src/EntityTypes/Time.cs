@@ -183,8 +183,8 @@ namespace EntityTypes {
         /// One tick here is 1e-12 s, not the 100 ns TimeSpan tick, so 1 s is 1,000,000,000,000
         /// ticks. Values past roughly 9.2 million seconds exceed the long range.
         /// </summary>
-        public long GetTicks() => (long)(value / 0.0000000000010);
-        public void SetTicks(long ticks) => value = (float)(ticks * 0.0000000000010);
+        public long GetTicks() => (long)(value / TimeLong.TICK_DURATION);
+        public void SetTicks(long ticks) => value = (float)(ticks * TimeLong.TICK_DURATION);
 
         /// <summary>
         /// A tolerance of 0.0001 s is a hundredth of a frame at 100 fps.
