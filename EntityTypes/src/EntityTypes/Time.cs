@@ -155,7 +155,7 @@ namespace EntityTypes {
         public float GetSeconds() => value;
         public double GetSecondsDouble() => value;
         public double GetMillisecondsDouble() => value * 1000.0;
-        public void SetMilliseconds(long milliseconds) { value = 0.001f * (float)milliseconds; }
+        public void SetMilliseconds(long milliseconds) { value = 0.001f * milliseconds; }
         /// <summary>
         /// Truncates toward zero: 1.2345 s gives 1234.
         /// </summary>
