@@ -1,4 +1,4 @@
-/* Stand-in for the native FBX SDK wrapper "FbxLibrary" that 012's FbxSdkWrapper.cs binds (not in this
+/* Stand-in for the native FBX SDK wrapper "FbxLibrary" that SharpFbx's FbxSdkWrapper.cs binds (not in this
  * repository, and no package serves it). It exports only the flat C functions the project's FBX jobs
  * reach, over one plain in-memory scene: nodes, meshes and their layer elements, skins and clusters,
  * poses, materials and textures, blend shapes, and animation keys. What is set reads back. A scene is

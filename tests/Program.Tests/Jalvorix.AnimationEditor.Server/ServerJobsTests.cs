@@ -21,14 +21,14 @@ using StreamJsonRpc;
 namespace Program.Tests.AnimationEditorServer;
 
 // The sync process behind initialize is one per process, so these tests never run side by side.
-[CollectionDefinition("030 server", DisableParallelization = true)]
+[CollectionDefinition("Server", DisableParallelization = true)]
 public class ServerCollection;
 
 /// <summary>
 /// Each test drives the real server (JsonRpcServer.ServeRpcAsync) over a stream pair as the editor
 /// does: header-delimited JSON-RPC in camelCase, answering the server's getUploadUrl calls.
 /// </summary>
-[Collection("030 server")]
+[Collection("Server")]
 public sealed class ServerJobsTests : IDisposable
 {
     private const long Second = TimeSpan.TicksPerSecond;

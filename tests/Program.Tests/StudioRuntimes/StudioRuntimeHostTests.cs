@@ -259,7 +259,7 @@ public class StudioRuntimeHostTests : IDisposable
 
     /// <summary>
     /// A skinned actor whose bones carry HumanIK names (Hips, Spine, Spine1, Neck, Head, and arms
-    /// held out level: a T-pose, which needs no A-pose conversion), exported to FBX through 027,
+    /// held out level: a T-pose, which needs no A-pose conversion), exported to FBX through EntitiesExporters,
     /// imports as a custom character: the file's root, taken out of the file's world, with a
     /// HumanoidComponent mapping its bones, and the skinned body.
     /// </summary>
