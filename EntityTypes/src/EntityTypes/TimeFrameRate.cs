@@ -16,7 +16,7 @@ namespace EntityTypes {
         /// static initialization, which runs in declaration order, so it has to stay declared after
         /// it.
         /// </summary>
-        [IgnoreMember] private static readonly double[] s_invFrameRateValues = new double[] { (double)1.0 / s_frameRateValues[0], (double)1.0 / s_frameRateValues[1], (double)1.0 / s_frameRateValues[2], (double)1.0 / s_frameRateValues[3], (double)1.0 / s_frameRateValues[4], (double)1.0 / s_frameRateValues[5], (double)1.0 / s_frameRateValues[6], (double)1.0 / s_frameRateValues[7], (double)1.0 / s_frameRateValues[8], (double)1.0 / s_frameRateValues[9], (double)1.0 / s_frameRateValues[10], (double)1.0 / s_frameRateValues[11] };
+        [IgnoreMember] private static readonly double[] s_invFrameRateValues = new double[] { 1.0 / s_frameRateValues[0], 1.0 / s_frameRateValues[1], 1.0 / s_frameRateValues[2], 1.0 / s_frameRateValues[3], 1.0 / s_frameRateValues[4], 1.0 / s_frameRateValues[5], 1.0 / s_frameRateValues[6], 1.0 / s_frameRateValues[7], 1.0 / s_frameRateValues[8], 1.0 / s_frameRateValues[9], 1.0 / s_frameRateValues[10], 1.0 / s_frameRateValues[11] };
         /// <summary>
         /// Sentinel with a negative rate, which no preset produces.
         /// </summary>
