@@ -539,10 +539,10 @@ namespace Entities.Helper
                     currentLeftHand,
                     currentLeftUpArm);
 
-                // The angle whose tangent is that gap over the arm length, in degrees; 57.29578
+                // The angle whose tangent is that gap over the arm length, in degrees; Mathf.Rad2Deg
                 // converts from radians. Example: 0.6 over 0.6 gives 45 degrees.
                 float polePct = 1f / distCurToPole * newPoleArmDist;
-                float angleDist = (float)Math.Atan(polePct) * 57.29578f;
+                float angleDist = (float)Math.Atan(polePct) * Mathf.Rad2Deg;
 
                 Quaternion wristAdjust =
                     NumericsExtension.AngleAxis(angleDist, worldForward);

@@ -127,7 +127,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
         public static float TargetDistance(float UpperLeg, float LowerLeg, float angle)
         {
             // Converts degrees to radians.
-            angle *= 0.017453292f;
+            angle *= Mathf.Deg2Rad;
             float sin = (float)Math.Sin(angle);
             float cos = (float)Math.Cos(angle);
             float across = LowerLeg * sin;
@@ -252,7 +252,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
         {
             // Law of cosines; clamped so rounding cannot push acos outside -1..1.
             float cosine = Mathf.Clamp((B * B + C * C - A * A) / (2f * B * C), -1f, 1f);
-            return 57.29578f * (float)Math.Acos(cosine);
+            return Mathf.Rad2Deg * (float)Math.Acos(cosine);
         }
 
         public static void Pose(Limp limp, Vector3 target)
@@ -279,7 +279,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
         public static Vector3 TwistTarget(Limp limp, Vector3 IKTarget, float angle)
         {
             // Degrees to radians.
-            angle *= 0.017453292f;
+            angle *= Mathf.Deg2Rad;
             Quaternion legRotation = Vector3Extensions.FromToRotation(Vector3.UnitY, limp.upper.position - IKTarget);
             Vector3 direction = new Vector3((float)Math.Sin(angle), 0f, (float)Math.Cos(angle));
             return NumericsExtension.MultiplyWithVector(legRotation, direction);
