@@ -27,7 +27,7 @@ namespace InputDeviceSonyGolem.CaptureTools
         {
         }
 
-        public SonyGolemFrameBuffer() : this(-789080668, null, true)
+        public SonyGolemFrameBuffer() : this(World.SonyGolemInputPlugin.PLUGIN_ID, null, true)
         {
 
         }

@@ -121,7 +121,7 @@ namespace InputDeviceSonyGolem.CaptureTools
             if (skeletalLiveComponent == null)
             {
                 skeletalLiveComponent = new SkeletalLiveInputComponent(
-                    -789080668, userDeviceID);
+                    World.SonyGolemInputPlugin.PLUGIN_ID, userDeviceID);
 
                 // World scale and bone map are set before the sub-entities are created and the
                 // definition is applied.

@@ -27,7 +27,7 @@ namespace Entities.JalvorixCaptureTools.FaceCapture
         /// whatever registers that plugin.
         /// </summary>
         public FaceCaptureFrameBuffer(string deviceID, bool ensureTimestampContinuity = true) : 
-            base(-462091950, deviceID, ensureTimestampContinuity)
+            base(InternalInputDeviceConst.FACE_CAPTURE_IOS_PLUGIN_ID, deviceID, ensureTimestampContinuity)
         {
             
         }

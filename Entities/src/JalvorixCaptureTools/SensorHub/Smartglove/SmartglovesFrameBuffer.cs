@@ -16,7 +16,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
         private SmartgloveFrameToWorldUpdater smartgloveFrameToWorldUpdater = new SmartgloveFrameToWorldUpdater();
 
         public SmartglovesFrameBuffer(string deviceID, bool ensureTimestampContinuity = true)
-            : base(1832731038, deviceID, ensureTimestampContinuity)
+            : base(InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID, deviceID, ensureTimestampContinuity)
         {
         }
 

@@ -20,7 +20,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
         private SmartsuitProFrameToWorldUpdater smartsuitProFrameToWorld = new SmartsuitProFrameToWorldUpdater();
 
         public SmartsuitProFrameBuffer(string deviceID, bool ensureTimestampContinuity = true) :
-            base(-1663953704, deviceID, ensureTimestampContinuity)
+            base(InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID, deviceID, ensureTimestampContinuity)
         {
 
         }
