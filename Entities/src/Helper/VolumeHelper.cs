@@ -90,7 +90,7 @@ namespace Entities.Helper
                     // Taken from the matrix alone, so every cell shares it; it could be hoisted
                     // out of the loop.
                     Quaternion rotation = matrix.GetQuaternion();
-                    EntityGizmoShapes.Pivot("+", NumericsExtension.ComposeMatrix(worldPosition, rotation), size, (Vector4)Color.LerpHSL(colorMin, colorMax, value));
+                    EntityGizmoShapes.Pivot("+", NumericsExtension.ComposeMatrix(worldPosition, rotation), size, Color.LerpHSL(colorMin, colorMax, value));
                 }
             }
         }

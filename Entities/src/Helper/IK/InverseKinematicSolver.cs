@@ -366,9 +366,9 @@ namespace Entities.Helper.IK
                                 Vector3 x = rot.MultiplyWithVector(Vector3.UnitX);
                                 Vector3 y = rot.MultiplyWithVector(Vector3.UnitY);
                                 Vector3 z = rot.MultiplyWithVector(Vector3.UnitZ);
-                                EntityGizmoShapes.Arc(string.Empty, pos, -x, -y, 0.1f, limit.Min.X, limit.Max.X, (Vector4)Color.red, 16, true);
-                                EntityGizmoShapes.Arc(string.Empty, pos, -z, -y, 0.1f, limit.Min.Y, limit.Max.Y, (Vector4)Color.green, 16, true);
-                                EntityGizmoShapes.Arc(string.Empty, pos, -y, -x, 0.1f, limit.Min.Z, limit.Max.Z, (Vector4)Color.blue, 16, true);
+                                EntityGizmoShapes.Arc(string.Empty, pos, -x, -y, 0.1f, limit.Min.X, limit.Max.X, Color.red, 16, true);
+                                EntityGizmoShapes.Arc(string.Empty, pos, -z, -y, 0.1f, limit.Min.Y, limit.Max.Y, Color.green, 16, true);
+                                EntityGizmoShapes.Arc(string.Empty, pos, -y, -x, 0.1f, limit.Min.Z, limit.Max.Z, Color.blue, 16, true);
                                 break;
                             }
                         case HingeJointLimit limit:
@@ -379,7 +379,7 @@ namespace Entities.Helper.IK
                                 // The hinge arc is drawn 90 degrees back from the stored minimum
                                 // and maximum, so that it lines up with the secondary-axis
                                 // reference used for drawing.
-                                EntityGizmoShapes.Arc(string.Empty, pos, axis, second, 0.1f, limit.GetMinInDegrees() - 90, limit.GetMaxInDegrees() - 90, (Vector4)Color.red, 16, true);
+                                EntityGizmoShapes.Arc(string.Empty, pos, axis, second, 0.1f, limit.GetMinInDegrees() - 90, limit.GetMaxInDegrees() - 90, Color.red, 16, true);
 
                                 if (s_showHingeJointLimitAngleValue && limit._freeDOF == false)
                                     Entities.Persistence.EntitiesGizmo.DrawText(string.Empty, pos, $"{limit.Rotation}", 1);

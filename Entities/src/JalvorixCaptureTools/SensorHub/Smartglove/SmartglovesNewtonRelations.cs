@@ -1354,7 +1354,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                             Vector3 globalPose = handworldoffset + worldhandrotation.MultiplyWithVector(pose.positions[i]);
                             Quaternion globalRotation = Quaternion.Normalize(worldhandrotation * pose.rotations[i]);
                             Matrix4x4 matrix = NumericsExtension.ComposeMatrix(globalPose, globalRotation);
-                            EntityGizmoShapes.DrawWireBox("", matrix, Vector3.Zero, new Vector3(0.01f, 0.01f, 0.01f), (Color)new Vector4(.6f, .6f, .6f, 1));
+                            EntityGizmoShapes.DrawWireBox("", matrix, Vector3.Zero, new Vector3(0.01f, 0.01f, 0.01f), new Vector4(.6f, .6f, .6f, 1));
                             if (_calibrationestimated)
                             {
                                 Vector3 calibrationoriginglobal = handworldoffset + worldhandrotation.MultiplyWithVector(_calibratedOrigins[i]);
@@ -1502,13 +1502,13 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                 switch ((byte)i)
                 {
                     case 5:
-                        EntityGizmoShapes.DrawWireBox("armBox", sensorMatrix, s_armSensorOffset, s_armSensorSize, (Color)new Vector4(0f, 1f, .1f, .6f));
+                        EntityGizmoShapes.DrawWireBox("armBox", sensorMatrix, s_armSensorOffset, s_armSensorSize, new Vector4(0f, 1f, .1f, .6f));
                         break;
                     case 6:
-                        EntityGizmoShapes.DrawWireBox("handBox", sensorMatrix, s_handSensorOffset, s_handSensorSize, (Color)new Vector4(0f, 1f, .1f, .6f));
+                        EntityGizmoShapes.DrawWireBox("handBox", sensorMatrix, s_handSensorOffset, s_handSensorSize, new Vector4(0f, 1f, .1f, .6f));
                         break;
                     default:
-                        EntityGizmoShapes.DrawWireBox("fingerBox", sensorMatrix, s_fingerSensorOffset, s_fingerSensorSize, (Color)new Vector4(0f, 1f, .1f, .6f));
+                        EntityGizmoShapes.DrawWireBox("fingerBox", sensorMatrix, s_fingerSensorOffset, s_fingerSensorSize, new Vector4(0f, 1f, .1f, .6f));
                         break;
                 }
             }
@@ -1555,14 +1555,14 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                 switch (sensor.byteAddr)
                 {
                     case 5:
-                        EntityGizmoShapes.DrawWireBox("armBox", WorldMatrix, s_armSensorOffset, s_armSensorSize, (Color)new Vector4(0f, .2f, 1f, 1f));
+                        EntityGizmoShapes.DrawWireBox("armBox", WorldMatrix, s_armSensorOffset, s_armSensorSize, new Vector4(0f, .2f, 1f, 1f));
                         break;
                     case 6:
-                        EntityGizmoShapes.DrawWireBox("handBox", WorldMatrix, s_handSensorOffset, s_handSensorSize, (Color)new Vector4(0f, 0f, 1f, 1f));
+                        EntityGizmoShapes.DrawWireBox("handBox", WorldMatrix, s_handSensorOffset, s_handSensorSize, new Vector4(0f, 0f, 1f, 1f));
                         break;
                     case 7: break;
                     default:
-                        EntityGizmoShapes.DrawWireBox("fingerBox", WorldMatrix, s_fingerSensorOffset, s_fingerSensorSize, (Color)new Vector4(.1f, .2f, .8f, 1f));
+                        EntityGizmoShapes.DrawWireBox("fingerBox", WorldMatrix, s_fingerSensorOffset, s_fingerSensorSize, new Vector4(.1f, .2f, .8f, 1f));
                         break;
                 }
                 EntitiesGizmo.DrawLine("offsetline", WorldSensorPos, world_rotpointoffset, new Vector4(0, 1, 1, 1));
@@ -1602,7 +1602,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
             Quaternion handSensorWorldRotation = smartgloves.GetMCUComponentForSensorType(6).entityWorldRotation;
             Matrix4x4 matrix = NumericsExtension.ComposeMatrix(eblow, handSensorWorldRotation);
             EntityGizmoShapes.DrawWireBox("handBox", matrix, s_handSensorOffset, s_handSensorSize, Color.blue);
-            EntityGizmoShapes.Pivot("handpivot", matrix, s_handSensorSize.Y, (Vector4)Color.blue);
+            EntityGizmoShapes.Pivot("handpivot", matrix, s_handSensorSize.Y, Color.blue);
             foreach (var sensor in smartgloves.GetAllMCUComponents())
             {
                 Vector3 WorldSensorPos = eblow + qrot.MultiplyWithVector(sensor.entityLocalPosition);
@@ -1624,7 +1624,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                             break;
                         case 6:
                             EntityGizmoShapes.DrawWireBox("handBox", WorldMatrix, s_handSensorOffset, s_handSensorSize, color);
-                            EntityGizmoShapes.Pivot("handpivot", WorldMatrix, s_handSensorSize.Y, (Vector4)color);
+                            EntityGizmoShapes.Pivot("handpivot", WorldMatrix, s_handSensorSize.Y, color);
                             break;
                         case 7: break;
                         default:
