@@ -18,7 +18,7 @@ namespace Entities.Helper
         public static TimeRangeLong GetTimeRangeLong(this WorldAnimatorController controller)
         {
             // A controller's range always starts at zero and spans its duration.
-            return new TimeRangeLong(new TimeLong(0d), new TimeLong((double)controller.duration));
+            return new TimeRangeLong(new TimeLong(0d), new TimeLong(controller.duration));
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Entities.JalvorixCaptureTools.FaceCapture
         {
             // Takes the newest frame from the write queue. When the queue is empty, the frame
             // passed on may be missing.
-            FaceFrame hubFrame = (FaceFrame) GetLatestLiveFrameTyped();
+            FaceFrame hubFrame = GetLatestLiveFrameTyped();
             return faceCaptureFrameToWorldUpdater.CreateLiveInputRoot(hubFrame);
         }
 

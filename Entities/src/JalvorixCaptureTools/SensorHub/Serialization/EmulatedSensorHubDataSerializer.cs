@@ -101,7 +101,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Serialization
         /// </summary>
         public static bool IsSmartsuitProLegacyFrame(Byte[] data)
         {
-            return (int)data[0] >= 30;
+            return data[0] >= 30;
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Serialization
             }
 
             // Second part of the first 4 bytes
-            data[3] = (byte)0x00;
+            data[3] = 0x00;
 
             // Unicast
             if (hubFrame.isUnicast)

@@ -97,7 +97,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro
              * with non better estimate use the first found sensor microsecond as SensorHubFrame timestamp in seconds.
              */
             if (sensorCount > 0)
-                hubFrame.TimeStamp.SetSeconds((float)hubFrame.sensors[0].microseconds / 1e6f);
+                hubFrame.TimeStamp.SetSeconds(hubFrame.sensors[0].microseconds / 1e6f);
 
             if (replaceTimeStamp >= 0)
                 hubFrame.TimeStamp = new TimeLong(replaceTimeStamp);
