@@ -781,30 +781,30 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
             Vector3 armForward = Vector3.Cross(leftt, rightt);
 
             //yaxis opinion
-            var yrightfor = Vector3.Dot(Vector3.UnitY, normalizedLeft);
-            var yleftfor = Vector3.Dot(Vector3.UnitY, normalizedRight);
+            var yleftfor = Vector3.Dot(Vector3.UnitY, normalizedLeft);
+            var yrightfor = Vector3.Dot(Vector3.UnitY, normalizedRight);
 
             //width axis left to right
-            Vector3 leftpalmAxis = elbowR - elbowL;
-            Vector3 rightpalmAxis = rightpos - position;
-            var widthmagnitude = leftpalmAxis.Magnitude();
-            var widthmagnitude2 = rightpalmAxis.Magnitude();
-            var wdot = Vector3.Dot(Vector3.Normalize(leftpalmAxis), Vector3.Normalize(rightpalmAxis));
+            Vector3 elbowAxis = elbowR - elbowL;
+            Vector3 handAxis = rightpos - position;
+            var widthmagnitude = elbowAxis.Magnitude();
+            var widthmagnitude2 = handAxis.Magnitude();
+            var wdot = Vector3.Dot(Vector3.Normalize(elbowAxis), Vector3.Normalize(handAxis));
 
             Vector3 flatplanarleftAxis = new Vector3(leftt.X, 0, leftt.Z);
             Vector3 flatplanarrightAxis = new Vector3(rightt.X, 0, rightt.Z);
 
             float andgleDiff = Vector3.Dot(flatplanarleftAxis, flatplanarrightAxis);
 
-            float singend = -flatplanarleftAxis.Angle(flatplanarrightAxis);
+            float signedAngle = -flatplanarleftAxis.Angle(flatplanarrightAxis);
             // Each horizontal axis, elbow to elbow and hand to hand, is turned 90° about Y to
             // point out of the body. The sign follows the left glove's coil flip state. The two
             // results are summed so either axis can carry the estimate.
             float signangle = Left.IsCoilProCalibrationFlipped() ? 90 : -90;
-            Vector3 matchedleftRotation = NumericsExtension.Euler(0, signangle, 0).MultiplyWithVector(new Vector3(rightpalmAxis.X, 0, rightpalmAxis.Z));
-            Vector3 matchedRightRotation = NumericsExtension.Euler(0, signangle, 0).MultiplyWithVector(new Vector3(leftpalmAxis.X, 0, leftpalmAxis.Z));
+            Vector3 matchedleftRotation = NumericsExtension.Euler(0, signangle, 0).MultiplyWithVector(new Vector3(handAxis.X, 0, handAxis.Z));
+            Vector3 matchedRightRotation = NumericsExtension.Euler(0, signangle, 0).MultiplyWithVector(new Vector3(elbowAxis.X, 0, elbowAxis.Z));
 
-            Vector3 backwardsThing = NumericsExtension.Euler(0, singend / 2f, 0).MultiplyWithVector(flatplanarrightAxis);
+            Vector3 backwardsThing = NumericsExtension.Euler(0, signedAngle / 2f, 0).MultiplyWithVector(flatplanarrightAxis);
 
             float directiveCorrectionLeft = Mathf.Max(0, -forwardDot);
             Vector3 correctionAxisLEFT = (1 - Mathf.Abs(forwardDot)) * backwardsThing;
@@ -1245,19 +1245,19 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                 // iteration.
                 Vector3[] directions = HexagonDirection(false);
                 Vector3[] offsetdirecitons = HexagonDirection(true);
-                var weeee = 0.001f;
+                var step = 0.001f;
                 for (int iteration = 0; iteration < maxIterations; iteration++)
                 {
                     Vector3 refinelocation = currentEnd;
                     var refinelocationmid = mid;
                     for (int offset = 0; offset < offsetdirecitons.Length; offset++)
                     {
-                        Vector3 offsetmid = refinelocationmid + (offsetdirecitons[offset] * weeee);
+                        Vector3 offsetmid = refinelocationmid + (offsetdirecitons[offset] * step);
                         for (int segment = 0; segment < directions.Length; segment++)
                         {
-                            float maxvalue = float.MaxValue;
-                            float minvalue = 0;
-                            Vector3 offsetEnd = refinelocation + (directions[segment] * weeee);
+                            float smallestError = float.MaxValue;
+                            float largestError = 0;
+                            Vector3 offsetEnd = refinelocation + (directions[segment] * step);
                             for (int pose = 0; pose < poses.Length; pose++)
                             {
                                 Vector3 origin = poses[pose].position;
@@ -1267,14 +1267,13 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                                 Plane rotationPlane = poses[pose].plane;
                                 Vector3 planarOffset = offsetmid.ProjectOnPlane(rotationPlane.Normal) + rotationPlane.Normal * rotationPlane.D;
                                 error += (float)Math.Sqrt(Vector3.Distance(offsetmid, planarOffset));
-                                // The names are inverted. maxvalue ends as the smallest error
-                                // across poses and minvalue as the largest, so minmax below is the
-                                // spread of the error. A pivot that fits every pose equally well
-                                // scores lowest.
-                                if (error < maxvalue) maxvalue = error;
-                                if (error > minvalue) minvalue = error;
+                                // smallestError ends as the smallest error across poses and
+                                // largestError as the largest, so minmax below is the spread of the
+                                // error. A pivot that fits every pose equally well scores lowest.
+                                if (error < smallestError) smallestError = error;
+                                if (error > largestError) largestError = error;
                             }
-                            float minmax = minvalue - maxvalue;
+                            float minmax = largestError - smallestError;
                             if (minmax < minerror)
                             {
                                 minerror = (minmax);
