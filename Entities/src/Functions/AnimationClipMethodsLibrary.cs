@@ -48,16 +48,16 @@ namespace Entities.Functions
                         var timeToCompare = (Time)curve.GetBaseKeyAt(1).GetTime();
                         // Times are grouped by whole milliseconds, so 0.0334 s and 0.0336 s both
                         // land on 33.
-                        var stringToCompare = (int)(timeToCompare.GetSeconds() * 1000);
+                        var millisecondsToCompare = (int)(timeToCompare.GetSeconds() * 1000);
                         var count = 1;
-                        if (frameTimesDictionary.ContainsKey(stringToCompare))
+                        if (frameTimesDictionary.ContainsKey(millisecondsToCompare))
                         {
-                            count = frameTimesDictionary[stringToCompare] + 1;
-                            frameTimesDictionary[stringToCompare] = count;
+                            count = frameTimesDictionary[millisecondsToCompare] + 1;
+                            frameTimesDictionary[millisecondsToCompare] = count;
                         }
                         else
                         {
-                            frameTimesDictionary.Add(stringToCompare, count);
+                            frameTimesDictionary.Add(millisecondsToCompare, count);
                         }
 
                         // Keeps the most common time. Ties go to the time that reached that count
