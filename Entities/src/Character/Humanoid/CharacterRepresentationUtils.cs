@@ -29,9 +29,9 @@ namespace Entities.Character.Humanoid
                 Entity entity = rootEntity.GetChild(i);
                 _logger.Debug("[ImportCustomCharacter] inspecting child entity {entity}", entity);
 
-                foreach (ICharacterRepresentation hbr in boneMaps)
+                foreach (ICharacterRepresentation representation in boneMaps)
                 {
-                    ICharacterView view = hbr.GetNewView(entity);
+                    ICharacterView view = representation.GetNewView(entity);
 
                     if (!view.IsValid() || !view.AreRequiredBonesMapped())
                     {
