@@ -323,8 +323,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
         public static TransformComponent GetBoneTransform(HumanoidComponent Humanoid, HumanBodyBone leftsidebone, bool rightHand)
         {
             var humanBodyBoneSide = SIDE(leftsidebone, rightHand);
-            var transform = Humanoid.GetBoneEntity(humanBodyBoneSide).transform;
-            return transform;
+            return Humanoid.GetBoneEntity(humanBodyBoneSide).transform;
         }
 
 
