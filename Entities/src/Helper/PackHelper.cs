@@ -8,12 +8,12 @@ namespace Entities.Helper
         /// <summary>
         /// Packs the specified x and y into a single integer packet.
         /// </summary>
-        /// <param name="value1">value 1.</param>
-        /// <param name="value2">value 2.</param>
+        /// <param name="lowWord">The low 16 bits.</param>
+        /// <param name="highWord">The high 16 bits.</param>
         /// <returns>The packed value.</returns>
-        public static int MakeInt(int value1, int value2)
+        public static int MakeInt(int lowWord, int highWord)
         {
-            return (value2 << 16) | (value1 & 0xFFFF);
+            return (highWord << 16) | (lowWord & 0xFFFF);
         }
 
         /// <summary>
