@@ -166,7 +166,7 @@ namespace Entities.Helper
         /// </summary>
         public static string StringBuildListElements(List<string> elements)
         {
-            var cleanedEnumName = "";
+            var joinedElements = "";
 
             if (elements != null)
             {
@@ -175,17 +175,17 @@ namespace Entities.Helper
                 {
                     if (!first)
                     {
-                        cleanedEnumName += ", " + e;
+                        joinedElements += ", " + e;
                     }
                     else
                     {
                         first = false;
-                        cleanedEnumName += StringUtils.CleanCapitalizationCase(e);
+                        joinedElements += StringUtils.CleanCapitalizationCase(e);
                     }
                 }
             }
 
-            return cleanedEnumName;
+            return joinedElements;
         }
 
         public static string BoolToDisplayValue(string element, string trueDisplayValue = "Yes", string falseDisplayValue = "No")
