@@ -90,8 +90,8 @@ namespace Entities.Helper
                 return;
             }
             // Be Aware that convernting LastSystemTimestamp from ticks to seconds will lead to an inaccuracy
-            LiveActionTimeInfo tuple = new LiveActionTimeInfo(new TimeLong((double)liveAction.LastSystemTimestamp / Stopwatch.Frequency), liveAction.LastHardwareTimestamp);
-            actionTimes.Add(liveAction, tuple);
+            LiveActionTimeInfo timeInfo = new LiveActionTimeInfo(new TimeLong((double)liveAction.LastSystemTimestamp / Stopwatch.Frequency), liveAction.LastHardwareTimestamp);
+            actionTimes.Add(liveAction, timeInfo);
         }
 
         public virtual void StartRecording(World world, TimeLong referenceStartTime)
@@ -113,11 +113,11 @@ namespace Entities.Helper
             foreach (KeyValuePair<BaseLiveAction, LiveActionTimeInfo> kvp in actionTimes)
             {
                 BaseLiveAction liveAction = kvp.Key;
-                LiveActionTimeInfo tuple = kvp.Value;
+                LiveActionTimeInfo timeInfo = kvp.Value;
 
                 // Be Aware that convernting LastSystemTimestamp from ticks to seconds will lead to an inaccuracy
                 var systemStopTime = (double)liveAction.LastSystemTimestamp / Stopwatch.Frequency;
-                tuple.SetStopTimes(new TimeLong(systemStopTime), liveAction.LastHardwareTimestamp);
+                timeInfo.SetStopTimes(new TimeLong(systemStopTime), liveAction.LastHardwareTimestamp);
             }
         }
 
