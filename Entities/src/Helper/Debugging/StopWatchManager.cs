@@ -55,7 +55,7 @@ namespace Entities.Helper.Debugging
 
 			entry.numberOfHits += 1;
 			// The index wraps into the 8 slots. Slot 0 is filled first on every eighth hit.
-			entry.averageTime[entry.numberOfHits % 8] = entry.stopwatch.ElapsedMilliseconds;
+			entry.averageTime[entry.numberOfHits % NUMBER_OF_SAMPLES] = entry.stopwatch.ElapsedMilliseconds;
 
 			// Slot 0 counts hits in the current window. After more than 1 s, that count moves into
 			// one of slots 1 to 7 and slot 0 restarts.
