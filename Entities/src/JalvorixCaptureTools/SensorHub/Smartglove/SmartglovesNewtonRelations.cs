@@ -1497,12 +1497,12 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                 // rotation back to the sensor rotation.
                 Quaternion sensorworldrotation = bone.rotation * Quaternion.Inverse(EntityMathematics.Extensions.NumericsExtension.Euler(byteSensor.calibrationOffset));
                 Matrix4x4 sensorMatrix = NumericsExtension.ComposeMatrix(sensorworldposition, sensorworldrotation);
-                switch ((byte)i)
+                switch (i)
                 {
-                    case 5:
+                    case ARM_BONE_ID:
                         EntityGizmoShapes.DrawWireBox("armBox", sensorMatrix, s_armSensorOffset, s_armSensorSize, new Vector4(0f, 1f, .1f, .6f));
                         break;
-                    case 6:
+                    case HAND_BONE_ID:
                         EntityGizmoShapes.DrawWireBox("handBox", sensorMatrix, s_handSensorOffset, s_handSensorSize, new Vector4(0f, 1f, .1f, .6f));
                         break;
                     default:
@@ -1536,12 +1536,12 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
 
                 // The hand sensor at 6 keeps the mesh rotation alone. All others add their local
                 // rotation.
-                if (sensor.byteAddr != 6)
+                if (sensor.byteAddr != HAND_BONE_ID)
                     WorldSensorLocalRot *= sensor.entityLocalRotation;
                 // The coil arm sensor is placed about the world origin with a fixed 90° X turn,
                 // independent of the wrist. Its case draws no box, but the offset line is still
                 // drawn.
-                if (sensor.byteAddr == 7)
+                if (sensor.byteAddr == ARM_SENSOR_ID)
                 {
                     Quaternion armrotation = NumericsExtension.Euler(90, 0, 0);
                     WorldSensorPos = armrotation.MultiplyWithVector(sensor.entityLocalPosition);
@@ -1552,13 +1552,13 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                 Vector3 world_rotpointoffset = NumericsExtension.MultiplyPoint(WorldMatrix, EntityMathematics.Extensions.NumericsExtension.Euler(sensor.calibrationOffset).MultiplyWithVector(-sensor.positionOffset));
                 switch (sensor.byteAddr)
                 {
-                    case 5:
+                    case ARM_BONE_ID:
                         EntityGizmoShapes.DrawWireBox("armBox", WorldMatrix, s_armSensorOffset, s_armSensorSize, new Vector4(0f, .2f, 1f, 1f));
                         break;
-                    case 6:
+                    case HAND_BONE_ID:
                         EntityGizmoShapes.DrawWireBox("handBox", WorldMatrix, s_handSensorOffset, s_handSensorSize, new Vector4(0f, 0f, 1f, 1f));
                         break;
-                    case 7: break;
+                    case ARM_SENSOR_ID: break;
                     default:
                         EntityGizmoShapes.DrawWireBox("fingerBox", WorldMatrix, s_fingerSensorOffset, s_fingerSensorSize, new Vector4(.1f, .2f, .8f, 1f));
                         break;
@@ -1597,7 +1597,7 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
             Vector3 eblow = armSensorPosition + qrot.MultiplyWithVector(-armMcu.entityLocalPosition);
             EntitiesGizmo.DrawText("residual", armSensorPosition, armSensorInWorld.GetEmfResidual().ToString("0.0"), 2, 0);
 
-            Quaternion handSensorWorldRotation = smartgloves.GetMCUComponentForSensorType(6).entityWorldRotation;
+            Quaternion handSensorWorldRotation = smartgloves.GetMCUComponentForSensorType(HAND_BONE_ID).entityWorldRotation;
             Matrix4x4 matrix = NumericsExtension.ComposeMatrix(eblow, handSensorWorldRotation);
             EntityGizmoShapes.DrawWireBox("handBox", matrix, s_handSensorOffset, s_handSensorSize, Color.blue);
             EntityGizmoShapes.Pivot("handpivot", matrix, s_handSensorSize.Y, Color.blue);
@@ -1606,9 +1606,9 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                 Vector3 WorldSensorPos = eblow + qrot.MultiplyWithVector(sensor.entityLocalPosition);
                 Quaternion WorldSensorLocalRot = qrot;
 
-                if (sensor.byteAddr != 6)
+                if (sensor.byteAddr != HAND_BONE_ID)
                     WorldSensorLocalRot *= sensor.entityLocalRotation;
-                if (sensor.byteAddr != 7)
+                if (sensor.byteAddr != ARM_SENSOR_ID)
                 {
                     if (sensor.IsEMFSaturated || sensor.magnetometerOverflow)
                         color = Color.red;
@@ -1617,14 +1617,14 @@ namespace Entities.JalvorixCaptureTools.SensorHub.Smartglove
                     Vector3 world_rotpointoffset = NumericsExtension.MultiplyPoint(WorldMatrix, EntityMathematics.Extensions.NumericsExtension.Euler(sensor.calibrationOffset).MultiplyWithVector(-sensor.positionOffset));
                     switch (sensor.byteAddr)
                     {
-                        case 5:
+                        case ARM_BONE_ID:
                             EntityGizmoShapes.DrawWireBox("armBox", WorldMatrix, s_armSensorOffset, s_armSensorSize, color);
                             break;
-                        case 6:
+                        case HAND_BONE_ID:
                             EntityGizmoShapes.DrawWireBox("handBox", WorldMatrix, s_handSensorOffset, s_handSensorSize, color);
                             EntityGizmoShapes.Pivot("handpivot", WorldMatrix, s_handSensorSize.Y, color);
                             break;
-                        case 7: break;
+                        case ARM_SENSOR_ID: break;
                         default:
                             EntityGizmoShapes.DrawWireBox("fingerBox", WorldMatrix, s_fingerSensorOffset, s_fingerSensorSize, color);
                             break;
