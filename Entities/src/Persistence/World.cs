@@ -545,8 +545,8 @@ namespace Entities.Persistence
 									// of the layer. It then gets new action and layer guids, so it
 									// does not clash with the live original, and it spans the
 									// whole recording.
-									var layerbb = dataSerializer.Serialize(typedLayer);
-									newLayer = dataSerializer.Deserialize<TimeActionInstanceLayer>(layerbb);
+									var serializedLayer = dataSerializer.Serialize(typedLayer);
+									newLayer = dataSerializer.Deserialize<TimeActionInstanceLayer>(serializedLayer);
 									newLayer.action.ChangeId(GuidFactory.GenerateUniqueGuid());
 									newLayer.range = new TimeRangeLong(TimeLong.zero, recordingDuration.duration);
 								}
@@ -630,14 +630,14 @@ namespace Entities.Persistence
 					// Memory profiling using serialization
 					if (DO_RECORDING_MEMORY_MEASURE)
 					{
-						var aBb = dataSerializer.Serialize(clip);
-						var td =  new EntityTypes.Time(clip.GetDuration());
-						_logger.Information($"newActorClip {clip.name} length {td} size is {aBb.Length} bytes");
+						var serializedClip = dataSerializer.Serialize(clip);
+						var duration =  new EntityTypes.Time(clip.GetDuration());
+						_logger.Information($"newActorClip {clip.name} length {duration} size is {serializedClip.Length} bytes");
 					}
 					else
 					{
-						var td =  new EntityTypes.Time(clip.GetDuration());
-						_logger.Information($"newActorClip {clip.name} length {td}");
+						var duration =  new EntityTypes.Time(clip.GetDuration());
+						_logger.Information($"newActorClip {clip.name} length {duration}");
 					}
 				}
 
