@@ -811,8 +811,7 @@ namespace Entities.Persistence
 			// fraction returned lies between 0 and 1.
 			long dt = accumUpdateTicks - updateTicks;
 			float nextAccumUpdateTime = Math.Min(World.UPDATE_DT, (float)(dt) / Stopwatch.Frequency);
-			float ret = nextAccumUpdateTime / World.UPDATE_DT;
-			return ret;
+			return nextAccumUpdateTime / World.UPDATE_DT;
 		}
 
 		/// <summary>
