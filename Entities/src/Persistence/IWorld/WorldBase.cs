@@ -1550,10 +1550,10 @@ namespace Entities.Persistence.IWorld
 				for (int l = 0; l < liveactor.layers.Count; l++)
 				{
 					var layer = liveactor.layers[l];
-					var ar = layer.animatables.Find(x => x.target.component == animatableComponent);
-					if (ar != null)
+					var animatableReference = layer.animatables.Find(x => x.target.component == animatableComponent);
+					if (animatableReference != null)
 					{
-						ReferenceKey = ar.GetKey();
+						ReferenceKey = animatableReference.GetKey();
 						usedLayer = layer;
 						if (first)
 							return liveactor;
@@ -1577,10 +1577,10 @@ namespace Entities.Persistence.IWorld
 					for (int l = 0; l < item.layers.Count; l++)
 					{
 						var layer = item.layers[l];
-						var ar = layer.animatables.Find(x => x.target.component == animatableComponent);
-						if (ar != null)
+						var animatableReference = layer.animatables.Find(x => x.target.component == animatableComponent);
+						if (animatableReference != null)
 						{
-							ReferenceKey = ar.GetKey();
+							ReferenceKey = animatableReference.GetKey();
 							usedLayer = layer;
 							return actorClip;
 						}
@@ -2442,20 +2442,20 @@ namespace Entities.Persistence.IWorld
 						PairNewtonWithBodyCapture(ghost.GetComponent<NewtonComponent>(), liveInput);
 					break;
 				case SmartgloveLiveAction:
-					var su = syncedRootEntity.GetComponent<SmartglovesComponent>();
+					var smartglovesComponent = syncedRootEntity.GetComponent<SmartglovesComponent>();
 					if (ghost == null)
-						ghost = EntityFactory.CreateSmartglovesGhost(liveAction.name + " Ghost", su, initialState);
-					AddGhostToDictionaries(liveAction, su, ghost);
+						ghost = EntityFactory.CreateSmartglovesGhost(liveAction.name + " Ghost", smartglovesComponent, initialState);
+					AddGhostToDictionaries(liveAction, smartglovesComponent, ghost);
 					if (!IsLiveActionManuallyPaired(liveAction))
-						PairNewtonWithSmartglove(ghost.GetComponent<NewtonComponent>(), su);
+						PairNewtonWithSmartglove(ghost.GetComponent<NewtonComponent>(), smartglovesComponent);
 					break;
 				case FaceCaptureLiveAction:
-					var fc = syncedRootEntity.GetComponent<FaceCaptureComponent>();
+					var faceCaptureComponent = syncedRootEntity.GetComponent<FaceCaptureComponent>();
 					if (ghost == null)
-						ghost = EntityFactory.CreateFaceCaptureGhost(liveAction.name + " Ghost", fc, initialState);
-					AddGhostToDictionaries(liveAction, fc, ghost);
+						ghost = EntityFactory.CreateFaceCaptureGhost(liveAction.name + " Ghost", faceCaptureComponent, initialState);
+					AddGhostToDictionaries(liveAction, faceCaptureComponent, ghost);
 					if (!IsLiveActionManuallyPaired(liveAction))
-						PairNewtonWithFaceCapture(ghost.GetComponent<NewtonComponent>(), fc);
+						PairNewtonWithFaceCapture(ghost.GetComponent<NewtonComponent>(), faceCaptureComponent);
 					break;
 				case CoilProLiveAction _:
 					// do nothing
