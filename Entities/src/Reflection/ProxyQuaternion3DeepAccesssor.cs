@@ -103,17 +103,17 @@ namespace Entities.Reflection
             // The quaternion is copied, one component changed, and the copy written back to the
             // parent; an unknown path writes back the unchanged value. value must be a boxed
             // float.
-            var matrix = (Quaternion)_parent.GetValue();
+            var quaternion = (Quaternion)_parent.GetValue();
             if (_path == "X")
-                matrix.X = (float)value;
+                quaternion.X = (float)value;
             else if (_path == "Y")
-                matrix.Y = (float)value;
+                quaternion.Y = (float)value;
             else if (_path == "Z")
-                matrix.Z = (float)value;
+                quaternion.Z = (float)value;
             else if (_path == "W")
-                matrix.W = (float)value;
+                quaternion.W = (float)value;
             
-            _parent.SetValue(matrix);
+            _parent.SetValue(quaternion);
         }
     }
 }

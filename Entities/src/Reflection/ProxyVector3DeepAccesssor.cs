@@ -101,15 +101,15 @@ namespace Entities.Reflection
             // The vector is copied, one component changed, and the copy written back to the
             // parent; an unknown path writes back the unchanged value. value must be a boxed
             // float.
-            var matrix = (Vector3)_parent.GetValue();
+            var vector = (Vector3)_parent.GetValue();
             if (_path == "X")
-                matrix.X = (float)value;
+                vector.X = (float)value;
             else if (_path == "Y")
-                matrix.Y = (float)value;
+                vector.Y = (float)value;
             else if (_path == "Z")
-                matrix.Z = (float)value;
+                vector.Z = (float)value;
             
-            _parent.SetValue(matrix);
+            _parent.SetValue(vector);
         }
     }
 }
