@@ -221,12 +221,12 @@ namespace Entities.Connection
 
             foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
             {
-                var ph = ni.GetPhysicalAddress().ToString();
-                if (!(string.IsNullOrWhiteSpace(ph) || ph.Length < 12))
+                var mac = ni.GetPhysicalAddress().ToString();
+                if (!(string.IsNullOrWhiteSpace(mac) || mac.Length < 12))
                 {
                     var type = ni.NetworkInterfaceType;
 
-                    bool isVirtual = NetworkHelper.KnownVirtualName(ni.Name) || NetworkHelper.KnownVirtualMACPrefix(ph);
+                    bool isVirtual = NetworkHelper.KnownVirtualName(ni.Name) || NetworkHelper.KnownVirtualMACPrefix(mac);
                     if (isVirtual)
                     {
                         logger?.Invoke($"{ni.Name}: Type: {ni.NetworkInterfaceType} MAC: {ni.GetPhysicalAddress()} <----- VIRTUAL (IGNORE)");
@@ -236,12 +236,12 @@ namespace Entities.Connection
                     if (ethernetMAC == null && (type == NetworkInterfaceType.Ethernet3Megabit || type == NetworkInterfaceType.FastEthernetFx || type == NetworkInterfaceType.FastEthernetT || type == NetworkInterfaceType.Ethernet || type == NetworkInterfaceType.GigabitEthernet))
                     {
                         logger?.Invoke($"{ni.Name}: Type: {ni.NetworkInterfaceType} MAC: {ni.GetPhysicalAddress()} <----- THIS ETHERNET");
-                        ethernetMAC = ph;
+                        ethernetMAC = mac;
                     }
                     else if (wifiMAC == null && type == NetworkInterfaceType.Wireless80211)
                     {
                         logger?.Invoke($"{ni.Name}: Type: {ni.NetworkInterfaceType} MAC: {ni.GetPhysicalAddress()} <----- THIS WIFI");
-                        wifiMAC = ph;
+                        wifiMAC = mac;
                     }
                     else
                     {

@@ -89,8 +89,8 @@ namespace Entities.Connection.Receivers
 
             // The face frame is JSON nested inside the payload of the outer API message, so it is
             // decoded twice.
-            var api = serializer.Deserialize<RemoteApiMessage>(data.data);
-            var faceFrameDTO = serializer.Deserialize<FaceFrameDTO>(api.payload);
+            var apiMessage = serializer.Deserialize<RemoteApiMessage>(data.data);
+            var faceFrameDTO = serializer.Deserialize<FaceFrameDTO>(apiMessage.payload);
 
             FaceFrame faceFrame;
             var ipStr = data.endPoint.Address.ToString();
