@@ -14,75 +14,75 @@ namespace Entities.Enumerators
         {
             // The first group is values 0 to 7 in ascending order. Callers that index by position
             // depend on this order, so reordering changes which bone each position maps to.
-            yield return (HumanBodyBone)0;
-            yield return (HumanBodyBone)1;
-            yield return (HumanBodyBone)2;
-            yield return (HumanBodyBone)3;
-            yield return (HumanBodyBone)4;
-            yield return (HumanBodyBone)5;
-            yield return (HumanBodyBone)6;
-            yield return (HumanBodyBone)7;
+            yield return HumanBodyBone.Hips;
+            yield return HumanBodyBone.Spine;
+            yield return HumanBodyBone.Spine2;
+            yield return HumanBodyBone.Spine3;
+            yield return HumanBodyBone.Chest;
+            yield return HumanBodyBone.Neck;
+            yield return HumanBodyBone.Head;
+            yield return HumanBodyBone.LeftUpperLeg;
 
             // The odd values 9, 11 and 13 come before the even values 8, 10, 12 and 14. Value 15
             // follows them.
-            yield return (HumanBodyBone)9;
-            yield return (HumanBodyBone)11;
-            yield return (HumanBodyBone)13;
-            yield return (HumanBodyBone)8;
-            yield return (HumanBodyBone)10;
-            yield return (HumanBodyBone)12;
-            yield return (HumanBodyBone)14;
-            yield return (HumanBodyBone)15;
+            yield return HumanBodyBone.LeftLowerLeg;
+            yield return HumanBodyBone.LeftFoot;
+            yield return HumanBodyBone.LeftToes;
+            yield return HumanBodyBone.RightUpperLeg;
+            yield return HumanBodyBone.RightLowerLeg;
+            yield return HumanBodyBone.RightFoot;
+            yield return HumanBodyBone.RightToes;
+            yield return HumanBodyBone.LeftShoulder;
 
             // This block is every odd value from 17 through 59, ascending, which is 22 entries.
-            yield return (HumanBodyBone)17;
-            yield return (HumanBodyBone)19;
-            yield return (HumanBodyBone)21;
-            yield return (HumanBodyBone)23;
-            yield return (HumanBodyBone)25;
-            yield return (HumanBodyBone)27;
-            yield return (HumanBodyBone)29;
-            yield return (HumanBodyBone)31;
-            yield return (HumanBodyBone)33;
-            yield return (HumanBodyBone)35;
-            yield return (HumanBodyBone)37;
-            yield return (HumanBodyBone)39;
-            yield return (HumanBodyBone)41;
-            yield return (HumanBodyBone)43;
-            yield return (HumanBodyBone)45;
-            yield return (HumanBodyBone)47;
-            yield return (HumanBodyBone)49;
-            yield return (HumanBodyBone)51;
-            yield return (HumanBodyBone)53;
-            yield return (HumanBodyBone)55;
-            yield return (HumanBodyBone)57;
-            yield return (HumanBodyBone)59;
+            yield return HumanBodyBone.LeftUpperArm;
+            yield return HumanBodyBone.LeftLowerArm;
+            yield return HumanBodyBone.LeftHand;
+            yield return HumanBodyBone.LeftThumbMetacarpal;
+            yield return HumanBodyBone.LeftThumbProximal;
+            yield return HumanBodyBone.LeftThumbDistal;
+            yield return HumanBodyBone.LeftIndexMetacarpal;
+            yield return HumanBodyBone.LeftIndexProximal;
+            yield return HumanBodyBone.LeftIndexIntermediate;
+            yield return HumanBodyBone.LeftIndexDistal;
+            yield return HumanBodyBone.LeftMiddleMetacarpal;
+            yield return HumanBodyBone.LeftMiddleProximal;
+            yield return HumanBodyBone.LeftMiddleIntermediate;
+            yield return HumanBodyBone.LeftMiddleDistal;
+            yield return HumanBodyBone.LeftRingMetacarpal;
+            yield return HumanBodyBone.LeftRingProximal;
+            yield return HumanBodyBone.LeftRingIntermediate;
+            yield return HumanBodyBone.LeftRingDistal;
+            yield return HumanBodyBone.LeftLittleMetacarpal;
+            yield return HumanBodyBone.LeftLittleProximal;
+            yield return HumanBodyBone.LeftLittleIntermediate;
+            yield return HumanBodyBone.LeftLittleDistal;
 
             // This block is every even value from 16 through 60, ascending, which is 23 entries.
             // The whole sequence is 61 entries, covering 0 to 60 with each value once.
-            yield return (HumanBodyBone)16;
-            yield return (HumanBodyBone)18;
-            yield return (HumanBodyBone)20;
-            yield return (HumanBodyBone)22;
-            yield return (HumanBodyBone)24;
-            yield return (HumanBodyBone)26;
-            yield return (HumanBodyBone)28;
-            yield return (HumanBodyBone)30;
-            yield return (HumanBodyBone)32;
-            yield return (HumanBodyBone)34;
-            yield return (HumanBodyBone)36;
-            yield return (HumanBodyBone)38;
-            yield return (HumanBodyBone)40;
-            yield return (HumanBodyBone)42;
-            yield return (HumanBodyBone)44;
-            yield return (HumanBodyBone)46;
-            yield return (HumanBodyBone)48;
-            yield return (HumanBodyBone)50;
-            yield return (HumanBodyBone)52;
-            yield return (HumanBodyBone)54;
-            yield return (HumanBodyBone)56;
-            yield return (HumanBodyBone)58;
-            yield return (HumanBodyBone)60;
+            yield return HumanBodyBone.RightShoulder;
+            yield return HumanBodyBone.RightUpperArm;
+            yield return HumanBodyBone.RightLowerArm;
+            yield return HumanBodyBone.RightHand;
+            yield return HumanBodyBone.RightThumbMetacarpal;
+            yield return HumanBodyBone.RightThumbProximal;
+            yield return HumanBodyBone.RightThumbDistal;
+            yield return HumanBodyBone.RightIndexMetacarpal;
+            yield return HumanBodyBone.RightIndexProximal;
+            yield return HumanBodyBone.RightIndexIntermediate;
+            yield return HumanBodyBone.RightIndexDistal;
+            yield return HumanBodyBone.RightMiddleMetacarpal;
+            yield return HumanBodyBone.RightMiddleProximal;
+            yield return HumanBodyBone.RightMiddleIntermediate;
+            yield return HumanBodyBone.RightMiddleDistal;
+            yield return HumanBodyBone.RightRingMetacarpal;
+            yield return HumanBodyBone.RightRingProximal;
+            yield return HumanBodyBone.RightRingIntermediate;
+            yield return HumanBodyBone.RightRingDistal;
+            yield return HumanBodyBone.RightLittleMetacarpal;
+            yield return HumanBodyBone.RightLittleProximal;
+            yield return HumanBodyBone.RightLittleIntermediate;
+            yield return HumanBodyBone.RightLittleDistal;
         }
         IEnumerator IEnumerable.GetEnumerator()
         {

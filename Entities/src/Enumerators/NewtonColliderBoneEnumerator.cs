@@ -12,32 +12,32 @@ namespace Entities.Enumerators
     {
         public IEnumerator<HumanBodyBone> GetEnumerator()
         {
-            yield return (HumanBodyBone)0;
-            yield return (HumanBodyBone)1;
-            yield return (HumanBodyBone)2;
-            yield return (HumanBodyBone)3;
-            yield return (HumanBodyBone)4;
-            yield return (HumanBodyBone)5;
-            yield return (HumanBodyBone)6;
-            yield return (HumanBodyBone)7;
+            yield return HumanBodyBone.Hips;
+            yield return HumanBodyBone.Spine;
+            yield return HumanBodyBone.Spine2;
+            yield return HumanBodyBone.Spine3;
+            yield return HumanBodyBone.Chest;
+            yield return HumanBodyBone.Neck;
+            yield return HumanBodyBone.Head;
+            yield return HumanBodyBone.LeftUpperLeg;
 
             // Values 9 and 11 come before 8, 10 and 12, and then comes 15. This block skips 13 and
             // 14.
-            yield return (HumanBodyBone)9;
-            yield return (HumanBodyBone)11;
-            yield return (HumanBodyBone)8;
-            yield return (HumanBodyBone)10;
-            yield return (HumanBodyBone)12;
-            yield return (HumanBodyBone)15;
+            yield return HumanBodyBone.LeftLowerLeg;
+            yield return HumanBodyBone.LeftFoot;
+            yield return HumanBodyBone.RightUpperLeg;
+            yield return HumanBodyBone.RightLowerLeg;
+            yield return HumanBodyBone.RightFoot;
+            yield return HumanBodyBone.LeftShoulder;
 
             // Values 17, 19 and 21 come before 16, 18, 20 and 22. The sequence totals 21 entries.
-            yield return (HumanBodyBone)17;
-            yield return (HumanBodyBone)19;
-            yield return (HumanBodyBone)21;
-            yield return (HumanBodyBone)16;
-            yield return (HumanBodyBone)18;
-            yield return (HumanBodyBone)20;
-            yield return (HumanBodyBone)22;
+            yield return HumanBodyBone.LeftUpperArm;
+            yield return HumanBodyBone.LeftLowerArm;
+            yield return HumanBodyBone.LeftHand;
+            yield return HumanBodyBone.RightShoulder;
+            yield return HumanBodyBone.RightUpperArm;
+            yield return HumanBodyBone.RightLowerArm;
+            yield return HumanBodyBone.RightHand;
         }
         IEnumerator IEnumerable.GetEnumerator()
         {
