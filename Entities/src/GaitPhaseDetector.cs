@@ -41,10 +41,10 @@ public class GaitPhaseDetector
 
         var list = sampleWindow.ToList();
 
-        // Despite the names, the first half takes Gyro.X and the second half takes Accel.Y; the
-        // reference curves are laid out in that same order.
-        var accelZ = list.Select(s => s.Gyro.X).ToArray();
-        var gyroX = list.Select(s => s.Accel.Y).ToArray();
+        // The first half takes Gyro.X and the second half takes Accel.Y; the reference curves are
+        // laid out in that same order.
+        var gyroX = list.Select(s => s.Gyro.X).ToArray();
+        var accelY = list.Select(s => s.Accel.Y).ToArray();
         string floatArray(float[] arr)
         {
             StringBuilder builder = new StringBuilder();
@@ -60,8 +60,8 @@ public class GaitPhaseDetector
         // Layout is [0..9] from the first series and [10..19] from the second, so WindowSize must
         // stay 10 to fill the 20-slot array exactly.
         var concatCurve = new float[20];
-        Array.Copy(accelZ, 0, concatCurve, 0, WindowSize);
-        Array.Copy(gyroX, 0, concatCurve, WindowSize, WindowSize);
+        Array.Copy(gyroX, 0, concatCurve, 0, WindowSize);
+        Array.Copy(accelY, 0, concatCurve, WindowSize, WindowSize);
 
 
         // The returned string is discarded, so this call has no effect on the result.
