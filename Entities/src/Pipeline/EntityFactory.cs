@@ -645,18 +645,18 @@ namespace Entities.Pipeline
             var mesh = GetCachedResourceMeshComponent(NewtonResource.Newton.HeadMesh);
             if (!s_newtonHeadMeshCacheEditedOnce)
             {
-                var vertex = mesh.vertices;
+                var vertices = mesh.vertices;
                 var teeth = mesh.VerticesWithMaterials(new int[] { 0, 2, 3 });
                 for (int i = 0; i < teeth.Length; i++)
                 {
-                    var vert = vertex[teeth[i]];
-                    vert.Z *= NEWTON_HEAD_MESH_TEETH_SCALE_Z;
+                    var vertex = vertices[teeth[i]];
+                    vertex.Z *= NEWTON_HEAD_MESH_TEETH_SCALE_Z;
                     // Vector3 is a struct, so the changed value must be written back into the
                     // array.
-                    vertex[teeth[i]] = vert;
+                    vertices[teeth[i]] = vertex;
                 }
                 // The array is reassigned so the mesh receives the edited vertices.
-                mesh.vertices = vertex;
+                mesh.vertices = vertices;
 
                 s_newtonHeadMeshCacheEditedOnce = true;
             }
