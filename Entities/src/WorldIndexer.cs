@@ -125,9 +125,9 @@ internal void DeIndexEntityComponentReference(Guid componentId,IComponentReferen
 /// <summary>
 /// For when the entity id is changing, e.g. paste over
 /// </summary>
-/// <param name="oldGui"></param>
+/// <param name="oldGuid"></param>
 /// <param name="newGuid"></param>
-internal void UpdateEntityReferenceIds(Guid oldGui,Guid newGuid){var foundReferencesFromOldGuid=guidToEntityReference[oldGui];guidToEntityReference.Remove(oldGui);guidToEntityReference.Add(newGuid,foundReferencesFromOldGuid);foreach(var foundReference in foundReferencesFromOldGuid){foundReference.Internal_UpdateId();}}
+internal void UpdateEntityReferenceIds(Guid oldGuid,Guid newGuid){var foundReferencesFromOldGuid=guidToEntityReference[oldGuid];guidToEntityReference.Remove(oldGuid);guidToEntityReference.Add(newGuid,foundReferencesFromOldGuid);foreach(var foundReference in foundReferencesFromOldGuid){foundReference.Internal_UpdateId();}}
 /// <summary>
 /// The basic simple way of clearing references. Does not trigger event, as this is called inside other reference operations.
 /// </summary>

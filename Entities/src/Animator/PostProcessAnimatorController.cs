@@ -270,14 +270,14 @@ namespace Entities.Animator
             _dataEvent.Set();
         }
 
-        public void ChangeRequest(BasePostProcessLayer postProcessayer, Helper.TimeRangeLong changeTimeRange,
+        public void ChangeRequest(BasePostProcessLayer postProcessLayer, Helper.TimeRangeLong changeTimeRange,
             bool inClipSpace = false)
         {
-            var postLayer = sceneLayers.Find(e => e == postProcessayer);
+            var postLayer = sceneLayers.Find(e => e == postProcessLayer);
             if (postLayer == null)
             {
                 _logger.Warning(
-                    $"[ChangeRequest] requested post process locomotion layer {postProcessayer.guid} is not registered");
+                    $"[ChangeRequest] requested post process locomotion layer {postProcessLayer.guid} is not registered");
                 return;
             }
 
