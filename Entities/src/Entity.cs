@@ -831,7 +831,7 @@ namespace Entities
         /// <summary>
         /// Direct parent only, unlike IsParent.
         /// </summary>
-        public bool IsChildOf(Entity trans) => parent == trans;
+        public bool IsChildOf(Entity entity) => parent == entity;
 
         public Entity GetChild(int index) => children[index];
 

@@ -24,13 +24,13 @@ namespace Entities.Enumerators
         /// childCount is read again on every loop pass, so changing the hierarchy mid-walk changes
         /// what gets visited.
         /// </summary>
-        private IEnumerable<Entity> ChildEnum(Entity trans)
+        private IEnumerable<Entity> ChildEnum(Entity entity)
         {
-            yield return trans;
-            for (int i = 0; i < trans.childCount; i++)
+            yield return entity;
+            for (int i = 0; i < entity.childCount; i++)
             {
-                foreach (Entity childTransform in ChildEnum(trans.GetChild(i)))
-                    yield return childTransform;
+                foreach (Entity descendant in ChildEnum(entity.GetChild(i)))
+                    yield return descendant;
             }
         }
 
