@@ -954,17 +954,17 @@ namespace Entities.Persistence
 					// at 0 and 1 on X give 2. With no occupied roots the result is the origin.
 					while (true)
 					{
-						float dist = FREE_SPOT_SEARCH_STEP;
+						float nearestDistance = FREE_SPOT_SEARCH_STEP;
 						foreach (var transformcomponent in transformComponents)
 						{
-							var newtonPos = Vector3.Distance(potential, transformcomponent.position);
-							if (newtonPos < dist)
+							var distance = Vector3.Distance(potential, transformcomponent.position);
+							if (distance < nearestDistance)
 							{
-								dist = newtonPos;
+								nearestDistance = distance;
 							}
 						}
 
-						if (dist > (FREE_SPOT_SEARCH_STEP / 2f))
+						if (nearestDistance > (FREE_SPOT_SEARCH_STEP / 2f))
 						{
 							return potential;
 						}
