@@ -479,7 +479,7 @@ namespace Entities.Persistence
 
 				float progressLoopStart = 0.15f;
 
-				var progressPerStep = 0.2f / (recordedClips.Count > 0 ? (float)recordedClips.Count : 1);
+				var progressPerStep = 0.2f / (recordedClips.Count > 0 ? recordedClips.Count : 1);
 
 				foreach (var action in liveActionRecordSet)
 				{
