@@ -1770,8 +1770,7 @@ namespace Entities.Persistence
 			int start = path.IndexOf(SerializedPropertyChange.PathSeparatorChar, 0);
 			int end = path.IndexOf(SerializedPropertyChange.PathSeparatorChar, start + 1);
 
-			Guid guid = new Guid(path.Substring((start + 1), end - (start + 1)));
-			return guid;
+			return new Guid(path.Substring((start + 1), end - (start + 1)));
 		}
 
 		/// <summary>
