@@ -2519,9 +2519,9 @@ namespace Entities.Persistence.IWorld
 				}
 			}
 
-			for(int e = 0; e < RootEntities.Count; e++)
+			for(int i = 0; i < RootEntities.Count; i++)
 			{
-				var entity = RootEntities[e];
+				var entity = RootEntities[i];
 				TryToUpdateRetargetedCustomCharacter(entity);
 			}
 		}
