@@ -246,8 +246,8 @@ namespace Entities.ExposedDetails
                 }
                 else if (names[i] is int)
                 {
-                    int name = (int)names[i];
-                    stringBuilder.Append('[').Append(name).Append(']');
+                    int index = (int)names[i];
+                    stringBuilder.Append('[').Append(index).Append(']');
                 }
                 // A separator goes only between names, so the tag never ends with one; with no
                 // names it ends with the separator after the guid.
