@@ -128,7 +128,7 @@ namespace Entities.Persistence.IWorld
         /// <summary>
         /// Periodically check if the observed live actions are still receiving inputs
         /// </summary>
-        private void CheckSyncedLiveEntityState(object obj)
+        private void CheckSyncedLiveEntityState(object state)
         {
             // Runs on a thread-pool timer thread; the lock keeps add and remove from changing the
             // list during the loop.
