@@ -468,7 +468,6 @@ namespace Entities.Animation.Actions.LiveActions
             TimeLong advance = new TimeLong(sinceLast);
             recordingBaseTimestamp = LastHardwareTimestamp + advance;
 
-            // bug#17335: Wrong Target Star When Select BodyCapture Actor
             // this will ensure we have the same TimeStamp for recording that we have
             // on our device.
             if(liveTargetReference.component != null)
