@@ -1048,10 +1048,10 @@ namespace Entities.Animation.Constraints
             var rightUpLegDiff = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
             var spineFwDirection = Vector3.Cross(spineUpDirection, rightUpLegDiff);
 
-            // 0.017453292 is π/180, so the inputs are degrees turned into radians: 10 gives about
+            // Deg2Rad is π/180, so the inputs are degrees turned into radians: 10 gives about
             // 0.1745.
-            float extrusionDegrees = 0.017453292f * extrusion;
-            float sideShiftDegrees = 0.017453292f * sideShift;
+            float extrusionDegrees = Mathf.Deg2Rad * extrusion;
+            float sideShiftDegrees = Mathf.Deg2Rad * sideShift;
 
             Quaternion extrusionRotation = Quaternion.CreateFromAxisAngle(rightUpLegDiff, extrusionDegrees);
             Quaternion sideShiftRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, sideShiftDegrees);
@@ -1086,8 +1086,8 @@ namespace Entities.Animation.Constraints
             var rightUpLegDiff = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
             var spineFwDirection = Vector3.Cross(spineUpDirection, rightUpLegDiff);
 
-            float extrusionDegrees = 0.017453292f * extrusion;
-            float levelDegrees = 0.017453292f * level;
+            float extrusionDegrees = Mathf.Deg2Rad * extrusion;
+            float levelDegrees = Mathf.Deg2Rad * level;
 
             Quaternion extrusionRotation = Quaternion.CreateFromAxisAngle(spineUpDirection, isLeft ? extrusionDegrees : -extrusionDegrees);
             Quaternion levelRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, isLeft ? -levelDegrees : levelDegrees);
@@ -1130,8 +1130,8 @@ namespace Entities.Animation.Constraints
                 prerollDirection = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.rightlowerarm.entity.transform.position);
             }
 
-            float spreadDegrees = 0.017453292f * spread;
-            float prerollDegrees = 0.017453292f * preroll;
+            float spreadDegrees = Mathf.Deg2Rad * spread;
+            float prerollDegrees = Mathf.Deg2Rad * preroll;
 
             Quaternion prerollRotation = Quaternion.CreateFromAxisAngle(prerollDirection, isLeft ? prerollDegrees : -prerollDegrees);
             Quaternion spreadRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, isLeft ? spreadDegrees : -spreadDegrees);

@@ -453,7 +453,7 @@ namespace Entities.Animation.Constraints
             // Law of cosines for the angle opposite A. The clamp protects acos from rounding just
             // outside [-1, 1]. Zero B or C would divide by zero.
             float a = Mathf.Clamp((B * B + C * C - A * A) / (2f * B * C), -1f, 1f);
-            return 57.29578f * (float) Math.Acos(a);
+            return Mathf.Rad2Deg * (float) Math.Acos(a);
         }
 
         private static void DecomposeRotation(TransformComponent transformComponent,

@@ -744,9 +744,9 @@ namespace Entities.Animation.Constraints
             var to_from = end  - center;
             var d1 = from / from.Magnitude();
             var d2 = to_from / to_from.Magnitude();
-            // 57.29578 converts radians to degrees. The dot product is not clamped, so rounding
+            // Rad2Deg converts radians to degrees. The dot product is not clamped, so rounding
             // slightly past 1 makes Acos return NaN.
-            return (float)(Math.Acos(Vector3.Dot(d1, d2)) * 57.29578f);
+            return (float)(Math.Acos(Vector3.Dot(d1, d2)) * Mathf.Rad2Deg);
         }
         
 
@@ -982,7 +982,7 @@ namespace Entities.Animation.Constraints
         {
             // The cosine is clamped so rounding cannot push Acos outside its domain.
             var result = Mathf.Clamp((B * B + C * C - A * A) / (2 * B * C), -1.0f, 1.0f);
-            return (float) (57.295780181884765625f * System.Math.Acos(result));
+            return (float) (Mathf.Rad2Deg * System.Math.Acos(result));
         }
         
         /// <summary>

@@ -206,9 +206,9 @@ namespace Entities.Animation.Constraints
 
 					if (Vector3Extensions.NormalizeSafe(ref fingerUp))
 					{
-						// Signed angle in degrees of the finger twist about X; -57.29578 converts
+						// Signed angle in degrees of the finger twist about X; -Rad2Deg converts
 						// radians to degrees and flips the sign.
-						var rot = (float) Math.Acos(fingerUp.Y) * Math.Sign(fingerUp.Z) * -57.29578f;
+						var rot = (float) Math.Acos(fingerUp.Y) * Math.Sign(fingerUp.Z) * -Mathf.Rad2Deg;
 						if (rot < compensation)
 						{
 							// Maps rot from -10..10 to 0..1; e.g. rot -10 gives z = 10, fully

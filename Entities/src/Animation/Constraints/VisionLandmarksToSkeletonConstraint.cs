@@ -257,8 +257,8 @@ namespace Entities.Animation.Constraints
             // Clamping keeps Acos from returning NaN when rounding pushes the cosine past ±1; B or
             // C equal to zero still divides by zero.
             var cos = Mathf.Clamp((B * B + C * C - A * A) / (2f * B * C), -1f, 1f);
-            // 57.29578 is 180/π, converting radians to degrees.
-            return 57.29578f * (float) Math.Acos(cos);
+            // Rad2Deg is 180/π, converting radians to degrees.
+            return Mathf.Rad2Deg * (float) Math.Acos(cos);
         }
 
         private static float Rescalef(float value, float minValue, float maxValue, float outMinValue,
@@ -303,7 +303,7 @@ namespace Entities.Animation.Constraints
             var v1 = p0 / d0;
             // Clamp bounds differ: 0.9999 caps the smallest angle at about 0.81 degrees, -0.99999
             // the largest at about 179.74, so a straight leg never reads exactly 180.
-            return (float) (Math.Acos(Mathf.Clamp(Vector3.Dot(v1, v2), -0.99999f, 0.9999f)) * 57.29578f);
+            return (float) (Math.Acos(Mathf.Clamp(Vector3.Dot(v1, v2), -0.99999f, 0.9999f)) * Mathf.Rad2Deg);
         }
 
         public override void DeExecute(ReadOnlySpan<BaseAnimatableReference> animatables)

@@ -325,12 +325,12 @@ namespace Entities.Animation.Layers
 				var conDir = theContant.ContactDirection;
 				var currentDir = theContant.ModelPosition - theContant.ModelRootPosition;
 				// Ankle sphere: as the leg swings, the hip rolls over a sphere of
-				// _ankleSphereRadius. The angle is in degrees, and 0.0174532924 converts it to
+				// _ankleSphereRadius. The angle is in degrees, and Deg2Rad converts it to
 				// radians, giving arc length = angle × radius.
 				float angle = currentDir.Angle(conDir);
 				if (angle > float.Epsilon)
 				{
-					var dir = Vector3.Normalize(Vector3.Cross(Vector3.UnitY, Vector3.Cross(currentDir, conDir))) * angle * 0.0174532924f * _ankleSphereRadius;
+					var dir = Vector3.Normalize(Vector3.Cross(Vector3.UnitY, Vector3.Cross(currentDir, conDir))) * angle * Mathf.Deg2Rad * _ankleSphereRadius;
 					theContant.hipTranslation += dir;
 
 				}
