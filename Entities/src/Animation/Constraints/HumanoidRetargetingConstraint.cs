@@ -1050,11 +1050,11 @@ namespace Entities.Animation.Constraints
 
             // Deg2Rad is π/180, so the inputs are degrees turned into radians: 10 gives about
             // 0.1745.
-            float extrusionDegrees = Mathf.Deg2Rad * extrusion;
-            float sideShiftDegrees = Mathf.Deg2Rad * sideShift;
+            float extrusionRadians = Mathf.Deg2Rad * extrusion;
+            float sideShiftRadians = Mathf.Deg2Rad * sideShift;
 
-            Quaternion extrusionRotation = Quaternion.CreateFromAxisAngle(rightUpLegDiff, extrusionDegrees);
-            Quaternion sideShiftRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, sideShiftDegrees);
+            Quaternion extrusionRotation = Quaternion.CreateFromAxisAngle(rightUpLegDiff, extrusionRadians);
+            Quaternion sideShiftRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, sideShiftRadians);
 
             neckTargetModelRotation = extrusionRotation * sideShiftRotation * neckTargetModelRotation;
             neckEntity.transform.SetModelRotation(neckTargetModelRotation);
@@ -1086,11 +1086,11 @@ namespace Entities.Animation.Constraints
             var rightUpLegDiff = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
             var spineFwDirection = Vector3.Cross(spineUpDirection, rightUpLegDiff);
 
-            float extrusionDegrees = Mathf.Deg2Rad * extrusion;
-            float levelDegrees = Mathf.Deg2Rad * level;
+            float extrusionRadians = Mathf.Deg2Rad * extrusion;
+            float levelRadians = Mathf.Deg2Rad * level;
 
-            Quaternion extrusionRotation = Quaternion.CreateFromAxisAngle(spineUpDirection, isLeft ? extrusionDegrees : -extrusionDegrees);
-            Quaternion levelRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, isLeft ? -levelDegrees : levelDegrees);
+            Quaternion extrusionRotation = Quaternion.CreateFromAxisAngle(spineUpDirection, isLeft ? extrusionRadians : -extrusionRadians);
+            Quaternion levelRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, isLeft ? -levelRadians : levelRadians);
 
             shoulderTargetModelRotation = extrusionRotation * levelRotation * shoulderTargetModelRotation;
             isLeftShoulder.transform.SetModelRotation(shoulderTargetModelRotation);
@@ -1130,11 +1130,11 @@ namespace Entities.Animation.Constraints
                 prerollDirection = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.rightlowerarm.entity.transform.position);
             }
 
-            float spreadDegrees = Mathf.Deg2Rad * spread;
-            float prerollDegrees = Mathf.Deg2Rad * preroll;
+            float spreadRadians = Mathf.Deg2Rad * spread;
+            float prerollRadians = Mathf.Deg2Rad * preroll;
 
-            Quaternion prerollRotation = Quaternion.CreateFromAxisAngle(prerollDirection, isLeft ? prerollDegrees : -prerollDegrees);
-            Quaternion spreadRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, isLeft ? spreadDegrees : -spreadDegrees);
+            Quaternion prerollRotation = Quaternion.CreateFromAxisAngle(prerollDirection, isLeft ? prerollRadians : -prerollRadians);
+            Quaternion spreadRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, isLeft ? spreadRadians : -spreadRadians);
 
             upperArmTargetModelRotation = prerollRotation * spreadRotation * upperArmTargetModelRotation;
             isLeftUpperArmEntity.transform.SetModelRotation(upperArmTargetModelRotation);
