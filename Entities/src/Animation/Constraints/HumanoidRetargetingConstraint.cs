@@ -1045,15 +1045,15 @@ namespace Entities.Animation.Constraints
             // dst.chest, hip and both upper arms are read without checks, so they must exist. Only
             // Neck, Head and Chest are checked above.
             var spineUpDirection = Vector3.Normalize(dst.chest.entity.transform.position - dst.hip.entity.transform.position);
-            var rightUpLegDiff = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
-            var spineFwDirection = Vector3.Cross(spineUpDirection, rightUpLegDiff);
+            var shoulderLineDirection = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
+            var spineFwDirection = Vector3.Cross(spineUpDirection, shoulderLineDirection);
 
             // Deg2Rad is π/180, so the inputs are degrees turned into radians: 10 gives about
             // 0.1745.
             float extrusionRadians = Mathf.Deg2Rad * extrusion;
             float sideShiftRadians = Mathf.Deg2Rad * sideShift;
 
-            Quaternion extrusionRotation = Quaternion.CreateFromAxisAngle(rightUpLegDiff, extrusionRadians);
+            Quaternion extrusionRotation = Quaternion.CreateFromAxisAngle(shoulderLineDirection, extrusionRadians);
             Quaternion sideShiftRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, sideShiftRadians);
 
             neckTargetModelRotation = extrusionRotation * sideShiftRotation * neckTargetModelRotation;
@@ -1070,21 +1070,21 @@ namespace Entities.Animation.Constraints
         /// </summary>
         private static void AdjustShoulderLevel(HumanoidComponent dst, bool isLeft, float level, float extrusion)
         {
-            Entity isLeftShoulder = dst.GetBoneEntity(isLeft ? HumanBodyBone.LeftShoulder : HumanBodyBone.RightShoulder);
-            Entity isLeftUpperArmEntity = dst.GetBoneEntity(isLeft ? HumanBodyBone.LeftUpperArm : HumanBodyBone.RightUpperArm);
+            Entity shoulderEntity = dst.GetBoneEntity(isLeft ? HumanBodyBone.LeftShoulder : HumanBodyBone.RightShoulder);
+            Entity upperArmEntity = dst.GetBoneEntity(isLeft ? HumanBodyBone.LeftUpperArm : HumanBodyBone.RightUpperArm);
             Entity spineEntity = dst.GetBoneEntity(HumanBodyBone.Chest);
 
-            if (isLeftShoulder == null || isLeftUpperArmEntity == null || spineEntity == null)
+            if (shoulderEntity == null || upperArmEntity == null || spineEntity == null)
             {
                 return;
             }
 
-            Quaternion shoulderTargetModelRotation = isLeftShoulder.transform.modelRotation;
-            Quaternion upperArmTargetModelRotation = isLeftUpperArmEntity.transform.modelRotation;
+            Quaternion shoulderTargetModelRotation = shoulderEntity.transform.modelRotation;
+            Quaternion upperArmTargetModelRotation = upperArmEntity.transform.modelRotation;
 
             var spineUpDirection = Vector3.Normalize(dst.chest.entity.transform.position - dst.hip.entity.transform.position);
-            var rightUpLegDiff = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
-            var spineFwDirection = Vector3.Cross(spineUpDirection, rightUpLegDiff);
+            var shoulderLineDirection = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
+            var spineFwDirection = Vector3.Cross(spineUpDirection, shoulderLineDirection);
 
             float extrusionRadians = Mathf.Deg2Rad * extrusion;
             float levelRadians = Mathf.Deg2Rad * level;
@@ -1093,10 +1093,10 @@ namespace Entities.Animation.Constraints
             Quaternion levelRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, isLeft ? -levelRadians : levelRadians);
 
             shoulderTargetModelRotation = extrusionRotation * levelRotation * shoulderTargetModelRotation;
-            isLeftShoulder.transform.SetModelRotation(shoulderTargetModelRotation);
+            shoulderEntity.transform.SetModelRotation(shoulderTargetModelRotation);
             // The upper arm's model rotation is restored, so it keeps its orientation while its
             // position follows the shoulder.
-            isLeftUpperArmEntity.transform.SetModelRotation(upperArmTargetModelRotation);
+            upperArmEntity.transform.SetModelRotation(upperArmTargetModelRotation);
         }
 
         /// <summary>
@@ -1106,19 +1106,19 @@ namespace Entities.Animation.Constraints
         /// </summary>
         private static void AdjustArmLevel(HumanoidComponent dst, bool isLeft, float spread, float preroll)
         {
-            Entity isLeftUpperArmEntity = dst.GetBoneEntity(isLeft ? HumanBodyBone.LeftUpperArm : HumanBodyBone.RightUpperArm);
+            Entity upperArmEntity = dst.GetBoneEntity(isLeft ? HumanBodyBone.LeftUpperArm : HumanBodyBone.RightUpperArm);
             Entity spineEntity = dst.GetBoneEntity(HumanBodyBone.Chest);
 
-            if (isLeftUpperArmEntity == null || spineEntity == null)
+            if (upperArmEntity == null || spineEntity == null)
             {
                 return;
             }
 
-            Quaternion upperArmTargetModelRotation = isLeftUpperArmEntity.transform.modelRotation;
+            Quaternion upperArmTargetModelRotation = upperArmEntity.transform.modelRotation;
 
             var spineUpDirection = Vector3.Normalize(dst.chest.entity.transform.position - dst.hip.entity.transform.position);
-            var rightUpLegDiff = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
-            var spineFwDirection = Vector3.Cross(spineUpDirection, rightUpLegDiff);
+            var shoulderLineDirection = Vector3.Normalize(dst.rightupperarm.entity.transform.position - dst.leftupperarm.entity.transform.position);
+            var spineFwDirection = Vector3.Cross(spineUpDirection, shoulderLineDirection);
 
             Vector3 prerollDirection;
             if (isLeft)
@@ -1137,7 +1137,7 @@ namespace Entities.Animation.Constraints
             Quaternion spreadRotation = Quaternion.CreateFromAxisAngle(spineFwDirection, isLeft ? spreadRadians : -spreadRadians);
 
             upperArmTargetModelRotation = prerollRotation * spreadRotation * upperArmTargetModelRotation;
-            isLeftUpperArmEntity.transform.SetModelRotation(upperArmTargetModelRotation);
+            upperArmEntity.transform.SetModelRotation(upperArmTargetModelRotation);
         }
 
         /// <summary>
