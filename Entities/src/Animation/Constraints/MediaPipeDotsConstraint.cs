@@ -275,7 +275,7 @@ namespace Entities.Animation.Constraints
             var twist = FindRotation(src.right_hip, src.left_hip);
 
             var upperLeg = new Vector3(rotX, rotX2 + (float) Math.PI, rotY + twist.Z);
-            var lowerLeg = new Vector3((float) -Math.Abs(rotY2), 0.0f, 0.0f);
+            var lowerLeg = new Vector3(-Math.Abs(rotY2), 0.0f, 0.0f);
             RigLeg(upperLeg, lowerLeg, true);
 
             var upperLegTransform =

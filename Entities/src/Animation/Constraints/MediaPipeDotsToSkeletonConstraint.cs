@@ -579,9 +579,9 @@ namespace Entities.Animation.Constraints
         {
             float angle = 0;
             if (tipPos.X > basePos.X) {
-                angle = -(float)Mathf.Rescalef(tipPos.X - basePos.X, 0, 0.2f, 0, 70);
+                angle = -Mathf.Rescalef(tipPos.X - basePos.X, 0, 0.2f, 0, 70);
             } else if (tipPos.X < basePos.X) {
-                angle = (float)Mathf.Rescalef(basePos.X - tipPos.X, 0, 0.2f, 0, 70);
+                angle = Mathf.Rescalef(basePos.X - tipPos.X, 0, 0.2f, 0, 70);
             }
             
             Quaternion rot = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, Mathf.Deg2Rad * angle);
