@@ -178,12 +178,11 @@ namespace Entities.Animation.Constraints
         private static Vector3 PointOnLine(Vector3 p1, Vector3 p2, Vector3 q)
         {
             var s = p2 - p1;
-            var p1p2 = q - p1;
-            var divid = Vector3.Dot(p1p2, s) / s.LengthSquared();
+            var p1ToQ = q - p1;
+            var divid = Vector3.Dot(p1ToQ, s) / s.LengthSquared();
             var res = Vector3.Multiply(s, divid);
-            var z = p1p2 - res;
-            var result = q - z;
-            return result;
+            var z = p1ToQ - res;
+            return q - z;
         }
 
         private static void SolveLegs(HumanoidComponent humanoid, MediaPipeComponent src, bool debugDraw)
