@@ -307,12 +307,12 @@ namespace Entities.Animation
             
             foreach (var layer in layers)
             {
-                var time = layer.range.start;
-                var time2 = layer.range.end;
+                var layerStart = layer.range.start;
+                var layerEnd = layer.range.end;
                 
                 if (layer is BaseTimeActionLayer reference)
                 {
-                    reference.GetRangeStartEnd(ref time, ref time2);
+                    reference.GetRangeStartEnd(ref layerStart, ref layerEnd);
                 }
                 
                 // When untrimmed is asked for, the start of the action's data, mapped into clip
@@ -323,17 +323,17 @@ namespace Entities.Animation
                     layer.action != null &&
                     layer.action is TimeAction action)
                 {
-                    reference1.ToClipTime(action.dataRange.start, out TimeLong temp);
-                    if (temp < time)
+                    reference1.ToClipTime(action.dataRange.start, out TimeLong dataStart);
+                    if (dataStart < layerStart)
                     {
-                        time = temp;
+                        layerStart = dataStart;
                     }
                 }
 
-                if (!isFirst && !(time < minTime))
+                if (!isFirst && !(layerStart < minTime))
                     continue;
 
-                minTime = time;
+                minTime = layerStart;
                 isFirst = false;
             }
 
@@ -349,12 +349,12 @@ namespace Entities.Animation
             
             foreach (var layer in layers)
             {
-                var time = layer.range.start;
-                var time2 = layer.range.end;
+                var layerStart = layer.range.start;
+                var layerEnd = layer.range.end;
                 
                 if (layer is BaseTimeActionLayer reference)
                 {
-                    reference.GetRangeStartEnd(ref time, ref time2);
+                    reference.GetRangeStartEnd(ref layerStart, ref layerEnd);
                 }
                 
                 if (untrimmedActions &&
@@ -362,17 +362,17 @@ namespace Entities.Animation
                     layer.action != null &&
                     layer.action is TimeAction action)
                 {
-                    reference1.ToClipTime(action.dataRange.end, out TimeLong temp);
-                    if (temp > time2)
+                    reference1.ToClipTime(action.dataRange.end, out TimeLong dataEnd);
+                    if (dataEnd > layerEnd)
                     {
-                        time2 = temp;
+                        layerEnd = dataEnd;
                     }
                 }
 
-                if (!isFirst && !(time2 > maxTime))
+                if (!isFirst && !(layerEnd > maxTime))
                     continue;
 
-                maxTime = time2;
+                maxTime = layerEnd;
                 isFirst = false;
             }
 
