@@ -57,12 +57,12 @@ namespace Entities.Animation.AnimXCurves.Filtering
         /// </summary>
         public void ProcessBiquad(ushort[] input, double[] output, int stride, int count, Biquad[] coeffs)
         {
-            int index = 0;
-            int index2 = 0;
+            int inputIndex = 0;
+            int outputIndex = 0;
             for (int i = 0; i < count; i++)
             {
                 // Scale the input sample
-                double xn = (input[index] - 32768) * 3.3 / 65536d;
+                double xn = (input[inputIndex] - 32768) * 3.3 / 65536d;
 
                 // The feedback terms are added, not subtracted, so a1 and a2 in Biquad must
                 // already carry the sign of the recursion.
@@ -91,22 +91,22 @@ namespace Entities.Animation.AnimXCurves.Filtering
                 _xn1 = xn;
 
                 // The output is measured in the cascade output
-                output[index2] = _yn[_numFilters - 1];
+                output[outputIndex] = _yn[_numFilters - 1];
 
                 // The same stride advances input and output, so both arrays need (count - 1) *
                 // stride + 1 elements.
-                index += stride;
-                index2 += stride;
+                inputIndex += stride;
+                outputIndex += stride;
             }
         }
 
         public void ProcessBiquad(double[] input, double[] output, int stride, int count, Biquad[] coeffs)
         {
-            int index = 0;
-            int index2 = 0;
+            int inputIndex = 0;
+            int outputIndex = 0;
             for (int i = 0; i < count; i++)
             {
-                double xn = input[index];
+                double xn = input[inputIndex];
 
                 _yn[0] = coeffs[0].b0 * xn + coeffs[0].b1 * _xn1 + coeffs[0].b2 * _xn2 + coeffs[0].a1 * _yn1[0] + coeffs[0].a2 * _yn2[0];
 
@@ -129,20 +129,20 @@ namespace Entities.Animation.AnimXCurves.Filtering
                 _xn1 = xn;
 
                 // The output is measured in the cascade output
-                output[index2] = _yn[_numFilters - 1];
+                output[outputIndex] = _yn[_numFilters - 1];
 
-                index += stride;
-                index2 += stride;
+                inputIndex += stride;
+                outputIndex += stride;
             }
         }
         
         public void ProcessBiquad(KeyInfo[] inputKeys, KeyInfo[] outputKeys, int stride, int count, Biquad[] coeffs)
         {
-            int index = 0;
-            int index2 = 0;
+            int inputIndex = 0;
+            int outputIndex = 0;
             for (int i = 0; i < count; i++)
             {
-                double xn = inputKeys[index].value;
+                double xn = inputKeys[inputIndex].value;
 
                 _yn[0] = coeffs[0].b0 * xn + coeffs[0].b1 * _xn1 + coeffs[0].b2 * _xn2 + coeffs[0].a1 * _yn1[0] + coeffs[0].a2 * _yn2[0];
 
@@ -165,10 +165,10 @@ namespace Entities.Animation.AnimXCurves.Filtering
                 _xn1 = xn;
 
                 // The output is measured in the cascade output
-                outputKeys[index2].value = (float)_yn[_numFilters - 1];
+                outputKeys[outputIndex].value = (float)_yn[_numFilters - 1];
 
-                index += stride;
-                index2 += stride;
+                inputIndex += stride;
+                outputIndex += stride;
             }
         }
 
