@@ -556,19 +556,19 @@ namespace Entities.Animation.Constraints
             if (Mathf.Abs(localLowerArm.localPosition.X) > Mathf.Abs(localLowerArm.localPosition.Y) &&
                 Mathf.Abs(localLowerArm.localPosition.X) > Mathf.Abs(localLowerArm.localPosition.Z))
             {
-                var crt = (localLowerArm.localPosition.X > 0) ? 1 : -1;
-                rotate = NumericsExtension.Euler(new Vector3(crt * angle * mult, 0.0f, 0.0f));
+                var sign = (localLowerArm.localPosition.X > 0) ? 1 : -1;
+                rotate = NumericsExtension.Euler(new Vector3(sign * angle * mult, 0.0f, 0.0f));
             }
             else if (Mathf.Abs(localLowerArm.localPosition.Y) > Mathf.Abs(localLowerArm.localPosition.X) &&
                      Mathf.Abs(localLowerArm.localPosition.Y) > Mathf.Abs(localLowerArm.localPosition.Z))
             {
-                var crt = (localLowerArm.localPosition.Y > 0) ? 1 : -1;
-                rotate = NumericsExtension.Euler(new Vector3(0.0f, crt * angle * mult, 0.0f));
+                var sign = (localLowerArm.localPosition.Y > 0) ? 1 : -1;
+                rotate = NumericsExtension.Euler(new Vector3(0.0f, sign * angle * mult, 0.0f));
             }
             else
             {
-                var crt = (localLowerArm.localPosition.Z > 0) ? 1 : -1;
-                rotate = NumericsExtension.Euler(new Vector3(0.0f, 0.0f, crt * angle * mult));
+                var sign = (localLowerArm.localPosition.Z > 0) ? 1 : -1;
+                rotate = NumericsExtension.Euler(new Vector3(0.0f, 0.0f, sign * angle * mult));
             }
 
             localLowerArmTwist?.SetLocalRotation(rotate * lowerArmReferenceRotation);
