@@ -1119,19 +1119,19 @@ namespace Entities.Animation.AnimXCurves
             switch (keyType)
             {
                 case CurveKeyType.FULL:
-                    return 24;
+                    return FullKey.SIZE;
                 case CurveKeyType.SMALL:
-                    return 12;
+                    return SmallKey.SIZE;
                 case CurveKeyType.SMALL_BYTE:
-                    return 5;
+                    return SmallByteKey.SIZE;
                 case CurveKeyType.SMALL_HALF:
-                    return 6;
+                    return SmallHalfKey.SIZE;
                 case CurveKeyType.SAMPLED:
-                    return 4;
+                    return SampledKey.SIZE;
                 case CurveKeyType.SAMPLED_BYTE:
-                    return 1;
+                    return SampledByteKey.SIZE;
                 case CurveKeyType.SAMPLED_HALF:
-                    return 2;
+                    return SampledHalfKey.SIZE;
                 default:
                     throw new ArgumentException("Curve Key Type is not supported");
             }
