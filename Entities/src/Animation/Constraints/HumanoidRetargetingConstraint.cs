@@ -862,7 +862,7 @@ namespace Entities.Animation.Constraints
         private static bool RetargetThumb(ThumbRetargetParams data, HumanoidComponent dst, HumanoidComponent src, bool debugDraw = false)
         {
             // Loops over all six required bones; every one must exist in both humanoids.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < ThumbRetargetParams.NUMBER_OF_REQUIRED_BONES; i++)
             {
                 if (src.GetBoneEntity(data.requiredBones[i]) == null ||
                     dst.GetBoneEntity(data.requiredBones[i]) == null)
