@@ -980,7 +980,7 @@ namespace Entities.Animation.Actions
 						//gently wait till our SIH frequency will be calculated/stabilized
 						_recordingEvent.Reset();
 						//Stall here so that we can play it back after the solvestep is done.
-						_recordingReadyEvent.Wait(1500);
+						_recordingReadyEvent.Wait(START_RECORDING_WAIT_TIME);
 						SetRecordingPhase(RecordingPhase.Recording);
 						localRecording = true;
 						//reset the interpolator state to fill sub frames and interpolate with new frame
