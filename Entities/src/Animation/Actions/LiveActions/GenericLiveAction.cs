@@ -96,8 +96,8 @@ namespace Entities.Animation.Actions.LiveActions
 
         public override bool StartRecording(TimeLong timeStamp)
         {
-            bool res = base.StartRecording(timeStamp);
-            if (!res) return false;
+            bool started = base.StartRecording(timeStamp);
+            if (!started) return false;
 
             return true;
         }
