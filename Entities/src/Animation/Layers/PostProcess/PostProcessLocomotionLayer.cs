@@ -34,8 +34,8 @@ namespace Entities.Animation.Layers.PostProcess
         [Obsolete]
         internal static bool VerifyClipLocomotionLayer(ActorClip parentClip)
         {
-            var camera = parentClip.GetSmartsuitProLayer();
-            return camera != null;
+            var smartsuitProLayer = parentClip.GetSmartsuitProLayer();
+            return smartsuitProLayer != null;
         }
 
         public PostProcessLocomotionLayer(ILogger logger, IPostProcessable constraint, ActorClip parentClip, BaseLayer layer, SensorBodyModelRuntimeData initalruntimedata) : base(logger, constraint, parentClip, layer, initalruntimedata)
