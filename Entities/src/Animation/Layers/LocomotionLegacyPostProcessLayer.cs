@@ -240,27 +240,27 @@ namespace Entities.Animation.Layers
 
 			for (int i = 0; i < this._contacts.Length; i++)
 			{
-				ContactEntity theContant = this._contacts[i];
-				CurveReference cr = locomotionLayer.curveShortcuts.FirstOrDefault((c) => { return c.Label == theContant.Label; });
+				ContactEntity contact = this._contacts[i];
+				CurveReference cr = locomotionLayer.curveShortcuts.FirstOrDefault((c) => { return c.Label == contact.Label; });
 				if (cr == null)
 				{
-					logger.Warning("shortcut label not found: " + theContant.Label);
+					logger.Warning("shortcut label not found: " + contact.Label);
 					return;
 				}
-				theContant.lockCurve = locomotionLayer.typedAction.fCurves.GetCurve(cr.FullPath) as FloatCurve;
-				theContant.position = _contacts[i].ModelPosition;
-				theContant.position.Y = 0;
-				theContant.rootPosition = _contacts[i].ModelRootPosition;
-				theContant.ContactDirection = _contacts[i].ModelPosition - _contacts[i].ModelRootPosition;
+				contact.lockCurve = locomotionLayer.typedAction.fCurves.GetCurve(cr.FullPath) as FloatCurve;
+				contact.position = _contacts[i].ModelPosition;
+				contact.position.Y = 0;
+				contact.rootPosition = _contacts[i].ModelRootPosition;
+				contact.ContactDirection = _contacts[i].ModelPosition - _contacts[i].ModelRootPosition;
 				// Sampled just after the start time, so a lock key placed exactly at the start
 				// counts as locked.
-				theContant.Locked = _contacts[i].lockCurve.Evaluate(time + minimalTime) > 0;
-				theContant.lockPositionStart = _contacts[i].position;
-				theContant.lockedStarted = false;
-				theContant.lockedFinished = false;
-				theContant.lockstartTime = time;
-				theContant.positionCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
-				theContant.orientationCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
+				contact.Locked = _contacts[i].lockCurve.Evaluate(time + minimalTime) > 0;
+				contact.lockPositionStart = _contacts[i].position;
+				contact.lockedStarted = false;
+				contact.lockedFinished = false;
+				contact.lockstartTime = time;
+				contact.positionCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
+				contact.orientationCurve = new Vector3Curve(totalFrames, CurveKeyType.SMALL, true);
 			}
 
 			this._hipPosition = this._hip.transform.position;
@@ -306,24 +306,24 @@ namespace Entities.Animation.Layers
 			for (int i = 0; i < _contacts.Length; i++)
 			{
 				bool locked = false;
-				ContactEntity theContant = this._contacts[i];
+				ContactEntity contact = this._contacts[i];
 				// Before the first lock key a foot counts as unlocked, whatever the curve would
 				// extrapolate.
-				if (theContant.lockCurve.keyCount > 0 && time >= theContant.lockCurve.GetKeyTime(0))
-					locked = theContant.lockCurve.Evaluate(TimeLong.Max(minimalTime, time)) > 0;
-				theContant.lockedStarted = locked && !theContant.Locked;
-				theContant.lockedFinished = !locked && theContant.Locked;
-				theContant.Locked = locked;
+				if (contact.lockCurve.keyCount > 0 && time >= contact.lockCurve.GetKeyTime(0))
+					locked = contact.lockCurve.Evaluate(TimeLong.Max(minimalTime, time)) > 0;
+				contact.lockedStarted = locked && !contact.Locked;
+				contact.lockedFinished = !locked && contact.Locked;
+				contact.Locked = locked;
 
 				// How much the hip moved relative to this foot since the last frame. A locked foot
 				// uses this to carry the hip instead of letting the foot slide.
-				Vector3 prevHip2Contact = _hipPosition - theContant.position;
-				theContant._currentHip2Contact = hipPosition - theContant.ModelPosition;
-				theContant.hipTranslation = theContant._currentHip2Contact - prevHip2Contact;
+				Vector3 prevHip2Contact = _hipPosition - contact.position;
+				contact._currentHip2Contact = hipPosition - contact.ModelPosition;
+				contact.hipTranslation = contact._currentHip2Contact - prevHip2Contact;
 
 				//ankle sphere
-				var conDir = theContant.ContactDirection;
-				var currentDir = theContant.ModelPosition - theContant.ModelRootPosition;
+				var conDir = contact.ContactDirection;
+				var currentDir = contact.ModelPosition - contact.ModelRootPosition;
 				// Ankle sphere: as the leg swings, the hip rolls over a sphere of
 				// _ankleSphereRadius. The angle is in degrees, and Deg2Rad converts it to
 				// radians, giving arc length = angle × radius.
@@ -331,11 +331,11 @@ namespace Entities.Animation.Layers
 				if (angle > float.Epsilon)
 				{
 					var dir = Vector3.Normalize(Vector3.Cross(Vector3.UnitY, Vector3.Cross(currentDir, conDir))) * angle * Mathf.Deg2Rad * _ankleSphereRadius;
-					theContant.hipTranslation += dir;
+					contact.hipTranslation += dir;
 
 				}
 
-				theContant.ContactDirection = currentDir;
+				contact.ContactDirection = currentDir;
 			}
 
 			Vector3 hipTranslation = hipPosition - this._hipModelPrevPosition;
@@ -386,11 +386,11 @@ namespace Entities.Animation.Layers
 
 			for (int i = 0; i < _contacts.Length; i++)
 			{
-				ContactEntity theContant = this._contacts[i];
+				ContactEntity contact = this._contacts[i];
 				// Foot positions are rebuilt from the corrected hip, keeping the rest of the pass
 				// in the corrected frame.
-				theContant.position = this._hipPosition - theContant._currentHip2Contact;
-				theContant.rootPosition = this._hipPosition - theContant.ContactDirection;
+				contact.position = this._hipPosition - contact._currentHip2Contact;
+				contact.rootPosition = this._hipPosition - contact.ContactDirection;
 			}
 
 			//SNAP sinle legs together on peak
