@@ -370,7 +370,7 @@ namespace Entities.Animation.Actions
                 return;
             }
 
-            curve.AddKey((object)newTime, newValue);
+            curve.AddKey(newTime, newValue);
 
             if (baseCurves is TimeCurveCollection timeCurveCollection)
                 timeCurveCollection.RequestTimeRangeUpdate();
@@ -407,7 +407,7 @@ namespace Entities.Animation.Actions
             // throws.
             TimeCurve curve = (TimeCurve)baseCurves.GetBaseCurve(curvePath);
             curve.ClearKeys();
-            curve.AddKey((object)newTime, newValue);
+            curve.AddKey(newTime, newValue);
 
             if (baseCurves is TimeCurveCollection timeCurveCollection)
                 timeCurveCollection.RequestTimeRangeUpdate();
@@ -422,7 +422,7 @@ namespace Entities.Animation.Actions
 
             foreach (keyInfo info in keyInfos)
             {
-                curve.AddKey((object)info.time, info.value);
+                curve.AddKey(info.time, info.value);
             }
 
             if (baseCurves is TimeCurveCollection timeCurveCollection)
