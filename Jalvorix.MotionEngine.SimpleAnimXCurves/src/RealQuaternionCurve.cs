@@ -80,7 +80,7 @@ namespace Jalvorix.MotionEngine.SimpleAnimXCurves
 
 			// key1 is the earlier key. For example, keys at 1s and 3s evaluated at 1.5s give a
 			// factor of 0.25.
-			float interpolationFactor = (float)(time - key1.Time).GetSeconds<float>() / (float)(key0.Time - key1.Time).GetSeconds<float>();
+			float interpolationFactor = (time - key1.Time).GetSeconds<float>() / (key0.Time - key1.Time).GetSeconds<float>();
 
 			return Quaternion.Slerp(key1.Value, key0.Value, interpolationFactor);
         }

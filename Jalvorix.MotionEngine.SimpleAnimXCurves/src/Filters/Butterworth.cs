@@ -83,15 +83,15 @@ namespace Jalvorix.MotionEngine.SimpleAnimXCurves.Filters
 						}
 						else if (i == 1)
 						{
-							times[i].Value = times[i].Value * 0.75f + (float)allFloatKeys[i] * 0.25f;
+							times[i].Value = times[i].Value * 0.75f + allFloatKeys[i] * 0.25f;
 						}
 						else if (i == 2)
 						{
-							times[i].Value = (times[i].Value + (float)allFloatKeys[i]) * 0.5f;
+							times[i].Value = (times[i].Value + allFloatKeys[i]) * 0.5f;
 						}
 						else if (i == 3)
 						{
-							times[i].Value = times[i].Value * 0.25f + (float)allFloatKeys[i] * 0.75f; ;
+							times[i].Value = times[i].Value * 0.25f + allFloatKeys[i] * 0.75f; ;
 						}
 						else if (i == allFloatKeys.Length - 1)
 						{
@@ -99,24 +99,24 @@ namespace Jalvorix.MotionEngine.SimpleAnimXCurves.Filters
 						}
 						else if (i == allFloatKeys.Length - 2)
 						{
-							times[i].Value = times[i].Value * 0.75f + (float)allFloatKeys[i] * 0.25f;
+							times[i].Value = times[i].Value * 0.75f + allFloatKeys[i] * 0.25f;
 						}
 						else if (i == allFloatKeys.Length - 3)
 						{
-							times[i].Value = (times[i].Value + (float)allFloatKeys[i]) * 0.5f;
+							times[i].Value = (times[i].Value + allFloatKeys[i]) * 0.5f;
 						}
 						else if (i == allFloatKeys.Length - 4)
 						{
-							times[i].Value = times[i].Value * 0.25f + (float)allFloatKeys[i] * 0.75f; ;
+							times[i].Value = times[i].Value * 0.25f + allFloatKeys[i] * 0.75f; ;
 						}
 						else
 						{
-							times[i].Value = (float)allFloatKeys[i];
+							times[i].Value = allFloatKeys[i];
 						}
 					}
 					else
 					{
-						times[i].Value = (float)allFloatKeys[i];
+						times[i].Value = allFloatKeys[i];
 					}
 				}
 			}

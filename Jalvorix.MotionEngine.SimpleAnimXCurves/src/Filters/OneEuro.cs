@@ -78,7 +78,7 @@ public static class OneEuro
     private static float Step(TimeStruct t, in float x, ref State state)
     {
         // Elapsed seconds since the previous filtered sample.
-        var te = (float)(t - state.Prev.Item1).GetSeconds<float>();
+        var te = (t - state.Prev.Item1).GetSeconds<float>();
 
         if (state.IsFirstTime)
         {
