@@ -35,15 +35,15 @@ public static class ImportLocalStudioSceneFromJsonFolder
                 
             var world = await LegacyModelReader.ReadWorldFromJson(logger, folderPath, cancellationToken); 
             // The bake step is one frame long, so 30 fps gives a step of 1/30 s, about 33 ms.
-            var bebo = BakeConverter.Convert(world, TimeStruct.FromSeconds(1/fps));
+            var bakedWorldView = BakeConverter.Convert(world, TimeStruct.FromSeconds(1/fps));
 
             
-            var mW = MotionEngineWorld.ConstructFromWorldView(bebo);
+            var motionEngineWorld = MotionEngineWorld.ConstructFromWorldView(bakedWorldView);
             var indexer = new ItemIndexer();
 
             // Each node takes its entity's id here, so later lookups by that id string match the
             // node's own Id.
-            foreach(var entityId in bebo.GetItems<EntityId>())
+            foreach(var entityId in bakedWorldView.GetItems<EntityId>())
             {
                 indexer.CacheWithKey(entityId.Node, entityId.Id.ToString());
 
@@ -52,7 +52,7 @@ public static class ImportLocalStudioSceneFromJsonFolder
 
             // Counts only clips, not entities; this is the third value returned.
             var amount = 0;
-            foreach (var clipId in bebo.GetItems<ClipId>())
+            foreach (var clipId in bakedWorldView.GetItems<ClipId>())
             {
                 amount++;
                 indexer.CacheWithKey(clipId.Clip, clipId.Id.ToString());
@@ -63,7 +63,7 @@ public static class ImportLocalStudioSceneFromJsonFolder
             notifyProgress(100,
                 "importLocalStudioSceneFromJsonFolder: Done");
 
-            return (mW,  indexer, amount);
+            return (motionEngineWorld,  indexer, amount);
         }
         catch(Exception e)
         {

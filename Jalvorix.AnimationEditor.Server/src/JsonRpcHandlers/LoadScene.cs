@@ -120,7 +120,7 @@ public static class LoadScene
 
         var (sceneOverview, worldView) = await WorldViewSerializer.Deserialize(source, cancellationToken);
 
-        var mW = MotionEngineWorld.ConstructFromWorldView(worldView);
+        var motionEngineWorld = MotionEngineWorld.ConstructFromWorldView(worldView);
         var indexer = new ItemIndexer();
 
         // Models, clips and segments are indexed by id so later requests can find them by string
@@ -224,9 +224,9 @@ public static class LoadScene
 
             // Added to the live world only, not to worldView; indexing has already finished, so
             // these definitions are not in the indexer.
-            mW.Add(MotionEngine.MotionEngine.HumanoidDefinition.BuildFromMap(model, humanBuilder));
+            motionEngineWorld.Add(MotionEngine.MotionEngine.HumanoidDefinition.BuildFromMap(model, humanBuilder));
         }
 
-        return (mW, indexer, sceneOverview);
+        return (motionEngineWorld, indexer, sceneOverview);
     }
 }
