@@ -231,7 +231,7 @@ namespace Jalvorix.AnimationEditor.StudioToMotionEngine
         /// </summary>
         private static MeshAsset Convert(
             IMesh mesh,
-            Node value,
+            Node node,
             LegacyEntityMap map)
         {
             MeshAsset meshAsset = new()
@@ -253,9 +253,9 @@ namespace Jalvorix.AnimationEditor.StudioToMotionEngine
                     Mesh = meshAsset
                 };
 
-                if (mesh.TryGetRootBone(out var g))
+                if (mesh.TryGetRootBone(out var rootBoneGuid))
                 {
-                    skinnedAttr.RootBone = map.MapGuid[g];
+                    skinnedAttr.RootBone = map.MapGuid[rootBoneGuid];
                 }
 
                 var meshBones = mesh.GetBones();
@@ -289,11 +289,11 @@ namespace Jalvorix.AnimationEditor.StudioToMotionEngine
                 }
 
 
-                value.Attributes.Add(skinnedAttr);
+                node.Attributes.Add(skinnedAttr);
             }
             else
             {
-                value.Attributes.Add(new StaticMeshAttribute()
+                node.Attributes.Add(new StaticMeshAttribute()
                 {
                     Mesh = meshAsset
                 });
@@ -480,9 +480,9 @@ namespace Jalvorix.AnimationEditor.StudioToMotionEngine
         private static void BuildRotationAnimationPaths(
             Dictionary<IAnimationPath, ICurve> curves,
             LegacyEntityMap map,
-            Dictionary<IEntity, SimpleVector3Curve> quaternionCurves)
+            Dictionary<IEntity, SimpleVector3Curve> rotationCurves)
         {
-            foreach (var entry in quaternionCurves)
+            foreach (var entry in rotationCurves)
             {
                 var currentNode = map.Map[entry.Key];
                 var nodeAnimationPath = new NodeAnimationPath();
