@@ -200,9 +200,9 @@ namespace Jalvorix.AnimationEditor.Server.Extensions
 
         private static void BakePosition(Node targetNode, System.Collections.Generic.Dictionary<Node, Node> map, System.Collections.Generic.Dictionary<Node, SimpleVector3Curve> positionCurves, TimeStruct atTime)
         {
-            if (positionCurves.TryGetValue(targetNode, out var curveEntity) && map.TryGetValue(targetNode, out var sourceEntity))
+            if (positionCurves.TryGetValue(targetNode, out var curve) && map.TryGetValue(targetNode, out var sourceEntity))
             {
-                curveEntity.AddKey(atTime, sourceEntity.LocalPosition);
+                curve.AddKey(atTime, sourceEntity.LocalPosition);
             }
 
             foreach (var child in targetNode.Children)
@@ -232,7 +232,7 @@ namespace Jalvorix.AnimationEditor.Server.Extensions
             System.Collections.Generic.Dictionary<Node, HumanBone> nodeTargetToHumanBoneMap,
             TimeStruct atTime)
         {
-            if (rotationCurves.TryGetValue(targetNode, out var curveEntity) && targetToSourceNodeMap.TryGetValue(targetNode, out var sourceEntity) && nodeTargetToHumanBoneMap.TryGetValue(targetNode, out var bone))
+            if (rotationCurves.TryGetValue(targetNode, out var curve) && targetToSourceNodeMap.TryGetValue(targetNode, out var sourceEntity) && nodeTargetToHumanBoneMap.TryGetValue(targetNode, out var bone))
             {
                 var sourceBoneReferenceRotation = sourceDefinition.ReferencePose.GetBoneRotation(bone);
                 var sourceBoneReferenceInverseRotation = Quaternion.Inverse(sourceBoneReferenceRotation);
@@ -252,7 +252,7 @@ namespace Jalvorix.AnimationEditor.Server.Extensions
                 targetNode.SetWorldRotation(targetRotationWorld);
                 // Keys are local rotations: world rotation divided by the parent's world rotation,
                 // or the world rotation itself for the root.
-                curveEntity.AddKey(atTime, targetNode.Parent != null ? Quaternion.Inverse(targetNode.Parent.WorldRotation) * targetRotationWorld : targetRotationWorld);
+                curve.AddKey(atTime, targetNode.Parent != null ? Quaternion.Inverse(targetNode.Parent.WorldRotation) * targetRotationWorld : targetRotationWorld);
             }
 
             foreach (var child in targetNode.Children)
