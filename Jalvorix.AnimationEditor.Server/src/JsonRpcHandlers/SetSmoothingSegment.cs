@@ -89,17 +89,17 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
             }
 
 
-            var layername = CreateButterWorthTagName(parameters.Strength, TimeRange.FromTicks(parameters.RangeTicks[0], parameters.RangeTicks[1]), parameters.SmoothingGroup, parameters.SmoothingId);
+            var tagName = CreateButterWorthTagName(parameters.Strength, TimeRange.FromTicks(parameters.RangeTicks[0], parameters.RangeTicks[1]), parameters.SmoothingGroup, parameters.SmoothingId);
 
             // Reusing the tag slot keeps one tag per smoothing id, so repeating a request replaces
             // its earlier strength, range and group.
             if (currentAppliedSegment.exists)
             { 
-                targetLayer.Tags[currentAppliedSegment.index] = layername;
+                targetLayer.Tags[currentAppliedSegment.index] = tagName;
             }
             else
             {
-                targetLayer.Tags.Add(layername);
+                targetLayer.Tags.Add(tagName);
             }
 
 
@@ -163,12 +163,12 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
             return string.Join(SEPARATOR, "Smoothing", strength, range.Start.Ticks, range.End.Ticks, smoothingGroup ?? "", smoothingId);
         }
 
-        internal static (float strength, TimeRange range, string smoothingGroup, string smoothingId) GetButterWorthParameters(string layerName)
+        internal static (float strength, TimeRange range, string smoothingGroup, string smoothingId) GetButterWorthParameters(string tagName)
         {
             // Split is capped at six parts, so any separator characters inside the trailing
             // smoothing id stay in parts[5]. For example, "Smoothing*0.5*100*200**a*b" gives the
             // group "" (read as null) and the id "a*b".
-            string[] parts = layerName.Split(SEPARATOR, 6);
+            string[] parts = tagName.Split(SEPARATOR, 6);
             // The first part is the fixed "Smoothing" word and is not checked here. Any layer tag
             // that does not follow the six-part layout throws while it is being parsed.
             var strength = float.Parse(parts[1]);
@@ -206,11 +206,11 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
 
             // Segments are processed in tag order, and each filter pass acts on the result of the
             // previous ones, so overlapping segments accumulate.
-            var totalTodos = smoothedLayer.Tags.ConvertAll(SetSmoothingSegment.GetButterWorthParameters);
+            var segments = smoothedLayer.Tags.ConvertAll(SetSmoothingSegment.GetButterWorthParameters);
 
-            foreach (var c in curveCollectionInput.Curves)
+            foreach (var entry in curveCollectionInput.Curves)
             {
-                if(c.Key is not NodeAnimationPath nodeKey)
+                if(entry.Key is not NodeAnimationPath nodeKey)
                 {
                     continue;
                 }
@@ -322,7 +322,7 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                         throw new Exception("This should never happen");
                 }
 
-                switch (c.Value)
+                switch (entry.Value)
                 {
                     case SimpleFloatCurve floatCurve:
                         {
@@ -398,9 +398,9 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
 
             // Sampling Rate 30 Hz
             var sampleRate = TimeStruct.FromSeconds(1.0f / 30.0f);
-            foreach (var todo in totalTodos)
+            foreach (var segment in segments)
             {
-                var (strength, range, smoothingGroup, _) = todo;
+                var (strength, range, smoothingGroup, _) = segment;
                 // A strength of zero leaves the segment recorded in the tags but applies no
                 // filtering.
                 if (strength <= 0.0f)
@@ -438,14 +438,14 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                             Butterworth.Filter(floatCurve, sampleRate, strength, range);
                         }
 
-                        foreach (var s in targetEulerSegmentCurves)
+                        foreach (var eulerCurve in targetEulerSegmentCurves)
                         {
-                            FilterEulerCurveWithGimbalLockFix(s, sampleRate, strength, range);
+                            FilterEulerCurveWithGimbalLockFix(eulerCurve, sampleRate, strength, range);
                         }
 
-                        foreach (var s in targetSpineSegmentCurves)
+                        foreach (var spineCurve in targetSpineSegmentCurves)
                         {
-                            FilterSpineQuaternion(s, sampleRate, strength, range);
+                            FilterSpineQuaternion(spineCurve, sampleRate, strength, range);
                         }
                         break;
                     case "_body":
@@ -469,14 +469,14 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                             Butterworth.Filter(floatCurve, sampleRate, strength, range);
                         }
 
-                        foreach (var s in targetEulerSegmentCurves)
+                        foreach (var eulerCurve in targetEulerSegmentCurves)
                         {
-                            FilterEulerCurveWithGimbalLockFix(s, sampleRate, strength, range);
+                            FilterEulerCurveWithGimbalLockFix(eulerCurve, sampleRate, strength, range);
                         }
 
-                        foreach (var s in targetSpineSegmentCurves)
+                        foreach (var spineCurve in targetSpineSegmentCurves)
                         {
-                            FilterSpineQuaternion(s, sampleRate, strength, range);
+                            FilterSpineQuaternion(spineCurve, sampleRate, strength, range);
                         }
                         break;
                     case "_upperbody":
@@ -490,9 +490,9 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                             Butterworth.Filter(floatCurve, sampleRate, strength, range);
                         }
 
-                        foreach (var s in targetSpineSegmentCurves)
+                        foreach (var spineCurve in targetSpineSegmentCurves)
                         {
-                            FilterSpineQuaternion(s, sampleRate, strength, range);
+                            FilterSpineQuaternion(spineCurve, sampleRate, strength, range);
                         }
                         break;
                     case "_lowerbody":
@@ -501,9 +501,9 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                             Butterworth.Filter(floatCurve, sampleRate, strength, range);
                         }
 
-                        foreach (var s in targetEulerSegmentCurves)
+                        foreach (var eulerCurve in targetEulerSegmentCurves)
                         {
-                            FilterEulerCurveWithGimbalLockFix(s, sampleRate, strength, range);
+                            FilterEulerCurveWithGimbalLockFix(eulerCurve, sampleRate, strength, range);
                         }
                         break;
                     case "_hands":
