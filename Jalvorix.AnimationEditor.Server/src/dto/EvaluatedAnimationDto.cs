@@ -88,16 +88,15 @@ public class EvaluatedAnimationDto
             // joint entries, which avoids duplicate-key exceptions.
             if (!evaluatedClip.Animations.ContainsKey(actor.Id))
             {
-                var distillingActor = new EvaluatedActorAnimationDto(actor.Id);
-                evaluatedClip.Animations.Add(actor.Id, distillingActor);
+                var actorAnimation = new EvaluatedActorAnimationDto(actor.Id);
+                evaluatedClip.Animations.Add(actor.Id, actorAnimation);
 
                 foreach (var node in new NodeTreeIterator(ct.Target.Root))
                 {
-                    var node1 = node;
                     var jointAnimation = new EvaluatedJointAnimationDto();
                     // Joints are keyed by node name, so two nodes with the same name under one
                     // root make Add throw.
-                    distillingActor.JointAnimations.Add(node.Name, jointAnimation);
+                    actorAnimation.JointAnimations.Add(node.Name, jointAnimation);
 
                     var rotationValues = new List<float>();
                     var positionValues = new List<float>();
@@ -106,13 +105,13 @@ public class EvaluatedAnimationDto
                     // per frame and converted to arrays only after the last frame.
                     executeActions.Add((ReadAction, SaveAction));
 
-                    // The local functions below capture node1 and the per-joint lists, so each
+                    // The local functions below capture node and the per-joint lists, so each
                     // pair writes only to its own joint.
                     continue;
 
                     void ReadAction()
                     {
-                        var q = node1.LocalRotation;
+                        var q = node.LocalRotation;
                         // The Y and Z components of the rotation and the X of the position are
                         // negated to flip handedness; rotation and position must stay mirrored
                         // consistently.
@@ -121,7 +120,7 @@ public class EvaluatedAnimationDto
                         rotationValues.Add(-q.Z);
                         rotationValues.Add(q.W);
 
-                        var position = node1.LocalPosition;
+                        var position = node.LocalPosition;
                         positionValues.Add(-position.X);
                         positionValues.Add(position.Y);
                         positionValues.Add(position.Z);
@@ -148,9 +147,9 @@ public class EvaluatedAnimationDto
             // record the previous frame's pose.
             player.PlaybackAtTime(clip, targetMap, currentTime);
 
-            foreach (var ea in executeActions)
+            foreach (var actions in executeActions)
             {
-                ea.readAction();
+                actions.readAction();
             }
 
             // Frames counts sampled times, so Values length equals Frames times 4 for rotation and
@@ -159,9 +158,9 @@ public class EvaluatedAnimationDto
         }
 
         // Saving happens once after the loop; running it earlier would freeze partial arrays.
-        foreach (var ea in executeActions)
+        foreach (var actions in executeActions)
         {
-            ea.saveAction();
+            actions.saveAction();
         }
 
         return evaluatedClip;
