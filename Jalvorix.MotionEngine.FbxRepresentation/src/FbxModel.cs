@@ -487,10 +487,10 @@ namespace Jalvorix.MotionEngine.FbxRepresentation
             }
 
             var animationEngine = new AnimationPlayer();
-            AnimatableTargetCollection target = new AnimatableTargetCollection();
-            foreach (ClipTarget targ in
+            AnimatableTargetCollection targets = new AnimatableTargetCollection();
+            foreach (ClipTarget clipTarget in
                      context.WorldView.GetItems<ClipTarget>().Where((t) => t.Clip == clip && models.Contains(t.Target)) ) {
-                target.Collection.Add(targ.Path, targ.Target);
+                targets.Collection.Add(clipTarget.Path, clipTarget.Target);
             }
 
             // Convert frames to FBX ticks timing scale
@@ -508,7 +508,7 @@ namespace Jalvorix.MotionEngine.FbxRepresentation
                 double fbxMs = seconds * 1000.0;
 
                 // Playback writes poses onto the nodes, which are read back just after this call.
-                animationEngine.PlaybackAtTime(clip, target, timing);
+                animationEngine.PlaybackAtTime(clip, targets, timing);
                 // Add frame data for all nodes at frame
                 foreach (AnimationModel model in models) {
                     foreach (Node node in new NodeTreeIterator(model.Root)) {
