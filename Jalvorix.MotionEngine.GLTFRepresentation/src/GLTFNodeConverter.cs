@@ -111,31 +111,31 @@ namespace Jalvorix.MotionEngine.GLTFRepresentation
             // Sampling step is 1/30 s, so a 2 s clip yields 61 keys: 0, 1/30, ..., 2.
             var playbackStep = TimeStruct.FromSeconds(1 / 30f);
 
-            var targetTime = TimeStruct.Zero;
-            var clipDuration = clip.Duration;
+            var startTime = TimeStruct.Zero;
+            var endTime = clip.Duration;
 
             // Layer ranges override the clip duration, and an explicit time range overrides both.
             if (TryGetLayerRangeTime(clip, out var range))
             {
-                targetTime = range.Start;
-                clipDuration = range.End;
+                startTime = range.Start;
+                endTime = range.End;
             }
 
             if (timeRange is not null)
             {
-                targetTime = timeRange.Value.Start;
-                clipDuration = timeRange.Value.End;
+                startTime = timeRange.Value.Start;
+                endTime = timeRange.Value.End;
             }
 
-            var analyzeTime = targetTime;
+            var analyzeTime = startTime;
             var execute = true;
             while (execute)
             {
                 // The last sample is clamped to the end time so the end is always keyed exactly
                 // once, even when the step overshoots it.
-                if (analyzeTime >= clipDuration)
+                if (analyzeTime >= endTime)
                 {
-                    analyzeTime = clipDuration;
+                    analyzeTime = endTime;
                     execute = false;
                 }
 
@@ -287,10 +287,10 @@ namespace Jalvorix.MotionEngine.GLTFRepresentation
         {
             var gltfNode = context.Get(modelNode);
 
-            var mb = new SharpGLTF.Geometry.MeshBuilder<VertexPosition, VertexColor1>(staticMesh.Mesh.Name);
-            mb.VertexPreprocessor.SetValidationPreprocessors();
+            var meshBuilder = new SharpGLTF.Geometry.MeshBuilder<VertexPosition, VertexColor1>(staticMesh.Mesh.Name);
+            meshBuilder.VertexPreprocessor.SetValidationPreprocessors();
             var material = new SharpGLTF.Materials.MaterialBuilder("Default");
-            var prim = mb.UsePrimitive(material);
+            var prim = meshBuilder.UsePrimitive(material);
 
             var mesh = staticMesh.Mesh;
             var gltfMeshVertexBuilders = new SharpGLTF.Geometry.VertexBuilder<VertexPosition, VertexColor1, SharpGLTF.Geometry.VertexTypes.VertexEmpty>[mesh.Vertices.Length];
@@ -314,7 +314,7 @@ namespace Jalvorix.MotionEngine.GLTFRepresentation
                     gltfMeshVertexBuilders[mesh.Triangles[i + 1]]);
             }
 
-            gltfNode.Mesh = gltfNode.LogicalParent.CreateMesh(mb);
+            gltfNode.Mesh = gltfNode.LogicalParent.CreateMesh(meshBuilder);
         }
 
         private static void ConvertSkinnedMesh(Jalvorix.MotionEngine.Nodes.Node modelNode,
@@ -327,10 +327,10 @@ namespace Jalvorix.MotionEngine.GLTFRepresentation
 
             var mesh = skinnedMesh.Mesh;
 
-            var mb = new SharpGLTF.Geometry.MeshBuilder<VertexPosition, VertexColor1, VertexJoints4>(mesh.Name);
-            mb.VertexPreprocessor.SetValidationPreprocessors();
+            var meshBuilder = new SharpGLTF.Geometry.MeshBuilder<VertexPosition, VertexColor1, VertexJoints4>(mesh.Name);
+            meshBuilder.VertexPreprocessor.SetValidationPreprocessors();
             var material = new SharpGLTF.Materials.MaterialBuilder("Default");
-            var prim = mb.UsePrimitive(material);
+            var prim = meshBuilder.UsePrimitive(material);
 
             var gltfMeshVertexBuilders = new SharpGLTF.Geometry.VertexBuilder<VertexPosition, VertexColor1, VertexJoints4>[mesh.Vertices.Length];
             for (var i = 0; i < mesh.Vertices.Length; i++)
@@ -397,7 +397,7 @@ namespace Jalvorix.MotionEngine.GLTFRepresentation
 
             skin.BindJoints(bindings);
 
-            gltfNode.Mesh = gltfNode.LogicalParent.CreateMesh(mb);
+            gltfNode.Mesh = gltfNode.LogicalParent.CreateMesh(meshBuilder);
             gltfNode.Skin = skin;
         }
 
