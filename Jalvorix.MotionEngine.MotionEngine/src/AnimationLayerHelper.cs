@@ -202,7 +202,7 @@ public static class AnimationLayerHelper
             var startPosition = proxy.Value.LocalPositions[0];
             var endPosition = proxy.Value.LocalPositions[1];
 
-            var zeroedTranslation = Quaternion.Identity;
+            var alignmentRotation = Quaternion.Identity;
 
             // Height is ignored so both the offset and the alignment act only in the horizontal
             // plane.
@@ -221,18 +221,18 @@ public static class AnimationLayerHelper
                     var target = Math.Abs(direction.X) > Math.Abs(direction.Z) ? new Vector3(Math.Sign(direction.X), 0, 0) : new Vector3(0, 0, Math.Sign(direction.Z));
 
                     var rotationOffset = NumericsHelper.SignedAngle(direction, target, Vector3.UnitY);
-                    zeroedTranslation = Quaternion.CreateFromAxisAngle(Vector3.UnitY, rotationOffset);
+                    alignmentRotation = Quaternion.CreateFromAxisAngle(Vector3.UnitY, rotationOffset);
                 }
             }
 
             // The start position is rotated too, so the offset agrees with the rotated motion.
-            var translateOffset = zeroedTranslation.MultiplyWithVector(-startPosition);
+            var translateOffset = alignmentRotation.MultiplyWithVector(-startPosition);
 
             action.Constraints.Add(new PreTransformConstraint
             {
                 NodeReference = new NodeReference(new AnimatableReferenceKey(proxy.Key), proxy.Value.NodePath),
                 TranslateOffset = moveToStart ? new OneKeyCurve<Vector3>(translateOffset) : null,
-                RotateOffset = axisAlignMotion ? new OneKeyCurve<Quaternion>(zeroedTranslation) : null,
+                RotateOffset = axisAlignMotion ? new OneKeyCurve<Quaternion>(alignmentRotation) : null,
             });
         }
 
