@@ -27,8 +27,8 @@ public class LegacyModelReader
     /// </summary>
     public static IWorld LoadStickton3(ILogger logger)
     {
-        var w = WorldSerializer.LoadWorldResource(SticktonResource.GetStickton3World(), false);
-        return new Model.LegacyWorld(logger, w);
+        var world = WorldSerializer.LoadWorldResource(SticktonResource.GetStickton3World(), false);
+        return new Model.LegacyWorld(logger, world);
     }
     
     /// <summary>
@@ -36,8 +36,8 @@ public class LegacyModelReader
     /// </summary>
     public static IWorld LoadStickton4(ILogger logger)
     {
-        var w = WorldSerializer.LoadWorldResource(SticktonResource.GetStickton4World(), false);
-        return new Model.LegacyWorld(logger, w);
+        var world = WorldSerializer.LoadWorldResource(SticktonResource.GetStickton4World(), false);
+        return new Model.LegacyWorld(logger, world);
     }
 
     /// <summary>
@@ -197,14 +197,14 @@ public class LegacyModelReader
         
         // Deserialization uses the default options, so names match only through the
         // JsonPropertyName attributes and are case-sensitive.
-        T? importScene = JsonSerializer.Deserialize<T>(jsonString);
+        T? result = JsonSerializer.Deserialize<T>(jsonString);
         // A file that holds the JSON literal null deserializes to null and is rejected here rather
         // than passed on to the caller.
-        if (importScene is null)
+        if (result is null)
             throw new InvalidOperationException(
                 $"Content of JSON file '{path}' could not be deserialized to type '{typeof(T).Name}'");
         
-        return importScene;
+        return result;
     }
 
 }
