@@ -101,11 +101,11 @@ public class FbxSdkWrapper
     internal static bool TestAnimatorClass()
     {
         // The arguments are fixed probe values only. The handle never leaves this method.
-        var l = NativeMethods.CloneAnimator_New(100.0, 100.0, 1.0, "clip");
+        var animator = NativeMethods.CloneAnimator_New(100.0, 100.0, 1.0, "clip");
         // Every handle from CloneAnimator_New has to reach CloneAnimator_Destroy, or the native
         // object leaks. Here nothing sits between the two calls, so no exception path can skip the
         // destroy.
-        NativeMethods.CloneAnimator_Destroy(l);
+        NativeMethods.CloneAnimator_Destroy(animator);
         return true;
     }
 
