@@ -30,13 +30,13 @@ public static class EulerContinuity
 
     private static float NormalizeAngle(float x)
     {
-        x *= (float)Math.PI / 180.0f;
+        x *= float.Pi / 180.0f;
         // C# % keeps the sign of the dividend, so negative inputs are handled in the next line.
         float n = (x + float.Pi) % (float.Pi * 2);
         // For example, 190 degrees: 3.316 rad + pi = 6.458, % 2pi = 0.175, minus pi = -2.967 rad,
         // which is -170 degrees.
         n = n < 0 ? n + float.Pi : n - float.Pi;
-        return n * (180.0f / (float)Math.PI);
+        return n * (180.0f / float.Pi);
     }
 
     private static float AngularDifference(float a, float b)
