@@ -8,7 +8,7 @@ namespace Jalvorix.MotionEngine.Ticker
     {
         readonly List<DisposableCallback> _userCallbacks = new();
 
-        long _frequency;
+        long _periodMilliseconds;
         readonly Timer _timer;
 
         readonly object _lock = new();
@@ -30,7 +30,7 @@ namespace Jalvorix.MotionEngine.Ticker
                 frequency
             );
 
-            _frequency = frequency;
+            _periodMilliseconds = frequency;
         }
 
         public void Dispose()
@@ -38,7 +38,7 @@ namespace Jalvorix.MotionEngine.Ticker
             lock (_lock)
             {
                 _disposed = true;
-                _timer.Change(-1L, _frequency);
+                _timer.Change(-1L, _periodMilliseconds);
                 _timer.Dispose();
                 _userCallbacks.Clear();
             }
@@ -72,7 +72,7 @@ namespace Jalvorix.MotionEngine.Ticker
             lock (_lock)
             {
                 ObjectDisposedException.ThrowIf(_disposed, this);
-                _frequency = frequency;
+                _periodMilliseconds = frequency;
                 // while paused the new period is only stored and takes effect on the next Start.
                 if (!_isPaused)
                 {
@@ -88,7 +88,7 @@ namespace Jalvorix.MotionEngine.Ticker
                 ObjectDisposedException.ThrowIf(_disposed, this);
                 // due time 0 fires a tick at once, so Start and a running UpdateFrequency both
                 // tick immediately.
-                _timer.Change(0L, _frequency);
+                _timer.Change(0L, _periodMilliseconds);
                 _isPaused = false;
             }
         }
@@ -98,7 +98,7 @@ namespace Jalvorix.MotionEngine.Ticker
             lock (_lock)
             {
                 ObjectDisposedException.ThrowIf(_disposed, this);
-                _timer.Change(-1L, _frequency);
+                _timer.Change(-1L, _periodMilliseconds);
                 _isPaused = true;
             }
         }
