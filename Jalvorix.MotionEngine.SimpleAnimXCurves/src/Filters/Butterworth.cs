@@ -40,13 +40,13 @@ namespace Jalvorix.MotionEngine.SimpleAnimXCurves.Filters
 				? TimeRange.Zero
 				: new TimeRange(curve.StartTime, curve.EndTime));
 
-			var times = new List<FloatKey>();
+			var keys = new List<FloatKey>();
 
 			if (targetRange.Start == targetRange.End)
 			{
 				var key = new FloatKey(targetRange.Start, curve.Evaluate(targetRange.Start));
 
-				times.Add(key);
+				keys.Add(key);
 			}
 			else
 			{
@@ -59,14 +59,14 @@ namespace Jalvorix.MotionEngine.SimpleAnimXCurves.Filters
 				{
 					var key = new FloatKey(sampleTime, curve.Evaluate(sampleTime));
 
-					times.Add(key);
+					keys.Add(key);
 
 					allFloatKeys[counter] = key.Value;
 
 					counter++;
 				}
 
-				// allFloatKeys and times are indexed in parallel below, so the enumerator's count
+				// allFloatKeys and keys are indexed in parallel below, so the enumerator's count
 				// is assumed to match the array length.
 				ApplyButterworth(allFloatKeys, sampleRate.GetSeconds<float>(), frequencyCutoff);
 
@@ -79,49 +79,49 @@ namespace Jalvorix.MotionEngine.SimpleAnimXCurves.Filters
 					{
 						if (i == 0)
 						{
-							times[i].Value = times[i].Value;
+							keys[i].Value = keys[i].Value;
 						}
 						else if (i == 1)
 						{
-							times[i].Value = times[i].Value * 0.75f + allFloatKeys[i] * 0.25f;
+							keys[i].Value = keys[i].Value * 0.75f + allFloatKeys[i] * 0.25f;
 						}
 						else if (i == 2)
 						{
-							times[i].Value = (times[i].Value + allFloatKeys[i]) * 0.5f;
+							keys[i].Value = (keys[i].Value + allFloatKeys[i]) * 0.5f;
 						}
 						else if (i == 3)
 						{
-							times[i].Value = times[i].Value * 0.25f + allFloatKeys[i] * 0.75f; ;
+							keys[i].Value = keys[i].Value * 0.25f + allFloatKeys[i] * 0.75f; ;
 						}
 						else if (i == allFloatKeys.Length - 1)
 						{
-							times[i].Value = (times[i].Value);
+							keys[i].Value = (keys[i].Value);
 						}
 						else if (i == allFloatKeys.Length - 2)
 						{
-							times[i].Value = times[i].Value * 0.75f + allFloatKeys[i] * 0.25f;
+							keys[i].Value = keys[i].Value * 0.75f + allFloatKeys[i] * 0.25f;
 						}
 						else if (i == allFloatKeys.Length - 3)
 						{
-							times[i].Value = (times[i].Value + allFloatKeys[i]) * 0.5f;
+							keys[i].Value = (keys[i].Value + allFloatKeys[i]) * 0.5f;
 						}
 						else if (i == allFloatKeys.Length - 4)
 						{
-							times[i].Value = times[i].Value * 0.25f + allFloatKeys[i] * 0.75f; ;
+							keys[i].Value = keys[i].Value * 0.25f + allFloatKeys[i] * 0.75f; ;
 						}
 						else
 						{
-							times[i].Value = allFloatKeys[i];
+							keys[i].Value = allFloatKeys[i];
 						}
 					}
 					else
 					{
-						times[i].Value = allFloatKeys[i];
+						keys[i].Value = allFloatKeys[i];
 					}
 				}
 			}
 
-			CurveHelper.ReplaceKeysAtRange(curve, times);
+			CurveHelper.ReplaceKeysAtRange(curve, keys);
 		}
 
 		/// <summary>
