@@ -1146,10 +1146,10 @@ namespace Entities.Components.Animation
         /// Newly added subtrees are subscribed recursively. The handler also subscribes
         /// onItemAdded, so each added entity gets the same hooks as the original hierarchy.
         /// </summary>
-        private void OnChildEntityAdded(object eventObject, Entity entity1)
+        private void OnChildEntityAdded(object eventObject, Entity childEntity)
         {
             AllEntitiesInHierarchyEnumerable
-                entitiesEnumerable = new AllEntitiesInHierarchyEnumerable(entity1);
+                entitiesEnumerable = new AllEntitiesInHierarchyEnumerable(childEntity);
 
             foreach (Entity entityEnumeratedEntity in entitiesEnumerable)
             {
@@ -1174,9 +1174,9 @@ namespace Entities.Components.Animation
         /// Unsubscribes the whole removed subtree, then clears the cache because paths through it
         /// are now stale.
         /// </summary>
-        private void OnChildEntityRemoved(object eventObject, Entity entity1)
+        private void OnChildEntityRemoved(object eventObject, Entity childEntity)
         {
-            AllEntitiesInHierarchyEnumerable entitiesEnumerable = new AllEntitiesInHierarchyEnumerable(entity1);
+            AllEntitiesInHierarchyEnumerable entitiesEnumerable = new AllEntitiesInHierarchyEnumerable(childEntity);
 
             foreach (Entity entityEnumeratedEntity in entitiesEnumerable)
             {
