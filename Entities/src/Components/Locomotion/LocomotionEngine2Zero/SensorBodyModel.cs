@@ -1033,10 +1033,10 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
 
         private JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType[] GetConnectionLinksForHead(JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType sensorType)
         {
-            JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType[] array = new JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType[2];
-            array[0] = JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType.LeftShoulder;
-            array[1] = JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType.RightShoulder;
-            return array;
+            JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType[] links = new JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType[2];
+            links[0] = JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType.LeftShoulder;
+            links[1] = JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType.RightShoulder;
+            return links;
         }
 
         private JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType[] GetConnectionLinksForTorso(JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType sensorType)
