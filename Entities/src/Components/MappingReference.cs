@@ -140,14 +140,14 @@ namespace Entities.Components
 				int indexToUpdate = referenceList.IndexOf(oldId);
 				referenceList.RemoveAt(indexToUpdate);
 				referenceList.Insert(indexToUpdate, newId);
-				var obj = componentMap[oldId];
+				var component = componentMap[oldId];
 				componentMap.Remove(oldId);
 				if (componentMap.ContainsKey(newId))
 				{
-					componentMap[newId] = obj;
+					componentMap[newId] = component;
 					return;
 				}
-				componentMap.Add(newId, obj);
+				componentMap.Add(newId, component);
 			}
 		}
 
