@@ -715,7 +715,7 @@ public class NewtonComponent : DependableEntityComponent,
     /// </param>
     public void SetCalibrationPosition(bool auto = true)
     {
-        SetCalibrationPosition(auto ? GetCalibrationPosition() : (Vector3)Vector3.Zero);
+        SetCalibrationPosition(auto ? GetCalibrationPosition() : Vector3.Zero);
     }
 
     public void SetCalibrationPosition(Vector3 position)

@@ -368,7 +368,7 @@ namespace Entities.Components.LiveInput
 
         public Quaternion TransformRotation(Quaternion localRotation)
         {
-            return (Quaternion)(this.entity.transform.rotation * localRotation);
+            return this.entity.transform.rotation * localRotation;
         }
 
         public Vector3 TransformVector(Vector3 direction)

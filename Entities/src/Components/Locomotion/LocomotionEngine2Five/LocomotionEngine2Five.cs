@@ -1124,7 +1124,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Five
 
 
 
-                int realtimeRange = (int)Mathf.Min(_trackerBuffer.Count, bufferRange);
+                int realtimeRange = Mathf.Min(_trackerBuffer.Count, bufferRange);
                 delayedBodyModelParam.trackerBonePosition = Mathf.Average(_trackerBuffer.GetRange(realtimeRange).ToArray());
                 var averageConfidence = Mathf.Average(_trackerConfidence.GetRange(realtimeRange).ToArray());
                 delayedBodyModelParam.TrackerConfidence = averageConfidence.X;

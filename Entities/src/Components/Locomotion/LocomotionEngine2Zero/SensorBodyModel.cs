@@ -1065,7 +1065,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
                     list.Add(JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType.RightChest);
                     break;
                 default:
-                    throw new Exception(string.Format("Unexpected torso sensor type '{0}'", (object)sensorType));
+                    throw new Exception(string.Format("Unexpected torso sensor type '{0}'", sensorType));
             }
             return list.ToArray();
 
@@ -1082,7 +1082,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
             JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType childType = ((byte)(sensorByte + 1)).ConvertToSmartsuitMCUSensorType();
             if (parentType == JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType.Unknown)
             {
-                throw new Exception(string.Format("parentType is unexpectedly Unknown for sensorType '{0}'", (object)sensorType));
+                throw new Exception(string.Format("parentType is unexpectedly Unknown for sensorType '{0}'", sensorType));
             }
             if (childType != JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType.Unknown)
             {
