@@ -420,7 +420,7 @@ namespace Entities.Components
             var angle1 = NumericsExtension.SignedAngle(Itransformed, K, I);
             var angle2 = NumericsExtension.SignedAngle(-ktransformed, i, k * sign);
 
-            var angle3 = (float) (57.29578f * (Math.Acos(Vector3.Dot(I1, k1)) - Math.PI / 2d) * sign);
+            var angle3 = (float) (Mathf.Rad2Deg * (Math.Acos(Vector3.Dot(I1, k1)) - Math.PI / 2d) * sign);
 
             // Per-segment sign flips and swaps that line up each angle with the anatomical label
             // for that joint. For the humerus, angles 2 and 3 trade places.

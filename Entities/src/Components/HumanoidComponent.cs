@@ -1244,8 +1244,8 @@ namespace Entities.Components
 
             // These are quarter turns (pi/2) about the roll axis, in opposite directions for each
             // side. They are premultiplied onto the reference rotation in model space.
-            var relaxl = Quaternion.CreateFromYawPitchRoll(0, 0, 1.5707964f);
-            var relaxr = Quaternion.CreateFromYawPitchRoll(0, 0, -1.5707964f);
+            var relaxl = Quaternion.CreateFromYawPitchRoll(0, 0, Mathf.HalfPI);
+            var relaxr = Quaternion.CreateFromYawPitchRoll(0, 0, -Mathf.HalfPI);
             // This assumes both upper arms are mapped, because entity is dereferenced without a
             // check.
             leftupperarm.entity.transform.SetModelRotation(relaxl * referencePose.GetRotation(HumanBodyBone.LeftUpperArm));

@@ -971,7 +971,7 @@ public class NewtonComponent : DependableEntityComponent,
             // The knee angle comes from the law of cosines with both thigh sides equal to the
             // femur. Example: femur 0.45 and apart 0.2 give acos(-0.556) ≈ 123.7°, so delta ≈
             // 56.3°. The femur is measured on the left leg for both sides.
-            var delta = 180 - (float)Math.Acos((apart - femurLength) / femurLength) * 57.29578f;
+            var delta = 180 - (float)Math.Acos((apart - femurLength) / femurLength) * Mathf.Rad2Deg;
             if (type == SmartsuitMCUSensorType.LeftUpperLeg && pose == CalibrationPose.LeftStep20)
                 return NumericsExtension.Euler(-delta, 0, 0) * NumericsExtension.Euler(0, 90, 0);
             else if (type == SmartsuitMCUSensorType.RightUpperLeg && pose == CalibrationPose.RightStep20)
@@ -1026,7 +1026,7 @@ public class NewtonComponent : DependableEntityComponent,
             var femurLength = Vector3.Distance(ankle.position, ankle.parent.position);
             float apart = 0.2f; //20cm
             apart = Mathf.Clamp(apart, 0, femurLength * 2);
-            var delta = 180 - (float)Math.Acos((apart - femurLength) / femurLength) * 57.29578f;
+            var delta = 180 - (float)Math.Acos((apart - femurLength) / femurLength) * Mathf.Rad2Deg;
             if (humanBone == HumanBodyBone.LeftUpperLeg && pose == CalibrationPose.LeftStep20)
             {
                 quaternion = NumericsExtension.Euler(-delta, 0, 0) * NumericsExtension.Euler(0, 90, 0);
