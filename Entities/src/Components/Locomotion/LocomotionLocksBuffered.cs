@@ -149,8 +149,8 @@ namespace Entities.Components.Locomotion
 
 
 
-            NewtonComponent mainTargetNewtonComponent = (NewtonComponent)sspLayer.GetAnimatableTarget("*MainTarget*").target.component.entity.GetComponent<NewtonComponent>();
-            SmartsuitProComponent ssp = (SmartsuitProComponent)sspLayer.GetAnimatableTarget("SmartSuitPro").target.component.entity.GetComponent<SmartsuitProComponent>();
+            NewtonComponent mainTargetNewtonComponent = sspLayer.GetAnimatableTarget("*MainTarget*").target.component.entity.GetComponent<NewtonComponent>();
+            SmartsuitProComponent ssp = sspLayer.GetAnimatableTarget("SmartSuitPro").target.component.entity.GetComponent<SmartsuitProComponent>();
 
 
             if (mainTargetNewtonComponent == null || ssp == null)

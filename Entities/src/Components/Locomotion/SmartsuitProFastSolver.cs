@@ -501,7 +501,7 @@ namespace Entities.Components.Locomotion
         #endregion
 
         #region Locking
-        public bool GetLocked(HumanBodyBone humanBodyBone) => (bool)_lockStates[humanBodyBone];
+        public bool GetLocked(HumanBodyBone humanBodyBone) => _lockStates[humanBodyBone];
         #endregion
 
         public ICollider GetCollider(HumanBodyBone humanBodyBone) => _colliders[humanBodyBone];
