@@ -503,12 +503,12 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
                 _cacheBoneLeftLeg.SetKey(currentFrame, time, leftfoot1);
                 _cacheBoneRightLeg.SetKey(currentFrame, time, rightfoot1);
 
-                Vector3 leftoria = KinematicStatic.MoveToReach(_ikBody.LeftLeg, leftfoot1);
-                Vector3 rightoria = KinematicStatic.MoveToReach(_ikBody.RightLeg, rightfoot1);
+                Vector3 leftReachOffset = KinematicStatic.MoveToReach(_ikBody.LeftLeg, leftfoot1);
+                Vector3 rightReachOffset = KinematicStatic.MoveToReach(_ikBody.RightLeg, rightfoot1);
 
                 // Body offset is the mean of both legs' reach corrections in X and Z, but the
                 // lower Y of the two, so the body drops enough for the shorter-reaching leg.
-                Vector3 hipbone = new Vector3((leftoria.X + rightoria.X) * 0.5f, Mathf.Min(leftoria.Y, rightoria.Y), (leftoria.Z + rightoria.Z) * 0.5f);
+                Vector3 hipbone = new Vector3((leftReachOffset.X + rightReachOffset.X) * 0.5f, Mathf.Min(leftReachOffset.Y, rightReachOffset.Y), (leftReachOffset.Z + rightReachOffset.Z) * 0.5f);
                 // A zero offset means both feet are within reach, so the body key is left
                 // untouched.
                 if (hipbone.LengthSquared() > 0f)
