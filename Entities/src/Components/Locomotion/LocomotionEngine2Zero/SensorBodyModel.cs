@@ -664,7 +664,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
             // does not bias the result.
             Span<Vector3> positionAdjustments = stackalloc Vector3[this.sensors.Count];
             this.ComputePositionAdjustmentsForDamping(positionAdjustments);
-            for (int i = 0, count2 = this.sensors.Count; i < count2; i++)
+            for (int i = 0, sensorCount = this.sensors.Count; i < sensorCount; i++)
             {
                 RichIMUSensor sensor = this.sensors[i];
                 if (sensor.sensorType.IsFoot())
@@ -882,26 +882,26 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
         /// </summary>
         private float WeightOfSensor(JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType sensorType, JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorType connectedSensorType)
         {
-            int count = JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.GetLink(sensorType);
-            int count2 = JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.GetLink(connectedSensorType);
+            int linkCount = JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.GetLink(sensorType);
+            int connectedLinkCount = JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.GetLink(connectedSensorType);
             bool isHeadOrArmLocked = !lowestSensor.sensorType.IsFoot();
 
             if ( 
                 JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.GetBranch(sensorType) == 
                 JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.GetBranch(connectedSensorType) 
-                && count > 0 
-                && count2 > 0 )
+                && linkCount > 0 
+                && connectedLinkCount > 0 )
             {
                 if (JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.IsLowerBody(sensorType))
                 {
-                    if (count <= count2)
+                    if (linkCount <= connectedLinkCount)
                     {
                         return 1.0f;
                     }
                     return 0.0f;
                 }
 
-                if (count >= count2)
+                if (linkCount >= connectedLinkCount)
                 {
                     return 1.0f;
                 }
@@ -913,7 +913,7 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Zero
                 JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.IsTorso(connectedSensorType) )
             {
                 // different branch
-                if (count == count2 && JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.IsLowerBody(sensorType) == JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.IsLowerBody(connectedSensorType))
+                if (linkCount == connectedLinkCount && JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.IsLowerBody(sensorType) == JalvorixCaptureTools.SensorHub.SmartsuitPro.SmartsuitMCUSensorTypeHelper.IsLowerBody(connectedSensorType))
                 {
                     return 0.5f;
                 }
