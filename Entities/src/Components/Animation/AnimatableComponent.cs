@@ -486,8 +486,7 @@ namespace Entities.Components.Animation
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     foreach (MemberInfo curveMemberInfo in curveMemberInfos)
                     {
-                        Attribute at = curveMemberInfo.GetCustomAttribute<AnimationTargetAttribute>();
-                        AnimationTargetAttribute att = (AnimationTargetAttribute)at;
+                        AnimationTargetAttribute att = curveMemberInfo.GetCustomAttribute<AnimationTargetAttribute>();
                         memberInfoWithAttributesCached.Add((curveMemberInfo, att));
                     }
 
@@ -587,8 +586,7 @@ namespace Entities.Components.Animation
                                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                             foreach (MemberInfo curveMemberInfo in curveMemberInfos)
                             {
-                                Attribute at = curveMemberInfo.GetCustomAttribute<AnimationTargetAttribute>();
-                                AnimationTargetAttribute att = (AnimationTargetAttribute)at;
+                                AnimationTargetAttribute att = curveMemberInfo.GetCustomAttribute<AnimationTargetAttribute>();
                                 memberInfoWithAttributesCached.Add((curveMemberInfo, att));
                             }
 
