@@ -126,8 +126,8 @@ namespace Entities.Components.Locomotion
             else
                 UnLoading = 0;
 
-            var timeGay = time.GetSeconds();
-            var recentReset = timeGay - RestingTime > .050f;
+            var seconds = time.GetSeconds();
+            var recentReset = seconds - RestingTime > .050f;
             var recentcool = time < SupportSuppressionCoolDown;
             // Suppression turns on when lockability drops and there is no cooldown; it can lift
             // only after 0.19 s and with Lockable at 0.75 or higher. The gap between 0.75 and 0.8
@@ -135,11 +135,11 @@ namespace Entities.Components.Locomotion
             if (recentReset && Lockable < 0.8f && !recentcool)
             {
                 SupportSuppression = 0;
-                SupportSuppressionCoolDown = timeGay + .19f;
+                SupportSuppressionCoolDown = seconds + .19f;
             }
             else
             {
-                if (timeGay > SupportSuppressionCoolDown && Lockable >= 0.75f)
+                if (seconds > SupportSuppressionCoolDown && Lockable >= 0.75f)
                     SupportSuppression = 1;
             }
 
