@@ -558,8 +558,8 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Five
                 _logger.Information($"Bananas {_param.TrackerConfidence}");
             if (!IsTrackerAttached || _param.TrackerConfidence <= 0f) return;
 
-            var transformTogggle = _newtonoid.GetTransform(_param.trackerAttachedToBone);
-            var modelPosition = transformTogggle.GetWorldPosition();
+            var trackerTransform = _newtonoid.GetTransform(_param.trackerAttachedToBone);
+            var modelPosition = trackerTransform.GetWorldPosition();
             var targetPosition = _param.trackerBonePosition;
             
             EntitiesGizmo.DrawLine("", modelPosition, targetPosition, Color.magenta);
