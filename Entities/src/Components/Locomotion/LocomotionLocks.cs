@@ -67,33 +67,33 @@ namespace Entities.Components.Locomotion
             {
                 int previousP = i - 1;
                 int nextP = i + 1;
-                int fiveN = i + 2;
-                if (fiveN > binaryCurve.keyCount - 1)
+                int afterNextP = i + 2;
+                if (afterNextP > binaryCurve.keyCount - 1)
                     continue;
                 // A key of 0 starts an unlocked span; spans are measured between neighbouring keys
                 // (previous, current, next).
                 var isLock = binaryCurve.GetKeyValue(i) == 0;
-                var fourPt = binaryCurve.GetKeyTime(previousP);
+                var previousTime = binaryCurve.GetKeyTime(previousP);
                 var currentTime = binaryCurve.GetKeyTime(i);
                 var nextTime = binaryCurve.GetKeyTime(nextP);
-                var fiveNT = binaryCurve.GetKeyTime(fiveN);
+                var afterNextTime = binaryCurve.GetKeyTime(afterNextP);
 
-                float fourPTDur = (currentTime - fourPt).GetSeconds();
+                float previousDur = (currentTime - previousTime).GetSeconds();
                 float currentDur = (nextTime - currentTime).GetSeconds();
-                float nextDur = (fiveNT - nextTime).GetSeconds();
+                float nextDur = (afterNextTime - nextTime).GetSeconds();
 
                 // Example with minimumDuration 0.1: an unlocked span of 0.06 s between two locks
                 // longer than 0.1 s meets the first test and is merged into one lock.
                 if (currentDur < minimumDuration)
                 {
                     bool remove = false;
-                    bool smallNeighbours = fourPTDur <= minimumDuration || nextDur <= minimumDuration;
+                    bool smallNeighbours = previousDur <= minimumDuration || nextDur <= minimumDuration;
 
                     // A short unlocked span is removed when either neighbour is short or both are
                     // long, which covers every case. A short locked span is removed only when both
                     // neighbouring gaps are under 0.25 s.
-                    if ((isLock && (smallNeighbours || fourPTDur > minimumDuration && nextDur > minimumDuration)) ||
-                        !isLock && (fourPTDur < .25f && nextDur < .25f))
+                    if ((isLock && (smallNeighbours || previousDur > minimumDuration && nextDur > minimumDuration)) ||
+                        !isLock && (previousDur < .25f && nextDur < .25f))
                         remove = true;
 
                     if (remove)
@@ -108,7 +108,7 @@ namespace Entities.Components.Locomotion
                         // If a short lock cannot be removed but follows a gap over 0.5 s, its
                         // start moves to minimumDuration before its end, so it lasts exactly that
                         // long.
-                        if (fourPTDur > .5f)
+                        if (previousDur > .5f)
                             binaryCurve.SetKeyTime(i, nextTime - TimeLong.Seconds(minimumDuration));
                     }
                 }
