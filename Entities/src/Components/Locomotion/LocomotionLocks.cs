@@ -181,9 +181,9 @@ namespace Entities.Components.Locomotion
 
                 // Constant threshold of 0.1, kept past its last key by constant post-infinity, so
                 // any probability above 0.1 counts as locked.
-                var curveConstant07 = new FloatCurve(1, CurveKeyType.SMALL, true, 4);
-                curveConstant07.SetKey(0, TimeLong.zero, .1f);
-                curveConstant07._postInfinityType = InfinityType.Constant;
+                var thresholdCurve = new FloatCurve(1, CurveKeyType.SMALL, true, 4);
+                thresholdCurve.SetKey(0, TimeLong.zero, .1f);
+                thresholdCurve._postInfinityType = InfinityType.Constant;
 
                 smoother.feather = 5;
                 smoother.Filter(locks.z);
@@ -191,8 +191,8 @@ namespace Entities.Components.Locomotion
 
                 // Channel z holds the left-foot probability and channel y the right; see how
                 // FootLockProbability fills them.
-                leftFoot = BinaryCurve(locks.z, curveConstant07);
-                rightFoot = BinaryCurve(locks.y, curveConstant07);
+                leftFoot = BinaryCurve(locks.z, thresholdCurve);
+                rightFoot = BinaryCurve(locks.y, thresholdCurve);
 
                 const float minimumDur = .1f;
                 RemoveSmallGabs(leftFoot, minimumDur);
