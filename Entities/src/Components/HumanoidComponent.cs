@@ -1340,11 +1340,11 @@ namespace Entities.Components
                 {
                     TransformComponent subTrans = GetBoneEntity(bone)?.transform;
                     if (subTrans == null) { continue; }
-                    var _subSub = this.referencePose.GetRotation(bone);
+                    var referenceRotation = this.referencePose.GetRotation(bone);
                     // The inverse of the driver A-pose rotation is premultiplied to undo what
                     // MakeAnAPose applied. Finger metacarpals are skipped, as they are there.
-                    var _drivSub = driverAPose.GetRotation(bone).Invert() * _subSub;
-                    subTrans.SetModelRotation(_drivSub);
+                    var modelRotation = driverAPose.GetRotation(bone).Invert() * referenceRotation;
+                    subTrans.SetModelRotation(modelRotation);
 
                 }
             }
