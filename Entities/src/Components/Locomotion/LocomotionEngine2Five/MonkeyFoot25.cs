@@ -171,9 +171,9 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Five
             {
                 // While locked, only the horizontal change in contact offset moves the point, so
                 // rotating the foot rolls the contact without sliding it vertically.
-                var ccc = newWorldCollider - localsensorOffset; // change of the contact offset in world space
-                _data.worldCollisionPoint.X += ccc.X;
-                _data.worldCollisionPoint.Z += ccc.Z;
+                var contactOffsetChange = newWorldCollider - localsensorOffset; // change of the contact offset in world space
+                _data.worldCollisionPoint.X += contactOffsetChange.X;
+                _data.worldCollisionPoint.Z += contactOffsetChange.Z;
                 _data.worldCollisionPoint.Y = snapSpacing > 0 ? Mathf.RoundToInt((_data.worldCollisionPoint.Y) / snapSpacing) * snapSpacing : 0;
             }
             // if locked:
