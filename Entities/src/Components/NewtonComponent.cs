@@ -1418,15 +1418,15 @@ public class NewtonComponent : DependableEntityComponent,
                     };
 
                     // Did we find a bone, to work with? (like left or right ancle)
-                    var old_body_part_of_the_avatar = humanoidComponent.GetBoneEntity(boneType);
-                    if (old_body_part_of_the_avatar != null)
+                    var boneEntity = humanoidComponent.GetBoneEntity(boneType);
+                    if (boneEntity != null)
                     {
-                        var ikC = old_body_part_of_the_avatar.GetComponentWithInterface<ICollider>();
-                        if (ikC != null)
+                        var collider = boneEntity.GetComponentWithInterface<ICollider>();
+                        if (collider != null)
                         {
-                            Vector3 pos = ikC.LowestPoint();
+                            Vector3 pos = collider.LowestPoint();
                             pos.Y = 0;
-                            Vector3 posMedian = ikC.GetAABB().Center;
+                            Vector3 posMedian = collider.GetAABB().Center;
                             Vector3 posGrd = new Vector3(posMedian.X, pos.Y, posMedian.Z);
 
                             bodyLayer.action.baseFCurves.GetBaseCurve(item.CurvePath);
