@@ -314,20 +314,20 @@ namespace EntitiesExporters.Importers
         private void ConvertSkin(MeshComponent meshComponent, Node node)
         {
             var skin = node.Skin;
-            int num = skin.JointsCount;
-            Matrix4x4[] meshMatrices = new Matrix4x4[num];
-            TransformComponent[] meshBones = new TransformComponent[num];
-            for (int i = 0; i < num; ++i)
+            int jointCount = skin.JointsCount;
+            Matrix4x4[] meshMatrices = new Matrix4x4[jointCount];
+            TransformComponent[] meshBones = new TransformComponent[jointCount];
+            for (int i = 0; i < jointCount; ++i)
             {
-                var v = skin.GetJoint(i);
-                Node item1 = v.Joint;
-                Matrix4x4 item2 = v.InverseBindMatrix;
+                var joint = skin.GetJoint(i);
+                Node jointNode = joint.Joint;
+                Matrix4x4 inverseBindMatrix = joint.InverseBindMatrix;
 
                 // The inverse bind matrix is transposed before it is stored, so bindPoses holds
                 // the transpose of what the sampler returns.
-                item2 = Matrix4x4.Transpose(item2);
-                meshMatrices[i] = item2;
-                meshBones[i] = mapLogicalIndexToEntity[item1.LogicalIndex].transform;
+                inverseBindMatrix = Matrix4x4.Transpose(inverseBindMatrix);
+                meshMatrices[i] = inverseBindMatrix;
+                meshBones[i] = mapLogicalIndexToEntity[jointNode.LogicalIndex].transform;
             }
 
             meshComponent.bindPoses = meshMatrices;
