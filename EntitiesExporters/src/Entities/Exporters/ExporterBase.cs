@@ -764,7 +764,7 @@ namespace Entities.Exporters
                             var prntPos = smoothedPosition;
                             var prntRot = smoothedRot.ToEulerRad();
 
-                            Quaternion prt;
+                            Quaternion parentRotation;
 
                             // For these targets the parent's yaw gets an extra quarter turn
                             // (-PI/2) on top of the extracted yaw. Other targets use the extracted
@@ -772,16 +772,16 @@ namespace Entities.Exporters
                             if (ExportTask.Options.SkeletonTarget == ExportSkeletonTarget.MannequinUE4 ||
                                 ExportTask.Options.SkeletonTarget == ExportSkeletonTarget.MannyUE5)
                             {
-                                prt = Quaternion.CreateFromYawPitchRoll(prntRot.Y, 0, 0);
-                                prt = Quaternion.CreateFromYawPitchRoll(-MathF.PI / 2f, 0, 0) * prt;
+                                parentRotation = Quaternion.CreateFromYawPitchRoll(prntRot.Y, 0, 0);
+                                parentRotation = Quaternion.CreateFromYawPitchRoll(-MathF.PI / 2f, 0, 0) * parentRotation;
                             }
                             else
                             {
-                                prt = Quaternion.CreateFromYawPitchRoll(prntRot.Y, 0, 0);
+                                parentRotation = Quaternion.CreateFromYawPitchRoll(prntRot.Y, 0, 0);
                             }
 
                             parentToRoot.position = prntPos;
-                            parentToRoot.rotation = prt;
+                            parentToRoot.rotation = parentRotation;
                             root.position = rootPos;
                             root.rotation = rootRot;
                         }
@@ -1239,9 +1239,9 @@ namespace Entities.Exporters
         {
             if (_nameMapping != null && _nameMapping.TryGetValue(entity.root.guid, out var mapping))
             {
-                var res = mapping.TryGetValue(entity.guid, out var name);
+                var hasMappedName = mapping.TryGetValue(entity.guid, out var name);
                 // Entities that have no mapped name keep their own name.
-                return !res ? entity.name : name;
+                return !hasMappedName ? entity.name : name;
             }
 
             return entity.name;

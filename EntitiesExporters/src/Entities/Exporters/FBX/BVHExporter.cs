@@ -450,9 +450,9 @@ namespace Entities.Exporters.FBX
 			string[] lines = Regex.Split(data, "\n");
 			// Counts space characters on the third line from the end as the number of written
 			// channels. This only matches output that separates values with spaces.
-			int sideLayer3Count = lines[lines.Length - 3].Count(x => x == ' ');
+			int spaceCount = lines[lines.Length - 3].Count(x => x == ' ');
 
-			return sideLayer3Count;
+			return spaceCount;
 		}
 
 		private static int GetDeclaredChannels(string data)
@@ -464,8 +464,8 @@ namespace Entities.Exporters.FBX
 
 			for (int i = 0; i < matches.Count; i++)
 			{
-				var single = matches[i].Value;
-				declaredChannel += int.Parse(single.Replace("CHANNELS ", ""));
+				var match = matches[i].Value;
+				declaredChannel += int.Parse(match.Replace("CHANNELS ", ""));
 			}
 
 			return declaredChannel;
