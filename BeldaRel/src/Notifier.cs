@@ -81,10 +81,10 @@ namespace BeldaRel {
             _sceneId = sceneId;
 
             // The task's bool reports success. A false result is logged, not thrown.
-            var o1 = _teamApi.SubscribeToSceneAssetEvents(sceneId, rmpAsset => { onSceneAssetEvent?.Invoke(this, rmpAsset); });
+            var sceneAssetEventsTask = _teamApi.SubscribeToSceneAssetEvents(sceneId, rmpAsset => { onSceneAssetEvent?.Invoke(this, rmpAsset); });
 
             var tasks = new List<Task<bool>> {
-                o1
+                sceneAssetEventsTask
             };
 
             await Task.WhenAll(tasks);
@@ -124,14 +124,14 @@ namespace BeldaRel {
                 // subscribing throws.
                 _teamId = teamId;
 
-                var o1 = _teamApi.SubscribeToAssetEvents(teamId, asset => { onAssetChanged?.Invoke(this, asset); });
-                var o2 = _teamApi.SubscribeToProjectEvents(teamId, project => { onProjectChanged?.Invoke(this, project); });
-                var o3 = _teamApi.SubscribeToSceneEvents(teamId, scene => { onSceneChanged?.Invoke(this, scene); });
+                var assetEventsTask = _teamApi.SubscribeToAssetEvents(teamId, asset => { onAssetChanged?.Invoke(this, asset); });
+                var projectEventsTask = _teamApi.SubscribeToProjectEvents(teamId, project => { onProjectChanged?.Invoke(this, project); });
+                var sceneEventsTask = _teamApi.SubscribeToSceneEvents(teamId, scene => { onSceneChanged?.Invoke(this, scene); });
 
                 var tasks = new List<Task<bool>> {
-                    o1,
-                    o2,
-                    o3
+                    assetEventsTask,
+                    projectEventsTask,
+                    sceneEventsTask
                 };
 
                 await Task.WhenAll(tasks);
