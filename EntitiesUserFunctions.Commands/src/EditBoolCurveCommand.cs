@@ -107,25 +107,25 @@ namespace EntitiesUserFunctions.Commands
                                         if (foundIndex >= curve.keyCount)
                                             foundIndex = curve.keyCount - 1; // last element
                                     }
-                                    int foundIndex2 = curve.GetNearestIndex(op.segmentEnd);
-                                    if (foundIndex2 >= 0 && foundIndex2 >= foundIndex)
+                                    int foundEndIndex = curve.GetNearestIndex(op.segmentEnd);
+                                    if (foundEndIndex >= 0 && foundEndIndex >= foundIndex)
                                     {
-                                        if (curve.GetKeyTime(foundIndex2) > op.segmentEnd)
+                                        if (curve.GetKeyTime(foundEndIndex) > op.segmentEnd)
                                         {
-                                            foundIndex2--;
+                                            foundEndIndex--;
                                         }
                                         // If the range lies between two keys, this falls back to
                                         // the single key after the start.
-                                        if (foundIndex2 < foundIndex)
+                                        if (foundEndIndex < foundIndex)
                                         {
                                             op.keyReference.index = foundIndex;
                                             op.keyValue = 1;
-                                            foundIndex2 = foundIndex; // 1 key
+                                            foundEndIndex = foundIndex; // 1 key
                                         }
                                         else
                                         {
                                             op.keyReference.index = foundIndex;
-                                            op.keyValue = foundIndex2 - foundIndex + 1;
+                                            op.keyValue = foundEndIndex - foundIndex + 1;
                                         }
                                     }
                                 }
@@ -234,12 +234,12 @@ namespace EntitiesUserFunctions.Commands
                         break;
                     case EditOperationType.MoveKey:
                         {
-                            int index2 = op.keyReference.index;
-                            if (index2 >= 0)
+                            int keyIndex = op.keyReference.index;
+                            if (keyIndex >= 0)
                             {
                                 curve.MoveKey(op.keyReference.index, op.oldTimeValue);
                                 undoOperations.Add(SerializedPropertyChange.BuildPath(action.TotalPath, "MoveKey_FCURVE"));
-                                undoOperations.Add(new object[] { curve.path, index2, op.oldTimeValue, op.keyReference.value });
+                                undoOperations.Add(new object[] { curve.path, keyIndex, op.oldTimeValue, op.keyReference.value });
                                 anyActionOccured = true;
                             }
                         }
@@ -247,15 +247,15 @@ namespace EntitiesUserFunctions.Commands
                     case EditOperationType.MoveRange:
                         if (op.keyReference.index >= 0)
                         {
-                            int index2 = op.keyReference.index;
-                            if (index2 >= 0)
+                            int keyIndex = op.keyReference.index;
+                            if (keyIndex >= 0)
                             {
                                 // The walk directions are mirrored from Do because the shift is
                                 // now subtracted.
                                 if (op.timeValue > TimeLong.zero)
                                 {
                                     KeyInfo key = new KeyInfo();
-                                    for (int i = index2; i < index2 + op.keyValue; i++)
+                                    for (int i = keyIndex; i < keyIndex + op.keyValue; i++)
                                     {
                                         curve.GetKeyInfo(i, ref key);
                                         TimeLong newTime = key.time - op.timeValue;
@@ -269,7 +269,7 @@ namespace EntitiesUserFunctions.Commands
                                 else
                                 {
                                     KeyInfo key = new KeyInfo();
-                                    for (int i = index2 + op.keyValue - 1; i >= index2; i--)
+                                    for (int i = keyIndex + op.keyValue - 1; i >= keyIndex; i--)
                                     {
                                         curve.GetKeyInfo(i, ref key);
                                         TimeLong newTime = key.time - op.timeValue;
