@@ -1883,17 +1883,17 @@ namespace EntitiesExporters.Importers.FBX
             meshComponent.boneWeights1 = boneWeights;
         }
 
-        internal static Matrix4x4 GetSkinBindPose(FbxImporterInternalOptions options, IntPtr meshPtr, int skindIdx, int clusterIdx, CancellationToken token)
+        internal static Matrix4x4 GetSkinBindPose(FbxImporterInternalOptions options, IntPtr meshPtr, int skinIdx, int clusterIdx, CancellationToken token)
         {
             token.ThrowIfCancellationRequested();
             double[] transformLink = new double[16];
 
-            ExposeMesh_GetClusterTransformLinkMatrix(meshPtr, skindIdx, clusterIdx, transformLink);
+            ExposeMesh_GetClusterTransformLinkMatrix(meshPtr, skinIdx, clusterIdx, transformLink);
             Matrix4x4 transformLinkMatrix = new Matrix4x4();
             Matrix4x4Extensions.CreateMatrixFromBuffer(ref transformLinkMatrix, transformLink);
 
             double[] transformMeshLink = new double[16];
-            ExposeMesh_GetClusterTransformMatrix(meshPtr, skindIdx, clusterIdx, transformMeshLink);
+            ExposeMesh_GetClusterTransformMatrix(meshPtr, skinIdx, clusterIdx, transformMeshLink);
             Matrix4x4 transformMeshLinkMatrix = new Matrix4x4();
             Matrix4x4Extensions.CreateMatrixFromBuffer(ref transformMeshLinkMatrix, transformMeshLink);
             Matrix4x4.Decompose(transformMeshLinkMatrix, out var meshScale, out var meshRotation, out var meshPosition);
