@@ -2218,12 +2218,12 @@ namespace EntitiesExporters.Importers.FBX
 
         private static Quaternion GetQuaternionFromAxis(Vector3 axis1, Vector3 axis2, Vector3 axis3, Vector3 euler)
         {
-            // 0.017453292 is pi/180, so 90 degrees becomes about 1.5708 radians. The rotations are
+            // Mathf.Deg2Rad is pi/180, so 90 degrees becomes about 1.5708 radians. The rotations are
             // multiplied in the order axis3 * axis2 * axis1, so axis1 is the first rotation
             // applied to a vector.
-            return Quaternion.CreateFromAxisAngle(axis3, euler.Z * 0.017453292f) *
-                   Quaternion.CreateFromAxisAngle(axis2, euler.Y * 0.017453292f) *
-                   Quaternion.CreateFromAxisAngle(axis1, euler.X * 0.017453292f);
+            return Quaternion.CreateFromAxisAngle(axis3, euler.Z * Mathf.Deg2Rad) *
+                   Quaternion.CreateFromAxisAngle(axis2, euler.Y * Mathf.Deg2Rad) *
+                   Quaternion.CreateFromAxisAngle(axis1, euler.X * Mathf.Deg2Rad);
         }
         
         private static void ImportMaterials(FbxImporterInternalOptions options, IntPtr meshPtr, IntPtr nodePtr, MeshComponent meshComponent, int[] triangleMappingInformation,
