@@ -1974,7 +1974,7 @@ namespace EntitiesExporters.Importers.FBX
             if (options.userOptions.Verbose)
             {
                 // The size 1 + 2*4 comes to 9, the same layout as the buffer below.
-                double[] buffer = new double[(int)(1 + 2 * 4)];
+                double[] buffer = new double[1 + 2 * 4];
 
                 ExposeNode_CopyGeometricTransformationToBuffer(nodePtr, buffer, FbxNode_EPivotSet.eSourcePivot);
 
