@@ -611,9 +611,9 @@ namespace Entities.Exporters.FBX
 				rotation = value[entity.guid] * entity.transform.localRotation;
 
 			// Positions go from scene units to FBX units, multiplying by 100; 1.5 becomes 150.
-			this._sharedPositionForAddFrame[0] = position.X * 100.0f;
-			this._sharedPositionForAddFrame[1] = position.Y * 100.0f;
-			this._sharedPositionForAddFrame[2] = position.Z * 100.0f;
+			this._sharedPositionForAddFrame[0] = position.X * FBXExporterHelper.UNIT_SCALE_FACTOR;
+			this._sharedPositionForAddFrame[1] = position.Y * FBXExporterHelper.UNIT_SCALE_FACTOR;
+			this._sharedPositionForAddFrame[2] = position.Z * FBXExporterHelper.UNIT_SCALE_FACTOR;
 
 			this._sharedRotationForAddFrame[0] = rotation.X;
 			this._sharedRotationForAddFrame[1] = rotation.Y;
