@@ -419,9 +419,9 @@ namespace Studio.LiveStreamFrames
 
                 // While a clip is active, the layer flags come from the clip; an entity that is
                 // not in the clip keeps all flags false.
-                if (_world.TryGetActiveClip(out IClipPlayer clipendpoint))
+                if (_world.TryGetActiveClip(out IClipPlayer activeClip))
                 {
-                    if (clipendpoint.IsEntityWithGuidInClip(newton.entity.guid, out AnimationClip foundClip))
+                    if (activeClip.IsEntityWithGuidInClip(newton.entity.guid, out AnimationClip foundClip))
                     {
                         if (foundClip is ActorClip actorClip)
                         {
@@ -489,9 +489,9 @@ namespace Studio.LiveStreamFrames
                 var faceActive = false;
                 var liveFaceActive = false;
 
-                if (_world.TryGetActiveClip(out IClipPlayer clipendpoint))
+                if (_world.TryGetActiveClip(out IClipPlayer activeClip))
                 {
-                    if (clipendpoint.IsEntityWithGuidInClip(newton.entity.guid, out AnimationClip foundClip))
+                    if (activeClip.IsEntityWithGuidInClip(newton.entity.guid, out AnimationClip foundClip))
                     {
                         if (foundClip is ActorClip actorClip)
                         {
