@@ -555,7 +555,7 @@ namespace Studio.LiveStreamFrames
                 var lookup = new HashSet<Guid>();
                 // Walks bone indices 0 through 68 of HumanBodyBone; bones that are not mapped
                 // return null and are skipped.
-                for (int i = 0; i < 69; i++)
+                for (int i = 0; i < (int)HumanBodyBone.LastBone; i++)
                 {
                     var entity = humanoid.GetBoneEntity((HumanBodyBone)i);
                     if (entity != null)
