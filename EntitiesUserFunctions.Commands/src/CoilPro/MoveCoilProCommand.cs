@@ -115,8 +115,7 @@ public class MoveCoilProCommand : BundleContinuousCommand
         {
             values[i + 2] = _position + _actorOffsets[i];
         }
-        var x = UpdateCommands(values, updateNewValue);
-        return x;
+        return UpdateCommands(values, updateNewValue);
     }
 
     public void UpdatePosition(Vector3 position)
