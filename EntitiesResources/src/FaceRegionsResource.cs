@@ -17,9 +17,7 @@ namespace EntitiesResources
         {
             var asset = ResourceLoader.LoadEmbeddedResource(resourcePath);
 
-            string returnText = System.Text.Encoding.ASCII.GetString(asset);
-
-            return returnText;
+            return System.Text.Encoding.ASCII.GetString(asset);
         }
 
         /// <summary>
