@@ -1039,9 +1039,9 @@ namespace Entities.Exporters
             ExportSkeletonTarget skeletonTarget)
         {
             var humanoidRetargetingConstraint = new HumanoidRetargetingConstraint();
-            var retargetedServoComponent = exportRoot.AddComponentIfNotExist<RetargetedSkinConfigurationsComponent>();
-            retargetedServoComponent.configurations.UseRollExtraction = true;
-            retargetedServoComponent.configurations.UseAimForThumb = useAimForThumb;
+            var skinConfigurationsComponent = exportRoot.AddComponentIfNotExist<RetargetedSkinConfigurationsComponent>();
+            skinConfigurationsComponent.configurations.UseRollExtraction = true;
+            skinConfigurationsComponent.configurations.UseAimForThumb = useAimForThumb;
             humanoidRetargetingConstraint.OptimizedEvaluation = false;
 
             var sourceHumanoidComponent = rootEntity.GetComponentInChildren<HumanoidComponent>();
