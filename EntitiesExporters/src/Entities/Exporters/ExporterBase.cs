@@ -675,7 +675,7 @@ namespace Entities.Exporters
 
                 var rootMotionData = new (Vector3 originalPosition, Quaternion originalRot, Vector3 smoothedPosition,
                     Quaternion smoothedRot)[numKeys];
-                var overKeyInRootMotion = 0;
+                var rootMotionKeyIndex = 0;
 
                 for (var i = startFrame; i <= endFrame; i++)
                 {
@@ -698,9 +698,9 @@ namespace Entities.Exporters
 
                     var rotationFromForward = hipsTransformComponent.rotation * fixParentRot;
 
-                    rootMotionData[overKeyInRootMotion] = (hipsTransformComponent.position, hipsTransformComponent.rotation,
+                    rootMotionData[rootMotionKeyIndex] = (hipsTransformComponent.position, hipsTransformComponent.rotation,
                         centerPos, rotationFromForward);
-                    overKeyInRootMotion++;
+                    rootMotionKeyIndex++;
                 }
 
                 _rootMotionMap.Add(rootEntity.guid, new RootMotionData(rootMotionData));
