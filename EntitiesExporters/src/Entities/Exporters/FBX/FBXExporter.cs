@@ -1300,7 +1300,7 @@ namespace Entities.Exporters.FBX
 			// Since the bone weights are per vertex and the vertices are the same as control points in FBX,
 			// we should only collect the weight data per vertex, instead of fetching it for each triangle.
 			HashSet<int> handledIndices = new();
-			var ixs = new int[4];
+			var boneIndices = new int[4];
 			var weightsArray = new float[4];
 			for (int i = 0; i < boneWeights.Length; i++)
 			{
@@ -1312,17 +1312,17 @@ namespace Entities.Exporters.FBX
 
 				handledIndices.Add(controlPointIndex);
 
-				ixs[0] = boneWeights[i].boneIndex0;
-				ixs[1] = boneWeights[i].boneIndex1;
-				ixs[2] = boneWeights[i].boneIndex2;
-				ixs[3] = boneWeights[i].boneIndex3;
+				boneIndices[0] = boneWeights[i].boneIndex0;
+				boneIndices[1] = boneWeights[i].boneIndex1;
+				boneIndices[2] = boneWeights[i].boneIndex2;
+				boneIndices[3] = boneWeights[i].boneIndex3;
 
 				weightsArray[0] = boneWeights[i].weight0;
 				weightsArray[1] = boneWeights[i].weight1;
 				weightsArray[2] = boneWeights[i].weight2;
 				weightsArray[3] = boneWeights[i].weight3;
 
-				for (int j = 0; j < ixs.Length; j++)
+				for (int j = 0; j < boneIndices.Length; j++)
 				{
 					// Zero or negative weights are skipped, so a bone with no positive weights
 					// gets a count of 0.
@@ -1331,14 +1331,14 @@ namespace Entities.Exporters.FBX
 
 					// A bone index outside the bones array stops the export instead of writing an
 					// invalid cluster.
-					if (bonesLength <= ixs[j])
+					if (bonesLength <= boneIndices[j])
 					{
 						throw new Exception("No such bone with given index.");
 					}
 
-					boneIndexToWeightCount[ixs[j]] += 1;
-					boneIndexToWeights[ixs[j]].Add(weightsArray[j]);
-					boneIndexToControlPointIdx[ixs[j]].Add(controlPointIndex);
+					boneIndexToWeightCount[boneIndices[j]] += 1;
+					boneIndexToWeights[boneIndices[j]].Add(weightsArray[j]);
+					boneIndexToControlPointIdx[boneIndices[j]].Add(controlPointIndex);
 				}
 			}
 		}
@@ -1360,27 +1360,27 @@ namespace Entities.Exporters.FBX
 
 				// Arrays are sized from indices but filled from weights, so the two lengths must
 				// match.
-				var ixs = new int[boneWeights[i].indices.Length];
+				var boneIndices = new int[boneWeights[i].indices.Length];
 				var weightsArray = new float[boneWeights[i].indices.Length];
 				for (int k = 0; k < boneWeights[i].weights.Length; ++k)
 				{
-					ixs[k] = boneWeights[i].indices[k];
+					boneIndices[k] = boneWeights[i].indices[k];
 					weightsArray[k] = boneWeights[i].weights[k];
 				}
 
-				for (int j = 0; j < ixs.Length; j++)
+				for (int j = 0; j < boneIndices.Length; j++)
 				{
 					if (weightsArray[j] <= 0)
 						continue;
 
-					if (bonesLength <= ixs[j])
+					if (bonesLength <= boneIndices[j])
 					{
 						throw new Exception("No such bone with given index.");
 					}
 
-					boneIndexToWeightCount[ixs[j]] += 1;
-					boneIndexToWeights[ixs[j]].Add(weightsArray[j]);
-					boneIndexToControlPointIdx[ixs[j]].Add(controlPointIndex);
+					boneIndexToWeightCount[boneIndices[j]] += 1;
+					boneIndexToWeights[boneIndices[j]].Add(weightsArray[j]);
+					boneIndexToControlPointIdx[boneIndices[j]].Add(controlPointIndex);
 				}
 			}
 		}
