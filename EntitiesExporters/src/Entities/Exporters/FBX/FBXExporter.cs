@@ -1089,9 +1089,9 @@ namespace Entities.Exporters.FBX
 						if (textureSet == false)
 							NativeMethods.SetShadingMode(nodePtr, FbxNode_EShadingMode.eTextureShading);
 
-						IntPtr textPtr = this.SetUpFileTexture(exposedScene, type, texture.pathToFile, exportTask);
+						IntPtr texturePtr = this.SetUpFileTexture(exposedScene, type, texture.pathToFile, exportTask);
 						MapTextureToAPIFunction(
-							materialPtr, textPtr, materialComponent.isPhong,
+							materialPtr, texturePtr, materialComponent.isPhong,
 							materialComponent.isLambert, type
 						);
 					}
