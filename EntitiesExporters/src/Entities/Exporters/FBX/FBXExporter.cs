@@ -607,8 +607,8 @@ namespace Entities.Exporters.FBX
 			Vector3 position = isRoot ? entity.transform.position : entity.transform.localPosition;
 			Quaternion rotation = isRoot ? entity.transform.rotation : entity.transform.localRotation;
 
-			if (this._usePreRotations && this.modelRestRotationsInv.TryGetValue(entity.root.guid, out var value) && value.ContainsKey(entity.guid))
-				rotation = value[entity.guid] * entity.transform.localRotation;
+			if (this._usePreRotations && this.modelRestRotationsInv.TryGetValue(entity.root.guid, out var modelRestRotationsInvFromRoot) && modelRestRotationsInvFromRoot.ContainsKey(entity.guid))
+				rotation = modelRestRotationsInvFromRoot[entity.guid] * entity.transform.localRotation;
 
 			// Positions go from scene units to FBX units, multiplying by 100; 1.5 becomes 150.
 			this._sharedPositionForAddFrame[0] = position.X * FBXExporterHelper.UNIT_SCALE_FACTOR;
