@@ -392,7 +392,7 @@ namespace EntitiesExporters.Importers.FBX
         private static Task<World> ImportFbxDataToNewWorldAsynchronous(string filename, FbxImporterOptions options, CancellationToken token)
         {
             options.Filename = filename;
-            var t = new TaskCompletionSource<World>();
+            var completionSource = new TaskCompletionSource<World>();
             // The import runs on its own background thread, so it does not hold a pool thread and
             // does not keep the process alive. Cancellation surfaces as a cancelled task and other
             // failures as a faulted task.
@@ -401,19 +401,19 @@ namespace EntitiesExporters.Importers.FBX
                 try
             {
                     var world = ImportFbxDataToNewWorldSynchronous(filename, options, token);
-                    t.SetResult(world);
+                    completionSource.SetResult(world);
                 }
                 catch (OperationCanceledException)
                 {
-                    t.SetCanceled();
+                    completionSource.SetCanceled();
                 }
                 catch (Exception e)
                 {
-                    t.SetException(e);
+                    completionSource.SetException(e);
                 }   
             }) { IsBackground = true, };
             thread.Start();
-            var task = t.Task;
+            var task = completionSource.Task;
             if (task.IsCanceled)
             {
                 throw new OperationCanceledException();
@@ -428,25 +428,25 @@ namespace EntitiesExporters.Importers.FBX
         
         private static Task<World> ImportFbxDataToNewWorldAsynchronous(MemoryStream stream, FbxImporterOptions options, CancellationToken token)
         {
-            var t = new TaskCompletionSource<World>();
+            var completionSource = new TaskCompletionSource<World>();
             var thread = new Thread(() =>
             {
                 try
             {
                     var world = ImportFbxDataToNewWorldSynchronous(stream, options, token);
-                    t.SetResult(world);
+                    completionSource.SetResult(world);
                 }
                 catch (OperationCanceledException)
                 {
-                    t.SetCanceled();
+                    completionSource.SetCanceled();
                 }
                 catch (Exception e)
                 {
-                    t.SetException(e);
+                    completionSource.SetException(e);
                 }   
             }) { IsBackground = true, };
             thread.Start();
-            var task = t.Task;
+            var task = completionSource.Task;
             if (task.IsCanceled)
             {
                 throw new OperationCanceledException();
