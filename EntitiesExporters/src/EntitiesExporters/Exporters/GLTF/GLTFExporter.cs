@@ -333,19 +333,19 @@ namespace EntitiesExporters.Exporters.GLTF
 
     protected override void AnimationEnd(Entity rootEntity)
     {
-      foreach (var entries in _transforms)
+      foreach (var entry in _transforms)
       {
-        var node = _mapEntityToNode[entries.Key.guid];
-        if (entries.Value.Translation != null)
+        var node = _mapEntityToNode[entry.Key.guid];
+        if (entry.Value.Translation != null)
         {
           // Both channels are created only when their track was allocated; the last argument turns
           // on linear interpolation.
-          _animation.CreateTranslationChannel(node, entries.Value.Translation, true);
+          _animation.CreateTranslationChannel(node, entry.Value.Translation, true);
         }
 
-        if (entries.Value.Rotation != null)
+        if (entry.Value.Rotation != null)
         {
-          _animation.CreateRotationChannel(node, entries.Value.Rotation, true);
+          _animation.CreateRotationChannel(node, entry.Value.Rotation, true);
         }
       }
     }
