@@ -130,8 +130,7 @@ namespace EntitiesExporters.Importers
             // ImportNode already set.
             foreach (var (logicalIndex, entity) in mapLogicalIndexToEntity)
             {
-                var nodeIndex = logicalIndex;
-                Node node = inputModel.LogicalNodes[nodeIndex];
+                Node node = inputModel.LogicalNodes[logicalIndex];
 
                 TransformComponent transformComponent = entity.GetComponent<TransformComponent>();
 
@@ -169,8 +168,7 @@ namespace EntitiesExporters.Importers
 
                 foreach (var (logicalIndex, entity) in mapLogicalIndexToEntity)
                 {
-                    var nodeIndex = logicalIndex;
-                    Node node = inputModel.LogicalNodes[nodeIndex];
+                    Node node = inputModel.LogicalNodes[logicalIndex];
 
                     TransformComponent transformComponent = entity.GetComponent<TransformComponent>();
 
