@@ -309,7 +309,7 @@ namespace BeldaRel
 
         public async Task<bool> UpdateProject(TeamId teamId, RmpProject project, bool throwOnError = false)
         {
-            RmpProjectInput updateProjectName = new()
+            RmpProjectInput updateProjectInput = new()
             {
                 team_id = teamId,
                 project_id = project.project_id,
@@ -317,7 +317,7 @@ namespace BeldaRel
                 last_modified = project.last_modified,
                 is_deleted = project.is_deleted
             };
-            var rmpProject = await teamApi.UpdateProject(updateProjectName, throwOnError);
+            var rmpProject = await teamApi.UpdateProject(updateProjectInput, throwOnError);
             return (rmpProject != null);
         }
 
