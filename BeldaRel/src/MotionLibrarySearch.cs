@@ -199,7 +199,7 @@ namespace BeldaRel
 		/// <summary>
 		/// Initialize the motion library search Api
 		/// </summary>
-		internal Task InitializeMotionLibrarySearchApi(IProgress<float> progressor, LibraryResultsSorting sortingType = (LibraryResultsSorting)2)
+		internal Task InitializeMotionLibrarySearchApi(IProgress<float> progressor, LibraryResultsSorting sortingType = LibraryResultsSorting.Newest)
 		{
 			// Create the search api and set it in the assigned sorting type
 			if(_motionLibrarySearchApi == null)
