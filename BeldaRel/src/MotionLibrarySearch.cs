@@ -323,11 +323,11 @@ namespace BeldaRel
 				return null;
 			}
 
-			foreach (var stiParameter in currentSearchFacetsDictionary[categoryName])
+			foreach (var searchParameter in currentSearchFacetsDictionary[categoryName])
 			{
-				if (stiParameter.GetFilterParameterName().Equals(parameterName))
+				if (searchParameter.GetFilterParameterName().Equals(parameterName))
 				{
-					return stiParameter;
+					return searchParameter;
 				}
 			}
 
