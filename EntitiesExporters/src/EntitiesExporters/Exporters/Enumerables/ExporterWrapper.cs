@@ -28,12 +28,12 @@ namespace EntitiesExporters.Exporters.Enumerables
       SupportMultiActors = supportMultiActors;
     }
 
-    public void Export(Entities.Persistence.World world, EntitiesExporters.Export.ExportTask options, IProgress<float> progressor)
+    public void Export(Entities.Persistence.World world, EntitiesExporters.Export.ExportTask task, IProgress<float> progressor)
     {
       // The exporter is disposed after a single export, even if that export throws.
       using (var exporter = CreateExporter())
       {
-        exporter.Export(world, options, progressor);
+        exporter.Export(world, task, progressor);
       }
     }
 
