@@ -11,8 +11,8 @@ namespace Entities.Exporters.FBX.Enumerables
 		{
 			// Enum.GetValues is read on each enumeration, so every member of FBXFileVersion is
 			// yielded in the enum's underlying value order, duplicates included.
-			Array array = Enum.GetValues(typeof(FBXFileVersion));
-			foreach (FBXFileVersion value in array)
+			Array values = Enum.GetValues(typeof(FBXFileVersion));
+			foreach (FBXFileVersion value in values)
 			{
 				yield return value;
 			}

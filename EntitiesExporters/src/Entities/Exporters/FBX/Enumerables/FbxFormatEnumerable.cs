@@ -11,8 +11,8 @@ namespace Entities.Exporters.FBX.Enumerables
 		{
 			// Every member of FBXFileFormat is yielded on each enumeration, ordered by underlying
 			// value; adding an enum member adds it here automatically.
-			Array array = Enum.GetValues(typeof(FBXFileFormat));
-			foreach (FBXFileFormat value in array)
+			Array values = Enum.GetValues(typeof(FBXFileFormat));
+			foreach (FBXFileFormat value in values)
 			{
 				yield return value;
 			}
