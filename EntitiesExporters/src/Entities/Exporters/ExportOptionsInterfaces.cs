@@ -24,8 +24,8 @@ namespace Entities.Exporters {
             }
         }
 
-        public ExportOptionsEnumerable(Type value) {
-            _enumType    = value;
+        public ExportOptionsEnumerable(Type enumType) {
+            _enumType    = enumType;
         }
         
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
