@@ -66,24 +66,24 @@ namespace StudioRuntimes.Utilities
         /// </summary>
         internal static int GetNetworkInterfaceScore(this System.Net.NetworkInformation.NetworkInterface networkInterface)
         {
-            int num = 0;
+            int score = 0;
             var firstLocalIPv4 = Entities.Connection.NetworkHelper.GetFirstLocalIPv4(networkInterface);
-            bool flag = false;
+            bool inFavoredRange = false;
             // The score is minus the index of the first favored range holding the address: first
             // range gives 0, third gives -2, and no match gives -10.
             for (int index = 0; index < FavoredIpRanges.Count; ++index)
             {
                 if (FavoredIpRanges[index].Contains(firstLocalIPv4))
                 {
-                    num -= index;
-                    flag = true;
+                    score -= index;
+                    inFavoredRange = true;
                     break;
                 }
             }
 
-            if (!flag)
-                num -= 10;
-            return num;
+            if (!inFavoredRange)
+                score -= 10;
+            return score;
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace StudioRuntimes.Utilities
             this StudioRuntimes.JalvorixDevices.IJalvorixDevice device,
             StudioRuntimes.JalvorixDevices.AutoWifiConnectInput input)
         {
-            List<NetworkConfiguration> source = new List<NetworkConfiguration>();
+            List<NetworkConfiguration> networkConfigurations = new List<NetworkConfiguration>();
             DhcpMode[] dhcpModeArray = new DhcpMode[2]
             {
                 DhcpMode.DHCP_CLIENT_ENABLED,
@@ -102,33 +102,33 @@ namespace StudioRuntimes.Utilities
             };
             // Virtual adapters and adapters without a local IPv4 address are dropped, since the
             // receiver IP is taken from that address.
-            var list1 = Entities.Connection.NetworkHelper.GetAllValidNetworkInterfaces().Where(x => !Entities.Connection.NetworkHelper.IsVirtualNetworkInterface(x))
+            var networkInterfaces = Entities.Connection.NetworkHelper.GetAllValidNetworkInterfaces().Where(x => !Entities.Connection.NetworkHelper.IsVirtualNetworkInterface(x))
                 .Where(x => Entities.Connection.NetworkHelper.GetFirstLocalIPv4(x) != null).OrderByDescending(x => x.GetNetworkInterfaceScore()).ToList();
-            if (list1.Count == 0)
+            if (networkInterfaces.Count == 0)
             {
                 throw new InvalidOperationException("No valid network interfaces found");
             }
 
             // Only scan results matching the requested SSID are used, best band first.
-            List<IWifiNetworkData> list2 = ((IEnumerable<object>)device.ScannedWifiNetworks
+            List<IWifiNetworkData> wifiNetworks = ((IEnumerable<object>)device.ScannedWifiNetworks
                 .Where<WifiScanData>((Func<WifiScanData, bool>)(x => x.SSID == input.SSID))
                 .OrderByDescending<WifiScanData, int>((Func<WifiScanData, int>)(x => x.RsiBand.GetRsiBandPriority())))
                 .Cast<IWifiNetworkData>().ToList<IWifiNetworkData>();
             // With no matching scan result, falls back to WPA2-PSK on unknown band, then on 2.4
             // GHz. Example: 2 interfaces give 2 modes x 2 bands x 2 interfaces = 8 setups.
-            if (list2.Count == 0)
+            if (wifiNetworks.Count == 0)
             {
-                list2.Add((IWifiNetworkData)new WifiNetworkData(input.SSID, RsiBandType.BAND_UNKNOWN,
+                wifiNetworks.Add((IWifiNetworkData)new WifiNetworkData(input.SSID, RsiBandType.BAND_UNKNOWN,
                     SecurityType.WPA2_PSK));
-                list2.Add((IWifiNetworkData)new WifiNetworkData(input.SSID, RsiBandType.BAND_2_4GHZ,
+                wifiNetworks.Add((IWifiNetworkData)new WifiNetworkData(input.SSID, RsiBandType.BAND_2_4GHZ,
                     SecurityType.WPA2_PSK));
             }
 
             foreach (DhcpMode dhcpMode in dhcpModeArray)
             {
-                foreach (IWifiNetworkData wifiNetworkData in list2)
+                foreach (IWifiNetworkData wifiNetworkData in wifiNetworks)
                 {
-                    foreach (System.Net.NetworkInformation.NetworkInterface networkInterface in list1)
+                    foreach (System.Net.NetworkInformation.NetworkInterface networkInterface in networkInterfaces)
                     {
                         NetworkConfiguration networkConfiguration = new NetworkConfiguration()
                         {
@@ -140,16 +140,16 @@ namespace StudioRuntimes.Utilities
                             SecurityType = wifiNetworkData.SecurityType,
                             DhcpMode = dhcpMode
                         };
-                        source.Add(networkConfiguration);
+                        networkConfigurations.Add(networkConfiguration);
                     }
                 }
             }
 
             // Should not happen once both lists are non-empty, but keeps the never-empty promise
             // to callers.
-            if (source.Count == 0)
+            if (networkConfigurations.Count == 0)
                 throw new InvalidOperationException("Could not generate any network configurations to try");
-            return source;
+            return networkConfigurations;
         }
 
         /// <summary>
@@ -256,10 +256,10 @@ namespace StudioRuntimes.Utilities
         public static bool IsDeviceLoading(
             this StudioRuntimes.JalvorixDevices.IJalvorixDevice device)
         {
-            DeviceStatus? nullable = device?.Status;
-            if (nullable.HasValue)
+            DeviceStatus? status = device?.Status;
+            if (status.HasValue)
             {
-                switch (nullable.GetValueOrDefault())
+                switch (status.GetValueOrDefault())
                 {
                     case DeviceStatus.UPDATING_COMPONENT:
                     case DeviceStatus.UPDATING_COMPONENT_READY_TO_REBOOT:
