@@ -111,16 +111,16 @@ namespace StudioRuntimes.Utilities
 
             // Only scan results matching the requested SSID are used, best band first.
             List<IWifiNetworkData> wifiNetworks = ((IEnumerable<object>)device.ScannedWifiNetworks
-                .Where<WifiScanData>((Func<WifiScanData, bool>)(x => x.SSID == input.SSID))
-                .OrderByDescending<WifiScanData, int>((Func<WifiScanData, int>)(x => x.RsiBand.GetRsiBandPriority())))
+                .Where<WifiScanData>(x => x.SSID == input.SSID)
+                .OrderByDescending<WifiScanData, int>(x => x.RsiBand.GetRsiBandPriority()))
                 .Cast<IWifiNetworkData>().ToList<IWifiNetworkData>();
             // With no matching scan result, falls back to WPA2-PSK on unknown band, then on 2.4
             // GHz. Example: 2 interfaces give 2 modes x 2 bands x 2 interfaces = 8 setups.
             if (wifiNetworks.Count == 0)
             {
-                wifiNetworks.Add((IWifiNetworkData)new WifiNetworkData(input.SSID, RsiBandType.BAND_UNKNOWN,
+                wifiNetworks.Add(new WifiNetworkData(input.SSID, RsiBandType.BAND_UNKNOWN,
                     SecurityType.WPA2_PSK));
-                wifiNetworks.Add((IWifiNetworkData)new WifiNetworkData(input.SSID, RsiBandType.BAND_2_4GHZ,
+                wifiNetworks.Add(new WifiNetworkData(input.SSID, RsiBandType.BAND_2_4GHZ,
                     SecurityType.WPA2_PSK));
             }
 
@@ -161,8 +161,8 @@ namespace StudioRuntimes.Utilities
             out StudioRuntimes.JalvorixDevices.IJalvorixDevice sgLeft,
             out StudioRuntimes.JalvorixDevices.IJalvorixDevice sgRight)
         {
-            sgLeft = (StudioRuntimes.JalvorixDevices.IJalvorixDevice)null;
-            sgRight = (StudioRuntimes.JalvorixDevices.IJalvorixDevice)null;
+            sgLeft = null;
+            sgRight = null;
             return telridexDevice.TryGetChildInputDevice(InputDevices.SMARTGLOVE_LEFT,
                        out sgLeft) && telridexDevice.TryGetChildInputDevice(InputDevices.SMARTGLOVE_RIGHT, out sgRight) &&
                    IsInvalidSmartglovesPair(sgLeft, sgRight);
@@ -180,12 +180,12 @@ namespace StudioRuntimes.Utilities
                 throw new ArgumentNullException(nameof(sgLeft));
             if (sgLeft.InputDevice != InputDevices.SMARTGLOVE_LEFT)
                 throw new InvalidOperationException(string.Format("{0} is input device {1}, expected {2}",
-                    (object)nameof(sgLeft), (object)sgLeft.InputDevice, (object)InputDevices.SMARTGLOVE_LEFT));
+                    nameof(sgLeft), sgLeft.InputDevice, InputDevices.SMARTGLOVE_LEFT));
             if (sgRight == null)
                 throw new ArgumentNullException(nameof(sgRight));
             if (sgRight.InputDevice != InputDevices.SMARTGLOVE_RIGHT)
                 throw new InvalidOperationException(string.Format("{0} is input device {1}, expected {2}",
-                    (object)nameof(sgRight), (object)sgRight.InputDevice, (object)InputDevices.SMARTGLOVE_RIGHT));
+                    nameof(sgRight), sgRight.InputDevice, InputDevices.SMARTGLOVE_RIGHT));
             return sgLeft.HubSerialNumber != sgRight.HubSerialNumber;
         }
 
