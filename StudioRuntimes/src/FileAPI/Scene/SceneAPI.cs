@@ -1001,7 +1001,7 @@ namespace StudioRuntimes.FileAPI.Scene
         /// </summary>
         private List<RmpAsset> IsolateRmpAssetsInAssetGroupsFromAssetList(List<RmpAssetGroup> assetGroups, List<RmpAsset> assetList)
         {
-            Dictionary<string, RmpAssetGroup> assetIDToGictionary = new Dictionary<string, RmpAssetGroup>();
+            Dictionary<string, RmpAssetGroup> groupByAssetId = new Dictionary<string, RmpAssetGroup>();
 
             if (assetList == null) return new List<RmpAsset>();
 
@@ -1014,28 +1014,28 @@ namespace StudioRuntimes.FileAPI.Scene
                     {
                         string assetIdString = (string)assetId;
                         // Add throws if two non-deleted groups list the same asset id.
-                        assetIDToGictionary.Add(assetIdString, group);
+                        groupByAssetId.Add(assetIdString, group);
                     }
                 }
             }
 
             List<RmpAsset> result = new List<RmpAsset>();
 
-            foreach (KeyValuePair<string, RmpAssetGroup> asseIdToGroup in assetIDToGictionary)
+            foreach (KeyValuePair<string, RmpAssetGroup> assetIdToGroup in groupByAssetId)
             {
                 // assetList holds only non-deleted assets here, so the is_deleted branch below
                 // only fires if a caller passes deleted ones.
-                RmpAsset? asset = assetList.Find(x => x.asset_id.Value == asseIdToGroup.Key);
+                RmpAsset? asset = assetList.Find(x => x.asset_id.Value == assetIdToGroup.Key);
                 if (asset == null)
                 {
-                    _logger.Warning("[IsolateRmpAssetsInAssetGroupsFromAssetList]: Expected an rmp in list that was in group and not in scene asset list! AssetId: {assetId}", asseIdToGroup.Key);
+                    _logger.Warning("[IsolateRmpAssetsInAssetGroupsFromAssetList]: Expected an rmp in list that was in group and not in scene asset list! AssetId: {assetId}", assetIdToGroup.Key);
                     continue;
                 }
 
                 result.Add(asset);
 
                 if (asset.is_deleted)
-                    assetGroups.Remove(asseIdToGroup.Value);
+                    assetGroups.Remove(assetIdToGroup.Value);
             }
 
             return result;
