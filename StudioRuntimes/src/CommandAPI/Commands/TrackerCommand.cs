@@ -80,8 +80,7 @@ namespace StudioRuntimes.CommandAPI.Commands
                     return Task.FromResult(TrackerBindedResponse);
                 }
 
-                var result1 = ResponseMessage.Create(CommandApiResponseCodes.NoPairedLiveActor);
-                return Task.FromResult(result1);
+                return Task.FromResult(ResponseMessage.Create(CommandApiResponseCodes.NoPairedLiveActor));
             }
 
             BaseLiveAction liveAction = world.animation.sceneLiveActions.Find(x => x.DeviceID == input.deviceID);
@@ -103,8 +102,7 @@ namespace StudioRuntimes.CommandAPI.Commands
                 return Task.FromResult(TrackerBindedResponse);
             }
 
-            var result2 = ResponseMessage.Create(CommandApiResponseCodes.InvalidDeviceID);
-            return Task.FromResult(result2);
+            return Task.FromResult(ResponseMessage.Create(CommandApiResponseCodes.InvalidDeviceID));
         }
 
         void EmitCommand(CommandAPITrackerInput input)
