@@ -796,7 +796,7 @@ namespace StudioRuntimes.FileAPI.Dashboard
                 _markProjectAndSceneAsModifiedPolicy =
               Policy.Handle<SqliteException>()
                   .WaitAndRetryAsync(3,
-                      count => TimeSpan.FromMilliseconds((int)count * 100));
+                      count => TimeSpan.FromMilliseconds(count * 100));
             }
 
             // Persistence is created inside the retried delegate, so each retry gets a fresh
