@@ -65,7 +65,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             if (rmpAsset == null) throw new ArgumentNullException(nameof(rmpAsset));
             if (rmpDependencies == null) throw new ArgumentNullException(nameof(rmpDependencies));
 
-            var filesToDelete = new List<RmpAsset>();
+            var writtenAssets = new List<RmpAsset>();
             // The dependency at index i receives the clip at index i, so the list must be in clip
             // order and no longer than the group's clip count.
             for (int i = 0; i < rmpDependencies.Count; i++)
@@ -74,36 +74,36 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                 string path = GetSceneFileFullPath(teamId, projectId, sceneId, rmpDependency.asset_id);
                 var data = _sceneAssetDataSerializer.Serialize<BaseClip>(sceneElement.GetClipAt(i));
                 await IOHelper.WriteToFileAsync(path, data);
-                filesToDelete.Add(rmpDependency);
+                writtenAssets.Add(rmpDependency);
             }
             // The group file is written after its clips, so it is the last asset in the list and
             // its id is the last entry in asset_ids.
             await IOHelper.WriteToFileAsync(GetSceneFileFullPath(teamId, projectId, sceneId, rmpAsset.asset_id), _sceneAssetDataSerializer.Serialize(sceneElement));
-            filesToDelete.Add(rmpAsset);
+            writtenAssets.Add(rmpAsset);
 
-            var assetsToInsert = new List<RmpAsset>();
-            DbRmpAssetGroup rtn = null;
-            await using (var _connection = new SqliteConnection(_connectionString))
+            var insertedAssets = new List<RmpAsset>();
+            DbRmpAssetGroup createdAssetGroup = null;
+            await using (var dbConnection = new SqliteConnection(_connectionString))
             {
-                await _connection.OpenAsync();
+                await dbConnection.OpenAsync();
                 // Assets and the group are inserted together, so a failure before Commit leaves
                 // none of them in the database. Files already written stay on disk.
-                await using var dbTransaction = _connection.BeginTransaction();
+                await using var dbTransaction = dbConnection.BeginTransaction();
                 await using (var insertAssetCommand =
-                             CreateInsertRmpAssetCommand(_connection, dbTransaction))
+                             CreateInsertRmpAssetCommand(dbConnection, dbTransaction))
                 {
                     var timestamp = TimestampHelper.GetUnixNow();
                     // One tick value is shared by every insert, so all rows of this save carry the
                     // same sub-second time.
                     var sqliteSubSecondTime = DateTime.UtcNow.Ticks;
-                    foreach (var rmpDependency in filesToDelete)
+                    foreach (var writtenAsset in writtenAssets)
                     {
-                        assetsToInsert.Add(await ExecuteInsertRmpAssetAsync(insertAssetCommand, rmpDependency, sqliteSubSecondTime));
+                        insertedAssets.Add(await ExecuteInsertRmpAssetAsync(insertAssetCommand, writtenAsset, sqliteSubSecondTime));
                     }
 
                     await using var insertAssetGroupCommand =
-                        CreateInsertRmpAssetGroupCommand(_connection, dbTransaction);
-                    rtn = await ExecuteInsertRmpAssetGroupAsync(insertAssetGroupCommand, new RmpAssetGroup()
+                        CreateInsertRmpAssetGroupCommand(dbConnection, dbTransaction);
+                    createdAssetGroup = await ExecuteInsertRmpAssetGroupAsync(insertAssetGroupCommand, new RmpAssetGroup()
                     {
                         team_id = teamId,
                         project_id = projectId,
@@ -112,14 +112,14 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                         name = sceneElement.name,
                         last_modified = timestamp,
                         created_at = timestamp,
-                        asset_ids = filesToDelete.Select(x => x.asset_id).ToList()
+                        asset_ids = writtenAssets.Select(x => x.asset_id).ToList()
                     }, sqliteSubSecondTime);
 
                     // Commit happens before the assets are attached, so the returned group only
                     // exists once the rows are stored.
                     dbTransaction.Commit();
-                    rtn.assets = assetsToInsert;
-                    return rtn;
+                    createdAssetGroup.assets = insertedAssets;
+                    return createdAssetGroup;
                 }
             }
         }
