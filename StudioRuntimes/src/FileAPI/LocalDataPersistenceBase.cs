@@ -73,9 +73,9 @@ namespace StudioRuntimes.FileAPI
                 return default;
 
             var fileData = await IOHelper.ReadFileBytesAsync(GetFullDataPath(teamId?.Value));
-            var d = dataSerializer.Deserialize<T>(fileData);
-            UpdateFromLocalFile(d);
-            return d;
+            var loadedData = dataSerializer.Deserialize<T>(fileData);
+            UpdateFromLocalFile(loadedData);
+            return loadedData;
         }
 
         public virtual async Task SaveData(TeamId teamId)

@@ -656,9 +656,9 @@ namespace StudioRuntimes.Syncing
                             _logger.Verbose("Syncing project {ProjectId} with name {ProjectName} and pair status {PairStatus} in team {TeamId}", syncingItem.Project.project_id,
                                 syncingItem.Project.name, pair.status, syncingItem.Project.team_id);
                             
-                            var ret = await SyncProjectPair(teamId, pair, localDashboardService, remoteDashboardService);
+                            var synced = await SyncProjectPair(teamId, pair, localDashboardService, remoteDashboardService);
                             
-                            status = ret ? SyncItemStatus.Completed : SyncItemStatus.Failed;
+                            status = synced ? SyncItemStatus.Completed : SyncItemStatus.Failed;
 
                             hasRemoteChanges |= pair.IsOnlineChange;
                         }
@@ -829,9 +829,9 @@ namespace StudioRuntimes.Syncing
                             _logger.Verbose($"Syncing Scene: {{SceneId}}, Name: {{SceneName}}, ProjectId: {{ProjectId}}, Team: {{TeamId}}, Item: {{@syncingItem}}, Pair: {{@pair}}",
                                 syncingItem.Scene.scene_id, syncingItem.Scene.name, syncingItem.Scene.project_id, syncingItem.Scene.team_id, syncingItem, pair);
 
-                            var ret = await SyncProjectScenePair(teamId, pair, localDashboardService, remoteDashboardService);
+                            var synced = await SyncProjectScenePair(teamId, pair, localDashboardService, remoteDashboardService);
                             
-                            status = ret ? SyncItemStatus.Completed : SyncItemStatus.Failed;
+                            status = synced ? SyncItemStatus.Completed : SyncItemStatus.Failed;
                             
                             hasRemoteChanges |= pair.IsOnlineChange;
                         }

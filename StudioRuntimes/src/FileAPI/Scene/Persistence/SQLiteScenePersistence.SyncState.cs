@@ -272,10 +272,10 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                 {
                     dbCommand.Transaction = tx;
 
-                    string val = await GetInfoWithKey(dbCommand, IS_NEW_SCENE_KEY);
+                    string isNewSceneValue = await GetInfoWithKey(dbCommand, IS_NEW_SCENE_KEY);
                     // Only the exact TRUE_KEY string counts; a missing key or any other value
                     // reads as not new.
-                    return !string.IsNullOrWhiteSpace(val) && val == TRUE_KEY;
+                    return !string.IsNullOrWhiteSpace(isNewSceneValue) && isNewSceneValue == TRUE_KEY;
                 }
             }
         }
@@ -324,11 +324,11 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
 
                     dbCommand.CommandText = @"SELECT COUNT(1) FROM [RmpAssets]";
 
-                    object val = await dbCommand.ExecuteScalarAsync();
+                    object assetCount = await dbCommand.ExecuteScalarAsync();
 
                     // SQLite returns COUNT as a 64-bit integer, so the cast to long matches the
                     // boxed type.
-                    return (long)val != 0;
+                    return (long)assetCount != 0;
                 }
             }
         }
@@ -344,10 +344,10 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                 {
                     dbCommand.Transaction = tx;
 
-                    string val = await GetInfoWithKey(dbCommand, SYNC_TIMESTAMP_KEY);
+                    string syncTimestamp = await GetInfoWithKey(dbCommand, SYNC_TIMESTAMP_KEY);
                     // Any non-blank stored sync timestamp counts as synced; its value is not
                     // checked.
-                    return !string.IsNullOrWhiteSpace(val);
+                    return !string.IsNullOrWhiteSpace(syncTimestamp);
                 }
             }
         }

@@ -96,10 +96,10 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                 applicableLines.Add((id, clientTimestamp, serverTimestamp, split[3]));
             }
 
-            var res = new SceneAssetModifications();
+            var modifications = new SceneAssetModifications();
             // Lines with the same client timestamp and the same data are collapsed to the first
             // one, so a change appended twice loads once. Index is always 0 here.
-            res.assetChanges.AddRange(applicableLines
+            modifications.assetChanges.AddRange(applicableLines
                 .GroupBy(x => new { timestamp = x.clientTimestamp, change = x.changeData })
                 .Select(g =>
                 {
@@ -107,7 +107,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                     return new SceneAssetModification(first.id, first.clientTimestamp, 0, first.serverTimestamp, sceneAssetSerializer.Deserialize<SerializedPropertyChange>(Convert.FromBase64String(first.changeData)));
                 }));
 
-            return Task.FromResult(res);
+            return Task.FromResult(modifications);
         }
 
         #endregion
