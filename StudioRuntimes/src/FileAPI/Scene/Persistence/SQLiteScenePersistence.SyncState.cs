@@ -110,7 +110,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                     dbCommand.Parameters.AddWithValue("@sceneId", sceneId.Value);
                     dbCommand.Parameters.AddWithValue("@assetId", assetId.Value);
                     dbCommand.Parameters.AddWithValue("@lastSyncTimestamp", 0);
-                    dbCommand.Parameters.AddWithValue("@status", 100);
+                    dbCommand.Parameters.AddWithValue("@status", (int)SyncingStatus.InProgress);
 
 
                     using (SqliteDataReader dbReader = await dbCommand.ExecuteReaderAsync())
@@ -192,7 +192,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                     {
                         dbCommand.Parameters["@timestamp"].Value = concurrencyTimestamp;
                         dbCommand.Parameters["@syncTimestamp"].Value = serverSyncTimestamp;
-                        dbCommand.Parameters["@status"].Value = 1000;
+                        dbCommand.Parameters["@status"].Value = (int)SyncingStatus.Done;
                         dbCommand.Parameters["@changeUId"].Value = modification.id;
 
                         await dbCommand.ExecuteNonQueryAsync();
@@ -420,8 +420,8 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                     dbCommand.Parameters.AddWithValue("@sceneId", sceneId.Value);
                     dbCommand.Parameters.AddWithValue("@assetId", assetId.Value);
                     dbCommand.Parameters.AddWithValue("@lastSyncTimestamp", 0);
-                    dbCommand.Parameters.AddWithValue("@pendingStatus", 0);
-                    dbCommand.Parameters.AddWithValue("@status", 100);
+                    dbCommand.Parameters.AddWithValue("@pendingStatus", (int)SyncingStatus.Pending);
+                    dbCommand.Parameters.AddWithValue("@status", (int)SyncingStatus.InProgress);
 
 
                     using (SqliteDataReader dbReader = await dbCommand.ExecuteReaderAsync())
