@@ -104,8 +104,7 @@ namespace StudioRuntimes.StudioUserFunctions
                 out var retargetedSkinConfigurationsComponent))
             {
                 // The offset is measured after the visibility undo and stored on the
-                // configurations component. Its undo data is appended to this bundle's undoValues,
-                // which must be a List<object> or the cast throws.
+                // configurations component. Its undo data is appended to this bundle's undoValues.
                 var offset = targetAnimatable.entity.transform.position - _actor.entity.transform.position;
 
                 var applyCommand = new ChangeRetargetedSkinPositionOffsetCommand(
@@ -113,8 +112,8 @@ namespace StudioRuntimes.StudioUserFunctions
 
                 if (applyCommand.Do())
                 {
-                    ((List<object>)undoValues).Add(applyCommand.doPath);
-                    ((List<object>)undoValues).Add((object[])applyCommand.doValues);
+                    undoValues.Add(applyCommand.doPath);
+                    undoValues.Add(applyCommand.doValues);
                 }
             }
 
