@@ -256,8 +256,8 @@ namespace StudioRuntimes
                         {
                             // The values are copied first because the loop writes back into the
                             // same dictionary, and changing it while enumerating it would throw.
-                            var list = new List<Texture>(material.textures.Values);
-                            foreach (var txtr in list)
+                            var textures = new List<Texture>(material.textures.Values);
+                            foreach (var txtr in textures)
                             {
                                 // Each texture is replaced with one pointing to the local copy
                                 // found by its md5. Type, asset id and texture id are kept

@@ -45,12 +45,12 @@ namespace StudioRuntimes.CommandAPI.Commands
 						response = ResponseMessage.Create(CommandApiResponseCodes.ApiCommandNotFound, "Local world reference is not set");
 						return Task.FromResult(response);
 					}
-					var list = world.RootEntities.FindAll(x =>
+					var newtonEntities = world.RootEntities.FindAll(x =>
 						x.GetComponent<NewtonComponent>() != null);
-					if (list.Exists(
+					if (newtonEntities.Exists(
 						    x => x.GetComponent<NewtonComponent>().isCalibrationInProgress)) {
 						response = ResponseMessage.Create(CommandApiResponseCodes.AlreadyInProgress);
-					} else if (list.Exists(
+					} else if (newtonEntities.Exists(
 						           x => x.GetComponent<NewtonComponent>()
 							           .IsCalibratable(out _))) {
 						EmitCommand(input);
