@@ -33,7 +33,7 @@ namespace StudioRuntimes {
 
         private readonly RmpUserPlatform _platform;
         private readonly INetworkClient _networkClient;
-        private readonly bool _skipDownloadIfFileExits;
+        private readonly bool _skipDownloadIfFileExists;
         private readonly string _baseUrl;
         private readonly bool _networkClientOwned;
         private readonly string _shortEnvName;
@@ -49,7 +49,7 @@ namespace StudioRuntimes {
             _networkClientOwned = networkClient == null;
             _networkClient = networkClient ?? new DefaultNetworkClient();
             _platform = platform;
-            _skipDownloadIfFileExits = settings.GetValue("StudioUpdater:SkipDownloadIfFileExists", true);
+            _skipDownloadIfFileExists = settings.GetValue("StudioUpdater:SkipDownloadIfFileExists", true);
 
             string environmentSegment = settings.GetValue("StudioUpdater:EnvironmentSegment", GetEnvironmentSegment(environment));
             _baseUrl = $"{BASE_STUDIO_URL}/{environmentSegment}/{APPLICATION_NAME}/{GetStudioPlatformSegment(_platform)}";
@@ -84,7 +84,7 @@ namespace StudioRuntimes {
             string installerDownloadPath = Path.Combine(Path.GetTempPath(), fileName);
             if (File.Exists(installerDownloadPath)) { // skip download if file already exists
                 if (string.IsNullOrWhiteSpace(versionInfo.Checksum) || HasValidChecksum(installerDownloadPath, versionInfo.Checksum)) {
-                    if (_skipDownloadIfFileExits)
+                    if (_skipDownloadIfFileExists)
                         return installerDownloadPath;
                     File.Delete(installerDownloadPath);
                 }

@@ -31,7 +31,7 @@ namespace StudioRuntimes.CommandAPI
 
 		private string _apiKey;
 
-		private readonly JsonDataSerializer _assetSeriliazer = new JsonDataSerializer();
+		private readonly JsonDataSerializer _messageSerializer = new JsonDataSerializer();
 
 		private CancellationToken _token = CancellationToken.None;
 
@@ -42,12 +42,12 @@ namespace StudioRuntimes.CommandAPI
 
 		public CommandAPIServer(JsonDataSerializer serializer, CancellationToken token) : this(token)
 		{
-			_assetSeriliazer = serializer;
+			_messageSerializer = serializer;
 		}
 
 		public CommandAPIServer(JsonDataSerializer serializer)
 		{
-			_assetSeriliazer = serializer;
+			_messageSerializer = serializer;
 		}
 
 		public CommandAPIServer()
@@ -185,7 +185,7 @@ namespace StudioRuntimes.CommandAPI
 			};
 			return new HttpResponse
 			{
-				Content = _assetSeriliazer.Serialize(message),
+				Content = _messageSerializer.Serialize(message),
 				StatusCode = code.ToString(),
 				ReasonPhrase = reasonPhrase,
 				Headers = headers
