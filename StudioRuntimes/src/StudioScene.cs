@@ -2449,8 +2449,7 @@ public class StudioScene : IStudioSceneCommands, IStudioScene, IStudioCommandSta
 
         // When no branch found a guid, Guid.Empty is looked up, which is expected to return null
         // so that ApplyCommands throws.
-        SceneElement mainElement = world.GetSceneElementByID(id ?? Guid.Empty);
-        return mainElement;
+        return world.GetSceneElementByID(id ?? Guid.Empty);
     }
 
     internal void AddAssetToAssetMap(RmpAsset asset, ISceneElement sceneObject)

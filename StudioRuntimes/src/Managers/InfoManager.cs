@@ -134,8 +134,7 @@ namespace StudioRuntimes.Managers
 
         private async Task<byte[]> DownloadImageByteArray(string imageUrl)
         {
-            var retVal = await CancellationTokenSourceProvidersManager.RunAsyncActionWithCancellationToken(tokenSource => _session.assetDownloader.DownloadFileFromUrlAsync(imageUrl, tokenSource.Token));
-            return retVal;
+            return await CancellationTokenSourceProvidersManager.RunAsyncActionWithCancellationToken(tokenSource => _session.assetDownloader.DownloadFileFromUrlAsync(imageUrl, tokenSource.Token));
         }
     }
 }
