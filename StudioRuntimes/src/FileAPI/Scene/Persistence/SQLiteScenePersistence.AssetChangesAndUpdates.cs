@@ -328,7 +328,7 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             }
         }
 
-        private async Task UpdateRmpTexture(SqliteCommand dbCommand, DbRmpTexture dbRmpAsset, long concurrencyTimestamp)
+        private async Task UpdateRmpTexture(SqliteCommand dbCommand, DbRmpTexture dbRmpTexture, long concurrencyTimestamp)
         {
             dbCommand.CommandType = CommandType.Text;
             dbCommand.CommandText = @"UPDATE [RmpTextures] SET
@@ -339,13 +339,13 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
                                      [Timestamp] = @timestamp
                                      WHERE [Id] = @id AND [Timestamp] = @originalTimestamp";
             dbCommand.Parameters.Clear();
-            dbCommand.Parameters.AddWithValue("@lastModified", dbRmpAsset.last_modified);
-            dbCommand.Parameters.AddWithValue("@isDeleted", dbRmpAsset.is_deleted);
-            dbCommand.Parameters.AddWithValue("@operation", dbRmpAsset.operation ?? (object)DBNull.Value);
-            dbCommand.Parameters.AddWithValue("@localSyncTimestamp", dbRmpAsset.localSyncTimestamp);
+            dbCommand.Parameters.AddWithValue("@lastModified", dbRmpTexture.last_modified);
+            dbCommand.Parameters.AddWithValue("@isDeleted", dbRmpTexture.is_deleted);
+            dbCommand.Parameters.AddWithValue("@operation", dbRmpTexture.operation ?? (object)DBNull.Value);
+            dbCommand.Parameters.AddWithValue("@localSyncTimestamp", dbRmpTexture.localSyncTimestamp);
             dbCommand.Parameters.AddWithValue("@timestamp", concurrencyTimestamp);
-            dbCommand.Parameters.AddWithValue("@id", dbRmpAsset.Id);
-            dbCommand.Parameters.AddWithValue("@originalTimestamp", dbRmpAsset.Timestamp);
+            dbCommand.Parameters.AddWithValue("@id", dbRmpTexture.Id);
+            dbCommand.Parameters.AddWithValue("@originalTimestamp", dbRmpTexture.Timestamp);
             var rowsAffected = await dbCommand.ExecuteNonQueryAsync();
             // Zero rows means the texture's stamp was stale or its Id is gone.
             if (rowsAffected != 1)

@@ -14,11 +14,11 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
     public partial class SQLiteScenePersistence
     {
         
-                private async Task<DbRmpTexture> ExecuteInsertRmpTextureOrphanAsync(SqliteCommand dbCommand, long textureFileSize, string pathToFile, RmpTexture rmpTexture, long concurrencyTimestamp)
+                private async Task<DbRmpTexture> ExecuteInsertRmpTextureOrphanAsync(SqliteCommand dbCommand, long textureFileSize, string fileName, RmpTexture rmpTexture, long concurrencyTimestamp)
                 {
                     // The name is stored exactly as passed in. CreateRmpTextureEntryFromRecord
                     // passes only the file name of the local path.
-                    string assetName = pathToFile;
+                    string assetName = fileName;
             
                     dbCommand.Parameters["@timestamp"].Value = concurrencyTimestamp;
                     // team_id and scene_id are dereferenced without a null check, so both must be
@@ -158,13 +158,13 @@ namespace StudioRuntimes.FileAPI.Scene.Persistence
             // timestamp is to identify concurrency issues
             long concurrencyTimestamp = DateTime.UtcNow.Ticks;
             
-            var path = Path.GetFileName(localPathToFile);
+            var fileName = Path.GetFileName(localPathToFile);
             // The size stored is read from the local file, not taken from the record, so that file
             // must exist. The record's name is checked but is not stored; the name comes from this
             // path.
             var creationSize = new FileInfo(localPathToFile).Length;
             var returnTexture =
-                await ExecuteInsertRmpTextureOrphanAsync(insertRmpTextureCommand, creationSize, path, rmpTexture, concurrencyTimestamp);
+                await ExecuteInsertRmpTextureOrphanAsync(insertRmpTextureCommand, creationSize, fileName, rmpTexture, concurrencyTimestamp);
 
             // Commit and apply changes
             tx.Commit();
