@@ -433,7 +433,7 @@ public sealed class ServerJobsTests : IDisposable
     }
 
     [Fact]
-    public async Task A_studio_scene_saved_by_the_015_runtime_with_an_actor_and_its_clip_imports_the_actor_as_a_model()
+    public async Task A_studio_scene_saved_by_the_StudioRuntimes_runtime_with_an_actor_and_its_clip_imports_the_actor_as_a_model()
     {
         // The scene database as a host of the StudioRuntimes runtime leaves it: an actor and a clip on it.
         var persistence = Path.Combine(_dir, "studio");
