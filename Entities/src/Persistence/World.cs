@@ -1350,10 +1350,10 @@ namespace Entities.Persistence
 			if (sensorHubFrame.isSmartsuit)
 			{
 				// smartsuit pro data is received, and applied to data structures
-				SmartsuitProFrameBuffer liveInputFrameBuffer = RegisterHubFrameBuffer<SmartsuitProFrameBuffer>(-1663953704, deviceKey);
+				SmartsuitProFrameBuffer liveInputFrameBuffer = RegisterHubFrameBuffer<SmartsuitProFrameBuffer>(JalvorixCaptureTools.InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID, deviceKey);
 				if (liveInputFrameBuffer == null)
 				{
-					this.liveDataStatistics?.ReportEmpty(-1663953704, sensorHubFrame.TimeStamp);
+					this.liveDataStatistics?.ReportEmpty(JalvorixCaptureTools.InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID, sensorHubFrame.TimeStamp);
 					return false;
 				}
 
@@ -1361,22 +1361,22 @@ namespace Entities.Persistence
 				// Timestamp rewinds are only reported. The frame is still passed on.
 				if (liveInputFrameBuffer.hasRewindTriggered)
 				{
-					liveDataStatistics?.ReportTimestampRewind(-1663953704, liveInputFrameBuffer.deviceID, liveInputFrameBuffer.lastRewindTimestamp);
+					liveDataStatistics?.ReportTimestampRewind(JalvorixCaptureTools.InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID, liveInputFrameBuffer.deviceID, liveInputFrameBuffer.lastRewindTimestamp);
 				}
 				SyncBufferedLiveInputKey(deviceKey, liveInputFrameBuffer);
 			}
 			else
 			{
-				var liveInputFrameBuffer = RegisterHubFrameBuffer<SmartglovesFrameBuffer>(1832731038, deviceKey);
+				var liveInputFrameBuffer = RegisterHubFrameBuffer<SmartglovesFrameBuffer>(JalvorixCaptureTools.InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID, deviceKey);
 				if (liveInputFrameBuffer == null)
 				{
-					this.liveDataStatistics?.ReportEmpty(1832731038, sensorHubFrame.TimeStamp);
+					this.liveDataStatistics?.ReportEmpty(JalvorixCaptureTools.InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID, sensorHubFrame.TimeStamp);
 					return false;
 				}
 				liveInputFrameBuffer.SetDeserializedFrameExchange(ref sensorHubFrame);
 				if (liveInputFrameBuffer.hasRewindTriggered)
 				{
-					liveDataStatistics?.ReportTimestampRewind(1832731038, liveInputFrameBuffer.deviceID, liveInputFrameBuffer.lastRewindTimestamp);
+					liveDataStatistics?.ReportTimestampRewind(JalvorixCaptureTools.InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID, liveInputFrameBuffer.deviceID, liveInputFrameBuffer.lastRewindTimestamp);
 				}
 				SyncBufferedLiveInputKey(deviceKey, liveInputFrameBuffer);
 			}
@@ -1392,19 +1392,19 @@ namespace Entities.Persistence
 			string deviceKey = faceFrame.UserProductID;
 			if (string.IsNullOrEmpty(deviceKey))
 			{
-				this.liveDataStatistics?.ReportEmpty(-462091950, faceFrame.TimeStamp);
+				this.liveDataStatistics?.ReportEmpty(JalvorixCaptureTools.InternalInputDeviceConst.FACE_CAPTURE_IOS_PLUGIN_ID, faceFrame.TimeStamp);
 				return false;
 			}
-			var liveInputFrameBuffer = RegisterHubFrameBuffer<FaceCaptureFrameBuffer>(-462091950, deviceKey);
+			var liveInputFrameBuffer = RegisterHubFrameBuffer<FaceCaptureFrameBuffer>(JalvorixCaptureTools.InternalInputDeviceConst.FACE_CAPTURE_IOS_PLUGIN_ID, deviceKey);
 			if (liveInputFrameBuffer == null)
 			{
-				this.liveDataStatistics?.ReportEmpty(-462091950, faceFrame.TimeStamp);
+				this.liveDataStatistics?.ReportEmpty(JalvorixCaptureTools.InternalInputDeviceConst.FACE_CAPTURE_IOS_PLUGIN_ID, faceFrame.TimeStamp);
 				return false;
 			}
 			liveInputFrameBuffer.SetDeserializedFrameExchange(ref faceFrame);
 			if (liveInputFrameBuffer.hasRewindTriggered)
 			{
-				liveDataStatistics?.ReportTimestampRewind(-462091950, liveInputFrameBuffer.deviceID, liveInputFrameBuffer.lastRewindTimestamp);
+				liveDataStatistics?.ReportTimestampRewind(JalvorixCaptureTools.InternalInputDeviceConst.FACE_CAPTURE_IOS_PLUGIN_ID, liveInputFrameBuffer.deviceID, liveInputFrameBuffer.lastRewindTimestamp);
 			}
 			SyncBufferedLiveInputKey(deviceKey, liveInputFrameBuffer);
 

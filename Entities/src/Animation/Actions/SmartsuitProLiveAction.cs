@@ -121,7 +121,7 @@ namespace Entities.Animation.Actions
 			_logger = Entities.Abstractions.Helper.Logger.GetLogger<SmartsuitProLiveAction>();
 		}
 
-		public SmartsuitProLiveAction(string name, string deviceID, Components.Animation.AnimatableComponent smartsuitProAnimatableComponent) : base(name, deviceID, -1663953704, Entities.Abstractions.Helper.Logger.GetLogger<SmartsuitProLiveAction>())
+		public SmartsuitProLiveAction(string name, string deviceID, Components.Animation.AnimatableComponent smartsuitProAnimatableComponent) : base(name, deviceID, JalvorixCaptureTools.InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID, Entities.Abstractions.Helper.Logger.GetLogger<SmartsuitProLiveAction>())
 		{
 			liveTargetReference.component = smartsuitProAnimatableComponent;
 
@@ -166,7 +166,7 @@ namespace Entities.Animation.Actions
 		{
 			if (ProductID == 0)
 			{
-				ProductID = -1663953704;
+				ProductID = JalvorixCaptureTools.InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID;
 			}
 		}
 		#endregion
@@ -460,7 +460,7 @@ namespace Entities.Animation.Actions
 
 			//deserialized SimulatedSensorHubAction (this) doesn't have a reference to input frame buffer, since deviceID is there for the pair action
 			if(deviceID.Length > 0)
-				inputBuffer = (world as World).RegisterHubFrameBuffer<SmartsuitProFrameBuffer>(-1663953704, deviceID);
+				inputBuffer = (world as World).RegisterHubFrameBuffer<SmartsuitProFrameBuffer>(JalvorixCaptureTools.InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID, deviceID);
 			SolverDeserialize();
 		}
 

@@ -190,7 +190,7 @@ namespace Entities.Components.LiveInput
         /// Sets the fixed product ID and the default device ID. OnAfterDeserialize restores the
         /// same two values if a payload leaves them empty.
         /// </summary>
-        public CoilProComponent() : base(-1896110854, "COILPRO00")
+        public CoilProComponent() : base(JalvorixCaptureTools.InternalInputDeviceConst.COIL_PRO_PLUGIN_ID, "COILPRO00")
         {
 
         }
@@ -206,7 +206,7 @@ namespace Entities.Components.LiveInput
             // are put back.
             if (this.ProductID == 0)
             {
-                this.ProductID = -1896110854;
+                this.ProductID = JalvorixCaptureTools.InternalInputDeviceConst.COIL_PRO_PLUGIN_ID;
             }
 
             if (string.IsNullOrWhiteSpace(this.UserProductID))

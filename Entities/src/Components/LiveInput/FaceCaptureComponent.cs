@@ -534,7 +534,7 @@ namespace Entities.Components.LiveInput
         public FaceCaptureComponent()
         {
             // The same ProductID the other constructor gives every device except START_RECORDING.
-            ProductID = -462091950;
+            ProductID = JalvorixCaptureTools.InternalInputDeviceConst.FACE_CAPTURE_IOS_PLUGIN_ID;
             _blendshapeValues = new float[52];
         }
 
@@ -546,8 +546,8 @@ namespace Entities.Components.LiveInput
         {
             deviceType = sourceDeviceType;
             ProductID = deviceType == FaceCaptureSourceDevice.START_RECORDING
-                ? -1256824321
-                : -462091950;
+                ? JalvorixCaptureTools.InternalInputDeviceConst.FACE_CAPTURE_ANDROID_PLUGIN_ID
+                : JalvorixCaptureTools.InternalInputDeviceConst.FACE_CAPTURE_IOS_PLUGIN_ID;
             _blendshapeValues = new float[52];
         }
 

@@ -124,7 +124,7 @@ namespace Entities.Components.LiveInput
         public SmartglovesComponent() : base()
         {
             //Account for the scenario: the gloves are just added but the MCUSensorComponent no initialized yet
-            this.ProductID = 1832731038;
+            this.ProductID = JalvorixCaptureTools.InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID;
         }
 
         #endregion
@@ -144,7 +144,7 @@ namespace Entities.Components.LiveInput
         {
             //Account for the scenario: receiving these at root level without the MCUSensorComponent yet
             if (this.ProductID == 0u)
-                this.ProductID = 1832731038;
+                this.ProductID = JalvorixCaptureTools.InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID;
         }
 
         #endregion
@@ -281,7 +281,7 @@ namespace Entities.Components.LiveInput
 
         internal override void Initialize(string userDeviceID, uint wifiAPIVersion, uint hubStatus)
         {
-            this.ProductID = 1832731038;
+            this.ProductID = JalvorixCaptureTools.InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID;
             base.Initialize(userDeviceID, wifiAPIVersion, hubStatus);
 
             // Bit 0 of the hub status picks the side: when the bit is set the glove is left, when

@@ -100,7 +100,7 @@ namespace Entities.Components.LiveInput
         [SerializationConstructor]
         public SmartsuitProComponent()
         {
-            ProductID = -1663953704;
+            ProductID = JalvorixCaptureTools.InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID;
         }
 
         public event EventHandler<bool> onBoostModeUpdated;
@@ -116,7 +116,7 @@ namespace Entities.Components.LiveInput
             // A deserialized ProductID of 0 is taken as unset and gets the constructor's value
             // back, so loaded and new suits agree.
             if (ProductID == 0)
-                ProductID = -1663953704;
+                ProductID = JalvorixCaptureTools.InternalInputDeviceConst.SMARTSUIT_PRO_PLUGIN_ID;
         }
         #endregion
 

@@ -65,7 +65,7 @@ namespace Entities.Persistence.IWorld {
 		{
 			// Finds the action by product ID. The cast throws if an action with that ID is not a
 			// CoilProLiveAction, and null is returned when none matches.
-			return (CoilProLiveAction)sceneLiveActions.Find(x => x.ProductID == -1896110854);
+			return (CoilProLiveAction)sceneLiveActions.Find(x => x.ProductID == JalvorixCaptureTools.InternalInputDeviceConst.COIL_PRO_PLUGIN_ID);
 		}
 
 		public BaseLiveAction FindAnyLiveActionFor(AnimatableComponent animatable)

@@ -27,7 +27,7 @@ namespace Entities.Animation.Actions.LiveActions
         /// <summary>
         /// This product ID is also restored in OnAfterDeserialize when stored data holds 0.
         /// </summary>
-        public CoilProLiveAction(string name, string deviceID) : base(name, deviceID, -1896110854)
+        public CoilProLiveAction(string name, string deviceID) : base(name, deviceID, JalvorixCaptureTools.InternalInputDeviceConst.COIL_PRO_PLUGIN_ID)
         {
         }
 
@@ -40,7 +40,7 @@ namespace Entities.Animation.Actions.LiveActions
         {
             if(ProductID == 0)
             {
-                ProductID = -1896110854;
+                ProductID = JalvorixCaptureTools.InternalInputDeviceConst.COIL_PRO_PLUGIN_ID;
             }
         }
 

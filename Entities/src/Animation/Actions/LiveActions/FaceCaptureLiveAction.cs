@@ -33,7 +33,7 @@ namespace Entities.Animation.Actions.LiveActions
         {
             if(ProductID == 0)
             {
-                ProductID = -462091950;
+                ProductID = JalvorixCaptureTools.InternalInputDeviceConst.FACE_CAPTURE_IOS_PLUGIN_ID;
             }
         }
 

@@ -59,7 +59,7 @@ namespace Entities.Animation.Actions.LiveActions
 
         [IgnoreMember] private bool _justCalibrated;
 
-        public SmartgloveLiveAction(string name, string deviceID) : base(name, deviceID, 1832731038, null) { }
+        public SmartgloveLiveAction(string name, string deviceID) : base(name, deviceID, JalvorixCaptureTools.InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID, null) { }
 
         public void OnBeforeSerialize() { }
 
@@ -71,7 +71,7 @@ namespace Entities.Animation.Actions.LiveActions
         {
             if (ProductID == 0)
             {
-                ProductID = 1832731038;
+                ProductID = JalvorixCaptureTools.InternalInputDeviceConst.SMARTGLOVES_PLUGIN_ID;
             }
         }
 
