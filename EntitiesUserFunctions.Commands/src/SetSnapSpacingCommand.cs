@@ -40,11 +40,12 @@ namespace EntitiesUserFunctions.Commands
             
             doPath = SerializedPropertyChange.BuildPath(_newtonComponent.locomotionComponent.TotalPath, "SnapSpacing_ChangeStepHeight");
             // Both value arrays carry the action guid alongside the height so the receiver can
-            // apply it to the same action.
-            doValues = new object[] { _snapHeightValue, new ActionGuid(_action.guid) };
+            // apply it to the same action. Without a body action the empty guid resolves to no
+            // action there too, so only the live value changes.
+            doValues = new object[] { _snapHeightValue, new ActionGuid(_action?.guid ?? Guid.Empty) };
             
             undoPath = doPath;
-            undoValues = new object[] { _prevSnapHeightValue, new ActionGuid(_action.guid) };
+            undoValues = new object[] { _prevSnapHeightValue, new ActionGuid(_action?.guid ?? Guid.Empty) };
         }
 
         public bool Do()

@@ -241,4 +241,18 @@ public class CommandsTests
 
         Assert.Same(created, clip.GetLayers().Single());
     }
+
+    [Fact]
+    public void Snap_spacing_on_a_clip_without_a_body_layer_changes_the_live_value()
+    {
+        var world = new World();
+        Entity actor = EntityFactory.CreateEntityWithActorProfile();
+        world.AddEntityAsRoot(actor);
+        var newton = actor.GetComponent<NewtonComponent>();
+        newton.locomotionComponentReference.component = actor.AddComponent<Entities.Components.Locomotion.LocomotionComponent>();
+
+        new EntitiesCommandManager().Do(new SetSnapSpacingCommand(new ActorClip(newton), 0.3f));
+
+        Assert.Equal(0.3f, newton.locomotionComponent.SnapSpacing);
+    }
 }
