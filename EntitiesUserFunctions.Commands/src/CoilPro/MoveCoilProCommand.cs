@@ -85,14 +85,15 @@ public class MoveCoilProCommand : BundleContinuousCommand
             {
                 Commands.Add(new InsertNewLayerCommand(actorClip as BaseClip,
                     typeof(TimeActionInstanceLayer), 0, "Root Layer", actor.animatableComponent));
-                // Reread after inserting so rootLayer.action comes from the new layer.
+                // The insert only runs with the bundle, so this reread is still null; the position
+                // command then gets no action and, when keying, uses the layer it looks up itself.
                 rootLayer = actorClip.GetRootLayer();
             }
 
             var transformPositionCommand = new TransformPositionCommand(
                 actor.humanoidComponent.GetBoneEntity(HumanBodyBone.Hips).root.transform,
                 _position + _actorOffsets[index],
-                _isLocal, _addAKey, rootLayer.action as Entities.Animation.Actions.TimeAction, "*MainTarget*")
+                _isLocal, _addAKey, rootLayer?.action as Entities.Animation.Actions.TimeAction, "*MainTarget*")
                 { MoveInGroundPlane = true };
             Commands.Add(transformPositionCommand);
         }

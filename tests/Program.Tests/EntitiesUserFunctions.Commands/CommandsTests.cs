@@ -4,15 +4,18 @@ using System.Numerics;
 using Entities;
 using Entities.Animation;
 using Entities.Animation.Actions;
+using Entities.Animation.Actions.LiveActions;
 using Entities.Animation.AnimXCurves;
 using Entities.Animation.Layers;
 using Entities.Components;
 using Entities.Components.Animation;
+using Entities.Components.LiveInput;
 using Entities.Connection;
 using Entities.Persistence;
 using Entities.Pipeline;
 using EntitiesUserFunctions;
 using EntitiesUserFunctions.Commands;
+using EntitiesUserFunctions.Commands.CoilPro;
 using EntitiesUserFunctions.Commands.Helper;
 using EntitiesUserFunctions.Commands.Transform;
 using EntityTypes;
@@ -254,5 +257,25 @@ public class CommandsTests
         new EntitiesCommandManager().Do(new SetSnapSpacingCommand(new ActorClip(newton), 0.3f));
 
         Assert.Equal(0.3f, newton.locomotionComponent.SnapSpacing);
+    }
+
+    [Fact]
+    public void Moving_a_coil_whose_actor_clip_has_no_root_layer_adds_one_and_moves_the_actor()
+    {
+        var world = new World();
+        Entity coilEntity = EntityFactory.CreateAnimatableEntityWithTransform("Coil Pro");
+        world.AddEntityAsRoot(coilEntity);
+        var coil = coilEntity.AddComponent<CoilProComponent>();
+        Entity actor = EntityFactory.CreateEntityWithActorProfile();
+        world.AddEntityAsRoot(actor);
+        var clip = new LiveActorClip(actor.GetComponent<NewtonComponent>());
+        world.AddLiveClip(clip);
+        clip.SetCoilProReferences(coil, new CoilProLiveAction("coil", "coil-1"), null);
+        clip.Remove(clip.GetRootLayer());
+
+        new EntitiesCommandManager().Do(new MoveCoilProCommand(coil, new Vector3(2, 0, 0)));
+
+        Assert.NotNull(clip.GetRootLayer());
+        Assert.Equal(2f, actor.transform.position.X, 3);
     }
 }
