@@ -261,10 +261,11 @@ namespace Entities.Helper
 
             if (curveOperations != null)
             {
-                foreach (int item in indicesToRemove)
+                // Recorded by index from the highest down, as below, so each index is still valid
+                // when the removals are applied one after another.
+                for (int i = indicesToRemove.Count - 1; i >= 0; i--)
                 {
-                    // Recorded by index in ascending order. The indices refer to the curve before
-                    // any removal, so whoever applies them must allow for the shifts.
+                    int item = indicesToRemove[i];
                     curveOperations.Add(new EditCurveOperation(EditOperationType.Remove, TimeLong.zero, false, item));
                 }
 

@@ -11,6 +11,7 @@ using Entities.Components;
 using Entities.Components.Animation;
 using Entities.Components.LiveInput;
 using Entities.Connection;
+using Entities.Helper;
 using Entities.Persistence;
 using Entities.Pipeline;
 using EntitiesUserFunctions;
@@ -277,5 +278,22 @@ public class CommandsTests
 
         Assert.NotNull(clip.GetRootLayer());
         Assert.Equal(2f, actor.transform.position.X, 3);
+    }
+
+    private static (TimeLong, float)[] Keys(FloatCurve curve) =>
+        Enumerable.Range(0, curve.keyCount).Select(i => (curve.GetKeyTime(i), curve.GetKeyValue(i))).ToArray();
+
+    [Fact]
+    public void Cleaning_a_bool_curve_removes_only_its_repeated_keys()
+    {
+        var curve = FloatCurve.Small();
+        foreach (var (t, v) in new[] { (0, 1f), (1, 1f), (2, 0f), (3, 0f), (4, 1f), (5, 0f) })
+            curve.AddKey(S(t), v);
+        var operations = new List<EditCurveOperation>();
+        BooleanCurveSegmentManager.RemoveDublicateKeys(curve, operations);
+
+        new EntitiesCommandManager().Do(new EditBoolCurveCommand(new TimeAction { name = "body" }, curve, operations));
+
+        Assert.Equal(new[] { (S(0), 1f), (S(2), 0f), (S(4), 1f), (S(5), 0f) }, Keys(curve));
     }
 }
