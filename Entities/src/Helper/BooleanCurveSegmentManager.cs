@@ -261,12 +261,14 @@ namespace Entities.Helper
 
             if (curveOperations != null)
             {
-                // Recorded by index from the highest down, as below, so each index is still valid
-                // when the removals are applied one after another.
+                // Recorded from the highest index down, as below, so each index is still valid
+                // when the removals are applied one after another. The whole key is recorded so
+                // that undoing a removal adds the same key back.
                 for (int i = indicesToRemove.Count - 1; i >= 0; i--)
                 {
-                    int item = indicesToRemove[i];
-                    curveOperations.Add(new EditCurveOperation(EditOperationType.Remove, TimeLong.zero, false, item));
+                    KeyInfo item = new KeyInfo();
+                    curve.GetKeyInfo(indicesToRemove[i], ref item);
+                    curveOperations.Add(new EditCurveOperation(EditOperationType.Remove, TimeLong.zero, false, ref item));
                 }
 
                 if (curveOff)

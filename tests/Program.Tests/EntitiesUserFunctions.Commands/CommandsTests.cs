@@ -296,4 +296,21 @@ public class CommandsTests
 
         Assert.Equal(new[] { (S(0), 1f), (S(2), 0f), (S(4), 1f), (S(5), 0f) }, Keys(curve));
     }
+
+    [Fact]
+    public void Undoing_a_bool_curve_clean_up_brings_back_the_removed_keys()
+    {
+        var curve = FloatCurve.Small();
+        foreach (var (t, v) in new[] { (0, 1f), (1, 1f), (2, 0f), (3, 0f), (4, 1f), (5, 0f) })
+            curve.AddKey(S(t), v);
+        var before = Keys(curve);
+        var operations = new List<EditCurveOperation>();
+        BooleanCurveSegmentManager.RemoveDublicateKeys(curve, operations);
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new EditBoolCurveCommand(new TimeAction { name = "body" }, curve, operations));
+        manager.Undo();
+
+        Assert.Equal(before, Keys(curve));
+    }
 }
