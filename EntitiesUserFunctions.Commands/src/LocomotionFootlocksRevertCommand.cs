@@ -111,10 +111,10 @@ namespace EntitiesUserFunctions.Commands
                 return false;
 
             // Writes the stored curves back onto the action; undoValues is then read from the
-            // restored curves.
+            // restored curves without making new locks, which would overwrite them.
             newtonComponent.CopyFootLocksCurves(ta, true, false, storageCurves[0], storageCurves[1]);
 
-            undoValues = CreateBundledCommandsForFootCurves(newtonComponent, ta).ToArray();
+            undoValues = CreateBundledCommandsForFootCurvesLocomotionEngineV1(newtonComponent, ta).ToArray();
             return true;
         }
 

@@ -108,23 +108,24 @@ namespace EntitiesUserFunctions.Commands
                 return false;
 
             // Copies the stored curves back onto the action before the restored keys are read into
-            // undoValues.
+            // undoValues; no new locks are made, as they would overwrite the restored keys.
             newtonComponent.CopyFootLocksCurves(ta, true, false, storageCurves[0], storageCurves[1]);
 
-            undoValues = CreateBundledCommandsForFootCurves(newtonComponent, ta).ToArray();
+            undoValues = CreateBundledCommandsForFootCurves(newtonComponent, ta, false).ToArray();
             return true;
         }
 
         /// <summary>
-        /// Unlike the revert command, this always regenerates the locks from the active actor
-        /// clip's body layer, whatever the engine version.
+        /// Unlike the revert command, this regenerates the locks from the active actor clip's body
+        /// layer whatever the engine version, unless produceNewLocks is false.
         /// </summary>
-        List<object> CreateBundledCommandsForFootCurves(NewtonComponent newtonComponent, TimeAction timeAction)
+        List<object> CreateBundledCommandsForFootCurves(NewtonComponent newtonComponent, TimeAction timeAction, bool produceNewLocks = true)
         {
             // The return value is not checked; clip is used even if the lookup fails.
             newtonComponent.TryGetActiveActorClip(out IActorClip clip);
 
-            Entities.Components.Locomotion.LocomotionLocks.ProduceNewFootLocksForSmartsuit(clip.GetBodyLayer(), false);
+            if (produceNewLocks)
+                Entities.Components.Locomotion.LocomotionLocks.ProduceNewFootLocksForSmartsuit(clip.GetBodyLayer(), false);
 
             AnimatablePath[] footlockPaths = new AnimatablePath[2];
             footlockPaths[0] = newtonComponent.animatableComponent.GetPathForPropertyInComponent(newtonComponent.footGaitAnalyzerComponent.LeftFootAnalyzer, nameof(newtonComponent.footGaitAnalyzerComponent.LeftFootAnalyzer.isLocked));
