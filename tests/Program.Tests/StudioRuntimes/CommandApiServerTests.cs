@@ -1,8 +1,14 @@
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using Entities;
+using Entities.Animation;
+using Entities.Animation.Actions.LiveActions;
+using Entities.Components;
 using Entities.Persistence;
 using Entities.Persistence.Notifications;
+using Entities.Pipeline;
+using EntityTypes.Animation;
 using EntityTypes.CommandApiTypes;
 using Newtonsoft.Json.Linq;
 using Serilog;
@@ -94,6 +100,25 @@ public class CommandApiServerTests
         var (_, code) = await Post(port, "/v2/" + ApiKey + "/tracker", "{}");
 
         Assert.Equal(CommandApiResponseCodes.NoLocalWorldReference, code);
+    }
+
+    /// <summary>A tracker query naming a device paired to an actor reports the requested bone's transform, as without a device.</summary>
+    [Fact]
+    public async Task TrackerCommand_WithAPairedDevice_ReportsTheRequestedBone()
+    {
+        var world = new World();
+        Entity actor = EntityFactory.CreateNewtonEntityWithHandsAndActorProfile();
+        world.AddEntityAsRoot(actor);
+        var liveClip = new LiveActorClip(actor.GetComponent<NewtonComponent>());
+        world.AddLiveClip(liveClip);
+        var face = new FaceCaptureLiveAction("face", "face-1", 0);
+        world.AddLiveAction(face);
+        liveClip.liveFaceCaptureAction.SetAction(face);
+
+        var response = await new TrackerCommand(world, null).ExecuteCommand("{\"device_id\":\"face-1\",\"bone_attached\":\"Head\",\"is_query_only\":true}");
+
+        var head = actor.GetComponent<NewtonComponent>().humanoidComponent.GetBoneEntity(HumanBodyBone.Head).transform;
+        Assert.Equal(new object[] { head.position, head.rotation }, response.parameters);
     }
 
     /// <summary>

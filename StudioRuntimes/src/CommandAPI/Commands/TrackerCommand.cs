@@ -95,8 +95,8 @@ namespace StudioRuntimes.CommandAPI.Commands
                     EmitCommand(input);
                 }
 
-                // This path always reports the hip transform, not the requested bone.
-                TransformComponent target = liveActorClip.newton.component.humanoidComponent.hip.entity.transform;
+                // This path, like the one without a device, reports the transform of the requested bone.
+                TransformComponent target = liveActorClip.newton.component.humanoidComponent.GetBoneEntity(input.boneAttachedIndex).transform;
                 var TrackerBindedResponse = ResponseMessage.Create(CommandApiResponseCodes.OK, "Tracker binded");
                 TrackerBindedResponse.parameters = new object[2] { target.position, target.rotation };
                 return Task.FromResult(TrackerBindedResponse);
