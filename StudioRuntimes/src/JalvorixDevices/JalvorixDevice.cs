@@ -224,12 +224,11 @@ internal class JalvorixDevice : IJalvorixDevice
         }
 
         device.onDeviceIDSet += Device_onDeviceIDSet;
-        // An already-initialized device never raises onDeviceInitialized again, so its values are
-        // copied now instead of waiting for the event.
+        // An already-initialized device has its values copied now; the handler still refreshes
+        // them when it is initialized again, as after a firmware update.
         if (device.HasInitialized)
             SetInitializedDeviceValues(device);
-        else
-            device.onDeviceInitialized += Device_onDeviceInitialized;
+        device.onDeviceInitialized += Device_onDeviceInitialized;
         device.onDeviceStatusUpdate += Device_onDeviceStatusUpdate;
         device.onDeviceRenamed += Device_onDeviceRenamed;
         if (device is ISmartsuitProDevice ssp)
