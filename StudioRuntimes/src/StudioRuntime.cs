@@ -552,8 +552,8 @@ namespace StudioRuntimes
         }
 
         /// <summary>
-        /// This is an async void event handler, so rethrown exceptions are not seen by the event
-        /// raiser. It does nothing while signed out or when no team is selected.
+        /// This is an async void event handler, so a failure is logged here and not rethrown, as
+        /// nothing could observe it. It does nothing while signed out or when no team is selected.
         /// </summary>
         private async void ConnectivityManager_onInternetConnectivityChanged(object sender, bool hasInternet)
         {
@@ -594,7 +594,6 @@ namespace StudioRuntimes
             catch (Exception exception)
             {
                 Logger.Error(exception, "Failed to process ConnectivityChanged event for: {hasInternet}", hasInternet);
-                throw;
             }
         }
 

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Numerics;
+using System.Reflection;
 using Entities;
 using Entities.Animation;
 using Entities.Animation.Actions;
@@ -26,7 +27,11 @@ using Newtonsoft.Json.Linq;
 using Serilog;
 using SharpGLTF.Schema2;
 using StudioRuntimes;
+using StudioRuntimes.FileAPI.Dashboard;
 using StudioRuntimes.FileAPI.Scene.Persistence;
+using StudioRuntimes.FileAPI.Team;
+using StudioRuntimes.Login;
+using StudioRuntimes.Managers;
 using StudioRuntimes.TriggerMessages;
 
 namespace Program.Tests.StudioRuntimesHost;
@@ -331,6 +336,59 @@ public class StudioRuntimeHostTests : IDisposable
         runtime.StartTriggerMessages(sendMessages: true, receiveMessages: true, FreePort());
         Assert.Equal(TriggerMessagesServer.DEFAULT_TRIGGER_PORT, runtime.triggerMessages.triggerPort);
         Assert.False(runtime.triggerMessages.sendTriggerMessages);
+    }
+
+    /// <summary>
+    /// Going back online while signed in, when the token refresh fails: the failure is logged and
+    /// nothing is thrown from the connectivity handler (an async void handler would crash the process).
+    /// </summary>
+    [Fact]
+    public async Task FullRuntime_Reconnecting_WhenTheTokenRefreshFails_ThrowsNothing()
+    {
+        var connectivity = new OfflineConnectivity();
+        using var runtime = new StudioRuntime(_logger, AuthEnvironment.Development, _persistentPath, internetConnectivityManager: connectivity);
+        runtime.InitializeLoginManager(DispatchProxy.Create<ILoginAPI, RefreshFailingLogin>());
+        runtime.InitializeAPIs(new TeamAPI(_logger, new DummyTeamPersistence()), new DashboardAPI(_logger, null), null);
+        await runtime.teamAPI.SelectTeam(Assert.Single(await runtime.teamAPI.LoadTeams()).team_id);
+
+        var context = new RecordingContext();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(context);
+        try { connectivity.Raise(true); }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); }
+
+        Assert.Null(context.Thrown);
+    }
+
+    /// <summary>A signed-in login whose token refresh fails.</summary>
+    public class RefreshFailingLogin : DispatchProxy
+    {
+        protected override object Invoke(MethodInfo method, object[] args) => method.Name switch
+        {
+            "get_isSignedIn" => true,
+            nameof(ILoginAPI.SignInWithRefreshToken) => Task.FromException<bool>(new InvalidOperationException("refresh failed")),
+            _ => null,
+        };
+    }
+
+    private sealed class OfflineConnectivity : IInternetConnectivityManager
+    {
+        public event EventHandler<bool> onInternetConnectivityChanged;
+        public bool hasInternetConnectivity => false;
+        public void Raise(bool hasInternet) => onInternetConnectivityChanged?.Invoke(this, hasInternet);
+        public void Dispose() { }
+    }
+
+    /// <summary>Runs what is posted at once and keeps what it throws, as an async void method throws on its context.</summary>
+    private sealed class RecordingContext : SynchronizationContext
+    {
+        public Exception Thrown;
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            try { d(state); }
+            catch (Exception e) { Thrown = e; }
+        }
     }
 
     private static int FreePort()
