@@ -5,6 +5,7 @@ using Entities.Helper.Enums;
 using EntitiesUserFunctions;
 using EntitiesUserFunctions.Commands;
 using EntitiesUserFunctions.Commands.CustomCharacterRetargeting;
+using EntitiesUserFunctions.Commands.Transform;
 using EntitiesUserFunctions.Interfaces;
 using System.Collections.Generic;
 using Entities.Persistence;
@@ -31,6 +32,10 @@ namespace StudioRuntimes.StudioUserFunctions
         private ICommand _setCharacterVisibilityState;
         private ICommand _setCharacterMeshVisibilityState;
         private ICommand _setActorVisibilityState;
+        private ICommand _setUnpairedOffset;
+        private ICommand _restorePose;
+        private ICommand _addUnpairedOffset;
+        private ICommand _setPosition;
 
         protected override void Do()
         {
@@ -47,7 +52,7 @@ namespace StudioRuntimes.StudioUserFunctions
                 // A character that was unpaired before gets a fresh free position, so it does not
                 // overlap other characters.
                 var newPos = ((World)targetAnimatable.entity.world).GetFreeNewtonPosition();
-                Do(new SetUnpairedPositionOffsetCommand(unpairedoffset, newPos));
+                _setUnpairedOffset = Do(new SetUnpairedPositionOffsetCommand(unpairedoffset, newPos));
             }
 
             // Remove retarget link
@@ -64,14 +69,18 @@ namespace StudioRuntimes.StudioUserFunctions
             // Restore character poses
             if (targetAnimatable.entity.TryGetComponent<HumanoidComponent>(out var humanoid))
             {
-                Do(new RestoreToReferencePoseCommand(humanoid));
+                _restorePose = Do(new RestoreToReferencePoseCommand(humanoid));
             }
 
             // Set character to unpaired position
-            var offset = targetAnimatable.entity.AddComponentIfNotExist<UnpairedRetargetedSkinOffsetComponent>();
+            if (!targetAnimatable.entity.TryGetComponent<UnpairedRetargetedSkinOffsetComponent>(out var offset))
+            {
+                _addUnpairedOffset = Do(new AddComponentCommand(targetAnimatable.entity, typeof(UnpairedRetargetedSkinOffsetComponent)));
+                offset = targetAnimatable.entity.GetComponent<UnpairedRetargetedSkinOffsetComponent>();
+            }
             // The offset comes from an existing or newly added component. A new one supplies its
             // default offset.
-            targetAnimatable.entity.transform.SetLocalPosition(offset.Offset);
+            _setPosition = Do(new TransformPositionCommand(targetAnimatable.entity.transform, offset.Offset, true));
 
             if (_onActorRetargetUpdatedCallback != null)
             {
@@ -87,13 +96,20 @@ namespace StudioRuntimes.StudioUserFunctions
 
         protected override void Undo()
         {
-            // Undo runs in reverse order, so the restored source component is back before it is
-            // read below.
+            // Undo runs in reverse order, so the character is back in place and the restored source
+            // component is back before they are read below.
+            Undo(_setPosition);
+            if (_addUnpairedOffset != null)
+                Undo(_addUnpairedOffset);
+            if (_restorePose != null)
+                Undo(_restorePose);
             Undo(_removeComponent);
             Undo(_setTargetNull);
             Undo(_setActorVisibilityState);
             Undo(_setCharacterMeshVisibilityState);
             Undo(_setCharacterVisibilityState);
+            if (_setUnpairedOffset != null)
+                Undo(_setUnpairedOffset);
 
             var retargetedSkinSource = _actor.entity.GetComponent<RetargetedSkinSourceComponent>();
 
