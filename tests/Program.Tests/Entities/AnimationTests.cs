@@ -43,6 +43,19 @@ public class AnimationTests
         Assert.Equal(1f, curve.Evaluate(S(2)), 4);
     }
 
+    [Fact]
+    public void FloatCurve_EvaluatesAgainAfterItsKeysChange()
+    {
+        var curve = ThreeKeys();
+        Assert.Equal(1f, curve.Evaluate(S(0.5)), 4);
+
+        curve.AddKey(S(0.5), 3f);
+        Assert.Equal(3f, curve.Evaluate(S(0.5)), 4);
+
+        curve.SetKeyValue(1, 5f);
+        Assert.Equal(5f, curve.Evaluate(S(0.5)), 4);
+    }
+
     [Theory]
     // Before the first key: the range (2 s, value change +1) repeats backwards.
     [InlineData(true, InfinityType.Cycle, -0.5, 1.5f)]

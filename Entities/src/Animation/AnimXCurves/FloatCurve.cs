@@ -268,6 +268,7 @@ namespace Entities.Animation.AnimXCurves
         public void Clear()
         {
             _model.Clear();
+            SetDirty();
         }
 
         /// <summary>
@@ -300,6 +301,7 @@ namespace Entities.Animation.AnimXCurves
         public void AddKeyTime(int index, TimeLong offsetTime)
         {
             _control.AddKeyTime(index, offsetTime);
+            SetDirty();
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -307,6 +309,7 @@ namespace Entities.Animation.AnimXCurves
         {
             _doChangeFlags |= ChangeOperations.SamplingRate;
             _control.SetKey(index, time, value);
+            SetDirty();
         }
 
         /// <summary>
@@ -320,6 +323,7 @@ namespace Entities.Animation.AnimXCurves
             _model.PushAt(index);
             _doChangeFlags |= ChangeOperations.SamplingRate;
             _control.SetKey(index, time, value);
+            SetDirty();
         }
 
         /// <summary>
@@ -416,6 +420,7 @@ namespace Entities.Animation.AnimXCurves
         /// <returns>true if the remove successful; false out of bounds or any other problem. In case of false return use your own error handling.</returns>
         public bool RemoveKeyAt(int index)
         {
+            SetDirty();
             return _model.RemoveKeyAt(index);
         }
 
@@ -440,6 +445,7 @@ namespace Entities.Animation.AnimXCurves
         public void SetKeyTime(int index, TimeLong time)
         {
             _control.SetKeyTime(index, time);
+            SetDirty();
         }
 
         /// <summary>
@@ -476,6 +482,7 @@ namespace Entities.Animation.AnimXCurves
         public void SetKeyInfo(int index, ref KeyInfo info)
         {
             _control.SetKeyInfo(index, ref info);
+            SetDirty();
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -506,6 +513,7 @@ namespace Entities.Animation.AnimXCurves
         public void SetKeyInfos(int startIndex, int length, Span<KeyInfo> keyInfos)
         {
             _control.SetKeyInfos(startIndex, length, keyInfos);
+            SetDirty();
         }
 
         /// <summary>
@@ -516,6 +524,7 @@ namespace Entities.Animation.AnimXCurves
         public void SetKeyValue(int index, float value)
         {
             _control.SetKeyValue(index, value);
+            SetDirty();
         }
 
         /// <summary>
@@ -526,6 +535,7 @@ namespace Entities.Animation.AnimXCurves
         public void AddKeyValue(int index, float offset)
         {
             _control.AddKeyValue(index, offset);
+            SetDirty();
         }
 
         /// <summary>
@@ -978,6 +988,7 @@ namespace Entities.Animation.AnimXCurves
                 keyType = src.keyType;
                 _model.AssignFrom(se._model);
                 (_control) = AllocTypedCurveControl(src.keyType, _model);
+                SetDirty();
                 return true;
             }
 
@@ -1001,6 +1012,7 @@ namespace Entities.Animation.AnimXCurves
                 //Copy curve data
                 _preInfinityType = se._preInfinityType;
                 _postInfinityType = se._postInfinityType;
+                SetDirty();
 
                 return true;
             }
@@ -1073,6 +1085,7 @@ namespace Entities.Animation.AnimXCurves
             //Keep the changes of the new
             keyType = _bufferKeyType;
             _control = AllocTypedCurveControl(keyType, _model);
+            SetDirty();
         }
 
         public void SwapBuffer()
@@ -1092,6 +1105,7 @@ namespace Entities.Animation.AnimXCurves
 
             _bufferModel = tempModel;
             _bufferKeyType = tempKeyType;
+            SetDirty();
         }
 
         /// <summary>
@@ -1279,6 +1293,7 @@ namespace Entities.Animation.AnimXCurves
 
             //Trim the array exactly at idx
             _model.SetKeyCount(idx);
+            SetDirty();
         }
 
         public void TrimEnd(int trimmedKeyCount)
@@ -1287,6 +1302,7 @@ namespace Entities.Animation.AnimXCurves
                 return;
             _model.SetKeyCount(trimmedKeyCount);
             _model.ShrinkToCount();
+            SetDirty();
         }
 
         private void ReCalculateSamplingRate()
@@ -1314,6 +1330,7 @@ namespace Entities.Animation.AnimXCurves
             _model.offsetStartTime = offsetStartTime;
             _model.samplingRate = samplingRate;
             _model.Allocate(numberOfKeys, allocateOnlyCapacity);
+            SetDirty();
         }
     }
 }
