@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Reflection;
 using Entities;
 using Entities.Animation;
 using Entities.Animation.AnimXCurves;
@@ -8,6 +9,7 @@ using Entities.Animation.Layers;
 using Entities.Animator;
 using Entities.Components;
 using Entities.Components.Animation;
+using Entities.Components.LiveInput;
 using Entities.ExposedDetails;
 using Entities.ExposedDetails.DetailContainers;
 using Entities.Helper.Clock;
@@ -293,6 +295,23 @@ public class AnimationTests
         Assert.True(Vector3.Distance(position, target.position) < 1e-4f, $"position {target.position}");
         Assert.True(MathF.Abs(Quaternion.Dot(rotation, target.rotation)) > 0.9999f, $"rotation {target.rotation}");
         Assert.True(Vector3.Distance(scale, target.lossyScale) < 1e-4f, $"scale {target.lossyScale}");
+    }
+
+    [Fact]
+    public void SkeletalLiveInput_StatusShowsASourceWithoutABoneMap()
+    {
+        Entity actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        actor.AddComponent<HumanoidComponent>();
+        actor.AddComponent<SkeletalLiveInputComponent>();
+        BaseAnimatableReference[] animatables = { new AnimatableReferenceKey("actor", actor.GetComponent<AnimatableComponent>()) };
+        var constraint = new SkeletalLiveInputConstraint();
+        constraint.SetComponentReference("!.HumanoidComponent", "actor");
+        constraint.skeletalSource.SetPath("actor", "!.SkeletalLiveInputComponent");
+
+        constraint.Execute(animatables);
+
+        Assert.Equal(SkeletalLiveInputConstraint.Status.BONE_MAP_IS_EMPTY,
+                     typeof(SkeletalLiveInputConstraint).GetField("_status", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(constraint));
     }
 
     [Fact]

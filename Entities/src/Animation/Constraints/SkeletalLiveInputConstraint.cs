@@ -57,10 +57,9 @@ namespace Entities.Animation.Constraints
                 return;
             }
 
-            // Run may set BONE_MAP_IS_EMPTY or DYNAMIC_FRAME_IS_EMPTY, but the following line then
-            // resets the status to OK, so those values never survive Execute.
-            Run(skeletalComponent, humanoidComponent);
+            // Run may replace OK with BONE_MAP_IS_EMPTY or DYNAMIC_FRAME_IS_EMPTY.
             _status = Status.OK;
+            Run(skeletalComponent, humanoidComponent);
             // The body layer is switched on even when Run returned early without moving any bones.
             humanoidComponent.IsBodyLayerActive = true;
         }
