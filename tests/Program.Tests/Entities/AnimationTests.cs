@@ -314,6 +314,27 @@ public class AnimationTests
                      typeof(SkeletalLiveInputConstraint).GetField("_status", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(constraint));
     }
 
+    /// <summary>A translation-only smoothing constraint on one actor at <paramref name="position"/>.</summary>
+    private static (SmoothLiveConstraint, BaseAnimatableReference[], TransformComponent) SmoothedActor(Vector3 position)
+    {
+        Entity actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        actor.transform.SetLocalPosition(position);
+        var constraint = new SmoothLiveConstraint { doFilterTranslation = true, doFilterRotation = false };
+        constraint.SetComponentReference("!.TransformComponent", "actor");
+        return (constraint, new BaseAnimatableReference[] { new AnimatableReferenceKey("actor", actor.GetComponent<AnimatableComponent>()) }, actor.transform);
+    }
+
+    [Fact]
+    public void SmoothLive_TranslationKeepsAStillActorInPlace()
+    {
+        var (constraint, animatables, transform) = SmoothedActor(new Vector3(1, 2, 3));
+
+        constraint.Execute(animatables);
+        constraint.Execute(animatables);
+
+        Assert.True(Vector3.Distance(new Vector3(1, 2, 3), transform.localPosition) < 1e-4f, $"position {transform.localPosition}");
+    }
+
     [Fact]
     public void FootKinematic_PutsFootOnTargetAndKeepsBoneLengths()
     {

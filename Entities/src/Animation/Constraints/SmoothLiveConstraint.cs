@@ -218,7 +218,7 @@ namespace Entities.Animation.Constraints
 
 				if (doFilterTranslation)
 				{
-					transformComponent.localPosition = positionFilters[i].Step(LIVE_EVALUATION_DT, transformComponent.localPosition);
+					transformComponent.localPosition = positionFilters[i].Filter(transformComponent.localPosition, LIVE_EVALUATION_DT);
 				}
 
 				if (doFilterRotation)
