@@ -336,6 +336,23 @@ public class AnimationTests
     }
 
     [Fact]
+    public void SmoothLive_TranslationBetaActsTheSameOnRunningAndNewFilters()
+    {
+        Vector3 Smoothed(bool betaBeforeFirstRun)
+        {
+            var (constraint, animatables, transform) = SmoothedActor(Vector3.Zero);
+            if (betaBeforeFirstRun) constraint.translationBeta = 1f;
+            constraint.Execute(animatables);
+            if (!betaBeforeFirstRun) constraint.translationBeta = 1f;
+            transform.SetLocalPosition(Vector3.UnitX);
+            constraint.Execute(animatables);
+            return transform.localPosition;
+        }
+
+        Assert.Equal(Smoothed(true).X, Smoothed(false).X, 4);
+    }
+
+    [Fact]
     public void FootKinematic_PutsFootOnTargetAndKeepsBoneLengths()
     {
         Entity root = EntityFactory.CreateEntityWithTransform("root");

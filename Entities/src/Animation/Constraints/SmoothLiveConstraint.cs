@@ -99,9 +99,7 @@ namespace Entities.Animation.Constraints
 			if(positionFilters == null) return;
 			foreach (var vector3Filter in positionFilters)
 			{
-				// The stored translation beta is scaled by 0.001 when pushed to existing filters,
-				// e.g. 0.5 becomes 0.0005; filters built in Execute get the unscaled value.
-				vector3Filter.beta = value * 0.001f;
+				vector3Filter.beta = value;
 			}
 		}
 		
