@@ -58,6 +58,18 @@ public class AnimationTests
         Assert.Equal(5f, curve.Evaluate(S(0.5)), 4);
     }
 
+    [Fact]
+    public void FloatCurve_RestoresTheWholeBufferForMinusOne()
+    {
+        var curve = ThreeKeys();
+        curve.StoreBuffer();
+        curve.TrimEnd(1);
+
+        curve.RestoreFromBuffer(-1);
+
+        Assert.Equal(3, curve.keyCount);
+    }
+
     [Theory]
     // Before the first key: the range (2 s, value change +1) repeats backwards.
     [InlineData(true, InfinityType.Cycle, -0.5, 1.5f)]

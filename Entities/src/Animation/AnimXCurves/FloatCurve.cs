@@ -1080,7 +1080,7 @@ namespace Entities.Animation.AnimXCurves
         {
             //No emergency handling of misuse of this instrument
             if (!HasBuffer()) return;
-            int restoreKeyCount = Math.Min(numberOfFrames, _bufferModel.keyCount);
+            int restoreKeyCount = numberOfFrames < 0 ? _bufferModel.keyCount : Math.Min(numberOfFrames, _bufferModel.keyCount);
             _model.CopyFrom(_bufferModel, true, restoreKeyCount);
             //Keep the changes of the new
             keyType = _bufferKeyType;
