@@ -70,6 +70,21 @@ public class AnimationTests
         Assert.Equal(3, curve.keyCount);
     }
 
+    [Fact]
+    public void FloatCurve_BufferHoldsTheKeysSwappedOut()
+    {
+        var curve = ThreeKeys();
+        curve.StoreBuffer();
+        curve.SetKeyValue(1, 7f);
+
+        curve.SwapBuffer();
+
+        var key = new KeyInfo();
+        curve.GetBufferKeyInfo(ref key, 1);
+        Assert.Equal(2f, curve.GetKeyValue(1));
+        Assert.Equal(7f, key.value);
+    }
+
     [Theory]
     // Before the first key: the range (2 s, value change +1) repeats backwards.
     [InlineData(true, InfinityType.Cycle, -0.5, 1.5f)]

@@ -1105,6 +1105,7 @@ namespace Entities.Animation.AnimXCurves
 
             _bufferModel = tempModel;
             _bufferKeyType = tempKeyType;
+            _bufferControl = AllocTypedCurveControl(_bufferKeyType, _bufferModel);
             SetDirty();
         }
 
