@@ -266,6 +266,17 @@ public class AnimationTests
     }
 
     [Fact]
+    public void Component_paths_keep_the_targets_pre_extrapolate_as_default()
+    {
+        Entity actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        var analyzer = actor.AddComponent<Entities.Components.Locomotion.BipedGaitFootAnalyzerComponent>();
+
+        var paths = actor.GetComponent<AnimatableComponent>().GetPathsForAnimationTargets(analyzer);
+
+        Assert.True(paths.Single(path => path.attribute.curveTag == "isLocked").IsPreExtrapolateAsDefault());
+    }
+
+    [Fact]
     public void MultiComponentConstraint_CopyKeepsTheReferencesOfBoth()
     {
         var constraint = new KinematicConstraint();

@@ -462,8 +462,7 @@ namespace Entities.Components.Animation
 
         /// <summary>
         /// Builds paths for every AnimationTargetAttribute member of one component, filling the
-        /// per-type member cache first. Unlike the overload with no arguments, paths for plain
-        /// members here leave preExtrapolateAsDefault at its default.
+        /// per-type member cache first.
         /// </summary>
         public List<AnimatableAnimationTargetPath> GetPathsForAnimationTargets(EntityComponent component)
         {
@@ -536,6 +535,7 @@ namespace Entities.Components.Animation
                                 attribute = att,
                                 property = propertyAccessor,
                                 isScale = propertyAccessor.IsAttributeDefined<ScaleVectorAttribute>(),
+                                preExtrapolateAsDefault = att.preExtrapolateAsDefault,
                                 subProperty = propertyAccessor.GetAccessor(subTargetName)
                             };
                             paths.Add(path);
@@ -549,7 +549,8 @@ namespace Entities.Components.Animation
                             component = component,
                             attribute = att,
                             property = propertyAccessor,
-                            isScale = propertyAccessor.IsAttributeDefined<ScaleVectorAttribute>()
+                            isScale = propertyAccessor.IsAttributeDefined<ScaleVectorAttribute>(),
+                            preExtrapolateAsDefault = att.preExtrapolateAsDefault
                         };
                         paths.Add(path);
                     }
