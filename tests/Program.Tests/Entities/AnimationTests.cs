@@ -223,6 +223,23 @@ public class AnimationTests
         Assert.Equal(new object[] { front, back }, layers.nestedDetails.Select(detail => detail.GetValue()));
     }
 
+    private sealed class FrameRateComponent : EntityComponent
+    {
+        public override string FriendlyName => "Frame Rate";
+        [EntityTypes.ExposedDetails.Attributes.ExposedProperty("FPS")] public TimeFrameRate fps { get; set; } = new TimeFrameRate();
+    }
+
+    [Fact]
+    public void Frame_rate_detail_takes_back_the_float_it_shows()
+    {
+        var component = new FrameRateComponent();
+        var fps = ExposedPropertyFactory.GetProperties(component, null).FindDetail<ExposedBasicType>("fps");
+
+        fps.SetValue(30f);
+
+        Assert.Equal(30f, fps.GetValue());
+    }
+
     /// <summary>A clock that ticks only when told to.</summary>
     private sealed class StepClock : ClockBase
     {

@@ -58,12 +58,13 @@ namespace Entities.ExposedDetails.DetailContainers
 
         public override void SetValue(object value)
         {
-            // Only TimeLong and Time are converted back; a TimeFrameRate value is passed on as the
-            // float it was shown as.
+            // The time types are converted back from the float they were shown as.
             if (GetValueType() == typeof(TimeLong))
                 value = new TimeLong((float)value);
             else if (GetValueType() == typeof(Time))
                 value = new Time((float)value);
+            else if (GetValueType() == typeof(TimeFrameRate))
+                value = new TimeFrameRate((float)value);
 
             // A custom setter gets the value after the time conversion above.
             if (customSetter != null) // custom Setter overrides what's done with value.
