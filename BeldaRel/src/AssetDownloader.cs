@@ -190,6 +190,7 @@ namespace BeldaRel
             }
 
             var mainCancellationToken = queueInstance._cancellationToken;
+            var items = new List<DownloadItemEntry>();
 
             while (!mainCancellationToken.IsCancellationRequested)
             {
@@ -198,7 +199,7 @@ namespace BeldaRel
                     // Reset before draining so a Set from an enqueue during the drain is not lost.
                     queueInstance._resetEvent.Reset();
 
-                    var items = new List<DownloadItemEntry>();
+                    items = new List<DownloadItemEntry>();
                     while (queueInstance._queue.TryDequeue(out var data))
                     {
                         items.Add(data);
@@ -272,12 +273,27 @@ namespace BeldaRel
                     Thread.Sleep(TimeSpan.FromMilliseconds(1000));
                 }
             }
+
+            // Disposed: the entries of the last batch that never started and those still queued
+            // fail like the downloads that disposal stopped, so no caller waits forever.
+            while (queueInstance._queue.TryDequeue(out var data))
+            {
+                items.Add(data);
+            }
+
+            foreach (var data in items)
+            {
+                if (!data.Task.IsCompleted)
+                {
+                    data.SetException(new OperationCanceledException(mainCancellationToken));
+                }
+            }
         }
 
 
         /// <summary>
         /// Links one queued request to the task returned to its caller; each entry is completed
-        /// exactly once by the worker.
+        /// exactly once by the worker, on disposal too.
         /// </summary>
         private sealed class DownloadItemEntry
         {
