@@ -107,7 +107,7 @@ namespace EntityTypes {
         public override string ToString() => ToString(defaultRate);
         /// <summary>
         /// customRate must be non-null; unlike GetFrame there is no fallback to the default. The
-        /// rate is truncated to int, so 29.97 splits as 29, and a rate below 1 throws
+        /// rate is rounded to whole frames, so 29.97 splits as 30, and a rate below 0.5 throws
         /// DivideByZeroException. All fields come from the same rounded frame count, so they stay
         /// consistent near a frame boundary. Example at 100 fps: 3725.5 s gives 372550 frames, shown
         /// as "01:02:05:50". Under a minute the output shortens to "SS:FF", and under a second to
@@ -116,7 +116,7 @@ namespace EntityTypes {
         public string ToString(TimeFrameRate customRate) {
             int framesWhole = GetFrame(customRate);
 
-            int rate = (int)customRate.rate;
+            int rate = (int)Math.Round(customRate.rate);
             int hours = framesWhole / (3600 * rate);
             int minutes = (framesWhole / (60 * rate)) % 60;
             int seconds = (framesWhole / rate) % 60;
@@ -134,7 +134,7 @@ namespace EntityTypes {
         /// </summary>
         public string ToTimeCodeString(TimeFrameRate customRate) {
             int framesWhole = GetFrame(customRate);
-            int rate = (int)customRate.rate;
+            int rate = (int)Math.Round(customRate.rate);
             int hours = framesWhole / (3600 * rate);
             int minutes = (framesWhole / (60 * rate)) % 60;
             int seconds = (framesWhole / rate) % 60;
@@ -144,7 +144,7 @@ namespace EntityTypes {
         public void ToTimeCode(out int hours, out int minutes, out int seconds, out int frames, TimeFrameRate customRate) {
             int framesWhole = GetFrame(customRate);
 
-            int rate = (int)customRate.rate;
+            int rate = (int)Math.Round(customRate.rate);
             hours = framesWhole / (3600 * rate);
             minutes = (framesWhole / (60 * rate)) % 60;
             seconds = (framesWhole / rate) % 60;

@@ -345,15 +345,15 @@ namespace EntityTypes
         public readonly long GetTicks() => ticks;
 
         /// <summary>
-        /// Formats hh:mm:ss:ff using the integer part of the rate, so 29.97 fps is treated as 29
-        /// per second for field splitting.
+        /// Formats hh:mm:ss:ff using the rate rounded to whole frames, so 29.97 fps is split as 30
+        /// per second, as non-drop-frame time code is.
         /// </summary>
         public readonly string ToTimeCodeString(TimeFrameRate customRate)
         {
             var totalFrames = GetFrame(customRate);
             var framesPrecise = GetFramePrecise(customRate);
-            // A rate below 1 truncates to 0 and the divisions below throw.
-            int intFps = (int)customRate.rate;
+            // A rate below 0.5 rounds to 0 and the divisions below throw.
+            int intFps = (int)Math.Round(customRate.rate);
             
             var hour = (totalFrames / (60 * 60 * intFps));
             var minute = (totalFrames / ( 60 * intFps)) % 60;

@@ -51,6 +51,15 @@ public class TimeTypesTests
     }
 
     [Fact]
+    public void Time_code_at_a_fractional_rate_splits_by_the_nominal_rate()
+    {
+        var rate = new TimeFrameRate(TimeFrameRateMode.FRAMES29_97);
+        // 3603.6 s at 29.97 fps is frame 108000, an hour of 30-frame time code seconds
+        Assert.Equal("01:00:00:00", new TimeLong(3603.6).ToTimeCodeString(rate));
+        Assert.Equal("01:00:00:00", new Time(3603.6f).ToTimeCodeString(rate));
+    }
+
+    [Fact]
     public void Time_long_rounds_to_the_nearest_tick_and_rejects_times_past_its_range()
     {
         var time = new TimeLong(1.5);
