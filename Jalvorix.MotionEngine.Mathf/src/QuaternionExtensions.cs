@@ -214,7 +214,7 @@ public static class QuaternionExtensions
     /// <param name="b">Second quaternion</param>
     /// <param name="tolerance">The maximum allowed difference between quaternion components</param>
     /// <returns>True if quaternions are equal within tolerance, false otherwise</returns>
-    public static bool EqualToWithinTolerance(this Quaternion a, Quaternion b, float tolerance=1e-45f)
+    public static bool EqualToWithinTolerance(this Quaternion a, Quaternion b, float tolerance=1e-5f)
     {
         var diff = a - b;
         return Math.Abs(diff.X) < tolerance && 

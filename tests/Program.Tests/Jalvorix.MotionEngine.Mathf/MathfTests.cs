@@ -111,4 +111,13 @@ public class MathfTests
         Assert.True(q.EqualToWithinTolerance(q + new Quaternion(0.001f, 0, 0, 0), 0.01f));
         Assert.False(q.EqualToWithinTolerance(q + new Quaternion(0, 0, 0, 0.02f), 0.01f));
     }
+
+    [Fact]
+    public void EqualToWithinTolerance_ByDefault_AcceptsRoundingOnly()
+    {
+        var q = new Quaternion(0.1f, 0.2f, 0.3f, 0.9f);
+
+        Assert.True(q.EqualToWithinTolerance(new Quaternion(MathF.BitIncrement(q.X), q.Y, q.Z, q.W)));
+        Assert.False(q.EqualToWithinTolerance(q + new Quaternion(0, 0, 0, 0.01f)));
+    }
 }
