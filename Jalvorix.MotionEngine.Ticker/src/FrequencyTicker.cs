@@ -40,7 +40,10 @@ namespace Jalvorix.MotionEngine.Ticker
                 _disposed = true;
                 _timer.Change(-1L, _periodMilliseconds);
                 _timer.Dispose();
-                _userCallbacks.Clear();
+                lock (_userCallbacks)
+                {
+                    _userCallbacks.Clear();
+                }
             }
         }
 
