@@ -50,13 +50,13 @@ public class ExportersTests : IDisposable
         return new GLTFImporter().ReadWorldSync(new MemoryStream(stream.ToArray()), new ImportOptions());
     }
 
-    private string Export(World world, ExportFormats format) => Export(world, format, _dir);
+    private string Export(World world, ExportFormats format, ExportSkeletonPreset preset = ExportSkeletonPreset.Default) => Export(world, format, _dir, preset);
 
-    internal static string Export(World world, ExportFormats format, string dir)
+    internal static string Export(World world, ExportFormats format, string dir, ExportSkeletonPreset preset = ExportSkeletonPreset.Default)
     {
         var task = new ExportTask
         {
-            Options = new ExportOptions { Format = format, ExportReferencePose = false, OverrideExistingFiles = true },
+            Options = new ExportOptions { Format = format, SkeletonPreset = preset, ExportReferencePose = false, OverrideExistingFiles = true },
             ExportDirectory = dir,
             FileName = "walk",
             ClipGuidsToExport = new[] { world.animation.sceneAnimationClips[0].guid },
@@ -85,6 +85,24 @@ public class ExportersTests : IDisposable
         // glTF is mirrored across YZ: rotation Y and Z change sign.
         var expected = new Quaternion(Turned.X, -Turned.Y, -Turned.Z, Turned.W);
         Assert.True(MathF.Abs(Quaternion.Dot(expected, keys[^1].Value)) > 0.9999f, $"{expected} vs {keys[^1].Value}");
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void A_clip_exported_to_glb_with_a_rest_pose_preset_holds_its_keys(bool characterized)
+    {
+        var world = ActorWithClip();
+        if (characterized)
+            new EntitiesUserFunctions.Commands.CharacterizeCommand(world.RootEntities[0]).Do();
+
+        var model = ModelRoot.Load(Export(world, ExportFormats.GLTF, ExportSkeletonPreset.Mixamo));
+
+        // A humanoid's rest pose (a T-pose, the characterized pose) is identity, so the keys are the clip's own.
+        var spine = model.LogicalNodes.Single(n => n.Name == "Spine");
+        var last = model.LogicalAnimations[0].FindRotationChannel(spine).GetRotationSampler().GetLinearKeys().Last().Value;
+        var expected = new Quaternion(Turned.X, -Turned.Y, -Turned.Z, Turned.W);
+        Assert.True(MathF.Abs(Quaternion.Dot(expected, last)) > 0.9999f, $"{expected} vs {last}");
     }
 
     [Fact]

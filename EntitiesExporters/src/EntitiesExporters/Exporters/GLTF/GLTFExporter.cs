@@ -235,12 +235,14 @@ namespace EntitiesExporters.Exporters.GLTF
         }
 
         var rotation = entry.Key.transform.localRotation;
-        if (_usePreRotations)
+        // Rest rotations are captured only under a humanoid (AnimationBegin); other entities keep
+        // their local rotation.
+        if (_usePreRotations && _modelRestRotations.ContainsKey(entry.Key.guid))
         {
           var childEntity = entry.Key;
-          // The root is handled as parentless even if it has a parent, so only its own rest
-          // correction applies.
-          var parentEntity = entry.Key != rootEntity ? entry.Key.parent : null;
+          // A child of the root is handled as parentless, as the root has no keys and no rest
+          // rotation, so only its own rest correction applies.
+          var parentEntity = entry.Key.parent != rootEntity ? entry.Key.parent : null;
           if (parentEntity != null)
           {
             var parentInvRotation = parentEntity.transform.rotation.Invert();
