@@ -5,8 +5,14 @@ using System.IO;
 using System.Linq;
 using System.Numerics;
 using Entities;
+using Entities.Animation;
 using Entities.Components;
+using Entities.Components.Animation;
+using Entities.Helper;
+using Entities.Pipeline;
 using Entities.Persistence;
+using EntityTypes;
+using EntityTypes.Animation;
 using EntityTypes.BlendShapes;
 using EntityTypes.Bones;
 using EntitiesExporters.Export;
@@ -164,6 +170,27 @@ public class ExportersTests : IDisposable
         var file = Export(ActorWithClip(), ExportFormats.BVH);
 
         Assert.True(Entities.Exporters.FBX.BVHExporter.IsValidFile(file));
+    }
+
+    [Fact]
+    public void A_character_without_a_face_retargeted_to_a_preset_skeleton_exports_its_frames()
+    {
+        var world = EntityFactory.LoadNewtonWorld();
+        var actor = world.RootEntities[0];
+        Assert.True(actor.TryFindEntityInHierarchy("Newton_HeadFace", out var face));
+        face.SetParent(null);
+        var hips = actor.GetComponent<NewtonComponent>().humanoidComponent.GetBoneEntity(HumanBodyBone.Hips).transform;
+        var clip = new CharacterClip { name = "walk" };
+        world.AddClipPlayer(clip);
+        clip.mainTarget.component = actor.GetComponent<AnimatableComponent>();
+        var action = clip.AddTimeActionLayerWithTarget("", clip.mainTarget.component).timeAction;
+        foreach (var seconds in new[] { 0.0, 1.0 })
+            action.KeyProperty(new TimeLong(seconds), null, hips, "*MainTarget*", nameof(TransformComponent.localPosition));
+        clip.SetPlayRange(new TimeRangeLong(0.0, 1.0));
+
+        var text = File.ReadAllText(Export(world, ExportFormats.BVH, ExportSkeletonPreset.Mixamo));
+
+        Assert.Contains("Frames: 31", text);
     }
 
     /// <summary>A triangle skinned to the hips, with a "smile" blend shape that moves its first vertex.</summary>

@@ -1081,12 +1081,12 @@ namespace Entities.Exporters
                 _ => throw new ArgumentOutOfRangeException(skeletonTarget.ToString()),
             };
 
-            // Retarget data is registered only when the source hierarchy contains
-            // "Newton_HeadFace". Without it, no entry is added.
+            // The face is retargeted only when the source hierarchy contains "Newton_HeadFace";
+            // without it the body alone is retargeted.
+            FaceRetargetingConstraint faceRetargetingConstraint = null;
             if (rootEntity.TryFindEntityInHierarchy("Newton_HeadFace", out var newtonFace))
             {
                 var facialSourceComponent = newtonFace.GetComponent<NewtonHeadMeshComponent>();
-                FaceRetargetingConstraint faceRetargetingConstraint = null;
 
                 if (headFaceComponent != null)
                 {
@@ -1096,11 +1096,11 @@ namespace Entities.Exporters
                     faceRetargetingConstraint.sourceComponent.SetPath("SourceChar",
                         sourceParentAnimatableComponent.GetPathForComponent(facialSourceComponent));
                 }
-
-                _exportRetargetData.Add(rootEntity,
-                    new ExportRetargetData(humanoidRetargetingConstraint, faceRetargetingConstraint,
-                        animatables.ToArray()));
             }
+
+            _exportRetargetData.Add(rootEntity,
+                new ExportRetargetData(humanoidRetargetingConstraint, faceRetargetingConstraint,
+                    animatables.ToArray()));
         }
 
         private static bool IsChildOfInHierarchy(Entity entity, Entity target)
