@@ -20,6 +20,9 @@ using EntitiesExporters.Exporters.Enumerables;
 using EntitiesExporters.Helper;
 using EntitiesExporters.Importers;
 using EntitiesExporters.Importers.FBX;
+using SharpGLTF.Geometry;
+using SharpGLTF.Geometry.VertexTypes;
+using SharpGLTF.Materials;
 using SharpGLTF.Schema2;
 
 namespace Program.Tests.EntitiesExporters;
@@ -254,6 +257,34 @@ public class ExportersTests : IDisposable
         var deltas = primitive.GetMorphTargetAccessors(0)["POSITION"].AsVector3Array();
         var moved = Enumerable.Range(0, positions.Count).Single(i => positions[i] == new Vector3(-1, 0, 0));
         Assert.Equal(new Vector3(-0.5f, 0.25f, 0), deltas[moved]);
+    }
+
+    [Fact]
+    public void A_skinned_mesh_with_a_primitive_per_material_imports_the_geometry_of_every_primitive()
+    {
+        var builder = new MeshBuilder<VertexPosition, VertexEmpty, VertexJoints4>("Body");
+        foreach (var (material, x) in new[] { ("skin", 0f), ("cloth", 2f) })
+        {
+            VertexBuilder<VertexPosition, VertexEmpty, VertexJoints4> Vertex(float vx, float vy) => new(new VertexPosition(vx, vy, 0), default, new VertexJoints4((0, 1f)));
+            builder.UsePrimitive(new MaterialBuilder(material)).AddTriangle(Vertex(x, 0), Vertex(x + 1, 0), Vertex(x, 1));
+            builder.UseMorphTarget(0).SetVertexDelta(new Vector3(x, 1, 0), new Vector3(0, 0.5f, 0));
+        }
+        var model = ModelRoot.CreateModel();
+        var actor = model.UseScene("Default").CreateNode("Actor");
+        var body = actor.CreateNode("Body");
+        body.Mesh = model.CreateMesh(builder);
+        body.Skin = model.CreateSkin();
+        body.Skin.BindJoints(actor.CreateNode("Hips"));
+        var stream = new MemoryStream();
+        model.WriteGLB(stream);
+
+        var mesh = new GLTFImporter().ReadWorldSync(new MemoryStream(stream.ToArray()), new ImportOptions()).RootEntities[0].GetComponentInChildren<MeshComponent>();
+
+        var corners = new[] { new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(2, 0, 0), new Vector3(3, 0, 0), new Vector3(2, 1, 0) };
+        Assert.Equal(corners, mesh.triangles.Select(i => mesh.vertices[i]));
+        Assert.Equal(6, mesh.boneWeights1.Length);
+        var shape = mesh.blendshapes.Single().GetChannel(0).Shapes[0];
+        Assert.Equal(new[] { corners[2], corners[5] }, shape.vertexIndices.Select(i => mesh.vertices[i]));
     }
 
     [Theory]

@@ -332,13 +332,10 @@ namespace EntitiesExporters.Importers
             meshComponent.bones = meshBones;
 
             var mesh = node.Mesh;
-            // Weights and joints come from the last primitive, the one whose vertices
-            // ConvertMesh keeps, so they line up with those vertices.
-            var weightsAccessor = mesh.Primitives[mesh.Primitives.Count - 1].GetVertices("WEIGHTS_0");
-            var jointsAccessor = mesh.Primitives[mesh.Primitives.Count - 1].GetVertices("JOINTS_0");
-
-            var weightsArray = weightsAccessor.AsVector4Array();
-            var jointsArray = jointsAccessor.AsVector4Array();
+            // Weights and joints are read from every primitive in turn, as ConvertMesh appends
+            // their vertices, so they line up with those vertices.
+            var weightsArray = mesh.Primitives.SelectMany(primitive => primitive.GetVertices("WEIGHTS_0").AsVector4Array()).ToArray();
+            var jointsArray = mesh.Primitives.SelectMany(primitive => primitive.GetVertices("JOINTS_0").AsVector4Array()).ToArray();
 
             // Bounded by the vertex count of the mesh component, so the weight and joint arrays
             // must have at least that many entries.
@@ -361,8 +358,9 @@ namespace EntitiesExporters.Importers
             }
         }
         /// <summary>
-        /// Each primitive overwrites the arrays the last one wrote, so a mesh with several
-        /// primitives keeps only the data of the last primitive.
+        /// Each primitive's vertices, uvs, normals and triangles are appended to those of the
+        /// primitives before it, its indices moved past their vertices; its morph targets join the
+        /// channels of the same name.
         /// </summary>
         private void ConvertMesh(MeshComponent meshComponent, Mesh mesh)
         {
@@ -370,43 +368,33 @@ namespace EntitiesExporters.Importers
             {
                 Vector3Array positionsArray = primitive.GetVertices("POSITION").AsVector3Array();
 
-                meshComponent.vertices = new Vector3[positionsArray.Count];
-
-                positionsArray.CopyTo(meshComponent.vertices, 0);
+                int vertexOffset = meshComponent.vertices?.Length ?? 0;
+                meshComponent.vertices = (meshComponent.vertices ?? Array.Empty<Vector3>()).Concat(positionsArray).ToArray();
 
                 if (primitive.GetVertexAccessor("TEXCOORD_0") != null)
                 {
                     Vector2Array uvsArray = primitive.GetVertices("TEXCOORD_0").AsVector2Array();
 
-                    meshComponent.uv = new Vector2[uvsArray.Count];
-
-                    uvsArray.CopyTo(meshComponent.uv, 0);
+                    meshComponent.uv = (meshComponent.uv ?? Array.Empty<Vector2>()).Concat(uvsArray).ToArray();
                 }
 
                 if (primitive.GetVertexAccessor("NORMAL") != null)
                 {
                     Vector3Array normalsArray = primitive.GetVertices("NORMAL").AsVector3Array();
 
-                    meshComponent.normals = new Vector3[normalsArray.Count];
-
-                    normalsArray.CopyTo(meshComponent.normals, 0);
+                    meshComponent.normals = (meshComponent.normals ?? Array.Empty<Vector3>()).Concat(normalsArray).ToArray();
                 }
 
 
                 var indices = primitive.GetIndices();
 
-                meshComponent.triangles = new int[indices.Count];
-
-                for (int i = 0; i < indices.Count; i++)
-                {
-                    meshComponent.triangles[i] = (int)indices[i];
-                }
+                meshComponent.triangles = (meshComponent.triangles ?? Array.Empty<int>()).Concat(indices.Select(index => vertexOffset + (int)index)).ToArray();
 
                 if (primitive.MorphTargetsCount > 0)
                 {
                     // At most 64 morph targets are read; any targets past that are dropped.
                     int usedTargetCount = Math.Min(primitive.MorphTargetsCount, 64);
-                    Blendshape blendshape = new Blendshape("MorphTargets", usedTargetCount);
+                    Blendshape blendshape = meshComponent.blendshapes?[0] ?? new Blendshape("MorphTargets", usedTargetCount);
 
                     for (int k = 0; k < usedTargetCount; k++)
                     {
@@ -414,9 +402,9 @@ namespace EntitiesExporters.Importers
 
                         IList<Vector3> morphPositionArray = positionAccessor.AsVector3Array();
 
-                        // A target whose vertex count differs from the mesh is skipped, and its
+                        // A target whose vertex count differs from the primitive is skipped, and its
                         // channel slot is never placed.
-                        if (morphPositionArray.Count == meshComponent.vertices.Length)
+                        if (morphPositionArray.Count == positionsArray.Count)
                         {
                             List<Vector3> verticesDiffAsList = new List<Vector3>(morphPositionArray.Count);
                             List<int> deltaVerticesIndices = new List<int>(morphPositionArray.Count);
@@ -432,8 +420,16 @@ namespace EntitiesExporters.Importers
                                 if (include)
                                 {
                                     verticesDiffAsList.Add(morphPositionArray[i]);
-                                    deltaVerticesIndices.Add(i);
+                                    deltaVerticesIndices.Add(vertexOffset + i);
                                 }
+                            }
+
+                            if (blendshape.TryFindChannelByName($"Morph{k}", out BlendshapeChannel placedChannel))
+                            {
+                                BlendshapeShape placedShape = placedChannel.Shapes[0];
+                                placedShape.vertexIndices = placedShape.vertexIndices.Concat(deltaVerticesIndices).ToArray();
+                                placedShape.vertices = placedShape.vertices.Concat(verticesDiffAsList).ToArray();
+                                continue;
                             }
 
                             BlendshapeChannel blendshapeChannel = new BlendshapeChannel($"Morph{k}", 1, default);
