@@ -306,6 +306,18 @@ public class AnimationTests
         Assert.Equal(new[] { "a", "b" }, copy.constrainedComponents.Select(c => c.animatableKey));
     }
 
+    [Fact]
+    public void CollisionConstraint_GivesAnEndBoneACollider()
+    {
+        Entity bone = EntityFactory.CreateAnimatableEntityWithTransform("end");
+        var constraint = new CollisionConstraint();
+        constraint.SetComponentReference("!.TransformComponent", "end");
+
+        constraint.Execute(new BaseAnimatableReference[] { new AnimatableReferenceKey("end", bone.GetComponent<AnimatableComponent>()) });
+
+        Assert.NotNull(bone.GetComponent<Entities.Components.Physics.CapsuleColliderComponent>());
+    }
+
     [Theory]
     [InlineData(nameof(PositionConstraint))]
     [InlineData(nameof(RotationConstraint))]

@@ -27,11 +27,11 @@ namespace Entities.Animation.Constraints
                 var target = cr.GetReferencedEntityComponent(animatables) as TransformComponent;
                 ICollider collider =  target.entity.GetComponentWithInterface<ICollider>();
                 // A bone with no collider gets a thin capsule, created once, running from the bone
-                // to its first child.
+                // to its first child; an end bone, with no child, gets one of no length.
                 if (collider == null)
                 {
                     var capsule = target.entity.AddComponent<CapsuleColliderComponent>();
-                    var wat = target.GetChild(0).localPosition;
+                    var wat = target.childCount > 0 ? target.GetChild(0).localPosition : Vector3.Zero;
                     // The capsule is centred halfway along the child offset, and its height equals
                     // that offset's length.
                     capsule.Center = wat / 2;
