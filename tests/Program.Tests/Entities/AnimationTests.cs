@@ -319,6 +319,21 @@ public class AnimationTests
     }
 
     [Theory]
+    [InlineData(typeof(RotationalConstraintContainer))]
+    [InlineData(typeof(SpatialConstraintContainer))]
+    [InlineData(typeof(TimeConstraintContainer))]
+    public void ConstraintContainer_CopyKeepsTheCurves(Type type)
+    {
+        var container = (ConstraintContainer)Activator.CreateInstance(type);
+        container.constraint = new KinematicConstraint();
+        ((AnimXCurveCollection)container.baseXCurves).AddCurve("enforcement", ThreeKeys());
+
+        var copy = container.Copy();
+
+        Assert.Equal(2f, ((FloatCurve)((AnimXCurveCollection)copy.baseXCurves).GetCurve("enforcement")).Evaluate(S(1)));
+    }
+
+    [Theory]
     [InlineData(nameof(PositionConstraint))]
     [InlineData(nameof(RotationConstraint))]
     [InlineData(nameof(Rotation2Constraint))]

@@ -22,9 +22,11 @@ namespace Entities.Animation.Constraints
 
         public override ConstraintContainer Copy()
         {
-            // The copy gets a copied constraint, and the curves keep the defaults set by the
-            // constructor.
-            return new RotationalConstraintContainer() { constraint = constraint.Copy() };
+            // The copy gets a copied constraint and copies of the AnimX curves; the legacy curves
+            // keep the defaults set by the constructor.
+            var copy = new RotationalConstraintContainer() { constraint = constraint.Copy() };
+            copy.xCurves.CopyCurves(xCurves);
+            return copy;
         }
     }
 }

@@ -31,8 +31,10 @@ namespace Entities.Animation.Constraints
 
         public override ConstraintContainer Copy()
         {
-            // Copies only the constraint; curves are not carried over to the new container.
-            return new SpatialConstraintContainer() {constraint = constraint.Copy()};
+            // Copies the constraint and the AnimX curves; the legacy curves are not carried over.
+            var copy = new SpatialConstraintContainer() {constraint = constraint.Copy()};
+            copy.xCurves.CopyCurves(xCurves);
+            return copy;
         }
         #endregion
 

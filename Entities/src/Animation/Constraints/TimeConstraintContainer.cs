@@ -35,8 +35,10 @@ namespace Entities.Animation.Constraints
 
         public override ConstraintContainer Copy()
         {
-            // Copies only the constraint; curves are not carried over to the new container.
-            return new TimeConstraintContainer() {constraint = constraint.Copy()};
+            // Copies the constraint and the AnimX curves; the legacy curves are not carried over.
+            var copy = new TimeConstraintContainer() {constraint = constraint.Copy()};
+            copy.xCurves.CopyCurves(xCurves);
+            return copy;
         }
         #endregion
 
