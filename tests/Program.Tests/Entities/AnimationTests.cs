@@ -318,6 +318,18 @@ public class AnimationTests
         Assert.NotNull(bone.GetComponent<Entities.Components.Physics.CapsuleColliderComponent>());
     }
 
+    [Fact]
+    public void ConformActorProfile_CopyHasASourceOfItsOwn()
+    {
+        var constraint = new ConformActorProfileConstraint();
+        constraint.sourceComponent.componentPath = "!.HumanoidComponent";
+
+        var copy = (ConformActorProfileConstraint)constraint.Copy();
+        copy.sourceComponent.componentPath = "other";
+
+        Assert.Equal("!.HumanoidComponent", constraint.sourceComponent.componentPath);
+    }
+
     [Theory]
     [InlineData(typeof(RotationalConstraintContainer))]
     [InlineData(typeof(SpatialConstraintContainer))]

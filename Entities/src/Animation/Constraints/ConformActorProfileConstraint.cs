@@ -26,6 +26,14 @@ namespace Entities.Animation.Constraints
         /// </summary>
         [IgnoreMember] public override int componentCount => 2;
 
+        public override BaseConstraint Copy()
+        {
+            // The source reference is copied so the copy does not share it with this constraint.
+            var copy = base.Copy() as ConformActorProfileConstraint;
+            copy.sourceComponent = sourceComponent.Copy() as ConstraintComponentReference<HumanoidComponent>;
+            return copy;
+        }
+
         public override void Execute(ReadOnlySpan<BaseAnimatableReference> animatables, ExecutionOptions options = null)
         {
             ActorProfileComponent actorProfileComponent = constrainedComponent.GetReferencedComponent(animatables);
