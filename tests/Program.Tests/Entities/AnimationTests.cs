@@ -319,6 +319,15 @@ public class AnimationTests
     }
 
     [Fact]
+    public void ConformActorProfile_SetsTheSourceAtIndexOne()
+    {
+        var constraint = new ConformActorProfileConstraint();
+
+        Assert.True(constraint.SetComponentReference(1, "!.HumanoidComponent", "source"));
+        Assert.Equal("source", constraint.sourceComponent.animatableKey);
+    }
+
+    [Fact]
     public void ConformActorProfile_CopyHasASourceOfItsOwn()
     {
         var constraint = new ConformActorProfileConstraint();

@@ -26,6 +26,18 @@ namespace Entities.Animation.Constraints
         /// </summary>
         [IgnoreMember] public override int componentCount => 2;
 
+        protected override bool TryGetConstraintComponentReferenceByIndex(int index, out IConstraintComponentReference componentreference)
+        {
+            // Index 1 is the source humanoid; index 0 is resolved by the base class.
+            if (index == 1)
+            {
+                componentreference = sourceComponent;
+                return true;
+            }
+
+            return base.TryGetConstraintComponentReferenceByIndex(index, out componentreference);
+        }
+
         public override BaseConstraint Copy()
         {
             // The source reference is copied so the copy does not share it with this constraint.
