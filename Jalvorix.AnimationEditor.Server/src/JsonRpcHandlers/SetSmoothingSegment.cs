@@ -54,6 +54,20 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
             if (activeClip == null)
                 throw new InvalidOperationException("No active clip is set. Make sure to call SetActiveClip before trying to make any query.");
 
+            // The animated target is found through the ClipTarget whose single path segment names
+            // layer 0. Layer 0 is treated as the baked source layer throughout this handler.
+            var relevantTarget = motionEngineWorld.WorldView.GetItems<ClipTarget>().FirstOrDefault(ct => ct.Clip == activeClip.Clip && ct.Target != null && ct.Path.Segments.Count == 1 && ct.Path.Segments[0].Name == activeClip.Clip.Layers[0].Name);
+            if (relevantTarget == null)
+            {
+                throw new InvalidOperationException("Active clip has currently no smoothable target assigned.");
+            }
+
+            var humanoidDefinition = motionEngineWorld.WorldView.GetItems<HumanoidDefinition>().FirstOrDefault(hd => hd.Model == relevantTarget.Target);
+            if(humanoidDefinition == null)
+            {
+                throw new InvalidOperationException("No humanoid definition can be found for target model. Please reimport the scene from Studio.");
+            }
+
             var (targetLayer, managed) = ((AnimationLayer)null, false);
 
             foreach (var layer in activeClip.Clip.Layers)
@@ -102,20 +116,6 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                 targetLayer.Tags.Add(tagName);
             }
 
-
-            // The animated target is found through the ClipTarget whose single path segment names
-            // layer 0. Layer 0 is treated as the baked source layer throughout this handler.
-            var relevantTarget = motionEngineWorld.WorldView.GetItems<ClipTarget>().FirstOrDefault(ct => ct.Clip == activeClip.Clip && ct.Target != null && ct.Path.Segments.Count == 1 && ct.Path.Segments[0].Name == activeClip.Clip.Layers[0].Name);
-            if (relevantTarget == null)
-            {
-                throw new InvalidOperationException("Active clip has currently no smoothable target assigned.");
-            }
-
-            var humanoidDefinition = motionEngineWorld.WorldView.GetItems<HumanoidDefinition>().FirstOrDefault(hd => hd.Model == relevantTarget.Target);
-            if(humanoidDefinition == null)
-            {
-                throw new InvalidOperationException("No humanoid definition can be found for target model. Please reimport the scene from Studio.");
-            }
 
             // The whole smoothed layer is rebuilt from the baked layer and every tag on each call,
             // so segments are never applied on top of earlier output.

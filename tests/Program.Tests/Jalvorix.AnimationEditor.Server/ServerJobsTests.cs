@@ -5,7 +5,9 @@ using System.Numerics;
 using System.Text.Json;
 using EntitiesExporters.Importers.FBX;
 using Jalvorix.AnimationEditor.Server;
+using Jalvorix.AnimationEditor.Server.JsonRpcHandlers;
 using Jalvorix.MotionEngine.GLTFRepresentation;
+using Jalvorix.MotionEngine.HumanoidBones;
 using Jalvorix.MotionEngine.Lacs;
 using Jalvorix.MotionEngine.Lacs.AnimatableCollection;
 using Jalvorix.MotionEngine.MotionEngine;
@@ -614,6 +616,19 @@ public sealed class ServerJobsTests : IDisposable
 
         await session.Call("deleteSmoothingSegment", new { smoothingId = "s1" });
         Assert.Equal(0, (await session.Call("getSmoothingSegments")).GetArrayLength());
+    }
+
+    [Fact]
+    public void A_smoothing_segment_set_after_the_humanoid_definition_arrives_binds_its_layer()
+    {
+        var world = World(out var model, out var clip);
+        var indexer = new ClipIndexer(clip.Id.ToString(), clip, null, world.WorldView);
+        var parameters = new SetSmoothingSegment.Parameters("s1", [0, Second], 3f, "_body");
+        Assert.Throws<InvalidOperationException>(() => SetSmoothingSegment.Handle(indexer, world, parameters));
+
+        world.Add(HumanoidDefinition.BuildFromMap(model, new HumanoidMap(new() { [HumanBone.Hips] = "Hips", [HumanBone.Spine] = "Spine1" })));
+        SetSmoothingSegment.Handle(indexer, world, parameters);
+        Assert.Contains(world.WorldView.GetItems<ClipTarget>(), ct => ct.Path.Segments[0].Name == SetSmoothingSegment.SMOOTHING_LAYER_SYSTEM_NAME);
     }
 
     [Fact]
