@@ -480,7 +480,7 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                         }
                         break;
                     case "_upperbody":
-                        foreach (var floatCurve in targetFloatCurvesLegs)
+                        foreach (var floatCurve in targetFloatCurvesSpine)
                         {
                             Butterworth.Filter(floatCurve, sampleRate, strength, range);
                         }
@@ -490,20 +490,20 @@ namespace Jalvorix.AnimationEditor.Server.JsonRpcHandlers
                             Butterworth.Filter(floatCurve, sampleRate, strength, range);
                         }
 
-                        foreach (var spineCurve in targetSpineSegmentCurves)
+                        foreach (var eulerCurve in targetEulerSegmentCurves)
                         {
-                            FilterSpineQuaternion(spineCurve, sampleRate, strength, range);
+                            FilterEulerCurveWithGimbalLockFix(eulerCurve, sampleRate, strength, range);
                         }
                         break;
                     case "_lowerbody":
-                        foreach (var floatCurve in targetFloatCurvesSpine)
+                        foreach (var floatCurve in targetFloatCurvesLegs)
                         {
                             Butterworth.Filter(floatCurve, sampleRate, strength, range);
                         }
 
-                        foreach (var eulerCurve in targetEulerSegmentCurves)
+                        foreach (var spineCurve in targetSpineSegmentCurves)
                         {
-                            FilterEulerCurveWithGimbalLockFix(eulerCurve, sampleRate, strength, range);
+                            FilterSpineQuaternion(spineCurve, sampleRate, strength, range);
                         }
                         break;
                     case "_hands":

@@ -619,6 +619,26 @@ public sealed class ServerJobsTests : IDisposable
     }
 
     [Fact]
+    public void Lower_body_smoothing_leaves_the_head_and_upper_body_smoothing_filters_it()
+    {
+        var world = World(out var model, out var clip);
+        // Spine1 jitters, so mapped as the head it shows whether a group filters the head.
+        world.Add(HumanoidDefinition.BuildFromMap(model, new HumanoidMap(new() { [HumanBone.Hips] = "Hips", [HumanBone.Head] = "Spine1" })));
+        var indexer = new ClipIndexer(clip.Id.ToString(), clip, null, world.WorldView);
+        var headPath = new NodeAnimationPath([new NodeSegment("Hips"), new NodeSegment("Spine1")]) { PropertySegment = new LocalRotationSegment(false) };
+        float HeadStep()
+        {
+            var x = ((SimpleQuaternionCurve)clip.Layers[^1].Action.CurveCollection[new AnimatableReferenceKey("actor")].Curves[headPath]).XCurve;
+            return Math.Abs(x.Keys[15].Value - x.Keys[16].Value);
+        }
+
+        SetSmoothingSegment.Handle(indexer, world, new SetSmoothingSegment.Parameters("s1", [0, Second], 3f, "_lowerbody"));
+        Assert.Equal(MathF.Sin(0.1f), HeadStep(), 4);
+        SetSmoothingSegment.Handle(indexer, world, new SetSmoothingSegment.Parameters("s1", [0, Second], 3f, "_upperbody"));
+        Assert.True(HeadStep() < MathF.Sin(0.1f) / 2);
+    }
+
+    [Fact]
     public void A_smoothing_segment_set_after_the_humanoid_definition_arrives_binds_its_layer()
     {
         var world = World(out var model, out var clip);
