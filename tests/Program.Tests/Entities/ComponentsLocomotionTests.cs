@@ -1,9 +1,12 @@
 using System.Numerics;
 using Entities;
 using Entities.Components;
+using Entities.Components.LiveInput;
 using Entities.Components.Locomotion;
+using Entities.Components.Locomotion.LocomotionEngine2Five;
 using Entities.Components.Physics;
 using Entities.JalvorixCaptureTools.SensorHub.SmartsuitPro;
+using Entities.Physics;
 using Entities.Pipeline;
 using EntityMathematics;
 using EntityTypes;
@@ -28,6 +31,41 @@ public class ComponentsLocomotionTests
         for (int i = 1; i <= frames; i++)
             master.Update(input, new TimeLong(i, 100));
         return master;
+    }
+
+    // A body standing still: every sensor sits on the hips but the foot sensors, which sit on their feet.
+    private class StillBody : INewtonoid, ISmartsuitProData, ILockProvider
+    {
+        private readonly Entity _hips = new("Hips");
+        private readonly BaseColliderComponent _left, _right;
+
+        public StillBody(BaseColliderComponent left, BaseColliderComponent right)
+        {
+            _hips.AddComponent<TransformComponent>().SetLocalPosition(new Vector3(0, 1, 0));
+            (_left, _right) = (left, right);
+        }
+
+        public bool IsPlayBack => false;
+        public Vector3 GetCenterOfMass() => GetHipPosition();
+        public Vector3 GetSensorPosition(SmartsuitMCUSensorType type) => GetTransform(SmartsuitProComponent.ConvertMCUSensorTypeToHumanBodyBone(type)).GetWorldPosition();
+        public void SetHipPosition(Vector3 hipPosition) => _hips.transform.SetWorldPosition(hipPosition);
+        public Vector3 GetHipPosition() => _hips.transform.GetWorldPosition();
+        public ITransform GetHipsTransform() => _hips.transform;
+        public ITransform GetTransform(HumanBodyBone bone) => bone == HumanBodyBone.LeftFoot ? _left.entity.transform : bone == HumanBodyBone.RightFoot ? _right.entity.transform : _hips.transform;
+        public ITransform GetRootTransform() => _hips.transform;
+        public ICollider GetCollider(HumanBodyBone bone) => bone == HumanBodyBone.LeftFoot ? _left : _right;
+        public Vector3 GetWorldAcceleration(SmartsuitMCUSensorType type) => AtRest;
+        public bool SensorAvailable(SmartsuitMCUSensorType type) => type != SmartsuitMCUSensorType.Unknown;
+        public float Timestamp() => 0f;
+        public void UpdateSensorsForwardDirection(float correction) { }
+        public bool GetLocked(HumanBodyBone bone) => true;
+    }
+
+    private static T Foot<T>(Vector3 position) where T : BaseColliderComponent
+    {
+        var foot = new Entity("Foot");
+        foot.AddComponent<TransformComponent>().SetLocalPosition(position);
+        return foot.AddComponent<T>();
     }
 
     [Fact]
@@ -124,5 +162,19 @@ public class ComponentsLocomotionTests
         Assert.Equal(locked, master.GetLocked(HumanBodyBone.LeftFoot));
         Assert.Equal(locked, master.GetLocked(HumanBodyBone.RightFoot));
         Assert.False(master.GetLocked(HumanBodyBone.Hips));
+    }
+
+    [Fact]
+    public void InputFrame_stores_a_foot_on_a_box_collider_with_its_lowest_point()
+    {
+        var box = Foot<BoxColliderComponent>(new Vector3(-0.1f, 0.2f, 0));
+        box.Center = new Vector3(0, -0.05f, 0.05f);
+        box.Size = new Vector3(0.1f, 0.1f, 0.3f);
+        var body = new StillBody(box, Foot<SphereColliderComponent>(new Vector3(0.1f, 0.2f, 0)));
+        var frame = new LocomotionInputFrame();
+
+        frame.StoreFrame(body, body, body);
+
+        Assert.Equal(box.LowestPoint().Y, frame.GetCollider(HumanBodyBone.LeftFoot).LowestPoint().Y, 3);
     }
 }
