@@ -1027,15 +1027,15 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Five
 
             // First Exectue The Frame Buffer, We want the data to be queues instantly for the buffered state
             frame.StoreFrame(_newtonoid, _smartsuitProComponent, lockProvider);
-            // The param is copied before the direct update and then pushed, so the delayed model
-            // later runs the same frame with the same settings.
-            bufferParam.CopyFrom(bodyModelParam);
             _bodyModel.Update(frame, frame, bodyModelParam);
 
             // Before we execute the buffered state we want to update the leftFoot and Right Foot Lock States as specified by the main director
             bodyModelParam.leftFoot = locks.GetLocked(HumanBodyBone.LeftFoot);
             bodyModelParam.rightFoot = locks.GetLocked(HumanBodyBone.RightFoot);
 
+            // The param is copied with the director's locks and then pushed, so the delayed model
+            // later runs the same frame with the same settings but those locks.
+            bufferParam.CopyFrom(bodyModelParam);
             _bodymodelparamBuffer.Push(bufferParam);
             _locomotionInputBuffer.Push(frame);
                         
