@@ -177,4 +177,18 @@ public class ComponentsLocomotionTests
 
         Assert.Equal(box.LowestPoint().Y, frame.GetCollider(HumanBodyBone.LeftFoot).LowestPoint().Y, 3);
     }
+
+    [Fact]
+    public void BodyModel25_with_snap_locking_snaps_a_locked_foot_to_the_spacing()
+    {
+        var body = new StillBody(Foot<SphereColliderComponent>(new Vector3(-0.1f, 0.3f, 0)), Foot<SphereColliderComponent>(new Vector3(0.1f, 0.3f, 0)));
+        var model = new SensorBodyModel25(body, Vector3.Zero);
+        var param = new BodyModelParam { useKeys = true, leftFoot = true, rightFoot = true, snapLocking = true, snapSpacing = 1f, deltaTime = 0.01f };
+
+        model.Update(body, param);
+
+        var foot = model.GetRichSensor(SmartsuitMCUSensorType.LeftFoot);
+        float sole = foot.worldIMUPosition.Y - foot.monkeyModel.position.Y;
+        Assert.Equal(MathF.Round(sole), sole, 3);
+    }
 }

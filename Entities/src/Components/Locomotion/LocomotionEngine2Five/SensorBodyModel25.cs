@@ -138,9 +138,9 @@ namespace Entities.Components.Locomotion.LocomotionEngine2Five
             TrackerStatus(deltaTime);
             SetSensorsAccelerationProvider(smartsuitProComponent);
             UpdateSensors(deltaTime);
-            // Only a gentle 10% snap per frame is applied when snap locking is off.
-            if (!_param.snapLocking)
-                SnapFeet(0.1f);
+            // Snap locking snaps locked feet fully; when it is off only a gentle 10% snap per
+            // frame is applied.
+            SnapFeet(_param.snapLocking ? 1f : 0.1f);
 
             var unalignedBodyPoseCandidate = SensorsWeightSumUnaligned();
             UnTrackedWeight(ref unalignedBodyPoseCandidate);
