@@ -191,4 +191,20 @@ public class ComponentsLocomotionTests
         float sole = foot.worldIMUPosition.Y - foot.monkeyModel.position.Y;
         Assert.Equal(MathF.Round(sole), sole, 3);
     }
+
+    [Fact]
+    public void CurveComparer_scales_scores_from_1_for_the_nearest_to_0_for_the_farthest()
+    {
+        var database = new Dictionary<string, float[]>
+        {
+            { "near", new[] { 0.1f, 0f } },
+            { "middle", new[] { 1f, 0f } },
+            { "far", new[] { 2.1f, 0f } },
+        };
+
+        var scores = CurveComparer.GetSimilarityScores(new[] { 0f, 0f }, database, false);
+
+        Assert.Equal(new[] { "near", "middle", "far" }, scores.Select(s => s.Item2));
+        Assert.Equal(new[] { 1f, 0.55f, 0f }, scores.Select(s => MathF.Round(s.Item1, 3)));
+    }
 }

@@ -36,8 +36,8 @@ namespace Entities.Components.Locomotion
         }
 
         /// <summary>
-        /// Scores are sorted in descending order, so index 0 holds the closest curve; bestScore
-        /// lies in [0,1] only if that distance is at least minDist.
+        /// Scores are sorted in descending order, so index 0 holds the closest curve; as that
+        /// curve sets the minimum distance, bestScore is 1 whenever a curve is found.
         /// </summary>
         public static string FindMostSimilarCurve(float[] inputCurve, Dictionary<string, float[]> database, out float bestScore)
         {
@@ -73,7 +73,7 @@ namespace Entities.Components.Locomotion
                 return new(); // No match
 
             // Get min-max for scaling
-            float minDist = 1f;
+            float minDist = scores.Min(s => s.Item2);
             float maxDist = scores.Max(s => s.Item2);
             float range = maxDist - minDist;
             if (range == 0) range = 1e-6f; // Avoid divide-by-zero
