@@ -50,13 +50,14 @@ namespace EntitiesUserFunctions.Commands
 
             List<object> doOperations = new List<object>();
             bool anyActionOccured = false;
-            // The earliest time among the operations is tracked and later passed to
-            // RaiseChangeRequested on Redo.
+            // The earliest time that the operations move a key from or to is tracked and later
+            // passed to RaiseChangeRequested on Redo. A range move's timeValue is a shift, not a time.
             doMinTime = EntityTypes.TimeLong.maxTime;
 
             foreach (var op in curveOperations)
             {
-                doMinTime = TimeLong.Min(op.timeValue, doMinTime);
+                if (op.type != EditOperationType.MoveRange)
+                    doMinTime = TimeLong.Min(op.timeValue, doMinTime);
                 switch (op.type)
                 {
                     case EditOperationType.AddKey:
@@ -83,6 +84,7 @@ namespace EntitiesUserFunctions.Commands
                             {
                                 // The old time is saved so Undo can put the key back.
                                 op.oldTimeValue = op.keyReference.time;
+                                doMinTime = TimeLong.Min(op.oldTimeValue, doMinTime);
                                 curve.MoveKey(op.keyReference.index, op.timeValue);
                                 doOperations.Add(SerializedPropertyChange.BuildPath(action.TotalPath, "MoveKey_FCURVE"));
                                 doOperations.Add(new object[] { curve.path, index, op.timeValue, op.keyReference.value });
@@ -140,6 +142,8 @@ namespace EntitiesUserFunctions.Commands
                                 int index = op.keyReference.index;
                                 if (index >= 0)
                                 {
+                                    // The first key of the range is its earliest, before or after the shift.
+                                    doMinTime = TimeLong.Min(curve.GetKeyTime(index) + TimeLong.Min(op.timeValue, TimeLong.zero), doMinTime);
                                     // A positive shift walks from the last key back to the first,
                                     // and a negative shift walks forward. Each key then moves away
                                     // from its unmoved neighbours, so index order holds while keys

@@ -313,4 +313,33 @@ public class CommandsTests
 
         Assert.Equal(before, Keys(curve));
     }
+
+    /// <summary>Keys on at 1 s and off at 2 s; either the range [0.5 s, 2.5 s] moves 10 s later or
+    /// the off key moves from 2 s to 3 s. Gives the times that Undo and then Redo report.</summary>
+    private static List<TimeLong> TimesReportedOnUndoAndRedo(bool rangeMove)
+    {
+        var curve = FloatCurve.Small();
+        curve.AddKey(S(1), 1f);
+        curve.AddKey(S(2), 0f);
+        var key = new KeyInfo();
+        curve.GetKeyInfo(1, ref key);
+        var operation = rangeMove ? EditCurveOperation.GetMoveRangeCurveOperation(S(10), S(0.5), S(2.5)) : EditCurveOperation.GetMoveCurveOperation(ref key, S(3));
+        var reported = new List<TimeLong>();
+        curve.onChangeRequested += (_, time) => reported.Add(time);
+        var manager = new EntitiesCommandManager();
+
+        manager.Do(new EditBoolCurveCommand(new TimeAction { name = "body" }, curve, new List<EditCurveOperation> { operation }));
+        manager.Undo();
+        manager.Redo();
+
+        return reported;
+    }
+
+    [Theory]
+    [InlineData(true, 1)]
+    [InlineData(false, 2)]
+    public void Redoing_a_bool_curve_move_reports_the_change_from_the_earliest_time_it_touches(bool rangeMove, double seconds)
+    {
+        Assert.Equal(S(seconds), TimesReportedOnUndoAndRedo(rangeMove)[1]);
+    }
 }
