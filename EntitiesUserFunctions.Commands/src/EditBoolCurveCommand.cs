@@ -222,7 +222,8 @@ namespace EntitiesUserFunctions.Commands
             TimeLong minTimeValue = EntityTypes.TimeLong.maxTime;
             foreach (var op in reversedOps)
             {
-                minTimeValue = TimeLong.Min(op.timeValue, minTimeValue);
+                if (op.type != EditOperationType.MoveRange)
+                    minTimeValue = TimeLong.Min(op.timeValue, minTimeValue);
                 switch (op.type)
                 {
                     case EditOperationType.AddKey:
@@ -241,6 +242,7 @@ namespace EntitiesUserFunctions.Commands
                             int keyIndex = op.keyReference.index;
                             if (keyIndex >= 0)
                             {
+                                minTimeValue = TimeLong.Min(op.oldTimeValue, minTimeValue);
                                 curve.MoveKey(op.keyReference.index, op.oldTimeValue);
                                 undoOperations.Add(SerializedPropertyChange.BuildPath(action.TotalPath, "MoveKey_FCURVE"));
                                 undoOperations.Add(new object[] { curve.path, keyIndex, op.oldTimeValue, op.keyReference.value });
@@ -254,6 +256,8 @@ namespace EntitiesUserFunctions.Commands
                             int keyIndex = op.keyReference.index;
                             if (keyIndex >= 0)
                             {
+                                // The first key of the range is its earliest, before or after the shift.
+                                minTimeValue = TimeLong.Min(curve.GetKeyTime(keyIndex) - TimeLong.Max(op.timeValue, TimeLong.zero), minTimeValue);
                                 // The walk directions are mirrored from Do because the shift is
                                 // now subtracted.
                                 if (op.timeValue > TimeLong.zero)

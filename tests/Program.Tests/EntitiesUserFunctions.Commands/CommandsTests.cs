@@ -342,4 +342,12 @@ public class CommandsTests
     {
         Assert.Equal(S(seconds), TimesReportedOnUndoAndRedo(rangeMove)[1]);
     }
+
+    [Theory]
+    [InlineData(true, 1)]
+    [InlineData(false, 2)]
+    public void Undoing_a_bool_curve_move_reports_the_change_from_the_earliest_time_it_touches(bool rangeMove, double seconds)
+    {
+        Assert.Equal(S(seconds), TimesReportedOnUndoAndRedo(rangeMove)[0]);
+    }
 }
