@@ -510,4 +510,25 @@ public class AnimationTests
                 Assert.True(ticks[i] - ticks[i - 1] > System.Diagnostics.Stopwatch.Frequency / 20, $"tick {i} came {(ticks[i] - ticks[i - 1]) * 1000.0 / System.Diagnostics.Stopwatch.Frequency:F1} ms after the one before");
         }
     }
+
+    [Fact]
+    public void Async_clock_paused_and_started_again_goes_on_from_where_it_was()
+    {
+        var clock = new AsyncClock();
+        var times = new List<float>();
+        clock.onClockTick += info => { lock (times) times.Add(info.currentTime); };
+        clock.Initialize(100);
+        clock.Start();
+        Thread.Sleep(300);
+        clock.Pause();
+        Thread.Sleep(300);
+        float paused, resumed;
+        lock (times) paused = times[^1];
+
+        clock.Start();   // its first tick comes before Start returns
+        lock (times) resumed = times[^1];
+        clock.Stop();
+
+        Assert.InRange(resumed, paused, paused + 0.1f);
+    }
 }

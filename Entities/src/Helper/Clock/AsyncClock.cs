@@ -16,9 +16,13 @@ namespace Entities.Helper.Clock
         /// </summary>
         public override async void Start()
         {
-            startTimeTicks = Stopwatch.GetTimestamp();
-            lastTimeTicks = startTimeTicks;
+            // After a Pause the start moves on by the paused span, so currentTime goes on from
+            // the last tick.
+            long now = Stopwatch.GetTimestamp();
+            startTimeTicks = isPaused ? startTimeTicks + now - lastTimeTicks : now;
+            lastTimeTicks = now;
             
+            isPaused = false;
             isRunning = true;
             int version = ++loopVersion;
 
@@ -51,11 +55,13 @@ namespace Entities.Helper.Clock
         public override void Pause()
         {
             isRunning = false;
+            isPaused = true;
         }
 
         public override void Stop()
         {
             isRunning = false;
+            isPaused = false;
         }
     }
 }
