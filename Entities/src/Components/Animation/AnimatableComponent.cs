@@ -442,13 +442,16 @@ namespace Entities.Components.Animation
         /// <summary>
         /// Returns only what a GetPathsForAnimationTargets call has already cached; a type not
         /// scanned yet yields an empty sequence, not a fresh reflection scan. Reads the dictionary
-        /// without taking _sharedCacheAccessLock.
+        /// under _sharedCacheAccessLock.
         /// </summary>
         public IEnumerable<(MemberInfo, AnimationTargetAttribute)> GetMemberInfosWithAttributes(Type type)
         {
-            if (!_memberInfoWithAttributeSharedCache.TryGetValue(type, out List<(MemberInfo, AnimationTargetAttribute)> cached))
-                return Enumerable.Empty<(MemberInfo, AnimationTargetAttribute)>();
-            return cached;
+            lock (_sharedCacheAccessLock)
+            {
+                if (!_memberInfoWithAttributeSharedCache.TryGetValue(type, out List<(MemberInfo, AnimationTargetAttribute)> cached))
+                    return Enumerable.Empty<(MemberInfo, AnimationTargetAttribute)>();
+                return cached;
+            }
         }
 
         /// <summary>
@@ -470,6 +473,7 @@ namespace Entities.Components.Animation
 
             Entity animatableEntity = component.entity;
             List<Entity> entities = null;
+            List<(MemberInfo, AnimationTargetAttribute)> memberInfosWithAttributes;
 
             lock (_sharedCacheAccessLock)
             {
@@ -491,18 +495,20 @@ namespace Entities.Components.Animation
 
                     _memberInfoWithAttributeSharedCache.Add(component.GetType(), memberInfoWithAttributesCached);
                 }
+
+                _memberInfoWithAttributeSharedCache.TryGetValue(component.GetType(), out memberInfosWithAttributes);
             }
 
-            // This check and the reads after it run outside the lock, so they can race with
-            // another thread adding to the plain Dictionary.
-            if (!_memberInfoWithAttributeSharedCache.ContainsKey(component.GetType()))
+            // The list is taken from the dictionary under the lock; a cached list is never changed,
+            // so it is read outside the lock.
+            if (memberInfosWithAttributes == null)
             {
                 _logger.Error(
                     $"AnimatableComponent.GetPathsForAnimationTargets, cache misaligned with {component.GetType()}");
                 return null;
             }
             
-            foreach ((MemberInfo curveMemberInfo, AnimationTargetAttribute att) in _memberInfoWithAttributeSharedCache[component.GetType()])
+            foreach ((MemberInfo curveMemberInfo, AnimationTargetAttribute att) in memberInfosWithAttributes)
             {
 
                 if (att is DynamicListAnimationTargetAttribute dyAtt)
@@ -605,14 +611,20 @@ namespace Entities.Components.Animation
 
                 foreach (EntityComponent component in animatableEntity.components)
                 {
-                    if (!_memberInfoWithAttributeSharedCache.ContainsKey(component.GetType()))
+                    List<(MemberInfo, AnimationTargetAttribute)> memberInfosWithAttributes;
+                    lock (_sharedCacheAccessLock)
+                    {
+                        _memberInfoWithAttributeSharedCache.TryGetValue(component.GetType(), out memberInfosWithAttributes);
+                    }
+
+                    if (memberInfosWithAttributes == null)
                     {
                         _logger.Error(
                             $"AnimatableComponent.GetPathsForAnimationTargets, cache misaligned with {component.GetType()}");
                         continue;
                     }
                     
-                    foreach ((MemberInfo curveMemberInfo, AnimationTargetAttribute att) in _memberInfoWithAttributeSharedCache[component.GetType()])
+                    foreach ((MemberInfo curveMemberInfo, AnimationTargetAttribute att) in memberInfosWithAttributes)
                     {
 
                         if (att is DynamicListAnimationTargetAttribute dyAtt)
