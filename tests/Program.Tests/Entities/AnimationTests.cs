@@ -293,6 +293,18 @@ public class AnimationTests
         Assert.True(paths.Single(path => path.attribute.curveTag == "isLocked").IsPreExtrapolateAsDefault());
     }
 
+    [Theory]
+    [InlineData("!.TransformComponent.&.gone")]
+    [InlineData("!.MediaPipeComponent.=.gone.+.0.&.value")]
+    [InlineData("!.MediaPipeComponent.=.faceLandmarks.+.0.&.gone")]
+    public void Path_with_a_curve_tag_the_component_lacks_resolves_to_null(string path)
+    {
+        Entity actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        actor.AddComponent<MediaPipeComponent>().faceLandmarks = new[] { new MsgVector3() };
+
+        Assert.Null(actor.GetComponent<AnimatableComponent>().ResolvePath(path));
+    }
+
     [Fact]
     public void MultiComponentConstraint_CopyKeepsTheReferencesOfBoth()
     {

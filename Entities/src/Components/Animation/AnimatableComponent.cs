@@ -810,10 +810,15 @@ namespace Entities.Components.Animation
             ScaleVectorAttribute scaleVector = null;
 
             // FindMemberOfAttribute is matched on curveTag. When no member has the tag, memberInfo
-            // is null and the next line throws, so the "cannot find AnimationTargetAttribute"
-            // warning further down is never reached for an unknown tag.
+            // is null and the path is cached as null.
             memberInfo = ReflectionHelper.FindMemberOfAttribute<AnimationTargetAttribute>(component.GetType(), attr => { return attr.curveTag == animationTargetID; },
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            if (memberInfo == null)
+            {
+                _logger.Warning("AnimatableComponent.ResolvePath => cannot find AnimationTargetAttribute with tag '" + animationTargetID + "'");
+                _animatableCacheDictionary.TryAdd(path, null);
+                return null;
+            }
             animationTargetAttribute = memberInfo.GetCustomAttribute<AnimationTargetAttribute>();
             scaleVector = memberInfo.GetCustomAttribute<ScaleVectorAttribute>();
 
@@ -914,6 +919,12 @@ namespace Entities.Components.Animation
 
                 MemberInfo dynamicContainerMemberInfo = ReflectionHelper.FindMemberOfAttribute<DynamicListAnimationTargetAttribute>(parentObject.GetType(), attr => { return attr.curveTag == curveTag; },
                     BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                if (dynamicContainerMemberInfo == null)
+                {
+                    _logger.Warning("AnimatableComponent.ResolvePath => cannot find DynamicListAnimationTargetAttribute with tag '" + curveTag + "'");
+                    _animatableCacheDictionary.TryAdd(path, null);
+                    return null;
+                }
 
                 DynamicListAnimationTargetAttribute dynamicAt = dynamicContainerMemberInfo.GetCustomAttribute<DynamicListAnimationTargetAttribute>();
 
@@ -977,6 +988,12 @@ namespace Entities.Components.Animation
 
             memberInfo = ReflectionHelper.FindMemberOfAttribute<AnimationTargetAttribute>(parentObject.GetType(), attr => { return attr.curveTag == animationTargetID; },
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+            if (memberInfo == null)
+            {
+                _logger.Warning("AnimatableComponent.ResolvePath => cannot find AnimationTargetAttribute with tag '" + animationTargetID + "'");
+                _animatableCacheDictionary.TryAdd(path, null);
+                return null;
+            }
             animationTargetAttribute = memberInfo.GetCustomAttribute<AnimationTargetAttribute>();
             scaleVector = memberInfo.GetCustomAttribute<ScaleVectorAttribute>();
 
