@@ -293,6 +293,18 @@ public class AnimationTests
         Assert.True(paths.Single(path => path.attribute.curveTag == "isLocked").IsPreExtrapolateAsDefault());
     }
 
+    [Fact]
+    public void Path_to_a_child_added_after_a_miss_resolves()
+    {
+        Entity actor = EntityFactory.CreateAnimatableEntityWithTransform("actor");
+        var animatable = actor.GetComponent<AnimatableComponent>();
+        Assert.Null(animatable.ResolvePath("@.arm.!.TransformComponent.localPosition"));
+
+        EntityFactory.CreateEntityWithTransform("arm").SetParent(actor);
+
+        Assert.NotNull(animatable.ResolvePath("@.arm.!.TransformComponent.localPosition"));
+    }
+
     [Theory]
     [InlineData("!.TransformComponent.&.gone")]
     [InlineData("!.MediaPipeComponent.=.gone.+.0.&.value")]

@@ -1172,7 +1172,8 @@ namespace Entities.Components.Animation
 
         /// <summary>
         /// Newly added subtrees are subscribed recursively. The handler also subscribes
-        /// onItemAdded, so each added entity gets the same hooks as the original hierarchy.
+        /// onItemAdded, so each added entity gets the same hooks as the original hierarchy. The cache
+        /// is cleared, because paths cached as null may now lead through the added subtree.
         /// </summary>
         private void OnChildEntityAdded(object eventObject, Entity childEntity)
         {
@@ -1187,6 +1188,8 @@ namespace Entities.Components.Animation
                 entityEnumeratedEntity.components.onItemAdded += OnEntityComponentListChanged;
                 entityEnumeratedEntity.children.onItemAdded += OnChildEntityAdded;
             }
+
+            _animatableCacheDictionary.Clear();
         }
 
         /// <summary>
