@@ -1187,6 +1187,9 @@ public class ActorProfileComponent : EntityComponent, IDeserializerHandler, IHav
             // target of 0.2 gives a metacarpal scale of about 1.109.
             float startLength = GetHandLossyScale() * defaultLength; /* compensate for the lossy scale of the hand */
             float scale = 1f/startLength*newlength;
+            // The width scale spreads the metacarpal from its default place across the hand; Y,
+            // the length axis, is kept.
+            _metacarpal.localPosition = new Vector3(defaultPosition.X * widthscale, defaultPosition.Y, defaultPosition.Z * widthscale);
             //Set finger scale to scale by length diff
             SetMetacarpalLocalScale(Vector3.One*scale);
             SetProximalPhalanxLocalScale(Vector3.One);

@@ -1,10 +1,12 @@
 using System;
 using System.Numerics;
 using Entities;
+using Entities.Components;
 using Entities.Components.Animation.IK;
 using Entities.Components.Constraints;
 using Entities.Components.Limits;
 using Entities.Pipeline;
+using EntityTypes.Animation;
 
 namespace Program.Tests.EntitiesComponents;
 
@@ -114,5 +116,22 @@ public class ComponentsIkTests
 
         Assert.Equal(new Vector3(1, 0, 0), child.transform.localPosition);
         Assert.Equal(new Vector3(1, 0, 0), child.transform.position);
+    }
+
+    [Fact]
+    public void Actor_profile_hand_width_spreads_the_fingers()
+    {
+        Entity actor = EntityFactory.CreateEntityWithActorProfile();
+        var humanoid = actor.GetComponent<NewtonComponent>().humanoidComponent;
+        var profile = actor.GetComponent<ActorProfileComponent>();
+        float Spread() => Vector3.Distance(humanoid.GetBoneEntity(HumanBodyBone.LeftIndexMetacarpal).transform.position,
+            humanoid.GetBoneEntity(HumanBodyBone.LeftLittleMetacarpal).transform.position);
+        float spread = Spread();
+
+        profile.totalHeight = 1.77f;
+        profile.handWidth = 2 * 0.0844909f; // twice the default hand width
+        profile.ApplyProfileToSkeleton();
+
+        Assert.Equal(2 * spread, Spread(), 3);
     }
 }
