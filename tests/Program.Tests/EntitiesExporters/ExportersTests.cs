@@ -168,6 +168,19 @@ public class ExportersTests : IDisposable
     }
 
     [Fact]
+    public void A_turned_actor_exported_to_bvh_with_a_rest_pose_preset_starts_with_zero_rotations()
+    {
+        var world = ActorWithClip();
+        world.RootEntities[0].transform.SetLocalRotation(Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 2));
+
+        var lines = File.ReadAllLines(Export(world, ExportFormats.BVH, ExportSkeletonPreset.Mixamo));
+
+        // The first frame is the rest pose: hips and spine have no rotation of their own.
+        var first = lines[Array.FindIndex(lines, l => l.StartsWith("Frame Time")) + 1].Trim().Split(' ').Select(v => float.Parse(v, CultureInfo.InvariantCulture));
+        Assert.All(first.Skip(3), angle => Assert.Equal(0f, angle, 2));
+    }
+
+    [Fact]
     public void A_clip_exported_to_bvh_passes_the_exporters_own_file_check()
     {
         var file = Export(ActorWithClip(), ExportFormats.BVH);

@@ -304,8 +304,8 @@ namespace Entities.Exporters.FBX
 		{
 			if (_usePreRotations)
 			{
-				_modelRestRotations.Add(entity.guid, entity.transform.rotation);
-				_modelRestRotationsInv.Add(entity.guid, entity.transform.rotation.Invert());
+				_modelRestRotations.Add(entity.guid, entity.transform.modelRotation);
+				_modelRestRotationsInv.Add(entity.guid, entity.transform.modelRotation.Invert());
 			}
 		}
 
