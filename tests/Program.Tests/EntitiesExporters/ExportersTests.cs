@@ -40,9 +40,9 @@ public class ExportersTests : IDisposable
 
     /// <summary>
     /// A small actor (Actor > Hips > Spine) with a one-second clip: the hips move from (0,1,0) to
-    /// (0,1,2) and the spine turns from identity to Turned. Built through EntitiesExporters' glTF importer.
+    /// (0,1,2) and the spine turns from identity to Turned (and the actor to actorTurn, if given). Built through EntitiesExporters' glTF importer.
     /// </summary>
-    internal static World ActorWithClip()
+    internal static World ActorWithClip(Quaternion? actorTurn = null)
     {
         var model = ModelRoot.CreateModel();
         var actor = model.UseScene("Default").CreateNode("Actor");
@@ -53,6 +53,8 @@ public class ExportersTests : IDisposable
         var animation = model.CreateAnimation("walk");
         animation.CreateTranslationChannel(hips, new Dictionary<float, Vector3> { [0f] = new(0, 1, 0), [1f] = new(0, 1, 2) }, true);
         animation.CreateRotationChannel(spine, new Dictionary<float, Quaternion> { [0f] = Quaternion.Identity, [1f] = Turned }, true);
+        if (actorTurn is { } turn)
+            animation.CreateRotationChannel(actor, new Dictionary<float, Quaternion> { [0f] = Quaternion.Identity, [1f] = turn }, true);
 
         var stream = new MemoryStream();
         model.WriteGLB(stream);
@@ -108,6 +110,20 @@ public class ExportersTests : IDisposable
         var model = ModelRoot.Load(Export(world, ExportFormats.GLTF, ExportSkeletonPreset.Mixamo));
 
         // A humanoid's rest pose (a T-pose, the characterized pose) is identity, so the keys are the clip's own.
+        var spine = model.LogicalNodes.Single(n => n.Name == "Spine");
+        var last = model.LogicalAnimations[0].FindRotationChannel(spine).GetRotationSampler().GetLinearKeys().Last().Value;
+        var expected = new Quaternion(Turned.X, -Turned.Y, -Turned.Z, Turned.W);
+        Assert.True(MathF.Abs(Quaternion.Dot(expected, last)) > 0.9999f, $"{expected} vs {last}");
+    }
+
+    [Fact]
+    public void An_actor_turned_by_its_clip_exported_to_glb_with_a_rest_pose_preset_holds_its_keys()
+    {
+        var world = ActorWithClip(Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 2));
+        new EntitiesUserFunctions.Commands.CharacterizeCommand(world.RootEntities[0]).Do();
+
+        var model = ModelRoot.Load(Export(world, ExportFormats.GLTF, ExportSkeletonPreset.Mixamo));
+
         var spine = model.LogicalNodes.Single(n => n.Name == "Spine");
         var last = model.LogicalAnimations[0].FindRotationChannel(spine).GetRotationSampler().GetLinearKeys().Last().Value;
         var expected = new Quaternion(Turned.X, -Turned.Y, -Turned.Z, Turned.W);

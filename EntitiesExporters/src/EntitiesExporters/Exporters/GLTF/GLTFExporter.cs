@@ -245,7 +245,7 @@ namespace EntitiesExporters.Exporters.GLTF
           var parentEntity = entry.Key.parent != rootEntity ? entry.Key.parent : null;
           if (parentEntity != null)
           {
-            var parentInvRotation = parentEntity.transform.rotation.Invert();
+            var parentInvRotation = parentEntity.transform.modelRotation.Invert();
             // Rebuilds the local rotation from model-space rotations relative to the rest pose
             // captured in AnimationBegin. This needs _modelRestRotations filled for both the child
             // and the parent.
@@ -294,7 +294,7 @@ namespace EntitiesExporters.Exporters.GLTF
           {
             // Add throws on a duplicate guid, so a second AnimationBegin on the same exporter
             // would fail.
-            _modelRestRotations.Add(entity.guid, (entity.transform.rotation, entity.transform.rotation.Invert()));
+            _modelRestRotations.Add(entity.guid, (entity.transform.modelRotation, entity.transform.modelRotation.Invert()));
           }
         }
 
