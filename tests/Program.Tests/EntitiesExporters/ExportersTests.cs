@@ -197,6 +197,19 @@ public class ExportersTests : IDisposable
     }
 
     [Fact]
+    public void A_placed_actor_exported_to_bvh_with_a_rest_pose_preset_keeps_its_offsets()
+    {
+        var world = ActorWithClip();
+        world.RootEntities[0].transform.SetLocalPosition(new Vector3(5, 0, 0));
+
+        var lines = File.ReadAllLines(Export(world, ExportFormats.BVH, ExportSkeletonPreset.Mixamo));
+
+        // Offsets are in centimetres from the actor, X mirrored: the hips 1 up, the spine 0.5 above them (X and Y).
+        var offsets = lines.Where(l => l.Trim().StartsWith("OFFSET")).Take(2).Select(l => l.Trim().Split(' ').Skip(1).Take(2).Select(v => MathF.Abs(float.Parse(v, CultureInfo.InvariantCulture))));
+        Assert.Equal(new[] { 0f, 100f, 0f, 50f }, offsets.SelectMany(o => o));
+    }
+
+    [Fact]
     public void A_clip_exported_to_bvh_passes_the_exporters_own_file_check()
     {
         var file = Export(ActorWithClip(), ExportFormats.BVH);

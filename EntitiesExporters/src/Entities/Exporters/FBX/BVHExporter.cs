@@ -128,10 +128,10 @@ namespace Entities.Exporters.FBX
 			StringBuilder builder = new StringBuilder();
 			builder.AppendLine("HIERARCHY").AppendLine("ROOT " + GetMappedEntityName(rootEntity)).AppendLine("{");
 
-			// With pre-rotations the offset is a world position. Children below subtract the
+			// With pre-rotations the offset is a model position. Children below subtract the
 			// position passed in as the root, so their offsets are measured from the parent's
-			// world position instead of from local space.
-			Vector3 rootOffset = _usePreRotations ? rootEntity.transform.position : rootEntity.transform.localPosition;
+			// model position instead of from local space.
+			Vector3 rootOffset = _usePreRotations ? rootEntity.transform.modelPosition : rootEntity.transform.localPosition;
 			int rotationOrderIndex = (int)_globalRotationOrder;
 
 			// X is negated in every OFFSET to mirror the skeleton into the file's handedness.
@@ -183,7 +183,7 @@ namespace Entities.Exporters.FBX
 				builder.AppendLine("JOINT " + correctName);
 				MakeTab(builder, offsetLevel); builder.AppendLine("{");
 
-				Vector3 offset = _usePreRotations ? entity.transform.position - rootPosition : entity.transform.localPosition;
+				Vector3 offset = _usePreRotations ? entity.transform.modelPosition - rootPosition : entity.transform.localPosition;
 				int rotationOrderIndex = (int)_globalRotationOrder;
 
 				MakeTab(builder, offsetLevel + 2);
@@ -200,7 +200,7 @@ namespace Entities.Exporters.FBX
 				{
 					foreach (var item in entity.children)
 					{
-						WriteHierarchyNodeRecursive(builder, entity, item, entity.transform.position, offsetLevel + 2);
+						WriteHierarchyNodeRecursive(builder, entity, item, entity.transform.modelPosition, offsetLevel + 2);
 					}
 				}
 				else
@@ -214,7 +214,7 @@ namespace Entities.Exporters.FBX
 
 		private void MakeEndSite(StringBuilder builder, Entity entity, Vector3 rootPosition, int offsetLevel)
 		{
-			Vector3 offset = _usePreRotations ? entity.transform.position - rootPosition : entity.transform.localPosition;
+			Vector3 offset = _usePreRotations ? entity.transform.modelPosition - rootPosition : entity.transform.localPosition;
 
 			// Use fingers and head to normalize pose
 			float unitValue = entity.guid == _headEntityGuid ? 2f : 0.5f;
