@@ -277,6 +277,19 @@ public class ExportersTests : IDisposable
     }
 
     [Fact]
+    public void An_export_to_fbx_for_the_ue4_mannequin_leaves_the_hips_as_they_were()
+    {
+        var world = ActorWithClip();
+        new EntitiesUserFunctions.Commands.CharacterizeCommand(world.RootEntities[0]).Do();
+        var hips = world.RootEntities[0].GetChild(0).transform;
+
+        Export(world, ExportFormats.FBX, ExportSkeletonPreset.UE4);
+
+        // The clip keys no hips rotation, so the hips keep the identity they had.
+        Assert.True(MathF.Abs(Quaternion.Dot(Quaternion.Identity, hips.localRotation)) > 0.9999f, $"{hips.localRotation}");
+    }
+
+    [Fact]
     public void A_skinned_mesh_without_blendshapes_exported_to_fbx_reads_back_with_its_vertices()
     {
         var world = ActorWithSkinnedBody();

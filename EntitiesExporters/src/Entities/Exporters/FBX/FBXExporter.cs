@@ -69,11 +69,13 @@ namespace Entities.Exporters.FBX
 
 		/// <summary>
 		/// Set by BeginUnrealEngineRootAlignment and cleared by EndUnrealEngineRootAlignment. Holds
-		/// the hips parent whose local transform is temporarily changed, together with its saved
-		/// values.
+		/// the hips parent and the hips, whose local transforms are temporarily changed, together
+		/// with their saved values.
 		/// </summary>
 		private TransformComponent? _rootTransformReference;
 		private (Vector3, Quaternion) _cachedRootTransformValues;
+		private TransformComponent? _hipsTransformReference;
+		private (Vector3, Quaternion) _cachedHipsTransformValues;
 
 		/// <summary>
 		/// The FBX2012 file version is treated as not supporting in-between shapes, whatever the
@@ -802,6 +804,8 @@ namespace Entities.Exporters.FBX
 				this._rootTransformReference = hipsTransform.parent; // Root
 				this._cachedRootTransformValues = new();
 				(this._cachedRootTransformValues.Item1, this._cachedRootTransformValues.Item2) = (this._rootTransformReference.localPosition, this._rootTransformReference.localRotation);
+				this._hipsTransformReference = hipsTransform;
+				this._cachedHipsTransformValues = (hipsTransform.localPosition, hipsTransform.localRotation);
 
 				// Align X- to Y-forward
 				const float HALF_PI = 1.5707964f;
@@ -826,6 +830,7 @@ namespace Entities.Exporters.FBX
 			}
 
 			(this._rootTransformReference.localPosition, this._rootTransformReference.localRotation) = this._cachedRootTransformValues;
+			(this._hipsTransformReference!.localPosition, this._hipsTransformReference.localRotation) = this._cachedHipsTransformValues;
 			this._rootTransformReference = null;
 		}
 
