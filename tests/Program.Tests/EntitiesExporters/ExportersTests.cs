@@ -303,6 +303,18 @@ public class ExportersTests : IDisposable
     }
 
     [Fact]
+    public void A_skinned_mesh_with_a_blendshape_but_no_normals_exported_to_fbx_reads_back_with_its_blendshape()
+    {
+        var world = ActorWithSkinnedBody();
+        world.RootEntities[0].GetComponentInChildren<MeshComponent>().normals = null;
+
+        var read = new FbxImporter().ReadWorldSync(Export(world, ExportFormats.FBX), new FbxImporterOptions());
+
+        var mesh = read.RootEntities.Single().GetComponentInChildren<MeshComponent>();
+        Assert.Equal(new Vector3(0.5f, 0.25f, 0), mesh.blendshapes.Single().GetChannel(0).Shapes.Single().vertices.Single());
+    }
+
+    [Fact]
     public void A_blendshape_exported_to_glb_keeps_its_deltas_on_the_mirrored_vertices()
     {
         var model = ModelRoot.Load(Export(ActorWithSkinnedBody(), ExportFormats.GLTF));

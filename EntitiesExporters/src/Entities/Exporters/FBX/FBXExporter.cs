@@ -103,8 +103,8 @@ namespace Entities.Exporters.FBX
 			// positions line up with the mesh.
 			double[] originalControlPoints = new double[meshComponent.vertices.Length * SHAPE_CONTROL_POINT_STRIDE];
 			double[] shapeControlPoints = new double[meshComponent.vertices.Length * SHAPE_CONTROL_POINT_STRIDE];
-			double[] originalNormals = new double[meshComponent.normals.Length * SHAPE_CONTROL_POINT_STRIDE];
-			double[] shapeNormals = new double[meshComponent.normals.Length * SHAPE_CONTROL_POINT_STRIDE];
+			double[] originalNormals = new double[(meshComponent.normals?.Length ?? 0) * SHAPE_CONTROL_POINT_STRIDE];
+			double[] shapeNormals = new double[(meshComponent.normals?.Length ?? 0) * SHAPE_CONTROL_POINT_STRIDE];
 			for (int i = 0; i < meshComponent.vertices.Length; i++)
 			{
 				var vertex = meshComponent.vertices[i];
@@ -113,7 +113,7 @@ namespace Entities.Exporters.FBX
 				originalControlPoints[i * SHAPE_CONTROL_POINT_STRIDE + 2] = vertex.Z * 100;
 				originalControlPoints[i * SHAPE_CONTROL_POINT_STRIDE + 3] = 0.0;
 			}
-			for (int i = 0; i < meshComponent.normals.Length; i++)
+			for (int i = 0; i < (meshComponent.normals?.Length ?? 0); i++)
 			{
 				var normal = meshComponent.normals[i];
 				originalNormals[i * SHAPE_CONTROL_POINT_STRIDE] = normal.X;
@@ -205,7 +205,7 @@ namespace Entities.Exporters.FBX
 					// triangle corner means by polygon vertex, otherwise by control point. Both
 					// places must apply the same rule or the shape normals will not line up with
 					// the mesh normals.
-					bool mappingModeByPolygon = meshComponent.normals.Length == meshComponent.triangles.Length;
+					bool mappingModeByPolygon = meshComponent.normals?.Length == meshComponent.triangles.Length;
 					IntPtr normalElementPtr = NativeMethods.ExposeShape_CreateElementNormal(shapePtr);
 					if (mappingModeByPolygon)
 					{
@@ -216,7 +216,7 @@ namespace Entities.Exporters.FBX
 						NativeMethods.ExposeLayerElementNormal_SetMappingMode(normalElementPtr, 1); // eByControlPoint
 					}
 					NativeMethods.ExposeLayerElementNormal_SetReferenceMode(normalElementPtr, 0);
-					NativeMethods.ExposeLayerElementNormal_CopyFromBuffer(normalElementPtr, meshComponent.normals.Length,
+					NativeMethods.ExposeLayerElementNormal_CopyFromBuffer(normalElementPtr, meshComponent.normals?.Length ?? 0,
 						shapeNormals,
 						0,
 						null
