@@ -315,6 +315,19 @@ public class ExportersTests : IDisposable
     }
 
     [Fact]
+    public void A_skinned_mesh_without_a_root_bone_exported_to_fbx_reads_back_with_its_vertices()
+    {
+        var world = ActorWithSkinnedBody();
+        // As the glTF importer leaves a skinned mesh.
+        world.RootEntities[0].GetComponentInChildren<MeshComponent>().rootBone = null;
+
+        var read = new FbxImporter().ReadWorldSync(Export(world, ExportFormats.FBX), new FbxImporterOptions());
+
+        var mesh = read.RootEntities.Single().GetComponentInChildren<MeshComponent>();
+        Assert.Equal(new[] { new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1) }, mesh.vertices);
+    }
+
+    [Fact]
     public void A_blendshape_exported_to_glb_keeps_its_deltas_on_the_mirrored_vertices()
     {
         var model = ModelRoot.Load(Export(ActorWithSkinnedBody(), ExportFormats.GLTF));

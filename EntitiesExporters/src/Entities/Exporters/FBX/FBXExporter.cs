@@ -894,7 +894,7 @@ namespace Entities.Exporters.FBX
 					this.logger.Information($"{t.Value.entity.name}, pos={t.Value.localPosition}, " +
 						$"rot={t.Value.localRotation.ToEuler()}, scale={t.Value.localScale}");
 
-			Matrix4x4 meshToWorldMatrix = skinnedMesh.rootBone.parent.localToWorldMatrix;
+			Matrix4x4 meshToWorldMatrix = skinnedMesh.rootBone?.parent.localToWorldMatrix ?? Matrix4x4.Identity;
 
 			if (meshNode != null)
 				meshToWorldMatrix = meshNode.transform.localToWorldMatrix;
