@@ -99,31 +99,18 @@ public class ExportersTests : IDisposable
     }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void A_clip_exported_to_glb_with_a_rest_pose_preset_holds_its_keys(bool characterized)
+    [InlineData(true, false)]
+    [InlineData(false, false)]
+    [InlineData(true, true)]
+    public void A_clip_exported_to_glb_with_a_rest_pose_preset_holds_its_keys(bool characterized, bool turnedByTheClip)
     {
-        var world = ActorWithClip();
+        var world = ActorWithClip(turnedByTheClip ? Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 2) : null);
         if (characterized)
             new EntitiesUserFunctions.Commands.CharacterizeCommand(world.RootEntities[0]).Do();
 
         var model = ModelRoot.Load(Export(world, ExportFormats.GLTF, ExportSkeletonPreset.Mixamo));
 
         // A humanoid's rest pose (a T-pose, the characterized pose) is identity, so the keys are the clip's own.
-        var spine = model.LogicalNodes.Single(n => n.Name == "Spine");
-        var last = model.LogicalAnimations[0].FindRotationChannel(spine).GetRotationSampler().GetLinearKeys().Last().Value;
-        var expected = new Quaternion(Turned.X, -Turned.Y, -Turned.Z, Turned.W);
-        Assert.True(MathF.Abs(Quaternion.Dot(expected, last)) > 0.9999f, $"{expected} vs {last}");
-    }
-
-    [Fact]
-    public void An_actor_turned_by_its_clip_exported_to_glb_with_a_rest_pose_preset_holds_its_keys()
-    {
-        var world = ActorWithClip(Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 2));
-        new EntitiesUserFunctions.Commands.CharacterizeCommand(world.RootEntities[0]).Do();
-
-        var model = ModelRoot.Load(Export(world, ExportFormats.GLTF, ExportSkeletonPreset.Mixamo));
-
         var spine = model.LogicalNodes.Single(n => n.Name == "Spine");
         var last = model.LogicalAnimations[0].FindRotationChannel(spine).GetRotationSampler().GetLinearKeys().Last().Value;
         var expected = new Quaternion(Turned.X, -Turned.Y, -Turned.Z, Turned.W);
