@@ -102,6 +102,18 @@ public class AnimationTests
         Assert.Equal(expected, curve.Evaluate(S(seconds)), 4);
     }
 
+    [Theory]
+    [InlineData(true, InfinityType.Cycle)]
+    [InlineData(false, InfinityType.Linear)]   // runs on along a flat tangent
+    public void FloatCurve_OfOneKeyHoldsItOutsideItsTime(bool pre, InfinityType type)
+    {
+        var curve = FloatCurve.Small();
+        curve.AddKey(S(1), 2f);
+        typeof(FloatCurve).GetProperty(pre ? "_preInfinityType" : "_postInfinityType")!.SetValue(curve, type);
+
+        Assert.Equal(2f, curve.Evaluate(S(pre ? 0 : 2)), 4);
+    }
+
     [Fact]
     public void ReSampledCopy_ReachesTheLastKey()
     {

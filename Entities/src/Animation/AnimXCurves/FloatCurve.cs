@@ -785,9 +785,10 @@ namespace Entities.Animation.AnimXCurves
             if ((infinity == Infinity.Pre ? undefTypeStart : undefTypeEnd) == InfinityType.Constant)
                 return GetKeyValue(infinity == Infinity.Pre ? 0 : keyCount - 1);
 
-            //this curve is just a keyframe don't anything to evaluate
+            //all keys at one time leave no range to repeat: hold the key, or run on along its tangent when linear
             double delta = et.GetSecondsDouble() - st.GetSecondsDouble();
-            if (delta == 0.0f) return result;
+            if (delta == 0.0f && (infinity == Infinity.Pre ? undefTypeStart : undefTypeEnd) != InfinityType.Linear)
+                return GetKeyValue(infinity == Infinity.Pre ? 0 : keyCount - 1);
 
             double ratio;
             double nTime;
